@@ -1,0 +1,260 @@
+using Abp.Authorization;
+using Abp.Collections.Extensions;
+using Abp.Domain.Repositories;
+using Abp.Linq.Extensions;
+using Abp.MultiTenancy;
+using Abp.Organizations;
+using Abp.Runtime.Session;
+using Abp.UI;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Dynamic.Core;
+using System.Threading.Tasks;
+using Peltafen.Compliance.Authorization.Users;
+using Peltafen.Compliance.Ern;
+using Peltafen.Compliance.Notifications;
+using Peltafen.Compliance.People.Customers;
+using Peltafen.Compliance.SosModule.Alerts.Dto;
+using Peltafen.Compliance.SosModule.Criterias;
+using Peltafen.Compliance.SosModule.Exceptions;
+using Peltafen.Compliance.SosModule.Observations;
+using Peltafen.Compliance.Workflows.Dto;
+using Peltafen.Compliance.Workflows.Workflows;
+using Peltafen.Compliance.Workflows.Workflows.Tasks;
+
+namespace Peltafen.Compliance.SosModule.Alerts;
+
+[AbpAuthorize("Sos.Tenant")]
+[MultiTenancySide(MultiTenancySides.Tenant)]
+public class SosAlertApplicationService : SosApplicationServiceBase, ISosAlertApplicationService
+{
+    public async Task<SosAlertListOutput> GetListForTenantAsync(AlertListInput input)
+    {
+        int tenantId = AbpSession.GetTenantId();
+
+        IQueryable<SosAlert> query = SosAlertRepository.GetAll()
+            .Scope(tenantId)
+            .WhereIf(input.AlertStatus.HasValue, x => x.Status == input.AlertStatus)
+            .Include(x => x.DueCriteria)
+            .Include(x => x.WorkflowParty)
+                .ThenInclude(x => x.Customer);
+
+        query =
+            !string.IsNullOrWhiteSpace(input.Sorting)
+                ? query.OrderBy(input.Sorting)
+                : query.OrderByDescending(x => x.CreationTime);
+
+        var alerts = await query
+            .PageBy(input)
+            .ToListAsync();
+
+        // Counts the filtered query without paging; this runs synchronously as a second database
+        // round trip after the page is loaded.
+        int totalCount = query.Count();
+
+        var dtos = ObjectMapper.Map<List<SosAlertForDetailDto>>(alerts);
+
+        return new SosAlertListOutput
+        {
+            TotalCount = totalCount,
+            Items = dtos
+        };
+    }
+
+    public async Task<SosAlertStartWorkflowDto[]> GetIntendedAlertsForTenantAsync(SosIntendedAlertsListInput input)
+    {
+        var criteriaQuery = SosCriteriaRepository.GetAll().Where(x => x.IsDeprecated == false);
+
+        // Filter by category
+        if (input.CategoryId is not null && input.CategoryId > 0)
+            criteriaQuery = criteriaQuery.Where(x => x.CategoryCriteria.Id == input.CategoryId);
+
+        // Filter by subcategory
+        if (input.SubcategoryId is not null && input.SubcategoryId >= 0)
+            criteriaQuery = criteriaQuery.Where(x => x.SubcategoryCriteria.Id == input.SubcategoryId);
+
+        var criterias = await criteriaQuery.ToListAsync();
+
+        var result = new List<SosAlertStartWorkflowDto>();
+
+        foreach (var criteria in criterias)
+        {
+            // Criteria are evaluated one at a time, each awaited before the next; a false result
+            // produces no alert.
+            var criteriaEvaluatesToTrue = await SqlExpressionEvaluator.ExecuteAsync(criteria.CriteriaExpression);
+
+            if (criteriaEvaluatesToTrue == false)
+                continue;
+
+            var alert = ObjectMapper.Map<SosIntendedAlertDto>(criteria);
+
+            SosAlert existingAlert = await ExistingAlertAsync(AbpSession.GetTenantId(), criteria.Id);
+
+            var startWorkflowDto = ObjectMapper.Map<SosAlertStartWorkflowDto>(alert);
+            // Alert.Id stays null when no alert exists yet for this tenant and criteria; otherwise
+            // it carries the existing alert's id.
+            startWorkflowDto.Alert.Id = existingAlert is not null ? existingAlert.Id : null;
+
+            var customerId = await SystemVariableExpressionEvaluator.EvaluateCustomerAsync(criteria.AlertingCustomerExpression);
+
+            // A customer expression that yields no id (zero) stops the whole listing with an
+            // exception rather than skipping this criteria.
+            if (customerId == default)
+                throw new SosException($"Eshte nje konfigurim i pasakte i Kritereve (#{criteria.Code}). Kjo shkakton probleme gjate startimit te Alertit.");
+
+            startWorkflowDto.WorkflowPartyAlertAdd = new(customerId);
+            // Appends the criteria id and current ticks to the party code, so repeated runs of the
+            // same criteria get distinct codes.
+            startWorkflowDto.WorkflowPartyAlertAdd.Code += $"/{criteria.Id}/{DateTime.Now.Ticks}";
+
+            result.Add(startWorkflowDto);
+        }
+
+        return result.ToArray();
+    }
+
+    private async Task<(long? organizationUnitId, long? userId)> GetRelevantRelevantDepartmentorPersonAsync(
+    int tenantId,
+    SosAlert alert)
+    {
+        var alertingCustomer = await CustomerRepository
+            .FirstOrDefaultAsync(x =>
+                x.TenantId == tenantId &&
+                x.Id == alert.WorkflowParty.CustomerId);
+
+        // Loads every user-organization-unit link for the tenant into memory before filtering,
+        // because the TryParse match cannot be translated to SQL.
+        var relevantUserOrgUnit = (await UserOrganizationUnitRepository
+            .GetAllListAsync(x => x.TenantId == tenantId))
+            .FirstOrDefault(x => long.TryParse(alertingCustomer.Code, out long parsedCode) && x.UserId == parsedCode);
+
+        if (relevantUserOrgUnit is null)
+            return default;
+
+        var relevantOrganizationUnit = await OrganizationUnitExRepository
+            .GetAll()
+            .FirstOrDefaultAsync(x => x.Code.StartsWith(relevantUserOrgUnit.OrganizationUnit.Code));
+
+        if (relevantOrganizationUnit?.DepartmentCode is not null)
+        {
+            OrganizationUnit department = await OrganizationUnitRepository
+                .FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Code == relevantOrganizationUnit.DepartmentCode);
+
+            return (department.Id, null);
+        }
+
+        // No department found, we assign the alert to person i.e. the responsible/administrator
+        User responsible = await GetResponsibleUserForTenantAsync(tenantId);
+
+        // Falls back to the tenant's responsible user when the matched unit has no department code
+        // or no unit is found.
+        return (null, responsible.Id);
+    }
+
+    [AbpAuthorize(Peltafen.Compliance.SosModule.Authorization.SosPermissions.TenantAlertsStartAlertAutomatically)]
+    public async Task<SosAlertStartWorkflowDto[]> StartIntentedAlertsAsync(SosIntendedAlertsListInput input)
+    {
+        var allIntendedAlertTasks = await GetIntendedAlertsForTenantAsync(input);
+
+        var result = new List<SosAlertStartWorkflowDto>();
+
+        foreach (var sosAlertStartWorkflow in allIntendedAlertTasks)
+        {
+            try
+            {
+                // Case 1/2: Concern criteria has linked customer instead of organization unit (CriteriaManagingOrganizationUnitSelector)
+                int tenantId = AbpSession.GetTenantId();
+                Customer linkedCustomer = await ResolveProposedCustomer(tenantId, sosAlertStartWorkflow);
+
+                if (linkedCustomer is not null)
+                {
+                    // An alert with a proposed customer that exists for this tenant is returned as
+                    // it is; no workflow is started for it here.
+                    result.Add(sosAlertStartWorkflow);
+
+                    continue;
+                }
+
+                // Case 2/2: Nothing has been proposed for the concern Criteria. Therefore we try to find a department. If no department
+                // is found they will assign the alert to the 'default' User with Duty "Zëvendës drejtori".
+                (long? organizationUnitId, long? userId) = await ResolveDepartmentOrPersonAsync(tenantId, sosAlertStartWorkflow.Alert);
+
+                // Neither a department nor a user was resolved, so the alert is left out of the
+                // result.
+                if (organizationUnitId is null && userId is null)
+                {
+                    continue;
+                }
+
+                if (organizationUnitId is not null)
+                {
+                    // Customer (Organization Unit) linked to the Criteria
+                    sosAlertStartWorkflow.WorkflowPartyAlertAdd = new()
+                    {
+                        Code = $"{sosAlertStartWorkflow.Alert.CriteriaCode}/{DateTime.Now.Ticks}",
+                        Customer = new()
+                        {
+                            Id = organizationUnitId.Value
+                        }
+                    };
+                    result.Add(sosAlertStartWorkflow);
+
+                    continue;
+                }
+
+                // By falling here, we have concluded that 'default' User (with duty 'Zëvendës Drejtori') is resposible for the Alert
+                await PrepareAndStartWorkflowForPersonAsync(tenantId, sosAlertStartWorkflow);
+            }
+            catch (Exception ex)
+            {
+
+                // Rethrows unchanged, so one failing alert aborts the rest of the batch; workflows
+                // already started for earlier alerts are not reversed here.
+                throw;
+            }
+        }
+
+        return await Task.FromResult(result.ToArray());
+    }
+
+    private async Task<(long? organizationUnitId, long? userId)> ResolveDepartmentOrPersonAsync(int tenantId, SosAlertDto sosAlert)
+    {
+        (long? organizationUnitId, long? userId) = await GetRelevantRelevantDepartmentorPersonAsync(tenantId, ObjectMapper.Map<SosAlert>(sosAlert));
+
+        return (organizationUnitId, userId);
+    }
+
+    private Task<Customer> ResolveProposedCustomer(int tenantId, SosAlertStartWorkflowDto sosAlert)
+    {
+        // Only a positive customer id counts as a proposal; a null party, null customer or
+        // non-positive id yields a completed task with null.
+        var response = (sosAlert.WorkflowPartyAlertAdd is not null &&
+                        sosAlert.WorkflowPartyAlertAdd.Customer is not null &&
+                        sosAlert.WorkflowPartyAlertAdd.Customer.Id > 0) switch
+        {
+            true => CustomerRepository.FirstOrDefaultAsync(tenantId, sosAlert.WorkflowPartyAlertAdd.Customer.Id),
+            _ => Task.FromResult<Customer>(default)
+        };
+
+        return response;
+    }
+
+    /// <summary>
+    /// Runs in a unit of work so the responsible-user lookup and the workflow start share one
+    /// transaction scope.
+    /// </summary>
+    [Abp.Domain.Uow.UnitOfWork]
+    public async Task PrepareAndStartWorkflowForPersonAsync(int tenantId, SosAlertStartWorkflowDto sosAlertStartWorkflow)
+    {
+        User user = await GetResponsibleUserForTenantAsync(tenantId);
+
+        sosAlertStartWorkflow.WorkflowPartyAlertAdd = ObjectMapper.Map<SosAlertAddWorkflowPartyDto>(user);
+        // The party code is the criteria code plus current ticks, the same pattern used for
+        // department assignments.
+        sosAlertStartWorkflow.WorkflowPartyAlertAdd.Code = $"{sosAlertStartWorkflow.Alert.CriteriaCode}/{DateTime.Now.Ticks}";
+
+        await StartAlertWorkflowAsync(tenantId, sosAlertStartWorkflow);
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using Abp.Application.Features;
+using Abp.Authorization.Users;
+using Abp.AutoMapper;
+using Abp.Authorization.Roles;
+
+using Abp.Organizations;
+using AutoMapper;
+using Peltafen.Compliance.Authorization.Roles;
+using Peltafen.Compliance.Authorization.Users;
+using Peltafen.Compliance.SosModule.Alerts;
+using Peltafen.Compliance.SosModule.Alyc;
+using Peltafen.Compliance.SosModule.Banking;
+using Peltafen.Compliance.SosModule.Concesionarios;
+using Peltafen.Compliance.SosModule.Cva;
+using Peltafen.Compliance.SosModule.Parametrization;
+using Peltafen.Compliance.SosModule.Psp;
+using Peltafen.Compliance.SosModule.Sgr;
+using Peltafen.Compliance.SosModule.Universal;
+
+namespace Peltafen.Compliance.SosModule
+{
+    internal static class SosDtoMapper
+    {
+        /// <summary>
+        /// Registers every mapping for this module on the shared configuration; maps with no member
+        /// overrides depend on matching property names between entity and target.
+        /// </summary>
+        public static void CreateMappings(IMapperConfigurationExpression configuration)
+        {
+            // Accumulator settings keep operation types and columns as JSON text on the entity;
+            // these members rebuild the typed arrays, falling back to empty arrays when the text
+            // gives nothing.
+            configuration.CreateMap<SosAcumulatorConfiguration, SosAcumulatorConfigurationDto>()
+                    .ForMember(x => x.OpTypes, opt => opt.MapFrom((s, d) => s.SerializedOpTypes.DeserializeFromJson(Array.Empty<SosAcumulatorConfigurationOpType>())))
+                    .ForMember(x => x.Columns, opt => opt.MapFrom((s, d) => s.SerializedColumns.DeserializeFromJson(Array.Empty<SosAcumulatorColumn>())));
+
+            // The edit input repeats the same deserialization as the read DTO, so a change to the
+            // stored JSON shape must be made in both maps or editing and viewing will disagree.
+            configuration.CreateMap<SosAcumulatorConfiguration, SosAcumulatorConfigurationEditInput>()
+                    .ForMember(x => x.OpTypes, opt => opt.MapFrom((s, d) => s.SerializedOpTypes.DeserializeFromJson(Array.Empty<SosAcumulatorConfigurationOpType>())))
+                    .ForMember(x => x.Columns, opt => opt.MapFrom((s, d) => s.SerializedColumns.DeserializeFromJson(Array.Empty<SosAcumulatorColumn>())));
+
+
+            configuration.CreateMap<SosAlert, SosAlertDto>();
+            configuration.CreateMap<SosAlertAttachment, SosAlertAttachmentDto>();
+
+            // The read DTO and the edit input of a configuration each need their own map with
+            // identical overrides; AutoMapper does not share member configuration between maps
+            // with different destinations.
+            configuration.CreateMap<SosAlertConfiguration, SosAlertConfigurationDto>()
+                    .ForMember(x => x.RuleSet, opt => opt.MapFrom((s, d) => s?.SerializedRuleSet.DeserializeFromJson(new Data.Rules.RuleSet())))
+                    .ForMember(x => x.AuditoriaIncumplimiento, opt => opt.MapFrom((s, d) => s?.SerializedAuditoriaIncumplimiento.DeserializeFromJson(new SosAuditoriaIncumplimiento())));
+
+            configuration.CreateMap<SosAlertConfiguration, SosAlertConfigurationEditInput>()
+                     .ForMember(x => x.RuleSet, opt => opt.MapFrom((s, d) => s?.SerializedRuleSet.DeserializeFromJson(new Data.Rules.RuleSet())))
+                    .ForMember(x => x.AuditoriaIncumplimiento, opt => opt.MapFrom((s, d) => s?.SerializedAuditoriaIncumplimiento.DeserializeFromJson(new SosAuditoriaIncumplimiento())));
+
+            configuration.CreateMap<SosAlertScheduleConfiguration, SosAlertScheduleConfigurationDto>()
+                   .ForMember(x => x.AlertConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedAlertConfigurations.DeserializeFromJson(Array.Empty<long>())))
+                   .ForMember(x => x.ScheduleConfiguration, opt => opt.MapFrom((s, d) => s?.SerializedScheduleConfiguration.DeserializeFromJson(new Agent.ScheduleBase())));
+
+            configuration.CreateMap<SosAlertScheduleConfiguration, SosAlertScheduleConfigurationEditInput>()
+                   .ForMember(x => x.AlertConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedAlertConfigurations.DeserializeFromJson(Array.Empty<long>())))
+                   .ForMember(x => x.ScheduleConfiguration, opt => opt.MapFrom((s, d) => s?.SerializedScheduleConfiguration.DeserializeFromJson(new Agent.ScheduleBase())));
+
+            configuration.CreateMap<SosAlertSystemLog, SosAlertSystemLogDto>();
+
+            // The relation and signer type filters are kept as JSON arrays of ids; the DTO, edit
+            // input and info targets all unpack them the same way, with an empty array as the
+            // fallback.
+            configuration.CreateMap<SosAperturacionOperacionCuentaPersonConfig, SosAperturacionOperacionCuentaPersonConfigDto>()
+                   .ForMember(x => x.TipoRelacionFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoRelacionFilter.DeserializeFromJson(Array.Empty<long>())))
+            .ForMember(x => x.TipoFirmanteFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoFirmanteFilter.DeserializeFromJson(Array.Empty<long>())));
+
+            configuration.CreateMap<SosAperturacionOperacionCuentaPersonConfig, SosAperturacionOperacionCuentaPersonConfigEditInput>()
+                   .ForMember(x => x.TipoRelacionFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoRelacionFilter.DeserializeFromJson(Array.Empty<long>())))
+            .ForMember(x => x.TipoFirmanteFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoFirmanteFilter.DeserializeFromJson(Array.Empty<long>())));
+
+            configuration.CreateMap<SosAperturacionOperacionCuentaPersonConfig, SosAperturacionOperacionCuentaPersonInfo>()
+                   .ForMember(x => x.TipoRelacionFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoRelacionFilter.DeserializeFromJson(Array.Empty<long>())))
+            .ForMember(x => x.TipoFirmanteFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoFirmanteFilter.DeserializeFromJson(Array.Empty<long>())));
+
+
+            configuration.CreateMap<Alyc.SosAlycBoleto, SosAlycBoletoDto>();
+            configuration.CreateMap<Alyc.SosAlycOperacion, SosAlycOperacionDto>();
+            configuration.CreateMap<Banking.SosBankingOperacion, SosBankingOperacionDto>();
+            configuration.CreateMap<Sgr.SosSgrOperacion, SosSgrOperacionDto>();
+            configuration.CreateMap<SosCase, SosCaseDto>();
+
+            configuration.CreateMap<SosCaptureConfiguration, SosCaptureConfigurationDto>()
+                    .ForMember(x => x.ImportConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedImportConfigurations.DeserializeFromJson(Array.Empty<SosCaptureConfigurationImportCnfg>())))
+                    .ForMember(x => x.AlertConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedAlertConfigurations.DeserializeFromJson(Array.Empty<long>())))
+                    .ForMember(x => x.RiskMatrixConfiguration, opt => opt.MapFrom((s, d) => s?.SerializedRiskMatrixConfiguration.DeserializeFromJson<SosCaptureConfigurationRiskMatrixCnfg>()))
+                    .ForMember(x => x.Schedule, opt => opt.MapFrom((s, d) => s?.SerializedScheduleConfiguration.DeserializeFromJson<Agent.ScheduleBase>()));
+
+            // Mirrors the capture DTO map above, including the members that have no explicit
+            // default.
+            configuration.CreateMap<SosCaptureConfiguration, SosCaptureConfigurationEditInput>()
+                      .ForMember(x => x.ImportConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedImportConfigurations.DeserializeFromJson(Array.Empty<SosCaptureConfigurationImportCnfg>())))
+                    .ForMember(x => x.AlertConfigurations, opt => opt.MapFrom((s, d) => s?.SerializedAlertConfigurations.DeserializeFromJson(Array.Empty<long>())))
+                    .ForMember(x => x.RiskMatrixConfiguration, opt => opt.MapFrom((s, d) => s?.SerializedRiskMatrixConfiguration.DeserializeFromJson<SosCaptureConfigurationRiskMatrixCnfg>()))
+                    .ForMember(x => x.Schedule, opt => opt.MapFrom((s, d) => s?.SerializedScheduleConfiguration.DeserializeFromJson<Agent.ScheduleBase>()));
+
+            configuration.CreateMap<Concesionarios.SosConcesionariosOperacion, SosConcesionariosOperacionDto>();
+            // Accounts and account persons map both to DTOs and to edit inputs by convention, so
+            // renaming a property on either side silently leaves it unmapped.
+            configuration.CreateMap<Universal.SosCuenta, SosCuentaDto>();
+            configuration.CreateMap<Universal.SosCuenta, SosCuentaEditInput>();
+            configuration.CreateMap<Universal.SosCuentaPerson, SosCuentaPersonDto>();
+            configuration.CreateMap<Universal.SosCuentaPerson, SosCuentaPersonEditInput>();
+            configuration.CreateMap<SosMoneda, SosMonedaDto>();
+
+
+            configuration.CreateMap<Psp.SosPspOperacion, SosPspOperacionDto>();
+            configuration.CreateMap<SosUmbral, SosUmbralDto>();
+            configuration.CreateMap<SosUmbral, SosUmbralEditInput>();
+            configuration.CreateMap<Cva.SosCvaOperacion, SosCvaOperacionDto>();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Abp.Dependency;
+using Peltafen.Compliance.Data.InfoServices;
+
+namespace Peltafen.Compliance.SosModule;
+
+/// <summary>
+/// Registered transient through ITransientDependency, so each resolution gets a new instance.
+/// </summary>
+public class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
+{
+    
+}

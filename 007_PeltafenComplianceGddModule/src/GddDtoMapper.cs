@@ -1,0 +1,17 @@
+using AutoMapper;
+using Peltafen.Compliance.GddModule.Dto;
+using Peltafen.Compliance.GddModule.GddApp.Dtos;
+using Peltafen.Compliance.GddCore.GddDomain.Entities.App;
+
+namespace Peltafen.Compliance.GddModule
+{
+    static class GddDtoMapper
+    {
+        public static void CreateMappings(IMapperConfigurationExpression configuration)
+        {
+            // ReverseMap also maps DashboardWidgetDto back onto DashboardWidget, so client-sent
+            // fields overwrite the entity's matching members.
+            configuration.CreateMap<DashboardWidget, DashboardWidgetDto>().ReverseMap();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.ObjectModel;
+
+namespace Peltafen.Compliance.Data.Capture
+{
+    /// <summary>
+    /// Named collection type for column mappings.
+    /// </summary>
+    public class ColumnMappingCollection : Collection<ColumnMapping>
+    { }
+}

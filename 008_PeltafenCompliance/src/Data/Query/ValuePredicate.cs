@@ -1,0 +1,59 @@
+using System;
+
+namespace Peltafen.Compliance.Data.Query
+{
+    /// <summary>
+    /// Represents a column to value predicate.
+    /// </summary>
+    public class ValuePredicate : Predicate
+    {
+        /// <summary>
+        /// Parameterless form; Column stays null until it is assigned.
+        /// </summary>
+        public ValuePredicate()
+            : base(RelationalOperator.None, false)
+        {
+        }
+
+        public ValuePredicate(PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false)
+            : this(RelationalOperator.None, column, comparison, value, caseSensitive, useParenthesis)
+        {
+        }
+
+        /// <summary>
+        /// Column is required, and comparisons are case-sensitive by default.
+        /// </summary>
+        public ValuePredicate(RelationalOperator relation, PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false)
+            : base(relation, useParenthesis)
+        {
+            if (column == null)
+            {
+                throw new ArgumentNullException(nameof(column));
+            }
+            Column = column;
+            Comparison = comparison;
+            Value = value;
+            CaseSensitive = caseSensitive;
+        }
+
+        /// <summary>
+        /// Gets or sets the column.
+        /// </summary>
+        public PredicateColumn Column { get; set; }
+
+        /// <summary>
+        /// Gets or sets the comparison operator.
+        /// </summary>
+        public ComparisonOperator Comparison { get; set; }
+
+        /// <summary>
+        /// Gets or sets the value to compare to the column.
+        /// </summary>
+        public object Value { get; set; }
+
+        /// <summary>
+        /// Gets or sets a boolean value indicating whether text comparison is case sensitive or not.
+        /// </summary>
+        public bool CaseSensitive { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Peltafen.Compliance.Data.Rules
+{
+    public enum RuleComparisonOperator
+    {
+        /// <summary>
+        /// Values are implicit, so inserting a member shifts every later value and breaks stored
+        /// integers.
+        /// </summary>
+        Equal,
+        GreaterThan,
+        GreaterThanOrEqual,
+        In,
+        LessThan,
+        LessThanOrEqual,
+        Like,
+        NotEqual,
+        NotIn,
+        NotLike
+    }
+}

@@ -1,0 +1,16 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Peltafen.Compliance.Parameterization.Dto.Geo
+{
+    /// <summary>
+    /// Ids start at 1; the other fields are not validated on update.
+    /// </summary>
+    public class UpdateCountryInput
+    {
+        [Range(1, int.MaxValue)]
+        public int Id { get; set; }
+
+        public string Name { get; set; }
+        public string SwiftCode { get; set; }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+
+namespace Peltafen.Compliance.ChoModule.Entities
+{
+    /// <summary>
+    /// Adverse news hit; same field set as CheckOnePEP, CheckOneSancionado and
+    /// CheckOneSujetoObligado.
+    /// </summary>
+    [Table("CheckOneNoticiasAdversas", Schema = "Cho")]
+    public class CheckOneNoticiasAdversas : Entity<long>
+    {
+        [Required]
+        public int TenantId { get; set; }
+
+        [Required]
+        public long CheckOneId { get; set; }
+
+        [MaxLength(50)]
+        public string Fuente { get; set; }
+
+        public string Url { get; set; }
+
+        [MaxLength(191)]
+        public string Cargo { get; set; }
+
+        public DateTime? FechaNovedad { get; set; }
+
+        /// <summary>
+        /// Nullable decimal with no range checked here.
+        /// </summary>
+        public decimal? Precision { get; set; }
+
+        // Navigation property
+        public CheckOne CheckOne { get; set; }
+    }
+}

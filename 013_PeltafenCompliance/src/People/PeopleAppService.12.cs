@@ -1,0 +1,6 @@
+namespace Peltafen.Compliance.People
+{
+    public partial class PeopleAppService : ComplianceAppServiceBase, IPeopleAppService
+    {
+    }
+}

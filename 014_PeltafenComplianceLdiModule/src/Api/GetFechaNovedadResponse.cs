@@ -1,0 +1,9 @@
+using System;
+
+namespace Peltafen.Compliance.LdiModule.Api
+{
+    public class GetFechaNovedadResponse
+    {
+        public DateTime FechaNovedad { get; set; }
+    }
+}
