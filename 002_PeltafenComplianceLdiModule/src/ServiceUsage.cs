@@ -10,7 +10,7 @@ namespace Peltafen.Compliance.LdiModule;
 /// </summary>
 [Table("ServiceUsage", Schema = "Ldi")]
 [Microsoft.EntityFrameworkCore.Index(nameof(TimestampUtc), nameof(Kind), nameof(TenantId), IsUnique = false, Name = "IX_ServiceUsage_TenantId_Kind_TimestampUtc")]
-public class ServiceUsage : Entity<long>
+public partial class ServiceUsage : Entity<long>
 {
 	[Required]
 	[Range(1, Int64.MaxValue)]

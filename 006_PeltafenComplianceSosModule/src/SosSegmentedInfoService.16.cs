@@ -39,7 +39,7 @@ namespace Peltafen.Compliance.SosModule
                 {
                     return await _sosAcumulatorConfigurationRepository.GetAll()
                         .AsNoTracking()
-                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosAcumulatorConfigurationBusiness.Alyc)
+                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Alyc)
                         .OrderBy(x => x.Name)
                         .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                         .ToArrayAsync();
@@ -94,7 +94,7 @@ namespace Peltafen.Compliance.SosModule
                 {
                     return await _sosAcumulatorConfigurationRepository.GetAll()
                         .AsNoTracking()
-                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosAcumulatorConfigurationBusiness.Banking)
+                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Banking)
                         .OrderBy(x => x.Name)
                         .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                         .ToArrayAsync();
@@ -140,7 +140,7 @@ namespace Peltafen.Compliance.SosModule
                 {
                     return await _sosAcumulatorConfigurationRepository.GetAll()
                         .AsNoTracking()
-                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosAcumulatorConfigurationBusiness.Dealers)
+                        .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Concesionarios)
                         .OrderBy(x => x.Name)
                         .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                         .ToArrayAsync();

@@ -32,7 +32,7 @@ namespace Peltafen.Compliance.SosModule
                         return await _sosAcumulatorConfigurationRepository
                                 .GetAll()
                                 .AsNoTracking()
-                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == Parametrization.Enums.BusinessTypes.SosCva)
+                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Cva)
                                 .OrderBy(x => x.Name)
                                 .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                                 .ToArrayAsync();
@@ -85,7 +85,7 @@ namespace Peltafen.Compliance.SosModule
                         return await _sosAcumulatorConfigurationRepository
                                 .GetAll()
                                 .AsNoTracking()
-                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == Parametrization.Enums.BusinessTypes.SosPsp)
+                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Psp)
                                 .OrderBy(x => x.Name)
                                 .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                                 .ToArrayAsync();
@@ -128,7 +128,7 @@ namespace Peltafen.Compliance.SosModule
                         return await _sosAcumulatorConfigurationRepository
                                 .GetAll()
                                 .AsNoTracking()
-                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == Parametrization.Enums.BusinessTypes.SosSgr)
+                                .Where(x => x.TenantId == tenantId && !x.IsDeleted && x.Business == SosBusinesses.Sgr)
                                 .OrderBy(x => x.Name)
                                 .Select(x => new NameValue(x.Name, Convert.ToString(x.Id)))
                                 .ToArrayAsync();

@@ -3,20 +3,11 @@ using Abp.Dependency;
 using Abp.Threading;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Chart;
-using Peltafen.Compliance.Domain.Uow;
 using Peltafen.Compliance.Dto;
-using Peltafen.Compliance.Helpers;
 using Peltafen.Compliance.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Parametrization;
 using Abp.Auditing;
 using Abp.Application.Services.Dto;
-using Peltafen.Compliance.Domains.Documents;
-using Peltafen.Compliance.Domains.Documents.Configuration;
-using Peltafen.Compliance.Domains.Documents.Configuration.Dtos;
-using Peltafen.Compliance.Domains.Documents.Dtos;
-using Peltafen.Compliance.Domains.Documents.Versions;
-using Peltafen.Compliance.Domains.Workflows.Bpmn;
-using Peltafen.Compliance.Domains.Workflows.Bpmn.Dtos;
 
 namespace Peltafen.Compliance.RoModule
 {

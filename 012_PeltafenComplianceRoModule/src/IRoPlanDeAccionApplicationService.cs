@@ -8,17 +8,12 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Chart;
 using Peltafen.Compliance.Configuration;
-using Peltafen.Compliance.Domain.Uow;
-using Peltafen.Compliance.Helpers;
 using Peltafen.Compliance.RoModule.Operational;
 using Abp.Threading;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.RoModule.Parametrization;
 using Abp.Auditing;
 using Abp.Domain.Repositories;
-using Peltafen.Compliance.Authorization.Roles;
-using Peltafen.Compliance.Domains.Workflows.Bpmn;
-using Peltafen.Compliance.Domains.Workflows.Bpmn.Dtos;
 
 namespace Peltafen.Compliance.RoModule;
 

@@ -1,7 +1,5 @@
 using Abp.Application.Services.Dto;
-using Peltafen.Compliance.Domains.Workflows.Bpmn;
 using Abp.Auditing;
-using Peltafen.Compliance.Domains.Workflows.Bpmn.Dtos;
 using System.ComponentModel.DataAnnotations;
 
 namespace Peltafen.Compliance.RoModule
@@ -14,6 +12,9 @@ namespace Peltafen.Compliance.RoModule
         Down,
         Stable,
         Up,
+        Disminuye = Down,
+        Igual = Stable,
+        Aumenta = Up,
     }
 
     /// <summary>
@@ -26,6 +27,12 @@ namespace Peltafen.Compliance.RoModule
         Executing,
 
         Mitigating,
+
+        NotRunning = Idle,
+
+        Running = Executing,
+
+        EnPlan = Mitigating,
     }
 
     /// <summary>
@@ -38,5 +45,13 @@ namespace Peltafen.Compliance.RoModule
         Evaluating,
 
         Mitigating,
+
+        NotRunning = Idle,
+
+        NoEvaluado = Idle,
+
+        Running = Evaluating,
+
+        EnPlan = Mitigating,
     }
 }

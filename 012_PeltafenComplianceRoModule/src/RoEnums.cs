@@ -7,14 +7,20 @@ namespace Peltafen.Compliance.RoModule
     {
         Map,
 
-        Risk
+        Risk,
+
+        BusinessUnit = Map,
+
+        RiskCategory = Risk,
     }
 
     public enum RoRiskMapNodeState
     {
         Normal,
 
-        Recalculating
+        Recalculating,
+
+        Created = Normal,
     }
 
     /// <summary>
@@ -25,6 +31,14 @@ namespace Peltafen.Compliance.RoModule
         ControlEjecucion,
 
         RiskEvaluation,
+
+        Control = ControlEjecucion,
+
+        RoControlEjecucion = ControlEjecucion,
+
+        RiskMapEvaluation = RiskEvaluation,
+
+        RoRiskMapEvaluation = RiskEvaluation,
     }
 
     public enum RoEfectividad
@@ -39,6 +53,8 @@ namespace Peltafen.Compliance.RoModule
         MedianamenteEfectivo,
 
         PocoEfectivo,
+
+        Inefectivo = SinEspecificar,
     }
 
     /// <summary>

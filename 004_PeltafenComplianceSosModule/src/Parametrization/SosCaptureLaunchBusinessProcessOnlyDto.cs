@@ -8,5 +8,9 @@ namespace Peltafen.Compliance.SosModule.Parametrization
         public SosCaptureConfigurationDto Configuration { get; set; }
 
         public int PendingOperationCount { get; set; }
+
+        public SosBusinesses Business { get; set; }
+
+        public string[] Databases { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using Abp.Localization;
 using Abp.Timing.Timezone;
 using iText.Html2pdf;
-using iText.IO.Source;
 using iText.Kernel.Colors;
 using iText.Kernel.Font;
 using iText.Kernel.Geom;

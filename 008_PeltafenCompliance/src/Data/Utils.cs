@@ -14,7 +14,7 @@ namespace Peltafen.Compliance.Data
         /// <summary>
         /// Maps each rule operator to the query operator of the same name.
         /// </summary>
-        public static ComparisonOperator ToComparisonOperator(RuleComparisonOperator op)
+        public static ComparisonOperator ToComparisonOperator(this RuleComparisonOperator op)
         {
             switch (op)
             {

@@ -4,8 +4,6 @@ using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Runtime.Session;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Configuration.Dto;
-using Peltafen.Compliance.Domain.Uow;
 
 namespace Peltafen.Compliance.RoModule.Settings;
 

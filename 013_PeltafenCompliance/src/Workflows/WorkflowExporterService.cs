@@ -6,7 +6,6 @@ using Abp.Localization;
 using Abp.Timing;
 using iText.Html2pdf;
 using iText.IO.Image;
-using iText.IO.Source;
 using iText.Kernel.Colors;
 using iText.Kernel.Events;
 using iText.Kernel.Font;

@@ -6,6 +6,7 @@ using Abp.Extensions;
 using Abp.Localization;
 using Abp.Timing;
 using Castle.Core.Internal;
+using iText.IO.Font.Constants;
 using iText.Kernel.Colors;
 using iText.Kernel.Events;
 using iText.Kernel.Font;

@@ -4,6 +4,7 @@ using System.Linq;
 using Abp.Localization;
 using Abp.Timing;
 using Abp.Timing.Timezone;
+using iText.IO.Font.Constants;
 using iText.IO.Image;
 using iText.Kernel.Colors;
 using iText.Kernel.Events;

@@ -7,6 +7,8 @@ namespace Peltafen.Compliance.Data.Capture
         /// </summary>
         Ansi,
         Unicode,
-        Utf8
+        Utf8,
+        ANSI = Ansi,
+        UTF8 = Utf8
     }
 }

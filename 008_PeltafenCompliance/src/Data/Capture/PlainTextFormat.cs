@@ -6,6 +6,9 @@ namespace Peltafen.Compliance.Data.Capture
         /// FixedLength is zero, so it is the value of an unset field.
         /// </summary>
         FixedLength,
-        WithSeparators
+        WithSeparators,
+        FormatString = FixedLength,
+        Delimited = WithSeparators,
+        Separators = WithSeparators
     }
 }

@@ -5,6 +5,7 @@ using Abp.Localization;
 using Abp.Timing;
 using Abp.Timing.Timezone;
 using iText.IO.Image;
+using iText.Kernel.Events;
 using iText.Kernel.Colors;
 using iText.Kernel.Geom;
 using iText.Kernel.Pdf;

@@ -1,0 +1,13 @@
+namespace Peltafen.Compliance.Commons
+{
+    public class ProvinciaEditInput
+    {
+        public long? Id { get; set; }
+
+        public long PaisId { get; set; }
+
+        public string Name { get; set; }
+
+        public int RiskLevel { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Peltafen.Compliance.Commons
+{
+    public class SucursalEditInput
+    {
+        public int? Id { get; set; }
+
+        public int EmpresaId { get; set; }
+
+        public string Name { get; set; }
+
+        public bool Headquarter { get; set; }
+
+        public long? CountryId { get; set; }
+
+        public long? StateId { get; set; }
+
+        public long? CityId { get; set; }
+    }
+}

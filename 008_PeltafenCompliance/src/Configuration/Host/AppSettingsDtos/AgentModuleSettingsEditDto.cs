@@ -1,0 +1,7 @@
+namespace Peltafen.Compliance.Configuration.Host.AppSettingsDtos
+{
+    public class AgentModuleSettingsEditDto
+    {
+        public string LogDirectory { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Peltafen.Compliance.Configuration.Host.AppSettingsDtos
+{
+    public class DataModuleSettingsEditDto
+    {
+        public string ImportServiceBackupRootDirectory { get; set; }
+
+        public string ImportServiceSourceRootDirectory { get; set; }
+    }
+}

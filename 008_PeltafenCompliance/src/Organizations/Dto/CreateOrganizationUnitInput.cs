@@ -1,0 +1,9 @@
+namespace Peltafen.Compliance.Organizations.Dto
+{
+    public class CreateOrganizationUnitInput
+    {
+        public long? ParentId { get; set; }
+
+        public string DisplayName { get; set; }
+    }
+}

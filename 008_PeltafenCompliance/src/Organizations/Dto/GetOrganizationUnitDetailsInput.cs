@@ -1,0 +1,7 @@
+namespace Peltafen.Compliance.Organizations.Dto
+{
+    public class GetOrganizationUnitDetailsInput
+    {
+        public long OrganizationUnitId { get; set; }
+    }
+}

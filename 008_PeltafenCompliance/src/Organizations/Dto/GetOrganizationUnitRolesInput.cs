@@ -1,0 +1,9 @@
+using Peltafen.Compliance.Dto;
+
+namespace Peltafen.Compliance.Organizations.Dto
+{
+    public class GetOrganizationUnitRolesInput : PagedAndSortedInputDto
+    {
+        public long OrganizationUnitId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using Peltafen.Compliance.Dto;
+
+namespace Peltafen.Compliance.People
+{
+    public class IdentificationTypeListInput : PagedSortedAndFilteredWithShowDeletedItemsInputDto
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peltafen.Compliance
+{
+    public class ComplianceConsts
+    {
+        public const string LocalizationSourceName = "Compliance";
+    }
+}

@@ -1,0 +1,11 @@
+using Abp.Application.Editions;
+
+namespace Peltafen.Compliance.Editions
+{
+    /// <summary>
+    /// An edition that tenants subscribe to.
+    /// </summary>
+    public class SubscribableEdition : Edition
+    {
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using Abp.EntityFrameworkCore;
+using Abp.Modules;
+using Abp.Reflection.Extensions;
+using Microsoft.EntityFrameworkCore;
+using Peltafen.Compliance.ChoModule;
+using Peltafen.Compliance.LdiModule;
+using Peltafen.Compliance.SosModule;
+
+namespace Peltafen.Compliance.EntityFrameworkCore
+{
+    [DependsOn(
+        typeof(ComplianceCoreModule),
+        typeof(AbpEntityFrameworkCoreModule),
+        typeof(LdiCoreModule),
+        typeof(ChoCoreModule),
+        typeof(SosCoreModule))]
+    public class ComplianceEntityFrameworkCoreModule : AbpModule
+    {
+        public override void PreInitialize()
+        {
+            // The entities keep local times, as they did on SQL Server.
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            Configuration.Modules.AbpEfCore().AddDbContext<ComplianceDbContext>(options =>
+            {
+                if (options.ExistingConnection != null)
+                {
+                    options.DbContextOptions.UseNpgsql(options.ExistingConnection);
+                }
+                else
+                {
+                    options.DbContextOptions.UseNpgsql(options.ConnectionString);
+                }
+            });
+        }
+
+        public override void Initialize()
+        {
+            IocManager.RegisterAssemblyByConvention(typeof(ComplianceEntityFrameworkCoreModule).GetAssembly());
+        }
+    }
+}

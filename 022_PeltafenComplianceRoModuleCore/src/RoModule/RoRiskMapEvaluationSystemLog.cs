@@ -1,0 +1,28 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities.Auditing;
+using Peltafen.Compliance.Authorization.Users;
+
+namespace Peltafen.Compliance.RoModule
+{
+    /// <summary>
+    /// One system event on an evaluation, with its creator and creation time filled in by the ABP
+    /// auditing base.
+    /// </summary>
+    [Table("RiskMapEvaluationSystemLog", Schema = Consts.SchemaName)]
+    public class RoRiskMapEvaluationSystemLog : CreationAuditedEntity<long>
+    {
+        [Required]
+        public int TenantId { get; set; }
+
+        [Required]
+        [MaxLength(50)]
+        public string EvaluationId { get; set; }
+
+        [Required]
+        [MaxLength(2048)]
+        public string LogData { get; set; }
+
+        public User CreatorUser { get; set; }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for the Abp.ZeroCore package (not served here): IdentityResult.CheckErrors: throws a UserFriendlyException listing the errors of a failed result.
+using System.Linq;
+using Abp.Localization;
+using Abp.UI;
+using Microsoft.AspNetCore.Identity;
+
+namespace Abp.IdentityFramework
+{
+    public static class IdentityResultExtensions
+    {
+        public static void CheckErrors(this IdentityResult identityResult)
+        {
+            if (identityResult.Succeeded)
+            {
+                return;
+            }
+
+            throw new UserFriendlyException(string.Join(" ", identityResult.Errors.Select(e => e.Description)));
+        }
+
+        /// <summary>Like CheckErrors(); Identity's error texts are already localized by its IdentityErrorDescriber.</summary>
+        public static void CheckErrors(this IdentityResult identityResult, ILocalizationManager localizationManager)
+        {
+            identityResult.CheckErrors();
+        }
+    }
+}

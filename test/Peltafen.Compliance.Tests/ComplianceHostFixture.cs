@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Peltafen.Compliance.Web.Startup;
+using Xunit;
+
+namespace Peltafen.Compliance.Tests
+{
+    /// <summary>
+    /// Starts the real host once for the test run, on a PostgreSQL database of its own that is
+    /// created by the host's start and dropped at the end.
+    /// </summary>
+    public class ComplianceHostFixture : WebApplicationFactory<Startup>, IAsyncLifetime
+    {
+        public const string AdminPassword = "Test-123qwe";
+
+        private readonly string _databaseName = "compliance_test_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private string ServerConnectionString => "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:Default"] = ServerConnectionString + ";Database=" + _databaseName,
+                ["Seed:HostAdminPassword"] = AdminPassword,
+                ["Seed:TenantAdminPassword"] = AdminPassword
+            }));
+        }
+
+        public async Task<JObject> PostAsync(string url, object body, string token = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+            return await SendAsync(request, token);
+        }
+
+        public async Task<JObject> GetAsync(string url, string token = null)
+        {
+            return await SendAsync(new HttpRequestMessage(HttpMethod.Get, url), token);
+        }
+
+        public async Task<string> LogInAsync(string userName, string password, string tenancyName)
+        {
+            var answer = await PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = userName, password, tenancyName });
+            return (string)answer["result"]?["accessToken"];
+        }
+
+        private async Task<JObject> SendAsync(HttpRequestMessage request, string token)
+        {
+            if (token != null)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            }
+
+            var response = await CreateClient().SendAsync(request);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        public Task InitializeAsync()
+        {
+            return Task.CompletedTask;
+        }
+
+        async Task IAsyncLifetime.DisposeAsync()
+        {
+            await base.DisposeAsync();
+            NpgsqlConnection.ClearAllPools();
+            await using var connection = new NpgsqlConnection(ServerConnectionString);
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand("DROP DATABASE IF EXISTS \"" + _databaseName + "\" WITH (FORCE)", connection);
+            await command.ExecuteNonQueryAsync();
+        }
+    }
+
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<ComplianceHostFixture>
+    {
+    }
+}
