@@ -10,6 +10,7 @@ namespace Peltafen.Compliance.SettingsModels
         public string BaseUri { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
+        public string ApiKey { get; set; }
         public bool KeepAliveTcpConnection { get; set; }
 
         public virtual void Normalize()

@@ -4,6 +4,7 @@ using Abp.Authorization;
 using Abp.Authorization.Roles;
 using Abp.Authorization.Users;
 using Abp.Configuration;
+using Abp.MultiTenancy;
 using Abp.Organizations;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Authorization.Roles;

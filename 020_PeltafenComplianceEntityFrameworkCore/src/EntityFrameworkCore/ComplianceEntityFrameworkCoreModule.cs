@@ -5,6 +5,8 @@ using Abp.Reflection.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.ChoModule;
 using Peltafen.Compliance.LdiModule;
+using Peltafen.Compliance.Pyc.Core;
+using Peltafen.Compliance.Ro;
 using Peltafen.Compliance.SosModule;
 
 namespace Peltafen.Compliance.EntityFrameworkCore
@@ -14,7 +16,9 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         typeof(AbpEntityFrameworkCoreModule),
         typeof(LdiCoreModule),
         typeof(ChoCoreModule),
-        typeof(SosCoreModule))]
+        typeof(SosCoreModule),
+        typeof(RoCoreModule),
+        typeof(PycCoreModule))]
     public class ComplianceEntityFrameworkCoreModule : AbpModule
     {
         public override void PreInitialize()

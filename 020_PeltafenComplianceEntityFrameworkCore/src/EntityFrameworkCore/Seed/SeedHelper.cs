@@ -3,11 +3,13 @@ using System.Transactions;
 using Abp.Authorization;
 using Abp.Authorization.Roles;
 using Abp.Authorization.Users;
+using Abp.Configuration.Startup;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore.Uow;
 using Abp.MultiTenancy;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.MultiTenancy;
@@ -22,12 +24,17 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Seed
     {
         public static void SeedHostDb(IIocResolver iocResolver, string hostAdminPassword, string tenantAdminPassword)
         {
+            var connectionString = iocResolver.Resolve<IAbpStartupConfiguration>().DefaultNameOrConnectionString;
+            using (var schemaContext = new ComplianceDbContext(new DbContextOptionsBuilder<ComplianceDbContext>().UseNpgsql(connectionString).Options))
+            {
+                schemaContext.Database.EnsureCreated();
+            }
+
             using (var uowManager = iocResolver.ResolveAsDisposable<IUnitOfWorkManager>())
             using (var uow = uowManager.Object.Begin(TransactionScopeOption.Suppress))
             using (uowManager.Object.Current.DisableFilter(AbpDataFilters.MayHaveTenant, AbpDataFilters.MustHaveTenant))
             {
                 var context = uowManager.Object.Current.GetDbContext<ComplianceDbContext>();
-                context.Database.EnsureCreated();
 
                 var permissionManager = iocResolver.Resolve<IPermissionManager>();
                 SeedAdmin(context, null, permissionManager.GetAllPermissions(MultiTenancySides.Host), hostAdminPassword);

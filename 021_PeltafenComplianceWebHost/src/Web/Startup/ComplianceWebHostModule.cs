@@ -3,7 +3,13 @@ using Abp.Hangfire.Configuration;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
 using Microsoft.Extensions.Configuration;
+using Peltafen.Compliance.ChoModule;
 using Peltafen.Compliance.EntityFrameworkCore.Seed;
+using Peltafen.Compliance.GddApplication.GddShared;
+using Peltafen.Compliance.LdiModule;
+using Peltafen.Compliance.Pyc.Application.Shared;
+using Peltafen.Compliance.RoModule;
+using Peltafen.Compliance.SosModule;
 
 namespace Peltafen.Compliance.Web.Startup
 {
@@ -12,7 +18,14 @@ namespace Peltafen.Compliance.Web.Startup
     /// </summary>
     [DependsOn(
         typeof(ComplianceWebCoreModule),
-        typeof(AbpHangfireAspNetCoreModule))]
+        typeof(AbpHangfireAspNetCoreModule),
+        typeof(ComplianceApplicationSharedModule),
+        typeof(ChoApplicationSharedModule),
+        typeof(SosApplicationSharedModule),
+        typeof(RoApplicationSharedModule),
+        typeof(LdiApplicationSharedModule),
+        typeof(GddApplicationSharedModule),
+        typeof(PycApplicationSharedModule))]
     public class ComplianceWebHostModule : AbpModule
     {
         private readonly IConfiguration _appConfiguration;

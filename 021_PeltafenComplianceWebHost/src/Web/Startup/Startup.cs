@@ -1,4 +1,5 @@
 using Abp.AspNetCore;
+using Abp.AspNetCore.Dependency;
 using Abp.Castle.Logging.Log4Net;
 using Abp.Hangfire;
 using Castle.Facilities.Logging;
@@ -43,7 +44,11 @@ namespace Peltafen.Compliance.Web.Startup
             app.UseAuthentication();
             app.UseAbpRequestLocalization();
             app.UseAuthorization();
-            app.UseEndpoints(endpoints => endpoints.MapControllers());
+            app.UseEndpoints(endpoints =>
+            {
+                endpoints.MapControllers();
+                endpoints.MapControllerRoute("default", "{controller}/{action}/{id?}");
+            });
         }
     }
 }
