@@ -2,7 +2,7 @@ using System;
 
 namespace Peltafen.Compliance.LdiModule;
 
-public static class BusinessExtensions
+public static partial class BusinessExtensions
 {
     /// <summary>
     /// True when either a document or an IdTributaria was searched; a name alone gives false.

@@ -9,7 +9,7 @@ namespace Peltafen.Compliance.LdiModule
     /// Helpers that normalize names and ID numbers for search, and convert label lists to and from
     /// one stored string.
     /// </summary>
-    public static class BusinessExtensions
+    public static partial class BusinessExtensions
     {
         /// <summary>
         /// Reverses SerializeLabels: splits on spaces, then turns each "~" back into a space, so

@@ -29,6 +29,7 @@ namespace Peltafen.Compliance.Tests
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
+            builder.UseContentRoot(AppContext.BaseDirectory);
             builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["ConnectionStrings:Default"] = ServerConnectionString + ";Database=" + _databaseName,
@@ -54,7 +55,7 @@ namespace Peltafen.Compliance.Tests
         public async Task<string> LogInAsync(string userName, string password, string tenancyName)
         {
             var answer = await PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = userName, password, tenancyName });
-            return (string)answer["result"]?["accessToken"];
+            return (string)answer["result"]["accessToken"];
         }
 
         private async Task<JObject> SendAsync(HttpRequestMessage request, string token)

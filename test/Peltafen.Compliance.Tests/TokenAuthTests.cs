@@ -30,7 +30,7 @@ namespace Peltafen.Compliance.Tests
         {
             var answer = await _host.PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong", tenancyName = "Default" });
             Assert.False((bool)answer["success"]);
-            Assert.Null(answer["result"]?["accessToken"]);
+            Assert.Equal("InvalidPassword", (string)answer["error"]["details"]);
         }
     }
 }
