@@ -26,11 +26,24 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
-        public async Task Wrong_password_is_refused()
+        public async Task Host_admin_logs_in_without_a_tenant()
         {
-            var answer = await _host.PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong", tenancyName = "Default" });
+            var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, null);
+
+            var session = (await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"];
+            Assert.NotNull((long?)session["userId"]);
+            Assert.Null((int?)session["tenantId"]);
+        }
+
+        [Theory]
+        [InlineData("admin", "wrong", "Default", "InvalidPassword")]
+        [InlineData("nobody", ComplianceHostFixture.AdminPassword, "Default", "InvalidUserNameOrEmailAddress")]
+        [InlineData("admin", ComplianceHostFixture.AdminPassword, "NoSuchTenant", "InvalidTenancyName")]
+        public async Task Log_in_is_refused_with_the_reason(string userName, string password, string tenancyName, string reason)
+        {
+            var answer = await _host.PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = userName, password, tenancyName });
             Assert.False((bool)answer["success"]);
-            Assert.Equal("InvalidPassword", (string)answer["error"]["details"]);
+            Assert.Equal(reason, (string)answer["error"]["details"]);
         }
     }
 }
