@@ -27,7 +27,6 @@ using Microsoft.EntityFrameworkCore;
 
 using Newtonsoft.Json;
 
-using Z.EntityFramework.Extensions;
 
 using Peltafen.Compliance.Application.Shared.FileStorage.Entities.Dto;
 using Peltafen.Compliance.Application.Shared.FileStorage.Shared;

@@ -22,7 +22,6 @@ using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.Notifications.Dto;
 using Peltafen.Compliance.SettingsModels;
-using Z.EntityFramework.Extensions;
 
 namespace Peltafen.Compliance.ChoModule.SearchEngines;
 
