@@ -21,8 +21,5 @@ namespace Peltafen.Compliance.ChoModule.Entities
 
         [MaxLength(50)]
         public string Tipo { get; set; }
-
-        // Navigation property
-        public CheckOne CheckOne { get; set; }
     }
 }

@@ -28,8 +28,5 @@ namespace Peltafen.Compliance.ChoModule.Entities
         public DateTime? FechaNovedad { get; set; }
 
         public decimal? Precision { get; set; }
-
-        // Navigation property
-        public CheckOne CheckOne { get; set; }
     }
 }

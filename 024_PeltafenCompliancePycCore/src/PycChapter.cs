@@ -33,8 +33,6 @@ namespace Peltafen.Compliance.Pyc.Core
 
         public long ActualDocumentDefinitionId { get; set; }
 
-        public long? PublishedDocumentDefinitionId { get; set; }
-
         public DocumentType DocumentType { get; set; }
 
         public DocumentDefinition ActualDocumentDefinition { get; set; }

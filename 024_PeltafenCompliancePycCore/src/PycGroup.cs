@@ -10,10 +10,6 @@ namespace Peltafen.Compliance.Pyc.Core
     /// </summary>
     public class PycGroup : FullAuditedEntity<long>, IMayHaveTenant
     {
-        public PycGroup()
-        {
-        }
-
         public PycGroup(int? tenantId, string name, string description)
         {
             TenantId = tenantId;

@@ -8,8 +8,6 @@ namespace Peltafen.Compliance.Web.Authentication
     /// </summary>
     public class TokenAuthConfiguration
     {
-        public SymmetricSecurityKey SecurityKey { get; set; }
-
         public string Issuer { get; set; }
 
         public string Audience { get; set; }

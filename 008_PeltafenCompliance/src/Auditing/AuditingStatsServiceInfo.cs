@@ -2,10 +2,6 @@ namespace Peltafen.Compliance.Auditing
 {
     public class AuditingStatsServiceInfo
     {
-        public AuditingStatsServiceInfo()
-        {
-        }
-
         public AuditingStatsServiceInfo(string serviceName, int order)
         {
             ServiceName = serviceName;

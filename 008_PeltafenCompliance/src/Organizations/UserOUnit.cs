@@ -5,10 +5,6 @@ namespace Peltafen.Compliance.Organizations
     /// </summary>
     public class UserOUnit
     {
-        public UserOUnit()
-        {
-        }
-
         public UserOUnit(long organizationUnitId, string displayName)
         {
             OrganizationUnitId = organizationUnitId;

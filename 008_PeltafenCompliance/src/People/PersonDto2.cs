@@ -13,21 +13,15 @@ namespace Peltafen.Compliance.People
 
         public string Identification { get; set; }
 
-        public long IdentificationTypeId { get; set; }
-
         public IdentificationTypeDto IdentificationType { get; set; }
 
         public PersonType PersonType { get; set; }
 
         public string IdTributaria { get; set; }
 
-        public int? EmpresaId { get; set; }
-
         public int? EmpresaTransId { get; set; }
 
         public EmpresaDto EmpresaTrans { get; set; }
-
-        public int? SucursalTransId { get; set; }
 
         public SucursalDto SucursalTrans { get; set; }
     }

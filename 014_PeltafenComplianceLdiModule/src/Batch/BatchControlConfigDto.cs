@@ -1,4 +1,3 @@
-using System;
 using Abp.Application.Services.Dto;
 using Peltafen.Compliance.LdiModule.Alerts;
 using Peltafen.Compliance.LdiModule.Configuration;
@@ -15,8 +14,6 @@ namespace Peltafen.Compliance.LdiModule.Batch
 
         public string SegmentName { get; set; }
 
-        public long SearchConfigurationId { get; set; }
-
         public SearchConfigurationDto SearchConfiguration { get; set; }
 
         public bool SearchName { get; set; }
@@ -30,11 +27,5 @@ namespace Peltafen.Compliance.LdiModule.Batch
         public string SerializedSourceKindAlertConfiguration { get; set; }
 
         public SourceKindAlertConfig SourceKindAlertConfiguration { get; set; }
-
-        public bool IsDeleted { get; set; }
-
-        public DateTime CreationTime { get; set; }
-
-        public long? CreatorUserId { get; set; }
     }
 }

@@ -10,8 +10,6 @@ namespace Peltafen.Compliance.LdiModule.Configuration
     {
         public string Name { get; set; }
 
-        public bool IsDefault { get; set; }
-
         public int FactorSimilitud { get; set; }
 
         public int FactorSimilitudInverso { get; set; }

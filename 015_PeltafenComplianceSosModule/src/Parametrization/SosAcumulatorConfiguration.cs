@@ -22,7 +22,7 @@ namespace Peltafen.Compliance.SosModule.Parametrization
         /// <summary>
         /// Stored as the member name, as the alert generation reads it back with Enum.Parse.
         /// </summary>
-        [Required]
+        [Required, Column(TypeName = "nvarchar(32)")]
         public SosBusinesses Business { get; set; }
 
         public bool Diario { get; set; }

@@ -5,8 +5,5 @@ namespace Peltafen.Compliance.Workflows
     /// </summary>
     public enum JobPriority
     {
-        Low = 0,
-        Normal = 1,
-        High = 2
     }
 }

@@ -12,7 +12,7 @@ namespace Peltafen.Compliance.Authorization
     {
         public override void SetPermissions(IPermissionDefinitionContext context)
         {
-            var pages = context.GetPermissionOrNull(AppPermissions.Pages) ?? context.CreatePermission(AppPermissions.Pages, L("Pages"));
+            var pages = context.CreatePermission(AppPermissions.Pages, L("Pages"));
 
             var tenants = pages.CreateChildPermission(AppPermissions.Pages_Tenants, L("Tenants"), multiTenancySides: MultiTenancySides.Host);
             tenants.CreateChildPermission(AppPermissions.Pages_Tenants_Create, L("CreatingNewTenant"), multiTenancySides: MultiTenancySides.Host);

@@ -12,10 +12,6 @@ namespace Peltafen.Compliance.Documents
     [Table("DocumentDefinition", Schema = "Documents")]
     public class DocumentDefinition : Entity<long>, IMayHaveTenant
     {
-        public DocumentDefinition()
-        {
-        }
-
         public DocumentDefinition(int? tenantId, string name, DateTime effectiveDate, long typeId, string description)
         {
             TenantId = tenantId;

@@ -9,10 +9,6 @@ namespace Peltafen.Compliance.Documents
     [Table("DocumentDistributionLevel", Schema = "Documents")]
     public class DocumentDistributionLevel : Entity<long>
     {
-        public DocumentDistributionLevel()
-        {
-        }
-
         public DocumentDistributionLevel(long documentId, long levelId)
         {
             DocumentId = documentId;

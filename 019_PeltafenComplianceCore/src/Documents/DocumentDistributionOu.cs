@@ -9,10 +9,6 @@ namespace Peltafen.Compliance.Documents
     [Table("DocumentDistributionOu", Schema = "Documents")]
     public class DocumentDistributionOu : Entity<long>
     {
-        public DocumentDistributionOu()
-        {
-        }
-
         public DocumentDistributionOu(long documentId, long ouId)
         {
             DocumentId = documentId;

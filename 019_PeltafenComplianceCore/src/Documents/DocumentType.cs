@@ -13,10 +13,6 @@ namespace Peltafen.Compliance.Documents
     [Table("DocumentType", Schema = "Documents")]
     public class DocumentType : FullAuditedEntity<long>, IMayHaveTenant
     {
-        public DocumentType()
-        {
-        }
-
         public DocumentType(int? tenantId, string name, bool isValidationDouble, string module, string description = null, bool? useAsDefaultInNewTenants = null)
         {
             TenantId = tenantId;

@@ -10,10 +10,6 @@ namespace Peltafen.Compliance.Documents
     [Table("UserDocumentType", Schema = "Documents")]
     public class UserDocumentType : Entity<long>
     {
-        public UserDocumentType()
-        {
-        }
-
         public UserDocumentType(long userId, long documentTypeId, UserDocumentTypePermission userDocumentTypePermission)
         {
             UserId = userId;

@@ -1,14 +1,9 @@
-using Abp.Application.Editions;
-using Abp.Domain.Repositories;
-using Abp.Domain.Uow;
-
 namespace Peltafen.Compliance.Editions
 {
-    public class EditionManager : AbpEditionManager
+    /// <summary>
+    /// The edition manager that services take; none of them calls a member of it yet.
+    /// </summary>
+    public class EditionManager
     {
-        public EditionManager(IRepository<Edition> editionRepository, IUnitOfWorkManager unitOfWorkManager)
-            : base(editionRepository, unitOfWorkManager)
-        {
-        }
     }
 }

@@ -15,7 +15,6 @@ using Abp.UI;
 using Microsoft.AspNetCore.Identity;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Editions;
 using Peltafen.Compliance.Features;
 
 namespace Peltafen.Compliance.MultiTenancy
@@ -32,7 +31,6 @@ namespace Peltafen.Compliance.MultiTenancy
         public TenantManager(
             IRepository<Tenant> tenantRepository,
             IRepository<TenantFeatureSetting, long> tenantFeatureRepository,
-            EditionManager editionManager,
             FeatureValueStore featureValueStore,
             IFeatureManager featureManager,
             IUnitOfWorkManager unitOfWorkManager,
@@ -40,7 +38,7 @@ namespace Peltafen.Compliance.MultiTenancy
             UserManager userManager,
             IPasswordHasher<User> passwordHasher,
             IUserEmailer userEmailer)
-            : base(tenantRepository, tenantFeatureRepository, editionManager, featureValueStore, featureManager, unitOfWorkManager)
+            : base(tenantRepository, tenantFeatureRepository, featureValueStore, featureManager, unitOfWorkManager)
         {
             _roleManager = roleManager;
             _userManager = userManager;
@@ -133,7 +131,7 @@ namespace Peltafen.Compliance.MultiTenancy
 
                 using (UnitOfWorkManager.Current.SetTenantId(newTenantId))
                 {
-                    (await _roleManager.CreateStaticRoles(newTenantId)).CheckErrors();
+                    (await _roleManager.CreateStaticRoles(newTenantId)).CheckErrors(LocalizationManager);
 
                     var adminRole = _roleManager.Roles.Single(r => r.Name == StaticRoleNames.Tenants.Admin);
                     await _roleManager.GrantAllPermissionsAsync(adminRole);
@@ -156,8 +154,8 @@ namespace Peltafen.Compliance.MultiTenancy
                     };
                     adminUser.Password = _passwordHasher.HashPassword(adminUser, adminPassword);
 
-                    (await _userManager.CreateAsync(adminUser)).CheckErrors();
-                    (await _userManager.AddToRoleAsync(adminUser, adminRole.Name)).CheckErrors();
+                    (await _userManager.CreateAsync(adminUser)).CheckErrors(LocalizationManager);
+                    (await _userManager.AddToRoleAsync(adminUser, adminRole.Name)).CheckErrors(LocalizationManager);
 
                     if (sendActivationEmail)
                     {

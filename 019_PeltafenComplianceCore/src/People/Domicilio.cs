@@ -45,9 +45,7 @@ namespace Peltafen.Compliance.People
 
         public bool Principal { get; set; }
 
-        /// <summary>
-        /// Stored as the member's name.
-        /// </summary>
+        [Column(TypeName = "nvarchar(32)")]
         public DomicilioType Tipo { get; set; }
 
         public int RiskLevel { get; set; }

@@ -20,8 +20,6 @@ namespace Peltafen.Compliance.People
 
         public bool Principal { get; set; }
 
-        public Person Person { get; set; }
-
         public Descriptive Actividad { get; set; }
     }
 }

@@ -68,51 +68,10 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         partial void OnModelCreatingCho(ModelBuilder modelBuilder)
         {
-            modelBuilder.Entity<CheckOne>(b =>
-            {
-                b.HasMany(x => x.PEPNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.TerrorismoNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.SancionadoNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.SujetoObligadoNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.ChqRechazadosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.LicitacionesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.NoticiasAdversasNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.ActividadesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.ImpuestosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.MarcasNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.SegurosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.LegalesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.TelefonosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.DomiciliosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.DomicilioFiscalNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.BancosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.BoletinesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.RelacionesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.RelConocidosNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.RelFamiliaresNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.RelSociedadesNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-                b.HasMany(x => x.QuiebrasNavigation).WithOne(x => x.CheckOne).HasForeignKey(x => x.CheckOneId);
-
-                // ControlId holds the batch control's id; the run record is reached through the
-                // ControlRecordId column that the grid queries read.
-                b.HasOne(x => x.ControlRecord).WithMany().HasForeignKey("ControlRecordId").IsRequired(false);
-            });
-
-            modelBuilder.Entity<CheckOneBatchControlRecord>(b =>
-            {
-                b.HasOne(x => x.Control).WithMany().HasForeignKey(x => x.ControlId);
-            });
-
             modelBuilder.Entity<CheckOnePersonBatchControlRecord>(b =>
             {
                 b.HasOne<CheckOneBatchControlRecord>().WithMany().HasForeignKey(x => x.ControlRecordId);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<CheckOneBatchControlConfigGrid>(b =>
-            {
-                b.HasOne(x => x.Control).WithMany().HasForeignKey(x => x.ControlId).IsRequired(false);
-                b.HasOne(x => x.GridConfig).WithMany().HasForeignKey(x => x.GridConfigId);
+                b.HasOne(x => x.Person).WithMany().OnDelete(DeleteBehavior.Restrict);
             });
         }
     }

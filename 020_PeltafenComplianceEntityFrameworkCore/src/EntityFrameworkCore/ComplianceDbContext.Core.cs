@@ -72,90 +72,24 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         partial void OnModelCreatingCore(ModelBuilder modelBuilder)
         {
-            modelBuilder.Entity<Person>(b =>
-            {
-                b.HasOne(x => x.IdentificationType).WithMany().HasForeignKey(x => x.IdentificationTypeId);
-                b.HasOne(x => x.Empresa).WithMany().HasForeignKey(x => x.EmpresaId);
-                b.HasOne(x => x.EmpresaTrans).WithMany().HasForeignKey(x => x.EmpresaTransId);
-                b.HasOne(x => x.SucursalTrans).WithMany().HasForeignKey(x => x.SucursalTransId);
-            });
+            modelBuilder.Entity<PersonActividad>().HasOne<Person>().WithMany().HasForeignKey(x => x.PersonId);
 
-            modelBuilder.Entity<Domicilio>(b =>
-            {
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId);
-                b.HasOne(x => x.Pais).WithMany().HasForeignKey(x => x.PaisId);
-                b.HasOne(x => x.Provincia).WithMany().HasForeignKey(x => x.ProvinciaId);
-                b.Property(x => x.Tipo).HasConversion<string>().HasMaxLength(32);
-            });
+            modelBuilder.Entity<DocumentTestQuestionDefinition>().HasMany(x => x.Answers).WithOne().HasForeignKey(x => x.QuestionId);
 
-            modelBuilder.Entity<PersonActividad>(b =>
-            {
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId);
-                b.HasOne(x => x.Actividad).WithMany().HasForeignKey(x => x.ActividadId);
-            });
-
-            modelBuilder.Entity<Sucursal>(b =>
-            {
-                b.HasOne(x => x.Empresa).WithMany(x => x.Sucursales).HasForeignKey(x => x.EmpresaId);
-                b.HasOne(x => x.Country).WithMany().HasForeignKey(x => x.CountryId);
-                b.HasOne(x => x.State).WithMany().HasForeignKey(x => x.StateId);
-                b.HasOne(x => x.City).WithMany().HasForeignKey(x => x.CityId);
-            });
-
-            modelBuilder.Entity<Provincia>(b =>
-            {
-                b.HasOne(x => x.Pais).WithMany(x => x.Provincias).HasForeignKey(x => x.PaisId);
-            });
-
-            modelBuilder.Entity<State>(b =>
-            {
-                b.HasOne(x => x.Country).WithMany().HasForeignKey(x => x.CountryId);
-            });
-
-            modelBuilder.Entity<City>(b =>
-            {
-                b.HasOne(x => x.State).WithMany().HasForeignKey(x => x.StateId);
-            });
-
-            modelBuilder.Entity<DocumentType>(b =>
-            {
-                b.HasMany(x => x.Users).WithOne().HasForeignKey(x => x.DocumentTypeId);
-            });
-
-            modelBuilder.Entity<UserDocumentType>(b =>
-            {
-                b.HasOne(x => x.User).WithMany().HasForeignKey(x => x.UserId);
-            });
-
-            modelBuilder.Entity<DocumentTestQuestionDefinition>(b =>
-            {
-                b.HasMany(x => x.Answers).WithOne().HasForeignKey(x => x.QuestionId);
-            });
-
-            // A user's test belongs to the user's reading of a document (or of a Pyc chapter).
-            modelBuilder.Entity<Document>(b =>
-            {
-                b.HasOne(x => x.DocumentDefinition).WithMany().HasForeignKey(x => x.DocumentDefinitionId);
-                b.HasMany(x => x.UserTests).WithOne().HasForeignKey("DocumentId").IsRequired(false);
-            });
-
-            modelBuilder.Entity<UserTest>(b =>
-            {
-                b.HasOne(x => x.DocumentTestQuestionDefinition).WithMany().HasForeignKey(x => x.DocumentTestQuestionDefinitionId);
-                b.HasMany(x => x.AnwsersSelected).WithOne(x => x.UserTest).HasForeignKey(x => x.UserTestId);
-            });
-
-            modelBuilder.Entity<UserTestAnswerSelected>(b =>
-            {
-                b.HasOne(x => x.AnswerSelected).WithMany().HasForeignKey(x => x.AnswerSelectedId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<GridConfig>(b =>
-            {
-                b.HasOne(x => x.CreatedBy).WithMany().HasForeignKey(x => x.CreatedById);
-            });
+            modelBuilder.Entity<UserTestAnswerSelected>().HasOne(x => x.AnswerSelected).WithMany().OnDelete(DeleteBehavior.Restrict);
 
             MapSqlServerTextColumns(modelBuilder);
+        }
+
+        /// <summary>
+        /// Deleting a row that a row of the schema points to fails, instead of cascading.
+        /// </summary>
+        private static void RestrictDeletes(ModelBuilder modelBuilder, string schema)
+        {
+            foreach (var foreignKey in modelBuilder.Model.GetEntityTypes().Where(x => x.GetSchema() == schema).SelectMany(x => x.GetForeignKeys()))
+            {
+                foreignKey.DeleteBehavior = DeleteBehavior.Restrict;
+            }
         }
 
         /// <summary>

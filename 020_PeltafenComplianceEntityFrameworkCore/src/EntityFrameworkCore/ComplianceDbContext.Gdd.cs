@@ -38,7 +38,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
             {
                 b.HasOne<Workflow>().WithMany().HasForeignKey(x => x.WorkflowId).OnDelete(DeleteBehavior.Restrict);
                 b.HasOne<WorkflowPaso>().WithMany().HasForeignKey(x => x.PasoAnteriorId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OUTratamiento).WithMany().HasForeignKey(x => x.OUTratamientoId).OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.OUTratamiento).WithMany().OnDelete(DeleteBehavior.Restrict);
             });
 
             modelBuilder.Entity<ItemDescripcion>(b =>

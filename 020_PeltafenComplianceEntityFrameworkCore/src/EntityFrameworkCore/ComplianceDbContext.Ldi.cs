@@ -48,22 +48,15 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         {
             modelBuilder.Entity<Evaluation>(b =>
             {
-                b.HasOne(x => x.CreatedBy).WithMany().HasForeignKey(x => x.CreatedById).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EvaluatedBy).WithMany().HasForeignKey(x => x.EvaluatedById).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.NextEvaluation).WithMany().HasForeignKey(x => x.NextEvaluationId).OnDelete(DeleteBehavior.Restrict);
-                b.HasMany(x => x.Matches).WithOne(x => x.Evaluation).HasForeignKey(x => x.EvaluationId);
-                b.HasMany(x => x.Bulletins).WithOne(x => x.Evaluation).HasForeignKey(x => x.EvaluationId);
+                b.HasOne(x => x.CreatedBy).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.EvaluatedBy).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.NextEvaluation).WithMany().OnDelete(DeleteBehavior.Restrict);
             });
 
             modelBuilder.Entity<EvaluationMatch>(b =>
             {
-                b.HasOne(x => x.Source).WithMany().HasForeignKey(x => x.SourceId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SourceKind).WithMany().HasForeignKey(x => x.SourceKindId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<EvaluationBulletin>(b =>
-            {
-                b.HasOne(x => x.Country).WithMany().HasForeignKey(x => x.CountryId);
+                b.HasOne(x => x.Source).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.SourceKind).WithMany().OnDelete(DeleteBehavior.Restrict);
             });
 
             // One row of large texts per evaluation.
@@ -73,47 +66,19 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.Property(x => x.EvaluationId).ValueGeneratedNever();
             });
 
-            modelBuilder.Entity<HostSource>(b =>
-            {
-                b.HasOne(x => x.Kind).WithMany().HasForeignKey(x => x.KindId);
-            });
+            modelBuilder.Entity<BatchControlConfig>().HasOne(x => x.SearchConfiguration).WithMany().OnDelete(DeleteBehavior.Restrict);
 
-            modelBuilder.Entity<HostBulletinsCountryRegion>(b =>
-            {
-                b.HasOne(x => x.Country).WithMany().HasForeignKey(x => x.CountryId);
-            });
-
-            modelBuilder.Entity<BatchControlConfig>(b =>
-            {
-                b.HasOne(x => x.SearchConfiguration).WithMany().HasForeignKey(x => x.SearchConfigurationId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<BatchControlRecord>(b =>
-            {
-                b.HasOne(x => x.Control).WithMany().HasForeignKey(x => x.ControlId);
-            });
-
-            modelBuilder.Entity<PersonControlRecord>(b =>
-            {
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId);
-                b.HasOne(x => x.Control).WithMany().HasForeignKey(x => x.ControlId);
-                b.HasOne(x => x.LastEvaluation).WithMany().HasForeignKey(x => x.LastEvaluationId).OnDelete(DeleteBehavior.Restrict);
-            });
+            modelBuilder.Entity<PersonControlRecord>().HasOne(x => x.LastEvaluation).WithMany().OnDelete(DeleteBehavior.Restrict);
 
             modelBuilder.Entity<SourceKindBatchControlAlert>(b =>
             {
                 b.Property(x => x.Id).HasMaxLength(50).ValueGeneratedNever();
-                b.HasOne(x => x.BatchControlConfig).WithMany().HasForeignKey(x => x.BatchControlConfigId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.BatchControlRecord).WithMany().HasForeignKey(x => x.BatchControlRecordId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.PersonControlRecord).WithMany().HasForeignKey(x => x.PersonControlRecordId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Evaluation).WithMany().HasForeignKey(x => x.EvaluationId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.CreatedByUser).WithMany().HasForeignKey(x => x.CreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.TreatedByUser).WithMany().HasForeignKey(x => x.TreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SourceKindBatchControlAlertAttachment>(b =>
-            {
-                b.HasOne(x => x.BinaryObject).WithMany().HasForeignKey(x => x.BinaryObjectId);
+                b.HasOne(x => x.BatchControlConfig).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.BatchControlRecord).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.PersonControlRecord).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.Evaluation).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.CreatedByUser).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.TreatedByUser).WithMany().OnDelete(DeleteBehavior.Restrict);
             });
         }
     }

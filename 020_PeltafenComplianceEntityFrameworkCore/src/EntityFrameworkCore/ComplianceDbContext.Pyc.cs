@@ -18,17 +18,14 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         partial void OnModelCreatingPyc(ModelBuilder modelBuilder)
         {
-            modelBuilder.Entity<PycGroup>(b =>
-            {
-                b.HasMany(x => x.Chapters).WithOne().HasForeignKey(x => x.PycGroupId).OnDelete(DeleteBehavior.Restrict);
-            });
+            modelBuilder.Entity<PycGroup>().HasMany(x => x.Chapters).WithOne().OnDelete(DeleteBehavior.Restrict);
 
             modelBuilder.Entity<PycChapter>(b =>
             {
-                b.HasOne(x => x.DocumentType).WithMany().HasForeignKey(x => x.DocumentTypeId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.ActualDocumentDefinition).WithMany().HasForeignKey(x => x.ActualDocumentDefinitionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.PublishedDocumentDefinition).WithMany().HasForeignKey(x => x.PublishedDocumentDefinitionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasMany(x => x.UserPublishedChapterRelationship).WithOne().HasForeignKey(x => x.PycChapterId).OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.DocumentType).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.ActualDocumentDefinition).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.PublishedDocumentDefinition).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasMany(x => x.UserPublishedChapterRelationship).WithOne().OnDelete(DeleteBehavior.Restrict);
             });
 
             modelBuilder.Entity<PycUserChapter>(b =>
@@ -36,7 +33,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.HasOne<DocumentDefinition>().WithMany().HasForeignKey(x => x.DocumentDefinitionId).OnDelete(DeleteBehavior.Restrict);
                 b.HasOne<User>().WithMany().HasForeignKey(x => x.UserId).OnDelete(DeleteBehavior.Restrict);
                 // A user's test questions of a chapter point back to its reading record.
-                b.HasMany(x => x.UserTests).WithOne().HasForeignKey("PycUserChapterId").OnDelete(DeleteBehavior.Restrict);
+                b.HasMany(x => x.UserTests).WithOne().OnDelete(DeleteBehavior.Restrict);
             });
         }
     }

@@ -115,232 +115,28 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         partial void OnModelCreatingSos(ModelBuilder modelBuilder)
         {
-            #region Parametrization
-
-            modelBuilder.Entity<SosMoneda>(b =>
-            {
-                b.HasOne(x => x.Country).WithMany().HasForeignKey(x => x.CountryId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosCotizacion>(b =>
-            {
-                b.HasOne(x => x.Moneda).WithMany().HasForeignKey(x => x.MonedaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.TipoCotizacion).WithMany().HasForeignKey(x => x.TipoCotizacionId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            // The enums marked nvarchar(n) are stored by member name (see MapSqlServerTextColumns).
-            modelBuilder.Entity<SosAlertConfiguration>(b =>
-            {
-                b.HasOne(x => x.Workflow).WithMany().HasForeignKey(x => x.WorkflowId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.ApprovedByUser).WithMany().HasForeignKey(x => x.ApprovedByUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAperturacionOperacionCuentaPersonConfig>(b =>
-            {
-                b.HasOne(x => x.Empresa).WithMany().HasForeignKey(x => x.EmpresaId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            // The alert generation reads Business back by name (Enum.Parse).
-            modelBuilder.Entity<SosAcumulatorConfiguration>(b =>
-            {
-                b.Property(x => x.Business).HasConversion<string>().HasMaxLength(32);
-            });
-
-            #endregion
-
-            #region Universal
-
-            modelBuilder.Entity<SosCuenta>(b =>
-            {
-                b.HasOne(x => x.TipoCuenta).WithMany().HasForeignKey(x => x.TipoCuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Empresa).WithMany().HasForeignKey(x => x.EmpresaId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosCuentaPerson>(b =>
-            {
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.TipoRelacion).WithMany().HasForeignKey(x => x.TipoRelacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.TipoFirmante).WithMany().HasForeignKey(x => x.TipoFirmanteId).OnDelete(DeleteBehavior.Restrict);
-            });
-
             // Ids are "<column values>:<person id>:<period parts>".
             modelBuilder.Entity<SosAcumulator>(b =>
             {
                 b.Property(x => x.Id).HasMaxLength(2048);
-                b.HasOne(x => x.AcumulatorConfiguration).WithMany().HasForeignKey(x => x.AcumulatorId).OnDelete(DeleteBehavior.Restrict);
+                b.HasOne(x => x.AcumulatorConfiguration).WithMany().HasForeignKey(x => x.AcumulatorId);
             });
-
-            modelBuilder.Entity<SosCaptureBusinessRulesProcessControl>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-            });
-
-            #endregion
-
-            #region Operations
 
             // Ids of the operations are "<guid>@<tenantId>"; the deletion copies keep the Id of the
             // deleted operation.
-            modelBuilder.Entity<SosAlycBoleto>(b =>
+            foreach (var type in new[]
             {
-                b.HasOne(x => x.Empresa).WithMany().HasForeignKey(x => x.EmpresaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.AgenteUser).WithMany().HasForeignKey(x => x.AgenteUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAlycOperacion>(b =>
+                typeof(SosCaptureBusinessRulesProcessControl),
+                typeof(SosAlycOperacion), typeof(SosAlycOperacionDeletion),
+                typeof(SosBankingOperacion), typeof(SosBankingOperacionDeletion),
+                typeof(SosConcesionariosOperacion), typeof(SosConcesionariosOperacionDeletion),
+                typeof(SosCvaOperacion), typeof(SosCvaOperacionDeletion),
+                typeof(SosPspOperacion), typeof(SosPspOperacionDeletion),
+                typeof(SosSgrOperacion), typeof(SosSgrOperacionDeletion)
+            })
             {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Boleto).WithMany().HasForeignKey(x => x.BoletoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OrigenFondos).WithMany().HasForeignKey(x => x.OrigenFondosId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.ModalidadPago).WithMany().HasForeignKey(x => x.ModalidadPagoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OficialCuentaUser).WithMany().HasForeignKey(x => x.OficialCuentaUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.PaisTransaccion).WithMany().HasForeignKey(x => x.PaisTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.BeneficiarioIdentificationType).WithMany().HasForeignKey(x => x.BeneficiarioIdentificationTypeId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAlycOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Boleto).WithMany().HasForeignKey(x => x.BoletoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OrigenFondos).WithMany().HasForeignKey(x => x.OrigenFondosId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.ModalidadPago).WithMany().HasForeignKey(x => x.ModalidadPagoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OficialCuentaUser).WithMany().HasForeignKey(x => x.OficialCuentaUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.PaisTransaccion).WithMany().HasForeignKey(x => x.PaisTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.BeneficiarioIdentificationType).WithMany().HasForeignKey(x => x.BeneficiarioIdentificationTypeId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.DeletedByUser).WithMany().HasForeignKey(x => x.DeletedByUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosBankingOperacion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OficialCuentaUser).WithMany().HasForeignKey(x => x.OficialCuentaUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosBankingOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OficialCuentaUser).WithMany().HasForeignKey(x => x.OficialCuentaUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.DeletedByUser).WithMany().HasForeignKey(x => x.DeletedByUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosConcesionariosOperacion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosConcesionariosOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-            });
-
-            modelBuilder.Entity<SosCvaOperacion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosCvaOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-            });
-
-            modelBuilder.Entity<SosPspOperacion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.MonedaOperacion).WithMany().HasForeignKey(x => x.MonedaOperacionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.EmpresaTransaccion).WithMany().HasForeignKey(x => x.EmpresaTransaccionId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.SucursalTransaccion).WithMany().HasForeignKey(x => x.SucursalTransaccionId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosPspOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-            });
-
-            modelBuilder.Entity<SosSgrOperacion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-                b.HasOne(x => x.OperacionTipo).WithMany().HasForeignKey(x => x.OperacionTipoId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Cuenta).WithMany().HasForeignKey(x => x.CuentaId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Producto).WithMany().HasForeignKey(x => x.ProductoId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosSgrOperacionDeletion>(b =>
-            {
-                b.Property(x => x.Id).HasMaxLength(128);
-            });
-
-            #endregion
-
-            #region Alerts & Cases
-
-            modelBuilder.Entity<SosAlert>(b =>
-            {
-                b.HasOne(x => x.AlertConfiguration).WithMany().HasForeignKey(x => x.AlertConfigurationId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.Person).WithMany().HasForeignKey(x => x.PersonId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.CreatedByUser).WithMany().HasForeignKey(x => x.CreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.OficialCuentaUser).WithMany().HasForeignKey(x => x.OficialCuentaUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.TreatedByUser).WithMany().HasForeignKey(x => x.TreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasMany(x => x.SystemLogs).WithOne(x => x.Alert).HasForeignKey(x => x.AlertId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAlertSystemLog>(b =>
-            {
-                b.HasOne(x => x.CreatorUser).WithMany().HasForeignKey(x => x.CreatorUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAlertAttachment>(b =>
-            {
-                b.HasOne(x => x.BinaryObject).WithMany().HasForeignKey(x => x.BinaryObjectId).OnDelete(DeleteBehavior.Restrict);
-            });
+                modelBuilder.Entity(type).Property<string>("Id").HasMaxLength(128);
+            }
 
             // One row per alert, keyed by the alert's own Id.
             modelBuilder.Entity<SosAlertClobData>(b =>
@@ -349,24 +145,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.Property(x => x.AlertId).ValueGeneratedNever();
             });
 
-            modelBuilder.Entity<SosAlertOriginIdentifier>(b =>
-            {
-                b.HasOne(x => x.Alert).WithMany().HasForeignKey(x => x.AlertId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosAlertOriginOperation>(b =>
-            {
-                b.HasOne(x => x.Alert).WithMany().HasForeignKey(x => x.AlertId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            modelBuilder.Entity<SosCase>(b =>
-            {
-                b.HasOne(x => x.CreatedByUser).WithMany().HasForeignKey(x => x.CreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-                b.HasOne(x => x.ClosedByUser).WithMany().HasForeignKey(x => x.ClosedByUserId).OnDelete(DeleteBehavior.Restrict);
-            });
-
-            #endregion
-
+            RestrictDeletes(modelBuilder, "Sos");
             OnModelCreatingSosListViews(modelBuilder);
         }
 

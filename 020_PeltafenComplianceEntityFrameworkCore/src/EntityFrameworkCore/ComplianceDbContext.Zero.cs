@@ -28,14 +28,6 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         public virtual DbSet<UserRole> UserRoles { get; set; }
 
-        public virtual DbSet<UserLogin> UserLogins { get; set; }
-
-        public virtual DbSet<UserClaim> UserClaims { get; set; }
-
-        public virtual DbSet<UserToken> UserTokens { get; set; }
-
-        public virtual DbSet<RoleClaim> RoleClaims { get; set; }
-
         public virtual DbSet<UserLoginAttempt> UserLoginAttempts { get; set; }
 
         public virtual DbSet<PermissionSetting> Permissions { get; set; }

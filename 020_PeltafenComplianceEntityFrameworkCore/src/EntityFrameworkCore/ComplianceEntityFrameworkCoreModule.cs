@@ -26,16 +26,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
             // The entities keep local times, as they did on SQL Server.
             AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             Configuration.Modules.AbpEfCore().AddDbContext<ComplianceDbContext>(options =>
-            {
-                if (options.ExistingConnection != null)
-                {
-                    options.DbContextOptions.UseNpgsql(options.ExistingConnection);
-                }
-                else
-                {
-                    options.DbContextOptions.UseNpgsql(options.ConnectionString);
-                }
-            });
+                options.DbContextOptions.UseNpgsql(options.ConnectionString));
         }
 
         public override void Initialize()

@@ -7,10 +7,5 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class ItemDescripcionDto : EntityDto
     {
-        public int TipoDescripcionId { get; set; }
-
-        public string Leyenda { get; set; }
-
-        public string Abreviatura { get; set; }
     }
 }

@@ -7,8 +7,5 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class TipoDescripcionDto : EntityDto
     {
-        public int EmpresaId { get; set; }
-
-        public string Titulo { get; set; }
     }
 }

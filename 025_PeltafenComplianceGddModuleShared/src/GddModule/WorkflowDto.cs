@@ -8,10 +8,6 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class WorkflowDto : EntityDto
     {
-        public int EmpresaId { get; set; }
-
-        public string Proceso { get; set; }
-
         public List<WorkflowPasoDto> WorkflowPasos { get; set; }
     }
 }

@@ -7,11 +7,12 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Abp.Configuration.Startup;
 using Abp.Domain.Entities;
 using Abp.Domain.Entities.Auditing;
 using Abp.Domain.Uow;
+using Abp.Linq.Expressions;
 using Abp.Runtime.Session;
-using Abp.Timing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 
@@ -40,6 +41,9 @@ namespace Abp.EntityFrameworkCore
         /// <summary>Creates ids for new entities with a Guid key left empty.</summary>
         public IGuidGenerator GuidGenerator { get; set; }
 
+        /// <summary>Read by ABP's EntityAuditingHelper when it fills the audit user ids. Property-injected.</summary>
+        public IMultiTenancyConfig MultiTenancyConfig { get; set; }
+
         protected AbpDbContext(DbContextOptions options)
             : base(options)
         {
@@ -61,18 +65,7 @@ namespace Abp.EntityFrameworkCore
             CurrentUnitOfWork?.IsFilterEnabled(AbpDataFilters.MayHaveTenant) == true;
 
         /// <summary>The tenant of the current unit of work (as set by SetTenantId), else the session's.</summary>
-        protected virtual int? CurrentTenantId => GetCurrentTenantIdOrNull();
-
-        protected virtual int? GetCurrentTenantIdOrNull()
-        {
-            var unitOfWork = CurrentUnitOfWork;
-            if (unitOfWork != null)
-            {
-                return unitOfWork.GetTenantId();
-            }
-
-            return AbpSession?.TenantId;
-        }
+        protected virtual int? CurrentTenantId => CurrentUnitOfWork != null ? CurrentUnitOfWork.GetTenantId() : AbpSession?.TenantId;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -80,7 +73,7 @@ namespace Abp.EntityFrameworkCore
 
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().ToList())
             {
-                if (entityType.BaseType != null || entityType.IsOwned() || entityType.ClrType == null)
+                if (entityType.BaseType != null || entityType.IsOwned())
                 {
                     continue;
                 }
@@ -117,25 +110,17 @@ namespace Abp.EntityFrameworkCore
             {
                 Expression<Func<TEntity, bool>> mustHaveTenantFilter =
                     e => !IsMustHaveTenantFilterEnabled || ((IMustHaveTenant)e).TenantId == CurrentTenantId;
-                expression = expression == null ? mustHaveTenantFilter : CombineExpressions(expression, mustHaveTenantFilter);
+                expression = expression == null ? mustHaveTenantFilter : expression.And(mustHaveTenantFilter);
             }
 
             if (typeof(IMayHaveTenant).IsAssignableFrom(typeof(TEntity)))
             {
                 Expression<Func<TEntity, bool>> mayHaveTenantFilter =
                     e => !IsMayHaveTenantFilterEnabled || ((IMayHaveTenant)e).TenantId == CurrentTenantId;
-                expression = expression == null ? mayHaveTenantFilter : CombineExpressions(expression, mayHaveTenantFilter);
+                expression = expression == null ? mayHaveTenantFilter : expression.And(mayHaveTenantFilter);
             }
 
             return expression;
-        }
-
-        protected static Expression<Func<T, bool>> CombineExpressions<T>(Expression<Func<T, bool>> left, Expression<Func<T, bool>> right)
-        {
-            var parameter = Expression.Parameter(typeof(T), "e");
-            var leftBody = new ReplaceParameterVisitor(left.Parameters[0], parameter).Visit(left.Body);
-            var rightBody = new ReplaceParameterVisitor(right.Parameters[0], parameter).Visit(right.Body);
-            return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(leftBody, rightBody), parameter);
         }
 
         public override int SaveChanges(bool acceptAllChangesOnSuccess)
@@ -162,7 +147,8 @@ namespace Abp.EntityFrameworkCore
             }
 
             var userId = AbpSession?.UserId;
-            var tenantId = GetCurrentTenantIdOrNull();
+            var userTenantId = AbpSession?.TenantId;
+            var tenantId = CurrentTenantId;
 
             foreach (var entry in ChangeTracker.Entries().ToList())
             {
@@ -171,14 +157,14 @@ namespace Abp.EntityFrameworkCore
                     case EntityState.Added:
                         CheckAndSetId(entry);
                         SetTenantIdIfNotSet(entry.Entity, tenantId);
-                        SetCreationAuditProperties(entry.Entity, userId);
+                        EntityAuditingHelper.SetCreationAuditProperties(MultiTenancyConfig, entry.Entity, userTenantId, userId, null);
                         break;
                     case EntityState.Modified:
-                        SetModificationAuditProperties(entry.Entity, userId);
+                        EntityAuditingHelper.SetModificationAuditProperties(MultiTenancyConfig, entry.Entity, userTenantId, userId, null);
                         if (entry.Entity is ISoftDelete softDeleted && softDeleted.IsDeleted &&
                             entry.Property(nameof(ISoftDelete.IsDeleted)).IsModified)
                         {
-                            SetDeletionAuditProperties(entry.Entity, userId);
+                            EntityAuditingHelper.SetDeletionAuditProperties(MultiTenancyConfig, entry.Entity, userTenantId, userId, null);
                         }
                         break;
                     case EntityState.Deleted:
@@ -186,8 +172,8 @@ namespace Abp.EntityFrameworkCore
                         {
                             entry.State = EntityState.Modified;
                             ((ISoftDelete)entry.Entity).IsDeleted = true;
-                            SetModificationAuditProperties(entry.Entity, userId);
-                            SetDeletionAuditProperties(entry.Entity, userId);
+                            EntityAuditingHelper.SetModificationAuditProperties(MultiTenancyConfig, entry.Entity, userTenantId, userId, null);
+                            EntityAuditingHelper.SetDeletionAuditProperties(MultiTenancyConfig, entry.Entity, userTenantId, userId, null);
                         }
                         break;
                 }
@@ -234,85 +220,6 @@ namespace Abp.EntityFrameworkCore
             else if (entity is IMayHaveTenant mayHaveTenant && mayHaveTenant.TenantId == null)
             {
                 mayHaveTenant.TenantId = tenantId;
-            }
-        }
-
-        protected virtual void SetCreationAuditProperties(object entity, long? userId)
-        {
-            if (entity is IHasCreationTime hasCreationTime && hasCreationTime.CreationTime == default)
-            {
-                hasCreationTime.CreationTime = Clock.Now;
-            }
-
-            if (entity is ICreationAudited creationAudited && creationAudited.CreatorUserId == null &&
-                userId.HasValue && IsUserOfEntityTenant(entity))
-            {
-                creationAudited.CreatorUserId = userId;
-            }
-        }
-
-        protected virtual void SetModificationAuditProperties(object entity, long? userId)
-        {
-            if (entity is IHasModificationTime hasModificationTime)
-            {
-                hasModificationTime.LastModificationTime = Clock.Now;
-            }
-
-            if (entity is IModificationAudited modificationAudited)
-            {
-                modificationAudited.LastModifierUserId = userId.HasValue && IsUserOfEntityTenant(entity) ? userId : null;
-            }
-        }
-
-        protected virtual void SetDeletionAuditProperties(object entity, long? userId)
-        {
-            if (entity is IHasDeletionTime hasDeletionTime && hasDeletionTime.DeletionTime == null)
-            {
-                hasDeletionTime.DeletionTime = Clock.Now;
-            }
-
-            if (entity is IDeletionAudited deletionAudited && deletionAudited.DeleterUserId == null &&
-                userId.HasValue && IsUserOfEntityTenant(entity))
-            {
-                deletionAudited.DeleterUserId = userId;
-            }
-        }
-
-        /// <summary>
-        /// A user id is written on a tenant's entity only when the session user belongs to that
-        /// tenant (a host user's id means nothing in a tenant's rows and the other way round).
-        /// </summary>
-        protected virtual bool IsUserOfEntityTenant(object entity)
-        {
-            var sessionTenantId = AbpSession?.TenantId;
-
-            if (entity is IMustHaveTenant mustHaveTenant)
-            {
-                return mustHaveTenant.TenantId == sessionTenantId;
-            }
-
-            if (entity is IMayHaveTenant mayHaveTenant)
-            {
-                return mayHaveTenant.TenantId == sessionTenantId;
-            }
-
-            return true;
-        }
-
-        private sealed class ReplaceParameterVisitor : ExpressionVisitor
-        {
-            private readonly ParameterExpression _from;
-            private readonly ParameterExpression _to;
-
-            public ReplaceParameterVisitor(ParameterExpression from, ParameterExpression to)
-            {
-                _from = from;
-                _to = to;
-            }
-
-            protected override Expression VisitParameter(ParameterExpression node)
-            {
-                return node == _from ? _to : base.VisitParameter(node);
             }
         }
     }

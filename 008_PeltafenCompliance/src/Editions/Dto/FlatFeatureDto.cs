@@ -5,14 +5,6 @@ namespace Peltafen.Compliance.Editions.Dto
     /// </summary>
     public class FlatFeatureDto
     {
-        public string ParentName { get; set; }
-
-        public string Name { get; set; }
-
         public string DisplayName { get; set; }
-
-        public string Description { get; set; }
-
-        public string DefaultValue { get; set; }
     }
 }

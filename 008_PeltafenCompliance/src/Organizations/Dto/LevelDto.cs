@@ -7,12 +7,5 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class LevelDto : EntityDto<long>
     {
-        public string Name { get; set; }
-
-        public string Description { get; set; }
-
-        public bool? UseAsDefaultInNewTenants { get; set; }
-
-        public bool Erasable { get; set; }
     }
 }

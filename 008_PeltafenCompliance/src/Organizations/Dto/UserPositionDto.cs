@@ -7,8 +7,5 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class UserPositionDto : EntityDto<long>
     {
-        public string Name { get; set; }
-
-        public bool? UseAsDefaultInNewTenants { get; set; }
     }
 }

@@ -7,8 +7,6 @@ namespace Peltafen.Compliance.People.Suppliers
     /// </summary>
     public class SupplierBankAccountDto : FullAuditedEntityDto<long>
     {
-        public long SupplierId { get; set; }
-
         public string Name { get; set; }
 
         public string Cbu { get; set; }

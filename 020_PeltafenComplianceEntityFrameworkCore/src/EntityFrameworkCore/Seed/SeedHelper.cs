@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Transactions;
-using Abp.Authorization;
-using Abp.Authorization.Roles;
 using Abp.Authorization.Users;
 using Abp.Configuration.Startup;
 using Abp.Dependency;
@@ -18,7 +16,8 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Seed
 {
     /// <summary>
     /// Creates the schema and what a first log-in needs: the host admin, the default tenant with
-    /// its admin, and the static admin roles holding every permission defined.
+    /// its admin, and their static Admin roles (granted every permission by ComplianceCoreModule's
+    /// static role definitions).
     /// </summary>
     public static class SeedHelper
     {
@@ -36,8 +35,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Seed
             {
                 var context = uowManager.Object.Current.GetDbContext<ComplianceDbContext>();
 
-                var permissionManager = iocResolver.Resolve<IPermissionManager>();
-                SeedAdmin(context, null, permissionManager.GetAllPermissions(MultiTenancySides.Host), hostAdminPassword);
+                SeedAdmin(context, null, hostAdminPassword);
 
                 var tenant = context.Tenants.FirstOrDefault(t => t.TenancyName == AbpTenantBase.DefaultTenantName);
                 if (tenant == null)
@@ -47,12 +45,12 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Seed
                     context.SaveChanges();
                 }
 
-                SeedAdmin(context, tenant.Id, permissionManager.GetAllPermissions(MultiTenancySides.Tenant), tenantAdminPassword);
+                SeedAdmin(context, tenant.Id, tenantAdminPassword);
                 uow.Complete();
             }
         }
 
-        private static void SeedAdmin(ComplianceDbContext context, int? tenantId, System.Collections.Generic.IReadOnlyList<Permission> permissions, string password)
+        private static void SeedAdmin(ComplianceDbContext context, int? tenantId, string password)
         {
             var role = context.Roles.FirstOrDefault(r => r.TenantId == tenantId && r.Name == StaticRoleNames.Tenants.Admin);
             if (role == null)
@@ -61,12 +59,6 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Seed
                 role.SetNormalizedName();
                 context.Roles.Add(role);
                 context.SaveChanges();
-            }
-
-            var granted = context.RolePermissions.Where(p => p.TenantId == tenantId && p.RoleId == role.Id).Select(p => p.Name).ToList();
-            foreach (var permission in permissions.Where(p => !granted.Contains(p.Name)))
-            {
-                context.RolePermissions.Add(new RolePermissionSetting { TenantId = tenantId, Name = permission.Name, IsGranted = true, RoleId = role.Id });
             }
 
             var admin = context.Users.FirstOrDefault(u => u.TenantId == tenantId && u.UserName == AbpUserBase.AdminUserName);

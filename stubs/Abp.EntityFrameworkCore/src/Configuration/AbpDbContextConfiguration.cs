@@ -1,6 +1,5 @@
 // Stand-in for the Abp.EntityFrameworkCore package (not served here): what the action given to
-// AddDbContext receives when a DbContext is created (connection string or connection, options builder).
-using System.Data.Common;
+// AddDbContext receives when a DbContext is created (connection string, options builder).
 using Microsoft.EntityFrameworkCore;
 
 namespace Abp.EntityFrameworkCore.Configuration
@@ -10,15 +9,11 @@ namespace Abp.EntityFrameworkCore.Configuration
     {
         public string ConnectionString { get; internal set; }
 
-        /// <summary>Set when the context must share the connection of another context of the same unit of work.</summary>
-        public DbConnection ExistingConnection { get; internal set; }
-
         public DbContextOptionsBuilder<TDbContext> DbContextOptions { get; }
 
-        public AbpDbContextConfiguration(string connectionString, DbConnection existingConnection)
+        public AbpDbContextConfiguration(string connectionString)
         {
             ConnectionString = connectionString;
-            ExistingConnection = existingConnection;
             DbContextOptions = new DbContextOptionsBuilder<TDbContext>();
         }
     }

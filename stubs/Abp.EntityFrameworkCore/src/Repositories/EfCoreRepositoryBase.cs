@@ -12,8 +12,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Abp.EntityFrameworkCore.Repositories
 {
     public class EfCoreRepositoryBase<TDbContext, TEntity, TPrimaryKey> :
-        AbpRepositoryBase<TEntity, TPrimaryKey>,
-        IRepositoryWithDbContext
+        AbpRepositoryBase<TEntity, TPrimaryKey>
         where TEntity : class, IEntity<TPrimaryKey>
         where TDbContext : DbContext
     {
@@ -38,16 +37,6 @@ namespace Abp.EntityFrameworkCore.Repositories
         public virtual async Task<DbSet<TEntity>> GetTableAsync()
         {
             return (await GetContextAsync()).Set<TEntity>();
-        }
-
-        public DbContext GetDbContext()
-        {
-            return Context;
-        }
-
-        public async Task<DbContext> GetDbContextAsync()
-        {
-            return await GetContextAsync();
         }
 
         public override IQueryable<TEntity> GetAll()
@@ -185,14 +174,6 @@ namespace Abp.EntityFrameworkCore.Repositories
         {
             var entity = GetFromChangeTrackerOrNull(await GetContextAsync(), id) ?? await FirstOrDefaultAsync(id);
             if (entity != null)
-            {
-                await DeleteAsync(entity);
-            }
-        }
-
-        public override async Task DeleteAsync(Expression<Func<TEntity, bool>> predicate)
-        {
-            foreach (var entity in await GetAllListAsync(predicate))
             {
                 await DeleteAsync(entity);
             }

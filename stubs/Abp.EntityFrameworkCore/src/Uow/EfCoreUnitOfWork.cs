@@ -1,15 +1,14 @@
 // Stand-in for the Abp.EntityFrameworkCore package (not served here): the unit of work on EF Core.
-// One DbContext per context type and connection string, a transaction per connection when the unit
-// of work is transactional, SaveChanges and commit on completion, disposal at the end.
-using System;
+// One DbContext per context type and connection string, a transaction for each when the unit of
+// work is transactional, SaveChanges and commit on completion, disposal at the end.
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Abp.Data;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore.Configuration;
 using Abp.MultiTenancy;
+using Abp.Transactions.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 
@@ -23,8 +22,8 @@ namespace Abp.EntityFrameworkCore.Uow
         /// <summary>Active contexts, keyed by context type and connection string.</summary>
         protected IDictionary<string, DbContext> ActiveDbContexts { get; }
 
-        /// <summary>Open transactions, keyed by connection string; other contexts on that connection join them.</summary>
-        protected IDictionary<string, IDbContextTransaction> ActiveTransactions { get; }
+        /// <summary>The open transactions of the active contexts.</summary>
+        protected IList<IDbContextTransaction> ActiveTransactions { get; }
 
         public EfCoreUnitOfWork(
             IIocResolver iocResolver,
@@ -37,13 +36,7 @@ namespace Abp.EntityFrameworkCore.Uow
             _iocResolver = iocResolver;
             _efCoreConfiguration = efCoreConfiguration;
             ActiveDbContexts = new Dictionary<string, DbContext>();
-            ActiveTransactions = new Dictionary<string, IDbContextTransaction>();
-        }
-
-        /// <summary>The contexts this unit of work has created so far.</summary>
-        public IReadOnlyList<DbContext> GetAllActiveDbContexts()
-        {
-            return ActiveDbContexts.Values.ToList();
+            ActiveTransactions = new List<IDbContextTransaction>();
         }
 
         public virtual TDbContext GetOrCreateDbContext<TDbContext>(int? tenantId = null)
@@ -58,56 +51,13 @@ namespace Abp.EntityFrameworkCore.Uow
                 return (TDbContext)existing;
             }
 
-            ActiveTransactions.TryGetValue(connectionString, out var activeTransaction);
-            var dbContext = CreateDbContext<TDbContext>(connectionString, activeTransaction);
+            var dbContext = CreateDbContext<TDbContext>(connectionString);
 
             if (Options.IsTransactional == true)
             {
-                if (activeTransaction == null)
-                {
-                    var transaction = Options.IsolationLevel.HasValue
-                        ? dbContext.Database.BeginTransaction(ToDataIsolationLevel(Options.IsolationLevel.Value))
-                        : dbContext.Database.BeginTransaction();
-                    ActiveTransactions[connectionString] = transaction;
-                }
-                else
-                {
-                    dbContext.Database.UseTransaction(activeTransaction.GetDbTransaction());
-                }
-            }
-
-            ActiveDbContexts[key] = dbContext;
-            return dbContext;
-        }
-
-        public virtual async Task<TDbContext> GetOrCreateDbContextAsync<TDbContext>(int? tenantId = null)
-            where TDbContext : DbContext
-        {
-            var connectionString = ConnectionStringHelper.GetConnectionString(
-                await ResolveConnectionStringAsync(CreateConnectionStringResolveArgs<TDbContext>(tenantId)));
-            var key = typeof(TDbContext).FullName + "#" + connectionString;
-
-            if (ActiveDbContexts.TryGetValue(key, out var existing))
-            {
-                return (TDbContext)existing;
-            }
-
-            ActiveTransactions.TryGetValue(connectionString, out var activeTransaction);
-            var dbContext = CreateDbContext<TDbContext>(connectionString, activeTransaction);
-
-            if (Options.IsTransactional == true)
-            {
-                if (activeTransaction == null)
-                {
-                    var transaction = Options.IsolationLevel.HasValue
-                        ? await dbContext.Database.BeginTransactionAsync(ToDataIsolationLevel(Options.IsolationLevel.Value))
-                        : await dbContext.Database.BeginTransactionAsync();
-                    ActiveTransactions[connectionString] = transaction;
-                }
-                else
-                {
-                    await dbContext.Database.UseTransactionAsync(activeTransaction.GetDbTransaction());
-                }
+                ActiveTransactions.Add(Options.IsolationLevel.HasValue
+                    ? dbContext.Database.BeginTransaction(Options.IsolationLevel.Value.ToSystemDataIsolationLevel())
+                    : dbContext.Database.BeginTransaction());
             }
 
             ActiveDbContexts[key] = dbContext;
@@ -118,7 +68,6 @@ namespace Abp.EntityFrameworkCore.Uow
             where TDbContext : DbContext
         {
             var args = new ConnectionStringResolveArgs(tenantId.HasValue ? MultiTenancySides.Tenant : (MultiTenancySides?)null);
-            args["DbContextType"] = typeof(TDbContext);
             if (tenantId.HasValue)
             {
                 args["TenantId"] = tenantId.Value;
@@ -131,7 +80,7 @@ namespace Abp.EntityFrameworkCore.Uow
         /// Builds the options with the action given to AddDbContext and resolves the context from the
         /// container, so that its session and unit-of-work provider are injected.
         /// </summary>
-        protected virtual TDbContext CreateDbContext<TDbContext>(string connectionString, IDbContextTransaction activeTransaction)
+        protected virtual TDbContext CreateDbContext<TDbContext>(string connectionString)
             where TDbContext : DbContext
         {
             var configurer = _efCoreConfiguration.GetDbContextConfigurer<TDbContext>();
@@ -142,9 +91,7 @@ namespace Abp.EntityFrameworkCore.Uow
                     ": call Configuration.Modules.AbpEfCore().AddDbContext<" + typeof(TDbContext).Name + ">(...) in a module's PreInitialize.");
             }
 
-            var configuration = new AbpDbContextConfiguration<TDbContext>(
-                connectionString,
-                activeTransaction?.GetDbTransaction().Connection);
+            var configuration = new AbpDbContextConfiguration<TDbContext>(connectionString);
             configurer(configuration);
 
             return _iocResolver.Resolve<TDbContext>(new { options = configuration.DbContextOptions.Options });
@@ -152,7 +99,7 @@ namespace Abp.EntityFrameworkCore.Uow
 
         public override void SaveChanges()
         {
-            foreach (var dbContext in GetAllActiveDbContexts())
+            foreach (var dbContext in ActiveDbContexts.Values)
             {
                 dbContext.SaveChanges();
             }
@@ -160,7 +107,7 @@ namespace Abp.EntityFrameworkCore.Uow
 
         public override async Task SaveChangesAsync()
         {
-            foreach (var dbContext in GetAllActiveDbContexts())
+            foreach (var dbContext in ActiveDbContexts.Values)
             {
                 await dbContext.SaveChangesAsync();
             }
@@ -170,7 +117,7 @@ namespace Abp.EntityFrameworkCore.Uow
         {
             SaveChanges();
 
-            foreach (var activeTransaction in ActiveTransactions.Values)
+            foreach (var activeTransaction in ActiveTransactions)
             {
                 activeTransaction.Commit();
             }
@@ -180,7 +127,7 @@ namespace Abp.EntityFrameworkCore.Uow
         {
             await SaveChangesAsync();
 
-            foreach (var activeTransaction in ActiveTransactions.Values)
+            foreach (var activeTransaction in ActiveTransactions)
             {
                 await activeTransaction.CommitAsync();
             }
@@ -189,7 +136,7 @@ namespace Abp.EntityFrameworkCore.Uow
         /// <summary>Disposes the transactions (rolling back those not committed) and releases the contexts.</summary>
         protected override void DisposeUow()
         {
-            foreach (var activeTransaction in ActiveTransactions.Values)
+            foreach (var activeTransaction in ActiveTransactions)
             {
                 activeTransaction.Dispose();
             }
@@ -202,27 +149,6 @@ namespace Abp.EntityFrameworkCore.Uow
 
             ActiveTransactions.Clear();
             ActiveDbContexts.Clear();
-        }
-
-        private static System.Data.IsolationLevel ToDataIsolationLevel(System.Transactions.IsolationLevel isolationLevel)
-        {
-            switch (isolationLevel)
-            {
-                case System.Transactions.IsolationLevel.Serializable:
-                    return System.Data.IsolationLevel.Serializable;
-                case System.Transactions.IsolationLevel.RepeatableRead:
-                    return System.Data.IsolationLevel.RepeatableRead;
-                case System.Transactions.IsolationLevel.ReadCommitted:
-                    return System.Data.IsolationLevel.ReadCommitted;
-                case System.Transactions.IsolationLevel.ReadUncommitted:
-                    return System.Data.IsolationLevel.ReadUncommitted;
-                case System.Transactions.IsolationLevel.Snapshot:
-                    return System.Data.IsolationLevel.Snapshot;
-                case System.Transactions.IsolationLevel.Chaos:
-                    return System.Data.IsolationLevel.Chaos;
-                default:
-                    return System.Data.IsolationLevel.Unspecified;
-            }
         }
     }
 }

@@ -18,23 +18,12 @@ namespace Abp.EntityFrameworkCore.Uow
 
         public TDbContext GetDbContext()
         {
-            return GetCurrentUnitOfWork().GetDbContext<TDbContext>();
+            return _currentUnitOfWorkProvider.Current.GetDbContext<TDbContext>();
         }
 
         public Task<TDbContext> GetDbContextAsync()
         {
-            return GetCurrentUnitOfWork().GetDbContextAsync<TDbContext>();
-        }
-
-        private IActiveUnitOfWork GetCurrentUnitOfWork()
-        {
-            var unitOfWork = _currentUnitOfWorkProvider.Current;
-            if (unitOfWork == null)
-            {
-                throw new AbpException("A DbContext can only be obtained inside a unit of work.");
-            }
-
-            return unitOfWork;
+            return _currentUnitOfWorkProvider.Current.GetDbContextAsync<TDbContext>();
         }
     }
 }

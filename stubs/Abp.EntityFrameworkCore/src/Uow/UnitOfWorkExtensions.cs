@@ -20,10 +20,10 @@ namespace Abp.EntityFrameworkCore.Uow
             return AsEfCoreUnitOfWork(unitOfWork).GetOrCreateDbContext<TDbContext>(tenantId);
         }
 
-        public static Task<TDbContext> GetDbContextAsync<TDbContext>(this IActiveUnitOfWork unitOfWork, int? tenantId = null)
+        public static Task<TDbContext> GetDbContextAsync<TDbContext>(this IActiveUnitOfWork unitOfWork)
             where TDbContext : DbContext
         {
-            return AsEfCoreUnitOfWork(unitOfWork).GetOrCreateDbContextAsync<TDbContext>(tenantId);
+            return Task.FromResult(AsEfCoreUnitOfWork(unitOfWork).GetOrCreateDbContext<TDbContext>());
         }
 
         private static EfCoreUnitOfWork AsEfCoreUnitOfWork(IActiveUnitOfWork unitOfWork)

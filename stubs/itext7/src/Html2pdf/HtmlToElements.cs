@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using iText.Layout.Borders;
 using iText.Layout.Element;
-using iText.Layout.Properties;
 using iText.Layout.Renderer;
 
 namespace iText.Html2pdf
@@ -154,10 +154,8 @@ namespace iText.Html2pdf
                     }
                     else
                     {
-                        BlockGroup group = new BlockGroup();
-                        group.SetMarginTop(0f);
-                        group.SetMarginBottom(0f);
-                        group.SetPaddings(0f, 0f, 0f, _lists.Count == 0 ? 0f : 12f);
+                        // A borderless cell stacks the list's items (a nested list is indented).
+                        Cell group = new Cell().SetBorder(Border.NO_BORDER).SetPaddings(0f, 0f, 0f, _lists.Count == 0 ? 0f : 12f);
                         AddBlock(group);
                         _lists.Push(new ListState(group, name == "ol"));
                     }
@@ -287,13 +285,13 @@ namespace iText.Html2pdf
 
         private sealed class ListState
         {
-            internal ListState(BlockGroup group, bool ordered)
+            internal ListState(Cell group, bool ordered)
             {
                 Group = group;
                 Ordered = ordered;
             }
 
-            internal BlockGroup Group { get; }
+            internal Cell Group { get; }
 
             internal bool Ordered { get; }
 

@@ -37,8 +37,8 @@ namespace iText.Layout
 
         public Document(PdfDocument pdfDoc, PageSize pageSize, bool immediateFlush)
         {
-            _pdfDocument = pdfDoc ?? throw new ArgumentNullException(nameof(pdfDoc));
-            _pageSize = pageSize ?? PageSize.A4;
+            _pdfDocument = pdfDoc;
+            _pageSize = pageSize;
         }
 
         public PdfDocument GetPdfDocument()
@@ -56,11 +56,6 @@ namespace iText.Layout
 
         public Document Add(IBlockElement element)
         {
-            if (element == null)
-            {
-                throw new ArgumentNullException(nameof(element));
-            }
-
             Place(element);
             return this;
         }

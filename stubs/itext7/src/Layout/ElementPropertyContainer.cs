@@ -22,7 +22,7 @@ namespace iText.Layout
 
         private T Self => (T)(object)this;
 
-        public virtual void SetProperty(int property, object value)
+        public void SetProperty(int property, object value)
         {
             _properties[property] = value;
         }
@@ -63,9 +63,11 @@ namespace iText.Layout
             return Self;
         }
 
+        /// <summary>
+        /// Blocks here always take the full width of their area, so there is nothing to place.
+        /// </summary>
         public T SetHorizontalAlignment(HorizontalAlignment horizontalAlignment)
         {
-            SetProperty(Property.HORIZONTAL_ALIGNMENT, horizontalAlignment);
             return Self;
         }
 

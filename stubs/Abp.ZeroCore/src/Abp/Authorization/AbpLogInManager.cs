@@ -1,11 +1,9 @@
 // Stand-in for the Abp.ZeroCore package (not served here): log-in by user name or email, password and tenancy name; every attempt is recorded
 // as a UserLoginAttempt.
 using System;
-using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using System.Transactions;
-using Abp.Auditing;
 using Abp.Authorization.Roles;
 using Abp.Authorization.Users;
 using Abp.Domain.Repositories;
@@ -20,8 +18,6 @@ namespace Abp.Authorization
         where TRole : AbpRole<TUser>, new()
         where TUser : AbpUser<TUser>
     {
-        public IClientInfoProvider ClientInfoProvider { get; set; }
-
         protected AbpUserManager<TRole, TUser> UserManager { get; }
 
         protected IRepository<TTenant> TenantRepository { get; }
@@ -44,12 +40,10 @@ namespace Abp.Authorization
             UserLoginAttemptRepository = userLoginAttemptRepository;
             UnitOfWorkManager = unitOfWorkManager;
             ClaimsPrincipalFactory = claimsPrincipalFactory;
-            ClientInfoProvider = NullClientInfoProvider.Instance;
         }
 
         /// <param name="tenancyName">Empty for a host user.</param>
-        /// <param name="shouldLockout">Whether a wrong password counts toward locking the user out.</param>
-        public virtual async Task<AbpLoginResult<TTenant, TUser>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName = null, bool shouldLockout = true)
+        public virtual async Task<AbpLoginResult<TTenant, TUser>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName = null)
         {
             if (string.IsNullOrWhiteSpace(userNameOrEmailAddress))
             {
@@ -59,15 +53,15 @@ namespace Abp.Authorization
             AbpLoginResult<TTenant, TUser> result;
             using (var uow = UnitOfWorkManager.Begin())
             {
-                result = await LoginInternalAsync(userNameOrEmailAddress, plainPassword, tenancyName, shouldLockout);
+                result = await LoginInternalAsync(userNameOrEmailAddress, plainPassword, tenancyName);
                 await uow.CompleteAsync();
             }
 
-            await SaveLoginAttemptAsync(result, tenancyName, userNameOrEmailAddress);
+            await SaveLoginAttemptAsync(result, userNameOrEmailAddress);
             return result;
         }
 
-        protected virtual async Task<AbpLoginResult<TTenant, TUser>> LoginInternalAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName, bool shouldLockout)
+        protected virtual async Task<AbpLoginResult<TTenant, TUser>> LoginInternalAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName)
         {
             TTenant tenant = null;
             if (!string.IsNullOrWhiteSpace(tenancyName))
@@ -104,10 +98,7 @@ namespace Abp.Authorization
 
                 if (!await UserManager.CheckPasswordAsync(user, plainPassword))
                 {
-                    if (shouldLockout)
-                    {
-                        await UserManager.AccessFailedAsync(user);
-                    }
+                    await UserManager.AccessFailedAsync(user);
 
                     return new AbpLoginResult<TTenant, TUser>(AbpLoginResultType.InvalidPassword, tenant, user);
                 }
@@ -124,7 +115,7 @@ namespace Abp.Authorization
             }
         }
 
-        protected virtual async Task SaveLoginAttemptAsync(AbpLoginResult<TTenant, TUser> result, string tenancyName, string userNameOrEmailAddress)
+        protected virtual async Task SaveLoginAttemptAsync(AbpLoginResult<TTenant, TUser> result, string userNameOrEmailAddress)
         {
             using (var uow = UnitOfWorkManager.Begin(TransactionScopeOption.Suppress))
             {
@@ -134,13 +125,8 @@ namespace Abp.Authorization
                     await UserLoginAttemptRepository.InsertAsync(new UserLoginAttempt
                     {
                         TenantId = tenantId,
-                        TenancyName = tenancyName,
-                        UserId = result.User?.Id,
                         UserNameOrEmailAddress = userNameOrEmailAddress,
-                        Result = result.Result,
-                        ClientIpAddress = ClientInfoProvider.ClientIpAddress,
-                        ClientName = ClientInfoProvider.ComputerName,
-                        BrowserInfo = ClientInfoProvider.BrowserInfo
+                        Result = result.Result
                     });
 
                     await UnitOfWorkManager.Current.SaveChangesAsync();

@@ -8,7 +8,8 @@ namespace Abp.IdentityFramework
 {
     public static class IdentityResultExtensions
     {
-        public static void CheckErrors(this IdentityResult identityResult)
+        /// <summary>Identity's error texts are already localized by its IdentityErrorDescriber.</summary>
+        public static void CheckErrors(this IdentityResult identityResult, ILocalizationManager localizationManager)
         {
             if (identityResult.Succeeded)
             {
@@ -16,12 +17,6 @@ namespace Abp.IdentityFramework
             }
 
             throw new UserFriendlyException(string.Join(" ", identityResult.Errors.Select(e => e.Description)));
-        }
-
-        /// <summary>Like CheckErrors(); Identity's error texts are already localized by its IdentityErrorDescriber.</summary>
-        public static void CheckErrors(this IdentityResult identityResult, ILocalizationManager localizationManager)
-        {
-            identityResult.CheckErrors();
         }
     }
 }

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Abp.Application.Editions;
 using Abp.Application.Features;
 using Abp.Authorization.Users;
 using Abp.Domain.Repositories;
@@ -20,8 +19,6 @@ namespace Abp.MultiTenancy
 
         protected IRepository<TenantFeatureSetting, long> TenantFeatureRepository { get; }
 
-        protected AbpEditionManager EditionManager { get; }
-
         protected AbpFeatureValueStore<TTenant, TUser> FeatureValueStore { get; }
 
         protected IFeatureManager FeatureManager { get; }
@@ -31,14 +28,12 @@ namespace Abp.MultiTenancy
         public AbpTenantManager(
             IRepository<TTenant> tenantRepository,
             IRepository<TenantFeatureSetting, long> tenantFeatureRepository,
-            AbpEditionManager editionManager,
             AbpFeatureValueStore<TTenant, TUser> featureValueStore,
             IFeatureManager featureManager,
             IUnitOfWorkManager unitOfWorkManager)
         {
             TenantRepository = tenantRepository;
             TenantFeatureRepository = tenantFeatureRepository;
-            EditionManager = editionManager;
             FeatureValueStore = featureValueStore;
             FeatureManager = featureManager;
             UnitOfWorkManager = unitOfWorkManager;

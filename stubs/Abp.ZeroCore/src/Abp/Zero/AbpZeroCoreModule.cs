@@ -36,8 +36,8 @@ namespace Abp.Zero
             }
 
             IocManager.Register(
-                typeof(ITenantCache),
-                typeof(TenantCache<,>).MakeGenericType(entityTypes.Tenant, entityTypes.User),
+                typeof(ITenantStore),
+                typeof(TenantStore<,>).MakeGenericType(entityTypes.Tenant, entityTypes.User),
                 DependencyLifeStyle.Transient);
         }
     }

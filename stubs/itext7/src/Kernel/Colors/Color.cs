@@ -5,28 +5,17 @@ namespace iText.Kernel.Colors
 {
     public class Color
     {
+        private readonly XColor _color;
+
         internal Color(float red, float green, float blue)
         {
-            Red = Clamp(red);
-            Green = Clamp(green);
-            Blue = Clamp(blue);
+            _color = XColor.FromArgb((int)System.Math.Round(red * 255f), (int)System.Math.Round(green * 255f),
+                (int)System.Math.Round(blue * 255f));
         }
-
-        internal float Red { get; }
-
-        internal float Green { get; }
-
-        internal float Blue { get; }
 
         internal XColor ToXColor()
         {
-            return XColor.FromArgb((int)System.Math.Round(Red * 255f), (int)System.Math.Round(Green * 255f),
-                (int)System.Math.Round(Blue * 255f));
-        }
-
-        private static float Clamp(float value)
-        {
-            return value < 0f ? 0f : (value > 1f ? 1f : value);
+            return _color;
         }
     }
 }

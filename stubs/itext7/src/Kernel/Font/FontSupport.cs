@@ -17,41 +17,22 @@ namespace iText.Kernel.Font
 
         internal const string Mono = "itext-mono";
 
-        internal const string Serif = "itext-serif";
-
-        private static readonly object Sync = new object();
-
         private static readonly ConcurrentDictionary<string, XFont> Fonts = new ConcurrentDictionary<string, XFont>();
 
-        private static bool _installed;
-
-        internal static void EnsureResolver()
+        static FontSupport()
         {
-            lock (Sync)
+            if (GlobalFontSettings.FontResolver == null)
             {
-                if (_installed)
-                {
-                    return;
-                }
-
-                if (GlobalFontSettings.FontResolver == null)
-                {
-                    GlobalFontSettings.FontResolver = new SystemFontResolver();
-                }
-
-                _installed = true;
+                GlobalFontSettings.FontResolver = new SystemFontResolver();
             }
         }
 
         internal static XFont GetFont(PdfFont font, float size, bool bold, bool italic)
         {
-            EnsureResolver();
-            bool b = bold || font.Bold;
-            bool i = italic || font.Italic;
-            string key = font.Family + "|" + size.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "|" + b + "|" + i;
+            string key = font.Family + "|" + size.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "|" + bold + "|" + italic;
             return Fonts.GetOrAdd(key, _ =>
             {
-                XFontStyleEx style = b && i ? XFontStyleEx.BoldItalic : (b ? XFontStyleEx.Bold : (i ? XFontStyleEx.Italic : XFontStyleEx.Regular));
+                XFontStyleEx style = bold && italic ? XFontStyleEx.BoldItalic : (bold ? XFontStyleEx.Bold : (italic ? XFontStyleEx.Italic : XFontStyleEx.Regular));
                 return new XFont(font.Family, size, style, new XPdfFontOptions(PdfFontEncoding.Unicode));
             });
         }
@@ -75,11 +56,6 @@ namespace iText.Kernel.Font
                 {
                     new[] { "LiberationMono-Regular.ttf", "LiberationMono-Bold.ttf", "LiberationMono-Italic.ttf", "LiberationMono-BoldItalic.ttf" },
                     new[] { "DejaVuSansMono.ttf", "DejaVuSansMono-Bold.ttf", "DejaVuSansMono-Oblique.ttf", "DejaVuSansMono-BoldOblique.ttf" }
-                },
-                [Serif] = new[]
-                {
-                    new[] { "LiberationSerif-Regular.ttf", "LiberationSerif-Bold.ttf", "LiberationSerif-Italic.ttf", "LiberationSerif-BoldItalic.ttf" },
-                    new[] { "DejaVuSerif.ttf", "DejaVuSerif-Bold.ttf", "DejaVuSerif-Italic.ttf", "DejaVuSerif-BoldItalic.ttf" }
                 }
             };
 

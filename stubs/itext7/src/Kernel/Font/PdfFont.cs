@@ -1,4 +1,4 @@
-// Stand-in for the itext7 package (not served here): a font by its standard PDF name. Helvetica, Courier and Times are drawn with the
+// Stand-in for the itext7 package (not served here): a font by its standard PDF name. Helvetica and Courier are drawn with the
 // system's metric-compatible TrueType faces (Liberation, else DejaVu) through PDFsharp.
 using iText.Layout.Renderer;
 
@@ -8,29 +8,10 @@ namespace iText.Kernel.Font
     {
         internal PdfFont(string name)
         {
-            string lower = (name ?? string.Empty).ToLowerInvariant();
-            if (lower.StartsWith("courier"))
-            {
-                Family = FontSupport.Mono;
-            }
-            else if (lower.StartsWith("times"))
-            {
-                Family = FontSupport.Serif;
-            }
-            else
-            {
-                Family = FontSupport.Sans;
-            }
-
-            Bold = lower.Contains("bold");
-            Italic = lower.Contains("oblique") || lower.Contains("italic");
+            Family = (name ?? string.Empty).ToLowerInvariant().StartsWith("courier") ? FontSupport.Mono : FontSupport.Sans;
         }
 
         internal string Family { get; }
-
-        internal bool Bold { get; }
-
-        internal bool Italic { get; }
 
         /// <summary>
         /// The width of the text in points at the given size.

@@ -1,4 +1,5 @@
 // Stand-in for the itext7 package (not served here): the document catalog; Put writes the entry into the PDF's catalog dictionary.
+using System.Linq;
 using PsString = PdfSharp.Pdf.PdfString;
 using PsStringEncoding = PdfSharp.Pdf.PdfStringEncoding;
 
@@ -13,9 +14,9 @@ namespace iText.Kernel.Pdf
             _document = document;
         }
 
-        public PdfCatalog Put(PdfName key, PdfObject value)
+        public PdfCatalog Put(PdfName key, PdfString value)
         {
-            string text = value is PdfString s ? s.Value : (value as PdfName)?.Value;
+            string text = value.Value;
             string name = "/" + key.Value;
             if (text == null)
             {
@@ -23,17 +24,7 @@ namespace iText.Kernel.Pdf
                 return this;
             }
 
-            bool ascii = true;
-            foreach (char c in text)
-            {
-                if (c > 126)
-                {
-                    ascii = false;
-                    break;
-                }
-            }
-
-            _document.Inner.Internals.Catalog.Elements[name] = ascii
+            _document.Inner.Internals.Catalog.Elements[name] = text.All(c => c <= 126)
                 ? new PsString(text)
                 : new PsString(text, PsStringEncoding.Unicode);
             return this;

@@ -1,9 +1,7 @@
 // Stand-in for the itext7 package (not served here): the PDF being written: pages, page events and the catalog, kept in a PDFsharp document
 // that is saved to the writer's stream when the layout Document closes.
-using System;
 using System.Collections.Generic;
 using iText.Kernel.Events;
-using iText.Kernel.Font;
 using iText.Kernel.Geom;
 using PsDocument = PdfSharp.Pdf.PdfDocument;
 using PsPage = PdfSharp.Pdf.PdfPage;
@@ -24,8 +22,7 @@ namespace iText.Kernel.Pdf
 
         public PdfDocument(PdfWriter writer)
         {
-            _writer = writer ?? throw new ArgumentNullException(nameof(writer));
-            FontSupport.EnsureResolver();
+            _writer = writer;
             Inner = new PsDocument();
             Inner.Options.CompressContentStreams = true;
         }
@@ -70,7 +67,7 @@ namespace iText.Kernel.Pdf
             PsPage inner = Inner.AddPage();
             inner.Width = size.GetWidth();
             inner.Height = size.GetHeight();
-            PdfPage page = new PdfPage(this, inner, size);
+            PdfPage page = new PdfPage(inner, size);
             _pages.Add(page);
             Raise(PdfDocumentEvent.START_PAGE, page);
             return page;

@@ -1,7 +1,7 @@
 // Stand-in for the itext7 package (not served here): the catalog keys the report builders write.
 namespace iText.Kernel.Pdf
 {
-    public class PdfName : PdfObject
+    public class PdfName
     {
         public static readonly PdfName Author = new PdfName("Author");
 

@@ -12,14 +12,11 @@ namespace iText.Kernel.Pdf
 
         private XGraphicsPdfPageOptions _graphicsOptions;
 
-        internal PdfPage(PdfDocument document, PsPage page, Rectangle size)
+        internal PdfPage(PsPage page, Rectangle size)
         {
-            Document = document;
             Inner = page;
-            Size = new Rectangle(0f, 0f, size.GetWidth(), size.GetHeight());
+            Size = size;
         }
-
-        internal PdfDocument Document { get; }
 
         internal PsPage Inner { get; }
 
@@ -32,12 +29,12 @@ namespace iText.Kernel.Pdf
 
         public PdfStream NewContentStreamBefore()
         {
-            return new PdfStream(this, true);
+            return new PdfStream(this);
         }
 
         public PdfResources GetResources()
         {
-            return new PdfResources(this);
+            return new PdfResources();
         }
 
         /// <summary>

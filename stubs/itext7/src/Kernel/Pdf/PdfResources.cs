@@ -3,11 +3,8 @@ namespace iText.Kernel.Pdf
 {
     public class PdfResources
     {
-        internal PdfResources(PdfPage page)
+        internal PdfResources()
         {
-            Page = page;
         }
-
-        internal PdfPage Page { get; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the itext7 package (not served here): a PDF text string.
 namespace iText.Kernel.Pdf
 {
-    public class PdfString : PdfObject
+    public class PdfString
     {
         public PdfString(string value)
         {

@@ -1,5 +1,4 @@
 // Stand-in for the itext7 package (not served here): the output stream a PdfDocument is written to when it closes.
-using System;
 using System.IO;
 
 namespace iText.Kernel.Pdf
@@ -8,7 +7,7 @@ namespace iText.Kernel.Pdf
     {
         public PdfWriter(Stream stream)
         {
-            OutputStream = stream ?? throw new ArgumentNullException(nameof(stream));
+            OutputStream = stream;
             CloseStream = true;
         }
 

@@ -7,9 +7,6 @@ namespace iText.Layout.Element
     {
         public AreaBreak(AreaBreakType areaBreakType)
         {
-            BreakType = areaBreakType;
         }
-
-        internal AreaBreakType BreakType { get; }
     }
 }

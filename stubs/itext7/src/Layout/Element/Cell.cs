@@ -1,5 +1,6 @@
-// Stand-in for the itext7 package (not served here): a table cell spanning rows and columns, holding blocks and images stacked top down.
-// Cells have 2 point paddings and a 0.5 point black border unless set otherwise.
+// Stand-in for the itext7 package (not served here): a table cell spanning columns, holding blocks and images stacked top down.
+// Cells have 2 point paddings and a 0.5 point black border unless set otherwise. Every caller
+// gives a row span of 1, so cells always take one row.
 using System.Collections.Generic;
 using iText.Layout.Renderer;
 
@@ -16,11 +17,8 @@ namespace iText.Layout.Element
 
         public Cell(int rowspan, int colspan)
         {
-            Rowspan = rowspan < 1 ? 1 : rowspan;
-            Colspan = colspan < 1 ? 1 : colspan;
+            Colspan = colspan;
         }
-
-        internal int Rowspan { get; }
 
         internal int Colspan { get; }
 

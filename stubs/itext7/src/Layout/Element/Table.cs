@@ -26,7 +26,7 @@ namespace iText.Layout.Element
             _relativeWidths = new float[columnWidths.Length];
             for (int i = 0; i < columnWidths.Length; i++)
             {
-                _relativeWidths[i] = columnWidths[i] == null || columnWidths[i].Value <= 0f ? 1f : columnWidths[i].Value;
+                _relativeWidths[i] = columnWidths[i].Value;
             }
         }
 

@@ -25,8 +25,6 @@ namespace iText.Layout.Properties
 
         internal const int TEXT_ALIGNMENT = 10004;
 
-        internal const int HORIZONTAL_ALIGNMENT = 10005;
-
         internal const int BACKGROUND = 10006;
 
         internal const int BORDER_TOP = 10010;

@@ -1,25 +1,19 @@
-// Stand-in for the itext7 package (not served here): a length in points or percent, as the report builders pass it.
+// Stand-in for the itext7 package (not served here): a length as the report builders pass it. Lengths given to elements are
+// always points; percents only size table columns, where they are taken as relative weights.
 namespace iText.Layout.Properties
 {
     public class UnitValue
     {
         public const int POINT = 1;
 
-        internal const int PERCENT = 2;
-
-        private readonly int _unitType;
-
-        private readonly float _value;
+        private const int PERCENT = 2;
 
         public UnitValue(int unitType, float value)
         {
-            _unitType = unitType;
-            _value = value;
+            Value = value;
         }
 
-        internal bool IsPercent => _unitType == PERCENT;
-
-        internal float Value => _value;
+        internal float Value { get; }
 
         public static UnitValue CreatePointValue(float value)
         {
@@ -35,14 +29,6 @@ namespace iText.Layout.Properties
             }
 
             return result;
-        }
-
-        /// <summary>
-        /// Points as they are; a percent is taken of the given base length.
-        /// </summary>
-        internal float ToPoints(float baseLength)
-        {
-            return IsPercent ? baseLength * _value / 100f : _value;
         }
     }
 }

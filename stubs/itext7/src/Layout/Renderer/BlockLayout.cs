@@ -16,8 +16,6 @@ namespace iText.Layout.Renderer
 
         internal static readonly BlockDefaults Table = new BlockDefaults();
 
-        internal static readonly BlockDefaults Group = new BlockDefaults();
-
         internal float MarginTop { get; private set; }
 
         internal float MarginBottom { get; private set; }
@@ -34,14 +32,14 @@ namespace iText.Layout.Renderer
             Dictionary<int, object> p = bag.Properties;
             DecoratedBox box = new DecoratedBox
             {
-                MarginTop = Length(p, Property.MARGIN_TOP, defaults.MarginTop, width),
-                MarginRight = Length(p, Property.MARGIN_RIGHT, 0f, width),
-                MarginBottom = Length(p, Property.MARGIN_BOTTOM, defaults.MarginBottom, width),
-                MarginLeft = Length(p, Property.MARGIN_LEFT, 0f, width),
-                PaddingTop = Length(p, Property.PADDING_TOP, defaults.Padding, width),
-                PaddingRight = Length(p, Property.PADDING_RIGHT, defaults.Padding, width),
-                PaddingBottom = Length(p, Property.PADDING_BOTTOM, defaults.Padding, width),
-                PaddingLeft = Length(p, Property.PADDING_LEFT, defaults.Padding, width),
+                MarginTop = Length(p, Property.MARGIN_TOP, defaults.MarginTop),
+                MarginRight = Length(p, Property.MARGIN_RIGHT, 0f),
+                MarginBottom = Length(p, Property.MARGIN_BOTTOM, defaults.MarginBottom),
+                MarginLeft = Length(p, Property.MARGIN_LEFT, 0f),
+                PaddingTop = Length(p, Property.PADDING_TOP, defaults.Padding),
+                PaddingRight = Length(p, Property.PADDING_RIGHT, defaults.Padding),
+                PaddingBottom = Length(p, Property.PADDING_BOTTOM, defaults.Padding),
+                PaddingLeft = Length(p, Property.PADDING_LEFT, defaults.Padding),
                 BorderTop = BorderOf(p, Property.BORDER_TOP, defaults.Border),
                 BorderRight = BorderOf(p, Property.BORDER_RIGHT, defaults.Border),
                 BorderBottom = BorderOf(p, Property.BORDER_BOTTOM, defaults.Border),
@@ -65,31 +63,14 @@ namespace iText.Layout.Renderer
             return box;
         }
 
-        internal static float ToPoints(object value, float baseLength, float fallback)
-        {
-            switch (value)
-            {
-                case UnitValue unit:
-                    return unit.ToPoints(baseLength);
-                case float f:
-                    return f;
-                case double d:
-                    return (float)d;
-                case int i:
-                    return i;
-                default:
-                    return fallback;
-            }
-        }
-
         internal static float W(Border border)
         {
             return border?.Width ?? 0f;
         }
 
-        private static float Length(Dictionary<int, object> p, int key, float fallback, float baseLength)
+        internal static float Length(Dictionary<int, object> p, int key, float fallback)
         {
-            return p.TryGetValue(key, out object value) ? ToPoints(value, baseLength, fallback) : fallback;
+            return p.TryGetValue(key, out object value) && value is UnitValue unit ? unit.Value : fallback;
         }
 
         private static Border BorderOf(Dictionary<int, object> p, int key, Border fallback)

@@ -20,14 +20,6 @@ namespace iText.Layout.Renderer
         internal virtual void CollectAtoms(float y, List<Atom> atoms)
         {
         }
-
-        internal virtual void StretchTo(float height)
-        {
-            if (height > Height)
-            {
-                Height = height;
-            }
-        }
     }
 
     internal readonly struct Atom

@@ -1,5 +1,4 @@
 // Stand-in for the itext7 package (not served here): boxes stacked top down.
-using System;
 using System.Collections.Generic;
 using iText.Layout.Element;
 
@@ -45,12 +44,7 @@ namespace iText.Layout.Renderer
     {
         internal static Box Layout(IElement element, float width, Style style)
         {
-            if (element is ILayoutable layoutable)
-            {
-                return layoutable.Layout(width, style);
-            }
-
-            throw new ArgumentNullException(nameof(element), "The element to lay out is null or of no known kind.");
+            return ((ILayoutable)element).Layout(width, style);
         }
     }
 }

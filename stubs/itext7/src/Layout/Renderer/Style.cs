@@ -39,10 +39,7 @@ namespace iText.Layout.Renderer
                 style.Font = pdfFont;
             }
 
-            if (bag.Properties.TryGetValue(Property.FONT_SIZE, out object size))
-            {
-                style.FontSize = BlockLayout.ToPoints(size, FontSize, FontSize);
-            }
+            style.FontSize = BlockLayout.Length(bag.Properties, Property.FONT_SIZE, FontSize);
 
             if (bag.Properties.TryGetValue(Property.FONT_COLOR, out object color) && color is Color c)
             {

@@ -1,5 +1,6 @@
-// Stand-in for the itext7 package (not served here): the grid of a table: cells go left to right into the next free slots (row and column
-// spans respected), a row is as tall as its tallest cell and every cell is stretched to its rows.
+// Stand-in for the itext7 package (not served here): the grid of a table: cells go left to right (column spans respected) and
+// start a new row when the current one has no room left; a row is as tall as its tallest cell
+// and every cell is stretched to its row.
 using System.Collections.Generic;
 using iText.Layout.Element;
 
@@ -24,92 +25,38 @@ namespace iText.Layout.Renderer
                 colX[i + 1] = colX[i] + width * relativeWidths[i] / sum;
             }
 
-            // Place the cells on the grid.
-            List<bool[]> taken = new List<bool[]>();
-            List<(Cell Cell, int Row, int Col, int Rows, int Cols)> placed = new List<(Cell, int, int, int, int)>();
-            int row = 0;
-            int col = 0;
+            // Lay the cells out row by row.
+            List<List<(Box Box, float X)>> rows = new List<List<(Box, float)>>();
+            int col = columns;
             foreach (Cell cell in cells)
             {
                 int span = cell.Colspan > columns ? columns : cell.Colspan;
-                while (true)
+                if (col + span > columns)
                 {
-                    if (col + span > columns)
-                    {
-                        row++;
-                        col = 0;
-                        continue;
-                    }
-
-                    if (IsTaken(taken, row, col, span))
-                    {
-                        col++;
-                        continue;
-                    }
-
-                    break;
+                    rows.Add(new List<(Box, float)>());
+                    col = 0;
                 }
 
-                for (int r = row; r < row + cell.Rowspan; r++)
-                {
-                    while (taken.Count <= r)
-                    {
-                        taken.Add(new bool[columns]);
-                    }
-
-                    for (int c = col; c < col + span; c++)
-                    {
-                        taken[r][c] = true;
-                    }
-                }
-
-                placed.Add((cell, row, col, cell.Rowspan, span));
+                rows[rows.Count - 1].Add((LayoutEngine.Layout(cell, colX[col + span] - colX[col], style), colX[col]));
                 col += span;
             }
 
-            // Lay out the cells and size the rows.
-            float[] rowHeights = new float[taken.Count];
-            List<Box> boxes = new List<Box>();
-            foreach ((Cell cell, int r, int c, int rows, int cols) in placed)
+            TableBox table = new TableBox { Width = width };
+            foreach (List<(Box Box, float X)> row in rows)
             {
-                Box box = LayoutEngine.Layout(cell, colX[c + cols] - colX[c], style);
-                boxes.Add(box);
-                if (rows == 1)
+                float height = 0f;
+                foreach ((Box box, _) in row)
                 {
-                    rowHeights[r] = System.Math.Max(rowHeights[r], box.Height);
+                    height = System.Math.Max(height, box.Height);
                 }
-            }
 
-            for (int i = 0; i < placed.Count; i++)
-            {
-                (_, int r, _, int rows, _) = placed[i];
-                if (rows > 1)
+                foreach ((Box box, float x) in row)
                 {
-                    float spanned = 0f;
-                    for (int k = r; k < r + rows; k++)
-                    {
-                        spanned += rowHeights[k];
-                    }
-
-                    if (boxes[i].Height > spanned)
-                    {
-                        rowHeights[r + rows - 1] += boxes[i].Height - spanned;
-                    }
+                    box.Height = height;
+                    table._cells.Add((box, x, table.Height));
                 }
-            }
 
-            float[] rowY = new float[rowHeights.Length + 1];
-            for (int i = 0; i < rowHeights.Length; i++)
-            {
-                rowY[i + 1] = rowY[i] + rowHeights[i];
-            }
-
-            TableBox table = new TableBox { Width = width, Height = rowY[rowHeights.Length] };
-            for (int i = 0; i < placed.Count; i++)
-            {
-                (_, int r, int c, int rows, _) = placed[i];
-                boxes[i].StretchTo(rowY[r + rows] - rowY[r]);
-                table._cells.Add((boxes[i], colX[c], rowY[r]));
+                table.Height += height;
             }
 
             return table;
@@ -129,24 +76,6 @@ namespace iText.Layout.Renderer
             {
                 box.CollectAtoms(y + cy, atoms);
             }
-        }
-
-        private static bool IsTaken(List<bool[]> taken, int row, int col, int span)
-        {
-            if (row >= taken.Count)
-            {
-                return false;
-            }
-
-            for (int c = col; c < col + span; c++)
-            {
-                if (taken[row][c])
-                {
-                    return true;
-                }
-            }
-
-            return false;
         }
     }
 }

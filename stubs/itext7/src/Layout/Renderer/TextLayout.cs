@@ -113,7 +113,7 @@ namespace iText.Layout.Renderer
                             EndLine(size);
                         }
 
-                        Append(piece, TextMeasurer.Width(piece, font), font, color, uri, size);
+                        Append(piece, TextMeasurer.Width(piece, font), font, color, uri);
                         start = end;
                     }
 
@@ -122,10 +122,10 @@ namespace iText.Layout.Renderer
 
                 if (_pendingSpace > 0f)
                 {
-                    Append(_pendingSpaceStyle.Text, _pendingSpace, _pendingSpaceStyle.Font, _pendingSpaceStyle.Color, _pendingSpaceStyle.Uri, size);
+                    Append(_pendingSpaceStyle.Text, _pendingSpace, _pendingSpaceStyle.Font, _pendingSpaceStyle.Color, _pendingSpaceStyle.Uri);
                 }
 
-                Append(word, w, font, color, uri, size);
+                Append(word, w, font, color, uri);
             }
 
             internal void EndLine(float size)
@@ -150,7 +150,7 @@ namespace iText.Layout.Renderer
                 }
             }
 
-            private void Append(string text, float width, XFont font, XColor color, string uri, float size)
+            private void Append(string text, float width, XFont font, XColor color, string uri)
             {
                 _pendingSpace = 0f;
                 Fragment last = _line.Fragments.Count > 0 ? _line.Fragments[_line.Fragments.Count - 1] : null;

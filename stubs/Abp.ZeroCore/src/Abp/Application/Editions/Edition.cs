@@ -5,18 +5,6 @@ namespace Abp.Application.Editions
 {
     public class Edition : FullAuditedEntity
     {
-        public virtual string Name { get; set; }
-
         public virtual string DisplayName { get; set; }
-
-        public Edition()
-        {
-        }
-
-        public Edition(string displayName)
-        {
-            DisplayName = displayName;
-            Name = displayName;
-        }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the Abp.ZeroCore package (not served here): the generic role entity that the project's Role derives from.
-using System.Collections.Generic;
 using Abp.Authorization.Users;
 
 namespace Abp.Authorization.Roles
@@ -8,8 +7,6 @@ namespace Abp.Authorization.Roles
         where TUser : AbpUser<TUser>
     {
         public virtual string NormalizedName { get; set; }
-
-        public virtual ICollection<RoleClaim> Claims { get; set; }
 
         protected AbpRole()
         {
@@ -24,11 +21,6 @@ namespace Abp.Authorization.Roles
         public virtual void SetNormalizedName()
         {
             NormalizedName = Name?.ToUpperInvariant();
-        }
-
-        public override string ToString()
-        {
-            return $"[Role {Id}, Name={Name}]";
         }
     }
 }

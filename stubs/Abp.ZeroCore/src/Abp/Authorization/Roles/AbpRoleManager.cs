@@ -56,17 +56,6 @@ namespace Abp.Authorization.Roles
             AsyncQueryableExecuter = NullAsyncQueryableExecuter.Instance;
         }
 
-        public virtual async Task<TRole> GetRoleByNameAsync(string roleName)
-        {
-            var role = await FindByNameAsync(roleName);
-            if (role == null)
-            {
-                throw new AbpException("There is no role with name: " + roleName);
-            }
-
-            return role;
-        }
-
         /// <summary>
         /// Creates the static roles of the tenant side (IAbpZeroConfig.RoleManagement.StaticRoles)
         /// that the tenant doesn't have yet.
@@ -86,7 +75,7 @@ namespace Abp.Authorization.Roles
                     {
                         TenantId = tenantId,
                         Name = definition.RoleName,
-                        DisplayName = definition.RoleDisplayName,
+                        DisplayName = definition.RoleName,
                         IsStatic = true
                     };
 

@@ -1,6 +1,4 @@
 // Stand-in for the Abp.ZeroCore package (not served here): the base user entity.
-using System.Collections.Generic;
-using Abp.Configuration;
 using Abp.Domain.Entities;
 using Abp.Domain.Entities.Auditing;
 
@@ -34,8 +32,6 @@ namespace Abp.Authorization.Users
         /// <summary>Hashed password.</summary>
         public virtual string Password { get; set; }
 
-        public virtual string SecurityStamp { get; set; }
-
         public virtual bool IsActive { get; set; }
 
         public virtual bool IsLockoutEnabled { get; set; }
@@ -46,23 +42,10 @@ namespace Abp.Authorization.Users
 
         public virtual bool ShouldChangePasswordOnNextLogin { get; set; }
 
-        public virtual ICollection<UserRole> Roles { get; set; }
-
-        public virtual ICollection<UserPermissionSetting> Permissions { get; set; }
-
-        public virtual ICollection<Setting> Settings { get; set; }
-
-        public virtual ICollection<UserLogin> Logins { get; set; }
-
-        public virtual ICollection<UserClaim> Claims { get; set; }
-
-        public virtual ICollection<UserToken> Tokens { get; set; }
-
         protected AbpUserBase()
         {
             IsActive = true;
             IsLockoutEnabled = true;
-            SecurityStamp = System.Guid.NewGuid().ToString();
         }
 
         public virtual string FullName
@@ -90,11 +73,6 @@ namespace Abp.Authorization.Users
         public virtual UserIdentifier ToUserIdentifier()
         {
             return new UserIdentifier(TenantId, Id);
-        }
-
-        public override string ToString()
-        {
-            return $"[User {Id}] {UserName}";
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Abp.ZeroCore package (not served here): the claims of a logged-in user: Identity's (user id, user name, roles, security
-// stamp, under Abp's claim types as AddAbpIdentity sets them) plus Abp's tenant id claim.
+// Stand-in for the Abp.ZeroCore package (not served here): the claims of a logged-in user: Identity's (user id, user name, roles; their
+// default claim types are Abp's) plus Abp's tenant id claim.
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Abp.Authorization.Roles;

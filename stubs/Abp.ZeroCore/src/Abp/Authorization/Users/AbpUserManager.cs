@@ -30,8 +30,6 @@ namespace Abp.Authorization.Users
 
         protected AbpRoleManager<TRole, TUser> RoleManager { get; }
 
-        protected AbpUserStore<TRole, TUser> AbpStore { get; }
-
         protected IPermissionManager PermissionManager { get; }
 
         protected IUnitOfWorkManager UnitOfWorkManager { get; }
@@ -64,7 +62,6 @@ namespace Abp.Authorization.Users
             : base(store, optionsAccessor, passwordHasher, userValidators, passwordValidators, keyNormalizer, errors, services, logger)
         {
             RoleManager = roleManager;
-            AbpStore = store;
             PermissionManager = permissionManager;
             UnitOfWorkManager = unitOfWorkManager;
             IocResolver = iocResolver;
@@ -87,13 +84,6 @@ namespace Abp.Authorization.Users
         }
 
         #region Lookups
-
-        public virtual async Task<TUser> FindByNameOrEmailAsync(string userNameOrEmailAddress)
-        {
-            var normalized = NormalizeName(userNameOrEmailAddress);
-            return await AsyncQueryableExecuter.FirstOrDefaultAsync(
-                Users.Where(u => u.NormalizedUserName == normalized || u.NormalizedEmailAddress == normalized));
-        }
 
         public virtual async Task<TUser> FindByNameOrEmailAsync(int? tenantId, string userNameOrEmailAddress)
         {

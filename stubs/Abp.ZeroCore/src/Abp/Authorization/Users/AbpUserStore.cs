@@ -19,7 +19,6 @@ namespace Abp.Authorization.Users
         IUserPasswordStore<TUser>,
         IUserEmailStore<TUser>,
         IUserRoleStore<TUser>,
-        IUserSecurityStampStore<TUser>,
         IUserLockoutStore<TUser>
         where TRole : AbpRole<TUser>
         where TUser : AbpUser<TUser>
@@ -243,21 +242,6 @@ namespace Abp.Authorization.Users
                         select user;
 
             return await AsyncQueryableExecuter.ToListAsync(query);
-        }
-
-        #endregion
-
-        #region IUserSecurityStampStore
-
-        public virtual Task SetSecurityStampAsync(TUser user, string stamp, CancellationToken cancellationToken = default)
-        {
-            user.SecurityStamp = stamp;
-            return Task.CompletedTask;
-        }
-
-        public virtual Task<string> GetSecurityStampAsync(TUser user, CancellationToken cancellationToken = default)
-        {
-            return Task.FromResult(user.SecurityStamp);
         }
 
         #endregion

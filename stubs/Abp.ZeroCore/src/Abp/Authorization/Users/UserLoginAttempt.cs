@@ -9,17 +9,7 @@ namespace Abp.Authorization.Users
     {
         public virtual int? TenantId { get; set; }
 
-        public virtual string TenancyName { get; set; }
-
-        public virtual long? UserId { get; set; }
-
         public virtual string UserNameOrEmailAddress { get; set; }
-
-        public virtual string ClientIpAddress { get; set; }
-
-        public virtual string ClientName { get; set; }
-
-        public virtual string BrowserInfo { get; set; }
 
         public virtual AbpLoginResultType Result { get; set; }
 

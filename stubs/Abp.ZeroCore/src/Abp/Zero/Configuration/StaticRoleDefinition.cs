@@ -7,22 +7,14 @@ namespace Abp.Zero.Configuration
     {
         public string RoleName { get; }
 
-        public string RoleDisplayName { get; }
-
         public MultiTenancySides Side { get; }
 
         /// <summary>A role granting all permissions unless one is taken from it (the admin roles).</summary>
         public bool GrantAllPermissionsByDefault { get; }
 
         public StaticRoleDefinition(string roleName, MultiTenancySides side, bool grantAllPermissionsByDefault = false)
-            : this(roleName, roleName, side, grantAllPermissionsByDefault)
-        {
-        }
-
-        public StaticRoleDefinition(string roleName, string roleDisplayName, MultiTenancySides side, bool grantAllPermissionsByDefault = false)
         {
             RoleName = roleName;
-            RoleDisplayName = roleDisplayName;
             Side = side;
             GrantAllPermissionsByDefault = grantAllPermissionsByDefault;
         }

@@ -1,6 +1,5 @@
 // Stand-in for the Abp.ZeroCore package (not served here): the AddAbpXxx<T>() methods that register the application's own managers and stores
 // in place of the Abp ones (T under its own type, the Abp base type and the Identity/Abp interface).
-using Abp.Application.Editions;
 using Abp.Application.Features;
 using Abp.Authorization;
 using Abp.Authorization.Roles;
@@ -59,7 +58,7 @@ namespace Microsoft.Extensions.DependencyInjection
         public static AbpIdentityBuilder AddAbpEditionManager<TEditionManager>(this AbpIdentityBuilder builder)
             where TEditionManager : class
         {
-            AbpZeroServiceCollectionExtensions.RegisterAs(builder.Services, typeof(TEditionManager), typeof(AbpEditionManager));
+            AbpZeroServiceCollectionExtensions.RegisterAs(builder.Services, typeof(TEditionManager));
             return builder;
         }
 
@@ -86,16 +85,6 @@ namespace Microsoft.Extensions.DependencyInjection
             AbpZeroServiceCollectionExtensions.RegisterAs(builder.Services, typeof(TFeatureValueStore),
                 typeof(AbpFeatureValueStore<,>).MakeGenericType(builder.TenantType, builder.UserType),
                 typeof(IFeatureValueStore));
-            return builder;
-        }
-
-        public static AbpIdentityBuilder AddAbpUserClaimsPrincipalFactory<TFactory>(this AbpIdentityBuilder builder)
-            where TFactory : class
-        {
-            AbpZeroServiceCollectionExtensions.RegisterAs(builder.Services, typeof(TFactory),
-                typeof(AbpUserClaimsPrincipalFactory<,>).MakeGenericType(builder.UserType, builder.RoleType),
-                typeof(UserClaimsPrincipalFactory<,>).MakeGenericType(builder.UserType, builder.RoleType),
-                typeof(IUserClaimsPrincipalFactory<>).MakeGenericType(builder.UserType));
             return builder;
         }
     }

@@ -2,7 +2,6 @@
 // ABP's BatchDeleteAsync hands on to, run as one DELETE statement through EF Core's own
 // ExecuteDeleteAsync.
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 
@@ -17,10 +16,10 @@ namespace Z.EntityFramework.Plus
         /// Deletes every row the query selects (its filters, the global query filters included)
         /// and returns how many rows went away.
         /// </summary>
-        public static Task<int> DeleteAsync<T>(this IQueryable<T> query, CancellationToken cancellationToken = default)
+        public static Task<int> DeleteAsync<T>(this IQueryable<T> query)
             where T : class
         {
-            return query.ExecuteDeleteAsync(cancellationToken);
+            return query.ExecuteDeleteAsync();
         }
     }
 }

@@ -18,8 +18,6 @@ namespace iText.Kernel.Pdf.Canvas
 
         private readonly PdfPage _page;
 
-        private readonly bool _before;
-
         private readonly Stack<(XGraphicsState Graphics, State Own)> _saved = new Stack<(XGraphicsState, State)>();
 
         private XGraphicsPath _path = new XGraphicsPath();
@@ -29,7 +27,6 @@ namespace iText.Kernel.Pdf.Canvas
         public PdfCanvas(PdfStream contentStream, PdfResources resources, PdfDocument document)
         {
             _page = contentStream.Page;
-            _before = contentStream.Before;
             _document = document;
         }
 
@@ -42,7 +39,7 @@ namespace iText.Kernel.Pdf.Canvas
 
         internal Painter GetPainter()
         {
-            return _form != null ? _form.GetPainter(_document) : _page.GetPainter(_before);
+            return _form != null ? _form.GetPainter(_document) : _page.GetPainter(true);
         }
 
         public PdfCanvas SaveState()
