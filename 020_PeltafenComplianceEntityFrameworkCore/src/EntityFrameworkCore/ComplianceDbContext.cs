@@ -18,6 +18,10 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         {
             base.OnModelCreating(modelBuilder);
             OnModelCreatingZero(modelBuilder);
+            OnModelCreatingApplication(modelBuilder);
+            OnModelCreatingPeople(modelBuilder);
+            OnModelCreatingDataCapture(modelBuilder);
+            OnModelCreatingWorkflows(modelBuilder);
             OnModelCreatingCore(modelBuilder);
             OnModelCreatingLdi(modelBuilder);
             OnModelCreatingCho(modelBuilder);
@@ -28,6 +32,10 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         }
 
         partial void OnModelCreatingZero(ModelBuilder modelBuilder);
+        partial void OnModelCreatingApplication(ModelBuilder modelBuilder);
+        partial void OnModelCreatingPeople(ModelBuilder modelBuilder);
+        partial void OnModelCreatingDataCapture(ModelBuilder modelBuilder);
+        partial void OnModelCreatingWorkflows(ModelBuilder modelBuilder);
         partial void OnModelCreatingCore(ModelBuilder modelBuilder);
         partial void OnModelCreatingLdi(ModelBuilder modelBuilder);
         partial void OnModelCreatingCho(ModelBuilder modelBuilder);
