@@ -9,9 +9,9 @@ using System.IO;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Peltafen.Compliance.Alerts.Operational;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.MultiTenancy;
+using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.Storage;
 
 namespace Peltafen.Compliance.Web.Controllers
@@ -21,18 +21,18 @@ namespace Peltafen.Compliance.Web.Controllers
     public class AlertsController : ComplianceControllerBase
     {
         private readonly IBinaryObjectManager _binaryObjectManager;
-        private readonly IRepository<AlertAttachment, long>  _alertAttachmentRepository;
+        private readonly IRepository<SosAlertAttachment, long>  _alertAttachmentRepository;
 
         public AlertsController(
             IBinaryObjectManager binaryObjectManager,
-            IRepository<AlertAttachment, long> alertAttachmentRepository)
+            IRepository<SosAlertAttachment, long> alertAttachmentRepository)
         {
             _binaryObjectManager = binaryObjectManager;
             _alertAttachmentRepository = alertAttachmentRepository;
         }
         [HttpPost]
         [DisableRequestSizeLimit]
-        public async Task<JsonResult> UploadAlertAttachment([FromForm]AlertAttachmentEditInput input, [FromForm]IFormFile file)
+        public async Task<JsonResult> UploadAlertAttachment([FromForm]SosAlertAttachmentEditInput input, [FromForm]IFormFile file)
         {
             try
             {
@@ -77,7 +77,7 @@ namespace Peltafen.Compliance.Web.Controllers
                     }
                     else
                     {
-                        await _alertAttachmentRepository.InsertAsync(new AlertAttachment
+                        await _alertAttachmentRepository.InsertAsync(new SosAlertAttachment
                         {
                             AlertId = input.AlertId,
                             BinaryObjectId = binaryObject.Id,

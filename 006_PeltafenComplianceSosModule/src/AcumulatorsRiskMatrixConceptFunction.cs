@@ -103,19 +103,19 @@ namespace Peltafen.Compliance.SosModule
 
 
             string acumId = 
-                parameters.FirstOrDefault(x => x.Name == AcumulatorConfigIdParam)?.Value;
+                parameters.FirstOrDefault(x => x.Name == AcumulatorConfigIdParam)?.Value?.ToString();
 
             string period =
-                parameters.FirstOrDefault(x => x.Name == PeriodParam)?.Value;
+                parameters.FirstOrDefault(x => x.Name == PeriodParam)?.Value?.ToString();
             
             string data  =
-                parameters.FirstOrDefault(x => x.Name == PropertyParam)?.Value;
+                parameters.FirstOrDefault(x => x.Name == PropertyParam)?.Value?.ToString();
             
             string col   =
-                parameters.FirstOrDefault(x => x.Name == ColumnParam)?.Value;
+                parameters.FirstOrDefault(x => x.Name == ColumnParam)?.Value?.ToString();
             
             string colValue   =
-                parameters.FirstOrDefault(x => x.Name == ColumnValueParam)?.Value;
+                parameters.FirstOrDefault(x => x.Name == ColumnValueParam)?.Value?.ToString();
 
 
             // All three parameters must be present. Column and ColumnValue are optional and are

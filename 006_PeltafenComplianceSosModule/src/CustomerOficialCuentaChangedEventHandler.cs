@@ -7,7 +7,6 @@ using Abp.Localization;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.IO.Mail.Messages;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.Workflows;
@@ -163,7 +162,7 @@ namespace Peltafen.Compliance.SosModule
                         // in the tenant yields null name parts.
                         _sosAlertsSystemLogRepository.Insert(new SosAlertSystemLog()
                         {
-                            TenantId = eventData.TenantId.Value,
+                            TenantId = eventData.TenantId,
                             AlertId = alert.Id,
                             LogKind = "Informative",
                             LogData = oldOficialCuenta != null ? L("SosAlert.SystemLog.OficialCuenta.Changed",
@@ -177,7 +176,7 @@ namespace Peltafen.Compliance.SosModule
                         {
                             // Runs after the assignment, so the workflow's first job goes to the
                             // new officer's id.
-                            _workflowService.TryAssignFirstJobToUser(eventData.TenantId.Value, alert.OficialCuentaUserId.Value, alert.WorkflowInstanceId);
+                            _workflowService.TryAssignFirstJobToUser(eventData.TenantId, alert.OficialCuentaUserId.Value, alert.WorkflowInstanceId);
                         }
                     }
                 }
@@ -191,7 +190,7 @@ namespace Peltafen.Compliance.SosModule
 
                     _sosAlertsSystemLogRepository.Insert(new SosAlertSystemLog()
                     {
-                        TenantId = eventData.TenantId.Value,
+                        TenantId = eventData.TenantId,
                         AlertId = alert.Id,
                         LogKind = "Informative",
                         LogData = L("SosAlert.SystemLog.OficialCuenta.Removed.FromCustomer"),

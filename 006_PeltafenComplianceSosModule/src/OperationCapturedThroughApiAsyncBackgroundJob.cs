@@ -12,6 +12,7 @@ using Abp.MultiTenancy;
 using Abp.Notifications;
 using Abp.ObjectMapping;
 using Abp.Timing;
+using Abp.EntityFrameworkCore.Uow;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -21,7 +22,6 @@ using Peltafen.Compliance.Agent;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Files;
 using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.Notifications.Dto;
 using Peltafen.Compliance.SosModule.Alerts;
@@ -472,6 +472,47 @@ public class OperationCapturedThroughApiAsyncBackgroundJob: AgentAsyncBackground
 		finally
 		{
 			TaskLogger("GenerateErrorReportFileAndSendNotificationAsync - END");
+		}
+	}
+
+	/// <summary>
+	/// The enabled alert configurations that the tenant's capture configuration of this business
+	/// lists; an operation captured through the API runs the same alerts as a captured file would.
+	/// </summary>
+	private System.Collections.Generic.List<SosAlertConfigurationDto> LoadAlertConfigurations()
+	{
+		TaskLogger("LoadAlertConfigurations - START");
+
+		try
+		{
+			using (var uow = UnitOfWorkManager.Begin())
+			using (UnitOfWorkManager.Current.SetTenantId(_tenantId))
+			{
+				var cntx = UnitOfWorkManager.Current.GetDbContext<EntityFrameworkCore.ComplianceDbContext>();
+
+				var alertIds = cntx.SosCaptureConfiguration
+					.Where(x => x.TenantId == _tenantId && !x.IsDeleted && x.Business == _business)
+					.Select(x => x.SerializedAlertConfigurations)
+					.AsEnumerable()
+					.SelectMany(x => x.DeserializeFromJson(Array.Empty<long>()))
+					.Distinct()
+					.ToArray();
+
+				var result = cntx.SosAlertConfiguration
+					.Where(x => x.TenantId == _tenantId && !x.IsDeleted && x.IsEnabled && alertIds.Contains(x.Id))
+					.OrderBy(x => x.Id)
+					.AsEnumerable()
+					.Select(x => _objectMapper.Map<SosAlertConfigurationDto>(x))
+					.ToList();
+
+				uow.Complete();
+
+				return result;
+			}
+		}
+		finally
+		{
+			TaskLogger("LoadAlertConfigurations - END");
 		}
 	}
 

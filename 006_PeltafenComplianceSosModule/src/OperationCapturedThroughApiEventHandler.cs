@@ -19,15 +19,12 @@ using System.Timers;
 using System.Transactions;
 using Peltafen.Compliance.Agent;
 using Peltafen.Compliance.Auditing;
-using Peltafen.Compliance.Code;
 using Peltafen.Compliance.Data.Capture;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Extraction;
 using Peltafen.Compliance.Notifications;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.ReferenceData;
-using Peltafen.Compliance.Reporting;
 using Peltafen.Compliance.SosModule.Universal;
+using Abp;
 
 namespace Peltafen.Compliance.SosModule
 {
@@ -80,7 +77,7 @@ namespace Peltafen.Compliance.SosModule
                             // Repositories are matched by comparing the type name with
                             // RepositoryName, so renaming one of these types silently stops its
                             // events from being handled.
-                            if (nameof(SosAlycOperacionCaptureOnly)
+                            if (SosSystemRepositoryNames.AlycOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -110,7 +107,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 
@@ -164,7 +161,7 @@ namespace Peltafen.Compliance.SosModule
                                     }
                                 );
                             }
-                            else if (nameof(SosBankingOperacionCaptureOnly)
+                            else if (SosSystemRepositoryNames.BankingOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -189,7 +186,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 
@@ -234,7 +231,7 @@ namespace Peltafen.Compliance.SosModule
                                     JobArgs
                                 >(job);
                             }
-                            else if (nameof(SosConcesionariosOperacionCaptureOnly)
+                            else if (SosSystemRepositoryNames.ConcesionariosOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -259,7 +256,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 
@@ -306,7 +303,7 @@ namespace Peltafen.Compliance.SosModule
                                     }
                                 );
                             }
-                            else if (nameof(SosPspOperacionCaptureOnly)
+                            else if (SosSystemRepositoryNames.PspOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -331,7 +328,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 
@@ -375,7 +372,7 @@ namespace Peltafen.Compliance.SosModule
                                     }
                                 );
                             }
-                            else if (nameof(SosSgrOperacionCaptureOnly)
+                            else if (SosSystemRepositoryNames.SgrOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -400,7 +397,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 
@@ -444,7 +441,7 @@ namespace Peltafen.Compliance.SosModule
                                     }
                                 );
                             }
-                            else if (nameof(SosCvaOperacionCaptureOnly)
+                            else if (SosSystemRepositoryNames.CvaOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName
                                 )
@@ -469,7 +466,7 @@ namespace Peltafen.Compliance.SosModule
                                     eventData.UserId.Value,
                                     "Sos.OperationCapturedThroughApi",
                                     L(
-                                        $"{nameof(Extraction.Business.SosOperationCapturedThroughApi)}.FriendlyName"
+                                        $"SosOperationCapturedThroughApi.FriendlyName"
                                     )
                                 );
 

@@ -10,20 +10,12 @@ using Abp.Zero.Configuration;
 using System;
 using System.Net;
 using System.Net.Http;
-using Peltafen.Compliance.EntityFrameworkCore.Json.JsonDeserializeConfiguration;
-using Peltafen.Compliance.EntityFrameworkCore.Json.JsonDeserializeConfiguration.Json;
 using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.ReferenceData;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.SosModule.Alyc;
-using Peltafen.Compliance.SosModule.Alyc.Extractor.ByIdentifier;
-using Peltafen.Compliance.SosModule.Banking.Extractor.ByIdentifier;
-using Peltafen.Compliance.SosModule.Concesionarios.Extractor.ByIdentifier;
 using Peltafen.Compliance.SosModule.Cva;
-using Peltafen.Compliance.SosModule.Psp.Extractor.ByIdentifier;
 using Peltafen.Compliance.SosModule.Sgr;
-using Peltafen.Compliance.SosModule.Sgr.Extractor.ByIdentifier;
 using Peltafen.Compliance.SosModule.Universal;
 
 namespace Peltafen.Compliance.SosModule

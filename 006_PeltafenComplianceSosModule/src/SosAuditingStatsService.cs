@@ -16,8 +16,6 @@ using Peltafen.Compliance.Configuration;
 using Peltafen.Compliance.Editions;
 using Peltafen.Compliance.Features;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.ReferenceData;
-using Peltafen.Compliance.Roles;
 using Peltafen.Compliance.Sessions;
 
 using Peltafen.Compliance.Auditing;

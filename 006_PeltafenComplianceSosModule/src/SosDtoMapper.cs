@@ -17,6 +17,7 @@ using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Psp;
 using Peltafen.Compliance.SosModule.Sgr;
 using Peltafen.Compliance.SosModule.Universal;
+using Peltafen.Compliance.SosModule.Cases;
 
 namespace Peltafen.Compliance.SosModule
 {

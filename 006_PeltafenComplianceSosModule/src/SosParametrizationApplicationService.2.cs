@@ -10,14 +10,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Cases;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.SosModule.Parametrization;
-using Peltafen.Compliance.SosModule.RulesBuilder;
 using Peltafen.Compliance.SosModule.Universal;
-using Peltafen.Compliance.SosModule.Workflow;
-using Peltafen.Compliance.Sql;
+using Peltafen.Compliance.SosModule.Alyc;
+using Peltafen.Compliance.SosModule.Banking;
+using Peltafen.Compliance.SosModule.Concesionarios;
+using Peltafen.Compliance.SosModule.Cva;
+using Peltafen.Compliance.SosModule.Psp;
 
 namespace Peltafen.Compliance.SosModule;
 

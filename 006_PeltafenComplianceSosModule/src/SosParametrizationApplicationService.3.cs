@@ -22,6 +22,9 @@ using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.Workflows;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 
 namespace Peltafen.Compliance.SosModule
 {
@@ -53,10 +56,10 @@ namespace Peltafen.Compliance.SosModule
                 .OrderBy(x => x.Name).ThenBy(x => x.Surname)
                 .ToArrayAsync();
 
-            // Only workflow definitions in the Running state are offered for selection.
+            // Only active (approved) workflow definitions are offered for selection.
             var workflows = await _workflowDefinitionRepository.GetAll()
                 .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.State == WorkflowDefinitionState.Running)
+                .Where(x => x.TenantId == tenantId && x.State == DefinitionState.Active)
                 .OrderBy(x => x.Name)
                 .ToArrayAsync();
 

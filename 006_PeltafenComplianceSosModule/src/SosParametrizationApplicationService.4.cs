@@ -349,6 +349,13 @@ namespace Peltafen.Compliance.SosModule
         }
 
 
+        /// <summary>
+        /// A lower-case letter or digit followed by an upper-case one: "ClientesDb" becomes
+        /// "Clientes_Db" with "${begin}_${end}".
+        /// </summary>
+        private static readonly System.Text.RegularExpressions.Regex PascalCaseToTitleCaseRegex =
+            new System.Text.RegularExpressions.Regex("(?<begin>[a-z0-9])(?<end>[A-Z])");
+
         [HttpPost]
         public async Task<SosCaptureLaunchBusinessProcessOnlyDto> GetLaunchBusinessProcessWithoutCaptureDialogInfo(EntityDto<long> input)
         {

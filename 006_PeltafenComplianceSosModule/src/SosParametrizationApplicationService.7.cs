@@ -16,15 +16,9 @@ using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Application.Shared.Common;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Exceptions;
-using Peltafen.Compliance.SosModule.Customer;
-using Peltafen.Compliance.SosModule.Customer.Dto;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
-using static Peltafen.Compliance.SosModule.Parametrization.SosCaptureExecutionStatisticsViewDto;
-using static Peltafen.Compliance.SosModule.Universal.UniversalCaptureRules;
 
 namespace Peltafen.Compliance.SosModule
 {

@@ -12,7 +12,7 @@ using Peltafen.Compliance.Sos.SosAccountPeople;
 
 namespace Peltafen.Compliance.SosModule
 {
-    public class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
+    public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
     {
 
         /// <summary>

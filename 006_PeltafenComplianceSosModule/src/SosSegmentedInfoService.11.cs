@@ -15,7 +15,7 @@ using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
 {
-    public class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
+    public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
     {
         public override async Task<Segment> GetSosCustomerSegmentAsync(DataSet dataSet, Rule rule, int? tenantId, long personId)
         {

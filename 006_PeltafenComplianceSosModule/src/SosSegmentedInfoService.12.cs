@@ -10,6 +10,7 @@ namespace Peltafen.Compliance.SosModule
 	using Peltafen.Compliance.Data.Query;
 	using Peltafen.Compliance.Data.Rules;
 	using Peltafen.Compliance.Data.Segments;
+using Peltafen.Compliance.Data;
 
 	/// <summary>
 	/// This class harnesses member info in an in memory segment build from a data set and rule filters.

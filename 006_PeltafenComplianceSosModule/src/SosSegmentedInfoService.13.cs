@@ -10,6 +10,9 @@ using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Data.InfoServices;
+using Peltafen.Compliance.Commons;
+using Peltafen.Compliance.People.Customers;
+using Peltafen.Compliance.SosModule.Cva;
 
 namespace Peltafen.Compliance.SosModule;
 
@@ -54,51 +57,51 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
         // created before anything is added to it.
         segment.Statement = new SelectStatement(operacionesTable);
         // Id is added without a caption or table, unlike every later column.
-        segment.Statement.Columns.Add(new Column(nameof(CoreEntity.Id)));
+        segment.Statement.Columns.Add(new Column(nameof(SosCvaOperacion.Id)));
         // Captions come from localization keys. The column names come from DTO property names
         // through nameof, so renaming a DTO property changes the SQL column read.
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionNro.Caption"), nameof(CvaOperacionDetailsDto.OperacionNro), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionNro.Caption"), nameof(SosCvaOperacionDto.OperacionNro), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionTipoId.Caption"), nameof(TipoOperacion.Description), tipoOperacion, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaOperacion.Caption"), nameof(CvaOperacionDetailsDto.FechaOperacion), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaInformacion.Caption"), nameof(CvaOperacionDetailsDto.FechaInformacion), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentIgr"), nameof(CustomerDetailsDto.RiskAssessmentIgr), customer, DataType.String));
-        segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentPonderacionTotal"), nameof(CustomerDetailsDto.RiskAssessmentPonderacionTotal), customer, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaOperacion.Caption"), nameof(SosCvaOperacionDto.FechaOperacion), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaInformacion.Caption"), nameof(SosCvaOperacionDto.FechaInformacion), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentIgr"), nameof(Customer.RiskAssessmentIgr), customer, DataType.String));
+        segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentPonderacionTotal"), nameof(Customer.RiskAssessmentPonderacionTotal), customer, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ProductoId.Caption"), nameof(Producto.Description), producto, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OrigenFondosId.Caption"), nameof(OrigenFondos.Description), origenFondos, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ModalidadPagoId.Caption"), nameof(ModalidadPago.Description), modalidadPago, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.CanalOperacionId.Caption"), nameof(CanalOperacion.Description), canalOperacion, DataType.String));
         // Currency shows Name from the Moneda table, not Description like the descriptive lookups.
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MonedaOperacionId.Caption"), nameof(Moneda.Name), moneda, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaOperacion.Caption"), nameof(CvaOperacionDetailsDto.MontoMonedaOperacion), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaLocal.Caption"), nameof(CvaOperacionDetailsDto.MontoMonedaLocal), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.Coeficiente.Caption"), nameof(CvaOperacionDetailsDto.Coeficiente), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaOperacion.Caption"), nameof(SosCvaOperacionDto.MontoMonedaOperacion), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaLocal.Caption"), nameof(SosCvaOperacionDto.MontoMonedaLocal), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.Coeficiente.Caption"), nameof(SosCvaOperacionDto.Coeficiente), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.EmpresaTransaccionId.Caption"), nameof(Empresa.Name), empresa, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.SucursalTransaccionId.Caption"), nameof(Sucursal.Name), sucursal, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.IdentificacionConcesionarioId.Caption"), nameof(IdentificacionConcesionario.Description), identificacionConcesionario, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ProvinciaConcesionarioId.Caption"), nameof(Provincia.Name), provinciaConcesionario, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoTipoId.Caption"), nameof(TipoVehiculo.Description), tipoVehiculo, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoModelo.Caption"), nameof(CvaOperacionDetailsDto.VehiculoModelo), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoVersion.Caption"), nameof(CvaOperacionDetailsDto.VehiculoVersion), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.Comentarios.Caption"), nameof(CvaOperacionDetailsDto.Comentarios), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoModelo.Caption"), nameof(SosCvaOperacionDto.VehiculoModelo), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoVersion.Caption"), nameof(SosCvaOperacionDto.VehiculoVersion), operacionesTable, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.Comentarios.Caption"), nameof(SosCvaOperacionDto.Comentarios), operacionesTable, DataType.String));
 
 
         // Every lookup is joined LEFT OUTER so an operation with a missing or unmatched reference
         // still appears, with nulls in that lookup's columns. On such rows a RiskLevel filter
         // compares against null.
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, tipoOperacion, new ColumnPredicate(new Column(nameof(CoreEntity.Id), tipoOperacion), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.OperacionTipoId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, tipoOperacion, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), tipoOperacion), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.OperacionTipoId), operacionesTable))));
         // The customer is matched on PersonId, not Id. Columns and filters from customer depend on
         // this join.
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, customer, new ColumnPredicate(new Column(nameof(CoreEntity.PersonId), customer), ComparisonOperator.Equal, new Column(nameof(CoreEntity.PersonId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, producto, new ColumnPredicate(new Column(nameof(CoreEntity.Id), producto), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.ProductoId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, origenFondos, new ColumnPredicate(new Column(nameof(CoreEntity.Id), origenFondos), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.OrigenFondosId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, modalidadPago, new ColumnPredicate(new Column(nameof(CoreEntity.Id), modalidadPago), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.ModalidadPagoId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, canalOperacion, new ColumnPredicate(new Column(nameof(CoreEntity.Id), canalOperacion), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.CanalOperacionId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, moneda, new ColumnPredicate(new Column(nameof(CoreEntity.Id), moneda), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.MonedaOperacionId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, empresa, new ColumnPredicate(new Column(nameof(CoreEntity.Id), empresa), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.EmpresaTransaccionId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, sucursal, new ColumnPredicate(new Column(nameof(CoreEntity.Id), sucursal), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.SucursalTransaccionId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, identificacionConcesionario, new ColumnPredicate(new Column(nameof(CoreEntity.Id), identificacionConcesionario), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.IdentificacionConcesionarioId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, provinciaConcesionario, new ColumnPredicate(new Column(nameof(CoreEntity.Id), provinciaConcesionario), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.ProvinciaConcesionarioId), operacionesTable))));
-        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, tipoVehiculo, new ColumnPredicate(new Column(nameof(CoreEntity.Id), tipoVehiculo), ComparisonOperator.Equal, new Column(nameof(CvaOperacionDetailsDto.VehiculoTipoId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, customer, new ColumnPredicate(new Column(nameof(SosCvaOperacion.PersonId), customer), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacion.PersonId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, producto, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), producto), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.ProductoId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, origenFondos, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), origenFondos), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.OrigenFondosId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, modalidadPago, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), modalidadPago), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.ModalidadPagoId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, canalOperacion, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), canalOperacion), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.CanalOperacionId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, moneda, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), moneda), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.MonedaOperacionId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, empresa, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), empresa), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.EmpresaTransaccionId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, sucursal, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), sucursal), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.SucursalTransaccionId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, identificacionConcesionario, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), identificacionConcesionario), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.IdentificacionConcesionarioId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, provinciaConcesionario, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), provinciaConcesionario), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.ProvinciaConcesionarioId), operacionesTable))));
+        segment.Statement.Relations.Add(new Relation(RelationType.LeftOuter, tipoVehiculo, new ColumnPredicate(new Column(nameof(SosCvaOperacion.Id), tipoVehiculo), ComparisonOperator.Equal, new Column(nameof(SosCvaOperacionDto.VehiculoTipoId), operacionesTable))));
         #endregion
 
         #region Definición  del "Where"
@@ -149,11 +152,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = riskAssessmentIgr as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(CustomerDetailsDto.RiskAssessmentIgr), customer), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Customer.RiskAssessmentIgr), customer), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(CustomerDetailsDto.RiskAssessmentIgr), DataType.Int32, customer, "Customer_RiskAssessmentIgr"), rulePredicate.Comparison.ToComparisonOperator(), riskAssessmentIgr);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Customer.RiskAssessmentIgr), DataType.Int32, customer, "Customer_RiskAssessmentIgr"), rulePredicate.Comparison.ToComparisonOperator(), riskAssessmentIgr);
                 }
             }
             else if (rulePredicate.ColumnName == "RiskAssessmentPonderacionTotal")
@@ -164,11 +167,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = riskAssessmentPonderacionTotal as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(CustomerDetailsDto.RiskAssessmentPonderacionTotal), customer), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Customer.RiskAssessmentPonderacionTotal), customer), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(CustomerDetailsDto.RiskAssessmentPonderacionTotal), DataType.Double, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), riskAssessmentPonderacionTotal);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Customer.RiskAssessmentPonderacionTotal), DataType.Double, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), riskAssessmentPonderacionTotal);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.ProductoId.RiskLevel")
@@ -351,12 +354,12 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
         {
             // When this is the first WHERE condition it takes None so no leading AND is written.
             segment.Statement.WhereConditions.Add(new SearchCondition(segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And,
-                                                                      new ValuePredicate(new PredicateColumn(nameof(CoreEntity.PersonId), DataType.Int64, operacionesTable, "Operacion_PersonId"), ComparisonOperator.Equal, personId)));
+                                                                      new ValuePredicate(new PredicateColumn(nameof(SosCvaOperacion.PersonId), DataType.Int64, operacionesTable, "Operacion_PersonId"), ComparisonOperator.Equal, personId)));
         }
         // The tenant filter is always added, and always last, so every result is limited to
         // tenantId whatever the rule holds. It is joined with AND unless it is the only condition.
         segment.Statement.WhereConditions.Add(new SearchCondition(segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And,
-                                                                  new ValuePredicate(new PredicateColumn(nameof(CoreEntity.TenantId), DataType.Int32, operacionesTable, "Operacion_TenantId"), ComparisonOperator.Equal, tenantId)));
+                                                                  new ValuePredicate(new PredicateColumn(nameof(SosCvaOperacion.TenantId), DataType.Int32, operacionesTable, "Operacion_TenantId"), ComparisonOperator.Equal, tenantId)));
         #endregion
 
         return segment;

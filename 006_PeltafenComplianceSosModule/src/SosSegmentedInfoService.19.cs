@@ -6,7 +6,7 @@ namespace Peltafen.Compliance.SosModule;
 /// <summary>
 /// Registered transient through ITransientDependency, so each resolution gets a new instance.
 /// </summary>
-public class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
+public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
 {
     
 }

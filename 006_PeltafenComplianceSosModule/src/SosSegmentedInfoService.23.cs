@@ -24,6 +24,7 @@ using Peltafen.Compliance.Sos;
 using Peltafen.Compliance.Sos.Dto;
 using Peltafen.Compliance.Sos.Services.Sub_SEGMENTADOS.Dto;
 using Peltafen.Compliance.Widgets;
+using Abp;
 
 namespace Peltafen.Compliance.SosModule
 {

@@ -57,6 +57,7 @@ using Peltafen.Compliance.ParameterizationModule;
 using Peltafen.Compliance.Sos.Core.UsoDocumento;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.SolicitudDocumento;
+using Peltafen.Compliance.Data.InfoServices;
 
 namespace Peltafen.Compliance.SosModule
 {

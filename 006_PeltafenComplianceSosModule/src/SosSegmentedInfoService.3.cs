@@ -8,17 +8,12 @@ using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.UI;
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Data.Builders;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
-using Peltafen.Compliance.Data.Query.Model;
-using Peltafen.Compliance.Data.Query.Steps;
-using Peltafen.Compliance.Data.Query.Steps.Condition;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.SosModule.Metadata;
 using Peltafen.Compliance.SosModule.Parametrization;
 using EFQueryableExtensions = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions;
 

@@ -6,26 +6,15 @@ using Abp;
 using Abp.Dependency;
 using Abp.Extensions;
 using Abp.Localization;
-using Peltafen.Compliance.Sos.Core;
-using Peltafen.Compliance.Sos.Core.SosOperacions;
-using Peltafen.Compliance.Sos.Core.SosPerson;
-using Peltafen.Compliance.Sos.Core.SosOperacions.SgrOperacions;
-using Peltafen.Compliance.Sos.Core.SosPerson.IndividualOutput;
-using Peltafen.Compliance.Sos.Core.SosOperacions.PspOperacions;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
-using Peltafen.Compliance.Data.Tenancy;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.Excel;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.IO;
-using Peltafen.Compliance.Sos.Core.SosParameters;
 
 using Microsoft.EntityFrameworkCore;
-using Peltafen.Compliance.Sos.Application.SegmentedInfoServices;
-using Peltafen.Compliance.Sos.Application.Shared.SegmentedInfoServices;
 
 namespace Peltafen.Compliance.SosModule
 {

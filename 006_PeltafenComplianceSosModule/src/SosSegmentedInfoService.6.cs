@@ -18,7 +18,7 @@ namespace Peltafen.Compliance.SosModule
     /// Builds segment queries over brokerage operations for compliance rules. It is registered as
     /// transient, so each resolution gets a fresh instance.
     /// </summary>
-    public class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
+    public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
     {
         /// <summary>
         /// Builds the select statement that checks one customer's operations against a rule. It

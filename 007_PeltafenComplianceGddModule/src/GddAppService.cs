@@ -467,6 +467,17 @@ namespace Peltafen.Compliance.GddModule
             return ObjectMapper.Map<WorkflowPasoDto>(workflowPaso);
         }
 
+        public async Task<List<WorkflowPasoDto>> GetWorkflowPasos(EntityDto input)
+        {
+            var workflowPasos = await _workflowPasoRepository.GetAll()
+                .Where(p => p.WorkflowId == input.Id)
+                .Include(p => p.OUTratamiento)
+                .OrderBy(p => p.Id)
+                .ToListAsync();
+
+            return ObjectMapper.Map<List<WorkflowPasoDto>>(workflowPasos);
+        }
+
         #endregion
 
         #region Validate Input DTOs

@@ -7,7 +7,7 @@ using Peltafen.Compliance.GddModule.GddApp;
 
 namespace Peltafen.Compliance.GddModule
 {
-    [DependsOn(typeof(GddApplicationSharedModule))]
+    [DependsOn(typeof(GddApplicationSharedModule), typeof(ComplianceCoreModule))]
     public class GddApplicationModule : AbpModule
     {
         public override void PreInitialize()
@@ -15,6 +15,8 @@ namespace Peltafen.Compliance.GddModule
             // Registered in PreInitialize because ABP builds the AutoMapper configuration during
             // its own initialization; adding it later would miss that build.
             Configuration.Modules.AbpAutoMapper().Configurators.Add(GddDtoMapper.CreateMappings);
+
+            Configuration.Authorization.Providers.Add<GddAuthorizationProvider>();
         }
 
         public override void Initialize()

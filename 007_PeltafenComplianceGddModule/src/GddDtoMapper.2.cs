@@ -7,7 +7,7 @@ namespace Peltafen.Compliance.GddModule
     /// AutoMapper maps for this module, entity to output and edit input to entity. Each pair is one
     /// way only, so mapping the other direction needs its own CreateMap.
     /// </summary>
-    internal static class GddDtoMapper
+    internal static partial class GddDtoMapper
     {
         public static void CreateMappings(IMapperConfigurationExpression configuration)
         {
@@ -17,6 +17,7 @@ namespace Peltafen.Compliance.GddModule
             configuration.CreateMap<TipoDescripcion, TipoDescripcionEditOutput>();
             // Members on the entity that the input does not have are left as they are.
             configuration.CreateMap<TipoDescripcionEditInput, TipoDescripcion>();
+            configuration.CreateMap<TipoDescripcion, TipoDescripcionEditInput>();
 
 
             // ITEMDESC
@@ -29,6 +30,7 @@ namespace Peltafen.Compliance.GddModule
             // REPO
             configuration.CreateMap<Repositorio, RepositorioDto>();
             configuration.CreateMap<Repositorio, RepositorioEditOutput>();
+            configuration.CreateMap<Repositorio, RepositorioEditInput>();
             configuration.CreateMap<RepositorioEditInput, Repositorio>();
 
 
@@ -56,6 +58,7 @@ namespace Peltafen.Compliance.GddModule
             configuration.CreateMap<Api, ApiDto>();
             configuration.CreateMap<ApiEditInput, Api>();
 
+            CreateDashboardMappings(configuration);
         }
     }
 }

@@ -5,9 +5,9 @@ using Peltafen.Compliance.GddCore.GddDomain.Entities.App;
 
 namespace Peltafen.Compliance.GddModule
 {
-    static class GddDtoMapper
+    internal static partial class GddDtoMapper
     {
-        public static void CreateMappings(IMapperConfigurationExpression configuration)
+        private static void CreateDashboardMappings(IMapperConfigurationExpression configuration)
         {
             // ReverseMap also maps DashboardWidgetDto back onto DashboardWidget, so client-sent
             // fields overwrite the entity's matching members.

@@ -7,7 +7,7 @@ namespace Peltafen.Compliance
     /// <summary>
     /// ABP initializes ComplianceCoreSharedModule before this module because of this dependency.
     /// </summary>
-    [DependsOn(typeof(ComplianceCoreSharedModule))]
+    [DependsOn(typeof(ComplianceCoreSharedModule), typeof(ComplianceCoreModule))]
     public class ComplianceApplicationSharedModule : AbpModule
     {
         public override void Initialize()

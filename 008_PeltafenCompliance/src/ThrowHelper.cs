@@ -6,7 +6,7 @@ namespace Peltafen.Compliance
     {
         #region MultiTenant
 
-        public static void EnsureTenantId(int? tenantId)
+        public static void EnsureTenantId(this int? tenantId)
         {
             // Zero and negative ids are rejected the same as a null id.
             if (tenantId == null || tenantId <= 0)

@@ -6,6 +6,7 @@ using Abp.Authorization;
 using Abp.Domain.Repositories;
 using Abp.Extensions;
 using Abp.Linq.Extensions;
+using Abp.Localization;
 using Abp.UI;
 using Microsoft.EntityFrameworkCore;
 using System;

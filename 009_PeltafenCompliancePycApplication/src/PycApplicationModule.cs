@@ -6,7 +6,7 @@ using Peltafen.Compliance.Pyc.Core;
 
 namespace Peltafen.Compliance.Pyc.Application
 {
-    [DependsOn(typeof(PycApplicationSharedModule), typeof(PycCoreModule))]
+    [DependsOn(typeof(PycApplicationSharedModule), typeof(PycCoreModule), typeof(ComplianceCoreModule))]
     public class PycApplicationModule : AbpModule
     {
         public override void PreInitialize()
@@ -14,6 +14,9 @@ namespace Peltafen.Compliance.Pyc.Application
             // Mapping setup is added in PreInitialize so AutoMapper configures it before any
             // module's Initialize creates or uses the mapper.
             Configuration.Modules.AbpAutoMapper().Configurators.Add(PycDtoMapper.CreateMappings);
+
+            Configuration.Authorization.Providers.Add<PycAuthorizationProvider>();
+            Configuration.Features.Providers.Add<PycFeatureProvider>();
         }
         public override void Initialize()
         {

@@ -332,7 +332,7 @@ namespace Peltafen.Compliance.RoModule
                 .ToArrayAsync();
 
             WorkflowDefinition[] workflowDefinitions = await cntx.WorkflowDefinitions.AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.State == WorkflowState.Published)
+                .Where(x => x.TenantId == tenantId && x.State == DefinitionState.Publish)
                 .OrderBy(x => x.Name)
                 .ToArrayAsync();
 

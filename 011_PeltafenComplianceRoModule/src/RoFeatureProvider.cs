@@ -14,6 +14,6 @@ public class RoFeatureProvider : FeatureProvider
     {
         // The module is off by default: the feature's default value is "false" until it is enabled
         // for a tenant.
-        context.Create(nameof(Features.RiesgoOperativo), "false", L(nameof(Features.RiesgoOperativo)), L("RiesgoOperativo.Description"));
+        context.Create(nameof(Consts.Features.RiesgoOperativo), "false", L(nameof(Consts.Features.RiesgoOperativo)), L("RiesgoOperativo.Description"));
     }
 }

@@ -15,6 +15,8 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.Chart;
 using Abp.Application.Services;
 using Abp.Dependency;
+using Abp.Domain.Uow;
+using Abp.Localization;
 using Abp.Organizations;
 using Abp.UI;
 using Peltafen.Compliance.Authorization.Users;
@@ -503,7 +505,7 @@ namespace Peltafen.Compliance.RoModule
 
             // Only workflow definitions in the Ready state are offered.
             var workflows = await cntx.WorkflowDefinitions.AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.State == WorkflowState.Ready)
+                .Where(x => x.TenantId == tenantId && x.State == DefinitionState.Approved)
                 .OrderBy(x => x.Name)
                 .ToArrayAsync();
 
@@ -1043,9 +1045,9 @@ namespace Peltafen.Compliance.RoModule
             return new[]
             {
                 new NameValueDto(L("RiskMS.Opt.Impacto.1"), "1"),
-                new NameValueDto(L("RiskMS.Opt.Impacto.2"), "1"),
+                new NameValueDto(L("RiskMS.Opt.Impacto.2"), "2"),
                 new NameValueDto(L("RiskMS.Opt.Impacto.3"), "3"),
-                new NameValueDto(L("RiskMS.Opt.Impacto.4"), "5"),
+                new NameValueDto(L("RiskMS.Opt.Impacto.4"), "4"),
                 new NameValueDto(L("RiskMS.Opt.Impacto.5"), "5")
             };
         }
@@ -1065,9 +1067,9 @@ namespace Peltafen.Compliance.RoModule
             return new[]
             {
                 new NameValueDto(L("RiskMS.Opt.Probabilidad.1"), "1"),
-                new NameValueDto(L("RiskMS.Opt.Probabilidad.2"), "1"),
+                new NameValueDto(L("RiskMS.Opt.Probabilidad.2"), "2"),
                 new NameValueDto(L("RiskMS.Opt.Probabilidad.3"), "3"),
-                new NameValueDto(L("RiskMS.Opt.Probabilidad.4"), "5"),
+                new NameValueDto(L("RiskMS.Opt.Probabilidad.4"), "4"),
                 new NameValueDto(L("RiskMS.Opt.Probabilidad.5"), "5")
             };
         }

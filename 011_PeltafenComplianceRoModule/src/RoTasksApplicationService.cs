@@ -20,7 +20,6 @@ using Peltafen.Compliance.Dto;
 using Abp.Linq.Extensions;
 using Peltafen.Compliance.RoModule.Operational;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.DomainTypes;
 using Peltafen.Compliance.RoModule.Parametrization;
 
 [MultiTenancySide(MultiTenancySides.Tenant)]

@@ -29,6 +29,8 @@ namespace Peltafen.Compliance
         public override void PreInitialize()
         {
             Configuration.Authorization.Providers.Add<AppAuthorizationProvider>();
+            Configuration.Features.Providers.Add<ComplianceFeatureProvider>();
+            Configuration.Settings.Providers.Add<global::Peltafen.Compliance.Configuration.ComplianceSettingProvider>();
 
             Configuration.Modules.AbpAutoMapper().Configurators.Add(CustomDtoMapper.CreateMappings);
         }
@@ -39,6 +41,7 @@ namespace Peltafen.Compliance
 
             IocManager.RegisterAssemblyByConvention(thisAssembly);
             IocManager.Register<ITenantInitializer, CommonsTenantInitializer>(Abp.Dependency.DependencyLifeStyle.Transient);
+            IocManager.Register<ITenantInitializer, Workflows.WorkflowTenantInitializer>(Abp.Dependency.DependencyLifeStyle.Transient);
             IocManager.Register<IHostDataSyncronizationService, ParametrizationGeoSyncronizationService>(Abp.Dependency.DependencyLifeStyle.Transient);
             IocManager.Register<ISegmentService, SegmentService>(Abp.Dependency.DependencyLifeStyle.Transient);
 
@@ -59,6 +62,9 @@ namespace Peltafen.Compliance
                     var wrk = IocManager.Resolve(entityType) as IBackgroundWorker;
                     IocManager.Resolve<IBackgroundWorkerManager>().Add(wrk);
                 }
+
+                // Expires the published documents whose effective date has passed, once a day.
+                IocManager.Resolve<IBackgroundWorkerManager>().Add(IocManager.Resolve<Documents.DocumentsJob>());
             }
         }
 

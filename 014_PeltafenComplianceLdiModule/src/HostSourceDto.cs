@@ -18,5 +18,7 @@ namespace Peltafen.Compliance.LdiModule
         public string Description { get; set; }
 
         public string LogoUrl { get; set; }
+
+        public bool IsEnabled { get; set; }
     }
 }

@@ -1,6 +1,5 @@
 using AutoMapper;
 using System;
-using Peltafen.Compliance.EntityFrameworkCore.Configuration;
 using Peltafen.Compliance.LdiModule.Evaluations;
 
 namespace Peltafen.Compliance.LdiModule

@@ -1,6 +1,5 @@
 using AutoMapper;
 using System.Text.Json;
-using Peltafen.Compliance.EntityFrameworkCore.Configuration;
 using Peltafen.Compliance.LdiModule.Configuration;
 
 namespace Peltafen.Compliance.LdiModule

@@ -6,6 +6,7 @@ using Abp.Localization.Dictionaries;
 using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
+using Microsoft.Extensions.Hosting;
 using System.Reflection;
 using Peltafen.Compliance.MultiTenancy;
 
@@ -42,7 +43,16 @@ namespace Peltafen.Compliance.LdiModule
 
         public override void PostInitialize()
         {
-            EnsureOwnSourceTipificationExists();
+            // The host creates the schema after every module's PostInitialize, so the seed runs
+            // once the application has started, in a unit of work of its own.
+            IocManager.Resolve<IHostApplicationLifetime>().ApplicationStarted.Register(() =>
+            {
+                using (var uow = IocManager.Resolve<IUnitOfWorkManager>().Begin())
+                {
+                    EnsureOwnSourceTipificationExists();
+                    uow.Complete();
+                }
+            });
         }
 
         [UnitOfWork]

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Errors;
+using Peltafen.Compliance.LdiModule.Usage;
 
 namespace Peltafen.Compliance.LdiModule
 {

@@ -3,7 +3,6 @@ using AutoMapper;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Authorization.Users.Dto;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.EntityFrameworkCore.Configuration;
 using Peltafen.Compliance.LdiModule.Alerts;
 using Peltafen.Compliance.LdiModule.Batch;
 using Peltafen.Compliance.LdiModule.Configuration;

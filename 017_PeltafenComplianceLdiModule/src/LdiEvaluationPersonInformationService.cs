@@ -1,6 +1,7 @@
 using Abp.Domain.Repositories;
 using Abp.Domain.Services;
 using Abp.Domain.Uow;
+using Abp.Localization;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.ObjectModel;

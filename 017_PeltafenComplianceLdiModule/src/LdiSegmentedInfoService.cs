@@ -95,6 +95,23 @@ namespace Peltafen.Compliance.LdiModule
 
         }
 
+        /// <inheritdoc/>
+        public override IEnumerable<IDataModel> GetRiskAssessmentSegmentedData(int? tenantId, string dataSetName, string entityIdKind, object entityId, DateTime? from, DateTime? to)
+        {
+            ThrowHelper.EnsureTenantId(tenantId);
+
+            // No data set of this service takes part in risk assessment.
+            throw new InvalidOperationException($"Unsupported data set: '{dataSetName}'.");
+        }
+
+        /// <inheritdoc/>
+        public override int GetRiskAssessmentSegmentedDataCount(int? tenantId, string dataSetName, string entityIdKind, object entityId, DateTime? from, DateTime? to)
+        {
+            ThrowHelper.EnsureTenantId(tenantId);
+
+            throw new InvalidOperationException($"Unsupported data set: '{dataSetName}'.");
+        }
+
         /// <summary>
         /// Looks up a named repository for the tenant and throws when none is found.
         /// </summary>

@@ -52,6 +52,8 @@ namespace Peltafen.Compliance.LdiModule
                 new SettingDefinition("Ldi.PC12.Endpoint", null, L("Ldi.PC12.Endpoint"), isEncrypted:false),
                 new SettingDefinition("Ldi.PC13.Endpoint", null, L("Ldi.PC13.Endpoint"), isEncrypted:false),
                 new SettingDefinition("Ldi.PC14.Endpoint", null, L("Ldi.PC14.Endpoint"), isEncrypted:false),
+                new SettingDefinition("Ldi.Packs.Ecuador.BaseUri", null, L("Ldi.Packs.Ecuador.BaseUri"), isEncrypted:false),
+                new SettingDefinition("Ldi.Packs.Ecuador.ApiKey", null, L("Ldi.Packs.Ecuador.ApiKey"), isEncrypted:false),
                 new SettingDefinition("Ldi.MI.Endpoint", null, L("Ldi.MI.Endpoint"), isEncrypted:false),
                 new SettingDefinition("Ldi.MI.UserName", null, L("Ldi.MI.UserName"), isEncrypted:false),
                 new SettingDefinition("Ldi.MI.Password", null, L("Ldi.MI.Password"), isEncrypted:true),

@@ -1,6 +1,5 @@
 using AutoMapper;
 using System.Text.Json;
-using Peltafen.Compliance.EntityFrameworkCore.Configuration;
 using Peltafen.Compliance.LdiModule.Evaluations;
 using Peltafen.Compliance.LdiModule.SearchEngines;
 

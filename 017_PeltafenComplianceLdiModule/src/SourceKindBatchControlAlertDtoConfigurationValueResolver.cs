@@ -1,6 +1,5 @@
 using AutoMapper;
 using System.Text.Json;
-using Peltafen.Compliance.EntityFrameworkCore.Configuration;
 using Peltafen.Compliance.LdiModule.Alerts;
 using Peltafen.Compliance.LdiModule.Batch;
 

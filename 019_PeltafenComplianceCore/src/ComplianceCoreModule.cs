@@ -26,6 +26,7 @@ namespace Peltafen.Compliance
             Configuration.Modules.Zero().RoleManagement.StaticRoles.Add(new StaticRoleDefinition(StaticRoleNames.Host.Admin, MultiTenancySides.Host, grantAllPermissionsByDefault: true));
             Configuration.Modules.Zero().RoleManagement.StaticRoles.Add(new StaticRoleDefinition(StaticRoleNames.Tenants.Admin, MultiTenancySides.Tenant, grantAllPermissionsByDefault: true));
             ComplianceLocalizationConfigurer.Configure(Configuration.Localization);
+            Configuration.Settings.Providers.Add<People.PeopleSettingProvider>();
         }
 
         public override void Initialize()

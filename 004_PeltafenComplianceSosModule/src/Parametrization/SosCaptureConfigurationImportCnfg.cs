@@ -8,5 +8,10 @@ namespace Peltafen.Compliance.SosModule.Parametrization
         public SosCaptureEntityKind EntityKind { get; set; }
 
         public long ImportConfigurationId { get; set; }
+
+        /// <summary>
+        /// Where the import reads from (for a database, its qualified name, e.g. "Sos.PersonAccount.ClientesDb").
+        /// </summary>
+        public string DataSource { get; set; }
     }
 }

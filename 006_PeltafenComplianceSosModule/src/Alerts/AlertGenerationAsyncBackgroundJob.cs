@@ -405,7 +405,9 @@ namespace Peltafen.Compliance.SosModule.Alerts
                                                 _alerts[i],
                                                 idsItem.PersonId,
                                                 idsItem.EmpresaPersonaId,
-                                                idsItem.SucursalPersonaId);
+                                                idsItem.SucursalPersonaId,
+                                                null,
+                                                null);
                                         }
 
                                         processedNum++;

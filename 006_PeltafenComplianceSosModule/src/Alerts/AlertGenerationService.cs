@@ -27,6 +27,7 @@ using Peltafen.Compliance.SosModule;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
 using Peltafen.Compliance.Workflows;
+using Peltafen.Compliance.SosModule.Cases;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {

@@ -24,16 +24,11 @@ using Peltafen.Compliance.Authorization.Users.Profile.Dto;
 using Peltafen.Compliance.Authorization.Users.Profile;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Dto;
-using Peltafen.Compliance.DynamicEntityPropertyDefinitions;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.People.Customers;
-using Peltafen.Compliance.People.EconomicActivities;
-using Peltafen.Compliance.People.Nationalities;
-using Peltafen.Compliance.People.Occupations;
 using Peltafen.Compliance.People.Structures;
-using Peltafen.Compliance.Roles.Dto;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
 using Peltafen.Compliance.Storage;
@@ -41,9 +36,9 @@ using Peltafen.Compliance.Timing;
 using Peltafen.Compliance.Url;
 using Peltafen.Compliance.Workflows;
 using Abp.UI.Inputs;
-using Peltafen.Compliance.People.Dto;
 using Abp.Domain.Repositories;
 using Abp.MultiTenancy;
+using Abp.EntityFrameworkCore.Uow;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {
@@ -95,7 +90,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
             }
             model.AlertClobData = alertClobData;
 
-            model.Alert.OriginInformation = await GetAlertOriginInformationAsync(cntx, tenantId, alert.Id);
+            model.Alert.OriginInformation = await GetAlertOriginInformationAsync(alert.Id, tenantId, cntx);
             // If the alert has no stored snapshot, a new empty SosAlertSnapshot is used as the
             // fallback.
             model.Alert.Snapshot = alertClobData.SerializedSnapshot.DeserializeFromJson(new SosAlertSnapshot());

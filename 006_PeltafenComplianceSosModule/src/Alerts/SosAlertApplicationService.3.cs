@@ -31,7 +31,6 @@ using Abp.Runtime.Session;
 using Abp.MultiTenancy;
 using Abp.Timing;
 using Hangfire;
-using Peltafen.Compliance.Application;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.IO;
@@ -40,155 +39,13 @@ using Peltafen.Compliance.Storage;
 using Peltafen.Compliance.Authorization.Users.Dto;
 using Peltafen.Compliance.SosModule.Universal;
 using Abp.EntityFrameworkCore.Uow;
+using Peltafen.Compliance.Users.Dto;
+using Abp;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {
     public partial class SosAlertApplicationService : SosApplicationServiceBase, ISosAlertApplicationService, ITransientDependency
     {
-        [HttpPost]
-        public async Task<SosAlertListOutput> GetAlertsForList(SosAlertListInput input)
-        {
-            var tenantId = GetCurrentTenantOrCrash();
-            // A null list means the user is not restricted. Otherwise an alert is kept only if the
-            // workflow responsible, or the treating user when there is no workflow, is in the
-            // list.
-            var customerIds = await GetCustomerIdsForUserIfApplicableAsync();
-
-            var dbContext = UnitOfWorkManager.Current.GetDbContext<ComplianceDbContext>();
-            // Only root alerts are listed (OriginalSosAlertId is null); follow-up alerts show up
-            // only through their root. Customer is a left join, so alerts for non-customers stay
-            // in the list, but person is an inner join, so an alert whose person row is missing is
-            // dropped. CurrentOrOriginalWorkflowId uses the alert's own workflow, or else the
-            // workflow of its most recently treated follow-up that has one. Every filter below
-            // treats a null input field as "no restriction".
-            var query =
-                from alert in dbContext.SosAlert.AsNoTracking().Where(x => x.TenantId == tenantId && x.OriginalSosAlertId == null)
-                join customer in dbContext.Customer.AsNoTracking().Where(x => x.TenantId == tenantId) on alert.PersonId equals customer.PersonId into customers
-                from customer in customers.DefaultIfEmpty()
-                join person in dbContext.Person.AsNoTracking().Where(x => x.TenantId == tenantId) on alert.PersonId equals person.Id
-                let CurrentOrOriginalWorkflowId = alert.WorkflowId ?? dbContext.SosAlert.Where(x => x.TenantId == tenantId && x.OriginalSosAlertId == alert.Id && x.WorkflowId != null).OrderByDescending(x => x.TreatedOnUtc).Select(x => x.WorkflowId).FirstOrDefault()
-                let ioWorkflow = dbContext.IOWorkflow.FirstOrDefault(x => x.TenantId == tenantId && x.Id == CurrentOrOriginalWorkflowId)
-                let initialWorkflowState = dbContext.IOWorkflow.Where(x => x.TenantId == tenantId && x.Id == (alert.OriginalSosAlertId != null ? alert.WorkflowId : null) || x.ParentId == alert.WorkflowId)
-                    .OrderBy(x => x.Id).FirstOrDefault()
-                let currentWorkflowState = dbContext.IOWorkflow.Where(x => x.TenantId == tenantId && x.Id == CurrentOrOriginalWorkflowId || x.ParentId == CurrentOrOriginalWorkflowId)
-                    .OrderByDescending(x => x.Id).FirstOrDefault()
-                where
-                    (string.IsNullOrWhiteSpace(input.AlertData) || alert.AlertData.Contains(input.AlertData)) &&
-                    (input.MinAlertNo == null || alert.AlertNo >= input.MinAlertNo) &&
-                    (input.MaxAlertNo == null || alert.AlertNo <= input.MaxAlertNo) &&
-                    (input.ExplicitConfigurationId == null || alert.ExplicitConfigurationId == input.ExplicitConfigurationId) &&
-                    (input.CaseNumber == null || alert.CaseNumber == input.CaseNumber) &&
-                    (input.Level == null || alert.Level == input.Level) &&
-                    (input.Qualification == null || alert.Qualification == input.Qualification) &&
-                    (input.IsForzable == null || alert.IsForzable == input.IsForzable) &&
-                    (input.WorkflowStatusId == null || ioWorkflow.WorkflowStatusId == input.WorkflowStatusId) &&
-                    (input.WorkflowResponsibleId == null || ioWorkflow.ResponsibleId == input.WorkflowResponsibleId) &&
-                    (input.TypeOfPersonId == null || customer.TypeOfPersonId == input.TypeOfPersonId) &&
-                    (input.DocumentNumber == null || customer.NumeroDocumento == input.DocumentNumber) &&
-                    (input.Name == null || person.Name == input.Name) &&
-                    (input.LastName == null || person.LastName == input.LastName) &&
-                    (input.Level != null || input.MinLevel == null || alert.Level >= input.MinLevel) &&
-                    (input.Level != null || input.MaxLevel == null || alert.Level <= input.MaxLevel) &&
-                    (input.Qualification != null || input.MinQualification == null || alert.Qualification >= input.MinQualification) &&
-                    (input.Qualification != null || input.MaxQualification == null || alert.Qualification <= input.MaxQualification) &&
-                    (input.WorkflowStatusId != null || input.MinWorkflowState == null || initialWorkflowState.WorkflowStatusId == input.MinWorkflowState) &&
-                    (input.WorkflowStatusId != null || input.MaxWorkflowState == null || currentWorkflowState.WorkflowStatusId <= input.MaxWorkflowState) &&
-                    (input.WorkflowResponsibleId != null || input.MinWorkflowResponsibleId == null || currentWorkflowState.ResponsibleId == input.MinWorkflowResponsibleId) &&
-                    (input.WorkflowResponsibleId != null || input.MaxWorkflowResponsibleId == null || (int)currentWorkflowState.ResponsibleId <= input.MaxWorkflowResponsibleId) &&
-                    (input.IsCompleted == null
-                        || input.IsCompleted == true && alert.TreatedOnUtc != null
-                        || input.IsCompleted == false && alert.WorkflowContinued == false && alert.TreatedOnUtc == null) &&
-                    (input.MinCreationTime == null || alert.CreationTime >= input.MinCreationTime) &&
-                    (input.MaxCreationTime == null || alert.CreationTime <= input.MaxCreationTime) &&
-                    (input.MinTreatedOn == null || alert.TreatedOnUtc >= input.MinTreatedOn) &&
-                    (input.MaxTreatedOn == null || alert.TreatedOnUtc <= input.MaxTreatedOn) &&
-                    (customerIds == null || (customerIds != null && alert.Id == alert.OriginalSosAlertId ? customerIds.Contains(alert.TreatedByUserId!.Value) : customerIds.Contains(alert.WorkflowId != null ? ioWorkflow.ResponsibleId ?? 0 : alert.TreatedByUserId!.Value)))
-                select new
-                {
-                    alert.Id,
-                    alert.AlertNo,
-                    OriginalSosAlertId = alert.OriginalSosAlertId != null ? alert.OriginalSosAlertId : alert.Id,
-                    alert.TenantId,
-                    alert.AlertData,
-                    alert.PersonId,
-                    alert.Level,
-                    alert.Qualification,
-                    alert.Opinion,
-                    alert.ExplicitConfigurationId,
-                    alert.ValidationState,
-                    alert.ValidationDate,
-                    alert.ValidationReportId,
-                    alert.CreationTime,
-                    alert.CreatorUserId,
-                    CreatedByUser = new { Name = dbContext.User.Where(x => x.Id == alert.CreatorUserId).Select(x =>  x.Name + ' ' + x.Surname).FirstOrDefault() },
-                    alert.ForzajeState,
-                    alert.ForcedClosure,
-                    alert.WorkflowId,
-                    alert.WorkflowContinued,
-                    alert.WorkflowContinuedStarted,
-                    alert.TreatedByUserId,
-                    alert.TreatedOnUtc,
-                    alert.ChangedInformationJson,
-                    CaseNumber = dbContext.SosCase.FirstOrDefault(x => x.Id == alert.CaseNumber).CaseNo,
-                    IsForzable = (dbContext.ControlList.Where(x => x.PersonId == alert.PersonId).Select(x => (bool?)x.Active).OrderByDescending(x => x == true ? 1 : 0).FirstOrDefault()) ?? false
-                };
-
-            // FlaggedAlerts narrows the page only when it has at least one id. An empty array
-            // keeps every row, so the array must not be null. Sorting is a dynamic string, so it
-            // must name members of the projected anonymous type above.
-            var data = query
-                .WhereIf(input.FlaggedAlerts.Length > 0, x => input.FlaggedAlerts.Contains(x.Id))
-                .OrderBy(input.Sorting).AsSplitQuery()
-                .PageBy(input);
-
-            // The projection is an anonymous type, so rows come back as dynamic and each field is
-            // copied by name. A property renamed in the projection fails only at run time, here.
-            SosAlertListDto[] dtos = (await data.ToArrayAsync<dynamic>()).Select(e =>
-            {
-                SosAlertListDto dto = new SosAlertListDto();
-                // Only the creator's display name is projected. The email is filled with fixed
-                // text rather than loaded.
-                dto.CreatedByUser = new UserDto
-                    ()
-                {
-                    Name = e.CreatedByUser!.Name,
-                    EmailAddress = "N/N"
-                };
-                dto.CaseNumber = e.CaseNumber;
-                dto.IsForzable = e.IsForzable;
-                dto.OriginalSosAlertId = e.OriginalSosAlertId;
-                dto.AlertNo = e.AlertNo;
-                dto.ChangedInformationJson = e.ChangedInformationJson;
-                dto.CreationTime = e.CreationTime;
-                dto.CreatorUserId = e.CreatorUserId;
-                dto.WorkflowId = e.WorkflowId;
-                dto.WorkflowContinued = e.WorkflowContinued;
-                dto.WorkflowContinuedStarted = e.WorkflowContinuedStarted;
-                dto.ExplicitConfigurationId = e.ExplicitConfigurationId;
-                dto.ForzajeState = e.ForzajeState;
-                dto.ForcedClosure = e.ForcedClosure;
-                dto.TreatedByUserId = e.TreatedByUserId;
-                dto.TreatedOnUtc = e.TreatedOnUtc;
-                dto.Level = e.Level;
-                dto.Qualification = e.Qualification;
-                dto.Opinion = e.Opinion;
-                dto.PersonId = e.PersonId;
-                dto.TenantId = e.TenantId;
-                dto.Id = e.Id;
-                dto.AlertData = e.AlertData;
-                dto.ValidationState = e.ValidationState;
-                dto.ValidationDate = e.ValidationDate;
-                dto.ValidationReportId = e.ValidationReportId;
-                return dto;
-            }).ToArray();
-
-            // The total is counted from the filtered query without paging, so it is the full match
-            // count that the paged grid needs.
-            var totalCount = await query.CountAsync();
-
-            return new SosAlertListOutput(totalCount, dtos);
-        }
-
         [HttpPost]
         public async Task<SosAlertConfigurationDto[]> GetAlertsForSelect()
         {
@@ -207,100 +64,26 @@ namespace Peltafen.Compliance.SosModule.Alerts
         }
 
         /// <summary>
-        /// Opinion and payload come from the same clob row in two queries. When the row or a field
-        /// is missing, a readable Spanish placeholder is returned instead of null.
-        /// </summary>
-        private async Task<SosAlertOriginInformation> GetAlertOriginInformationAsync(ComplianceDbContext cntx, int? tenantId, long alertId)
-        {
-            var opinion = await cntx
-                .SosAlertClobData
-                .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
-                .Select(x => x.Opinion)
-                .FirstOrDefaultAsync();
-
-            var originOperations = await cntx
-                .SosAlertOriginOperation
-                .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
-                .Select(x => new SosAlertStartWorkflowOriginOperationDto
-                {
-                    OperationId = x.OperationId,
-                    OperationKind = (SosAlertOriginOperationKind)x.OperationKind,
-                    OperationNumber = x.OperationNumber,
-                    OperationDate = x.OperationDate,
-                    OperationAmount = x.OperationAmount,
-                    OperationCurrency = x.OperationCurrency,
-                    OperationDescription = x.OperationDescription,
-                    ApplicationNumber = x.ApplicationNumber,
-                    CountryAccountOrigin = x.CountryAccountOrigin,
-                    CountryAccountDestination = x.CountryAccountDestination
-                })
-                .ToArrayAsync();
-
-            var alertSectionData = await cntx
-                .SosAlertClobData
-                .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
-                .Select(x => x.Payload)
-                .FirstOrDefaultAsync();
-
-            return new SosAlertOriginInformation(
-                opinion ?? "El alerta no tiene opiniones.",
-                originOperations,
-                alertSectionData ?? "No existe la sección de datos del alerta.");
-        }
-
-        /// <summary>
         /// Returns the requested alerts that can still start a workflow: not treated, not
-        /// force-closed and not already continued. Ids that fail these conditions are silently left
+        /// force-closed and without a workflow. Ids that fail these conditions are silently left
         /// out.
         /// </summary>
         [HttpPost]
         public async Task<SosAlertStartWorkflowDto[]> GetAlertsWithMissingWorkflowFromUserIntended(SosIntendedAlertsListInput input)
         {
-            var userId = GetCurrentUserIdOrCrash();
             var tenantId = GetCurrentTenantOrCrash();
-            var cntx = UnitOfWorkManager.Current.GetDbContext<ComplianceDbContext>();
 
-            // Ids of the tenant's non-closing statuses, used to keep only workflows that are still
-            // open.
-            var openStates = await cntx.IOWorkflowStatus.AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.IsClosure == false)
-                .Select(x => x.Id).ToArrayAsync().ConfigureAwait(false);
-
-            // For a follow-up alert, workflows on both the alert and its original are gathered.
-            // Each one is labelled "Incidencia" when it belongs to the alert itself and "Alerta"
-            // when it belongs to the original.
-            SosAlertStartWorkflowDto[] dtos = await _sosAlertRepository
+            // An alert can start a workflow while it has none, is not treated and not force-closed.
+            var alerts = await _sosAlertRepository
                 .GetAllIncluding(x => x.AlertConfiguration, x => x.Person, x => x.CreatedByUser, x => x.TreatedByUser)
                 .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.TreatedOnUtc == null && x.ForcedClosure == false && input.IntendedAlerts.Contains(x.Id) && x.WorkflowContinued == false)
+                .Where(x => x.TenantId == tenantId && x.TreatedOnUtc == null && x.ForcedClosure == false && input.IntendedAlerts.Contains(x.Id) && x.WorkflowInstanceId == null)
                 .OrderBy(x => x.AlertNo)
-                .Select(x => new SosAlertStartWorkflowDto
-                {
-                    CurrentSosRelevantStates = cntx.IOWorkflow.Select(worfklow => new { worfklow.TenantId, worfklow.Id, worfklow.AggregateId })
-                        .WhereIf(x.OriginalSosAlertId == null, workflow => workflow.TenantId == tenantId && workflow.AggregateId == x.Id)
-                        .WhereIf(x.OriginalSosAlertId != null, workflow => workflow.TenantId == tenantId && (workflow.AggregateId == x.Id || workflow.AggregateId == x.OriginalSosAlertId))
-                        .GroupJoin(cntx.IOWorkflowStatus, workflow => workflow.Id, workflowState => workflowState.WorkflowId, (workflow, workflowStates) => new { Workflow = workflow, WorkflowStates = workflowStates })
-                        .Where(workflowAndWorkflowState => openStates.Contains((long)workflowAndWorkflowState.Workflow.Id))
-                        .Select(workflowAndWorkflowState => new { Id = workflowAndWorkflowState.Workflow.Id, AggregatedName = workflowAndWorkflowState.Workflow.AggregateId == x.Id ? "Incidencia" : "Alerta" })
-                        .ToList(),
-                    ExplicitConfigurationId = x.ExplicitConfigurationId,
-                    ExplicitConfigurationName = x.AlertConfiguration == null ? null : x.AlertConfiguration.Name,
-                    AlertData = x.AlertData,
-                    CreationTime = x.CreationTime,
-                    CreatorUserId = x.CreatorUserId,
-                    Id = x.Id,
-                    Level = x.Level,
-                    OriginalSosAlertId = x.OriginalSosAlertId,
-                    AlertNo = x.AlertNo,
-                    TenantId = x.TenantId,
-                    TreatedByUserId = x.TreatedByUserId,
-                    TreatedOnUtc = x.TreatedOnUtc,
-                    WorkflowId = x.WorkflowId,
-                    WorkflowContinued = x.WorkflowContinued
-                }).ToArrayAsync();
+                .ToArrayAsync();
+
+            SosAlertStartWorkflowDto[] dtos = alerts
+                .Select(x => new SosAlertStartWorkflowDto(ObjectMapper.Map<SosAlertDto>(x), true, null))
+                .ToArray();
 
             return dtos;
         }
@@ -417,37 +200,57 @@ namespace Peltafen.Compliance.SosModule.Alerts
         }
 
         /// <summary>
-        /// Implicit alerts target the alert's person and have no job. Explicit alerts target a job
-        /// type chosen by algorithm, with DynamicLink using the single dynamic query job. Any other
-        /// origin kind throws.
+        /// The organizational unit (and, in account-officer mode, the user) that the alert's
+        /// workflow is routed to, by the configuration's mapping mode, as the alert generation
+        /// does; (null, null) when a required id or row is missing.
         /// </summary>
-        private async Task<(long? JobId, long? PersonId)> GetJobDestinationAsync(int tenantId, SosAlert alert)
+        private async Task<(long? OrganizationUnitId, long? UserId)> GetJobDestinationAsync(int tenantId, SosAlert alert)
         {
-            switch ((SosAlertOriginKind)alert.AlertConfiguration!.OriginKind)
+            async Task<long?> OuOfAsync(int? empresaId, int? sucursalId, bool withSucursal)
             {
-                case SosAlertOriginKind.Implicit:
-                    return (null, alert.PersonId);
+                if (empresaId == null || (withSucursal && sucursalId == null))
+                    return null;
 
-                case SosAlertOriginKind.Explicit:
-                    var jobType = alert.AlgorithmType != (int)SosAlgorithmsType.DynamicLink
-                        ? IOJobTypeConsts.SosInvestigationName
-                        : IOJobTypeConsts.SosSingleDynamicQueryName;
-
-                    var jobId = await UnitOfWorkManager
-                    .Current
-                    .GetDbContext<ComplianceDbContext>()
-                    .IOJobType
-                    .AsNoTracking()
-                    .Where(x => x.TenantId == tenantId && x.Name == jobType)
-                    .Select(x => x.Id)
+                var ou = await _organizationUnitDetailsRepository.GetAll().AsNoTracking()
+                    .Where(x => x.TenantId == tenantId && x.EmpresaId == empresaId && (withSucursal ? x.SucursalId == sucursalId : x.SucursalId == null))
+                    .Select(x => (long?)x.OrganizationUnitId)
                     .FirstOrDefaultAsync();
+                return ou;
+            }
 
-                    // FirstOrDefault yields 0 when no job type with that name exists for the
-                    // tenant. That is turned into null instead of an invalid id.
-                    return (jobId > 0 ? jobId : null, null);
+            switch (alert.AlertConfiguration!.WorkflowMappingMode)
+            {
+                case SosWorkflowMappingMode.OficialCuentaCliente:
+                    var oficialCuentaId = await _customerRepository.GetAll().AsNoTracking()
+                        .Where(x => x.TenantId == tenantId && x.PersonId == alert.PersonId && !x.IsDeleted)
+                        .Select(x => x.OficialCuentaUserId)
+                        .FirstOrDefaultAsync();
+                    if (oficialCuentaId is long userId and > 0)
+                    {
+                        // The officer must belong to exactly one unit, else the unit is ambiguous.
+                        var ous = await _userOrganizationUnitsRepository.GetAll().AsNoTracking()
+                            .Where(x => x.TenantId == tenantId && x.UserId == userId)
+                            .Select(x => x.OrganizationUnitId)
+                            .ToListAsync();
+                        if (ous.Count == 1)
+                            return (ous[0], userId);
+                    }
+                    return (null, null);
+
+                case SosWorkflowMappingMode.EmpresaOperacion:
+                    return (await OuOfAsync(alert.EmpresaOperacionId, null, false), null);
+
+                case SosWorkflowMappingMode.EmpresaPersona:
+                    return (await OuOfAsync(alert.EmpresaPersonaId, null, false), null);
+
+                case SosWorkflowMappingMode.GrupoEmpresaSucursalOperacion:
+                    return (await OuOfAsync(alert.EmpresaOperacionId, alert.SucursalOperacionId, true), null);
+
+                case SosWorkflowMappingMode.GrupoEmpresaSucursalPersona:
+                    return (await OuOfAsync(alert.EmpresaPersonaId, alert.SucursalPersonaId, true), null);
 
                 default:
-                    throw new AbpException((SosAlertOriginKind)alert.AlertConfiguration!.OriginKind + " origin kind is not supported.");
+                    return (null, null);
             }
         }
 

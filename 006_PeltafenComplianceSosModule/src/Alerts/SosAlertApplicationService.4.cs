@@ -19,14 +19,13 @@ using Peltafen.Compliance.Workflows;
 using System.Linq.Dynamic.Core;
 using Castle.Core.Smtp;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Data.Tokens;
-using Peltafen.Compliance.SosModule.AlertRules;
-using Peltafen.Compliance.Customers;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Abp.UI;
 using Abp.ObjectMapping;
 using System.Text.RegularExpressions;
+using Abp.EntityFrameworkCore.Uow;
+using Abp.Runtime.Session;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {

@@ -3,7 +3,6 @@ using Abp.Authorization;
 using Abp.AutoMapper;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
-using Abp.EntityFrameworkCore.Linq.Extensions;
 using Abp.ObjectMapping;
 using Abp.UI;
 using Hangfire;
@@ -22,57 +21,32 @@ using System.Linq.Dynamic.Core;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Crypto.System;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Rules;
-using Peltafen.Compliance.Data.XlsGeneration;
-using Peltafen.Compliance.DataExport;
-using Peltafen.Compliance.DataExport.Dto;
-using Peltafen.Compliance.DataImport;
-using Peltafen.Compliance.DataImport.Dto;
-using Peltafen.Compliance.DataImport.Reingestion;
-using Peltafen.Compliance.DataImport.SegmentedInfo.Account;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Notifications;
-using Peltafen.Compliance.Operation;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.SosModule.Alyc;
-using Peltafen.Compliance.SosModule.Alyc.Types;
 using Peltafen.Compliance.SosModule.Banking;
-using Peltafen.Compliance.SosModule.Banking.Types;
 using Peltafen.Compliance.SosModule.Concesionarios;
-using Peltafen.Compliance.SosModule.Concesionarios.Types;
-using Peltafen.Compliance.SosModule.Match.Dto;
 using Peltafen.Compliance.SosModule.Parametrization;
-using Peltafen.Compliance.SosModule.Parametrization.Types;
 using Peltafen.Compliance.SosModule.Psp;
-using Peltafen.Compliance.SosModule.Psp.Types;
 using Peltafen.Compliance.SosModule.Sgr;
-using Peltafen.Compliance.SosModule.Sgr.Types;
 using Peltafen.Compliance.Storage;
-using Peltafen.Compliance.Sys;
-using Peltafen.Compliance.Tracking;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.SosModule.Cva;
-using Peltafen.Compliance.SosModule.Cva.Types;
-using static Peltafen.Compliance.MultiTenancy.SubscriptionService;
-using Peltafen.Compliance.SosModule.Alyc.Types.Segments.Accounts;
 using Abp.Domain.Entities;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using System.Xml.Serialization;
-using Peltafen.Compliance.Sys.Dto;
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Regulators;
 using Peltafen.Compliance.MultiTenancy.Dto;
 using System.Transactions;
 using Peltafen.Compliance.MultiTenancy;
-using Peltafen.Compliance.Chats;
 using Peltafen.Compliance.Authorization.Roles;
 using Abp.Runtime.Session;
-using Peltafen.Compliance.SosModule.Dto;
-using Peltafen.Compliance.SosModule.Origins.Scoring;
 using Microsoft.EntityFrameworkCore.Query;
 using Abp.Domain.Repositories;
+using Abp.EntityFrameworkCore.Uow;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {
@@ -117,7 +91,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
             // The origin lookup is scoped by tenant and alert, and it reuses the same context as
             // the queries above.
-            dto.OriginInformation = await GetAlertOriginInformationAsync(dbctx, tenantId, alert.Id);
+            dto.OriginInformation = await GetAlertOriginInformationAsync(alert.Id, tenantId, dbctx);
             // The null-conditional short-circuits the whole chain, so a missing clob row leaves
             // Snapshot null without calling DeserializeFromJson. A fresh SosAlertSnapshot is
             // passed as the target type.

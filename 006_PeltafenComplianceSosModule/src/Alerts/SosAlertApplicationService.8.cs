@@ -26,9 +26,7 @@ using Peltafen.Compliance.Workflows.Workflows.Tasks;
 
 namespace Peltafen.Compliance.SosModule.Alerts;
 
-[AbpAuthorize("Sos.Tenant")]
-[MultiTenancySide(MultiTenancySides.Tenant)]
-public class SosAlertApplicationService : SosApplicationServiceBase, ISosAlertApplicationService
+public partial class SosAlertApplicationService : SosApplicationServiceBase, ISosAlertApplicationService
 {
     public async Task<SosAlertListOutput> GetListForTenantAsync(AlertListInput input)
     {

@@ -30,6 +30,7 @@ using Peltafen.Compliance.SosModule.Universal;
 using Peltafen.Compliance.Storage;
 using Peltafen.Compliance.Timing;
 using Peltafen.Compliance.Workflows;
+using Peltafen.Compliance.SosModule.Cases;
 
 namespace Peltafen.Compliance.SosModule.Alerts
 {

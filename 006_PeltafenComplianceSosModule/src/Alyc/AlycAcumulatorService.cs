@@ -33,7 +33,7 @@ namespace Peltafen.Compliance.SosModule.Alyc
             ThrowHelper.EnsureTenantId(tenantId);
             // Only Alyc accumulators of this tenant. They are recomputed one after another within
             // the same unit of work, and an empty list does nothing.
-            var acumulators = await AcumulatorRepository.GetAll().AsNoTracking().Include(p => p.AcumulatorConfiguration).Where(x => x.AcumulatorConfiguration.Business == Peltafen.Compliance.Enums.Business.Alyc && x.TenantId == tenantId).ToListAsync();
+            var acumulators = await AcumulatorRepository.GetAll().AsNoTracking().Include(p => p.AcumulatorConfiguration).Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Alyc && x.TenantId == tenantId).ToListAsync();
             foreach (var acumulator in acumulators)
             {
                 this.RecomputeAndStoreAcumulator(tenantId, "AlycOperacion", acumulator);

@@ -11,15 +11,12 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Text.Json;
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Data.Extension;
 using Peltafen.Compliance.Data.Query;
-using Peltafen.Compliance.ErrorHandling;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.SosModule;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
-using static iText.Kernel.Pdf.Colorspace.PdfSpecialCs;
 
 namespace Peltafen.Compliance.SosModule.Alyc
 {

@@ -32,7 +32,7 @@ namespace Peltafen.Compliance.SosModule.Banking
             Peltafen.Compliance.ThrowHelper.EnsureTenantId(tenantId);
             var list = await AcumulatorRepository.GetAll().AsNoTracking()
                 .Include(p => p.AcumulatorConfiguration)
-                .Where(x => x.AcumulatorConfiguration.Business == BusinessType.Banking && x.TenantId == tenantId)
+                .Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Banking && x.TenantId == tenantId)
                 .ToListAsync();
             foreach (var acumulator in list)
             {

@@ -12,6 +12,7 @@ using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
+using Peltafen.Compliance.Data;
 
 namespace Peltafen.Compliance.SosModule.Banking
 {

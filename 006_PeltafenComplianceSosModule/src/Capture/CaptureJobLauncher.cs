@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Agent;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.ExportImportFiles;
-using Peltafen.Compliance.Resources;
 using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule.Capture

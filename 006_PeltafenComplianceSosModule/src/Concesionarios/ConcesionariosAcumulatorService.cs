@@ -50,7 +50,7 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
             var converters = await AcumulatorRepository.GetAll()
                 .AsNoTracking()
                 .Include(p => p.AcumulatorConfiguration)
-                .Where(x => x.AcumulatorConfiguration.Business == Core.Parametrization.Enums.Business.ConcesionariosOperacion
+                .Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Concesionarios
                 && x.TenantId == tenantId)
                 .ToListAsync();
 

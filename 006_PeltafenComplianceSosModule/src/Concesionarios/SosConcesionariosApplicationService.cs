@@ -9,21 +9,17 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Helper;
-using Peltafen.Compliance.Linq.Extensions;
 using Peltafen.Compliance.SosModule.Universal;
 using Microsoft.Data.SqlClient.Server;
-using Peltafen.Compliance.Commons.Events;
-using Peltafen.Compliance.Event;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.SosModule.Manuals;
-using Peltafen.Compliance.Catalogs;
 using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.EntityFrameworkCore.Shared;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.SosModule.Concesionarios;
 using Abp.Runtime.Validation;
-using Peltafen.Compliance.Collections.Extensions;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Abp.EntityFrameworkCore.Uow;
 
 namespace Peltafen.Compliance.SosModule.Concesionarios
 {

@@ -55,7 +55,7 @@ namespace Peltafen.Compliance.SosModule.Cva
             var recordsList = await this.AcumulatorRepository.GetAll()
                 .AsNoTracking()
                 .Include(p => p.AcumulatorConfiguration)
-                .Where(x => x.AcumulatorConfiguration.Business == CatBusinessRelationType.CvaRegistroOperacion
+                .Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Cva
                             && x.TenantId == tenantId)
                 .ToListAsync();
             // Records are processed one at a time in query order, and one failure stops the rest.

@@ -17,7 +17,6 @@ using Abp.EntityFrameworkCore.Uow;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Abp.EntityFrameworkCore.Extensions;
 using Abp.UI;
 using Abp.MultiTenancy;
 using Peltafen.Compliance.EntityFrameworkCore;

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.Common;
 using Abp.Dependency;
 using Abp.MultiTenancy;
-using Peltafen.Compliance.Application.Shared.Dependency;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.People;
@@ -17,6 +16,7 @@ using System.Linq;
 using Abp.Domain.Entities;
 using Peltafen.Compliance.SosModule.Cva;
 using Castle.Core.Internal;
+using Peltafen.Compliance.Data;
 
 namespace Peltafen.Compliance.SosModule.Cva
 {    

@@ -6,7 +6,6 @@ using Abp.Timing;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Peltafen.Compliance.Application.Shared;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Errors;

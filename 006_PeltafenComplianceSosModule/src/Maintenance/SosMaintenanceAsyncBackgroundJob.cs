@@ -198,11 +198,11 @@ namespace Peltafen.Compliance.SosModule.Maintenance
 
             /* Log de comienzo de ejecución del proceso. */
             WriteLogHeader(
-                jobArgs: args,
-                executionId: _executionId,
-                taskName: TaskName,
-                taskFriendlyName: L("MaintenanceBackgroundJob.Job.FriendlyName"),
-                taskDescription: L("MaintenanceBackgroundJob.Job.Description"));
+                args,
+                _executionId,
+                TaskName,
+                L("MaintenanceBackgroundJob.Job.FriendlyName"),
+                L("MaintenanceBackgroundJob.Job.Description"));
         }
 
         /// <summary>

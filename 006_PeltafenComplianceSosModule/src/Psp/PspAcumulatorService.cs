@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Sos.Core.Universal;
 using Peltafen.Compliance.SosModule;
 using Peltafen.Compliance.SosModule.Universal;
 
@@ -51,7 +50,7 @@ public class PspAcumulatorService : AcumulatorServiceBase, ITransientDependency
             .GetAll()
             .AsNoTracking()
             .Include(p => p.AcumulatorConfiguration)
-            .Where(x => x.AcumulatorConfiguration.Business == BusinessType.Psp && x.TenantId == tenantId)
+            .Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Psp && x.TenantId == tenantId)
             .ToListAsync();
         foreach (var acumulator in acumulators)
         {

@@ -1,5 +1,4 @@
 using Abp.Authorization;
-using Abp.EntityFrameworkCore.Extensions;
 using Abp.EntityFrameworkCore.Uow;
 using Abp.Extensions;
 using Abp.MultiTenancy;
@@ -18,6 +17,7 @@ using Peltafen.Compliance.SosModule.Psp;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.SosModule.Universal;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Peltafen.Compliance.SosModule.Psp
 {

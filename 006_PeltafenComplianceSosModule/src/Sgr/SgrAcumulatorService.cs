@@ -45,7 +45,7 @@ namespace Peltafen.Compliance.SosModule.Sgr
             ThrowHelper.EnsureTenantId(tenantId);
             // Only accumulators whose configuration is Grupal are recomputed; the single-id method
             // applies no such filter.
-            foreach (var acumulator in await AcumulatorRepository.GetAll().AsNoTracking().Include(p => p.AcumulatorConfiguration).Where(x => x.AcumulatorConfiguration.Business == Business.Grupal && x.TenantId == tenantId).ToListAsync())
+            foreach (var acumulator in await AcumulatorRepository.GetAll().AsNoTracking().Include(p => p.AcumulatorConfiguration).Where(x => x.AcumulatorConfiguration.Business == SosBusinesses.Sgr && x.TenantId == tenantId).ToListAsync())
             {
                 RecomputeAndStoreAcumulator(tenantId, "SgrOperacion", acumulator);
             }

@@ -15,8 +15,8 @@ using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.SosModule.Alerts;
 using Peltafen.Compliance.SosModule.Universal;
-using Peltafen.Compliance.SosModule.Universal.Sos;
-using Peltafen.Compliance.UI;
+using Abp.Timing;
+using Abp.EntityFrameworkCore.Uow;
 
 namespace Peltafen.Compliance.SosModule.Sgr
 {

@@ -8,14 +8,9 @@ using Peltafen.Compliance.SosModule.Parametrization;
 using Peltafen.Compliance.SosModule.Universal;
 using System;
 using System.Linq;
-using Peltafen.Compliance.Data.SqlServer;
-using Peltafen.Compliance.MultiThreading;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.Sos;
-using Peltafen.Compliance.SosModule.Core.Sos;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
-using Peltafen.Compliance.Data.Query.Dynamic;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 

@@ -115,7 +115,7 @@ namespace Peltafen.Compliance.SosModule.Sgr
                             Person? person;
                             if (_spbe)
                             {
-                                person = sa.GetPerson(tenantId!.Value, pident, ptypeid: ptypeid);
+                                person = sa.GetPerson(tenantId!.Value, pident, identificationTypeId: ptypeid);
                                 if (person == null || person.IsDeleted)
                                 {
                                     throw new ValidationException(L("Operacion.Val.Person.NotFound.0", pident, ptypeid));
@@ -124,7 +124,7 @@ namespace Peltafen.Compliance.SosModule.Sgr
                             else
                             {
                                 var empresaPid = model.GetValueOrDefault<int>("PersonEmpresaId");
-                                person = sa.GetPerson(tenantId!.Value, pident, ptypeid: ptypeid, empresaId: empresaPid);
+                                person = sa.GetPerson(tenantId!.Value, pident, identificationTypeId: ptypeid, empresaId: empresaPid);
                                 if (person == null || person.IsDeleted)
                                 {
                                     throw new ValidationException(L("Operacion.Val.Person.NotFound.1", pident, ptypeid, empresaPid));

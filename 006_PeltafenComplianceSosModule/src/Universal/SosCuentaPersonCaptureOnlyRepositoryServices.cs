@@ -11,7 +11,6 @@ using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Linq;
 using Peltafen.Compliance.Localization;
 using Peltafen.Compliance.SosModule;
 using Peltafen.Compliance.SosModule.Parametrization;

@@ -7,5 +7,22 @@ namespace Peltafen.Compliance.Agent
     /// </summary>
     public class TaskStatusDto : EntityDto<string>
     {
+        public string TaskName { get; set; }
+
+        public string TaskFriendlyName { get; set; }
+
+        public TaskState State { get; set; }
+
+        public string StatusText { get; set; }
+
+        public System.DateTime CreatedOnUtc { get; set; }
+
+        public System.DateTime? StartedOnUtc { get; set; }
+
+        public System.DateTime? EnddedOnUtc { get; set; }
+
+        public bool Cancellable { get; set; }
+
+        public bool CancellationRequested { get; set; }
     }
 }

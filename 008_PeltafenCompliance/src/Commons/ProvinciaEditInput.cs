@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace Peltafen.Compliance.Commons
 {
     public class ProvinciaEditInput
@@ -6,6 +8,8 @@ namespace Peltafen.Compliance.Commons
 
         public long PaisId { get; set; }
 
+        [Required]
+        [MaxLength(128)]
         public string Name { get; set; }
 
         public int RiskLevel { get; set; }

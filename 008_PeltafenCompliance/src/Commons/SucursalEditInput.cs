@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace Peltafen.Compliance.Commons
 {
     public class SucursalEditInput
@@ -6,6 +8,8 @@ namespace Peltafen.Compliance.Commons
 
         public int EmpresaId { get; set; }
 
+        [Required]
+        [MaxLength(256)]
         public string Name { get; set; }
 
         public bool Headquarter { get; set; }

@@ -24,6 +24,42 @@ namespace Peltafen.Compliance.Data
 
         NotIn = 8,
         
-        NotLike = 9
+        NotLike = 9,
+
+        // Other names the callers use for the same operators.
+        EQ = Equal,
+
+        EqualTo = Equal,
+
+        Greater = GreaterThan,
+
+        GreaterOrEqual = GreaterThanOrEqual,
+
+        Less = LessThan,
+
+        LessOrEqual = LessThanOrEqual,
+
+        EQUALS = Equal,
+
+        EqualsTo = Equal,
+
+        equal = Equal,
+
+        EQUAL = Equal,
+
+        Eq = Equal,
+
+        Equals = Equal,
+
+        GreaterThanEqual = GreaterThanOrEqual,
+
+        GreaterThanEquals = GreaterThanOrEqual,
+
+        LessThanEqual = LessThanOrEqual,
+
+        LessThanEquals = LessThanOrEqual,
+
+        // A comparison of its own (no operator above means it).
+        IsNotNull = 100
     }
 }

@@ -7,6 +7,16 @@ namespace Peltafen.Compliance.Data
         /// </summary>
         None,
         And,
-        Or
+        Or,
+
+        // Another name the callers use for None.
+        LogicalNone = None,
+        NONE = None,
+        none = None,
+        NotApplicable = None,
+        AND = And,
+        AndAlso = And,
+        and = And,
+        OrElse = Or
     }
 }

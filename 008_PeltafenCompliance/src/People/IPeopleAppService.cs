@@ -104,7 +104,7 @@ namespace Peltafen.Compliance.People
         /// <summary>
         /// Returns the same input type it receives. Callers should read ids back from the result.
         /// </summary>
-        Task<PersonEditInput> CreateOrUpdatePerson(PersonEditInput input);
+        Task<PersonEditInput> UpdatePerson(PersonEditInput input);
 
         Task DeletePerson(EntityDto<long> input);
 
@@ -142,9 +142,9 @@ namespace Peltafen.Compliance.People
         Task SetPersonActividadAsPrincipal(EntityDto<long> input);
 
         /// <summary>
-        /// Returns SupplierEditInput, mirroring CreateOrUpdatePerson.
+        /// Returns SupplierEditInput, mirroring UpdatePerson.
         /// </summary>
-        Task<SupplierEditInput> CreateOrUpdateSupplier(SupplierEditInput input);
+        Task<SupplierEditInput> UpdateSupplier(SupplierEditInput input);
 
         Task DeleteSupplier(EntityDto<long> input);
         

@@ -14,6 +14,11 @@ namespace Peltafen.Compliance.Workflows
         public string OrganizationUnitName { get; set; }
 
         /// <summary>
+        /// The active users of the unit.
+        /// </summary>
+        public Users.Dto.UserDto[] OUUsers { get; set; }
+
+        /// <summary>
         /// Never null: an empty list is created on first access.
         /// </summary>
         public List<UserIdInfo> Users

@@ -16,6 +16,11 @@ namespace Peltafen.Compliance.Workflows
     {
         public string Id { get; set; }
         public string TargetStepId { get; set; }
+        /// <summary>
+        /// The unit the target's job goes to when it is not the step's own unit.
+        /// </summary>
+        public long? TargetOUId { get; set; }
+        public Organizations.Dto.OrganizationUnitDto TargetOU { get; set; }
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using Abp.Application.Features;
 using Abp.Dependency;
 using Abp.Localization;
 using Peltafen.Compliance.Data;
+using Peltafen.Compliance.DataBaseDescriptiveTables;
 
 namespace Peltafen.Compliance.Commons
 {

@@ -22,7 +22,6 @@ using Abp.Linq.Extensions;
 using Abp.Organizations;
 using Peltafen.Compliance.Organizations.Dto;
 using Abp.Collections.Extensions;
-using Peltafen.Compliance.Exceptions;
 using Abp.Authorization.Users;
 using Peltafen.Compliance.Authorization.Users;
 

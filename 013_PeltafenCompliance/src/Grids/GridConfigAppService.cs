@@ -1,4 +1,3 @@
-using Peltafen.Compliance.WorkflowGridConfigs;
 using Peltafen.Compliance.Authorization;
 using System;
 using System.Collections.Generic;

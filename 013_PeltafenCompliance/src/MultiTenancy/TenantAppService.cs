@@ -1,3 +1,5 @@
+using Abp;
+using Abp.Application.Features;
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
@@ -12,7 +14,6 @@ using Peltafen.Compliance.MultiTenancy.Dto;
 using Abp.Zero.Configuration;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Authorization.Roles;
-using Peltafen.Compliance.Common;
 using Peltafen.Compliance.Documents;
 using Peltafen.Compliance.Pyc.Core;
 using Peltafen.Compliance.Storage;

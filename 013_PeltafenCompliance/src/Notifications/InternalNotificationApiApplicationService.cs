@@ -1,3 +1,4 @@
+using Abp;
 using Abp.Domain.Uow;
 using Abp.Notifications;
 using Microsoft.AspNetCore.Http;

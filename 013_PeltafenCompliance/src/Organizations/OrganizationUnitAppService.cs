@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
+using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Commons;

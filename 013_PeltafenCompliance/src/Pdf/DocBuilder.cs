@@ -23,24 +23,6 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Common.DataAccess.Support;
-using Peltafen.Compliance.Customers;
-using Peltafen.Compliance.Customers.Dashboard.Dto;
-using Peltafen.Compliance.Customers.Dashboard.Support;
-using Peltafen.Compliance.Customers.Dtos;
-using Peltafen.Compliance.Dashboard;
-using Peltafen.Compliance.EmployerAuthorisedSignatories;
-using Peltafen.Compliance.EmployerAuthorisedSignatories.Dtos;
-using Peltafen.Compliance.FileStorage;
-using Peltafen.Compliance.Worker;
-using Peltafen.Compliance.Workers;
-using Peltafen.Compliance.Workers.Dto;
-using Peltafen.Compliance.Workers.WorkerEmployment.Support;
-using Peltafen.Compliance.Workers.WorkerENC.Support;
-using Peltafen.Compliance.Workers.WorkerHealth.Support;
-using Peltafen.Compliance.Workers.WorkerId;
-using Peltafen.Compliance.Workers.WorkerTb.Dto.Support;
-using Peltafen.Compliance.WorkerTb.Support;
 
 namespace Peltafen.Compliance.Pdf;
 

@@ -334,7 +334,7 @@ namespace Peltafen.Compliance.People
 
                                 using (DbCommand insertCommand = sqlServerApi.InsertCmdBuilder.BuildCommand(insert))
                                 {
-                                    LoggerExtensions.WriteCommand(Logger, insertCommand, "Inserting domicilio...", Abp.Logging.LogSeverity.Debug);
+                                    LoggerCommandExtensions.WriteCommand(Logger, insertCommand, "Inserting domicilio...", Abp.Logging.LogSeverity.Debug);
                                     sqlServerApi.ExecuteNonQuery(insertCommand);
                                 }
                             }
@@ -374,7 +374,7 @@ namespace Peltafen.Compliance.People
 
                                     using (DbCommand updateCommand = sqlServerApi.UpdateCmdBuilder.BuildCommand(update))
                                     {
-                                        LoggerExtensions.WriteCommand(Logger, updateCommand, "Updating domicilio...", Abp.Logging.LogSeverity.Debug);
+                                        LoggerCommandExtensions.WriteCommand(Logger, updateCommand, "Updating domicilio...", Abp.Logging.LogSeverity.Debug);
                                         sqlServerApi.ExecuteNonQuery(updateCommand);
                                     }
                                 }

@@ -28,34 +28,13 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 
 
-using Peltafen.Compliance.Application.Shared.FileStorage.Entities.Dto;
-using Peltafen.Compliance.Application.Shared.FileStorage.Shared;
-using Peltafen.Compliance.Application.Shared.Helpers.Tabulator;
-using Peltafen.Compliance.Application.Shared.People;
-using Peltafen.Compliance.Application.Shared.People.Dto;
-using Peltafen.Compliance.ClientPortal.Pages.People.Shared;
-using Peltafen.Compliance.CrossUtil.Enums;
 using Peltafen.Compliance.Data.DynamicForms;
-using Peltafen.Compliance.Data.Exporting;
-using Peltafen.Compliance.Files.Internalization;
-using Peltafen.Compliance.FileStorage.Entities;
-using Peltafen.Compliance.People.Analyzers;
-using Peltafen.Compliance.People.Categorias;
-using Peltafen.Compliance.People.Companies;
 using Peltafen.Compliance.People.Customers;
-using Peltafen.Compliance.Providers.Authorization.Permissions;
-using Peltafen.Compliance.Providers.Dtos;
-using Peltafen.Compliance.Providers.Parametrization;
-using Peltafen.Compliance.Types;
-using Peltafen.Compliance.Uploading.Entities;
-using Peltafen.Compliance.Web.Identification.Shared;
 
 #endregion
 
 namespace Peltafen.Compliance.People;
 
-[MultiTenancySide(MultiTenancySides.Tenant)]
-[AbpAuthorize("People.Permissions", "People.Permissions.Suppliers.External")]
 public partial class PeopleAppService : ComplianceAppServiceBase, IPeopleAppService
 {
   #region Implementation of ICustomersAppService
@@ -65,6 +44,8 @@ public partial class PeopleAppService : ComplianceAppServiceBase, IPeopleAppServ
   /// identification and display name is created, revived or updated alongside. Optionally queues
   /// risk assessments for the requested matrices.
   /// </summary>
+  [HttpPost]
+  [AbpAuthorize("People.Permissions.Customers.Edit")]
   public async Task<CustomerDto> CreateOrUpdateCustomer(CustomerEditInput input)
   {
     var tenantId = GetCurrentTenantIdOrCrash();

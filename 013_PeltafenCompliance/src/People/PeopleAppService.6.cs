@@ -23,29 +23,13 @@ using Hangfire;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
 using Abp.BackgroundJobs;
-using Peltafen.Compliance.BackgroundJobs;
-using Peltafen.Compliance.JobCertificates;
-using Peltafen.Compliance.JobOrderDetails;
-using Peltafen.Compliance.JobOrders;
-using Peltafen.Compliance.Jobs;
-using PersonStatus = Peltafen.Compliance.People.Customers.PersonStatus;
 using Abp.Timing;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Peltafen.Compliance.Applications.Columns;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Ldi;
 using Peltafen.Compliance.People.Customers;
 using Peltafen.Compliance.People.Suppliers;
-using Peltafen.Compliance.Sos;
-using Peltafen.Compliance.Xlsx;
-using Peltafen.Compliance.Authorization.Delegation;
-using Peltafen.Compliance.Common;
-using Peltafen.Compliance.Commons.Cache;
-using Peltafen.Compliance.Countries;
-using Peltafen.Compliance.WorldCompliance;
-using Peltafen.Compliance.WorldCompliance.Cache;
 
 namespace Peltafen.Compliance.People
 {

@@ -24,23 +24,11 @@ using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Fundaciones;
-using Peltafen.Compliance.Investigators;
-using Peltafen.Compliance.Lists;
-using Peltafen.Compliance.Lists.BlackLists;
-using Peltafen.Compliance.MachineLearning;
-using Peltafen.Compliance.MachineLearning.MachineLearningModels;
-using Peltafen.Compliance.MachineLearning.MachineLearningModels.Importing.Dto;
-using Peltafen.Compliance.MachineLearning.MachineLearningProcess;
 using Peltafen.Compliance.People.Customers;
-using Peltafen.Compliance.People.Exporting;
 using Peltafen.Compliance.People.Suppliers;
-using Peltafen.Compliance.PublicWorks;
 using Peltafen.Compliance.RiskMatrix;
-using Peltafen.Compliance.RiskMatrix.CalculationProcess;
 using Peltafen.Compliance.RiskMatrix.Parametrization;
 using Peltafen.Compliance.Storage;
-using Peltafen.Compliance.TemplateInserters;
 
 namespace Peltafen.Compliance.People
 {

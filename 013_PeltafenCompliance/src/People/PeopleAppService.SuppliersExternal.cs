@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.People.DueDilligence;
 using Peltafen.Compliance.People.Suppliers;
-using Peltafen.Compliance.People.Suppliers.Dto;
 
 namespace Peltafen.Compliance.People;
 
@@ -23,7 +22,7 @@ public partial class PeopleAppService
     /// create or update, sets the "People.Supplier" dynamic form as in use and returns the form
     /// data loaded from the serialized copy.
     /// </summary>
-    public async Task<SupplierEditInput> UpdateSupplierExternal(SupplierEditInput input)
+    public async Task<SupplierEditInput> UpdateSupplier(SupplierEditInput input)
     {
         var tenantId = GetCurrentTenantIdOrCrash();
         // When people are shared between empresas, persons carry no EmpresaId. Otherwise every

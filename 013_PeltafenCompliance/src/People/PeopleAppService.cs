@@ -20,9 +20,6 @@ using Newtonsoft.Json;
 using NPOI.XSSF.UserModel;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Common.Compliance;
-using Peltafen.Compliance.Compliance.RiskMatrix.RiskFactors;
-using Peltafen.Compliance.Data.Dictionaries;
 using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.People.Customers;
 using Peltafen.Compliance.People.Suppliers;
@@ -31,10 +28,8 @@ using Peltafen.Compliance.RiskMatrix;
 using Peltafen.Compliance.RiskMatrix.Operational;
 using Peltafen.Compliance.RiskMatrix.Parametrization;
 using Peltafen.Compliance.Storage;
-using Peltafen.Compliance.Suppliers.RiskFactors;
 using Peltafen.Compliance.Timing;
 using Peltafen.Compliance.Users;
-using Peltafen.Compliance.Sos.People.Persons;
 
 namespace Peltafen.Compliance.People
 {
@@ -231,24 +226,6 @@ namespace Peltafen.Compliance.People
             return kyc.Id;
         }
         
-        /// <summary>
-        /// A supplied Id updates the existing customer; without one a new customer is created.
-        /// </summary>
-        [HttpPost]
-        [AbpAuthorize("People.Permissions.Customers.Edit")]
-        public async Task<CustomerDto> CreateOrUpdateCustomer(CustomerEditInput input)
-        {
-            var tenantId = GetCurrentTenantIdOrCrash();
-
-            if (input.Id.HasValue)
-            {
-                return await UpdateCustomerAsync(input);
-            }
-            var customer = await CreateCustomerAsync(input);
-
-            return ObjectMapper.Map<CustomerDto>(customer);
-        }
-
         /// <summary>
         /// Removes the customer and its person record of the current tenant; an id from another
         /// tenant gives the not-found message.

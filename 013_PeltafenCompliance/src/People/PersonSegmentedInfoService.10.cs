@@ -16,10 +16,6 @@ using System.Web;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.DynamicForms;
-using Peltafen.Compliance.Tenants.Dashboards.Dto;
-using Peltafen.Compliance.Tenants.Dashboards;
-using Peltafen.Compliance.People.Groups;
-using Peltafen.Compliance.People.Employments;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using Peltafen.Compliance.Data.Query;
@@ -30,10 +26,7 @@ using Hangfire;
 using Hangfire.Storage;
 using Microsoft.Extensions.Configuration;
 using Peltafen.Compliance.Notifications;
-using Peltafen.Compliance.Security;
 using Abp.Domain.Uow;
-using Peltafen.Compliance.People.Assessings;
-using Peltafen.Compliance.People.Imports;
 
 namespace Peltafen.Compliance.People
 {
@@ -43,7 +36,7 @@ namespace Peltafen.Compliance.People
         /// Returns the selectable options for a corporate-structure column; a column name matched
         /// by no branch yields an empty array, never null.
         /// </summary>
-        protected override async Task<NameValue[]> GetCorporateStructureColumnDs(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetCorporateStructureColumnDs(int? tenantId, DataSetColumn dataSetColumn)
         {
 
             if ("TipoNominaId".Equals(dataSetColumn.ColumnName))
@@ -78,7 +71,7 @@ namespace Peltafen.Compliance.People
         /// Returns the selectable options for an activity column; a column name matched by no
         /// branch yields an empty array.
         /// </summary>
-        protected override async Task<NameValue[]> GetActivityColumnDs(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetActivityColumnDs(int? tenantId, DataSetColumn dataSetColumn)
         {
 
             if ("ActividadId".Equals(dataSetColumn.ColumnName))

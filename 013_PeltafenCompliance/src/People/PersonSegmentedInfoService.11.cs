@@ -21,7 +21,7 @@ namespace Peltafen.Compliance.People
         /// case-sensitive on ColumnName; the Name of each NameValue is the label shown and the
         /// Value is the string compared against the column's data.
         /// </summary>
-        public override async Task<NameValue[]> GetOptionsForSelectAsync(int? tenantId, DataColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             //****Clientes
             if ("NacionalidadId".Equals(dataSetColumn.ColumnName))

@@ -19,7 +19,7 @@ namespace Peltafen.Compliance.People
         /// Column names are matched by exact, case-sensitive string comparison; an unrecognised
         /// column yields an empty array rather than an error.
         /// </summary>
-        async override public Task<NameValue[]> LoadValuesAsync(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerDocumentAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             if ("DocumentTypeId".Equals(dataSetColumn.ColumnName))
             {
@@ -67,7 +67,7 @@ namespace Peltafen.Compliance.People
         /// A null tenantId matches only records whose TenantId is null, since the comparison is an
         /// equality on a nullable column.
         /// </summary>
-        async override public Task<NameValue[]> LoadValuesWithNumericFilteringAsync(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerDomicilioAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             if ("PaisId".Equals(dataSetColumn.ColumnName))
             {

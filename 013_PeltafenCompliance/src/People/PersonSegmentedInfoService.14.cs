@@ -17,7 +17,7 @@ namespace Peltafen.Compliance.People
         /// Column names are compared with ordinal, case-sensitive Equals. A name that differs only
         /// in case falls through to the dynamic form lookup.
         /// </summary>
-        public async Task<NameValue[]> GetDataSetColumnOptionsAsync(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleSupplierAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             // Boolean columns offer "False" and "True" as values, matching bool.ToString, with
             // "No" listed first.

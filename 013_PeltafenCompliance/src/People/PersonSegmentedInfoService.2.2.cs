@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Abp;
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Data.Entities;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;

@@ -340,10 +340,6 @@ namespace Peltafen.Compliance.People
 
         #region DataSet Helper Functions
 
-        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerDomicilioAsync(int? tenantId, DataSetColumn dataSetColumn)
-        {
-            return null;
-        }
         #endregion
 
         #region RiskAssessment Execution Fuctions .. PeopleCustomerDomicilio

@@ -1,19 +1,15 @@
 using Abp.Dependency;
-using Abp.NameValue;
-using Stripe;
+using Abp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Data.Extensions;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.Data.Services;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.People.Dto.StdVariablesInfoService;
 
 namespace Peltafen.Compliance.People
 {

@@ -1,5 +1,5 @@
 using Abp.Dependency;
-using Abp.NameValue;
+using Abp;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

@@ -3,12 +3,10 @@ using Abp.Dependency;
 using Abp.Extensions;
 
 using Peltafen.Compliance.Data;
-using Peltafen.Compliance.Data.DataCollections.Metadata;
 using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.DynamicForms;
 using Peltafen.Compliance.People.Suppliers;
 
 namespace Peltafen.Compliance.People;

@@ -5,21 +5,15 @@ using Abp.Events.Bus;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
-using Peltafen.Compliance.Data.Repositories;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.People.Repositories.Entities;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using Peltafen.Compliance.Data.DynamicForms;
 using System.Linq;
-using Peltafen.Compliance.Events.Bus.Classes;
-using Peltafen.Compliance.Events.Bus;
 using Abp.Dependency;
-using Peltafen.Compliance.Data.RuleLinks;
 using Abp.Localization;
-using Peltafen.Compliance.Data.SearchByParams;
 
 namespace Peltafen.Compliance.People
 {

@@ -11,7 +11,6 @@ using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Rules;
-using Peltafen.Compliance.Data.SegmentedQueriesResults;
 using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.Dto;

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Abp.Authorization;
 using Abp.Webhooks;
+using Peltafen.Compliance.Authorization;
 
 namespace Peltafen.Compliance.WebHooks;
 

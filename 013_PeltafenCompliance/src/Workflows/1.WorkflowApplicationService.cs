@@ -118,12 +118,13 @@ namespace Peltafen.Compliance.Workflows
             if (ou == null || ou.TenantId != tenantId)
                 throw new UserFriendlyException(L("Workflows.OrganizationUnit.NotFound"));
 
-            var ouUsersIds = from x in cntx.UserOrganizationUnits.AsNoTracking().Include(x => x.User)
-                             where x.OrganizationUnitId == ou.Id && x.User.IsGloballyDisabled == false
-                                && x.User.IsActive == true
+            var ouUsersIds = from x in cntx.UserOrganizationUnits.AsNoTracking()
+                             join user in cntx.Users on x.UserId equals user.Id
+                             where x.OrganizationUnitId == ou.Id && user.IsGloballyDisabled == false
+                                && user.IsActive == true
                              select x.UserId;
             resultResponse.OUUsers = ObjectMapper.Map<UserDto[]>(await cntx.Users.AsNoTracking().Where(x => ouUsersIds.Contains(x.Id))
-                .OrderBy(x => x.Name).ThenBy(x => x.Surname).Select(x => new { x.Id, x.Name, x.Surname }).ToArrayAsync());
+                .OrderBy(x => x.Name).ThenBy(x => x.Surname).Select(x => new UserDto { Id = x.Id, Name = x.Name, Surname = x.Surname }).ToArrayAsync());
 
             return resultResponse;
         }
@@ -202,56 +203,6 @@ namespace Peltafen.Compliance.Workflows
                 SummaryMyOpensCount = await cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()
                     .CountAsync(x => x.CreatedBy == userId && x.State == "Opened"),
             };
-        }
-
-        [HttpPost]
-        public async Task<PagedResultDto<InboxViewDto>> GetInboxForLeader(GetInboxForLeaderInput input)
-        {
-            var cntx = await _dbContextProvider.GetDbContextAsync();
-            var userId = AbpSession.UserId.Value;
-            var tenantId = GetCurrentTenantIdOrCrash();
-
-            var ou = await cntx.OrganizationUnits.AsNoTracking().FirstOrDefaultAsync(x => x.Id == input.OrganizationUnitId);
-            if (ou == null || ou.TenantId != tenantId)
-                throw new UserFriendlyException(L("Workflows.OrganizationUnit.NotFound"));
-
-            var query = cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()
-                .Where(x => x.TenantId == ou.TenantId && (x.AssignedOUId == ou.Id || x.AssignedOURootId == ou.Id));
-            switch (input.ShowType)
-            {
-                case InboxViewModel.ShowType_Overdues:
-                    query = query.Where(x => ((x.State == "Active" && x.ScheduleEndDateUtc < DateTime.UtcNow) || x.State == "Closed")
-                        && x.IsUrgent == false && x.Priority != Priority.VeryHigh.Value && x.Priority != Priority.High.Value);
-                    break;
-                case InboxViewModel.ShowType_Urgents:
-                    query = query.Where(x => (x.IsUrgent || x.Priority == Priority.VeryHigh.Value || x.Priority == Priority.High.Value) && x.State == "Active");
-                    break;
-                case InboxViewModel.ShowType_Opens:
-                    query = query.Where(x => x.State == "Opened");
-                    break;
-                case InboxViewModel.ShowType_MyOpens:
-                    query = query.Where(x => x.CreatedBy == userId && x.State == "Opened");
-                    break;
-                default:
-                    query = query.Where(x => x.State == "Active");
-                    break;
-            }
-
-            if (input.EventTypeFilter.HasValue)
-                query = query.Where(x => x.EventTypeId == input.EventTypeFilter);
-
-            if (input.EventNumberFilter.IsPresent())
-            {
-                var number = int.Parse(input.EventNumberFilter);
-                query = query.Where(x => x.EventTypeNumeration == number);
-            }
-
-            var totalCount = await query.CountAsync();
-            var items = await query.OrderByDescending(x => x.CreatedOnUtc)
-                .PageBy(input)
-                .ToArrayAsync();
-
-            return new PagedResultDto<InboxViewDto>(totalCount, items);
         }
 
         [HttpPost]

@@ -17,7 +17,6 @@ using Abp.UI;
 using Microsoft.AspNetCore.Mvc;
 using Peltafen.Compliance.Workflows.Inbox;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Runtime.Session;
 using Peltafen.Compliance.Organizations.Dto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Hosting;

@@ -11,7 +11,6 @@ using Peltafen.Compliance.Workflows.Inbox;
 
 namespace Peltafen.Compliance.Workflows;
 
-[MultiTenancySide(MultiTenancySides.Tenant)]
 public partial class WorkflowApplicationService : ComplianceAppServiceBase, IWorkflowApplicationService
 {
     public async Task<PagedResultDto<InboxViewDto>> GetInboxForLeader(GetInboxForLeaderInput input)
@@ -42,7 +41,33 @@ public partial class WorkflowApplicationService : ComplianceAppServiceBase, IWor
                        where [TakenByUserId] = {0} and [State] <> 'Closed'", userId);
 
             var query = dbContext.Set<InboxViewDto>().AsNoTracking().TagWith("Hint: OPTION (RECOMPILE)")
-                .Where(x => x.AssignedOUId == ou.Id && x.State == input.State);
+                .Where(x => (x.AssignedOUId == ou.Id || x.AssignedOURootId == ou.Id) && x.State == input.State);
+
+            switch (input.ShowType)
+            {
+                case InboxViewModel.ShowType_Overdues:
+                    query = query.Where(x => ((x.State == "Active" && x.ScheduleEndDateUtc < DateTime.UtcNow) || x.State == "Closed")
+                        && x.IsUrgent == false && x.Priority != Priority.VeryHigh.Value && x.Priority != Priority.High.Value);
+                    break;
+                case InboxViewModel.ShowType_Urgents:
+                    query = query.Where(x => (x.IsUrgent || x.Priority == Priority.VeryHigh.Value || x.Priority == Priority.High.Value) && x.State == "Active");
+                    break;
+                case InboxViewModel.ShowType_Opens:
+                    query = query.Where(x => x.State == "Opened");
+                    break;
+                case InboxViewModel.ShowType_MyOpens:
+                    query = query.Where(x => x.CreatedBy == userId && x.State == "Opened");
+                    break;
+            }
+
+            if (input.EventTypeFilter.HasValue)
+                query = query.Where(x => x.EventTypeId == input.EventTypeFilter);
+
+            if (input.EventNumberFilter.IsPresent())
+            {
+                var number = int.Parse(input.EventNumberFilter);
+                query = query.Where(x => x.EventTypeNumeration == number);
+            }
 
             if (input.FilterText.IsPresent())
                 query = query.Where(x => x.EventName.Contains(input.FilterText)

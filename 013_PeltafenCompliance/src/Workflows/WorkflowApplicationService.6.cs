@@ -13,25 +13,16 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Organizations.Dto;
 using Peltafen.Compliance.Users.Dto;
-using Peltafen.Compliance.Videos.Dtos;
 using Peltafen.Compliance.Workflows.Inbox;
 using Peltafen.Compliance.Workflows.Processes;
 using Abp.Application.Services.Dto;
 using Abp.MultiTenancy;
 using Abp.Authorization;
-using Peltafen.Compliance.Exceptions;
-using Peltafen.Compliance.Workflows.SignOuts.CourseSignInOuts;
-using Peltafen.Compliance.Workflows.Comments.WorkflowInstanceComments;
-using Peltafen.Compliance.Workflows.Processes.ProcessInstances.Dto;
-using Peltafen.Compliance.Sections;
-using Peltafen.Compliance.Workflows.Processes.ProcessInstances.Dto.Details;
 using Z.EntityFramework.Plus;
-using Peltafen.Compliance.Workflows.SignOuts;
 using Peltafen.Compliance.Workflows.Courses.Dto.Participants;
 
 namespace Peltafen.Compliance.Workflows
 {
-    [MultiTenancySide(MultiTenancySides.Tenant)]
     public partial class WorkflowApplicationService : ComplianceAppServiceBase, IWorkflowApplicationService
     {
         public async Task<PagedResultDto<InboxViewDto>> GetAllProcessInstanceInboxTasks(GetInboxInput input)

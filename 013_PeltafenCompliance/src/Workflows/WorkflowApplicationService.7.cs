@@ -8,15 +8,11 @@ using Abp.Net.Mail;
 using AutoMapper;
 using Microsoft.AspNetCore.Hosting;
 using Peltafen.Compliance.Authorization;
-using Peltafen.Compliance.Core;
-using Peltafen.Compliance.Core.Shared;
 using Peltafen.Compliance.Localization;
 using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.Organizations;
 using Peltafen.Compliance.Storage;
 using Peltafen.Compliance.Users;
-using Peltafen.Compliance.Net;
-using Peltafen.Compliance.Net.Models;
 using Peltafen.Compliance.Workflows.Inbox;
 using Abp.Runtime.Session;
 

@@ -12,7 +12,6 @@ using Abp.MultiTenancy;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.EntityFrameworkCore.Repositories;
 using Peltafen.Compliance.MultiTenancy;
-using Peltafen.Compliance.Net;
 using Microsoft.Data.SqlClient;
 using Abp;
 using System.Reflection.PortableExecutable;

@@ -17,7 +17,6 @@ using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Utils;
 
 namespace Peltafen.Compliance.Workflows
 {
@@ -552,6 +551,15 @@ namespace Peltafen.Compliance.Workflows
         }
 
         /// <summary>
+        /// The same read, called with whether the organization units are wanted; they always come
+        /// with the definition.
+        /// </summary>
+        public Task<WorkflowDefinitionInfo?> LoadWorkflowDefinitionByIdAsync(int tenantId, string workflowId, bool loadOrgUnits, bool throwValidationExceptionIfNotFound = true)
+        {
+            return LoadWorkflowDefinitionByIdAsync(tenantId, workflowId, throwValidationExceptionIfNotFound);
+        }
+
+        /// <summary>
         /// Returns the definition snapshot stored with the instance. It throws a
         /// UserFriendlyException rather than a ValidationException when the instance is missing or
         /// belongs to another tenant.
@@ -771,7 +779,7 @@ namespace Peltafen.Compliance.Workflows
         /// </summary>
         public string StartWorkflow(StartWorkflow startInfo)
         {
-            OrganizationUnitUser? ouu = default;
+            Abp.Authorization.Users.UserOrganizationUnit? ouu = default;
 
             if (startInfo is null)
             {

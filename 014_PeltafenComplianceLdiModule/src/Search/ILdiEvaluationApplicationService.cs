@@ -57,6 +57,8 @@ namespace Peltafen.Compliance.LdiModule.Search
 
         Task<SearchSourcesOutput> SearchSourcesForRelatedItems(SearchSourcesForRelatedItemsInput input);
 
+        Task<SearchBulletinsOutput> SearchBulletins(BulletinsSearchTerms input);
+
         Task<AdvancedSearchViewModel> GetAdvancedSearchOptions();
 
         Task<SearchViewModel> GetSearchSettings(long evaluationId);

@@ -14,6 +14,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
+using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.LdiModule.Configuration;
@@ -22,11 +23,6 @@ using Peltafen.Compliance.SettingsModels;
 
 namespace Peltafen.Compliance.LdiModule.Api
 {
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [DontWrapResult]
-    [Route("api/ldi")]
-    [Produces("application/json")]
-    [MultiTenancySide(MultiTenancySides.Tenant)]
     public partial class LdiApiApplicationService : LdiApplicationServiceBase, ILdiApiApplicationService
     {
         /// <summary>
@@ -36,7 +32,9 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// searching. Otherwise the evaluation, its search request and its hits are written in a
         /// single SQL transaction. A usage record is always written, whatever the outcome.
         /// </summary>
-        public async Task<IActionResult> EvaluateV1Async(EvaluationRequest request)
+        [HttpPost("v1/Evaluate")]
+        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.Evaluate")]
+        public async Task<ObjectResult> EvaluateV1Async([FromBody] EvaluationRequest request)
         {
             var tenantId = this.GetCurrentTenantIdOrCrash();
             // This value is stored as CreatedOnUtc of the new row, so every row written for this
@@ -85,9 +83,9 @@ namespace Peltafen.Compliance.LdiModule.Api
                                 // If the search service raises these events during Search, they
                                 // overwrite the preparation and process durations measured earlier
                                 // in this method.
-                                void OnSearchPreparationCompleted(SearchTimingEventEventArgs args) => usage.PreparationDuration = args.Duration;
-                                void OnSearchGatewayCompleted(SearchTimingEventEventArgs args) => usage.GatewayDuration = args.Duration;
-                                void OnSearchProcessCompleted(SearchTimingEventEventArgs args) => usage.ProcessDuration = args.Duration;
+                                void OnSearchPreparationCompleted(object sender, StopwatchEventArgs args) => usage.PreparationDuration = args.ElapsedMilliseconds;
+                                void OnSearchGatewayCompleted(object sender, StopwatchEventArgs args) => usage.GatewayDuration = args.ElapsedMilliseconds;
+                                void OnSearchProcessCompleted(object sender, StopwatchEventArgs args) => usage.ProcessDuration = args.ElapsedMilliseconds;
 
                                 try
                                 {
@@ -100,7 +98,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                                         EnsureElasticSearchSearchSettings(searchSettings);
 
                                         var availableSources = GetAvailableSources(context, tenantId)
-                                            .Select(x => new HostSourceDto(x))
+                                            .Select(x => ObjectMapper.Map<HostSourceDto>(x))
                                             .ToList();
 
                                         // Checked after settings and sources are loaded. The outer

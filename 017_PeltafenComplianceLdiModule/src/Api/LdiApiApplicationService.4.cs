@@ -6,12 +6,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Core.Shared.Contracts.Logging.Counter;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.LdiModule.Configuration;
 using Peltafen.Compliance.LdiModule.Settings;
-using Peltafen.Compliance.Logging;
 using Peltafen.Compliance.MultiTenancy;
 
 namespace Peltafen.Compliance.LdiModule.Api

@@ -23,9 +23,6 @@ using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.LdiModule.Configuration;
 using Peltafen.Compliance.LdiModule.SearchEngines;
 using Peltafen.Compliance.MultiTenancy;
-using Peltafen.Compliance.Core;
-using Peltafen.Compliance.Core.Application;
-using Peltafen.Compliance.Core.Authorization;
 using Peltafen.Compliance.LdiModule.Settings;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
@@ -33,16 +30,10 @@ using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.SettingsModels;
 using Peltafen.Compliance.LdiModule;
 using Peltafen.Compliance;
-using Peltafen.Compliance.Logging;
 using Microsoft.Extensions.Primitives;
 
 namespace Peltafen.Compliance.LdiModule.Api
 {
-    [Microsoft.AspNetCore.Mvc.Route("api/ldi")]
-    [Microsoft.AspNetCore.Mvc.Produces("application/json")]
-    [DontWrapResult]
-    [Microsoft.AspNetCore.Mvc.ApiExplorerSettings(IgnoreApi = true)]
-    [MultiTenancySide(MultiTenancySides.Tenant)]
     public partial class LdiApiApplicationService : LdiApplicationServiceBase, ILdiApiApplicationService
     {
         /// <summary>
@@ -53,8 +44,9 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// and its hits are written in one SQL transaction. Every outcome, success or failure,
         /// records a usage row with timings and a status code.
         /// </summary>
-        [ApiKeyAuthorized((long) Features.Ldi.WsServices)]
-        public async Task<ObjectResult> EvaluateV2Async(EvaluationRequest request)
+        [HttpPost("v2/Evaluate")]
+        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.Evaluate")]
+        public async Task<ObjectResult> EvaluateV2Async([FromBody] EvaluationRequest request)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
             // Truncated timestamp used as CreatedOnUtc on the new evaluation row.
@@ -103,7 +95,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                             var elasticSearchSettings = await GetElasticSearchSettingsAsync();
                             EnsureElasticSearchSearchSettings(elasticSearchSettings);
 
-                            var sources = GetAvailableSources(context, tenantId).Select(x => this.MakeSource(x)).ToList();
+                            var sources = GetAvailableSources(context, tenantId).Select(x => ObjectMapper.Map<HostSourceDto>(x)).ToList();
                             if (request == null)
                             {
                                 throw new ArgumentNullException(nameof(request));
@@ -225,7 +217,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                                 // request is rejected.
                                 searchSources = searchConfiguration
                                     .Sources
-                                    .Where(x => sources.Any(s => s.KindCode == x.KindCode))
+                                    .Where(x => sources.Any(s => s.Kind?.Code == x.Kind?.Code))
                                     .ToArray();
                                 if (searchSources.Length == 0)
                                 {

@@ -38,7 +38,11 @@ namespace Peltafen.Compliance.LdiModule.Api
     {
         #region Sources Search
 
-        public async Task<ObjectResult> SourcesSearchV1Async(SourcesSearchRequest request)
+        [LdiHitV1]
+        [HttpPost("v1/SourcesSearch")]
+        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.SourcesSearch")]
+        [Abp.Domain.Uow.UnitOfWork(IsDisabled = true)]
+        public async Task<ObjectResult> SourcesSearchV1Async([FromBody] SourcesSearchRequest request)
         {
             // RETRIEVE TENANT INFO
 
@@ -80,9 +84,9 @@ namespace Peltafen.Compliance.LdiModule.Api
 
                 // These handlers write into the captured usage object; they are detached after the
                 // search so the service instance holds no reference to it afterwards.
-                StopwatchEventHandler preHandler = (sender, e) => usage.PreSearchDuration = e.Elapsed;
-                StopwatchEventHandler gatewayHandler = (sender, e) => usage.SearchDuration = e.Elapsed;
-                StopwatchEventHandler postHandler = (sender, e) => usage.PostSearchDuration = e.Elapsed;
+                StopwatchEventHandler preHandler = (sender, e) => usage.PreparationDuration = e.ElapsedMilliseconds;
+                StopwatchEventHandler gatewayHandler = (sender, e) => usage.GatewayDuration = e.ElapsedMilliseconds;
+                StopwatchEventHandler postHandler = (sender, e) => usage.ProcessDuration = e.ElapsedMilliseconds;
 
                 SourcesSearchResponse response;
 
@@ -242,7 +246,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                             {
                                 // Only enabled sources of the configuration are searched; if all
                                 // are disabled the request is rejected.
-                                request.Fuentes = configurationDto.Sources.Where(x => x.Enabled).Select(x => x.Name).ToArray();
+                                request.Fuentes = configurationDto.Sources.Where(x => x.IsEnabled).Select(x => x.Name).ToArray();
 
                                 if (request.Fuentes.Length == 0)
                                 {

@@ -21,7 +21,9 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// validation errors come back as 400, StatusCodeException keeps its own status, and
         /// anything else becomes 500.
         /// </summary>
-        public async Task<ObjectResult> SourcesSearchV2Async(SourcesSearchRequest request)
+        [HttpPost("v2/SourcesSearch")]
+        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.SourcesSearch")]
+        public async Task<ObjectResult> SourcesSearchV2Async([FromBody] SourcesSearchRequest request)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
             using var uow = UnitOfWorkManager.Begin();
@@ -64,7 +66,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                     EnsureElasticSearchSearchSettings(elasticSearchSettings);
 
                     var sources = GetAvailableSources(db, tenantId)
-                        .Select(_ => new HostSourceDto(_))
+                        .Select(_ => ObjectMapper.Map<HostSourceDto>(_))
                         .ToList();
 
                     // The null check comes after the settings and sources lookups, so a null body
@@ -200,7 +202,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                                     // Only entries marked Available count. If every entry is
                                     // unavailable, this is reported as an invalid configuration
                                     // rather than as no sources.
-                                    request.Fuentes = hardcoded.Sources.Where(x => x.Available).Select(x => x.Name).ToArray();
+                                    request.Fuentes = hardcoded.Sources.Where(x => x.IsEnabled).Select(x => x.Name).ToArray();
                                     if (request.Fuentes.Length == 0)
                                     {
                                         error.Details.Add(new Error

@@ -27,13 +27,12 @@ using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.EntityFrameworkCore;
+using Peltafen.Compliance.Notifications.Dto;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Ldi.Application.Shared;
 using Peltafen.Compliance.LdiModule.Alerts;
 using Peltafen.Compliance.LdiModule.Api;
 using Peltafen.Compliance.LdiModule.SearchEngines;
 using Peltafen.Compliance.Localization;
-using Peltafen.Compliance.Notifications.Dto;
 using Peltafen.Compliance.SettingsModels;
 using Peltafen.Compliance.Workflows;
 
@@ -410,7 +409,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
                             // service instance is per thread, so the handler is not shared across
                             // workers.
                             searchService.GatewayDuration += handler;
-                            result = searchService.Search(terms, cvt);
+                            result = searchService.Search<EvaluationResponse, SourcesSearchResultConverter<EvaluationResponse>>(terms, cvt);
                             searchService.GatewayDuration -= handler;
                             TaskLogger($"[PERF] Evaluate - Gateway to ElasticSearch took: {gatewayDuration}ms", LogSeverity.Warn);
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Transactions;
 using Abp.Dependency;
 using Abp.EntityFrameworkCore.Uow;
+using Microsoft.EntityFrameworkCore;
 using Abp.MultiTenancy;
 using Abp.Notifications;
 using Hangfire;

@@ -1,6 +1,7 @@
 using Abp.BackgroundJobs;
 using Abp.Dependency;
 using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.Linq.Extensions;
 using Abp.Logging;
 using Abp.Notifications;
@@ -15,15 +16,10 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.Agent;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Export;
-using Peltafen.Compliance.Data.Filter;
-using Peltafen.Compliance.Dependency;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.LdiModule.Common;
-using Peltafen.Compliance.LdiModule.Entity;
-using Peltafen.Compliance.LdiModule.SearchEngines;
-using Peltafen.Compliance.LdiModule.Services;
-using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.Notifications.Dto;
+using Peltafen.Compliance.LdiModule.SearchEngines;
+using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.Storage;
 
@@ -246,7 +242,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
                     {
                         // Only configurations of the batch export type and of this tenant are
                         // accepted.
-                        var exportConfigurationRecord = await cntx.ExportConfiguration
+                        var exportConfigurationRecord = await cntx.ExportConfigurations
                             .AsNoTracking()
                             .FirstOrDefaultAsync(x => x.Id == args.ExportConfigurationId && x.TenantId == args.TenantId && x.ExportConfigurationType == "Ldi.Batch.ExportConfigurationType");
 

@@ -2,6 +2,7 @@ using Abp.Application.Services.Dto;
 using Abp.AutoMapper;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.Extensions;
 using Abp.MultiTenancy;
 using Abp.Timing;

@@ -212,7 +212,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
             // These source kind codes are never offered for alert configuration.
             var excludeKinds = new string[] { "JGJ", "JUD", "NOT" };
             HostSourceKind[] sourceKinds = await _hostSourceKindRepository.GetAll().Where(x => !excludeKinds.Any(ex => ex == x.Code)).OrderBy(x => x.Legend).ToArrayAsync();
-            WorkflowDefinition[] workflows = await _workflowDefinitionRepository.GetAll().Where(x => x.TenantId == tenantId && x.State == WorkflowDefinitionState.Published).OrderBy(x => x.Name).ToArrayAsync();
+            WorkflowDefinition[] workflows = await _workflowDefinitionRepository.GetAll().Where(x => x.TenantId == tenantId && x.State == DefinitionState.Approved).OrderBy(x => x.Name).ToArrayAsync();
             return new()
             {
                 Configuration = ObjectMapper.Map<BatchControlConfigEditInput>(configuration),

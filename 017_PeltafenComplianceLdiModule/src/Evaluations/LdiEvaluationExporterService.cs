@@ -331,9 +331,9 @@ namespace Peltafen.Compliance.LdiModule.Evaluations
             tableHead.AddCell(DataCell(buildModel.Input.Documento ?? "-"));
             document.Add(tableHead);
             document.Add(Header1(L("Ldi.LdiEvaluationExporterService.Title.Evaluations")));
-            // Castle's IsNullOrEmpty treats both a null list and an empty list as having no
+            // IsNullOrEmpty treats both a null list and an empty list as having no
             // evaluations.
-            if (!Castle.Core.Internal.CollectionExtensions.IsNullOrEmpty(buildModel.Evaluations)) AddTableOfEvaluations(document, buildModel.Evaluations);
+            if (!Abp.Collections.Extensions.CollectionExtensions.IsNullOrEmpty(buildModel.Evaluations)) AddTableOfEvaluations(document, buildModel.Evaluations);
             else document.Add(new Paragraph().SetMargins(20f, 20f, 20f, 20f).SetFontSize(12f).SetTextAlignment(TextAlignment.CENTER).SetHorizontalAlignment(HorizontalAlignment.CENTER).Add(L("Ldi.LdiEvaluationExporterService.Msg.NoEvaluations")));
 
             int numberOfPages = pdfDoc.GetNumberOfPages();

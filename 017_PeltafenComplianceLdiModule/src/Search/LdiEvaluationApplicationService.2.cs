@@ -346,7 +346,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 ExternalServiceEndpoint servEndpoint = new ExternalServiceEndpoint
                 {
-                    BaseUri = "https://api.search-gateway.example/search_muisca"
+                    BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaMuiscaSearch.Endpoint)
                 };
 
                 PackColombiaMuiscaSearchService service = new PackColombiaMuiscaSearchService(Logger, LocalizationManager, servEndpoint);
@@ -465,7 +465,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 ExternalServiceEndpoint servEndpoint = new ExternalServiceEndpoint
                 {
-                    BaseUri = "https://api.search-gateway.example/contraloria"
+                    BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaRFSearch.Endpoint)
                 };
 
                 PackColombiaRFSearchService service = new PackColombiaRFSearchService(Logger, LocalizationManager, servEndpoint);
@@ -565,7 +565,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 ExternalServiceEndpoint servEndpoint = new ExternalServiceEndpoint
                 {
-                    BaseUri = "https://api.search-gateway.example/rues"
+                    BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaRUESSearch.Endpoint)
                 };
 
                 PackColombiaRUESSearchService service = new PackColombiaRUESSearchService(Logger, LocalizationManager, servEndpoint);

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.LdiModule.DTO;
 using Peltafen.Compliance.LdiModule.SearchEngines;
 using Peltafen.Compliance.SettingsModels;
 
@@ -82,11 +81,10 @@ namespace Peltafen.Compliance.LdiModule.Search
 
             try
             {
-                // Each pack has its own fixed path on the gateway. The endpoint is built per call
-                // rather than taken from settings.
+                // Each pack has its own endpoint setting (Ldi.PC1..PC14.Endpoint), read per call.
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/antecedentes"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaAJSearch.Endpoint)
                 };
 
                 // A new search service is created for every request, so its events only ever feed
@@ -235,7 +233,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/registraduria"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaCCRSearch.Endpoint)
                 };
 
                 var personSearchService = new PackColombiaCCRSearchService(Logger, LocalizationManager, endpoint2);
@@ -360,7 +358,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/boletin_morosos"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaBDMESearch.Endpoint)
                 };
                 
                 var personSearchService = new PackColombiaBDMESearchService(Logger, LocalizationManager, endpoint2);
@@ -496,7 +494,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/ruaf"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaRUAFSearch.Endpoint)
                 };
 
                 var personSearchService = new PackColombiaRUAFSearchService(Logger, LocalizationManager, endpoint2);
@@ -618,7 +616,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/rucom"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaRUCOMSearch.Endpoint)
                 };
 
                 var personSearchService = new PackColombiaRUCOMSearchService(Logger, LocalizationManager, endpoint2);
@@ -742,7 +740,7 @@ namespace Peltafen.Compliance.LdiModule.Search
             {
                 var endpoint2 = new ExternalServiceEndpoint
                 {
-                   BaseUri = "https://api.records-gateway.example/defunciones"
+                   BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackColombiaDEFSearch.Endpoint)
                 };
 
                 var personSearchService = new PackColombiaDEFSearchService(Logger, LocalizationManager, endpoint2);

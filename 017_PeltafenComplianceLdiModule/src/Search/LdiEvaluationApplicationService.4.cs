@@ -10,7 +10,6 @@ using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.LdiModule.SearchEngines;
-using Peltafen.Compliance.LdiModule.SearchEngines.Base;
 using Peltafen.Compliance.SettingsModels;
 using System;
 using System.Net.Http;
@@ -67,7 +66,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 				// The endpoint is fixed here and takes no user name or password. The
 				// GetMoreInformation endpoint, by contrast, reads its endpoint from settings.
 				var searchEngineSettings = new ExternalServiceEndpoint() {
-					BaseUri = "https://ecuador-api.example/v1/procesos_judiciales",
+					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackEcuadorPROJUDSearch.Endpoint),
 				};
 				var packEcuadorPROJUDSearchService = new PackEcuadorPROJUDSearchService(Logger, LocalizationManager, searchEngineSettings);
 				packEcuadorPROJUDSearchService.PreparationDuration += preparationDuration;
@@ -166,7 +165,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 			{
 				var searchEngineSettings = new ExternalServiceEndpoint()
 				{
-					BaseUri = "https://ecuador-api.example/v1/antecedentes",
+					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackEcuadorANTPENSearch.Endpoint),
 				};
 				var packEcuadorANTPENSearchService = new PackEcuadorANTPENSearchService(Logger, LocalizationManager, searchEngineSettings);
 				packEcuadorANTPENSearchService.PreparationDuration += preparationDuration;
@@ -247,7 +246,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 			{
 				var searchEngineSettings = new ExternalServiceEndpoint()
 				{
-					BaseUri = "https://ecuador-api.example/v1/fatf-gafi"
+					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackEcuadorGAFISearch.Endpoint)
 				};
 				var packEcuadorGAFISearchService = new PackEcuadorGAFISearchService(Logger, LocalizationManager, searchEngineSettings);
 				packEcuadorGAFISearchService.PreparationDuration += preparationDuration;
@@ -335,7 +334,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 			{
 				var searchEngineSettings = new ExternalServiceEndpoint()
 				{
-					BaseUri = "https://sro.uif.gob.ar/SROAPI/api/sujetoObligado/consulta/"
+					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackArgentinaSOSearch.Endpoint)
 				};
 				var packArgentinaSOSearchService = new PackArgentinaSOSearchService(Logger, LocalizationManager, searchEngineSettings);
 				packArgentinaSOSearchService.PreparationDuration += preparationDuration;
@@ -429,7 +428,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 			{
 				var searchEngineSettings = new ExternalServiceEndpoint()
 				{
-					BaseUri = "https://argentina-api.example/v1/documentos_cuestionados_arg"
+					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackArgentinaDCSearch.Endpoint)
 				};
 				var packArgentinaDCSearchService = new PackArgentinaDCSearchService(Logger, LocalizationManager, searchEngineSettings);
 				packArgentinaDCSearchService.PreparationDuration += preparationDuration;

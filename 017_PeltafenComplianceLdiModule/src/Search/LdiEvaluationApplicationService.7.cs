@@ -28,7 +28,6 @@ using StringContent = System.Net.Http.StringContent;
 using SHttpResponseMessage = System.Net.Http.HttpResponseMessage;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.LdiModule.Constants;
 using Peltafen.Compliance.LdiModule.SearchEngines;
 
 namespace Peltafen.Compliance.LdiModule.Search

@@ -20,7 +20,6 @@ namespace Peltafen.Compliance.LdiModule.Search
     using Peltafen.Compliance.Diagnostics;
     using Peltafen.Compliance.EntityFrameworkCore;
     using Peltafen.Compliance.Errors;
-    using Peltafen.Compliance.LdiModule.Dtos;
     using Peltafen.Compliance.LdiModule.SearchEngines;
     using Peltafen.Compliance.LdiModule.Settings;
 
@@ -92,8 +91,8 @@ namespace Peltafen.Compliance.LdiModule.Search
                 stopwatchElasticSettings.Start();
                 var settings = await GetElasticSearchSettingsAsync();
                 EnsureElasticSearchSearchSettings(settings);
-                // Only sources flagged Validar are sent as search sources.
-                List<HostSourceDto> sourcesInfos = GetAvailableSources(tenantId).Select(s => s.ToDto()).ToList();
+                // Only enabled sources are sent as search sources.
+                List<HostSourceDto> sourcesInfos = GetAvailableSources(tenantId).Select(s => ObjectMapper.Map<HostSourceDto>(s)).ToList();
                 stopwatchElasticSettings.Stop();
                 usage.PreparationDuration = stopwatchElasticSettings.ElapsedMilliseconds;
 
@@ -102,7 +101,7 @@ namespace Peltafen.Compliance.LdiModule.Search
                 termsModel = new SourcesSearchTerms
                 {
                     Name = input.SearchedName.IsPresent() ? input.SearchedName.NormalizeNameForSearch() : null,
-                    Document = input.SearchedIdTributaria.IsPresent() ? input.SearchedIdTributaria.NormalizeIdentificationForSearch() : null,
+                    Document = input.SearchedDocument.IsPresent() ? input.SearchedDocument.NormalizeIdentificationForSearch() : null,
 
                     IdTributaria = input.SearchedIdTributaria.IsPresent() ? input.SearchedIdTributaria.NormalizeIdentificationForSearch() : null,
 
@@ -111,7 +110,7 @@ namespace Peltafen.Compliance.LdiModule.Search
 
                     RequireNameAndDocument = input.RequireNameAndDocument,
 
-                    Sources = sourcesInfos.Where(si => si.Validar).ToArray()
+                    Sources = sourcesInfos.Where(si => si.IsEnabled).ToArray()
                 };
 
                 var elasticSearchService = new ElasticSearchService(

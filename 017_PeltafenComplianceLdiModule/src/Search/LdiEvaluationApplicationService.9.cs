@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Abp.EntityFrameworkCore.Uow;
-using Peltafen.Compliance.LdiModule.Tags.Dtos;
 using System.Collections.Generic;
 
 namespace Peltafen.Compliance.LdiModule.Search

@@ -8,6 +8,7 @@ using Abp.Application.Features;
 using Abp.Authorization;
 using Abp.Configuration;
 using Abp.Domain.Repositories;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.Localization;
 using Abp.MultiTenancy;
 using Abp.Runtime.Session;
@@ -382,12 +383,14 @@ namespace Peltafen.Compliance.LdiModule.Search {
             // side.
             int tenantId = this.AbpSession.GetTenantId();
 
+            var availableSources = this.GetAvailableSources(tenantId);
+
             return new AdvancedSearchViewModel {
-                OnLineSearchUsageCount = await this.GetServiceUsageCountAsync(LdiServiceKind.ElasticSearch0),
-                NameSynonyms = await this.GetNameSynonymsAsync(),
-                Modes = this.GetModes(),
-                Sources = this.GetAvailableSources(tenantId),
-                DefaultSource = LdiConstants.DefaultSource.Caption
+                Configurations = await this.GetSearchConfigurationsAsync(tenantId, availableSources),
+                BulletinsCountries = this.ObjectMapper.Map<List<HostBulletinsCountryDto>>(await this._hostBulletinsCountryRepo.GetAllListAsync()),
+                BulletinsCountryRegions = this.ObjectMapper.Map<List<HostBulletinsCountryRegionDto>>(await this._hostBulletinsCountryRegionRepo.GetAllListAsync()),
+                BulletinsTerms = this.ObjectMapper.Map<List<HostBulletinsTermDto>>(await this._hostBulletinsTermRepo.GetAllListAsync()),
+                Sources = this.ObjectMapper.Map<List<HostSourceDto>>(availableSources)
             };
         }
 

@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.Errors;
+using Error = Peltafen.Compliance.Errors.Error;
 using Peltafen.Compliance.LdiModule.Api;
 using Peltafen.Compliance.LdiModule.Search;
 using Peltafen.Compliance.SettingsModels;

@@ -1,4 +1,3 @@
-using Peltafen.Compliance.Application.Shared;
 using Peltafen.Compliance.Errors;
 using Abp.Authorization;
 using Abp.Localization;
@@ -9,7 +8,6 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Peltafen.Compliance.LdiModule.Services;
 
 using Newtonsoft.Json;
 
@@ -46,7 +44,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
         /// </summary>
         private bool IsEnabled() => StringExtensions.IsPresent(_settings.BaseUri);
 
-        public async Task<GafiSearchResult[]> GetGafiInfoAsync()
+        public async Task<Search.PackEcuadorGAFIDto[]> GetGafiInfoAsync()
         {
             var src = GetType().FullName + "." + nameof(GetGafiInfoAsync);
             
@@ -109,7 +107,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                     
                     // JSON "null" deserializes to a null array rather than throwing, so callers
                     // can receive null.
-                    return JsonConvert.DeserializeObject<GafiSearchResult[]>(responseContent);
+                    return JsonConvert.DeserializeObject<Search.PackEcuadorGAFIDto[]>(responseContent);
                 }
             }
             catch (StatusCodeException)

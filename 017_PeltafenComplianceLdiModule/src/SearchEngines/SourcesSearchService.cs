@@ -9,8 +9,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Diagnostics;
-using Peltafen.Compliance.Domain.Services;
 using Peltafen.Compliance.Errors;
+using Error = Peltafen.Compliance.Errors.Error;
 using Peltafen.Compliance.LdiModule.Api;
 using Peltafen.Compliance.LdiModule.Search;
 
@@ -43,7 +43,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 
 			// Failed calls come back as responses with Success false instead of exceptions;
 			// ThrowIfNotSuccess depends on this.
-			config.ThrowExceptions(exceptions: false);
+			config.ThrowExceptions(false);
 
 			_lowLevelClient = new ElasticLowLevelClient(config);
 		}

@@ -7,6 +7,21 @@ namespace Peltafen.Compliance.LdiModule
     {
         NotEvaluated = 0,
         Negative = 1,
-        Positive = 2
+        Positive = 2,
+
+        // Other names the Ldi application uses for the same results ("Si": the analyst cleared
+        // the match, "No": the analyst confirmed it).
+        Undefined = NotEvaluated,
+        None = NotEvaluated,
+        NotSet = NotEvaluated,
+        Pending = NotEvaluated,
+        MatchNotEvaluated = NotEvaluated,
+        NotMatch = Negative,
+        NegativeResult = Negative,
+        EvaluatedNegative = Negative,
+        Si = Negative,
+        MatchEvaluated = Positive,
+        EvaluatedPositive = Positive,
+        No = Positive
     }
 }

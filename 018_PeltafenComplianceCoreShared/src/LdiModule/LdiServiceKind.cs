@@ -61,7 +61,41 @@ namespace Peltafen.Compliance.LdiModule
         BrowseCorporateMesh = 24,
 
         PorfolioBatchControl = 25,
-        SearchMoreInformationHistory = 26
+        SearchMoreInformationHistory = 26,
+
+        // Other names the Ldi application uses for the same kinds.
+        PureDecision = Unspecified,
+        FechaNovedad = ExternalFechaNovedadGetting,
+        HostSources = ExternalSourcesGetting,
+        Sources = ExternalSourcesSearch,
+        SourcesSearchV1 = ExternalSourcesSearch,
+        EvaluationsApiV1 = EvaluationFromApi,
+        EvaluateV2 = EvaluationFromApi,
+        OnLine = OnLineEvaluation,
+        OnLine_Search_Sources = OnLineEvaluation,
+        OnLineSearchSourcesForRelatedItems = SearchRelatedItems,
+        InformacionFiscal = SearchInformacionFiscal,
+        PackColombiaMuisca = SearchPackColombiaMuisca,
+        PackColombiaContraloria = SearchPackColombiaRF,
+        PackColombiaRUES = SearchPackColombiaRUES,
+        AJsearch = SearchPackColombiaAJ,
+        CCRsearch = SearchPackColombiaCCR,
+        BDMEsearch = SearchPackColombiaBDME,
+        RUAFsearch = SearchPackColombiaRUAF,
+        RUCOMsearch = SearchPackColombiaRUCOM,
+        DEFsearch = SearchPackColombiaDEF,
+        PackEcuadorPROJUD = SearchPackEcuadorPROJUD,
+        PackEcuadorProcesosJudiciales = SearchPackEcuadorPROJUD,
+        PackEcuadorANTPEN = SearchPackEcuadorANTPEN,
+        PackEcuadorAntecedentesPenales = SearchPackEcuadorANTPEN,
+        PackEcuadorGAFI = SearchPackEcuadorGAFI,
+        PackArgentinaSO = SearchPackArgentinaSO,
+        PackArgentinaDC = SearchPackArgentinaDC,
+        MoreInformation = SearchMoreInformation,
+        SearchEngine_Gateway_GetMoreInfoHistory = SearchMoreInformationHistory,
+        CorporateMeshEval = BrowseCorporateMesh,
+        ElasticSearchGetAutoridadDelDocumento = BrowseCorporateMesh,
+        PersonEvaluation = PorfolioBatchControl
 
     }
 

@@ -26,6 +26,19 @@ namespace Peltafen.Compliance.LdiModule
         /// <summary>
         /// Positive is reached by a document hit, Posible by a match without one.
         /// </summary>
-        Positive = FoundByDocument + 2
+        Positive = FoundByDocument + 2,
+
+        // Other names the Ldi application uses for the same results.
+        Unknown = 0,
+        Error = Pending,
+        FoundName = Found,
+        NameResults = Found,
+        FoundDocument = FoundByDocument,
+        DocumentResults = FoundByDocument,
+        NoMatchesAfterFiltering = Negative,
+        ManualNegative = Negative,
+        MarkedNegative = Negative,
+        ProfilesOnly = Posible,
+        SystemPositive = Positive
     }
 }

@@ -56,5 +56,17 @@ namespace Peltafen.Compliance.Documents
 
         [ForeignKey(nameof(TypeId))]
         public DocumentType DocumentType { get; set; }
+
+        /// <summary>
+        /// Where the document editor shows the file (set by the document manager, not stored).
+        /// </summary>
+        [NotMapped]
+        public string UrlOpen { get; set; }
+
+        /// <summary>
+        /// Where the document editor edits the file (set by the document manager, not stored).
+        /// </summary>
+        [NotMapped]
+        public string UrlEdit { get; set; }
     }
 }

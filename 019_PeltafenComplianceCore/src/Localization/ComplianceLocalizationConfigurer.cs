@@ -6,13 +6,14 @@ using Abp.Reflection.Extensions;
 namespace Peltafen.Compliance.Localization
 {
     /// <summary>
-    /// Adds the localization sources that the modules name, each read from its XML dictionary.
+    /// Adds the localization sources that the modules name, each read from its XML dictionary (the
+    /// Ro module adds its "RO" source itself, the Ldi module its "Ldi" source).
     /// </summary>
     public static class ComplianceLocalizationConfigurer
     {
         public static readonly string[] SourceNames =
         {
-            "Agent", "Cho", "Commons", "Compliance", "Data", "Ldi", "Maintenance", "People", "RO", "RiskMatrix", "Sos", "Workflows"
+            "Agent", "Auditing", "Cho", "Commons", "Compliance", "Data", "Globals", "Maintenance", "People", "Pyc", "RiskMatrix", "Workflows"
         };
 
         public static void Configure(ILocalizationConfiguration localizationConfiguration)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using Peltafen.Compliance.Documents.Dto;
 
 namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
@@ -16,6 +17,7 @@ namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
 
         public int ChapterSequence { get; set; }
 
+        [Required]
         public string Name { get; set; }
 
         public string Descripcion { get; set; }

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
 {
     /// <summary>
@@ -7,6 +9,7 @@ namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
     {
         public long Id { get; set; }
 
+        [Required]
         public string Name { get; set; }
 
         public string Descripcion { get; set; }

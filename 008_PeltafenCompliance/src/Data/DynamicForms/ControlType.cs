@@ -13,6 +13,13 @@ namespace Peltafen.Compliance.Data.DynamicForms
         Numeric,
         Date,
         Check,
-        Select
+        Select,
+
+        // The names DynamicFormHelpers uses for the same kinds of control.
+        SingleLineOfText = TextBox,
+        MultiLineOfText = TextArea,
+        Number = Numeric,
+        YesNo = Check,
+        SingleSelect = Select
     }
 }

@@ -11,6 +11,11 @@ namespace Peltafen.Compliance.Data.Query
         /// The alias is set equal to the column name, and the default type and nullability are
         /// overridden by the type argument.
         /// </summary>
+        public PredicateColumn(string columnName)
+            : base(columnName)
+        {
+        }
+
         public PredicateColumn(string columnName, DataType type, DatabaseObject databaseObject = null, string parameterName = null)
             : base(columnName, columnName, databaseObject, type)
         {

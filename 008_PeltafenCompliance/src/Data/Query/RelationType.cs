@@ -7,6 +7,19 @@ namespace Peltafen.Compliance.Data.Query
         /// </summary>
         Inner,
         Left,
-        Right
+        Right,
+
+        // Other names the callers use for the same joins.
+        Default = Inner,
+        INNER = Inner,
+        InnerJoin = Inner,
+        inner = Inner,
+        LeftJoin = Left,
+        left = Left,
+        LeftOuter = Left,
+
+        // Relations of their own (no join above means them).
+        Range = 100,
+        One = 101
     }
 }

@@ -15,6 +15,12 @@ namespace Peltafen.Compliance.Data.Rules
         Like,
         NotEqual,
         NotIn,
-        NotLike
+        NotLike,
+
+        // Other names the callers use for the same operators (aliases, so no value shifts).
+        EqualTo = Equal,
+        GreaterThanOrEqualTo = GreaterThanOrEqual,
+        LessThanOrEqualTo = LessThanOrEqual,
+        NotEqualTo = NotEqual
     }
 }

@@ -7,6 +7,12 @@ namespace Peltafen.Compliance.Grids.Dto
     /// </summary>
     public class GridConfigListDto : EntityDto<long>
     {
+        public string GridID { get; set; }
+
+        public string GridConfigName { get; set; }
+
+        public bool Shared { get; set; }
+
         public string CreatedBy { get; set; }
     }
 }

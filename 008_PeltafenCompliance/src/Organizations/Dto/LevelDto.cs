@@ -7,5 +7,10 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class LevelDto : EntityDto<long>
     {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public bool Erasable { get; set; }
     }
 }

@@ -7,6 +7,10 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class OrganizationUnitDto : AuditedEntityDto<long>
     {
+        public long? ParentId { get; set; }
+
+        public string Code { get; set; }
+
         public string DisplayName { get; set; }
 
         public int MemberCount { get; set; }

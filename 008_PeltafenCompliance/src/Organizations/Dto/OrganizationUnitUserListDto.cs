@@ -8,6 +8,14 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class OrganizationUnitUserListDto : EntityDto<long>
     {
+        public string Name { get; set; }
+
+        public string Surname { get; set; }
+
+        public string UserName { get; set; }
+
+        public string EmailAddress { get; set; }
+
         public DateTime AddedTime { get; set; }
 
         public UserPositionDto Position { get; set; }

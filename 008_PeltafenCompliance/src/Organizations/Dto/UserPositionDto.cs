@@ -7,5 +7,6 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class UserPositionDto : EntityDto<long>
     {
+        public string Name { get; set; }
     }
 }

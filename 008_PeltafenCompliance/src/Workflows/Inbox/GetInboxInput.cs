@@ -22,6 +22,31 @@ namespace Peltafen.Compliance.Workflows.Inbox
 
         public DateTime? To { get; set; }
 
+        /// <summary>
+        /// Which rows to list (InboxViewModel.ShowType_*).
+        /// </summary>
+        public int ShowType { get; set; }
+
+        public int? EventTypeFilter { get; set; }
+
+        public string EventNumberFilter { get; set; }
+
+        /// <summary>
+        /// The process inbox: the tenants to read ("1,2"; the current one when empty), the status
+        /// of the instances, and the rows' dynamic filters with their values.
+        /// </summary>
+        public string TenantId { get; set; }
+
+        public bool ProcessParticipant { get; set; }
+
+        public string Status { get; set; }
+
+        public bool ReverifyTask { get; set; }
+
+        public System.Collections.Generic.List<Processes.DynamicFilter> DynamicFilters { get; set; }
+
+        public object[] DynamicFilterParameters { get; set; }
+
         public void Normalize()
         {
             // Text that IsPresent rejects becomes null, so later code checks only for null.

@@ -23,6 +23,10 @@ namespace Peltafen.Compliance.Workflows.Inbox
         public bool AssignedToManager { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public DateTime? ExpirationDate { get; set; }
+        /// <summary>
+        /// When the job is due (its ExpirationDate).
+        /// </summary>
+        public DateTime? ScheduleEndDateUtc { get; set; }
         public DateTime? TreatedOnUtc { get; set; }
         public long? TreatedByUserId { get; set; }
         public string TreatedByUserName { get; set; }
@@ -43,5 +47,40 @@ namespace Peltafen.Compliance.Workflows.Inbox
         /// </summary>
         public int? PersonRiskAssessmentIgr { get; set; }
         public decimal? PersonRiskAssessmentPonderacionTotal { get; set; }
+        /// <summary>
+        /// The user the row is for: the job's assigned user, else the user who took it.
+        /// </summary>
+        public long? RegardTo { get; set; }
+        /// <summary>
+        /// The user who started the instance.
+        /// </summary>
+        public long? CreatedBy { get; set; }
+        public bool IsUrgent { get; set; }
+        public int? EventTypeId { get; set; }
+        public int? EventTypeNumeration { get; set; }
+        /// <summary>
+        /// The root of the job's organization unit tree.
+        /// </summary>
+        public long? AssignedOURootId { get; set; }
+
+        // A task of the process inbox (WorkflowApplicationService.GetAllProcessInstanceInboxTasks).
+        public long ProcessInstanceId { get; set; }
+        public string Type { get; set; }
+        public string Body { get; set; }
+        public string Module { get; set; }
+        public string EntityGroup { get; set; }
+        public string EntityGuid { get; set; }
+        public string Message { get; set; }
+        public string Title { get; set; }
+        public DateTime CreationTime { get; set; }
+        public string Date { get; set; }
+        public string Tag { get; set; }
+        public Courses.Dto.Participants.CourseUserDto Sender { get; set; }
+        public Organizations.Dto.OrganizationUnitDto SenderOU { get; set; }
+        public string Status { get; set; }
+        public long ProcessInstanceDestinationId { get; set; }
+        public long? SenderId { get; set; }
+        public Processes.ProcessInstance ProcessInstance { get; set; }
+        public Processes.ProcessInstanceDestination ProcessInstanceDestination { get; set; }
     }
 }

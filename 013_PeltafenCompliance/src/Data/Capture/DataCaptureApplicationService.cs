@@ -682,7 +682,7 @@ namespace Peltafen.Compliance.Data.Capture
                 throw new UserFriendlyException(this.L("Data.Captura.RepositoryNotFound"));
             }
             var ic = await this._importConfigurationRepository.GetAll().AsNoTracking()
-                .Where(x => x.OriginKind == ImportConfigurationOriginKind.Manual
+                .Where(x => x.OriginKind == OriginKind.Manual
                     && x.RepositoryName == repo.Name
                     && x.TenantId == tenantId)
                 .OrderBy(x => x.Name).ToArrayAsync();

@@ -1,5 +1,6 @@
 using Abp.Dependency;
 using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.MultiTenancy;
 using Abp.Timing;
 using Microsoft.EntityFrameworkCore;

@@ -125,7 +125,7 @@ namespace Peltafen.Compliance.Data.Capture
                     tenantId,
                     userId,
                     "DataImportService",
-                    jobFriendlyName: L("Data.Capture.ImportServiceTask.FriendlyName")
+                    friendlyName: L("Data.Capture.ImportServiceTask.FriendlyName")
                 );
 
                 Logger.Info($"{logPrefix} - EnqueueImportProcess - Starting - TenantId = {tenantId} - ExecutionId = {executionId}");
@@ -263,7 +263,7 @@ namespace Peltafen.Compliance.Data.Capture
                     tenantId,
                     userId,
                     "DataImportService",
-                    jobFriendlyName: L("Data.Capture.ImportServiceTask.FriendlyName")
+                    friendlyName: L("Data.Capture.ImportServiceTask.FriendlyName")
                 ).GetAwaiter().GetResult();
 
                 Logger.Info($"{logPrefix} - LaunchImportProcess - Starting - TenantId = {tenantId} - ExecutionId = {executionId}");

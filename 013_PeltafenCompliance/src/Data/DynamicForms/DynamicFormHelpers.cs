@@ -12,6 +12,7 @@ using Abp.MultiTenancy;
 using Abp.Timing.Timezone;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Data.DynamicForms.Configuration;
+using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.MultiTenancy;
@@ -301,47 +302,47 @@ namespace Peltafen.Compliance.Data.DynamicForms
             // The alias is either the control's label or its name. The JSON path always uses the
             // name: control "Amount" reads "$.controls.Amount" from the dynamicFormDataColumnName
             // column.
-            segment.Statement.Columns.Add(new DynFormJsonValueColumn(columnAlias: useControlLabelAsColumnAlias ? control.Label : control.Name,
-                                                                     jsonColumnName: dynamicFormDataColumnName,
-                                                                     jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormJsonValueColumn(name: useControlLabelAsColumnAlias ? control.Label : control.Name,
+                                                                     columnName: dynamicFormDataColumnName,
+                                                                     path: $"$.controls.{control.Name}",
                                                                      databaseObject: databaseObject,
-                                                                     dataType: DataType.String)
+                                                                     type: DataType.String)
                                          );
             break;
 
           case ControlType.Number:
-            segment.Statement.Columns.Add(new DynFormJsonValueColumn(columnAlias: useControlLabelAsColumnAlias ? control.Label : control.Name,
-                                                                     jsonColumnName: dynamicFormDataColumnName,
-                                                                     jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormJsonValueColumn(name: useControlLabelAsColumnAlias ? control.Label : control.Name,
+                                                                     columnName: dynamicFormDataColumnName,
+                                                                     path: $"$.controls.{control.Name}",
                                                                      databaseObject: databaseObject,
-                                                                     dataType: (control.DecimalDigits ?? 0) > 0 ? DataType.Decimal : DataType.Integer)
+                                                                     type: (control.DecimalDigits ?? 0) > 0 ? DataType.Decimal : DataType.Integer)
                                          );
             break;
 
           case ControlType.Date:
-            segment.Statement.Columns.Add(new DynFormJsonValueColumn(columnAlias: useControlLabelAsColumnAlias ? control.Label : control.Name,
-                                                                     jsonColumnName: dynamicFormDataColumnName,
-                                                                     jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormJsonValueColumn(name: useControlLabelAsColumnAlias ? control.Label : control.Name,
+                                                                     columnName: dynamicFormDataColumnName,
+                                                                     path: $"$.controls.{control.Name}",
                                                                      databaseObject: databaseObject,
-                                                                     dataType: DataType.Date)
+                                                                     type: DataType.Date)
                                          );
             break;
 
           case ControlType.YesNo:
-            segment.Statement.Columns.Add(new DynFormJsonValueColumn(columnAlias: useControlLabelAsColumnAlias ? control.Label : control.Name,
-                                                                     jsonColumnName: dynamicFormDataColumnName,
-                                                                     jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormJsonValueColumn(name: useControlLabelAsColumnAlias ? control.Label : control.Name,
+                                                                     columnName: dynamicFormDataColumnName,
+                                                                     path: $"$.controls.{control.Name}",
                                                                      databaseObject: databaseObject,
-                                                                     dataType: DataType.Boolean)
+                                                                     type: DataType.Boolean)
                                          );
             break;
 
           case ControlType.SingleSelect:
-            segment.Statement.Columns.Add(new DynFormJsonValueColumn(columnAlias: useControlLabelAsColumnAlias ? control.Label : control.Name,
-                                                                     jsonColumnName: dynamicFormDataColumnName,
-                                                                     jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormJsonValueColumn(name: useControlLabelAsColumnAlias ? control.Label : control.Name,
+                                                                     columnName: dynamicFormDataColumnName,
+                                                                     path: $"$.controls.{control.Name}",
                                                                      databaseObject: databaseObject,
-                                                                     dataType: DataType.String)
+                                                                     type: DataType.String)
                                          );
             // A SingleSelect control becomes four columns in total. The first is its raw stored
             // value under the plain alias. Then come three option-based columns that resolve that
@@ -350,40 +351,112 @@ namespace Peltafen.Compliance.Data.DynamicForms
             // "Country.RiskLevel.Info" and "Country.RiskLevel". FindControl and GetOptions strip
             // the ".RiskLevel" suffix to find the control again, so these alias suffixes must stay
             // in step with them.
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
-                                                                            jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
+                                                                            path: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.Description" : $"{control.Name}.Description",
+                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.Description" : $"{control.Name}.Description",
                                                                             databaseObject: databaseObject,
-                                                                            dataType: DataType.String,
-                                                                            inherited: false,
-                                                                            isEncoded: false
+                                                                            type: DataType.String,
+                                                                            operateOnRiskLevel: false
                                                                            )
                                          );
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
-                                                                            jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
+                                                                            path: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.RiskLevel.Info" : $"{control.Name}.RiskLevel.Info",
+                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.RiskLevel.Info" : $"{control.Name}.RiskLevel.Info",
                                                                             databaseObject: databaseObject,
-                                                                            dataType: DataType.String,
-                                                                            inherited: false,
-                                                                            isEncoded: false
+                                                                            type: DataType.String,
+                                                                            operateOnRiskLevel: false
                                                                            )
                                          );
-            // Only this risk-level column is integer-typed and built with isEncoded true. When
+            // Only this risk-level column is integer-typed and built with operateOnRiskLevel true. When
             // labels are used as aliases it gets the bare localized label with no suffix, unlike
             // the two columns above.
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
-                                                                            jsonPath: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
+                                                                            path: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}" : $"{control.Name}.RiskLevel",
+                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}" : $"{control.Name}.RiskLevel",
                                                                             databaseObject: databaseObject,
-                                                                            dataType: DataType.Integer,
-                                                                            inherited: false,
-                                                                            isEncoded: true
+                                                                            type: DataType.Integer,
+                                                                            operateOnRiskLevel: true
                                                                            )
                                          );
             break;
+        }
+      }
+    }
+
+    /// <summary>
+    /// Adds each control configured in the form as a column (when applicable) to the given <see cref="DataSet"/>.
+    /// Column names follow the segment columns built for the same form: the control's name, and for
+    /// a single select also its "{name}.RiskLevel" column.
+    /// </summary>
+    /// <param name="configuration">The DTO containing dynamic form configuration data.</param>
+    /// <param name="dataSet">The data set to extend.</param>
+    /// <param name="notForRiskMatrixConcept">Marks the added columns as not usable in risk matrix concepts.</param>
+    /// <param name="notForRuleBuilding">Marks the added columns as not usable in rules.</param>
+    /// <exception cref="ArgumentNullException">The <paramref name="dataSet"/> is null.</exception>
+    public void AddControlsAsColumns(DynamicFormConfigDto configuration, DataSet dataSet, bool notForRiskMatrixConcept = false, bool notForRuleBuilding = false)
+    {
+      if (dataSet == null) throw new ArgumentNullException(nameof(dataSet));
+      if (configuration == null || configuration.Configuration == null) return;
+      List<DynFormControl> controls = new List<DynFormControl>(capacity: 24);
+      FlatControlsImpl(configuration.Configuration, controls);
+      AddControlsAsColumns(controls, dataSet, notForRiskMatrixConcept, notForRuleBuilding);
+    }
+
+    /// <summary>
+    /// Adds each control of the tenant's form for <paramref name="entityName"/> as a column (when applicable) to the given <see cref="DataSet"/>.
+    /// </summary>
+    public void AddControlsAsColumns(int tenantId, string entityName, DataSet dataSet, bool notForRiskMatrixConcept = false, bool notForRuleBuilding = false)
+    {
+      ThrowHelper.EnsureTenantId(tenantId);
+      if (String.IsNullOrWhiteSpace(entityName)) throw new ArgumentException($"'{nameof(entityName)}' cannot be null or whitespace.", nameof(entityName));
+      if (dataSet == null) throw new ArgumentNullException(nameof(dataSet));
+      AddControlsAsColumns(FlatControls(tenantId, entityName: entityName), dataSet, notForRiskMatrixConcept, notForRuleBuilding);
+    }
+
+    private void AddControlsAsColumns(List<DynFormControl> controls, DataSet dataSet, bool notForRiskMatrixConcept, bool notForRuleBuilding)
+    {
+      foreach (DynFormControl control in controls)
+      {
+        DataType dataType;
+        switch (control.Type)
+        {
+          case ControlType.SingleLineOfText:
+          case ControlType.MultiLineOfText:
+            dataType = DataType.String;
+            break;
+          case ControlType.Number:
+            dataType = (control.DecimalDigits ?? 0) > 0 ? DataType.Decimal : DataType.Integer;
+            break;
+          case ControlType.Date:
+            dataType = DataType.Date;
+            break;
+          case ControlType.YesNo:
+            dataType = DataType.Boolean;
+            break;
+          case ControlType.SingleSelect:
+            dataType = DataType.String;
+            break;
+          default:
+            continue;
+        }
+        dataSet.Columns.Add(new DataSetColumn(control.Name, control.Label)
+        {
+          DataType = dataType,
+          HasValueOptions = control.Type == ControlType.SingleSelect,
+          NotForRiskMatrixConcept = notForRiskMatrixConcept,
+          NotForRuleBuilding = notForRuleBuilding
+        });
+        if (control.Type == ControlType.SingleSelect)
+        {
+          dataSet.Columns.Add(new DataSetColumn($"{control.Name}.RiskLevel", L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label))
+          {
+            DataType = DataType.Integer,
+            NotForRiskMatrixConcept = notForRiskMatrixConcept,
+            NotForRuleBuilding = notForRuleBuilding
+          });
         }
       }
     }
@@ -402,7 +475,7 @@ namespace Peltafen.Compliance.Data.DynamicForms
           ColumnName = control.Name
         };
         foreach (DynFormOption option in control.Options)
-          columnOptions.Options.Add(new RepositoryColumnOption(optionText: option.Text, optionValue: option.Value));
+          columnOptions.Options.Add(new RepositoryColumnOption(text: option.Text, value: option.Value));
         repositoryColumnOptions.Add(columnOptions);
       }
     }

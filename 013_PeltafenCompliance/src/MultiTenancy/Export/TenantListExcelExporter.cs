@@ -7,7 +7,6 @@ using Abp.Timing.Timezone;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Abp.Runtime.Session;
-using Peltafen.Compliance.TempFileCleanup;
 
 namespace Peltafen.Compliance.MultiTenancy.Export
 {

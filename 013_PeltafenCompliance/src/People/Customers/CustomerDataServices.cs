@@ -83,7 +83,7 @@ public class CustomerDataServices : DataServices, ITransientDependency
 		{
 			throw new ArgumentNullException("model");
 		}
-		tenantId.EnsureTenantId();
+		ThrowHelper.EnsureTenantId(tenantId);
 		CacheServiceRequiredData(tenantId.Value);
 		// One truncated timestamp is taken before the loop, so every row and every retry records
 		// the same creation or modification time.

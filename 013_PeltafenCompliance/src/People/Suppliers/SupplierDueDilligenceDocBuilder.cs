@@ -90,7 +90,7 @@ internal class SupplierDueDilligenceDocBuilder : DocBuilder
 
         // One timestamp is taken before numbering so every page footer shows the same generation
         // time, expressed in the user's time zone rather than UTC.
-        var now = TimezoneHelper.ConvertFromUtc(Clock.Now, _timeZoneId);
+        var now = TimezoneHelper.ConvertFromUtc(Clock.Now.ToUniversalTime(), _timeZoneId);
 
         // Page numbering runs after all content is added because the total page count is only
         // known once layout is complete; the callback receives the current page and that total.

@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Commons;
 using System.Linq;
-using Peltafen.Compliance.Setting;
 
 namespace Peltafen.Compliance.People.Suppliers
 {

@@ -9,6 +9,11 @@ namespace Peltafen.Compliance.LdiModule.Batch
         SkippedInvalidTerms,
         SkippedManualNegative,
         SkippedNotModified,
-        SkippedSourcesNotModified
+        SkippedSourcesNotModified,
+        SkippedProcessError,
+
+        // Other names the batch job uses for the same states.
+        SkippedPersonNotModified = SkippedNotModified,
+        SkippedClientNotModified = SkippedNotModified
     }
 }

@@ -11,5 +11,10 @@ namespace Peltafen.Compliance.Authorization.Users
         /// A user created for a supplier's contact (due diligence), outside the tenant's staff.
         /// </summary>
         public virtual bool IsExternalUser { get; set; }
+
+        /// <summary>
+        /// Disabled in every tenant: such a user is left out of the users a workflow offers.
+        /// </summary>
+        public virtual bool IsGloballyDisabled { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using Abp.AspNetCore.Configuration;
+using Abp.Configuration;
 using Abp.Hangfire;
 using Abp.Hangfire.Configuration;
 using Abp.Modules;
@@ -6,7 +8,9 @@ using Microsoft.Extensions.Configuration;
 using Peltafen.Compliance.ChoModule;
 using Peltafen.Compliance.EntityFrameworkCore.Seed;
 using Peltafen.Compliance.GddApplication.GddShared;
+using Peltafen.Compliance.GddModule;
 using Peltafen.Compliance.LdiModule;
+using Peltafen.Compliance.Pyc.Application;
 using Peltafen.Compliance.Pyc.Application.Shared;
 using Peltafen.Compliance.RoModule;
 using Peltafen.Compliance.SosModule;
@@ -20,12 +24,17 @@ namespace Peltafen.Compliance.Web.Startup
         typeof(ComplianceWebCoreModule),
         typeof(AbpHangfireAspNetCoreModule),
         typeof(ComplianceApplicationSharedModule),
+        typeof(ComplianceApplicationModule),
         typeof(ChoApplicationSharedModule),
         typeof(SosApplicationSharedModule),
         typeof(RoApplicationSharedModule),
+        typeof(RoApplicationModule),
         typeof(LdiApplicationSharedModule),
+        typeof(LdiApplicationModule),
         typeof(GddApplicationSharedModule),
-        typeof(PycApplicationSharedModule))]
+        typeof(GddApplicationModule),
+        typeof(PycApplicationSharedModule),
+        typeof(PycApplicationModule))]
     public class ComplianceWebHostModule : AbpModule
     {
         private readonly IConfiguration _appConfiguration;
@@ -38,6 +47,13 @@ namespace Peltafen.Compliance.Web.Startup
         public override void PreInitialize()
         {
             Configuration.BackgroundJobs.UseHangfire();
+
+            // Each application module's services are served at /api/services/app/<Service>/<Method>.
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(ComplianceApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(RoApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(LdiApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(GddApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(PycApplicationModule).GetAssembly());
         }
 
         public override void Initialize()
@@ -47,6 +63,14 @@ namespace Peltafen.Compliance.Web.Startup
 
         public override void PostInitialize()
         {
+            // Settings whose defaults come from appsettings.json ("SettingDefaults", keyed by the
+            // setting's name): ABP's mail settings point at the SMTP server on 127.0.0.1.
+            var settingDefinitions = IocManager.Resolve<ISettingDefinitionManager>();
+            foreach (var setting in _appConfiguration.GetSection("SettingDefaults").GetChildren())
+            {
+                settingDefinitions.GetSettingDefinition(setting.Key).DefaultValue = setting.Value;
+            }
+
             SeedHelper.SeedHostDb(IocManager, _appConfiguration["Seed:HostAdminPassword"], _appConfiguration["Seed:TenantAdminPassword"]);
         }
     }

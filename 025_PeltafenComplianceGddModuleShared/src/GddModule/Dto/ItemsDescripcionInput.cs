@@ -1,3 +1,4 @@
+using Abp.Runtime.Validation;
 using Peltafen.Compliance.Dto;
 
 namespace Peltafen.Compliance.GddModule.Dto
@@ -5,8 +6,17 @@ namespace Peltafen.Compliance.GddModule.Dto
     /// <summary>
     /// Lists the items of one description type; Filter matches the legend or the abbreviation.
     /// </summary>
-    public class ItemsDescripcionInput : PagedSortedAndFilteredInputDto
+    public class ItemsDescripcionInput : PagedSortedAndFilteredInputDto, IShouldNormalize
     {
         public int TipoDescripcionId { get; set; }
+
+        public void Normalize()
+        {
+            // With no sort given, the list is ordered by Leyenda.
+            if (string.IsNullOrWhiteSpace(Sorting))
+            {
+                Sorting = "Leyenda";
+            }
+        }
     }
 }

@@ -10,7 +10,6 @@ using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.Extensions;
 using Peltafen.Compliance.MultiTenancy;
-using Peltafen.Compliance.Services;
 
 using static Peltafen.Compliance.EntityFrameworkCore.DbContextExtensions;
 

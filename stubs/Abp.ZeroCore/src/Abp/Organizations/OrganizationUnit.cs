@@ -23,6 +23,9 @@ namespace Abp.Organizations
 
         public virtual string DisplayName { get; set; }
 
+        /// <summary>The level of the unit in its tree, 1 for a root (the number of segments of Code); computed by the database from Code.</summary>
+        public virtual int Depth { get; protected set; }
+
         [InverseProperty(nameof(Parent))]
         public virtual ICollection<OrganizationUnit> Children { get; set; }
 

@@ -1,0 +1,18 @@
+namespace Peltafen.Compliance
+{
+    public static class StringCaseExtensions
+    {
+        /// <summary>
+        /// The name with its first character in lower case ("ColumnName" gives "columnName"): the
+        /// property names of the capture API's JSON.
+        /// </summary>
+        public static string ToLowerCamelCase(this string value)
+        {
+            if (string.IsNullOrEmpty(value) || char.IsLower(value[0]))
+            {
+                return value;
+            }
+            return char.ToLowerInvariant(value[0]) + value.Substring(1);
+        }
+    }
+}

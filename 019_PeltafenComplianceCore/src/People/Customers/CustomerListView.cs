@@ -1,0 +1,35 @@
+using System;
+
+namespace Peltafen.Compliance.People.Customers
+{
+    /// <summary>
+    /// A row of the customer list: the customer with its person's name, identification and
+    /// company (read from a query over People.Customer and People.Person).
+    /// </summary>
+    public class CustomerListView
+    {
+        public long Id { get; set; }
+
+        public int TenantId { get; set; }
+
+        public long PersonId { get; set; }
+
+        public string Name { get; set; }
+
+        public string Identification { get; set; }
+
+        public string IdentificationTypeName { get; set; }
+
+        public string EmpresaName { get; set; }
+
+        public byte PersonType { get; set; }
+
+        public int? RiskAssessmentIgr { get; set; }
+
+        public decimal? RiskAssessmentPonderacionTotal { get; set; }
+
+        public DateTime CreationTime { get; set; }
+
+        public bool IsDeleted { get; set; }
+    }
+}

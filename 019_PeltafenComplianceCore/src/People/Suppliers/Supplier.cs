@@ -1,0 +1,132 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+using Abp.Domain.Entities.Auditing;
+using Peltafen.Compliance.Commons;
+using Peltafen.Compliance.RiskMatrix.Operational;
+
+namespace Peltafen.Compliance.People.Suppliers
+{
+    /// <summary>
+    /// A supplier: the supplier data of a person (table People.Supplier, one row per person),
+    /// with its due dilligence state and its external user.
+    /// </summary>
+    [Table("Supplier", Schema = "People")]
+    public class Supplier : FullAuditedEntity<long>, IMustHaveTenant
+    {
+        [Required]
+        public int TenantId { get; set; }
+
+        [Required]
+        public long PersonId { get; set; }
+
+        [MaxLength(150)]
+        public string ApellidoMaterno { get; set; }
+
+        [MaxLength(150)]
+        public string ApellidoPaterno { get; set; }
+
+        [MaxLength(150)]
+        public string PrimerNombre { get; set; }
+
+        [MaxLength(150)]
+        public string SegundoNombre { get; set; }
+
+        public DateTime? FechaConstitucionSociedad { get; set; }
+
+        public DateTime? FechaInscripcion { get; set; }
+
+        [MaxLength(20)]
+        public string NumeroInscripcion { get; set; }
+
+        public long? FormaJuridicaId { get; set; }
+
+        public long? ActividadId { get; set; }
+
+        public long? CondicionFiscalId { get; set; }
+
+        public DateTime? FechaIngreso { get; set; }
+
+        [MaxLength(256)]
+        public string NombreContactoPagos { get; set; }
+
+        [MaxLength(256)]
+        public string TelefonoPagos { get; set; }
+
+        [MaxLength(256)]
+        public string MailPagos { get; set; }
+
+        public bool EsPep { get; set; }
+
+        [MaxLength(128)]
+        public string PepRelation { get; set; }
+
+        [MaxLength(128)]
+        public string PepTitularName { get; set; }
+
+        [MaxLength(128)]
+        public string PepPolitcalPosition { get; set; }
+
+        [MaxLength(128)]
+        public string PepOrganization { get; set; }
+
+        public DateTime? PepStartPosition { get; set; }
+
+        public DateTime? PepEndPosition { get; set; }
+
+        public bool? EsSujetoObligado { get; set; }
+
+        public long? TipoSujetoObligadoId { get; set; }
+
+        public DueDilligenceProcessResult? DueDilligenceProcessResult { get; set; }
+
+        public long? CurrentDueDilligenceProcessId { get; set; }
+
+        public long? ExternalUserId { get; set; }
+
+        public long? RiskAssessmentId { get; set; }
+
+        public int? RiskAssessmentIgr { get; set; }
+
+        public decimal? RiskAssessmentPonderacionTotal { get; set; }
+
+        public string SerializedDynFormData { get; set; }
+
+        /// <summary>
+        /// Last time the supplier or its person's related data (addresses, documents, accounts) changed.
+        /// </summary>
+        public DateTime? SystemLastModificationTime { get; set; }
+
+        // The supplier import model carries the person's columns under these names.
+        [NotMapped]
+        public string Identification => Person?.Identification;
+
+        [NotMapped]
+        public long? IdentificationTypeId => Person?.IdentificationTypeId;
+
+        [NotMapped]
+        public string Name => Person?.Name;
+
+        [NotMapped]
+        public PersonType? PersonType => Person?.PersonType;
+
+        [NotMapped]
+        public int? EmpresaTransId => Person?.EmpresaTransId;
+
+        [NotMapped]
+        public int? SucursalTransId => Person?.SucursalTransId;
+
+        public Person Person { get; set; }
+
+        public Descriptive Actividad { get; set; }
+
+        public Descriptive CondicionFiscal { get; set; }
+
+        public Descriptive TipoSujetoObligado { get; set; }
+
+        public Descriptive FormaJuridica { get; set; }
+
+        public RiskAssessment RiskAssessment { get; set; }
+    }
+}

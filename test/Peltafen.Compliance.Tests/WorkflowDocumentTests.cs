@@ -1,0 +1,276 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Abp.Authorization.Users;
+using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
+using Abp.MultiTenancy;
+using Abp.Organizations;
+using Abp.Runtime.Session;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using NPOI.XSSF.UserModel;
+using Peltafen.Compliance.Authorization.Roles;
+using Peltafen.Compliance.Authorization.Users;
+using Peltafen.Compliance.Documents;
+using Peltafen.Compliance.Storage;
+using Peltafen.Compliance.Workflows;
+using Xunit;
+
+namespace Peltafen.Compliance.Tests
+{
+    /// <summary>
+    /// The workflow and document jobs over HTTP, as the Default tenant's admin and two users: Ana
+    /// in the Compliance unit and Bruno in the Legal unit.
+    /// </summary>
+    [Collection("Host")]
+    public class WorkflowDocumentTests
+    {
+        private const string Api = "/api/services/app/";
+        private const string Password = "Wf-123qwe";
+        private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
+        private static string _admin, _ana, _bruno;
+        private static int _tenantId;
+        private static long _adminId, _anaId, _brunoId, _compliance, _legal;
+
+        private readonly ComplianceHostFixture _host;
+
+        public WorkflowDocumentTests(ComplianceHostFixture host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public async Task A_workflow_with_two_steps_runs_a_job_from_the_inbox_to_the_next_step()
+        {
+            await SetUpAsync();
+            var (workflow, first, second) = await CreateWorkflowAsync("Alert review");
+            var choice = (string)(await Post(_admin, "Workflow/AddChoice", new { stepId = first, name = "Escalate", targets = new[] { new { targetStepId = second } } }))["id"];
+            await Post(_admin, "Workflow/CreateOrUpdateWorkflow", new { id = workflow, name = "Alert review (AML)" });
+            Assert.Contains("Alert review (AML)", (await Post(_admin, "Workflow/GetWorkflowsForUIList", new { maxResultCount = 10, sorting = "Name" }))["items"].Select(x => (string)x["name"]));
+            await Post(_admin, "Workflow/ApproveWorkflow", new { workflowId = workflow });
+
+            var instance = await StartAsync(workflow, _anaId);
+
+            var inbox = await Post(_ana, "Workflow/GetInboxForUser", new { organizationUnitId = _compliance, maxResultCount = 10 });
+            var job = inbox["items"].Single(x => (string)x["instanceId"] == instance);
+            Assert.Equal("Active", (string)job["state"]);
+            await Post(_ana, "Workflow/TryTakeJob", new { id = (string)job["jobId"] });
+            Assert.Equal("The job is already taken by Ana Alvarez.", await Error(_bruno, "Workflow/TryTakeJob", new { id = (string)job["jobId"] }));
+
+            var navigation = await Get(_ana, $"Workflow/GetJobNavigation?jobId={job["jobId"]}");
+            Assert.Equal(second, (string)navigation["targetSteps"].Single()["id"]);
+            Assert.Equal("The choice is not offered at this step.", await Error(_ana, "Workflow/Forward", new { jobId = (string)job["jobId"], comment = "?", choiceId = "nope" }));
+            await Post(_ana, "Workflow/Forward", new { jobId = (string)job["jobId"], comment = "Unusual transfers", choiceId = choice });
+
+            var file = await Get(_admin, $"Workflow/GetWorkflowFile?id={instance}");
+            Assert.Equal(new[] { "Legal", "Compliance" }, file["jobs"].Select(x => (string)x["assignedOU"]["displayName"]));
+            Assert.Equal("Unusual transfers", (string)file["jobs"][1]["comment"]);
+            Assert.Equal((long)_legal, (long)(await Get(_admin, $"Workflow/GetJobStepInfo?jobId={file["jobs"][0]["id"]}"))["ouTratamientoId"]);
+
+            var pdf = File(await Get(_admin, $"Workflow/GetWorkflowFileAsPdf?id={instance}"));
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+        }
+
+        [Fact]
+        public async Task A_workflow_that_is_not_approved_does_not_start_and_its_mistakes_are_refused()
+        {
+            await SetUpAsync();
+            var (workflow, first, _) = await CreateWorkflowAsync("KYC refresh");
+
+            Assert.Equal("A workflow with this name already exists.", await Error(_admin, "Workflow/CreateOrUpdateWorkflow", new { name = "KYC refresh" }));
+            Assert.Equal("A choice needs at least one target step.", await Error(_admin, "Workflow/AddChoice", new { stepId = first, name = "Close" }));
+            Assert.Equal("The workflow was not found.", await Error(_admin, "Workflow/ApproveWorkflow", new { workflowId = "nope" }));
+            var refused = await Assert.ThrowsAsync<Errors.ValidationException>(() => StartAsync(workflow, null));
+            Assert.Equal("The workflow is not approved.", refused.Errors.Single().Message);
+        }
+
+        [Fact]
+        public async Task A_document_is_validated_published_read_and_exported()
+        {
+            await SetUpAsync();
+            var document = await CreatePublishableDocumentAsync("AML Manual", DateTime.Today.AddDays(10));
+
+            Assert.Equal("The document has to be validated before it is published.", await Error(_admin, $"Document/PublishDocument?documentDefinitionId={document}", new { }));
+            await Post(_admin, $"Document/SendDocumentToValidate?documentDefinitionId={document}&mandatoryTest=true", new { });
+            Assert.Equal("The document has to be validated before it is published.", await Error(_admin, $"Document/PublishDocument?documentDefinitionId={document}", new { }));
+            await Post(_admin, $"Document/ValidateDocument?documentDefinitionId={document}", new { });
+            await Post(_admin, $"Document/PublishDocument?documentDefinitionId={document}", new { });
+
+            var mine = (await Post(_bruno, "Document/FindDocuments", new { maxResultCount = 10, sorting = "Id", filter = "AML Manual" }))["items"].Single();
+            Assert.Equal("Published", (string)mine["statusNameTranslated"]);
+            var read = await Post(_bruno, "Document/ReadDocument", new { id = document, documentId = (long)mine["id"], lang = "en" });
+            Assert.Contains("mode=view", (string)read["documentDefinition"]["urlOpen"]);
+            var question = mine["userTests"].Single();
+            var right = question["documentTestQuestionDefinition"]["answers"].Single(x => (bool)x["isCorrect"]);
+            await Post(_bruno, $"Document/SaveAssessment?documentId={mine["id"]}", new[] { new { userTestId = (long)question["id"], answerSelectedId = (long)right["id"] } });
+            Assert.Equal("Read", (string)(await Post(_bruno, "Document/FindDocuments", new { maxResultCount = 10, sorting = "Id", filter = "AML Manual" }))["items"].Single()["statusNameTranslated"]);
+
+            var sheet = new XSSFWorkbook(new MemoryStream(File(await Post(_admin, "Document/FindDocumentDefinitionsToExcel", new { sorting = "Name", filter = "AML Manual", typeId = 0 })))).GetSheetAt(0);
+            Assert.Equal("AML Manual", sheet.GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal(1, sheet.GetRow(1).GetCell(11).NumericCellValue);
+        }
+
+        [Fact]
+        public async Task DocumentsJob_expires_the_published_copies_past_their_effective_date()
+        {
+            await SetUpAsync();
+            var document = await CreatePublishableDocumentAsync("Gift policy", DateTime.Today.AddDays(-1));
+            await Post(_admin, $"Document/SendDocumentToValidate?documentDefinitionId={document}", new { });
+            await Post(_admin, $"Document/ValidateDocument?documentDefinitionId={document}", new { });
+            await Post(_admin, $"Document/PublishDocument?documentDefinitionId={document}", new { });
+
+            var job = _host.Services.GetRequiredService<DocumentsJob>();
+            var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
+            using (var uow = uowManager.Begin())
+            {
+                await (Task)typeof(DocumentsJob).GetMethod("DoWorkAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, null);
+                await uow.CompleteAsync();
+            }
+
+            var mine = (await Post(_bruno, "Document/FindDocuments", new { maxResultCount = 10, sorting = "Id", filter = "Gift policy" }))["items"].Single();
+            Assert.Equal("Expired", (string)mine["statusNameTranslated"]);
+        }
+
+        private async Task<(string workflow, string first, string second)> CreateWorkflowAsync(string name)
+        {
+            var workflow = (string)(await Post(_admin, "Workflow/CreateOrUpdateWorkflow", new { name }))["id"];
+            await Post(_admin, "Workflow/AddOrganizationUnit", new { workflowId = workflow, organizationUnitId = _compliance });
+            await Post(_admin, "Workflow/AddOrganizationUnit", new { workflowId = workflow, organizationUnitId = _legal });
+            var first = (string)(await Post(_admin, "Workflow/CreateOrUpdateStep", new { workflowId = workflow, name = "Analysis", ouTratamientoId = _compliance, daysToExpiration = 5, canBePosponed = true, assignOption = 0, jobPriority = 0 }))["id"];
+            var second = (string)(await Post(_admin, "Workflow/CreateOrUpdateStep", new { workflowId = workflow, name = "Legal opinion", ouTratamientoId = _legal, canBePosponed = false, assignOption = 0, jobPriority = 0 }))["id"];
+            return (workflow, first, second);
+        }
+
+        /// <summary>
+        /// Starts the workflow as the code does for an alert (SosAlertApplicationService), as the
+        /// tenant admin, in the Compliance unit.
+        /// </summary>
+        private async Task<string> StartAsync(string workflow, long? assignedUserId)
+        {
+            var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
+            using var uow = uowManager.Begin();
+            using (_host.Services.GetRequiredService<IAbpSession>().Use(_tenantId, _adminId))
+            using (uowManager.Current.SetTenantId(_tenantId))
+            {
+                var id = _host.Services.GetRequiredService<WorkflowService>().StartWorkflow(new StartWorkflow
+                {
+                    WorkflowId = workflow,
+                    EventId = "A-1",
+                    EventName = "Alert 1",
+                    EventType = "SosAlert",
+                    EventSource = "Sos",
+                    OUTreatmentId = _compliance,
+                    AssignedUserId = assignedUserId
+                });
+                await uow.CompleteAsync();
+                return id;
+            }
+        }
+
+        /// <summary>
+        /// A document of a type validated twice, with a test, distributed to the Legal unit.
+        /// </summary>
+        private async Task<long> CreatePublishableDocumentAsync(string name, DateTime effectiveDate)
+        {
+            await Post(_admin, "Document/CreateOrUpdateDocumentType", new { id = 0, name = name + " type", validationDouble = true, usersEditors = new[] { _adminId }, usersPublishers = new[] { _adminId }, usersValidators = new[] { _adminId } });
+            var type = (await Post(_admin, "Document/GetDocumentTypes", new { maxResultCount = 100 }))["items"].Single(x => (string)x["name"] == name + " type");
+            var document = (long)(await Post(_admin, "Document/CreateOrUpdateDocument", new { id = 0, name, descripcion = name, typeId = (long)type["id"], effectiveDate, lang = "en" }))["id"];
+            await Post(_admin, $"Document/CreateOrUpdateDocumentTestDefinition?documentId={document}", new[] { new { question = "Who reads it?", answers = new[] { new { answer = "Everyone", isCorrect = true }, new { answer = "Nobody", isCorrect = false } } } });
+            await Post(_admin, "Document/CreateOrUpdateDistribution", new { documentId = document, ouId = new[] { _legal }, levelId = new long[0] });
+            return document;
+        }
+
+        private byte[] File(JToken fileDto)
+        {
+            return _host.Services.GetRequiredService<ITempFileCacheManager>().GetFile((string)fileDto["fileToken"]);
+        }
+
+        private async Task<JToken> Post(string token, string service, object body)
+        {
+            var answer = await _host.PostAsync(Api + service, body, token);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        private async Task<JToken> Get(string token, string service)
+        {
+            var answer = await _host.GetAsync(Api + service, token);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        private async Task<string> Error(string token, string service, object body)
+        {
+            var answer = await _host.PostAsync(Api + service, body, token);
+            Assert.False((bool)answer["success"]);
+            return (string)answer["error"]["message"];
+        }
+
+        /// <summary>
+        /// Once: the tenant gets the documents feature (as the host admin sets it), two units and
+        /// two users of the Admin role, Ana in Compliance and Bruno in Legal.
+        /// </summary>
+        private async Task SetUpAsync()
+        {
+            await Gate.WaitAsync();
+            try
+            {
+                if (_admin != null)
+                {
+                    return;
+                }
+
+                var admin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
+                var session = (await _host.GetAsync("/AbpUserConfiguration/GetAll", admin))["result"]["session"];
+                _tenantId = (int)session["tenantId"];
+                _adminId = (long)session["userId"];
+
+                var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
+                using (var uow = uowManager.Begin())
+                {
+                    using (uowManager.Current.SetTenantId(_tenantId))
+                    {
+                        await _host.Services.GetRequiredService<IRepository<TenantFeatureSetting, long>>().InsertAsync(new TenantFeatureSetting(_tenantId, "App.TFTModule", "true"));
+                        var units = _host.Services.GetRequiredService<OrganizationUnitManager>();
+                        var compliance = new OrganizationUnit(_tenantId, "Compliance");
+                        var legal = new OrganizationUnit(_tenantId, "Legal");
+                        await units.CreateAsync(compliance);
+                        await units.CreateAsync(legal);
+                        await uowManager.Current.SaveChangesAsync();
+                        _compliance = compliance.Id;
+                        _legal = legal.Id;
+                        _anaId = await CreateUserAsync("ana", "Ana", "Alvarez", _compliance);
+                        _brunoId = await CreateUserAsync("bruno", "Bruno", "Benitez", _legal);
+                    }
+
+                    await uow.CompleteAsync();
+                }
+
+                _ana = await _host.LogInAsync("ana", Password, "Default");
+                _bruno = await _host.LogInAsync("bruno", Password, "Default");
+                _admin = admin;
+            }
+            finally
+            {
+                Gate.Release();
+            }
+        }
+
+        private async Task<long> CreateUserAsync(string userName, string name, string surname, long organizationUnitId)
+        {
+            var user = new User { TenantId = _tenantId, UserName = userName, Name = name, Surname = surname, EmailAddress = userName + "@example.com", IsEmailConfirmed = true, IsActive = true };
+            user.Password = new PasswordHasher<User>().HashPassword(user, Password);
+            user.SetNormalizedNames();
+            var id = await _host.Services.GetRequiredService<IRepository<User, long>>().InsertAndGetIdAsync(user);
+            var role = await _host.Services.GetRequiredService<IRepository<Role>>().FirstOrDefaultAsync(x => x.Name == StaticRoleNames.Tenants.Admin);
+            await _host.Services.GetRequiredService<IRepository<UserRole, long>>().InsertAsync(new UserRole(_tenantId, id, role.Id));
+            await _host.Services.GetRequiredService<IRepository<UserOrganizationUnit, long>>().InsertAsync(new UserOrganizationUnit(_tenantId, id, organizationUnitId));
+            return id;
+        }
+    }
+}
