@@ -67,13 +67,16 @@ namespace Peltafen.Compliance.Web.Controllers
                         {
                             throw new UserFriendlyException(L("AlertAttachment.Msg.NotFound"));
                         }
-                        // The replaced file is deleted before the record is pointed at the new
-                        // one.
-                        await _binaryObjectManager.DeleteAsync(attachment.BinaryObjectId);
+                        // The record is pointed at the new file and saved before the replaced
+                        // file is deleted: the attachment requires its binary object, so the old
+                        // one cannot go while the record still refers to it.
+                        var replacedBinaryObjectId = attachment.BinaryObjectId;
                         attachment.Description = input.Description;
                         attachment.Notes = input.Notes;
                         attachment.BinaryObjectId = binaryObject.Id;
                         await _alertAttachmentRepository.UpdateAsync(attachment);
+                        await CurrentUnitOfWork.SaveChangesAsync();
+                        await _binaryObjectManager.DeleteAsync(replacedBinaryObjectId);
                     }
                     else
                     {

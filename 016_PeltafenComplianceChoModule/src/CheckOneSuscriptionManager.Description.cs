@@ -39,7 +39,7 @@ namespace Peltafen.Compliance.ChoModule
             _choBatchControlRecordRepository = choBatchControlRecordRepository;
         }
 
-        public async Task<CheckOneSuscriptionAlertDto> GetAlertBatchEvaluationSuscription(int tenantId, long? controlId)
+        public async Task<CheckOneSuscriptionAlertDto> GetAlertBatchEvaluationSuscription(int tenantId, long? controlId = null)
         {
             int peopleToProcess = 0;
             CheckOneSuscriptionAlertDto ret = new CheckOneSuscriptionAlertDto();
@@ -59,7 +59,7 @@ namespace Peltafen.Compliance.ChoModule
             DateTime endDate = startDate.AddMonths(1);
             var CountCheckOne = await _checkOneRepository.CountAsync(x => x.TenantId == tenantId && x.CreatedAt >= startDate && x.CreatedAt < endDate);
             CountCheckOne += _choBatchControlRecordRepository.GetAll()
-                .Where(a => a.State == CheckOneBatchControlConfigStateEnum.Completed && a.TenantId == tenantId)
+                .Where(a => a.State == Peltafen.Compliance.Agent.ProcessState.Completed && a.TenantId == tenantId)
                 .Sum(a => a.TotalPeople);
 
             var maximumMonthQueriesCount = _tenantManager.GetFeatureValues(tenantId).Where(t => t.Name == "Cho.MaximumMonthQueriesCount").FirstOrDefault();

@@ -13,7 +13,6 @@ using Peltafen.Compliance.ChoModule.Exporting;
 using Peltafen.Compliance.ChoModule.SearchEngines;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.Errors;
-using Peltafen.Compliance.Errors.Backend;
 using Peltafen.Compliance.Storage;
 using System;
 using System.Collections.Generic;
@@ -24,6 +23,7 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.SettingsModels;
 using Peltafen.Compliance.MultiTenancy;
 using Abp.Domain.Repositories;
+using Abp.Runtime.Session;
 
 namespace Peltafen.Compliance.ChoModule
 {
@@ -173,7 +173,7 @@ namespace Peltafen.Compliance.ChoModule
             // flag is ignored.
             if (reference?.Value != null)
             {
-                planSettings.PreparePlan(plan: reference.Value, nseEnabled: nseFlagValue);
+                planSettings.PreparePlan(plan: reference.Value, withNSE: nseFlagValue);
             }
 
             return planSettings;

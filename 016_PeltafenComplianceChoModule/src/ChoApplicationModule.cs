@@ -4,7 +4,6 @@ using Abp.Localization.Dictionaries;
 using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
-using Peltafen.Compliance.Cho;
 
 namespace Peltafen.Compliance.ChoModule
 {

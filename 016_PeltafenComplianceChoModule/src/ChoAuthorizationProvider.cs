@@ -1,4 +1,3 @@
-using Peltafen.Compliance.Core.Shared;
 using Abp.Application.Features;
 using Abp.Authorization;
 using Abp.Configuration.Startup;

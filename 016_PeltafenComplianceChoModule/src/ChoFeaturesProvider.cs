@@ -96,7 +96,7 @@ namespace Peltafen.Compliance.ChoModule
                 L("Cho.MaximumMonthQueriesCount"),
                 L("Cho.MaximumMonthQueriesCount_Description"),
                 scope: FeatureScopes.All,
-                inputType: new SingleLineStringInputType(inputValidator: new NumericValueValidator(0, int.MaxValue))
+                inputType: new SingleLineStringInputType(new NumericValueValidator(0, int.MaxValue))
             )["FeatureMetadata"] = new FeatureMetadata
             {
                 ValueTextNormalizer = (value) =>

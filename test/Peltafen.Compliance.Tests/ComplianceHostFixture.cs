@@ -27,6 +27,21 @@ namespace Peltafen.Compliance.Tests
 
         private string ServerConnectionString => "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
 
+        /// <summary>
+        /// The mail stand-in (stubs/MailServer) the host sends its mail to; each message it takes
+        /// is kept as an .eml file in <see cref="MailFolder"/>.
+        /// </summary>
+        public MailServer.SmtpMailServer Mail { get; } = StartMailServer();
+
+        public string MailFolder => Mail.Directory;
+
+        private static MailServer.SmtpMailServer StartMailServer()
+        {
+            var server = new MailServer.SmtpMailServer(0, System.IO.Path.Combine(System.IO.Path.GetTempPath(), "compliance_test_mail_" + Guid.NewGuid().ToString("N").Substring(0, 8)));
+            server.Start();
+            return server;
+        }
+
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseContentRoot(AppContext.BaseDirectory);
@@ -34,7 +49,8 @@ namespace Peltafen.Compliance.Tests
             {
                 ["ConnectionStrings:Default"] = ServerConnectionString + ";Database=" + _databaseName,
                 ["Seed:HostAdminPassword"] = AdminPassword,
-                ["Seed:TenantAdminPassword"] = AdminPassword
+                ["Seed:TenantAdminPassword"] = AdminPassword,
+                ["SettingDefaults:Abp.Net.Mail.Smtp.Port"] = Mail.Port.ToString()
             }));
         }
 
@@ -77,6 +93,7 @@ namespace Peltafen.Compliance.Tests
         async Task IAsyncLifetime.DisposeAsync()
         {
             await base.DisposeAsync();
+            Mail.Dispose();
             NpgsqlConnection.ClearAllPools();
             await using var connection = new NpgsqlConnection(ServerConnectionString);
             await connection.OpenAsync();

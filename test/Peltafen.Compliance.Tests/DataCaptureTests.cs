@@ -206,6 +206,21 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("The risk assessment batch configuration was not found.", await Error("RiskMatrix/LaunchRiskAssessmentJob", new { id }));
         }
 
+        [Fact]
+        public async Task The_assessment_details_of_a_customer_show_its_person_and_no_assessment_yet()
+        {
+            var cuit = (long)(await Post("People/CreateOrUpdateIdentificationType", new { name = Unique("CUIT") }))["id"];
+            var identification = "30" + new Random().Next(10000000, 99999999) + "9";
+            var customer = (long)(await Post("People/CreateOrUpdateCustomer", new { personType = 2, identification, identificationTypeId = cuit, name = "Acme SA" }))["id"];
+
+            var details = await Get($"RiskMatrix/GetRiskAssessmentDetailsForCustomer?customerId={customer}");
+            Assert.Equal(customer, (long)details["id"]);
+            Assert.Equal("Acme SA", (string)details["person"]["name"]);
+            Assert.Equal(JTokenType.Null, details["assessment"].Type);
+            Assert.Empty(details["matrixes"]);
+            Assert.Equal("The supplier was not found.", await GetError("RiskMatrix/GetRiskAssessmentDetailsForSupplier?supplierId=999999"));
+        }
+
         private static System.Collections.Generic.Dictionary<string, object> Matrix(string name, int targetEntity) => new()
         {
             ["name"] = name,
@@ -251,6 +266,13 @@ namespace Peltafen.Compliance.Tests
             var answer = await _host.GetAsync(Api + service, await TenantAdminAsync());
             Assert.True((bool)answer["success"], answer.ToString());
             return answer["result"] is JObject items && items["items"] != null && items.Count == 1 ? items["items"] : answer["result"];
+        }
+
+        private async Task<string> GetError(string service)
+        {
+            var answer = await _host.GetAsync(Api + service, await TenantAdminAsync());
+            Assert.False((bool)answer["success"], answer.ToString());
+            return (string)answer["error"]["message"];
         }
 
         private async Task<string> Error(string service, object body)

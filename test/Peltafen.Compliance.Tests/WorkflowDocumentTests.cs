@@ -112,6 +112,7 @@ namespace Peltafen.Compliance.Tests
 
             var sheet = new XSSFWorkbook(new MemoryStream(File(await Post(_admin, "Document/FindDocumentDefinitionsToExcel", new { sorting = "Name", filter = "AML Manual", typeId = 0 })))).GetSheetAt(0);
             Assert.Equal("AML Manual", sheet.GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal(1, sheet.GetRow(1).GetCell(10).NumericCellValue);
             Assert.Equal(1, sheet.GetRow(1).GetCell(11).NumericCellValue);
         }
 

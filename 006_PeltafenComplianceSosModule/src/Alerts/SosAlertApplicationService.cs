@@ -55,7 +55,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     private readonly IRepository<SosAlertAttachment, long> _sosAlertAttachmentRepository;
     private readonly IRepository<SosAlertSystemLog, long> _sosAlertSystemLogRepository;
     private readonly IRepository<SosCase, long> _sosCaseRepository;
-    private readonly System.Globalization.NumberFormatInfo _intnfi;
+    private System.Globalization.NumberFormatInfo _intnfiValue;
     private Dictionary<string, DataSet[]> _dataSetCache;
 
     public SosAlertApplicationService(
@@ -94,15 +94,18 @@ namespace Peltafen.Compliance.SosModule.Alerts
       _sosAlertAttachmentRepository = sosAlertAttachmentRepository;
       _sosAlertSystemLogRepository = sosAlertSystemLogRepository;
       _sosCaseRepository = sosCaseRepository;
-      // Integer number format using the localized group and decimal separators, with no decimal
-      // digits.
-      _intnfi = new System.Globalization.NumberFormatInfo
-      {
-        NumberDecimalDigits = 0,
-        NumberGroupSeparator = LocalizationManager.GetString("Globals", "Fmt.NumberGroupSeparator"),
-        NumberDecimalSeparator = LocalizationManager.GetString("Globals", "Fmt.NumberDecimalSeparator"),
-      };
     }
+
+    /// <summary>
+    /// Integer number format using the localized group and decimal separators, with no decimal
+    /// digits. Built on first use: the LocalizationManager is set after the constructor runs.
+    /// </summary>
+    private System.Globalization.NumberFormatInfo _intnfi => _intnfiValue ??= new System.Globalization.NumberFormatInfo
+    {
+      NumberDecimalDigits = 0,
+      NumberGroupSeparator = LocalizationManager.GetString("Globals", "Fmt.NumberGroupSeparator"),
+      NumberDecimalSeparator = LocalizationManager.GetString("Globals", "Fmt.NumberDecimalSeparator"),
+    };
 
     [HttpPost]
     public async Task AttachOrUpdateCustomerDocument(SosAlertAttachmentEditInput input)

@@ -36,7 +36,7 @@ namespace Peltafen.Compliance.People
         /// Returns the selectable options for a corporate-structure column; a column name matched
         /// by no branch yields an empty array, never null.
         /// </summary>
-        private async Task<NameValue[]> GetCorporateStructureColumnDs(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleCorporateStructureAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
 
             if ("TipoNominaId".Equals(dataSetColumn.ColumnName))
@@ -71,7 +71,7 @@ namespace Peltafen.Compliance.People
         /// Returns the selectable options for an activity column; a column name matched by no
         /// branch yields an empty array.
         /// </summary>
-        private async Task<NameValue[]> GetActivityColumnDs(int? tenantId, DataSetColumn dataSetColumn)
+        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerActividadAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
 
             if ("ActividadId".Equals(dataSetColumn.ColumnName))

@@ -93,10 +93,10 @@ public partial class PersonSegmentedInfoService : SegmentedInfoServiceBase, ITra
     }
 
     /// <summary>
-    /// Covers a separate set of columns from Fill. A column handled only by the other method
-    /// returns an empty array here.
+    /// Pick-list values of the People.Person data set's columns; a column with no list gives an
+    /// empty array.
     /// </summary>
-    public async Task<NameValue[]> Fill2(int? tenantId, DataSetColumn dataSetColumn)
+    private async Task<NameValue[]> GetDSColValueOptions_PeoplePersonAsync(int? tenantId, DataSetColumn dataSetColumn)
     {
         if ("IdentificationTypeId".Equals(dataSetColumn.ColumnName))
             return await _identifierRepository.GetAll()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp;
+using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
@@ -64,7 +65,7 @@ namespace Peltafen.Compliance.People
                 RelationalOperator.And, new Predicate[]
                 {
                     new ValuePredicate(
-                        new PredicateColumn(nameof(Data.Entities.PersonActividad.IsDeleted), DataType.Boolean, dtoPersonActividad, "PersonActividad_IsDeleted"),
+                        new PredicateColumn(nameof(PersonActividad.IsDeleted), DataType.Boolean, dtoPersonActividad, "PersonActividad_IsDeleted"),
                         Data.ComparisonOperator.EqualsTo, 0),
                 }));
 
@@ -72,7 +73,7 @@ namespace Peltafen.Compliance.People
                 RelationalOperator.And, new Predicate[]
                 {
                     new ValuePredicate(
-                        new PredicateColumn(nameof(Data.Entities.PersonActividad.TenantId), DataType.Id, dtoPersonActividad, "PersonActividad_TenantId"),
+                        new PredicateColumn(nameof(PersonActividad.TenantId), DataType.Id, dtoPersonActividad, "PersonActividad_TenantId"),
                         Data.ComparisonOperator.EqualsTo, tenantId),
                 }));
             return segment;
@@ -95,7 +96,7 @@ namespace Peltafen.Compliance.People
 
             segment.Statement.Columns.Add(new Column("Id"));
             segment.Statement.Columns.Add(new Column(L("PersonActividad.Lbl.Principal"), "Principal", null, DataType.ULongInteger, false));
-            segment.Statement.Columns.Add(new Column(L("PersonActividad.Lbl.ActividadId"), nameof(Peltafen.Compliance.Data.Entities.Descriptive.Description), dtoActividad, DataType.ULongInteger, false));
+            segment.Statement.Columns.Add(new Column(L("PersonActividad.Lbl.ActividadId"), nameof(Descriptive.Description), dtoActividad, DataType.ULongInteger, false));
 
             segment.Statement.Relations.Add(new Relation(
                 RelationType.Left, dtoCustomerSo, new Predicate[]
@@ -144,11 +145,11 @@ namespace Peltafen.Compliance.People
                     // comparison instead of a literal one.
                     if (value is Column columnValue)
                     {
-                        predicate = new ColumnPredicate(rulePredicate.Relation, new Column(null, nameof(Data.Entities.Descriptive.RiskLevel), dtoActividad, DataType.Id), rulePredicate.Comparison.ToComparisonOperator(), columnValue);
+                        predicate = new ColumnPredicate(rulePredicate.Relation, new Column(null, nameof(Descriptive.RiskLevel), dtoActividad, DataType.Id), rulePredicate.Comparison.ToComparisonOperator(), columnValue);
                     }
                     else
                     {
-                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Data.Entities.Descriptive.RiskLevel), DataType.Id, dtoActividad, "ActividadId_RiskLevel"),
+                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Id, dtoActividad, "ActividadId_RiskLevel"),
                             rulePredicate.Comparison.ToComparisonOperator(), value);
                     }
                 }
@@ -161,12 +162,12 @@ namespace Peltafen.Compliance.People
                     // comparison operator is ignored.
                     if ("False".Equals(value))
                     {
-                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Data.Entities.PersonActividad.Principal), DataType.Boolean, dtoPersonActividad, "PersonActivdad_Principal"),
+                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(PersonActividad.Principal), DataType.Boolean, dtoPersonActividad, "PersonActivdad_Principal"),
                             Peltafen.Compliance.Data.ComparisonOperator.EqualsTo, false);
                     }
                     else
                     {
-                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Data.Entities.PersonActividad.Principal), DataType.Boolean, dtoPersonActividad, "PersonActivdad_Principal"),
+                        predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(PersonActividad.Principal), DataType.Boolean, dtoPersonActividad, "PersonActivdad_Principal"),
                             Peltafen.Compliance.Data.ComparisonOperator.EqualsTo, true);
                     }
                 }
@@ -259,7 +260,7 @@ namespace Peltafen.Compliance.People
                 tenantId_relation, new Predicate[]
                 {
                     new ValuePredicate(
-                        new PredicateColumn(nameof(Data.Entities.PersonActividad.TenantId), DataType.Id, dtoPersonActividad, "PersonActivdad_TenantId"),
+                        new PredicateColumn(nameof(PersonActividad.TenantId), DataType.Id, dtoPersonActividad, "PersonActivdad_TenantId"),
                         Data.ComparisonOperator.EqualsTo, tenantId),
                 })
             );
@@ -289,7 +290,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, writable: true);
+                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
             }
             catch (Exception e)
             {
@@ -306,7 +307,7 @@ namespace Peltafen.Compliance.People
             {
                 try
                 {
-                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, writable: true))
+                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true))
                     {
                         var ruleResultRecord = new RuleResultRecord(Convert.ToString(result["Id"]));
 
@@ -330,46 +331,6 @@ namespace Peltafen.Compliance.People
 
             return ruleResult;
         }
-
-        /// <summary>
-        /// Pick-list options for activity columns. Each option's label and value are the same text:
-        /// the activity description followed by "Principal" or "Secundaria".
-        /// </summary>
-        private async Task<NameValue[]> GetDSColValueOptions_PeopleCustomerActividadAsync(int? tenantId, DataSetColumn dataSetColumn)
-        {
-            // First we are going to load distinct values from segmented data based on the first column to display and the default table column filter
-            var segment = new Segment(true)
-            {
-                Statement = new SelectStatement(DTObj_PERSON_ACTIVIDAD())
-            };
-
-            segment.Statement.Columns.Add(new Column(L("PersonActividad.Lbl.Principal"), "Principal", null, DataType.ULongInteger, false));
-            segment.Statement.Columns.Add(new Column(L("PersonActividad.Lbl.ActividadId"), "Descriptive.Description", new DatabaseObject("Commons", "Descriptive", "Actividad"), DataType.ULongInteger, false));
-
-            foreach (var item in Defaults.Filters.PersonActividad.DefaultTableFilter)
-            {
-                segment.Statement.WhereConditions.Add(item);
-            }
-
-            // Rows are read by their localized labels, because those labels are the segment's
-            // column names. The bool cast throws if Principal comes back null.
-            var segmentedData = await SegmentService.GetSegmentedDataAsync(tenantId, segment,
-                (_) => _.Select(x => new Descriptive
-                {
-                    Description = (string)x[L("PersonActividad.Lbl.ActividadId")] + " - " + ((bool)x[L("PersonActividad.Lbl.Principal")] ? "Principal" : "Secundaria")
-                })
-            );
-
-            var resultList = new List<NameValue>();
-
-            foreach (var item in segmentedData)
-            {
-                resultList.Add(new NameValue(item.Description, item.Description.ToString()));
-            }
-
-            return resultList.ToArray();
-        }
-
         private IEnumerable<IDataModel> GetRiskAssessmentSegmentedData_PeopleCustomerActividad(int? tenantId, object entityId)
         {
             // Uses the same builder as the count below, so both describe the same rows.
@@ -377,7 +338,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.GetSegmentedData(tenantId, segment, writable: true);
+                return SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
             }
             catch (Exception e)
             {
@@ -395,7 +356,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.CountSegmentedData(tenantId, segment, writable: true);
+                return SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
             }
             catch (Exception e)
             {

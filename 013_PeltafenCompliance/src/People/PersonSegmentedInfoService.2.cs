@@ -93,7 +93,7 @@ namespace Peltafen.Compliance.People
             // Each dynamic form control becomes a column read from SerializedDynFormData. The
             // column is named after the control's id, and BuildPredicateForDynamicFormColumn
             // relies on those names.
-            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, customer, ds, "SerializedDynFormData", useIdToGenerateColumnName: true);
+            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, customer, ds, "SerializedDynFormData", useControlLabelAsColumnAlias: false);
 
 
             // All joins are INNER. A customer whose person, empresa, sucursal or any lookup row
@@ -369,7 +369,7 @@ namespace Peltafen.Compliance.People
                         // Dynamic form fields are tried first. A null result means the column is
                         // not a form control, so the predicate falls back to a plain customer
                         // column.
-                        predicate = BuildPredicateForDynamicFormColumn(dynFormConfig, rulePredicate, customer, ds, tenantId, personId, "SerializedDynFormData");
+                        predicate = (Predicate)BuildPredicateForDynamicFormColumn(dynFormConfig, rulePredicate, customer, ds, tenantId, personId, "SerializedDynFormData");
 
                         if (predicate == null)
                         {

@@ -241,8 +241,8 @@ namespace Peltafen.Compliance.People
         }
 
         /// <summary>
-        /// Offers selectable values only for Piso and Departamento. Any other column returns null,
-        /// meaning no option list.
+        /// Offers the distinct stored values for Piso and Departamento; the other columns take
+        /// their lists from Fill.
         /// </summary>
         async Task<NameValue[]> GetDSColValueOptions_PeopleDomicilioAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
@@ -257,7 +257,7 @@ namespace Peltafen.Compliance.People
                     return piso.Select(x => new NameValue { Name = Convert.ToString(x), Value = Convert.ToString(x) }).ToArray();
 
                 default:
-                    return null;
+                    return await Fill(tenantId, dataSetColumn);
             }
         }
 

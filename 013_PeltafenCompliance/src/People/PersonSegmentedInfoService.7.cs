@@ -54,18 +54,18 @@ namespace Peltafen.Compliance.People
             // or supplier row still appears in the results.
             segment.Statement.Relations.Add(new Relation(RelationType.Left, identificationType, new Predicate[] {
                 new ColumnPredicate(
-                    column1: new Column(columnName: "Id", parent: identificationType),
+                    leftColumn: new Column(name: null, columnName: "Id", databaseObject: identificationType),
                     comparison: ComparisonOperator.Equals,
-                    column2: new Column(columnName: "IdentificationTypeId", parent: person))
+                    rightColumn: new Column(name: null, columnName: "IdentificationTypeId", databaseObject: person))
             }));
 
             if (!sharedPeopleBetweenEmpresas)
             {
                 segment.Statement.Relations.Add(new Relation(RelationType.Left, empresa, new Predicate[] {
                     new ColumnPredicate(
-                        column1: new Column(columnName: "Id", parent: empresa),
+                        leftColumn: new Column(name: null, columnName: "Id", databaseObject: empresa),
                         comparison: ComparisonOperator.Equals,
-                        column2: new Column(columnName: "EmpresaId", parent: person))
+                        rightColumn: new Column(name: null, columnName: "EmpresaId", databaseObject: person))
                 }));
             }
 
@@ -73,16 +73,16 @@ namespace Peltafen.Compliance.People
             // row per matching Customer or Supplier row.
             segment.Statement.Relations.Add(new Relation(RelationType.Left, customer, new Predicate[] {
                 new ColumnPredicate(
-                    column1: new Column(columnName: "PersonId", parent: customer),
+                    leftColumn: new Column(name: null, columnName: "PersonId", databaseObject: customer),
                     comparison: ComparisonOperator.Equals,
-                    column2: new Column(columnName: "Id", parent: person))
+                    rightColumn: new Column(name: null, columnName: "Id", databaseObject: person))
             }));
 
             segment.Statement.Relations.Add(new Relation(RelationType.Left, supplier, new Predicate[] {
                 new ColumnPredicate(
-                    column1: new Column(columnName: "PersonId", parent: supplier),
+                    leftColumn: new Column(name: null, columnName: "PersonId", databaseObject: supplier),
                     comparison: ComparisonOperator.Equals,
-                    column2: new Column(columnName: "Id", parent: person))
+                    rightColumn: new Column(name: null, columnName: "Id", databaseObject: person))
             }));
 
             SearchCondition condition = new SearchCondition();
@@ -126,20 +126,18 @@ namespace Peltafen.Compliance.People
                         predicate = new ValuePredicate(
                           relation: rulePredicate.Relation,
                           column: new PredicateColumn(columnName: "Id"
-                            , dataType: DataType.Long, parent: customer),
+                            , type: DataType.Long, databaseObject: customer),
                           comparison: ComparisonOperator.Equals,
-                          value: null,
-                          parameterize: true);
+                          value: null);
                     }
                     else
                     {
                         predicate = new ValuePredicate(
                           relation: rulePredicate.Relation,
                           column: new PredicateColumn(columnName: "Id"
-                            , dataType: DataType.Long, parent: customer),
+                            , type: DataType.Long, databaseObject: customer),
                           comparison: ComparisonOperator.IsNotNull,
-                          value: null,
-                          parameterize: true);
+                          value: null);
                     }
                 }
                 else if (rulePredicate.ColumnName == "IsSupplier")
@@ -151,20 +149,18 @@ namespace Peltafen.Compliance.People
                         predicate = new ValuePredicate(
                           relation: rulePredicate.Relation,
                           column: new PredicateColumn(columnName: "Id"
-                            , dataType: DataType.Long, parent: supplier),
+                            , type: DataType.Long, databaseObject: supplier),
                           comparison: ComparisonOperator.Equals,
-                          value: null,
-                          parameterize: true);
+                          value: null);
                     }
                     else
                     {
                         predicate = new ValuePredicate(
                           relation: rulePredicate.Relation,
                           column: new PredicateColumn(columnName: "Id"
-                            , dataType: DataType.Long, parent: supplier),
+                            , type: DataType.Long, databaseObject: supplier),
                           comparison: ComparisonOperator.IsNotNull,
-                          value: null,
-                          parameterize: true);
+                          value: null);
                     }
                 }
                 else
@@ -181,21 +177,20 @@ namespace Peltafen.Compliance.People
                     {
                         predicate = new ColumnPredicate(
                           relation: rulePredicate.Relation,
-                          column1: new Column(columnName: col.ColumnName, dataType: col.DataType, parent: person),
+                          leftColumn: new Column(name: null, columnName: col.ColumnName, type: col.DataType, databaseObject: person),
                           comparison: Utils.ToComparisonOperator(rulePredicate.Comparison),
-                          column2: column);
+                          rightColumn: column);
                     }
                     else
                     {
                         predicate = new ValuePredicate(
                             relation: rulePredicate.Relation,
                             column: new PredicateColumn(columnName: col.ColumnName,
-                            dataType: col.DataType,
-                            parent: person,
-                            alias: $"Person_{col.ColumnName}"),
+                            type: col.DataType,
+                            databaseObject: person,
+                            parameterName: $"Person_{col.ColumnName}"),
                             comparison: Utils.ToComparisonOperator(rulePredicate.Comparison),
-                            value: value,
-                            parameterize: true);
+                            value: value);
                     }
                 }
 
@@ -257,12 +252,11 @@ namespace Peltafen.Compliance.People
                 segment.Statement.WhereConditions.Add(new SearchCondition(
                         relation: relation,
                         new ValuePredicate(column: new PredicateColumn(columnName: "Id",
-                                                                   dataType: DataType.Long,
-                                                                   parent: person,
-                                                                   alias: "Person_Id"),
+                                                                   type: DataType.Long,
+                                                                   databaseObject: person,
+                                                                   parameterName: "Person_Id"),
                                        comparison: ComparisonOperator.Equals,
-                                       value: personId,
-                                       parameterize: true)
+                                       value: personId)
                        )
                     );
             }
@@ -276,12 +270,11 @@ namespace Peltafen.Compliance.People
                 segment.Statement.WhereConditions.Add(new SearchCondition(
                         relation: relation,
                         new ValuePredicate(column: new PredicateColumn(columnName: "TenantId",
-                                                                   dataType: DataType.Int,
-                                                                   parent: person,
-                                                                   alias: "Person_TenantId"),
+                                                                   type: DataType.Int,
+                                                                   databaseObject: person,
+                                                                   parameterName: "Person_TenantId"),
                                        comparison: ComparisonOperator.Equals,
-                                       value: tenantId,
-                                       parameterize: true)
+                                       value: tenantId)
                        )
                     );
             }
@@ -360,74 +353,6 @@ namespace Peltafen.Compliance.People
 
             return result;
         }
-
-        /// <summary>
-        /// Supplies the pick-list values for rule columns marked HasValueOptions. Any other column
-        /// gets an empty array.
-        /// </summary>
-        private async Task<NameValue[]> GetDSColValueOptions_PeoplePersonAsync(int? tenantId, DataSetColumn dataSetColumn)
-        {
-            List<NameValue> values = new List<NameValue>();
-
-            switch (dataSetColumn.ColumnName)
-            {
-   
-                case "IdentificationTypeId":
-
-                    Repository identificationType = await GetRepositoryAsync(tenantId, table: "People.IdentificationType");
-
-                    var dataModel_IdentificationTypes = identificationType.Select()
-                        .IncludeColumn("Id")
-                        .IncludeColumn("Name");
-
-                    var iTypes = dataModel_IdentificationTypes.ToListUsingDapper(tenantId);
-
-                    foreach (var dataModel in iTypes)
-                    {
-                        values.Add(new NameValue(Convert.ToString(dataModel.Get("Name")), Convert.ToString(dataModel.Get("Id"))));
-                    }
-
-                    break;
-
-                case "EmpresaId":
-
-                    Repository empresa = await GetRepositoryAsync(tenantId, table: "Commons.Empresa");
-
-                    var dataModel_Empresas = empresa.Select()
-                        .IncludeColumn("Id")
-                        .IncludeColumn("IdTributaria")
-                        .IncludeColumn("Name");
-
-                    var empresas = dataModel_Empresas.ToListUsingDapper(tenantId);
-
-                    foreach (var dataModel in empresas)
-                    {
-                        // Empresas are shown as "Name - IdTributaria" to tell apart empresas that
-                        // share a name. The stored value is still the Id.
-                        values.Add(new NameValue($"{dataModel.Get("Name")} - {dataModel.Get("IdTributaria")}", Convert.ToString(dataModel.Get("Id"))));
-                    }
-
-                    break;
-                case "PersonType":
-
-                    // PersonType uses a fixed list. "1" and "2" must match the values stored in
-                    // Person.PersonType.
-                    var personTypes = new List<NameValue> {
-                        new NameValue("Persona Jurídica", "1"),
-                        new NameValue("Persona Natural", "2")
-                    };
-
-                    values = personTypes;
-
-                    break;
-
-                default:
-                    break;
-            }
-
-            return values.ToArray();
-        }
-
         /// <summary>
         /// Defines which Person columns a rule can test and which operators each one allows.
         /// EmpresaId is left out when people are shared between empresas, matching the column and

@@ -26,7 +26,7 @@ public partial class PersonSegmentedInfoService : SegmentedInfoServiceBase, ITra
     {
         // tenantId must have a value: Nullable.Value throws InvalidOperationException when it is
         // null, before any part of the query is built.
-        var dynamicFormConfig = GetDynamicFormConfig(tenantId: tenantId.Value, loadGroup: "People.Supplier");
+        var dynamicFormConfig = GetDynamicFormConfig(tenantId: tenantId.Value, entityName: "People.Supplier");
 
         var tablaSupplier = new DatabaseObject("People", "Supplier");
         var tablaPerson = new DatabaseObject("People", "Person");
@@ -34,10 +34,10 @@ public partial class PersonSegmentedInfoService : SegmentedInfoServiceBase, ITra
         var tablaSucursal = new DatabaseObject("Commons", "Sucursal");
         // The four descriptive lookups are subtables of the same Commons.Descriptive table, told
         // apart only by the subtable name.
-        var tablaActividad = new DatabaseObject(schemaName: "Commons", tableName: "Descriptive", subtableName: "Actividad");
-        var tablaFormaJuridica = new DatabaseObject(schemaName: "Commons", tableName: "Descriptive", subtableName: "FormaJuridca");
-        var tablaCondicionFiscal = new DatabaseObject(schemaName: "Commons", tableName: "Descriptive", subtableName: "CondicionFiscal");
-        var tablaTipoSujetoObligado = new DatabaseObject(schemaName: "Commons", tableName: "Descriptive", subtableName: "TipoSujetoObligado");
+        var tablaActividad = new DatabaseObject(schema: "Commons", name: "Descriptive", alias: "Actividad");
+        var tablaFormaJuridica = new DatabaseObject(schema: "Commons", name: "Descriptive", alias: "FormaJuridca");
+        var tablaCondicionFiscal = new DatabaseObject(schema: "Commons", name: "Descriptive", alias: "CondicionFiscal");
+        var tablaTipoSujetoObligado = new DatabaseObject(schema: "Commons", name: "Descriptive", alias: "TipoSujetoObligado");
 
         var segment = new Segment
         {

@@ -113,7 +113,7 @@ namespace Peltafen.Compliance.People
                     if ("False".Equals(value))
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "EsPep", type: DataType.Boolean, databaseObject: supplier, caption: "Supplier_EsPep"),
+                            new PredicateColumn(columnName: "EsPep", type: DataType.Boolean, databaseObject: supplier, parameterName: "Supplier_EsPep"),
                             ComparisonOperator.EqualsTo, false, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -138,7 +138,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "EsPep", type: DataType.Boolean, databaseObject: supplier, caption: "Supplier_EsPep"),
+                            new PredicateColumn(columnName: "EsPep", type: DataType.Boolean, databaseObject: supplier, parameterName: "Supplier_EsPep"),
                             ComparisonOperator.EqualsTo, true, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -166,7 +166,7 @@ namespace Peltafen.Compliance.People
                     if ("False".Equals(value))
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "EsSujetoObligado", type: DataType.Boolean, databaseObject: supplier, caption: "Supplier_EsSujetoObligado"),
+                            new PredicateColumn(columnName: "EsSujetoObligado", type: DataType.Boolean, databaseObject: supplier, parameterName: "Supplier_EsSujetoObligado"),
                             ComparisonOperator.EqualsTo, false, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -189,7 +189,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "EsSujetoObligado", type: DataType.Boolean, databaseObject: supplier, caption: "Supplier_EsSujetoObligado"),
+                            new PredicateColumn(columnName: "EsSujetoObligado", type: DataType.Boolean, databaseObject: supplier, parameterName: "Supplier_EsSujetoObligado"),
                             ComparisonOperator.EqualsTo, true, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -219,7 +219,7 @@ namespace Peltafen.Compliance.People
                     if (value is Column)
                     {
                         var pred = new ColumnPredicate(rulePredicate.Relation,
-                            new Column(name: "RiskLevel", type: DataType.Integer, databaseObject: formaJuridica),
+                            new Column(name: null, columnName: "RiskLevel", type: DataType.Integer, databaseObject: formaJuridica),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), (Column)value);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -241,7 +241,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "RiskLevel", type: DataType.Integer, databaseObject: formaJuridica, caption: "FormaJuridica_RiskLevel"),
+                            new PredicateColumn(columnName: "RiskLevel", type: DataType.Integer, databaseObject: formaJuridica, parameterName: "FormaJuridica_RiskLevel"),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), value, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -267,7 +267,7 @@ namespace Peltafen.Compliance.People
                     if (value is Column)
                     {
                         var pred = new ColumnPredicate(rulePredicate.Relation,
-                            new Column(name: "RiskLevel", type: DataType.Integer, databaseObject: actividad),
+                            new Column(name: null, columnName: "RiskLevel", type: DataType.Integer, databaseObject: actividad),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), (Column)value);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -289,7 +289,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "RiskLevel", type: DataType.Integer, databaseObject: actividad, caption: "Acividad_RiskLevel"),
+                            new PredicateColumn(columnName: "RiskLevel", type: DataType.Integer, databaseObject: actividad, parameterName: "Acividad_RiskLevel"),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), value, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -315,7 +315,7 @@ namespace Peltafen.Compliance.People
                     if (value is Column)
                     {
                         var pred = new ColumnPredicate(rulePredicate.Relation,
-                            new Column(name: "RiskLevel", type: DataType.Integer, databaseObject: condicionFiscal),
+                            new Column(name: null, columnName: "RiskLevel", type: DataType.Integer, databaseObject: condicionFiscal),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), (Column)value);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -337,7 +337,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         var pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "RiskLevel", type: DataType.Integer, databaseObject: condicionFiscal, caption: "CondicionFiscal_RiskLevel"),
+                            new PredicateColumn(columnName: "RiskLevel", type: DataType.Integer, databaseObject: condicionFiscal, parameterName: "CondicionFiscal_RiskLevel"),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), value, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -363,7 +363,7 @@ namespace Peltafen.Compliance.People
                     if (value is Column)
                     {
                         var pred = new ColumnPredicate(rulePredicate.Relation,
-                            new Column(name: "RiskLevel", type: DataType.Integer, databaseObject: tipoSujetoObligado),
+                            new Column(name: null, columnName: "RiskLevel", type: DataType.Integer, databaseObject: tipoSujetoObligado),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), (Column)value);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -385,7 +385,7 @@ namespace Peltafen.Compliance.People
                     else
                     {
                         Predicate pred = new ValuePredicate(rulePredicate.Relation,
-                            new PredicateColumn(name: "RiskLevel", type: DataType.Integer, databaseObject: tipoSujetoObligado, caption: "TipoSujetoObligado_RiskLevel"),
+                            new PredicateColumn(columnName: "RiskLevel", type: DataType.Integer, databaseObject: tipoSujetoObligado, parameterName: "TipoSujetoObligado_RiskLevel"),
                             Utils.ToComparisonOperator(rulePredicate.Comparison), value, true);
                         if (conditionStack.TryPeek(out var peeked))
                         {
@@ -409,7 +409,7 @@ namespace Peltafen.Compliance.People
                 {
                     // Dynamic form fields are tried first. A null result means the column is not a
                     // form control, so it is treated as a plain Supplier column.
-                    Predicate pred = this.BuildPredicateForDynamicFormColumn(dynFormConfig, rulePredicate, supplier, segment,
+                    Predicate pred = (Predicate)this.BuildPredicateForDynamicFormColumn(dynFormConfig, rulePredicate, supplier, segment,
                             tenantId, personId, "SerializedDynFormData");
                     if (pred == null)
                     {
@@ -420,7 +420,7 @@ namespace Peltafen.Compliance.People
                         if (value is Column)
                         {
                             pred = new ColumnPredicate(rulePredicate.Relation,
-                                new Column(name: col.ColumnName, type: col.DataType, databaseObject: supplier),
+                                new Column(name: null, columnName: col.ColumnName, type: col.DataType, databaseObject: supplier),
                                 Utils.ToComparisonOperator(rulePredicate.Comparison), (Column)value);
                             if (conditionStack.TryPeek(out var peeked))
                             {
@@ -442,7 +442,7 @@ namespace Peltafen.Compliance.People
                         else
                         {
                             pred = new ValuePredicate(rulePredicate.Relation,
-                                new PredicateColumn(name: col.ColumnName, type: col.DataType, databaseObject: supplier, caption: "Supplier_" + col.ColumnName),
+                                new PredicateColumn(columnName: col.ColumnName, type: col.DataType, databaseObject: supplier, parameterName: "Supplier_" + col.ColumnName),
                                 Utils.ToComparisonOperator(rulePredicate.Comparison), value, true);
 
                             if (conditionStack.TryPeek(out var peeked))

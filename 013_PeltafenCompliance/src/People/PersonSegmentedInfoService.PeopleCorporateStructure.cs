@@ -107,31 +107,6 @@ namespace Peltafen.Compliance.People
         }
         
 
-
-        /// <summary>
-        /// Returns the selectable values for a data-set column used in corporate-structure rules;
-        /// only "DataSetName" is supported.
-        /// </summary>
-        private async Task<NameValue[]> GetDSColValueOptions_PeopleCorporateStructureAsync(int? tenantId, DataSetColumn dataSetColumn)
-        {
-            var moduleName = this.GetType().FullName + ".GetDSColValueOptions_PeopleCorporateStructureAsync";
-
-            switch (dataSetColumn.Name)
-            {
-                case "DataSetName":
-                    // The options come from the data-set names registered for the
-                    // "GetSegmentedData_PeopleCorporateStructure" segment under the
-                    // "PeopleCorporateStructure" key.
-                    return await GetDSColValueOptions_InfoSegmentedDataSetNamesAsync(tenantId, this.GetType(), "GetSegmentedData_PeopleCorporateStructure", "PeopleCorporateStructure");
-                default:
-                    // Any other column name is rejected instead of returning an empty list, so a
-                    // new filterable column needs its own case here.
-                    throw new PeltafenComplianceException(L(this.GetType().FullName + ".Unrecognized_DataSetColumn", dataSetColumn.Name), moduleName);
-            }            
-        }
-
-
-      
         /// <summary>
         /// Builds the single-customer query used for risk assessment: Customer joined to Person,
         /// Empresa, Sucursal and the descriptive lookup tables, filtered by customer Id and tenant.
@@ -229,7 +204,7 @@ namespace Peltafen.Compliance.People
             // Dynamic form controls are added as extra columns taken from Customer's
             // "SerializedDynFormData", after the fixed columns, so they appear at the end of the
             // column list.
-            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, fromDbObj_Customer, segment , "SerializedDynFormData", FieldsAsInformacionAdicional: false);
+            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, fromDbObj_Customer, segment , "SerializedDynFormData");
 
             //define relationship between db tables
             segment.Statement.Relations.Add(new Relation(RelationType.Inner, fromDbObj_Person, new Predicate[] { new ColumnPredicate(new Column(null, "Id", fromDbObj_Person), ComparisonOperator.Equals, new Column(null, "PersonId", fromDbObj_Customer)) }));
@@ -253,10 +228,10 @@ namespace Peltafen.Compliance.People
             segment.Statement.Relations.Add(new Relation(RelationType.Inner, fromDbObj_PerfilInversor, new Predicate[] { new ColumnPredicate(new Column(null, "Id", fromDbObj_PerfilInversor), ComparisonOperator.Equals, new Column(null, "PerfilInversorId", fromDbObj_Customer)) }));
 
             //filter on Customer Id, if entityId is NULL the query returns nothing (no records)
-            segment.Statement.WhereConditions.Add(new SearchCondition(new Predicate[] { new ValuePredicate(new PredicateColumn("Id", DataType.Unknown, fromDbObj_Customer, "Customer_Id"), ComparisonOperator.Equals, entityId, allowNull:true) }));
+            segment.Statement.WhereConditions.Add(new SearchCondition(new Predicate[] { new ValuePredicate(new PredicateColumn("Id", DataType.Unknown, fromDbObj_Customer, "Customer_Id"), ComparisonOperator.Equals, entityId) }));
 
             //add tenant filter
-            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, fromDbObj_Customer, "Customer_TenantId"), ComparisonOperator.Equals, tenantId, allowNull:true) }));
+            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, fromDbObj_Customer, "Customer_TenantId"), ComparisonOperator.Equals, tenantId) }));
 
             // The tenant condition is combined with And, so a row must match both the customer Id
             // and the tenant; passing a null tenantId is allowed as a value in the comparison.

@@ -6,6 +6,7 @@ using Abp.Application.Services.Dto;
 using Abp.MultiTenancy;
 using Abp.Timing;
 using Abp.UI;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Workflows.Inbox;
 
@@ -13,6 +14,7 @@ namespace Peltafen.Compliance.Workflows;
 
 public partial class WorkflowApplicationService : ComplianceAppServiceBase, IWorkflowApplicationService
 {
+    [HttpPost]
     public async Task<PagedResultDto<InboxViewDto>> GetInboxForLeader(GetInboxForLeaderInput input)
     {
         var dbContext = await _dbContextProvider.GetDbContextAsync();

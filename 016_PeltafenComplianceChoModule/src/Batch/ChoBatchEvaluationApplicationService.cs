@@ -24,8 +24,6 @@ using Peltafen.Compliance.ChoModule.Agent;
 using Peltafen.Compliance.ChoModule.Batch;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.DataProcessing.Filters;
-using Peltafen.Compliance.DataProcessing.ModelExt;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.Grids;
 using Peltafen.Compliance.MultiTenancy;
@@ -39,7 +37,7 @@ namespace Peltafen.Compliance.ChoModule.Batch;
 /// Every method requires the "Cho" permission and runs only for a tenant session; methods with
 /// their own attribute add further permissions on top of this.
 /// </summary>
-[AbpAuthorize(Permissions = new[] { "Cho" })]
+[AbpAuthorize("Cho")]
 [MultiTenancySide(MultiTenancySides.Tenant)]
 
 public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatchApplicationService
@@ -88,7 +86,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
 
 
     [HttpPost]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho.Tenant.BatchConfig" })]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig")]
     public async Task<CheckOneBatchControlConfigDto> CreateOrUpdateBatchControlConfig(CheckOneBatchControlConfigEditInput input)
     {
         // Each method resolves the tenant from the session first and adds it to every query, so
@@ -193,7 +191,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     }
 
     [HttpPost]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho.Tenant.BatchConfig" })]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig")]
     public async Task LaunchBatchControlProcess(EntityDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -346,7 +344,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     /// <param name="input"></param>
     /// <returns></returns>
     [HttpPost]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho" })]
+    [AbpAuthorize("Cho", "Cho")]
     public async Task<CheckOneBatchControlConfigGridDto> UpdateBatchControlConfigGrid(CheckOneBatchControlConfigGridDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -376,7 +374,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     /// <param name="input"></param>
     /// <returns></returns>
     [HttpPost]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho" })]
+    [AbpAuthorize("Cho", "Cho")]
     public async Task<CheckOneBatchControlConfigGridDto> DuplicateBatchControlConfigGrid(CheckOneBatchControlConfigGridDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -413,7 +411,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     /// <param name="gridConfigId"></param>
     /// <returns></returns>
     [HttpGet]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho" })]
+    [AbpAuthorize("Cho", "Cho")]
     public async Task<CheckOneBatchControlConfigGridDto> GetBatchControlConfigGrid(long gridConfigId)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -429,7 +427,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     /// <param name="controlId"></param>
     /// <returns></returns>
     [HttpGet]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho" })]
+    [AbpAuthorize("Cho", "Cho")]
     public async Task<CheckOneSuscriptionAlertDto> GetAlertBatchEvaluationSuscription(long? controlId)
     {
         int tenantId = GetCurrentTenantIdOrCrash(); 
@@ -444,7 +442,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     /// <param name="controlId"></param>
     /// <returns></returns>
     [HttpGet]
-    [AbpAuthorize(Permissions = new[] { "Cho", "Cho" })]
+    [AbpAuthorize("Cho", "Cho")]
     public CheckOneGridList[] GetConfigGridFromBatchControlConfig(long controlId)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -493,7 +491,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
         var sd = new SegmentDiscoverer();
         // If the segment cannot be found, the stored segment name is shown instead of a display
         // name.
-        var segment = await sd.FindAsync(tenantId: tenantId, controlSegmentName: control.SegmentName);
+        var segment = await sd.FindAsync(tenantId: tenantId, name: control.SegmentName);
 
         return new CheckOneBatchControlDetails()
         {

@@ -1,5 +1,4 @@
 using Abp.Localization;
-using Peltafen.Compliance.ChoModule.DTOs;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.Storage;
 using NPOI.SS.UserModel;

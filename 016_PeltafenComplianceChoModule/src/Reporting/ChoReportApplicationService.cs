@@ -40,16 +40,11 @@ using Peltafen.Compliance.MultiTenancy;
 using Peltafen.Compliance.SettingsModels;
 using Peltafen.Compliance.Editions;
 using Peltafen.Compliance.ChoModule.Entities;
-using Peltafen.Compliance.ChoModule.Enums;
-using Peltafen.Compliance.ChoModule.Dependency;
-using Peltafen.Compliance.ChoModule.DataFactories;
 using Peltafen.Compliance.ChoModule.SearchEngines;
-using Peltafen.Compliance.Dynamic.Entities;
 using Peltafen.Compliance.Agent;
 using Peltafen.Compliance.ChoModule.Batch;
 using Abp.BackgroundJobs;
 using Abp.Domain.Repositories;
-using Peltafen.Compliance.ChoModule.Notifications;
 
 namespace Peltafen.Compliance.ChoModule.Reporting
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Abp.Application.Features;
 using Abp.UI;
 using Microsoft.AspNetCore.Mvc;
 using Peltafen.Compliance.Diagnostics;
@@ -14,11 +13,10 @@ namespace Peltafen.Compliance.LdiModule.Search
     public partial class LdiEvaluationApplicationService
     {
         /// <summary>
-        /// Searches the bulletins index (Ldi.BO settings) for a name or a document, for tenants
-        /// holding the Boletines premium feature; every call is recorded as BulletinsSearch usage.
+        /// Searches the bulletins index (Ldi.BO settings) for a name or a document; every call is
+        /// recorded as BulletinsSearch usage.
         /// </summary>
         [HttpPost]
-        [RequiresFeature("Ldi.PremiumFeature.Boletines")]
         public async Task<SearchBulletinsOutput> SearchBulletins(BulletinsSearchTerms input)
         {
             if (input?.Query == null || (!input.Query.Name.IsPresent() && !input.Query.Document.IsPresent()))

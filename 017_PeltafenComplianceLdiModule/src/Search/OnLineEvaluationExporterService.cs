@@ -202,10 +202,10 @@ internal class OnLineEvaluationExporterService {
         // Both thresholds appear in one cell as "direct / inverse". When search terms are missing
         // this reads " / ".
         var factorSimilitudBuscado = $"{input?.SourcesSearchTerms?.FactorSimilitud} / {input?.SourcesSearchTerms?.FactorSimilitudInverso}";
-        // Clock.Now is truncated and converted from UTC into the configured zone, which defaults
-        // to "UTC" when none was given. If the conversion returns null, the date field is left
-        // empty.
-        var createdOn = TimezoneHelper.ConvertFromUtc(Clock.Now.Truncate(), _timeZoneId)?
+        // Clock.Now is taken as UTC, truncated and converted into the configured zone, which
+        // defaults to "UTC" when none was given. If the conversion returns null, the date field is
+        // left empty.
+        var createdOn = TimezoneHelper.ConvertFromUtc(Clock.Now.ToUniversalTime().Truncate(), _timeZoneId)?
             .ToString(L("Ldi.OnLineEvaluationExporterService.DateTimeFormat")) ?? string.Empty;
 
         var t = new Table(UnitValue.CreatePercentArray(new[] { 25F, 75F })).SetBorder(Border.NO_BORDER).UseAllAvailableWidth();

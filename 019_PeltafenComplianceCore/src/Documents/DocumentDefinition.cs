@@ -54,6 +54,11 @@ namespace Peltafen.Compliance.Documents
 
         public DateTime? LastValidationDate { get; set; }
 
+        /// <summary>
+        /// How many users its publication handed a copy to.
+        /// </summary>
+        public int UsersNotified { get; set; }
+
         [ForeignKey(nameof(TypeId))]
         public DocumentType DocumentType { get; set; }
 

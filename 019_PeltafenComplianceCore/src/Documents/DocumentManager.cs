@@ -259,6 +259,7 @@ namespace Peltafen.Compliance.Documents
                 throw new UserFriendlyException(L("DocumentNoUsersToPublishErrorMessage"));
             }
 
+            definition.UsersNotified = readers.Count;
             await UpdateDocDefinitionStatusAndRecordTransition(definition, DocumentDefinitionStatus.published);
 
             var questions = await _testRepository.GetAllListAsync(x => x.DocumentId == definition.Id);

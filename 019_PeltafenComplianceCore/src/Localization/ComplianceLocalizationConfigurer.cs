@@ -7,13 +7,14 @@ namespace Peltafen.Compliance.Localization
 {
     /// <summary>
     /// Adds the localization sources that the modules name, each read from its XML dictionary (the
-    /// Ro module adds its "RO" source itself, the Ldi module its "Ldi" source).
+    /// Ro module adds its "RO" source itself, the Ldi module its "Ldi" source, the Cho module its "Cho"
+    /// source).
     /// </summary>
     public static class ComplianceLocalizationConfigurer
     {
         public static readonly string[] SourceNames =
         {
-            "Agent", "Auditing", "Cho", "Commons", "Compliance", "Data", "Globals", "Maintenance", "People", "Pyc", "RiskMatrix", "Workflows"
+            "Agent", "Auditing", "Commons", "Compliance", "Data", "Globals", "Maintenance", "People", "Pyc", "RiskMatrix", "Workflows"
         };
 
         public static void Configure(ILocalizationConfiguration localizationConfiguration)

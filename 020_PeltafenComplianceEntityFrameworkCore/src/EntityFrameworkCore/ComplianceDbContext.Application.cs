@@ -1,3 +1,4 @@
+using Abp.Notifications;
 using Abp.Webhooks;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Agent;
@@ -12,7 +13,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 {
     /// <summary>
     /// The main application's base tables: the task status log (schema "Agent"), the numerators,
-    /// the maintenance history, the tenants' flags, the export settings, the webhook events, the organization unit extras (details, levels, positions) and the
+    /// the maintenance history, the tenants' flags, the export settings, the webhook events, the notifications and their subscriptions, the organization unit extras (details, levels, positions) and the
     /// regulatory look-ups and currencies (schema "Parameterization").
     /// </summary>
     public partial class ComplianceDbContext
@@ -44,6 +45,14 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         public virtual DbSet<ExportConfiguration> ExportConfigurations { get; set; }
 
         public virtual DbSet<WebhookEvent> WebhookEvents { get; set; }
+
+        public virtual DbSet<NotificationInfo> Notifications { get; set; }
+
+        public virtual DbSet<TenantNotificationInfo> TenantNotifications { get; set; }
+
+        public virtual DbSet<UserNotificationInfo> UserNotifications { get; set; }
+
+        public virtual DbSet<NotificationSubscriptionInfo> NotificationSubscriptions { get; set; }
 
         partial void OnModelCreatingApplication(ModelBuilder modelBuilder)
         {

@@ -7,5 +7,12 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class ApiDto : EntityDto
     {
+        public int EmpresaId { get; set; }
+
+        public string Nombre { get; set; }
+
+        public string Descripcion { get; set; }
+
+        public string LlamadaApi { get; set; }
     }
 }

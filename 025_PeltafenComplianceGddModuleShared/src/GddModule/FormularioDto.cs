@@ -7,5 +7,12 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class FormularioDto : EntityDto
     {
+        public int EmpresaId { get; set; }
+
+        public string Modulo { get; set; }
+
+        public string Nombre { get; set; }
+
+        public int RepositorioId { get; set; }
     }
 }

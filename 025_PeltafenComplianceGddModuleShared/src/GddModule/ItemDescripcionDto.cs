@@ -7,5 +7,10 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class ItemDescripcionDto : EntityDto
     {
+        public int TipoDescripcionId { get; set; }
+
+        public string Leyenda { get; set; }
+
+        public string Abreviatura { get; set; }
     }
 }

@@ -7,5 +7,8 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class RepositorioDto : EntityDto
     {
+        public int EmpresaId { get; set; }
+
+        public string Descripcion { get; set; }
     }
 }

@@ -7,5 +7,8 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class TipoDescripcionDto : EntityDto
     {
+        public int EmpresaId { get; set; }
+
+        public string Titulo { get; set; }
     }
 }

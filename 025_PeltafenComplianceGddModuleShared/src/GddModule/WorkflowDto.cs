@@ -8,6 +8,10 @@ namespace Peltafen.Compliance.GddModule
     /// </summary>
     public class WorkflowDto : EntityDto
     {
+        public int EmpresaId { get; set; }
+
+        public string Proceso { get; set; }
+
         public List<WorkflowPasoDto> WorkflowPasos { get; set; }
     }
 }

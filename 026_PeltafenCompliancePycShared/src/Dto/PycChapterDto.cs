@@ -10,6 +10,8 @@ namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
     /// </summary>
     public class PycChapterDto : EntityDto<long>
     {
+        public long PycGroupId { get; set; }
+
         public int ChapterSequence { get; set; }
 
         public DocumentDefinitionDto ActualDocumentDefinition { get; set; }

@@ -9,6 +9,10 @@ namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
     /// </summary>
     public class PycGroupDto : EntityDto<long>
     {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
         public List<PycChapterDto> Chapters { get; set; }
 
         public int TotalTenantUsers { get; set; }

@@ -10,6 +10,10 @@ namespace Peltafen.Compliance.Pyc.Application.Shared.Dto
     /// </summary>
     public class PycGroupForReadDto : EntityDto<long>
     {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
         public List<PycChapterDto> Chapters { get; set; }
 
         public DateTime? LastPublishedDate { get; set; }

@@ -5,6 +5,14 @@ namespace Peltafen.Compliance.Editions.Dto
     /// </summary>
     public class FlatFeatureDto
     {
+        public string ParentName { get; set; }
+
+        public string Name { get; set; }
+
         public string DisplayName { get; set; }
+
+        public string DefaultValue { get; set; }
+
+        public FeatureInputTypeDto InputType { get; set; }
     }
 }

@@ -16,7 +16,7 @@ namespace Peltafen.Compliance.Data.Capture
         public int TenantId { get; set; }
 
         [Required]
-        [MaxLength(50)]
+        [MaxLength(256)]
         public string Name { get; set; }
 
         public OriginKind OriginKind { get; set; }

@@ -26,6 +26,7 @@ namespace Peltafen.Compliance.Web.Startup
         typeof(ComplianceApplicationSharedModule),
         typeof(ComplianceApplicationModule),
         typeof(ChoApplicationSharedModule),
+        typeof(ChoApplicationModule),
         typeof(SosApplicationSharedModule),
         typeof(RoApplicationSharedModule),
         typeof(RoApplicationModule),
@@ -51,6 +52,7 @@ namespace Peltafen.Compliance.Web.Startup
             // Each application module's services are served at /api/services/app/<Service>/<Method>.
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(ComplianceApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(RoApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(ChoApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(LdiApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(GddApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(PycApplicationModule).GetAssembly());

@@ -19,6 +19,9 @@ namespace Peltafen.Compliance.Web.Startup
 
         public Startup(IConfiguration configuration)
         {
+            // Set before anything opens a PostgreSQL connection (Npgsql reads it once per process);
+            // the EF module's own setting comes too late when a module touches Npgsql first.
+            System.AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             _appConfiguration = configuration;
         }
 

@@ -1,0 +1,278 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Abp.Configuration;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Peltafen.Compliance.Tests
+{
+    /// <summary>
+    /// The stand-in servers of the Ldi module (stubs/ExternalServices: Elasticsearch and the Ldi
+    /// gateways) on a free loopback port, answering from the records written here.
+    /// </summary>
+    public sealed class LdiStandIn : IAsyncLifetime
+    {
+        private const string Records = @"{
+  ""elasticsearch"": {
+    ""users"": { ""ldi"": ""ldi-secret"" },
+    ""indices"": {
+      ""ldi"": [
+        { ""_id"": ""1001"", ""fuente"": ""T_OFAC"", ""source"": ""T_OFAC"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""observaciones"": ""SDN"", ""fechanovedad"": ""01/02/2026"" },
+        { ""_id"": ""2002"", ""fuente"": ""T_ONU"", ""source"": ""T_ONU"", ""nombre"": ""MARIA ELENA GOMEZ"", ""number"": ""30999888"", ""iddocumento"": ""30999888"", ""fechanovedad"": ""15/03/2026"" }
+      ]
+    }
+  },
+  ""ldi"": {
+    ""informacion-fiscal"": [ { ""nro"": ""20201112223"", ""personaReturn"": { ""datosGenerales"": { ""apellido"": ""PEREZ"", ""nombre"": ""JUAN CARLOS"" } } } ],
+    ""bulletins"": [ { ""id"": ""bo-1"", ""pais"": ""Argentina"", ""anio"": 2024, ""content"": ""Se cita a JUAN CARLOS PEREZ en la causa 1234."" } ],
+    ""packs/rues"": [ { ""identificacion"": ""900123456"", ""denominacion"": ""ACME COLOMBIA SAS"" } ]
+  }
+}";
+
+        private WebApplication _app;
+        private string _dataFile;
+
+        public string Address { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            _dataFile = Path.Combine(Path.GetTempPath(), "ldi-records-" + Guid.NewGuid().ToString("N") + ".json");
+            await File.WriteAllTextAsync(_dataFile, Records);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Address = "http://127.0.0.1:" + port;
+            _app = ExternalServices.Program.Build(_dataFile, Address);
+            await _app.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+            File.Delete(_dataFile);
+        }
+    }
+
+    /// <summary>
+    /// The Ldi jobs over HTTP: the host admin's sources, kinds and settings, the tenant admin's
+    /// search configuration, searches against the stand-ins, the registered evaluation and its
+    /// certificate, the gateways and the batch controls.
+    /// </summary>
+    [Collection("Host")]
+    public class LdiTests : IClassFixture<LdiStandIn>
+    {
+        private const string Api = "/api/services/app/";
+        private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
+        private static bool _ready;
+        private static long _searchConfigurationId;
+
+        private readonly ComplianceHostFixture _host;
+        private readonly LdiStandIn _standIn;
+
+        public LdiTests(ComplianceHostFixture host, LdiStandIn standIn)
+        {
+            _host = host;
+            _standIn = standIn;
+        }
+
+        [Fact]
+        public async Task Host_sources_are_created_listed_toggled_deleted_and_a_nameless_one_is_refused()
+        {
+            var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
+            var kind = (int)(await Call("LdiHostConfiguration/CreateOrUpdateHostSourceKind", new { code = "TMP", legend = "Temporary" }, token))["result"]["id"];
+            var source = (int)(await Call("LdiHostConfiguration/CreateOrUpdateHostSource", new { name = "T_TMP", kindId = kind, caption = "Temporary list", isEnabled = true }, token))["result"]["id"];
+
+            Assert.Contains(await Call("LdiHostConfiguration/GetSources", new { maxResultCount = 100 }, token).ContinueWith(t => t.Result["result"]["items"]), x => (int)x["id"] == source);
+            Assert.False((bool)(await Call("LdiHostConfiguration/ToggleSourceEnabled", new { id = source }, token))["result"]["isEnabled"]);
+
+            var nameless = await Call("LdiHostConfiguration/CreateOrUpdateHostSource", new { name = "", kindId = kind, caption = "x" }, token);
+            Assert.Equal("The source needs a name.", (string)nameless["error"]["message"]);
+
+            await Call("LdiHostConfiguration/DeleteHostSource", new { id = source }, token);
+            var gone = await _host.GetAsync(Api + "LdiHostConfiguration/GetSourceForEdit?id=" + source, token);
+            Assert.False((bool)gone["success"]);
+        }
+
+        [Fact]
+        public async Task Search_finds_the_listed_person_not_the_other_and_refuses_a_search_without_terms()
+        {
+            var token = await SetUpAsync();
+
+            var listed = Result(await Call("LdiEvaluation/SearchSources", new { searchedName = "Juan Perez", factorSimilitud = 80, factorSimilitudInverso = 10 }, token));
+            Assert.Equal(1, (int)listed["matchCount"]);
+            Assert.Equal("JUAN CARLOS PEREZ", (string)listed["hits"][0]["nombre"]);
+            Assert.Equal("T_OFAC", (string)listed["hits"][0]["fuente"]["name"]);
+
+            var other = (await Call("LdiEvaluation/SearchSources", new { searchedName = "Roberto Fernandez", factorSimilitud = 80, factorSimilitudInverso = 10 }, token))["result"];
+            Assert.Equal(0, (int)other["matchCount"]);
+
+            var byDocument = (await Call("LdiEvaluation/SearchSources", new { searchedDocument = "30999888", factorSimilitud = 80, factorSimilitudInverso = 10 }, token))["result"];
+            Assert.Equal("MARIA ELENA GOMEZ", (string)byDocument["hits"].Single()["nombre"]);
+
+            var empty = await Call("LdiEvaluation/SearchSources", new { factorSimilitud = 80 }, token);
+            Assert.Equal("The search request is empty.", (string)empty["error"]["message"]);
+        }
+
+        [Fact]
+        public async Task A_registered_evaluation_gives_its_certificate_as_a_pdf()
+        {
+            var token = await SetUpAsync();
+            var found = Result(await Call("LdiEvaluation/SearchSources", new { searchedName = "Juan Perez", factorSimilitud = 80, factorSimilitudInverso = 10 }, token));
+
+            var registered = await Call("LdiEvaluation/RegisterEvaluation", new
+            {
+                searchedName = "Juan Perez",
+                systemResult = found["systemResult"],
+                evaluation = 2,
+                opinion = "Same person as the listed one.",
+                sourcesSearchTerms = found["terms"],
+                matches = found["hits"].Select(h => new { hit = h, labels = new[] { "sanctions" }, evaluation = 2 }).ToArray(),
+                bulletins = new object[0]
+            }, token);
+            var evaluationId = (long)registered["result"]["evaluationId"];
+            Assert.True(evaluationId > 0);
+
+            var file = (await Call("LdiEvaluation/GetCertificate", new { evaluationId, comments = "Checked", includeOpinion = true, includeNegativeResults = true, includeSearchedSources = true }, token))["result"];
+            var pdf = await DownloadAsync(file, token);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+
+            // An unknown evaluation has no certificate.
+            var unknown = await Call("LdiEvaluation/GetCertificate", new { evaluationId = 999999 }, token);
+            Assert.False((bool)unknown["success"]);
+        }
+
+        [Fact]
+        public async Task Bulletins_tax_information_and_a_pack_answer_from_the_gateways()
+        {
+            var token = await SetUpAsync();
+
+            var bulletins = Result(await Call("LdiEvaluation/SearchBulletins", new { query = new { name = "Juan Carlos Perez", country = "Argentina" }, rows = 10 }, token));
+            Assert.Equal("bo-1", (string)bulletins["bulletins"].Single()["id"]);
+            Assert.Contains("<em>", (string)bulletins["bulletins"][0]["highlighting"]);
+
+            var fiscal = (await _host.GetAsync(Api + "LdiEvaluation/GetInformacionFiscal?idTributaria=20201112223", token))["result"];
+            Assert.Equal("PEREZ", (string)fiscal["informacionFiscal"]["personaReturn"]["datosGenerales"]["apellido"]);
+
+            var rues = (await _host.GetAsync(Api + "LdiEvaluation/GetPackColombiaRUES?identificacion=900123456", token))["result"];
+            Assert.Equal("ACME COLOMBIA SAS", (string)rues["packColombiaRUES"].Single()["denominacion"]);
+            var none = (await _host.GetAsync(Api + "LdiEvaluation/GetPackColombiaRUES?identificacion=1", token))["result"];
+            Assert.Empty(none["packColombiaRUES"]);
+        }
+
+        [Fact]
+        public async Task A_batch_control_is_created_scheduled_and_a_second_with_its_name_is_refused()
+        {
+            var token = await SetUpAsync();
+            var control = new { name = "Monthly customers", segmentName = "People.Person.All", searchConfigurationId = _searchConfigurationId, searchName = true, searchDocument = true };
+            var id = (long)(await Call("LdiBatch/CreateOrUpdateBatchControlConfig", control, token))["result"]["id"];
+
+            var duplicate = await Call("LdiBatch/CreateOrUpdateBatchControlConfig", control, token);
+            Assert.Equal("A batch control with that name already exists.", (string)duplicate["error"]["message"]);
+
+            Assert.True((bool)(await Call("LdiBatch/ScheduleBatchControlProcess", new { batchControlConfigId = id, isActive = true, hour = 3, monday = true }, token))["success"]);
+            var schedule = (await _host.GetAsync(Api + "LdiBatch/GetBatchControlConfigForSchedule?id=" + id, token))["result"];
+            Assert.True((bool)schedule["isActive"]);
+            Assert.Equal(3, (int)schedule["hour"]);
+        }
+
+        /// <summary>
+        /// Once per run: the host admin's source kinds, sources and Ldi settings (pointing at the
+        /// stand-ins), and the tenant admin's default search configuration. Returns the tenant
+        /// admin's token.
+        /// </summary>
+        private async Task<string> SetUpAsync()
+        {
+            var tenantToken = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
+            await Gate.WaitAsync();
+            try
+            {
+                if (_ready)
+                {
+                    return tenantToken;
+                }
+
+                var hostToken = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
+                var kind = (JObject)(await Call("LdiHostConfiguration/CreateOrUpdateHostSourceKind", new { code = "SAN", legend = "Sanctions" }, hostToken))["result"];
+                var sources = new JArray();
+                foreach (var name in new[] { "T_OFAC", "T_ONU" })
+                {
+                    var source = (JObject)(await Call("LdiHostConfiguration/CreateOrUpdateHostSource", new { name, kindId = (int)kind["id"], caption = name, isEnabled = true }, hostToken))["result"];
+                    source["kind"] = kind;
+                    sources.Add(source);
+                }
+
+                var settings = await Send(HttpMethod.Put, "LdiSettings/UpdateAllSettings", new
+                {
+                    bulletinsSearchSettings = new { baseUri = _standIn.Address + "/gw/ldi/bulletins", userName = "bo", password = "bo" },
+                    informacionFiscalSettings = new { baseUri = _standIn.Address + "/gw/ldi/informacion-fiscal" },
+                    moreInfoSearchSettings = new { baseUri = _standIn.Address + "/gw/ldi/more-information" },
+                    sourcesSearchSettings = new { baseUri = _standIn.Address, indexName = "ldi", userName = "ldi", password = "ldi-secret" }
+                }, hostToken);
+                Assert.True((bool)settings["success"]);
+
+                // The pack endpoints have no settings screen: their defaults come from appsettings.json.
+                using (var scope = _host.Services.CreateScope())
+                {
+                    await scope.ServiceProvider.GetRequiredService<ISettingManager>()
+                        .ChangeSettingForApplicationAsync("Ldi.PC3.Endpoint", _standIn.Address + "/gw/ldi/packs/rues");
+                }
+
+                var configuration = await Call("LdiConfiguration/CreateOrUpdateSearchConfiguration", new { name = "Standard", isDefault = true, factorSimilitud = 80, factorSimilitudInverso = 10, sources }, tenantToken);
+                _searchConfigurationId = (long)configuration["result"]["id"];
+                _ready = true;
+                return tenantToken;
+            }
+            finally
+            {
+                Gate.Release();
+            }
+        }
+
+        private Task<JObject> Call(string service, object body, string token)
+        {
+            return _host.PostAsync(Api + service, body, token);
+        }
+
+        /// <summary>The answer's result, failing with the answer's error message when there is none.</summary>
+        private static JToken Result(JObject answer)
+        {
+            Assert.True((bool)answer["success"], (string)answer["error"]?["message"]);
+            return answer["result"];
+        }
+
+        private async Task<JObject> Send(HttpMethod method, string service, object body, string token)
+        {
+            var request = new HttpRequestMessage(method, Api + service)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            var response = await _host.CreateClient().SendAsync(request);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        private async Task<byte[]> DownloadAsync(JToken file, string token)
+        {
+            var url = "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
+                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"];
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            var response = await _host.CreateClient().SendAsync(request);
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadAsByteArrayAsync();
+        }
+    }
+}

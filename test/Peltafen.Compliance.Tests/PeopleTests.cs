@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Peltafen.Compliance.Tests
+{
+    /// <summary>
+    /// The People jobs over HTTP, as the Default tenant's admin: customers, their documents and
+    /// KYC, suppliers with bank accounts and documents, corporate structures and a supplier's due
+    /// diligence (its mail goes to the mail stand-in).
+    /// </summary>
+    [Collection("Host")]
+    public class PeopleTests
+    {
+        private const string Api = "/api/services/app/";
+        private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
+        private static string _token;
+        private static long _dni;
+        private static long _cuit;
+        private static long _documentType;
+        private static long _tipoNomina;
+
+        private readonly ComplianceHostFixture _host;
+
+        public PeopleTests(ComplianceHostFixture host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public async Task Customers_are_created_listed_edited_deleted_and_recovered()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var ana = await CreatePersonCustomerAsync(id, "Ana", "Paz");
+            var acme = (long)(await Post("People/CreateOrUpdateCustomer", new { personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Acme SA" }))["id"];
+            Assert.Equal("Ana Paz", (string)ana["person"]["name"]);
+
+            var list = await Post("People/GetCustomersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 });
+            Assert.Equal(new[] { "Acme SA", "Ana Paz" }, list["items"].Select(x => (string)x["name"]));
+            Assert.Equal("CUIT", (string)list["items"][0]["identificationTypeName"]);
+
+            await Post("People/CreateOrUpdateCustomer", new { id = acme, personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Acme Sociedad Anonima", phone1 = "011-4444" });
+            var edited = await Get($"People/GetCustomerForEdit?id={acme}");
+            Assert.Equal("Acme Sociedad Anonima", (string)edited["item"]["person"]["name"]);
+            Assert.Equal("011-4444", (string)edited["item"]["phone1"]);
+
+            await Post("People/DeleteCustomer", new { id = acme });
+            Assert.Single((await Post("People/GetCustomersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"]);
+            Assert.Single((await Post("People/GetCustomersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10, showDeletedItems = true }))["items"]);
+            await Post("People/RecoverDeletedCustomer", new { id = acme });
+            Assert.Equal(2, (await Post("People/GetCustomersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"].Count());
+        }
+
+        [Fact]
+        public async Task A_customer_with_an_identification_already_registered_or_an_unknown_id_is_refused()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            await CreatePersonCustomerAsync(id, "Eva", "Sosa");
+
+            Assert.Equal("A customer with this identification already exists.",
+                await Error("People/CreateOrUpdateCustomer", new { personType = 1, identification = id, identificationTypeId = _dni, primerNombre = "Otra" }));
+            Assert.Equal("The customer was not found.", await Error("People/DeleteCustomer", new { id = 999999 }));
+            Assert.Equal("The customer was not found.",
+                await Error("People/CreateOrUpdateCustomer", new { id = 999999, personType = 1, identification = id, identificationTypeId = _dni, primerNombre = "X" }));
+        }
+
+        [Fact]
+        public async Task A_customer_document_is_uploaded_and_downloaded_back()
+        {
+            await SetUpAsync();
+            var customer = (long)(await CreatePersonCustomerAsync(Unique(), "Ines", "Rey"))["id"];
+            var content = Encoding.UTF8.GetBytes("Copia del DNI " + Guid.NewGuid());
+
+            var uploaded = await UploadAsync("/People/UploadCustomerDocument", customer, content);
+            Assert.True((bool)uploaded["success"], uploaded.ToString());
+            var documents = await Post("People/GetCustomerDocumentsForList", new { customerId = customer, sorting = "Description", maxResultCount = 10 });
+            Assert.Equal("Copia DNI", (string)documents["items"].Single()["description"]);
+
+            var file = await Get($"People/GetCustomerDocumentFileDto?id={(long)documents["items"][0]["id"]}");
+            Assert.Equal("copia.txt", (string)file["fileName"]);
+            Assert.Equal(content, await DownloadAsync(file));
+
+            var empty = await UploadAsync("/People/UploadCustomerDocument", customer, null);
+            Assert.False((bool)empty["success"]);
+        }
+
+        [Fact]
+        public async Task The_KYC_document_comes_out_as_a_pdf()
+        {
+            await SetUpAsync();
+            var customer = (long)(await CreatePersonCustomerAsync(Unique(), "Juan", "Lopez"))["id"];
+
+            var kyc = (long)await Post("People/CreateCustomerKyc", new { customerId = customer, expiration = "2027-12-31", comments = "Verificado." });
+            Assert.Equal(kyc, (long)(await Post("People/GetCustomerKycForList", new { customerId = customer, maxResultCount = 10 }))["items"].Single()["id"]);
+
+            var file = await Get($"People/GetCustomerKycDocument?customerKycId={kyc}");
+            Assert.Equal("KYC-juan-lopez-1-2027-12-31.pdf", (string)file["fileName"]);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
+            Assert.Equal("The KYC document was not found.", (string)(await _host.GetAsync(Api + "People/GetCustomerKycDocument?customerKycId=999999", _token))["error"]["message"]);
+        }
+
+        [Fact]
+        public async Task A_supplier_gets_a_bank_account_and_a_company_gets_a_corporate_structure_of_two_members()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var supplier = await PutSupplierAsync(id);
+            await Post("People/CreateOrUpdateSupplierBankAccount", new { supplierId = supplier, name = "Cuenta corriente", cbu = "0110599520000001234567", moneda = "ARS", isPrefered = true });
+            Assert.Equal("Cuenta corriente", (string)(await Post("People/GetSupplierBankAccountsForList", new { supplierId = supplier, sorting = "Name", maxResultCount = 10 }))["items"].Single()["name"]);
+            Assert.Equal("Proveedora " + id, (string)(await Post("People/GetSuppliersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"].Single()["name"]);
+
+            var company = (long)(await Post("People/CreateOrUpdateCustomer", new { personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Holding " + id }))["person"]["id"];
+            var member = (long)(await CreatePersonCustomerAsync(id, "Ana", "Socia"))["person"]["id"];
+            await Post("CorporateStructure/CreateOrUpdateCorporateStructure", new { personaJuridicaId = company, relatedPersonId = member, tipoNominaId = _tipoNomina, porcentajeAcciones = 60 });
+            await Post("CorporateStructure/CreateOrUpdateCorporateStructure", new
+            {
+                personaJuridicaId = company, relatedPersonId = 0, relatedPersonIdentification = "27" + id, relatedPersonIdentificationTypeId = _dni,
+                relatedPersonName = "Luis Gomez", relatedPersonType = 1, tipoNominaId = _tipoNomina, porcentajeAcciones = 40
+            });
+
+            var structure = await Get($"CorporateStructure/GetCorporateStructureForList?personaJuridicaId={company}");
+            Assert.Equal(new[] { "Ana Socia", "Luis Gomez" }, structure.Select(x => (string)x["relatedPerson"]["name"]));
+            Assert.Equal("Luis Gomez", (string)(await Post("CorporateStructure/FindPersonByIdentification", new { identification = "27" + id, identificationTypeId = _dni }))["person"]["name"]);
+            Assert.Equal("This person is already a member of the corporate structure.",
+                await Error("CorporateStructure/CreateOrUpdateCorporateStructure", new { personaJuridicaId = company, relatedPersonId = member, tipoNominaId = _tipoNomina }));
+            Assert.Equal("A legal person cannot be a member of its own structure.",
+                await Error("CorporateStructure/CreateOrUpdateCorporateStructure", new { personaJuridicaId = company, relatedPersonId = company, tipoNominaId = _tipoNomina }));
+        }
+
+        [Fact]
+        public async Task Due_diligence_asks_for_information_by_mail_and_ends_with_its_pdf()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var supplier = await PutSupplierAsync(id);
+            var email = $"contacto{id}@proveedora.example";
+
+            Assert.True((bool)await Get($"DueDilligence/ValidateEmailForExternalUserCreation?email={email}"));
+            var requested = await Post("DueDilligence/ForwardSupplierDueDilligenceProcess", new { entityId = supplier, targetState = 1, externalUserEmail = email, comment = "Complete el formulario " + id });
+            Assert.True((bool)requested["personExternalUserCreated"]);
+            Assert.True((bool)requested["informationRequestMailSent"]);
+            Assert.Contains(Directory.GetFiles(_host.MailFolder, "*.eml").Select(File.ReadAllText),
+                x => x.Contains("X-Envelope-To: " + email) && x.Contains("Subject: Information request"));
+            Assert.False((bool)await Get($"DueDilligence/ValidateEmailForExternalUserCreation?email={email}"));
+
+            Assert.Equal("The due diligence process cannot move to the state Approved.",
+                await Error("DueDilligence/ForwardSupplierDueDilligenceProcess", new { entityId = supplier, targetState = 4 }));
+            await Post("DueDilligence/ForwardSupplierDueDilligenceProcess", new { entityId = supplier, targetState = 3, comment = "Recibido" });
+            var finished = await Post("DueDilligence/ForwardSupplierDueDilligenceProcess", new { entityId = supplier, targetState = 4, comment = "Aprobado" });
+            Assert.True((bool)finished["dueDilligenceProcessFinished"]);
+
+            var form = await Get($"DueDilligence/GetSupplierDueDilligenceFormData?supplierId={supplier}");
+            Assert.Equal(1, (int)form["supplier"]["dueDilligenceProcessResult"]);
+            var processes = await Post("People/GetSupplierDueDilligenceProcessForList", new { supplierId = supplier, sorting = "Id", maxResultCount = 10 });
+            var file = await Get($"People/GetSupplierDueDilligenceDocument?supplierDueDilligenceProcessId={(long)processes["items"].Single()["id"]}");
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
+        }
+
+        private async Task<JToken> CreatePersonCustomerAsync(string identification, string primerNombre, string apellidoPaterno)
+        {
+            return await Post("People/CreateOrUpdateCustomer", new { personType = 1, identification, identificationTypeId = _dni, primerNombre, apellidoPaterno });
+        }
+
+        private async Task<long> PutSupplierAsync(string id)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplier")
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }), Encoding.UTF8, "application/json")
+            };
+            var answer = await SendAsync(request);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return (long)answer["result"]["id"];
+        }
+
+        private async Task<JObject> UploadAsync(string url, long customerId, byte[] content)
+        {
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent(customerId.ToString()), "customerId" },
+                { new StringContent(_documentType.ToString()), "documentTypeId" },
+                { new StringContent("1"), "estado" },
+                { new StringContent("Copia DNI"), "description" }
+            };
+            if (content != null)
+            {
+                form.Add(new ByteArrayContent(content), "file", "copia.txt");
+            }
+
+            return await SendAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = form });
+        }
+
+        private async Task<byte[]> DownloadAsync(JToken file)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, $"/File/DownloadTempFile?fileName={file["fileName"]}&fileType={file["fileType"]}&fileToken={file["fileToken"]}");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
+            var response = await _host.CreateClient().SendAsync(request);
+            Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
+            return await response.Content.ReadAsByteArrayAsync();
+        }
+
+        private async Task<JObject> SendAsync(HttpRequestMessage request)
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
+            return JObject.Parse(await (await _host.CreateClient().SendAsync(request)).Content.ReadAsStringAsync());
+        }
+
+        private async Task<JToken> Post(string service, object body)
+        {
+            var answer = await _host.PostAsync(Api + service, body, _token);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        private async Task<JToken> Get(string service)
+        {
+            var answer = await _host.GetAsync(Api + service, _token);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        private async Task<string> Error(string service, object body)
+        {
+            var answer = await _host.PostAsync(Api + service, body, _token);
+            Assert.False((bool)answer["success"]);
+            return (string)answer["error"]["message"];
+        }
+
+        private static string Unique() => DateTime.UtcNow.Ticks.ToString().Substring(8) + Interlocked.Increment(ref _counter);
+
+        private static int _counter;
+
+        /// <summary>
+        /// Logs in as the tenant admin once and creates the identification types and the
+        /// descriptive values (document type, corporate role) the tests use.
+        /// </summary>
+        private async Task SetUpAsync()
+        {
+            await Gate.WaitAsync();
+            try
+            {
+                if (_token == null)
+                {
+                    _token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
+                    _dni = (long)(await Post("People/CreateOrUpdateIdentificationType", new { name = "DNI" }))["id"];
+                    _cuit = (long)(await Post("People/CreateOrUpdateIdentificationType", new { name = "CUIT" }))["id"];
+                    _documentType = (long)(await Post("Commons/CreateOrUpdateDescriptive", new { partitionKey = "People.DocumentType", description = "Documento de identidad" }))["id"];
+                    _tipoNomina = (long)(await Post("Commons/CreateOrUpdateDescriptive", new { partitionKey = "People.TipoNomina", description = "Accionista" }))["id"];
+                }
+            }
+            finally
+            {
+                Gate.Release();
+            }
+        }
+    }
+}
