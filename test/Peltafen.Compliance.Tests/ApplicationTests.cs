@@ -6,8 +6,10 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Abp;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
+using Abp.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -217,7 +219,19 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
-        public async Task The_internal_notification_api_refuses_a_notification_without_users()
+        public async Task Segments_and_rule_sets_offer_what_the_registered_services_provide()
+        {
+            var tenant = await TenantAdminAsync();
+            Assert.Contains(await Call(tenant, HttpMethod.Get, "Segment/GetSegmentOptions"), x => (string)x["name"] == "App.PeopleModule.Segments.AllCustomers");
+
+            var dataSets = await Call(tenant, HttpMethod.Post, "RuleSetBuilder/GetDataSets", new { segmentedInfoServiceNames = new[] { "PersonSegmentedInfoService" } });
+            Assert.NotEmpty(dataSets);
+            Assert.All(dataSets, x => Assert.Equal("PersonSegmentedInfoService", (string)x["serviceName"]));
+            Assert.Empty(await Call(tenant, HttpMethod.Post, "RuleSetBuilder/GetDataSets", new { segmentedInfoServiceNames = new[] { "Unknown" } }));
+        }
+
+        [Fact]
+        public async Task The_internal_notification_api_publishes_to_the_users_and_refuses_a_notification_without_users()
         {
             var client = _host.CreateClient();
             var refused = await client.PostAsync("/api/internals/notifications/v1/SendWorkerNotifications",
@@ -228,6 +242,10 @@ namespace Peltafen.Compliance.Tests
             var sent = await client.PostAsync("/api/internals/notifications/v1/SendWorkerNotifications",
                 new StringContent(JsonConvert.SerializeObject(new { tenantId = 0, userIds = new[] { 1L }, notificationName = "Notification.BackgroundJob", message = "done" }), Encoding.UTF8, "application/json"));
             Assert.Equal(HttpStatusCode.OK, sent.StatusCode);
+
+            var notifications = await _host.Services.GetRequiredService<IUserNotificationManager>()
+                .GetUserNotificationsAsync(new UserIdentifier(null, 1));
+            Assert.Contains(notifications, x => x.Notification.NotificationName == "Notification.BackgroundJob" && ((MessageNotificationData)x.Notification.Data).Message == "done");
         }
 
         [Fact]

@@ -2,14 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Abp.Configuration;
+using Abp.Domain.Uow;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -102,7 +102,7 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("The source needs a name.", (string)nameless["error"]["message"]);
 
             await Call("LdiHostConfiguration/DeleteHostSource", new { id = source }, token);
-            var gone = await _host.GetAsync(Api + "LdiHostConfiguration/GetSourceForEdit?id=" + source, token);
+            var gone = await Get("LdiHostConfiguration/GetSourceForEdit?id=" + source, token);
             Assert.False((bool)gone["success"]);
         }
 
@@ -163,12 +163,12 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("bo-1", (string)bulletins["bulletins"].Single()["id"]);
             Assert.Contains("<em>", (string)bulletins["bulletins"][0]["highlighting"]);
 
-            var fiscal = (await _host.GetAsync(Api + "LdiEvaluation/GetInformacionFiscal?idTributaria=20201112223", token))["result"];
+            var fiscal = (await Get("LdiEvaluation/GetInformacionFiscal?idTributaria=20201112223", token))["result"];
             Assert.Equal("PEREZ", (string)fiscal["informacionFiscal"]["personaReturn"]["datosGenerales"]["apellido"]);
 
-            var rues = (await _host.GetAsync(Api + "LdiEvaluation/GetPackColombiaRUES?identificacion=900123456", token))["result"];
+            var rues = (await Get("LdiEvaluation/GetPackColombiaRUES?identificacion=900123456", token))["result"];
             Assert.Equal("ACME COLOMBIA SAS", (string)rues["packColombiaRUES"].Single()["denominacion"]);
-            var none = (await _host.GetAsync(Api + "LdiEvaluation/GetPackColombiaRUES?identificacion=1", token))["result"];
+            var none = (await Get("LdiEvaluation/GetPackColombiaRUES?identificacion=1", token))["result"];
             Assert.Empty(none["packColombiaRUES"]);
         }
 
@@ -183,9 +183,34 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("A batch control with that name already exists.", (string)duplicate["error"]["message"]);
 
             Assert.True((bool)(await Call("LdiBatch/ScheduleBatchControlProcess", new { batchControlConfigId = id, isActive = true, hour = 3, monday = true }, token))["success"]);
-            var schedule = (await _host.GetAsync(Api + "LdiBatch/GetBatchControlConfigForSchedule?id=" + id, token))["result"];
+            var schedule = (await Get("LdiBatch/GetBatchControlConfigForSchedule?id=" + id, token))["result"];
             Assert.True((bool)schedule["isActive"]);
             Assert.Equal(3, (int)schedule["hour"]);
+        }
+
+        [Fact]
+        public async Task The_api_search_needs_the_SaaSApi_feature_and_refuses_a_request_without_terms()
+        {
+            var token = await SetUpAsync();
+            var body = new { nombre = "Juan Carlos Perez" };
+            Assert.Contains((await SendRaw("POST", "/api/ldi/v1/SourcesSearch", body, token)).status, new[] { 401, 403 });
+
+            var hostToken = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
+            var tenant = (await Get("Tenant/GetTenants?Filter=Default", hostToken))["result"]["items"].Single(x => (string)x["tenancyName"] == "Default");
+            var features = JObject.Parse(Encoding.UTF8.GetString((await SendRaw("PUT", Api + "Tenant/UpdateTenantFeatures", new
+            {
+                id = (int)tenant["id"],
+                featureValues = new[] { new { name = "Ldi.SaaSApi", value = "true" } }
+            }, hostToken)).body));
+            Assert.True((bool)features["success"]);
+
+            var found = await SendRaw("POST", "/api/ldi/v1/SourcesSearch", body, token);
+            Assert.Equal(200, found.status);
+            Assert.Equal("JUAN CARLOS PEREZ", (string)JObject.Parse(Encoding.UTF8.GetString(found.body))["hits"].Single()["nombre"]);
+
+            var empty = await SendRaw("POST", "/api/ldi/v1/SourcesSearch", new { }, token);
+            Assert.Equal(400, empty.status);
+            Assert.Equal("Give a name, a document or a tax id to search.", (string)JObject.Parse(Encoding.UTF8.GetString(empty.body))["details"][0]["message"]);
         }
 
         /// <summary>
@@ -214,20 +239,21 @@ namespace Peltafen.Compliance.Tests
                     sources.Add(source);
                 }
 
-                var settings = await Send(HttpMethod.Put, "LdiSettings/UpdateAllSettings", new
+                var settings = JObject.Parse(Encoding.UTF8.GetString(await Send("PUT", Api + "LdiSettings/UpdateAllSettings", new
                 {
                     bulletinsSearchSettings = new { baseUri = _standIn.Address + "/gw/ldi/bulletins", userName = "bo", password = "bo" },
                     informacionFiscalSettings = new { baseUri = _standIn.Address + "/gw/ldi/informacion-fiscal" },
                     moreInfoSearchSettings = new { baseUri = _standIn.Address + "/gw/ldi/more-information" },
                     sourcesSearchSettings = new { baseUri = _standIn.Address, indexName = "ldi", userName = "ldi", password = "ldi-secret" }
-                }, hostToken);
+                }, hostToken)));
                 Assert.True((bool)settings["success"]);
 
                 // The pack endpoints have no settings screen: their defaults come from appsettings.json.
-                using (var scope = _host.Services.CreateScope())
+                using (var uow = _host.Services.GetRequiredService<IUnitOfWorkManager>().Begin())
                 {
-                    await scope.ServiceProvider.GetRequiredService<ISettingManager>()
+                    await _host.Services.GetRequiredService<ISettingManager>()
                         .ChangeSettingForApplicationAsync("Ldi.PC3.Endpoint", _standIn.Address + "/gw/ldi/packs/rues");
+                    await uow.CompleteAsync();
                 }
 
                 var configuration = await Call("LdiConfiguration/CreateOrUpdateSearchConfiguration", new { name = "Standard", isDefault = true, factorSimilitud = 80, factorSimilitudInverso = 10, sources }, tenantToken);
@@ -241,38 +267,58 @@ namespace Peltafen.Compliance.Tests
             }
         }
 
-        private Task<JObject> Call(string service, object body, string token)
+        private async Task<JObject> Call(string service, object body, string token)
         {
-            return _host.PostAsync(Api + service, body, token);
+            return JObject.Parse(Encoding.UTF8.GetString(await Send("POST", Api + service, body, token)));
+        }
+
+        private async Task<JObject> Get(string url, string token)
+        {
+            return JObject.Parse(Encoding.UTF8.GetString(await Send("GET", Api + url, null, token)));
+        }
+
+        /// <summary>
+        /// A request through the test server from 127.0.0.1: the Ldi services record the caller's
+        /// address with each use (a required column), which the test server leaves empty otherwise.
+        /// </summary>
+        private async Task<byte[]> Send(string method, string url, object body, string token)
+        {
+            return (await SendRaw(method, url, body, token)).body;
+        }
+
+        private async Task<(int status, byte[] body)> SendRaw(string method, string url, object body, string token)
+        {
+            var context = await _host.Server.SendAsync(c =>
+            {
+                var parts = url.Split('?', 2);
+                c.Request.Method = method;
+                c.Request.Path = parts[0];
+                c.Request.QueryString = parts.Length > 1 ? new QueryString("?" + parts[1]) : QueryString.Empty;
+                c.Request.Headers["Authorization"] = "Bearer " + token;
+                if (body != null)
+                {
+                    c.Request.ContentType = "application/json";
+                    c.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body)));
+                }
+
+                c.Connection.RemoteIpAddress = IPAddress.Loopback;
+            });
+            using var content = new MemoryStream();
+            await context.Response.Body.CopyToAsync(content);
+            return (context.Response.StatusCode, content.ToArray());
         }
 
         /// <summary>The answer's result, failing with the answer's error message when there is none.</summary>
         private static JToken Result(JObject answer)
         {
-            Assert.True((bool)answer["success"], (string)answer["error"]?["message"]);
+            Assert.True((bool)answer["success"], (string)answer.SelectToken("error.message"));
             return answer["result"];
         }
 
-        private async Task<JObject> Send(HttpMethod method, string service, object body, string token)
+        private Task<byte[]> DownloadAsync(JToken file, string token)
         {
-            var request = new HttpRequestMessage(method, Api + service)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
-            };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-
-        private async Task<byte[]> DownloadAsync(JToken file, string token)
-        {
-            var url = "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
-                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"];
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            return await response.Content.ReadAsByteArrayAsync();
+            return Send("GET", "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
+                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"], null, token);
         }
     }
 }

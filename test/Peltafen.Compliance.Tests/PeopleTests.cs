@@ -166,6 +166,23 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
         }
 
+        [Fact]
+        public async Task The_people_data_sets_of_the_rule_builder_offer_their_columns_and_pick_lists()
+        {
+            await SetUpAsync();
+
+            var dataSets = await Post("RuleSetBuilder/GetDataSets", new { segmentedInfoServiceNames = new[] { "PersonSegmentedInfoService" } });
+            Assert.Equal(
+                new[] { "People.CorporateStructure", "People.Customer", "People.Customer.Actividad", "People.Customer.Document", "People.Customer.Domicilio", "People.Domicilio", "People.Person", "People.Supplier" },
+                dataSets.Select(x => (string)x["name"]).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Contains(dataSets.Single(x => (string)x["name"] == "People.Customer")["columns"], x => (string)x["columnName"] == "DS.People.Customer.ActividadId.RiskLevel");
+
+            var types = await Get("RuleSetBuilder/GetDataSetColumnValueOptions?serviceName=PersonSegmentedInfoService&dataSetName=People.Person&dataSetColumnName=IdentificationTypeId");
+            Assert.Contains(types, x => (string)x["name"] == "DNI" && (long)x["value"] == _dni);
+            var roles = await Get("RuleSetBuilder/GetDataSetColumnValueOptions?serviceName=PersonSegmentedInfoService&dataSetName=People.CorporateStructure&dataSetColumnName=TipoNominaId");
+            Assert.Contains(roles, x => (string)x["name"] == "Accionista");
+        }
+
         private async Task<JToken> CreatePersonCustomerAsync(string identification, string primerNombre, string apellidoPaterno)
         {
             return await Post("People/CreateOrUpdateCustomer", new { personType = 1, identification, identificationTypeId = _dni, primerNombre, apellidoPaterno });

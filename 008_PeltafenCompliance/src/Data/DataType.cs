@@ -130,6 +130,8 @@ namespace Peltafen.Compliance.Data
         TINYINT = 190,
         UInt8 = 191,
         VariableString = 192,
-        YesNo = 193
+        YesNo = 193,
+        DropDownList = 194,
+        Memo = 195
     }
 }

@@ -106,7 +106,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                     // Tenant's available sources; later used both as the default source set and as
                     // the filter for requested source names.
                     List<HostSourceDto> sources = this.GetAvailableSources(complianceDbContext, tenantId)
-                        .Select(source => new HostSourceDto { Name = source.Name })
+                        .Select(source => ObjectMapper.Map<HostSourceDto>(source))
                         .ToList();
 
                     // VALIDATE REQUEST

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc.Formatters;
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Peltafen.Compliance.LdiModule.Api
 {
@@ -18,7 +19,7 @@ namespace Peltafen.Compliance.LdiModule.Api
         {
             if (context.Result is ObjectResult response)
             {
-                var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+                var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
                 options.Converters.Add(new LdiHitV1JsonConverter());
                 // The formatter is added to this result only, so other actions keep the global
                 // serializer settings.

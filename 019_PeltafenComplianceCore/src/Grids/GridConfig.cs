@@ -22,6 +22,11 @@ namespace Peltafen.Compliance.Grids
 
         public bool Shared { get; set; }
 
+        /// <summary>
+        /// The columns' state as the grid saves it: a JSON array of GridConfigColumnDto.
+        /// </summary>
+        public string ColumnsState { get; set; }
+
         public long? CreatedById { get; set; }
 
         public User CreatedBy { get; set; }

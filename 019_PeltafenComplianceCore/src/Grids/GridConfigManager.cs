@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Abp;
 using Abp.Domain.Repositories;
@@ -39,6 +41,7 @@ namespace Peltafen.Compliance.Grids
             entity.GridID = gridConfig.GridID ?? entity.GridID;
             entity.GridConfigName = gridConfig.GridConfigName ?? entity.GridConfigName;
             entity.Shared = gridConfig.Shared;
+            entity.ColumnsState = gridConfig.ColumnsState ?? entity.ColumnsState;
 
             await _gridConfigRepository.UpdateAsync(entity);
             return entity;
@@ -74,11 +77,21 @@ namespace Peltafen.Compliance.Grids
                 GridID = source.GridID,
                 GridConfigName = source.GridConfigName,
                 Shared = false,
+                ColumnsState = source.ColumnsState,
                 CreatedById = user.UserId
             };
 
             var newId = await _gridConfigRepository.InsertAndGetIdAsync(copy);
             return ReadVisible(user, newId);
+        }
+
+        public List<GridConfigColumnDto> GetColumns(UserIdentifier user, long id)
+        {
+            var columnsState = ReadVisible(user, id).ColumnsState;
+
+            return string.IsNullOrWhiteSpace(columnsState)
+                ? new List<GridConfigColumnDto>()
+                : JsonSerializer.Deserialize<List<GridConfigColumnDto>>(columnsState);
         }
 
         private GridConfig ReadVisible(UserIdentifier user, long id)

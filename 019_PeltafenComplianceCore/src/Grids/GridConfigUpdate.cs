@@ -12,5 +12,7 @@ namespace Peltafen.Compliance.Grids
         public string GridConfigName { get; set; }
 
         public bool Shared { get; set; }
+
+        public string ColumnsState { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Abp;
 
@@ -20,5 +21,11 @@ namespace Peltafen.Compliance.Grids
         GridConfig Read(UserIdentifier user, long id);
 
         Task<GridConfig> Duplicate(UserIdentifier user, long id);
+
+        /// <summary>
+        /// The columns of a setting the user can see, as saved in its ColumnsState (none when it
+        /// has no saved state).
+        /// </summary>
+        List<GridConfigColumnDto> GetColumns(UserIdentifier user, long id);
     }
 }

@@ -46,6 +46,11 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
             modelBuilder.Entity<DueDilligenceProcess>().HasMany(x => x.Steps).WithOne().HasForeignKey(x => x.DueDilligenceProcessId);
 
+            // The last risk assessment of a customer or supplier (RiskAssessmentId, written by the
+            // assessment jobs).
+            modelBuilder.Entity<Customer>().HasOne(x => x.RiskAssessment).WithMany().HasForeignKey(x => x.RiskAssessmentId);
+            modelBuilder.Entity<Supplier>().HasOne(x => x.RiskAssessment).WithMany().HasForeignKey(x => x.RiskAssessmentId);
+
             modelBuilder.Entity<Customer>().HasIndex(x => new { x.TenantId, x.PersonId });
             modelBuilder.Entity<Supplier>().HasIndex(x => new { x.TenantId, x.PersonId });
 

@@ -12,6 +12,9 @@ namespace Peltafen.Compliance.Agent.Configuration
         MultiOptionList = 3,
         PickList = 4,
         Radio = 5,
-        String = 6
+        String = 6,
+
+        // Other input kinds the callers use.
+        SearchableCombobox = 7
     }
 }

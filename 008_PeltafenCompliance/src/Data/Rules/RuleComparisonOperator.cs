@@ -21,6 +21,7 @@ namespace Peltafen.Compliance.Data.Rules
         EqualTo = Equal,
         GreaterThanOrEqualTo = GreaterThanOrEqual,
         LessThanOrEqualTo = LessThanOrEqual,
-        NotEqualTo = NotEqual
+        NotEqualTo = NotEqual,
+        DifferentFrom = NotEqual
     }
 }

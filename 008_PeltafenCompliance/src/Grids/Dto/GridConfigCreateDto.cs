@@ -7,5 +7,7 @@ namespace Peltafen.Compliance.Grids.Dto
         public string GridConfigName { get; set; }
 
         public bool Shared { get; set; }
+
+        public string ColumnsState { get; set; }
     }
 }

@@ -13,6 +13,8 @@ namespace Peltafen.Compliance.Grids.Dto
 
         public bool Shared { get; set; }
 
+        public string ColumnsState { get; set; }
+
         public string CreatedBy { get; set; }
     }
 }

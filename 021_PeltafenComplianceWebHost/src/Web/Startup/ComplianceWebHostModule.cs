@@ -28,6 +28,7 @@ namespace Peltafen.Compliance.Web.Startup
         typeof(ChoApplicationSharedModule),
         typeof(ChoApplicationModule),
         typeof(SosApplicationSharedModule),
+        typeof(SosApplicationModule),
         typeof(RoApplicationSharedModule),
         typeof(RoApplicationModule),
         typeof(LdiApplicationSharedModule),
@@ -51,6 +52,7 @@ namespace Peltafen.Compliance.Web.Startup
 
             // Each application module's services are served at /api/services/app/<Service>/<Method>.
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(ComplianceApplicationModule).GetAssembly());
+            Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(SosApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(RoApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(ChoApplicationModule).GetAssembly());
             Configuration.Modules.AbpAspNetCore().CreateControllersForAppServices(typeof(LdiApplicationModule).GetAssembly());
