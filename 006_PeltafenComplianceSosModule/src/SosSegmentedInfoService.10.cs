@@ -8,7 +8,6 @@ using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.Sos.SosAccountPeople;
 
 namespace Peltafen.Compliance.SosModule
 {
@@ -74,7 +73,7 @@ namespace Peltafen.Compliance.SosModule
                 // Groups can share a start index, so each group opening at index i pushes its own
                 // nested condition. For example, two groups starting at index 2 push two
                 // conditions before predicate 2 is placed.
-                var predicateGroupsCount = rule.PrediateGroups.Count(x => x.PredicateStartIndex == i);
+                var predicateGroupsCount = rule.PrediateGroups.Count(x => x.Start == i);
                 if (predicateGroupsCount > 0)
                 {
                     for (var j = 0; j < predicateGroupsCount; j++)
@@ -198,8 +197,8 @@ namespace Peltafen.Compliance.SosModule
                 else
                 {
                     // The generic branch matches the rule's column name against the data-set
-                    // column Id as text. First throws when no column matches.
-                    var column = dataSet.Columns.First(x => x.Id.ToString() == rulePredicate.ColumnName);
+                    // column name. First throws when no column matches.
+                    var column = dataSet.Columns.First(x => x.ColumnName == rulePredicate.ColumnName);
                     var value = await GetValueForRulePredicateAsync(tenantId, personId, select, column.DataType, rulePredicate);
                     if (value is Data.Query.Column)
                     {
@@ -237,7 +236,7 @@ namespace Peltafen.Compliance.SosModule
                 // Groups ending at index i are closed after predicate i is added, so the group
                 // includes its end predicate. For example, a group from 1 to 3 holds predicates 1,
                 // 2 and 3.
-                predicateGroupsCount = rule.PrediateGroups.Count(x => x.PredicateEndIndex == i);
+                predicateGroupsCount = rule.PrediateGroups.Count(x => x.End == i);
                 if (predicateGroupsCount > 0)
                 {
                     for (var j = 0; j < predicateGroupsCount; j++)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Core.SettingManagement;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
@@ -17,7 +16,7 @@ namespace Peltafen.Compliance.SosModule
 {
     public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency
     {
-        public override async Task<Segment> GetSosCustomerSegmentAsync(DataSet dataSet, Rule rule, int? tenantId, long personId)
+        public async Task<Segment> GetSosCustomerSegmentAsync(DataSet dataSet, Rule rule, int? tenantId, long personId)
         {
             //> Base statement
             var dbCustomer = new DatabaseObject("People", "Customer");
@@ -79,7 +78,7 @@ namespace Peltafen.Compliance.SosModule
             var stackOfGroups = new Stack<SearchCondition>();
             foreach (var rulePredicate in rule.Predicates)
             {
-                var groupsCount = rule.PrediateGroups.Count(g => g.StartPredicateIndex == rule.Predicates.IndexOf(rulePredicate));
+                var groupsCount = rule.PrediateGroups.Count(g => g.Start == rule.Predicates.IndexOf(rulePredicate));
                 if (groupsCount > 0)
                 {
                     for (int i = 0; i < groupsCount; i++)
@@ -157,7 +156,7 @@ namespace Peltafen.Compliance.SosModule
                     }
                     else
                     {
-                        predicate = new SqlValuePredicate(rulePredicate.Relation, expr, finalType, Utils.ToComparisonOperator(rulePredicate.Comparison), finalValue);
+                        predicate = new SqlValuePredicate(rulePredicate.Relation, expr, finalType, Utils.ToComparisonOperator(rulePredicate.Comparison), finalValue, "Value");
                     }
                 }
                 else
@@ -185,7 +184,7 @@ namespace Peltafen.Compliance.SosModule
                     searchCondition.Predicates.Add(predicate);
                 }
 
-                if ((groupsCount = rule.PrediateGroups.Count(g => g.EndPredicateIndex == rule.Predicates.IndexOf(rulePredicate))) > 0)
+                if ((groupsCount = rule.PrediateGroups.Count(g => g.End == rule.Predicates.IndexOf(rulePredicate))) > 0)
                 {
                     for (int i = 0; i < groupsCount; i++)
                     {

@@ -10,7 +10,9 @@ namespace Peltafen.Compliance.SosModule
 	using Peltafen.Compliance.Data.Query;
 	using Peltafen.Compliance.Data.Rules;
 	using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.Data;
+	using Peltafen.Compliance.Data;
+	using DataSet = Peltafen.Compliance.Data.InfoServices.DataSet;
+	using Rule = Peltafen.Compliance.Data.Rules.Rule;
 
 	/// <summary>
 	/// This class harnesses member info in an in memory segment build from a data set and rule filters.

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Dependency;
-using Peltafen.Compliance.Application;
-using Peltafen.Compliance.Core.Users;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
@@ -13,6 +11,8 @@ using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.People.Customers;
 using Peltafen.Compliance.SosModule.Cva;
+
+using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule;
 
@@ -23,7 +23,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
     /// Builds the segment query for one rule: operations joined to lookup tables and customer risk
     /// data, the rule's conditions as the WHERE, then person and tenant filters last.
     /// </summary>
-    public override async Task<Segment> BuildSegmentAsync(int? tenantId, Guid? personId, DataSet dataSet, Rule rule)
+    public async Task<Segment> BuildSegmentAsync(int? tenantId, long personId, DataSet dataSet, Rule rule)
     {
         // The segment is named after the data set it was built from.
         var segment = new Segment()
@@ -61,25 +61,25 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
         // Captions come from localization keys. The column names come from DTO property names
         // through nameof, so renaming a DTO property changes the SQL column read.
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionNro.Caption"), nameof(SosCvaOperacionDto.OperacionNro), operacionesTable, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionTipoId.Caption"), nameof(TipoOperacion.Description), tipoOperacion, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OperacionTipoId.Caption"), nameof(Descriptive.Description), tipoOperacion, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaOperacion.Caption"), nameof(SosCvaOperacionDto.FechaOperacion), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.FechaInformacion.Caption"), nameof(SosCvaOperacionDto.FechaInformacion), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentIgr"), nameof(Customer.RiskAssessmentIgr), customer, DataType.String));
         segment.Statement.Columns.Add(new Column(LPeople("App.PeopleModule.Repos.Customer.RiskAssessmentPonderacionTotal"), nameof(Customer.RiskAssessmentPonderacionTotal), customer, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ProductoId.Caption"), nameof(Producto.Description), producto, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OrigenFondosId.Caption"), nameof(OrigenFondos.Description), origenFondos, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ModalidadPagoId.Caption"), nameof(ModalidadPago.Description), modalidadPago, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.CanalOperacionId.Caption"), nameof(CanalOperacion.Description), canalOperacion, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ProductoId.Caption"), nameof(Descriptive.Description), producto, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.OrigenFondosId.Caption"), nameof(Descriptive.Description), origenFondos, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ModalidadPagoId.Caption"), nameof(Descriptive.Description), modalidadPago, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.CanalOperacionId.Caption"), nameof(Descriptive.Description), canalOperacion, DataType.String));
         // Currency shows Name from the Moneda table, not Description like the descriptive lookups.
-        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MonedaOperacionId.Caption"), nameof(Moneda.Name), moneda, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MonedaOperacionId.Caption"), nameof(SosMoneda.Name), moneda, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaOperacion.Caption"), nameof(SosCvaOperacionDto.MontoMonedaOperacion), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.MontoMonedaLocal.Caption"), nameof(SosCvaOperacionDto.MontoMonedaLocal), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.Coeficiente.Caption"), nameof(SosCvaOperacionDto.Coeficiente), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.EmpresaTransaccionId.Caption"), nameof(Empresa.Name), empresa, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosPspOperacion.SucursalTransaccionId.Caption"), nameof(Sucursal.Name), sucursal, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.IdentificacionConcesionarioId.Caption"), nameof(IdentificacionConcesionario.Description), identificacionConcesionario, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.IdentificacionConcesionarioId.Caption"), nameof(Descriptive.Description), identificacionConcesionario, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.ProvinciaConcesionarioId.Caption"), nameof(Provincia.Name), provinciaConcesionario, DataType.String));
-        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoTipoId.Caption"), nameof(TipoVehiculo.Description), tipoVehiculo, DataType.String));
+        segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoTipoId.Caption"), nameof(Descriptive.Description), tipoVehiculo, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoModelo.Caption"), nameof(SosCvaOperacionDto.VehiculoModelo), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.VehiculoVersion.Caption"), nameof(SosCvaOperacionDto.VehiculoVersion), operacionesTable, DataType.String));
         segment.Statement.Columns.Add(new Column(L("SosCvaOperacion.Comentarios.Caption"), nameof(SosCvaOperacionDto.Comentarios), operacionesTable, DataType.String));
@@ -115,7 +115,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
             Predicate predicateToUse;
             // Several groups may open on the same predicate, so they are counted, not just tested.
             // Groups are matched only by the start and end positions in PrediateGroups.
-            int groupsStartingCount = rule.PrediateGroups.Count(rpg => rpg.PositionStartGroup == i0);
+            int groupsStartingCount = rule.PrediateGroups.Count(rpg => rpg.Start == i0);
             if (groupsStartingCount > 0)
             {
                 for (int i1 = 0; i1 < groupsStartingCount; i1++)
@@ -137,11 +137,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = tipoOperacionId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(TipoOperacionDto.RiskLevel), tipoOperacion), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), tipoOperacion), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(TipoOperacionDto.RiskLevel), DataType.Int32, tipoOperacion, "TipoOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), tipoOperacionId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, tipoOperacion, "TipoOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), tipoOperacionId);
                 }
             }
             else if (rulePredicate.ColumnName == "RiskAssessmentIgr")
@@ -180,11 +180,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = productoId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(ProductoDto.RiskLevel), producto), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), producto), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(ProductoDto.RiskLevel), DataType.Int32, producto, "Producto_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), productoId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, producto, "Producto_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), productoId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.OrigenFondosId.RiskLevel")
@@ -193,11 +193,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = origenFondosId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(OrigenFondosDto.RiskLevel), origenFondos), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), origenFondos), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(OrigenFondosDto.RiskLevel), DataType.Int32, origenFondos, "OrigenFondos_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), origenFondosId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, origenFondos, "OrigenFondos_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), origenFondosId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.ModalidadPagoId.RiskLevel")
@@ -206,11 +206,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = modalidadPagoId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(ModalidadPagoDto.RiskLevel), modalidadPago), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), modalidadPago), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(ModalidadPagoDto.RiskLevel), DataType.Int32, modalidadPago, "ModalidadPago_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), modalidadPagoId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, modalidadPago, "ModalidadPago_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), modalidadPagoId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.CanalOperacionId.RiskLevel")
@@ -219,11 +219,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = canalOperacionId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(CanalOperacionDto.RiskLevel), canalOperacion), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), canalOperacion), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(CanalOperacionDto.RiskLevel), DataType.Int32, canalOperacion, "CanalOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), canalOperacionId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, canalOperacion, "CanalOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), canalOperacionId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.IdentificacionConcesionarioId.RiskLevel")
@@ -232,11 +232,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = identificacionConcesionarioId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(IdentificacionConcesionarioDto.RiskLevel), identificacionConcesionario), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), identificacionConcesionario), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(IdentificacionConcesionarioDto.RiskLevel), DataType.Int32, identificacionConcesionario, "IdentificacionConcesionario_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), identificacionConcesionarioId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, identificacionConcesionario, "IdentificacionConcesionario_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), identificacionConcesionarioId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.ProvinciaConcesionarioId.RiskLevel")
@@ -258,11 +258,11 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
                 var valueColumn = tipoVehiculoId as Column;
                 if (valueColumn != null)
                 {
-                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(TipoVehiculoDto.RiskLevel), tipoVehiculo), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
+                    predicateToUse = new ColumnPredicate(rulePredicate.Relation, new Column(nameof(Descriptive.RiskLevel), tipoVehiculo), rulePredicate.Comparison.ToComparisonOperator(), valueColumn);
                 }
                 else
                 {
-                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(TipoVehiculoDto.RiskLevel), DataType.Int32, tipoVehiculo, "TipoVehiculo_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), tipoVehiculoId);
+                    predicateToUse = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(nameof(Descriptive.RiskLevel), DataType.Int32, tipoVehiculo, "TipoVehiculo_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), tipoVehiculoId);
                 }
             }
             else if (rulePredicate.ColumnName == "Sos.Cva.Operacion.Acumulator")
@@ -321,7 +321,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
             // Closing happens after the predicate is added, so a predicate at an end position
             // still belongs to the group that ends there. Every end position needs a matching
             // earlier start; Stack.Pop throws InvalidOperationException on an empty stack.
-            int groupsEndingCount = rule.PrediateGroups.Count(rpg => rpg.PositionEndGroup == i0);
+            int groupsEndingCount = rule.PrediateGroups.Count(rpg => rpg.End == i0);
             if (groupsEndingCount > 0)
             {
                 for (int i2 = 0; i2 < groupsEndingCount; i2++)

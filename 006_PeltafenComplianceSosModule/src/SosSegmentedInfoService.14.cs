@@ -20,7 +20,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
     /// tables are left-joined to the operation row, the rule's grouped predicates become one nested
     /// where condition, and person and tenant filters are appended last.
     /// </summary>
-    public override async Task<Segment> BuildSosPspOperacionSegment(LocalDataSet dataSet, Rule rule, int? tenantId, object personId)
+    public async Task<Segment> BuildSosPspOperacionSegment(DataSet dataSet, Rule rule, int? tenantId, long personId)
     {
         var psp = new DatabaseObject("Sos", "PspOperacion");
         var company = new DatabaseObject("Commons", "Empresa");
@@ -105,7 +105,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
             // each group that starts here. For example, two groups starting at the same predicate
             // push two conditions, and only the outermost one carries the predicate's relation to
             // its parent.
-            var ieFound = rule.PrediateGroups.Count(pg => pg.Start == rulePredicate);
+            var ieFound = rule.PrediateGroups.Count(pg => pg.Start == rule.Predicates.IndexOf(rulePredicate));
             if (ieFound > 0)
             {
                 for (var x = 0; x < ieFound; x++)
@@ -274,7 +274,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
             // open group, or to the top-level condition. This assumes groups are properly nested
             // and every End has a matching Start; an unmatched End would pop an empty stack and
             // throw.
-            var searchConditionsCount = rule.PrediateGroups.Count(x => x.End == rulePredicate);
+            var searchConditionsCount = rule.PrediateGroups.Count(x => x.End == rule.Predicates.IndexOf(rulePredicate));
             if (searchConditionsCount > 0)
             {
                 

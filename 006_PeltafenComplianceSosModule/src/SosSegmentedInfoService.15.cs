@@ -6,7 +6,6 @@ using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.SosModule.CommonOperations;
 using Peltafen.Compliance.SosModule.Parametrization;
 using System;
 using System.Collections.Generic;
@@ -22,7 +21,7 @@ namespace Peltafen.Compliance.SosModule
         /// the operation table, adds display columns and left joins, turns the rule's predicates
         /// into a nested WHERE, and ends with the person and tenant filters.
         /// </summary>
-        public override async Task <Segment> GetDataSetSegment(DataSet dataSet, Rule rule, int? tenantId, long personId)
+        public async Task <Segment> GetDataSetSegment(DataSet dataSet, Rule rule, int? tenantId, long personId)
         {
             // The first argument of each object is a module or schema name. Descriptive tables add
             // the descriptive type name as a third part.
@@ -135,7 +134,7 @@ namespace Peltafen.Compliance.SosModule
 
                 // A predicate can open several groups at once. Each opening group record linked to
                 // this predicate adds one nested level.
-                var nestedStackCount = rule.PrediateGroups.Count(rpg => rpg.RuleId == rulePredicate.RuleId && rpg.RulePredicateId == rulePredicate.Id && rpg.Position == Data.Rules.RulePredicateGroupPosition.Start);
+                var nestedStackCount = rule.PrediateGroups.Count(rpg => rpg.Start == i);
                 if (nestedStackCount > 0)
                 {
                     for (var j = 0; j < nestedStackCount; j++)
@@ -220,7 +219,7 @@ namespace Peltafen.Compliance.SosModule
                 else
                 {
                     // Criterio(s) para condición genérica de comparación aplicado sobre las columnas base
-                    var dataSetColumn = dataSet.Columns.First(c => c.ColumnProperty == rulePredicate.ColumnName);
+                    var dataSetColumn = dataSet.Columns.First(c => c.ColumnName == rulePredicate.ColumnName);
 
                     value = await GetValueForRulePredicateAsync(tenantId, personId, segment, dataSetColumn.DataType, rulePredicate);
 
@@ -254,7 +253,7 @@ namespace Peltafen.Compliance.SosModule
                 }
 
                 // Cerrar los grupos que terminan en este predicado
-                var closingStackCount = rule.PrediateGroups.Count(rpg => rpg.RuleId == rulePredicate.RuleId && rpg.RulePredicateId == rulePredicate.Id && rpg.Position == Data.Rules.RulePredicateGroupPosition.End);
+                var closingStackCount = rule.PrediateGroups.Count(rpg => rpg.End == i);
                 if (closingStackCount > 0)
                 {
                     for (var k = 0; k < closingStackCount; k++)
@@ -320,7 +319,7 @@ namespace Peltafen.Compliance.SosModule
         /// Only step 3, the accumulator dimensions, has choices. Every other step returns null
         /// rather than an empty array.
         /// </summary>
-        public override async Task<NameValue[]> GetAllAvailableDataSetSelectableValuesAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
+        public async Task<NameValue[]> GetAllAvailableDataSetSelectableValuesAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
         {
             switch (step)
             {

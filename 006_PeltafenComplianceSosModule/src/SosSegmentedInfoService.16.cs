@@ -5,10 +5,7 @@ using System.Threading.Tasks;
 using Abp;
 using Abp.Dependency;
 using Microsoft.EntityFrameworkCore;
-using Peltafen.Compliance.Core.Dependency;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Data.Segment;
-using Peltafen.Compliance.SosModule.Operations;
 using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
@@ -26,7 +23,7 @@ namespace Peltafen.Compliance.SosModule
         /// <paramref name="step">Número del paso en el wizard</paramref>
         /// <paramref name="selectedValues">Valores opcionalmente seleccionados previamente por el usuario</paramref>
         /// </summary>
-        public override async Task<NameValue[]> GetCatalogAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
+        public async Task<NameValue[]> GetCatalogAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
         {
             // Each column name selects one business line; a column name matching none of the
             // three, or a step with no branch, falls through to the empty array at the end.

@@ -7,16 +7,13 @@ using Abp.UI;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Extensions;
-using Peltafen.Compliance.Sos.Authorization.Roles;
 using System.Linq;
 using Peltafen.Compliance.Commons;
 using Abp.Runtime.Caching;
 using Peltafen.Compliance.Authorization.Users;
 using Abp.Domain.Uow;
-using Peltafen.Compliance.DomainShared;
 using Abp.Authorization.Users;
 using System.Data;
-using Peltafen.Compliance.Sos.Application.Services;
 using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
@@ -29,7 +26,7 @@ namespace Peltafen.Compliance.SosModule
         /// an error. Every option carries the display text as Name and the stored key as a string
         /// Value.
         /// </summary>
-        public async Task<NameValue[]> GetCombobox(int tenantId, DataColumn dataSetColumn)
+        public async Task<NameValue[]> GetCombobox(int tenantId, Data.InfoServices.DataSetColumn dataSetColumn)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

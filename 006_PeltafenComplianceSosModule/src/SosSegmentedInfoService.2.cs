@@ -304,12 +304,12 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColBuildStepOptions_AlycOperacionAsync(int? tenantId, DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return this.GetDSColBuildStepOptions_AlycOperacion(tenantId, dataSetColumn, step, selectedValues);
+            return await this.GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
         }
 
         private async Task<NameValue[]> GetDSColValueOptions_AlycOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await this.GetDSColValueOptions_AlycOperacionAsync(tenantId, dataSetColumn);
+            return await this.GetCombobox(tenantId.Value, dataSetColumn);
         }
 
         /// <summary>
@@ -468,12 +468,12 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColBuildStepOptions_BankingOperacionAsync(int? tenantId, DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return this.GetDSColBuildStepOptions_BankingOperacion(tenantId, dataSetColumn, step, selectedValues);
+            return await this.GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
         }
 
         private async Task<NameValue[]> GetDSColValueOptions_BankingOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await this.GetDSColValueOptions_BankingOperacionAsync(tenantId, dataSetColumn);
+            return await this.GetColumnOptions(dataSetColumn, tenantId);
         }
 
         #endregion

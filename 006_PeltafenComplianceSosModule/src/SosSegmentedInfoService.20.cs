@@ -7,28 +7,20 @@ using Abp.Extensions;
 using Abp.Linq.Extensions;
 using Abp.UI;
 using Microsoft.EntityFrameworkCore;
-using Peltafen.Compliance.Commons.Messages;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Distrib;
 using Peltafen.Compliance.Dto;
-using Peltafen.Compliance.Media;
-using Peltafen.Compliance.Messages.Dto;
 using System;
 using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
-using Peltafen.Compliance.DataInfos;
 using System.Data.Common;
 using Abp.Domain.Repositories;
-using Peltafen.Compliance.Entities.Errors;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Editions;
 using Peltafen.Compliance.Storage;
 using Peltafen.Compliance.MultiTenancy;
-using Peltafen.Compliance.DataInfos.Dto;
-using Peltafen.Compliance.Administration.Roles;
 using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
@@ -41,7 +33,7 @@ namespace Peltafen.Compliance.SosModule
         /// the given tenant that are not soft-deleted, sorted by display text, with the Id as a
         /// string value; a null tenantId matches only rows whose TenantId is null.
         /// </summary>
-        public override async Task<NameValue[]> GetColumnOptions(DataSetColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> GetColumnOptions(DataSetColumn dataSetColumn, int? tenantId)
         {
             // Operation types and products share one repository and are told apart only by
             // PartitionKey, so the key strings must match the stored values exactly.

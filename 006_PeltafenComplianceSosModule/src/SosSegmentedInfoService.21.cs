@@ -16,11 +16,6 @@ using AutoMapper.QueryableExtensions;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Entity;
-using Peltafen.Compliance.Entity.InfoDictionaries;
-using Peltafen.Compliance.Roles.Dto;
-using Peltafen.Compliance.ServiceInterfaces;
-using Peltafen.Compliance.Sos.Application.Parametrization.Importation.ImportationFormats;
 using Peltafen.Compliance.SosModule.Parametrization;
 namespace Peltafen.Compliance.SosModule
 {

@@ -9,9 +9,6 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Sos;
-using Peltafen.Compliance.Sos.ModuleServices;
-using Peltafen.Compliance.Sos.ModuleServices.Dto;
 namespace Peltafen.Compliance.SosModule
 {
     public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency

@@ -2,7 +2,6 @@ using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Linq.Extensions;
 using Abp.UI;
-using DataExcelModel;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Concurrent;
@@ -10,20 +9,10 @@ using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
-using Peltafen.Compliance.Application.Shared.Services;
 using Peltafen.Compliance.Authorization;
 using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.Components;
-using Peltafen.Compliance.Company;
-using Peltafen.Compliance.Parameterization.Catalogs;
 using Peltafen.Compliance.Parameterization.Geo;
-using Peltafen.Compliance.Partitioning;
 using Peltafen.Compliance.People;
-using Peltafen.Compliance.Reports;
-using Peltafen.Compliance.Sos;
-using Peltafen.Compliance.Sos.Dto;
-using Peltafen.Compliance.Sos.Services.Sub_SEGMENTADOS.Dto;
-using Peltafen.Compliance.Widgets;
 using Abp;
 
 namespace Peltafen.Compliance.SosModule
@@ -35,7 +24,7 @@ namespace Peltafen.Compliance.SosModule
         /// case-sensitive comparison. Each value is the string form of the stored key, so a
         /// selection can be matched back to its row.
         /// </summary>
-        public override async Task<NameValue[]> DataSetListSource(DataColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> DataSetListSource(Data.InfoServices.DataSetColumn dataSetColumn, int? tenantId)
         {
             #region Geographics
             if ("NacionalidadId".Equals(dataSetColumn.ColumnName))

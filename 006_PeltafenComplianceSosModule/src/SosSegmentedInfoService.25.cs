@@ -11,52 +11,16 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Internal;
 using Abp.Linq.Extensions;
 using Abp.Domain.Uow;
-using Peltafen.Compliance.OperationModule;
 using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.Core.ColombiaChecks;
-using Peltafen.Compliance.Core.Revisiones;
-using Peltafen.Compliance.Core.Sessions;
-using Peltafen.Compliance.OperationModule.Dtos;
-using Peltafen.Compliance.Sos.Core.Operacion;
-using Peltafen.Compliance.Core.Shared.PeopleModule;
-using Peltafen.Compliance.PeopleModule.Dtos;
-using Peltafen.Compliance.PeopleModule;
-using Peltafen.Compliance.Webhooks;
-using Peltafen.Compliance.WebhooksModule;
 using Peltafen.Compliance.EntityFrameworkCore.Repositories;
-using Peltafen.Compliance.Core.Helpers;
-using Peltafen.Compliance.Core.Expedientes;
-using Peltafen.Compliance.IdentityModule;
-using Peltafen.Compliance.RisksModule;
-using Peltafen.Compliance.RisksModule.Dtos;
-using Peltafen.Compliance.VersionControl;
 using Microsoft.AspNetCore.Hosting;
-using Peltafen.Compliance.OperationModule.Operation;
-using Peltafen.Compliance.PersonModule.Dtos;
-using Peltafen.Compliance.PersonModule;
-using Peltafen.Compliance.Core.Risks;
-using Peltafen.Compliance.Commons.Dtos;
-using Peltafen.Compliance.APIModule;
-using Peltafen.Compliance.APIModule.Documents;
 using Peltafen.Compliance.Storage;
-using Peltafen.Compliance.APIModule.Dtos;
-using Peltafen.Compliance.Robot;
-using Peltafen.Compliance.LogsModule;
 using Castle.MicroKernel.Registration;
-using Peltafen.Compliance.Core.Logs;
-using static Peltafen.Compliance.Core.Sos.Operacion.SosOperacionManagerVideo;
-using Peltafen.Compliance.Core.Shared;
-using Peltafen.Compliance.BackgroundJobs.Barito;
 using Abp.AutoMapper;
-using static Peltafen.Compliance.Core.Expedientes.ExpedienteManager;
 using Abp;
-using Peltafen.Compliance.RisksModule.RiskAssessment;
 using System.Security.Claims;
 using Castle.Core.Resource;
-using Peltafen.Compliance.ParameterizationModule;
-using Peltafen.Compliance.Sos.Core.UsoDocumento;
 using Peltafen.Compliance.SosModule.Parametrization;
-using Peltafen.Compliance.SosModule.SolicitudDocumento;
 using Peltafen.Compliance.Data.InfoServices;
 
 namespace Peltafen.Compliance.SosModule
@@ -71,7 +35,7 @@ namespace Peltafen.Compliance.SosModule
         /// the comparison is equality, a null tenantId matches only rows whose TenantId is also
         /// null. Rows are read with AsNoTracking since they are only projected for display.
         /// </summary>
-        public override async Task<NameValue[]> GetList(DataSetColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> GetList(DataSetColumn dataSetColumn, int? tenantId)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

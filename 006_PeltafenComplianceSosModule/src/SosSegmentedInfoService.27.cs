@@ -7,10 +7,7 @@ using Abp.Domain.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.Core;
-using Peltafen.Compliance.Data.EntityFrameworkCore;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Data.SegmentedInfoServices;
 using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
@@ -22,7 +19,7 @@ namespace Peltafen.Compliance.SosModule
         /// case-sensitively, and the first match wins. An unmatched name gets an empty array rather
         /// than null.
         /// </summary>
-        public override async Task<NameValue[]> GetColumnNameValuesAsync(int? tenantId, DataSetColumn dataSetColumn)
+        public async Task<NameValue[]> GetColumnNameValuesAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

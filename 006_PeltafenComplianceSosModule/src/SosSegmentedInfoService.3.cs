@@ -37,9 +37,7 @@ namespace Peltafen.Compliance.SosModule
         /// </summary>
         private async Task<Segment> BuildForRule_ConcesionariosOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
-                .WithSegmentLayers(InitializeLayer_SosConcesionariosOperacion()), tenantId, personId, rule)
-                .BuildAsync();
+            return await GetBaseInfoForSegmentedInsightFinding(tenantId, personId, dataSet, rule);
         }
 
         /// <summary>
@@ -54,7 +52,7 @@ namespace Peltafen.Compliance.SosModule
             var repPSp = await GetRepositoryAsync(tenantId, "SosConcesionariosOperacion", true);
             var repPerson = await GetRepositoryAsync(tenantId, "People.Customer.Output", true);
 
-            var dataSet = InitializeDS_ConcesionariosOperacion(tenantId, repPSP: repPSp, repPerson: repPerson);
+            var dataSet = InitializeDS_ConcesionariosOperacion(tenantId, repPSp, repPerson);
 
             #endregion Definiciones de Data Set
 
@@ -133,7 +131,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_ConcesionariosOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return Array.Empty<NameValue>();
+            return await GetSegmentedData(tenantId, dataSetColumn);
         }
 
         #endregion Concesionarios Operación
@@ -146,9 +144,7 @@ namespace Peltafen.Compliance.SosModule
         /// </summary>
         private async Task<Segment> BuildForRule_CuentaPersonAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
-                .WithSegmentLayers(InitializeLayer_SosCuentaPerson()), tenantId, personId, rule, false)
-                .BuildAsync();
+            return await GetSegmentForRuleAsync(tenantId, rule, dataSet, personId);
         }
 
         /// <summary>
@@ -216,7 +212,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CuentaPersonAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return Array.Empty<NameValue>();
+            return await GetDataSource(tenantId, dataSetColumn);
         }
 
         #endregion Cuenta Person
@@ -228,9 +224,7 @@ namespace Peltafen.Compliance.SosModule
         /// </summary>
         private async Task<Segment> BuildForRule_CustomerAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
-                .WithSegmentLayers(InitializeLayer_SosCustomer()), tenantId, personId, rule)
-                .BuildAsync();
+            return await GetSosCustomerSegmentAsync(dataSet, rule, tenantId, personId);
         }
 
         /// <summary>
@@ -399,7 +393,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CustomerAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return Array.Empty<NameValue>();
+            return await DataSetListSource(dataSetColumn, tenantId);
         }
 
         #endregion Customer
@@ -411,9 +405,7 @@ namespace Peltafen.Compliance.SosModule
         /// </summary>
         private async Task<Segment> BuildForRule_CvaOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
-                .WithSegmentLayers(InitializeLayer_SosCvaOperacion()), tenantId, personId, rule)
-                .BuildAsync();
+            return await BuildSegmentAsync(tenantId, personId, dataSet, rule);
         }
 
         /// <summary>
@@ -427,7 +419,7 @@ namespace Peltafen.Compliance.SosModule
             var repPSp = await GetRepositoryAsync(tenantId, "SosCvaOperacion", true);
             var repPerson = await GetRepositoryAsync(tenantId, "People.Customer.Output", true);
 
-            var dataSet = InitializeDS_CvaOperacion(tenantId, repPSP: repPSp, repPerson: repPerson);
+            var dataSet = InitializeDS_CvaOperacion(tenantId, repPSp, repPerson);
 
             #endregion Definiciones de Data Set
 
@@ -485,7 +477,7 @@ namespace Peltafen.Compliance.SosModule
         {
             // Same three-step flow as the customer accumulator. The only difference is the column
             // name, so a change to one should be made to both.
-            if ("Sos.Cva.Acumulator".Equals(dataSetColumn.ColumnName))
+            if ("Sos.Cva.Operacion.Acumulator".Equals(dataSetColumn.ColumnName))
             {
                 if (step == 0)
                 {
@@ -571,7 +563,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CvaOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return Array.Empty<NameValue>();
+            return await GetList(dataSetColumn, tenantId);
         }
 
         #endregion Cva Operación
@@ -583,9 +575,7 @@ namespace Peltafen.Compliance.SosModule
         /// </summary>
         private async Task<Segment> BuildForRule_PspOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
-                .WithSegmentLayers(InitializeLayer_SosPspOperacion()), tenantId, personId, rule)
-                .BuildAsync();
+            return await BuildSosPspOperacionSegment(dataSet, rule, tenantId, personId);
         }
 
         #endregion Psp Operación

@@ -7,21 +7,13 @@ using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Data.InfoServices;
-using Peltafen.Compliance.Data.Queries;
 using Peltafen.Compliance.Data.Query;
-using Peltafen.Compliance.Data.Segmentation;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.Data.Utils;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.EntityFrameworkCore;
 using System.Threading.Tasks;
 using Hangfire;
-using Peltafen.Compliance.Data.Infos;
 using Peltafen.Compliance.Data.Rules;
-using Peltafen.Compliance.Data.SosTransactions;
-using Peltafen.Compliance.Data.SosRecords;
-using Peltafen.Compliance.SosModule.Dto;
-using Peltafen.Compliance.SessionsAppService.Dto;
 
 namespace Peltafen.Compliance.SosModule
 {

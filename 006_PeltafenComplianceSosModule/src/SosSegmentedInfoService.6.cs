@@ -5,8 +5,6 @@ using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
-using Peltafen.Compliance.DataModel.Columns;
-using Peltafen.Compliance.Sos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -179,7 +177,7 @@ namespace Peltafen.Compliance.SosModule
                 var rulePredicate = rule.Predicates[rulePredicateCounter];
                 // Every group whose FromIndex equals this predicate's index opens here. Several
                 // groups opening at the same index nest inside each other.
-                var rulePredicateGroupCount = rule.PrediateGroups.Count(p => p.FromIndex == rulePredicateCounter);
+                var rulePredicateGroupCount = rule.PrediateGroups.Count(p => p.Start == rulePredicateCounter);
                 if (rulePredicateGroupCount > 0)
                 {
                     for (var rulePredicateGroupCounter = 0; rulePredicateGroupCounter < rulePredicateGroupCount; rulePredicateGroupCounter++)
@@ -284,9 +282,9 @@ namespace Peltafen.Compliance.SosModule
                 }
                 else
                 {
-                    // First throws if no data set column has this short name, so an unknown column
+                    // First throws if no data set column has this name, so an unknown column
                     // name fails the whole build instead of being skipped.
-                    var columnSchema = dataSet.Columns.First(c => Utils.GetColumnShortName(c.ColumnNameFull) == rulePredicate.ColumnName);
+                    var columnSchema = dataSet.Columns.First(c => c.ColumnName == rulePredicate.ColumnName);
                     var predicateColumnObject = await GetValueForRulePredicateAsync(tenantId, personId, segment, columnSchema.DataType, rulePredicate);
                     predicate = predicateColumnObject is Column predicateColumn
                         ? new ColumnPredicate(rulePredicate.Relation, new Column(null, columnSchema.ColumnName, statement, DataType.Object), rulePredicate.Comparison.ToComparisonOperator(), predicateColumn)
@@ -314,7 +312,7 @@ namespace Peltafen.Compliance.SosModule
                 // Every group whose ToIndex equals this index closes here, innermost first. A
                 // closing group with no matching open group makes Pop throw
                 // InvalidOperationException on an empty stack.
-                var rulePredicateGroupClosingCount = rule.PrediateGroups.Count(p => p.ToIndex == rulePredicateCounter);
+                var rulePredicateGroupClosingCount = rule.PrediateGroups.Count(p => p.End == rulePredicateCounter);
                 if (rulePredicateGroupClosingCount > 0)
                 {
                     for (var rulePredicateGroupCounter = 0; rulePredicateGroupCounter < rulePredicateGroupClosingCount; rulePredicateGroupCounter++)

@@ -4,16 +4,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Peltafen.Compliance.AppKeylistHeaders.Dto;
-using Peltafen.Compliance.Data.ComplianceResults.Dynamic;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Keylists.Utilities;
-using Peltafen.Compliance.Sos.Core.KeylistHeaderDatas.Dto;
-using Peltafen.Compliance.SOSKeylistHeaders.Dto;
-using Peltafen.Compliance.SOSRiskFileSegments;
 namespace Peltafen.Compliance.SosModule
 {
     public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency

@@ -8,7 +8,6 @@ using Hangfire;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
-using Peltafen.Compliance.Data.Query.Expression;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using static System.Net.WebRequestMethods;
@@ -22,7 +21,7 @@ namespace Peltafen.Compliance.SosModule
         /// predicates are nested into groups as the rule's group ranges describe, and the tenant
         /// filter is always appended.
         /// </summary>
-        public override async Task<Segment> GenerateSegmentAsync(DataSet dataSet, Rule rule, int? tenantId, int personId)
+        public async Task<Segment> GenerateSegmentAsync(DataSet dataSet, Rule rule, int? tenantId, long personId)
         {
             var operacion = new DatabaseObject("Sos", "BankingOperacion");
             var tipoOperacion = new DatabaseObject("Commons", "Descriptive", "TipoOperacion");
@@ -59,23 +58,23 @@ namespace Peltafen.Compliance.SosModule
             segment.Statement.Columns.Add(new Column(L("SosBankingOperacion.OtroTipoIdPersona.Caption"), "OtroTipoIdPersona", operacion, DataType.String));
             segment.Statement.Columns.Add(new Column(L("SosBankingOperacion.OtroNombrePersona.Caption"), "OtroNombrePersona", operacion, DataType.String));
 
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, tipoOperacion,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, tipoOperacion,
                 new ColumnPredicate(new Column("Id", tipoOperacion), ComparisonOperator.Equal, new Column("OperacionTipoId", operacion))));
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, customer,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, customer,
                 new ColumnPredicate(new Column("PersonId", customer), ComparisonOperator.Equal, new Column("PersonId", operacion))));
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, producto,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, producto,
                 new ColumnPredicate(new Column("Id", producto), ComparisonOperator.Equal, new Column("ProductoId", operacion))));
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, moneda,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, moneda,
                 new ColumnPredicate(new Column("Id", moneda), ComparisonOperator.Equal, new Column("MonedaOperacionId", operacion))));
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, empresa,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, empresa,
                 new ColumnPredicate(new Column("Id", empresa), ComparisonOperator.Equal, new Column("EmpresaTransaccionId", operacion))));
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, sucursal,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, sucursal,
                 new ColumnPredicate(new Column("Id", sucursal), ComparisonOperator.Equal, new Column("SucursalTransaccionId", operacion))));
             // Countries are matched by SWIFT code and only within the caller's tenant. Without the
             // tenant condition, a code shared by several tenants would join more than one country
             // row and duplicate operations. Being a left join, operations with no matching country
             // still appear, with null country columns.
-            segment.Statement.Relations.Add(new Relation(join: RelationType.Left, pais,
+            segment.Statement.Relations.Add(new Relation(type: RelationType.Left, pais,
                 new ColumnPredicate(new Column("Swift", pais), ComparisonOperator.Equal, new Column("CodigoSwift", operacion)),
                 new ValuePredicate(RelationalOperator.And, new PredicateColumn("TenantId", DataType.Integer, pais, "Pais_TenantId"), ComparisonOperator.Equal, tenantId)));
 

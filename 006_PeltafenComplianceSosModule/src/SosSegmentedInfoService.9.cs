@@ -107,7 +107,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 				{
 					// The alias, such as "TipoOperacion_RiskLevel", keeps this RiskLevel apart
 					// from Producto's RiskLevel, which has the same column name on another table.
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskLevel", DataType.O, tipoOperacion, "TipoOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue, forceIncludePredicateColumn: true);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskLevel", DataType.O, tipoOperacion, "TipoOperacion_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			else if (rulePredicate.ColumnName == "RiskAssessmentIgr")
@@ -119,7 +119,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 				}
 				else
 				{
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentIgr", DataType.O, customer, "Customer_RiskAssessmentIgr"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue, forceIncludePredicateColumn: true);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentIgr", DataType.O, customer, "Customer_RiskAssessmentIgr"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			else if (rulePredicate.ColumnName == "RiskAssessmentPonderacionTotal")
@@ -131,7 +131,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 				}
 				else
 				{
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.N, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue, forceIncludePredicateColumn: true);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.N, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			else if (rulePredicate.ColumnName == "Sos.Concesionarios.Operacion.ProductoId.RiskLevel")
@@ -143,7 +143,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 				}
 				else
 				{
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskLevel", DataType.O, producto, "Producto_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue, forceIncludePredicateColumn: true);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskLevel", DataType.O, producto, "Producto_RiskLevel"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			else if (rulePredicate.ColumnName == "Sos.Concesionarios.Operacion.Acumulator")
@@ -164,7 +164,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 				}
 				else
 				{
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(column.ColumnName, column.DataType, ods, "Operacion_" + column.ColumnName), rulePredicate.Comparison.ToComparisonOperator(), ruleValue, forceIncludePredicateColumn: true);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn(column.ColumnName, column.DataType, ods, "Operacion_" + column.ColumnName), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			// The predicate goes into the innermost open group, or into the top-level condition if
@@ -223,12 +223,12 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 			// Each appended condition joins with And unless it is the first one in the WHERE
 			// clause.
 			RelationalOperator relation = ((segment.Statement.WhereConditions.Count != 0) ? RelationalOperator.And : RelationalOperator.None);
-			segment.Statement.WhereConditions.Add(new SearchCondition(relation, new ValuePredicate(new PredicateColumn("PersonId", DataType.P, ods, "Operacion_PersonId"), ComparisonOperator.EqualTo, personId, forceIncludePredicateColumn: true)));
+			segment.Statement.WhereConditions.Add(new SearchCondition(relation, new ValuePredicate(new PredicateColumn("PersonId", DataType.P, ods, "Operacion_PersonId"), ComparisonOperator.EqualTo, personId)));
 		}
 		RelationalOperator relation2 = ((segment.Statement.WhereConditions.Count != 0) ? RelationalOperator.And : RelationalOperator.None);
 		// The tenant filter is always appended, so results stay within the tenant. A null tenantId
 		// is still passed as the comparison value here.
-		segment.Statement.WhereConditions.Add(new SearchCondition(relation2, new ValuePredicate(new PredicateColumn("TenantId", DataType.O, ods, "Operacion_TenantId"), ComparisonOperator.EqualTo, tenantId, forceIncludePredicateColumn: true)));
+		segment.Statement.WhereConditions.Add(new SearchCondition(relation2, new ValuePredicate(new PredicateColumn("TenantId", DataType.O, ods, "Operacion_TenantId"), ComparisonOperator.EqualTo, tenantId)));
 		return segment;
 	}
 }

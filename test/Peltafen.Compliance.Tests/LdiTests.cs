@@ -189,18 +189,18 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
-        public async Task The_api_search_needs_the_SaaSApi_feature_and_refuses_a_request_without_terms()
+        public async Task The_api_search_needs_the_SaaSApi_features_and_refuses_a_request_without_terms()
         {
             var token = await SetUpAsync();
             var body = new { nombre = "Juan Carlos Perez" };
             Assert.Contains((await SendRaw("POST", "/api/ldi/v1/SourcesSearch", body, token)).status, new[] { 401, 403 });
 
             var hostToken = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
-            var tenant = (await Get("Tenant/GetTenants?Filter=Default", hostToken))["result"]["items"].Single(x => (string)x["tenancyName"] == "Default");
+            var session = JObject.Parse(Encoding.UTF8.GetString(await Send("GET", "/AbpUserConfiguration/GetAll", null, token)));
             var features = JObject.Parse(Encoding.UTF8.GetString((await SendRaw("PUT", Api + "Tenant/UpdateTenantFeatures", new
             {
-                id = (int)tenant["id"],
-                featureValues = new[] { new { name = "Ldi.SaaSApi", value = "true" } }
+                id = (int)session["result"]["session"]["tenantId"],
+                featureValues = new[] { new { name = "Ldi.SaaSApi", value = "true" }, new { name = "Ldi.SaaSApi.Externals", value = "true" } }
             }, hostToken)).body));
             Assert.True((bool)features["success"]);
 

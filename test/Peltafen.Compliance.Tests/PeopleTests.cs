@@ -101,7 +101,9 @@ namespace Peltafen.Compliance.Tests
             var customer = (long)(await CreatePersonCustomerAsync(Unique(), "Juan", "Lopez"))["id"];
 
             var kyc = (long)await Post("People/CreateCustomerKyc", new { customerId = customer, expiration = "2027-12-31", comments = "Verificado." });
-            Assert.Equal(kyc, (long)(await Post("People/GetCustomerKycForList", new { customerId = customer, maxResultCount = 10 }))["items"].Single()["id"]);
+            var listed = (await Post("People/GetCustomerKycForList", new { customerId = customer, maxResultCount = 10 }))["items"].Single();
+            Assert.Equal(kyc, (long)listed["id"]);
+            Assert.Equal(1, (int)listed["version"]);
 
             var file = await Get($"People/GetCustomerKycDocument?customerKycId={kyc}");
             Assert.Equal("KYC-juan-lopez-1-2027-12-31.pdf", (string)file["fileName"]);
@@ -164,6 +166,28 @@ namespace Peltafen.Compliance.Tests
             var processes = await Post("People/GetSupplierDueDilligenceProcessForList", new { supplierId = supplier, sorting = "Id", maxResultCount = 10 });
             var file = await Get($"People/GetSupplierDueDilligenceDocument?supplierDueDilligenceProcessId={(long)processes["items"].Single()["id"]}");
             Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
+        }
+
+        [Fact]
+        public async Task A_person_s_activities_keep_one_principal_and_are_deleted_and_recovered()
+        {
+            await SetUpAsync();
+            var person = (long)(await CreatePersonCustomerAsync(Unique(), "Rosa", "Diaz"))["person"]["id"];
+            var comercio = (long)(await Post("Commons/CreateOrUpdateDescriptive", new { partitionKey = "People.Actividad", description = "Comercio" }))["id"];
+            var servicios = (long)(await Post("Commons/CreateOrUpdateDescriptive", new { partitionKey = "People.Actividad", description = "Servicios" }))["id"];
+            await Post("People/CreatePersonActividad", new { personId = person, actividadId = comercio, principal = true });
+            await Post("People/CreatePersonActividad", new { personId = person, actividadId = servicios });
+
+            var activities = await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 });
+            var second = (long)activities["items"].Single(x => (long)x["actividadId"] == servicios)["id"];
+            await Post("People/SetPersonActividadAsPrincipal", new { id = second });
+            activities = await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 });
+            Assert.Equal(new[] { servicios }, activities["items"].Where(x => (bool)x["principal"]).Select(x => (long)x["actividadId"]));
+
+            await Post("People/DeletePersonActividad", new { id = second });
+            Assert.Single((await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 }))["items"]);
+            await Post("People/RecoverPersonActividad", new { id = second });
+            Assert.Equal(2, (await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 }))["items"].Count());
         }
 
         [Fact]

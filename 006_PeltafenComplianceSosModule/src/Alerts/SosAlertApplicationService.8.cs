@@ -13,16 +13,8 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Ern;
 using Peltafen.Compliance.Notifications;
 using Peltafen.Compliance.People.Customers;
-using Peltafen.Compliance.SosModule.Alerts.Dto;
-using Peltafen.Compliance.SosModule.Criterias;
-using Peltafen.Compliance.SosModule.Exceptions;
-using Peltafen.Compliance.SosModule.Observations;
-using Peltafen.Compliance.Workflows.Dto;
-using Peltafen.Compliance.Workflows.Workflows;
-using Peltafen.Compliance.Workflows.Workflows.Tasks;
 
 namespace Peltafen.Compliance.SosModule.Alerts;
 

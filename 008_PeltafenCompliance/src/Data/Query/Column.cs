@@ -29,6 +29,14 @@ namespace Peltafen.Compliance.Data.Query
         }
 
         /// <summary>
+        /// A column of a table or view, selected under its own name (the Sos segment builders).
+        /// </summary>
+        public Column(string columnName, DatabaseObject databaseObject)
+            : this(null, columnName, databaseObject)
+        {
+        }
+
+        /// <summary>
         /// Takes schema, table or view name and alias from the repository, and type and nullability
         /// from the repository column.
         /// </summary>

@@ -1,0 +1,164 @@
+using System.Linq;
+using Peltafen.Compliance.Data;
+using Peltafen.Compliance.Data.InfoServices;
+
+namespace Peltafen.Compliance.SosModule
+{
+    /// <summary>
+    /// The data sets this service offers (InitializeDataSetsAsync lists them, the ExecuteRule_*
+    /// methods build their segments from them): each takes the columns of its repository and adds
+    /// the derived columns its segment builder handles by name (the risk levels of the looked-up
+    /// values, the customer's risk assessment, the accumulator column with its five build steps
+    /// "acumId:periodKind:column:offset:offsetType"). Columns with a pick list are marked
+    /// HasValueOptions.
+    /// </summary>
+    public partial class SosSegmentedInfoService
+    {
+        private DataSet InitializeDS_AlycOperacion(int? tenantId, Repository repAlycOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Alyc.Operacion", repAlycOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "OrigenFondosId", "ModalidadPagoId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId", "PaisTransaccionId" },
+                new[] { "OperacionTipoId", "ProductoId", "OrigenFondosId", "ModalidadPagoId", "PaisTransaccionId", "CodigoSwift" },
+                new[] { "PaisTransaccionId", "CodigoSwift" });
+        }
+
+        private DataSet InitializeDS_BankingOperacion(int? tenantId, Repository repBankingOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Banking.Operacion", repBankingOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId" },
+                new[] { "OperacionTipoId", "ProductoId", "CodigoSwift" },
+                new[] { "CodigoSwift" });
+        }
+
+        private DataSet InitializeDS_ConcesionariosOperacion(int? tenantId, Repository repConcesionariosOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Concesionarios.Operacion", repConcesionariosOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId" },
+                new[] { "OperacionTipoId", "ProductoId" });
+        }
+
+        private DataSet InitializeDS_CvaOperacion(int? tenantId, Repository repCvaOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Cva.Operacion", repCvaOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "OrigenFondosId", "ModalidadPagoId", "CanalOperacionId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId", "IdentificacionConcesionarioId", "ProvinciaConcesionarioId", "VehiculoTipoId" },
+                new[] { "OperacionTipoId", "ProductoId", "OrigenFondosId", "ModalidadPagoId", "CanalOperacionId", "IdentificacionConcesionarioId", "ProvinciaConcesionarioId", "VehiculoTipoId" });
+        }
+
+        private DataSet InitializeDS_PspOperacion(int? tenantId, Repository repPspOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Psp.Operacion", repPspOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "ModalidadPagoId", "CanalOperacionId", "ActividadPersonaId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId", "PaisOrigenId", "PaisDestinoId", "TipoCbuOrigenId", "TipoCbuDestinoId" },
+                new[] { "OperacionTipoId", "ProductoId", "ModalidadPagoId", "CanalOperacionId", "ActividadPersonaId", "PaisOrigenId", "PaisDestinoId", "TipoCbuOrigenId", "TipoCbuDestinoId" });
+        }
+
+        private DataSet InitializeDS_SgrOperacion(int? tenantId, Repository repSgrOperacion, Repository repCustomer)
+        {
+            return CreateOperacionDataSet("Sos.Sgr.Operacion", repSgrOperacion,
+                new[] { "OperacionTipoId", "ProductoId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId" },
+                new[] { "OperacionTipoId", "ProductoId" });
+        }
+
+        private DataSet InitializeDS_CuentaPerson(Repository repCuenta, Repository repCuentaPerson)
+        {
+            var dataSet = CreateSosDataSet("Sos.CuentaPerson", repCuentaPerson, "TipoRelacionId", "TipoFirmanteId");
+
+            // The account's own columns that the account segment filters on.
+            foreach (var columnName in new[] { "TipoCuentaId", "PerfilTransaccional", "PerfilDocumental", "LastActivity" })
+            {
+                var repositoryColumn = repCuenta.Columns.FirstOrDefault(x => x.ColumnName == columnName);
+
+                if (repositoryColumn != null && !dataSet.Columns.Any(x => x.ColumnName == columnName))
+                {
+                    dataSet.Columns.Add(new DataSetColumn(repositoryColumn) { HasValueOptions = columnName == "TipoCuentaId" });
+                }
+            }
+
+            foreach (var lookup in new[] { "TipoCuentaId", "TipoRelacionId", "TipoFirmanteId" })
+            {
+                AddSosColumn(dataSet, $"Sos.CuentaPerson.{lookup}.RiskLevel", DataType.Integer, true);
+            }
+
+            return dataSet;
+        }
+
+        private DataSet InitializeDS_Customer(int? tenantId, Repository repPerson)
+        {
+            var dataSet = CreateSosDataSet("Sos.Customer", repPerson,
+                "NacionalidadId", "SexoId", "OcupacionId", "CondicionLaboralId", "EsPep", "EsSujetoObligado", "TipoSujetoObligadoId", "ActividadId", "CondicionFiscalId", "RiskAssessmentIgr");
+
+            AddAcumulatorColumn(dataSet, "Sos.Customer.Acumulator");
+            return dataSet;
+        }
+
+        private DataSet CreateOperacionDataSet(string name, Repository operacion, string[] columnsWithOptions, string[] riskLevelLookups, string[] countryLookups = null)
+        {
+            var dataSet = CreateSosDataSet(name, operacion, columnsWithOptions);
+
+            foreach (var lookup in riskLevelLookups)
+            {
+                AddSosColumn(dataSet, $"{name}.{lookup}.RiskLevel", DataType.Integer, true);
+            }
+
+            foreach (var lookup in countryLookups ?? new string[0])
+            {
+                AddSosColumn(dataSet, $"{name}.{lookup}.ParaisoFiscal", DataType.Boolean, true);
+                AddSosColumn(dataSet, $"{name}.{lookup}.PaisNoColaborativoGAFI", DataType.Boolean, true);
+            }
+
+            AddSosColumn(dataSet, "RiskAssessmentIgr", DataType.Integer, true);
+            AddSosColumn(dataSet, "RiskAssessmentPonderacionTotal", DataType.Decimal, false);
+            AddAcumulatorColumn(dataSet, $"{name}.Acumulator");
+            return dataSet;
+        }
+
+        private DataSet CreateSosDataSet(string name, Repository repository, params string[] columnsWithOptions)
+        {
+            var columns = new DataSetColumnCollection();
+
+            foreach (var repositoryColumn in repository.Columns)
+            {
+                columns.Add(new DataSetColumn(repositoryColumn)
+                {
+                    HasValueOptions = columnsWithOptions.Contains(repositoryColumn.ColumnName)
+                });
+            }
+
+            return new DataSet
+            {
+                Name = name,
+                DisplayName = L($"DS.DisplayName.{name}"),
+                ServiceName = ServiceName,
+                Columns = columns
+            };
+        }
+
+        private void AddSosColumn(DataSet dataSet, string columnName, DataType dataType, bool hasValueOptions)
+        {
+            if (!dataSet.Columns.Any(x => x.ColumnName == columnName))
+            {
+                dataSet.Columns.Add(new DataSetColumn(columnName, L(columnName)) { DataType = dataType, HasValueOptions = hasValueOptions });
+            }
+        }
+
+        /// <summary>
+        /// The accumulator column: its value is built in five steps, the accumulator, its period,
+        /// the property read, the offset and the offset type (see GetCatalogAsync / GetInfo).
+        /// </summary>
+        private void AddAcumulatorColumn(DataSet dataSet, string columnName)
+        {
+            dataSet.Columns.Add(new DataSetColumn(columnName, L(columnName))
+            {
+                DataType = DataType.Decimal,
+                NotForRiskMatrixConcept = true,
+                BuildSteps = new[]
+                {
+                    new DataSetColumnBuildStep(0, DataSetColumnBuildStepKind.Options, L("DS.Col.Acumulator.0")),
+                    new DataSetColumnBuildStep(1, DataSetColumnBuildStepKind.Options, L("DS.Col.Acumulator.1")),
+                    new DataSetColumnBuildStep(2, DataSetColumnBuildStepKind.Options, L("DS.Col.Acumulator.2")),
+                    new DataSetColumnBuildStep(3, DataSetColumnBuildStepKind.Value, L("DS.Col.Acumulator.3")),
+                    new DataSetColumnBuildStep(4, DataSetColumnBuildStepKind.Options, L("DS.Col.Acumulator.4"))
+                }
+            });
+        }
+    }
+}
