@@ -31,9 +31,8 @@ namespace Peltafen.Compliance.SosModule
         #region Concesionarios Operación
 
         /// <summary>
-        /// Builds the segment from the data set, adds the dealer-operation layer, then lets the
-        /// rule's conditions narrow it. Unlike the account-holder variant, the optional flag of
-        /// ApplyConditionsAsync keeps its default here.
+        /// Builds the dealer-operation segment: the operation with its lookups, narrowed by the
+        /// rule's conditions (GetBaseInfoForSegmentedInsightFinding).
         /// </summary>
         private async Task<Segment> BuildForRule_ConcesionariosOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
@@ -139,8 +138,8 @@ namespace Peltafen.Compliance.SosModule
         #region Cuenta Person
 
         /// <summary>
-        /// This variant passes false as the extra argument of ApplyConditionsAsync, unlike the
-        /// other data sets, so conditions are applied differently for account holders.
+        /// Builds the account-holder segment: the person's accounts narrowed by the rule's
+        /// conditions (GetSegmentForRuleAsync).
         /// </summary>
         private async Task<Segment> BuildForRule_CuentaPersonAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
@@ -220,7 +219,7 @@ namespace Peltafen.Compliance.SosModule
         #region Customer
 
         /// <summary>
-        /// Builds the customer segment with the default condition handling.
+        /// Builds the customer segment (GetSosCustomerSegmentAsync).
         /// </summary>
         private async Task<Segment> BuildForRule_CustomerAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
@@ -401,7 +400,7 @@ namespace Peltafen.Compliance.SosModule
         #region Cva Operación
 
         /// <summary>
-        /// Builds the exchange-operation segment with the default condition handling.
+        /// Builds the exchange-operation segment (BuildSegmentAsync).
         /// </summary>
         private async Task<Segment> BuildForRule_CvaOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
@@ -571,7 +570,7 @@ namespace Peltafen.Compliance.SosModule
         #region Psp Operación
 
         /// <summary>
-        /// Builds the segment for this operation data set with the default condition handling.
+        /// Builds the segment for this operation data set (BuildSosPspOperacionSegment).
         /// </summary>
         private async Task<Segment> BuildForRule_PspOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {

@@ -1,6 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Abp.Domain.Repositories;
+using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.InfoServices;
+using Peltafen.Compliance.SosModule.Parametrization;
 
 namespace Peltafen.Compliance.SosModule
 {
@@ -159,6 +164,53 @@ namespace Peltafen.Compliance.SosModule
                     new DataSetColumnBuildStep(4, DataSetColumnBuildStepKind.Options, L("DS.Col.Acumulator.4"))
                 }
             });
+        }
+
+        /// <summary>
+        /// The accumulator dimensions of a tenant (GetAllAvailableDataSetSelectableValuesAsync, step
+        /// 3): the columns its accumulator configurations add up by, each by its display name.
+        /// </summary>
+        private SosAcumulatorConfigurationManager _acumulatorConfigurationManager => new SosAcumulatorConfigurationManager(_sosAcumulatorConfigurationRepository);
+
+        private sealed class SosAcumulatorConfigurationManager
+        {
+            private readonly IRepository<SosAcumulatorConfiguration, long> _repository;
+
+            public SosAcumulatorConfigurationManager(IRepository<SosAcumulatorConfiguration, long> repository)
+            {
+                _repository = repository;
+            }
+
+            public async Task<SosAcumulatorDimensions> GetConfigurationAsync(int? tenantId)
+            {
+                var serializedColumns = await _repository.GetAll()
+                    .AsNoTracking()
+                    .Where(x => x.TenantId == tenantId && !x.IsDeleted)
+                    .Select(x => x.SerializedColumns)
+                    .ToListAsync();
+
+                return new SosAcumulatorDimensions
+                {
+                    Dimensions = serializedColumns
+                        .SelectMany(x => x.DeserializeFromJson(System.Array.Empty<SosAcumulatorColumn>()))
+                        .GroupBy(x => x.ColumnName)
+                        .Select(x => new SosAcumulatorDimension { Dimension = x.First().DisplayName, DimensionId = x.Key })
+                        .OrderBy(x => x.Dimension)
+                        .ToList()
+                };
+            }
+        }
+
+        private sealed class SosAcumulatorDimensions
+        {
+            public List<SosAcumulatorDimension> Dimensions { get; set; }
+        }
+
+        private sealed class SosAcumulatorDimension
+        {
+            public string Dimension { get; set; }
+
+            public string DimensionId { get; set; }
         }
     }
 }

@@ -163,7 +163,7 @@ namespace Peltafen.Compliance.SosModule
                     // Concesionarios
                     if (dataSet.Name == "Sos.Concesionarios.Operacion")
                     {
-                        return await GetDSColBuildStepOptions_ConcesionariosOperacionAsync(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // Customer
@@ -175,7 +175,7 @@ namespace Peltafen.Compliance.SosModule
                     // CVA
                     if (dataSet.Name == "Sos.Cva.Operacion")
                     {
-                        return await GetDSColBuildStepOptions_CvaOperacionAsync(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // PSP

@@ -60,6 +60,19 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task Host_admin_creates_and_renames_a_tenant_template()
+        {
+            var host = await HostAdminAsync();
+            var name = "tpl" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await Call(host, HttpMethod.Post, "Tenant/CreateTenantTemplate", new { tenancyName = name, name = "Plantilla", adminEmailAddress = name + "@acme.test", adminPassword = TenantPassword });
+            var template = (await Call(host, HttpMethod.Get, "Tenant/GetTenantsTemplates"))["items"].Single(x => (string)x["tenancyName"] == name);
+            Assert.True((bool)template["isTemplate"]);
+
+            await Call(host, HttpMethod.Put, $"Tenant/UpdateTenantTemplate?name=Plantilla%20base&templateId={template["id"]}");
+            Assert.Equal("Plantilla base", (string)(await Call(host, HttpMethod.Get, $"Tenant/GetTenantForEdit?Id={template["id"]}"))["name"]);
+        }
+
+        [Fact]
         public async Task Descriptive_tables_follow_the_tenants_features()
         {
             var tenant = await TenantAdminAsync();
@@ -89,6 +102,7 @@ namespace Peltafen.Compliance.Tests
             await Call(tenant, HttpMethod.Post, "Commons/CreateOrUpdateDescriptive", new { partitionKey = key, description = "Casado", riskLevel = 1 });
             await Call(tenant, HttpMethod.Post, "Commons/CreateOrUpdateDescriptive", new { id = soltero, partitionKey = key, description = "Soltera", riskLevel = 2 });
             Assert.Equal(new[] { "Casado", "Soltera" }, await Descriptions(tenant, key, deleted: false));
+            Assert.Equal(2, (int)(await Call(tenant, HttpMethod.Get, $"Commons/GetDescriptivesForSelect?partitionKey={key}")).Single(x => (long)x["id"] == soltero)["riskLevel"]);
 
             await Call(tenant, HttpMethod.Post, "Commons/DeleteDescriptive", new { id = soltero });
             Assert.Equal(new[] { "Casado" }, await Descriptions(tenant, key, deleted: false));
@@ -121,6 +135,8 @@ namespace Peltafen.Compliance.Tests
             await Call(tenant, HttpMethod.Post, "Commons/CreateOrUpdateProvincia", new { paisId = pais, name = "Mendoza", riskLevel = 2 });
             var provincias = await Call(tenant, HttpMethod.Post, "Commons/GetProvinciasForList", new { paisId = pais, sorting = "Name", maxResultCount = 10 });
             Assert.Equal(new[] { "Cordoba", "Mendoza" }, provincias["items"].Select(x => (string)x["name"]));
+            Assert.Equal("AR", (string)(await Call(tenant, HttpMethod.Get, "Commons/GetPaisesForSelect")).Single(x => (long)x["id"] == pais)["swift"]);
+            Assert.All(provincias["items"], x => Assert.Equal(pais, (long)x["paisId"]));
             Assert.Equal("A province with this name already exists in the country.",
                 await Error(tenant, "Commons/CreateOrUpdateProvincia", new { paisId = pais, name = "Cordoba", riskLevel = 1 }));
 
@@ -147,7 +163,8 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("A unit of the company level must be a root of the tree.",
                 await Error(tenant, "OrganizationUnit/UpdateOrganizationUnitDetails", new { organizationUnitId = child, levelId = level }, HttpMethod.Put));
             await Call(tenant, HttpMethod.Put, "OrganizationUnit/UpdateOrganizationUnitDetails", new { organizationUnitId = root, levelId = level, description = "Casa", leader_UserId = adminId });
-            Assert.Equal("Empresa", (string)(await Call(tenant, HttpMethod.Get, $"OrganizationUnit/GetOrganizationUnitDetails?OrganizationUnitId={root}"))["level"]["name"]);
+            var details = await Call(tenant, HttpMethod.Get, $"OrganizationUnit/GetOrganizationUnitDetails?OrganizationUnitId={root}");
+            Assert.Equal(("Empresa", "Casa"), ((string)details["level"]["name"], (string)details["description"]));
             Assert.Equal("The name is required.", await Error(tenant, "OrganizationUnit/CreateOrUpdateLevel", new { name = "" }));
 
             await Call(tenant, HttpMethod.Delete, $"OrganizationUnit/RemoveUserFromOrganizationUnit?UserId={adminId}&OrganizationUnitId={child}");

@@ -6,6 +6,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Abp;
+using Abp.Notifications;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -207,6 +210,60 @@ namespace Peltafen.Compliance.Tests
             Assert.Contains(roles, x => (string)x["name"] == "Accionista");
         }
 
+        [Fact]
+        public async Task A_customer_of_a_main_person_takes_its_name_and_a_credit_change_waits_for_approval_with_a_notice()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var session = (await SendAsync(new HttpRequestMessage(HttpMethod.Get, "/AbpUserConfiguration/GetAll")))["result"]["session"];
+            var admin = new UserIdentifier((int)session["tenantId"], (long)session["userId"]);
+            await _host.Services.GetRequiredService<INotificationSubscriptionManager>().SubscribeAsync(admin, "App.CustomerCreditChanged");
+            var person = (long)(await Put("People/UpdatePerson", new { personType = 2, identification = "20" + id, identificationTypeId = _cuit, name = "Andes " + id }))["id"];
+
+            var created = await Put("People/UpdateCustomer", new { personType = 2, identification = "20" + id, identificationTypeId = _cuit, mainPersonId = person, businessName = "x", creditAmount = 1000, creditDays = 30 });
+            Assert.Equal(("Andes " + id, "20" + id, 1), ((string)created["businessName"], (string)created["idTributaria"], (int)created["creditStatus"]));
+            var same = await Put("People/UpdateCustomer", new { id = (long)created["id"], personType = 2, identification = "20" + id, identificationTypeId = _cuit, mainPersonId = person, creditAmount = 1000, creditDays = 30 });
+            Assert.Equal(JTokenType.Null, same["creditInfoChange"].Type);
+            var raised = await Put("People/UpdateCustomer", new { id = (long)created["id"], personType = 2, identification = "20" + id, identificationTypeId = _cuit, mainPersonId = person, creditAmount = 1500, creditDays = 45 });
+            Assert.NotEqual(JTokenType.Null, raised["creditInfoChange"].Type);
+
+            // One notice when created, none for the unchanged credit, one for the raise.
+            var notices = 0;
+            for (var i = 0; i < 60 && notices < 2; i++)
+            {
+                await Task.Delay(500);
+                notices = (await _host.Services.GetRequiredService<IUserNotificationManager>().GetUserNotificationsAsync(admin, maxResultCount: 1000))
+                    .Count(x => x.Notification.NotificationName == "App.CustomerCreditChanged" && (string)x.Notification.Data["customerName"] == "Andes " + id);
+            }
+            Assert.Equal(2, notices);
+        }
+
+        [Fact]
+        public async Task A_supplier_of_a_main_person_is_saved_with_its_own_business_data_once()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var person = (long)(await Put("People/UpdatePerson", new { personType = 2, identification = "21" + id, identificationTypeId = _cuit, name = "Quito " + id }))["id"];
+            var supplier = await Put("People/UpdateSupplier", new { personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person, representanteLegal = " Ana Paz " });
+            Assert.Equal(("Quito " + id, "Ana Paz"), ((string)supplier["businessName"], (string)supplier["representanteLegal"]));
+
+            var edited = await Put("People/UpdateSupplier", new { id = (long)supplier["id"], personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person, representanteLegal = "Ana Paz Lopez", contabilidadEnLinea = true });
+            Assert.Equal(((long)supplier["id"], "Ana Paz Lopez", true), ((long)edited["id"], (string)edited["representanteLegal"], (bool)edited["contabilidadEnLinea"]));
+
+            var again = await SendAsync(new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplier") { Content = Json(new { personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person }) });
+            Assert.Equal("A person with this identification already exists.", (string)again["error"]["message"]);
+        }
+
+        [Fact]
+        public async Task A_customer_with_no_name_is_refused()
+        {
+            await SetUpAsync();
+            var company = await _host.PostAsync(Api + "People/CreateOrUpdateCustomer", new { personType = 2, identification = "30" + Unique(), identificationTypeId = _cuit }, _token);
+            Assert.Equal("The Name field is required.", (string)company["error"]["validationErrors"].Single()["message"]);
+            var person = await _host.PostAsync(Api + "People/CreateOrUpdateCustomer", new { personType = 1, identification = Unique(), identificationTypeId = _dni, primerNombre = " " }, _token);
+            Assert.Equal("The PrimerNombre field is required.", (string)person["error"]["validationErrors"].Single()["message"]);
+        }
+
         private async Task<JToken> CreatePersonCustomerAsync(string identification, string primerNombre, string apellidoPaterno)
         {
             return await Post("People/CreateOrUpdateCustomer", new { personType = 1, identification, identificationTypeId = _dni, primerNombre, apellidoPaterno });
@@ -214,7 +271,7 @@ namespace Peltafen.Compliance.Tests
 
         private async Task<long> PutSupplierAsync(string id)
         {
-            var request = new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplier")
+            var request = new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplierExternal")
             {
                 Content = new StringContent(JsonConvert.SerializeObject(new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }), Encoding.UTF8, "application/json")
             };
@@ -222,6 +279,15 @@ namespace Peltafen.Compliance.Tests
             Assert.True((bool)answer["success"], answer.ToString());
             return (long)answer["result"]["id"];
         }
+
+        private async Task<JToken> Put(string service, object body)
+        {
+            var answer = await SendAsync(new HttpRequestMessage(HttpMethod.Put, Api + service) { Content = Json(body) });
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        private static StringContent Json(object body) => new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
         private async Task<JObject> UploadAsync(string url, long customerId, byte[] content)
         {

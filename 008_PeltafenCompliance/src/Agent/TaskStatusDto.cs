@@ -7,13 +7,19 @@ namespace Peltafen.Compliance.Agent
     /// </summary>
     public class TaskStatusDto : EntityDto<string>
     {
+        public int TenantId { get; set; }
+
         public string TaskName { get; set; }
 
         public string TaskFriendlyName { get; set; }
 
+        public long UserId { get; set; }
+
         public TaskState State { get; set; }
 
         public string StatusText { get; set; }
+
+        public string JobId { get; set; }
 
         public System.DateTime CreatedOnUtc { get; set; }
 

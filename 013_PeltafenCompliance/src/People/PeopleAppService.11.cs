@@ -11,6 +11,7 @@ using Abp.Domain.Repositories;
 using Abp.EntityFrameworkCore.Repositories;
 using Abp.Extensions;
 using Abp.MultiTenancy;
+using Abp.Timing;
 using Abp.UI;
 using AutoMapper.Internal.Mappers;
 using Peltafen.Compliance.Authorization;
@@ -23,6 +24,83 @@ namespace Peltafen.Compliance.People
 {
     public partial class PeopleAppService : ComplianceAppServiceBase, IPeopleAppService
     {
+        #region Person Methods
+
+        public async Task<PersonEditInput> UpdatePerson(PersonEditInput input)
+        {
+            var ft = GetCurrentTenantIdOrCrash();
+            // The setting is read for the current tenant explicitly, so each tenant can choose
+            // sharing independently.
+            var spbe = await GetBooleanSettingAsync("People.SharePeopleBetweenEmpresas", ft);
+
+            // An Empresa is required only when records are not shared between Empresas.
+            if (!spbe && !input.EmpresaId.HasValue)
+                throw new UserFriendlyException(L("Person.Val.EmpresaId.Required"));
+
+            Person fpe;
+            if (input.Id.HasValue)
+            {
+                // Also filtered by tenant, so an id from another tenant reads as not found.
+                fpe = await _personRepository.FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == ft);
+                if (fpe == null)
+                    throw new UserFriendlyException(L("Person.Msg.NotFound"));
+
+                // For any type other than Fisica, an empty tax id defaults to the identification.
+                if (input.PersonType != PersonType.Fisica && input.IdTributaria.IsNullOrWhiteSpace())
+                    input.IdTributaria = input.Identification;
+
+                fpe.Name = input.Name;
+                fpe.PersonType = input.PersonType;
+                fpe.IdTributaria = input.IdTributaria;
+                fpe.EmpresaTransId = input.EmpresaTransId;
+                fpe.SucursalTransId = input.SucursalTransId;
+
+                await _personRepository.UpdateAsync(fpe);
+            }
+            else
+            {
+                using (CurrentUnitOfWork.DisableFilter("SoftDelete"))
+                {
+                    // Soft-delete filter is off here, so a deleted person with the same
+                    // identification and type still counts as a duplicate. With sharing on, only
+                    // unscoped records (EmpresaId null) are matched; with sharing off, only
+                    // records in the same Empresa.
+                    fpe = _personRepository.FirstOrDefault(x => x.Identification == input.Identification && x.IdentificationTypeId == input.IdentificationTypeId && x.TenantId == ft &&
+                        ((!spbe && x.EmpresaId == input.EmpresaId) || (spbe && x.EmpresaId == null)));
+                    if (fpe != null)
+                        throw new UserFriendlyException(L("Person.Val.Duplicated"));
+
+                    // Same default as on update: non-Fisica people without a tax id take the
+                    // identification.
+                    if (input.PersonType != PersonType.Fisica && input.IdTributaria.IsNullOrWhiteSpace())
+                        input.IdTributaria = input.Identification;
+
+                    var person = new Person
+                    {
+                        TenantId = ft,
+                        Identification = input.Identification,
+                        IdentificationTypeId = input.IdentificationTypeId,
+                        EmpresaId = spbe ? null : input.EmpresaId,
+                        Name = input.Name,
+                        PersonType = input.PersonType,
+                        IdTributaria = input.IdTributaria,
+                        EmpresaTransId = input.EmpresaTransId,
+                        SucursalTransId = input.SucursalTransId
+                    };
+
+                    await _personRepository.InsertAsync(person);
+                    fpe = person;
+                }
+            }
+
+            // Persists inserts and updates before mapping the result.
+            await CurrentUnitOfWork.SaveChangesAsync();
+
+            return ObjectMapper.Map<PersonEditInput>(fpe);
+        }
+
+        #endregion
+
         #region Supplier Methods
 
         public async Task<SupplierEditInput> UpdateSupplier(SupplierEditInput input)
@@ -158,6 +236,7 @@ namespace Peltafen.Compliance.People
                 }
 
                 await _supplierRepository.InsertAsync(supplier);
+                fpe = supplier;
             }
 
             await CurrentUnitOfWork.SaveChangesAsync();
@@ -318,6 +397,7 @@ namespace Peltafen.Compliance.People
                 }
 
                 await _customerRepository.InsertAsync(cust);
+                fpe = cust;
 
                 if (cust.CreditInfoChange != null)
                     await _cmSender.Send(cust, CMOption.CreditUp);

@@ -22,7 +22,7 @@ public partial class PeopleAppService
     /// create or update, sets the "People.Supplier" dynamic form as in use and returns the form
     /// data loaded from the serialized copy.
     /// </summary>
-    public async Task<SupplierEditInput> UpdateSupplier(SupplierEditInput input)
+    public async Task<SupplierEditInput> UpdateSupplierExternal(SupplierEditInput input)
     {
         var tenantId = GetCurrentTenantIdOrCrash();
         // When people are shared between empresas, persons carry no EmpresaId. Otherwise every

@@ -55,6 +55,9 @@ namespace Peltafen.Compliance.People
         private readonly IRepository<SupplierDocument, long> _supplierDocumentRepository;
         private readonly IRepository<MatrixConfiguration, long> _matrixConfigurationRepository;
         private readonly IRepository<UserRequestHistory,long> _userRequestHistoryRepository;
+        private readonly IRepository<DynamicFormConfig, long> _dynamicFormConfigRepository;
+        private readonly IFormDataEncoderServices _formDataEncoderServices;
+        private readonly ICMSender _cmSender;
 
         public PeopleAppService(
             IWebHostEnvironment hostingEnvironment,
@@ -74,7 +77,10 @@ namespace Peltafen.Compliance.People
             IRepository<SupplierBankAccount, long> supplieBankAccountRepository,
             IRepository<SupplierDocument, long> supplierDocumentRepository,
             IRepository<MatrixConfiguration, long> matrixConfigurationRepository,
-            IRepository<UserRequestHistory, long> userRequestHistoryRepository
+            IRepository<UserRequestHistory, long> userRequestHistoryRepository,
+            IRepository<DynamicFormConfig, long> dynamicFormConfigRepository,
+            IFormDataEncoderServices formDataEncoderServices,
+            ICMSender cmSender
             )
         {
             LocalizationSourceName = "People";
@@ -98,6 +104,9 @@ namespace Peltafen.Compliance.People
             _supplierDocumentRepository = supplierDocumentRepository;
             _matrixConfigurationRepository = matrixConfigurationRepository;
             _userRequestHistoryRepository = userRequestHistoryRepository;
+            _dynamicFormConfigRepository = dynamicFormConfigRepository;
+            _formDataEncoderServices = formDataEncoderServices;
+            _cmSender = cmSender;
         }
 
         public IEventBus EventBus { get; set; }
@@ -109,6 +118,31 @@ namespace Peltafen.Compliance.People
         {
             bool.TryParse(await SettingManager.GetSettingValueForTenantAsync(name, tenantId) ?? "", out var value);
             return value;
+        }
+
+        /// <summary>
+        /// The same for the current tenant.
+        /// </summary>
+        private Task<bool> GetBooleanSettingAsync(string name)
+        {
+            return GetBooleanSettingAsync(name, GetCurrentTenantIdOrCrash());
+        }
+
+        /// <summary>
+        /// The dynamic form the calling method's entity fills in (UpdateCustomer: "People.Customer",
+        /// UpdateSupplier: "People.Supplier"): the current tenant's latest version of it.
+        /// </summary>
+        private long GetModuleSettingId([System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        {
+            var entityName = caller == nameof(UpdateSupplier) ? "People.Supplier" : "People.Customer";
+            var form = _dynamicFormConfigRepository.GetAll()
+                .Where(x => x.EntityName == entityName)
+                .OrderByDescending(x => x.Version)
+                .FirstOrDefault();
+            if (form == null)
+                throw new UserFriendlyException(L("EntityNotFound"));
+
+            return form.Id;
         }
 
         #region Customers

@@ -4,6 +4,7 @@ using Abp.Localization;
 using Abp.Notifications;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Documents;
+using Peltafen.Compliance.People.Customers;
 
 namespace Peltafen.Compliance.Notifications
 {
@@ -16,6 +17,7 @@ namespace Peltafen.Compliance.Notifications
         public const string NewUserCreated = "App.NewUserCreated";
         public const string NewDocumentPublished = "App.NewDocumentPublished";
         public const string DocumentExpired = "App.DocumentExpired";
+        public const string CustomerCreditChanged = "App.CustomerCreditChanged";
 
         private readonly INotificationPublisher _notificationPublisher;
 
@@ -58,6 +60,21 @@ namespace Peltafen.Compliance.Notifications
             data["readerName"] = readerName;
 
             await _notificationPublisher.PublishAsync(DocumentExpired, data, userIds: publishers);
+        }
+
+        /// <summary>
+        /// Goes to the subscribers of the customer's tenant: the credit waits for approval.
+        /// </summary>
+        public async Task CustomerCreditChangedAsync(Customer customer)
+        {
+            var data = new LocalizableMessageNotificationData(
+                new LocalizableString("CustomerCreditChangedNotificationMessage", ComplianceConsts.LocalizationSourceName));
+
+            data["customerName"] = customer.BusinessName;
+            data["creditAmount"] = customer.CreditAmount;
+            data["creditDays"] = customer.CreditDays;
+
+            await _notificationPublisher.PublishAsync(CustomerCreditChanged, data, tenantIds: new int?[] { customer.TenantId });
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Abp;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.Documents;
+using Peltafen.Compliance.People.Customers;
 
 namespace Peltafen.Compliance.Notifications
 {
@@ -15,5 +16,7 @@ namespace Peltafen.Compliance.Notifications
         Task NewDocumentPublishedAsync(DocumentDefinition documentDefinition, UserIdentifier[] users);
 
         Task DocumentExpiredAsync(Document document, UserIdentifier[] publishers, string readerName);
+
+        Task CustomerCreditChangedAsync(Customer customer);
     }
 }

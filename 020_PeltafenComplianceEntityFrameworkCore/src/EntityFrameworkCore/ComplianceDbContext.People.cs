@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Peltafen.Compliance.Data.DynamicForms;
 using Peltafen.Compliance.People;
 using Peltafen.Compliance.People.Customers;
 using Peltafen.Compliance.People.DueDilligence;
@@ -38,11 +42,29 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         public virtual DbSet<UserRequestHistory> UserRequestHistory { get; set; }
 
+        public virtual DbSet<DynFormData> DynFormData { get; set; }
+
         partial void OnModelCreatingPeople(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<CorporateStructure>().HasOne(x => x.PersonaJuridica).WithMany().HasForeignKey(x => x.PersonaJuridicaId);
             modelBuilder.Entity<CorporateStructure>().HasOne(x => x.RelatedPerson).WithMany().HasForeignKey(x => x.RelatedPersonId);
             modelBuilder.Entity<CorporateStructure>().HasOne(x => x.Parent).WithMany().HasForeignKey(x => x.ParentId);
+
+            // The attached form data of customers and suppliers: its values are kept as one JSON
+            // column (DynValues is the same list as Controls).
+            modelBuilder.Entity<DynFormData>().Ignore(x => x.DynValues);
+            modelBuilder.Entity<DynFormData>().Property(x => x.Controls).HasColumnName("DynValues").HasConversion(
+                v => JsonSerializer.Serialize(v, (JsonSerializerOptions)null),
+                v => JsonSerializer.Deserialize<List<DynFormDataControl>>(v, (JsonSerializerOptions)null),
+                new ValueComparer<List<DynFormDataControl>>(
+                    (a, b) => JsonSerializer.Serialize(a, (JsonSerializerOptions)null) == JsonSerializer.Serialize(b, (JsonSerializerOptions)null),
+                    v => JsonSerializer.Serialize(v, (JsonSerializerOptions)null).GetHashCode(),
+                    v => JsonSerializer.Deserialize<List<DynFormDataControl>>(JsonSerializer.Serialize(v, (JsonSerializerOptions)null), (JsonSerializerOptions)null)));
+            modelBuilder.Entity<DynFormData>().HasOne(x => x.DynForm).WithMany().HasForeignKey(x => x.DynFormId);
+            // A form data is read with its form (UpdateCustomer/UpdateSupplier set the form's version).
+            modelBuilder.Entity<DynFormData>().Navigation(x => x.DynForm).AutoInclude();
+            modelBuilder.Entity<Customer>().HasOne<DynFormData>().WithMany().HasForeignKey(x => x.PersonalDFormDataId);
+            modelBuilder.Entity<Supplier>().HasOne<DynFormData>().WithMany().HasForeignKey(x => x.PersonalDFormDataId);
 
             modelBuilder.Entity<DueDilligenceProcess>().HasMany(x => x.Steps).WithOne().HasForeignKey(x => x.DueDilligenceProcessId);
 

@@ -5,7 +5,7 @@ namespace Peltafen.Compliance.Data.DynamicForms
     /// <summary>
     /// The saved values of one form, tied to a definition through EntityName and Version.
     /// </summary>
-    public class DynFormData
+    public partial class DynFormData
     {
         private List<DynFormDataControl> _controls;
 

@@ -11,6 +11,8 @@ namespace Peltafen.Compliance.Editions.Dto
 
         public string DisplayName { get; set; }
 
+        public string Description { get; set; }
+
         public string DefaultValue { get; set; }
 
         public FeatureInputTypeDto InputType { get; set; }

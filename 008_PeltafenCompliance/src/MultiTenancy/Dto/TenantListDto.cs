@@ -20,6 +20,10 @@ namespace Peltafen.Compliance.MultiTenancy.Dto
 
         public DateTime CreationTime { get; set; }
 
+        public bool IsInTrialPeriod { get; set; }
+
+        public bool IsTemplate { get; set; }
+
         public string RazonSocial { get; set; }
 
         public string Domicilio { get; set; }

@@ -11,6 +11,8 @@ namespace Peltafen.Compliance.Organizations.Dto
 
         public string Description { get; set; }
 
+        public bool? UseAsDefaultInNewTenants { get; set; }
+
         public bool Erasable { get; set; }
     }
 }

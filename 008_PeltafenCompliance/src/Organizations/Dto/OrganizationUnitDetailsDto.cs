@@ -8,6 +8,12 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class OrganizationUnitDetailsDto : EntityDto<long>
     {
+        public long OrganizationUnitId { get; set; }
+
+        public string Description { get; set; }
+
+        public string Mail { get; set; }
+
         public long? Leader_UserId { get; set; }
 
         public OrganizationUnitUserListDto Leader { get; set; }

@@ -8,6 +8,10 @@ namespace Peltafen.Compliance.Organizations.Dto
     /// </summary>
     public class OrganizationUnitRoleListDto : EntityDto
     {
+        public string DisplayName { get; set; }
+
+        public string Name { get; set; }
+
         public DateTime AddedTime { get; set; }
     }
 }

@@ -8,5 +8,7 @@ namespace Peltafen.Compliance.Organizations.Dto
     public class UserPositionDto : EntityDto<long>
     {
         public string Name { get; set; }
+
+        public bool? UseAsDefaultInNewTenants { get; set; }
     }
 }

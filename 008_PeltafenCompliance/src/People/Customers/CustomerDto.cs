@@ -8,9 +8,10 @@ namespace Peltafen.Compliance.People.Customers
 {
     /// <summary>
     /// A customer with its person, its personal and fiscal data, its descriptive values and
-    /// its last risk assessment.
+    /// its last risk assessment; also the input of UpdateCustomer (no Id: a new customer), with
+    /// the customer's own identification, business and credit data and its attached form data.
     /// </summary>
-    public class CustomerDto : FullAuditedEntityDto<long>
+    public class CustomerDto : FullAuditedEntityDto<long?>
     {
         public PersonDto2 Person { get; set; }
 
@@ -73,5 +74,55 @@ namespace Peltafen.Compliance.People.Customers
         public decimal? RiskAssessmentPonderacionTotal { get; set; }
 
         public DynFormData DynFormData { get; set; }
+
+        public string Identification { get; set; }
+
+        public long IdentificationTypeId { get; set; }
+
+        public string BusinessName { get; set; }
+
+        public PersonType PersonType { get; set; }
+
+        public string MainContribution { get; set; }
+
+        public bool RetentionAgent { get; set; }
+
+        public string MotherCompany { get; set; }
+
+        public decimal? CreditAmount { get; set; }
+
+        public int? CreditDays { get; set; }
+
+        public DateTime? CreditInfoChange { get; set; }
+
+        public ApprovalStatus? CreditStatus { get; set; }
+
+        public string IdTributaria { get; set; }
+
+        public long? MainPersonId { get; set; }
+
+        public int? EmpresaId { get; set; }
+
+        public int? EmpresaTransId { get; set; }
+
+        public int? SucursalTransId { get; set; }
+
+        public DynFormData DFormData { get; set; }
+
+        /// <summary>
+        /// Trims the texts (blank ones become null); a legal person with no tax id takes its
+        /// identification as tax id.
+        /// </summary>
+        public void EnsureCorrectValues()
+        {
+            Identification = Identification.IsPresent() ? Identification.Trim() : null;
+            BusinessName = BusinessName.IsPresent() ? BusinessName.Trim() : null;
+            MainContribution = MainContribution.IsPresent() ? MainContribution.Trim() : null;
+            MotherCompany = MotherCompany.IsPresent() ? MotherCompany.Trim() : null;
+            IdTributaria = IdTributaria.IsPresent() ? IdTributaria.Trim() : null;
+
+            if (PersonType != PersonType.Fisica && IdTributaria == null)
+                IdTributaria = Identification;
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel.DataAnnotations;
+using Abp.Runtime.Validation;
 using Peltafen.Compliance.Data.DynamicForms;
 
 namespace Peltafen.Compliance.People.Customers
@@ -7,7 +9,7 @@ namespace Peltafen.Compliance.People.Customers
     /// A customer to create or update, with its person's data; the risk matrixes listed in
     /// RunRiskMatrixes are run for it once it is saved.
     /// </summary>
-    public class CustomerEditInput
+    public class CustomerEditInput : ICustomValidate
     {
         public long? Id { get; set; }
 
@@ -96,5 +98,22 @@ namespace Peltafen.Compliance.People.Customers
         public DynFormData DynFormData { get; set; }
 
         public long[] RunRiskMatrixes { get; set; }
+
+        /// <summary>
+        /// The customer's name is required: a natural person's is made of its first names and
+        /// surnames, any other person's is Name.
+        /// </summary>
+        public void AddValidationErrors(CustomValidationContext context)
+        {
+            if (PersonType == PersonType.Fisica)
+            {
+                if (!PrimerNombre.IsPresent() && !SegundoNombre.IsPresent() && !ApellidoPaterno.IsPresent() && !ApellidoMaterno.IsPresent())
+                    context.Results.Add(new ValidationResult("The PrimerNombre field is required.", new[] { nameof(PrimerNombre) }));
+            }
+            else if (!Name.IsPresent())
+            {
+                context.Results.Add(new ValidationResult("The Name field is required.", new[] { nameof(Name) }));
+            }
+        }
     }
 }

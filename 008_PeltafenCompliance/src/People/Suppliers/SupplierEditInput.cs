@@ -138,6 +138,27 @@ namespace Peltafen.Compliance.People.Suppliers
 
         public DynFormData DynFormData { get; set; }
 
+        #region UpdateSupplier: the supplier's own business data and attached form data
+
+        public long? MainPersonId { get; set; }
+
+        [MaxLength(256)]
+        public string BusinessName { get; set; }
+
+        [MaxLength(256)]
+        public string MainContribution { get; set; }
+
+        [MaxLength(256)]
+        public string RepresentanteLegal { get; set; }
+
+        public long? AgenteRetencionId { get; set; }
+
+        public bool ContabilidadEnLinea { get; set; }
+
+        public DynFormData DFormData { get; set; }
+
+        #endregion
+
         /// <summary>
         /// ABP runs Normalize after validation, so MaxLength is checked against untrimmed text and
         /// leading or trailing spaces count toward the limit.
@@ -160,6 +181,22 @@ namespace Peltafen.Compliance.People.Suppliers
             PepTitularName = PepTitularName.IsPresent() ? PepTitularName.Trim() : null;
             PepPolitcalPosition = PepPolitcalPosition.IsPresent() ? PepPolitcalPosition.Trim() : null;
             PepOrganization = PepOrganization.IsPresent() ? PepOrganization.Trim() : null;
+        }
+
+        /// <summary>
+        /// Trims the texts UpdateSupplier stores (blank ones become null); a legal person with no
+        /// tax id takes its identification as tax id.
+        /// </summary>
+        public void EnsureCorrectValues()
+        {
+            Identification = Identification.IsPresent() ? Identification.Trim() : null;
+            BusinessName = BusinessName.IsPresent() ? BusinessName.Trim() : null;
+            MainContribution = MainContribution.IsPresent() ? MainContribution.Trim() : null;
+            RepresentanteLegal = RepresentanteLegal.IsPresent() ? RepresentanteLegal.Trim() : null;
+            IdTributaria = IdTributaria.IsPresent() ? IdTributaria.Trim() : null;
+
+            if (PersonType != PersonType.Fisica && IdTributaria == null)
+                IdTributaria = Identification;
         }
     }
 }

@@ -20,6 +20,16 @@ namespace Peltafen.Compliance.Data.DynamicForms
 
         public int Version { get; set; }
 
+        /// <summary>
+        /// The form's version (Version), as People's UpdateCustomer/UpdateSupplier name it.
+        /// </summary>
+        [NotMapped]
+        public int EntityVersionId
+        {
+            get { return Version; }
+            set { Version = value; }
+        }
+
         public bool IsInUse { get; set; }
 
         [Required]

@@ -114,11 +114,64 @@ namespace Peltafen.Compliance.People.Customers
         /// </summary>
         public DateTime? SystemLastModificationTime { get; set; }
 
+        // The customer's own identification, business and credit data (UpdateCustomer).
+        [MaxLength(128)]
+        public string Identification { get; set; }
+
+        public long? IdentificationTypeId { get; set; }
+
+        [MaxLength(256)]
+        public string BusinessName { get; set; }
+
+        public PersonType? PersonType { get; set; }
+
+        [MaxLength(256)]
+        public string MainContribution { get; set; }
+
+        public bool RetentionAgent { get; set; }
+
+        [MaxLength(256)]
+        public string MotherCompany { get; set; }
+
+        public decimal? CreditAmount { get; set; }
+
+        public int? CreditDays { get; set; }
+
         /// <summary>
-        /// The person's company; the import model names it as a customer column.
+        /// When the credit amount or days last changed; null once saved with no change.
+        /// </summary>
+        public DateTime? CreditInfoChange { get; set; }
+
+        public ApprovalStatus? CreditStatus { get; set; }
+
+        [MaxLength(128)]
+        public string IdTributaria { get; set; }
+
+        /// <summary>
+        /// The company the customer belongs to (none when people are shared between companies);
+        /// the import model names it as a customer column too.
+        /// </summary>
+        public int? EmpresaId { get; set; }
+
+        public int? EmpresaTransId { get; set; }
+
+        public int? SucursalTransId { get; set; }
+
+        /// <summary>
+        /// The attached form data (Data.DynFormData).
+        /// </summary>
+        public long? PersonalDFormDataId { get; set; }
+
+        /// <summary>
+        /// The customer's main person: the person the customer is (PersonId). A customer keeps
+        /// its person, so null leaves it as it is.
         /// </summary>
         [NotMapped]
-        public int? EmpresaId => Person?.EmpresaId;
+        public long? MainPersonId
+        {
+            get { return PersonId == 0 ? null : PersonId; }
+            set { if (value.HasValue) PersonId = value.Value; }
+        }
 
         public Person Person { get; set; }
 

@@ -98,24 +98,58 @@ namespace Peltafen.Compliance.People.Suppliers
         /// </summary>
         public DateTime? SystemLastModificationTime { get; set; }
 
-        // The supplier import model carries the person's columns under these names.
-        [NotMapped]
-        public string Identification => Person?.Identification;
+        // The supplier's own identification and business data (UpdateSupplier); the supplier
+        // import model carries the person's columns under these names.
+        [MaxLength(128)]
+        public string Identification { get; set; }
 
-        [NotMapped]
-        public long? IdentificationTypeId => Person?.IdentificationTypeId;
+        public long? IdentificationTypeId { get; set; }
 
         [NotMapped]
         public string Name => Person?.Name;
 
-        [NotMapped]
-        public PersonType? PersonType => Person?.PersonType;
+        public PersonType? PersonType { get; set; }
 
-        [NotMapped]
-        public int? EmpresaTransId => Person?.EmpresaTransId;
+        public int? EmpresaTransId { get; set; }
 
+        public int? SucursalTransId { get; set; }
+
+        [MaxLength(256)]
+        public string BusinessName { get; set; }
+
+        [MaxLength(256)]
+        public string MainContribution { get; set; }
+
+        [MaxLength(256)]
+        public string RepresentanteLegal { get; set; }
+
+        public long? AgenteRetencionId { get; set; }
+
+        public bool ContabilidadEnLinea { get; set; }
+
+        [MaxLength(128)]
+        public string IdTributaria { get; set; }
+
+        /// <summary>
+        /// The company the supplier belongs to (none when people are shared between companies).
+        /// </summary>
+        public int? EmpresaId { get; set; }
+
+        /// <summary>
+        /// The attached form data (Data.DynFormData).
+        /// </summary>
+        public long? PersonalDFormDataId { get; set; }
+
+        /// <summary>
+        /// The supplier's main person: the person the supplier is (PersonId). A supplier keeps
+        /// its person, so null leaves it as it is.
+        /// </summary>
         [NotMapped]
-        public int? SucursalTransId => Person?.SucursalTransId;
+        public long? MainPersonId
+        {
+            get { return PersonId == 0 ? null : PersonId; }
+            set { if (value.HasValue) PersonId = value.Value; }
+        }
 
         public Person Person { get; set; }
 

@@ -4,6 +4,7 @@ using Abp.Hangfire;
 using Abp.Hangfire.Configuration;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
+using Abp.Timing;
 using Microsoft.Extensions.Configuration;
 using Peltafen.Compliance.ChoModule;
 using Peltafen.Compliance.EntityFrameworkCore.Seed;
@@ -48,6 +49,9 @@ namespace Peltafen.Compliance.Web.Startup
 
         public override void PreInitialize()
         {
+            // Times are kept in UTC (the "...OnUtc" columns, TimezoneHelper.ConvertFromUtc(Clock.Now)).
+            Clock.Provider = ClockProviders.Utc;
+
             Configuration.BackgroundJobs.UseHangfire();
 
             // Each application module's services are served at /api/services/app/<Service>/<Method>.

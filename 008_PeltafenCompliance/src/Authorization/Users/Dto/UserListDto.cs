@@ -10,5 +10,11 @@ namespace Peltafen.Compliance.Authorization.Users.Dto
         public string Name { get; set; }
 
         public string Surname { get; set; }
+
+        public string UserName { get; set; }
+
+        public string EmailAddress { get; set; }
+
+        public bool IsActive { get; set; }
     }
 }

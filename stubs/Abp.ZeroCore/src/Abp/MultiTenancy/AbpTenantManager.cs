@@ -53,10 +53,14 @@ namespace Abp.MultiTenancy
             await UnitOfWorkManager.Current.SaveChangesAsync();
         }
 
+        /// <summary>Saves the tenant in the current unit of work, or in one of its own when there is none.</summary>
         public virtual async Task UpdateAsync(TTenant tenant)
         {
-            await TenantRepository.UpdateAsync(tenant);
-            await UnitOfWorkManager.Current.SaveChangesAsync();
+            await UnitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                await TenantRepository.UpdateAsync(tenant);
+                await UnitOfWorkManager.Current.SaveChangesAsync();
+            });
         }
 
         public virtual async Task DeleteAsync(TTenant tenant)
@@ -67,7 +71,7 @@ namespace Abp.MultiTenancy
 
         public virtual Task<TTenant> FindByIdAsync(int id)
         {
-            return TenantRepository.FirstOrDefaultAsync(id);
+            return UnitOfWorkManager.WithUnitOfWorkAsync(() => TenantRepository.FirstOrDefaultAsync(id));
         }
 
         public virtual TTenant FindById(int id)
