@@ -32,7 +32,8 @@ namespace Peltafen.Compliance.SosModule
             return CreateOperacionDataSet("Sos.Banking.Operacion", repBankingOperacion,
                 new[] { "OperacionTipoId", "ProductoId", "MonedaOperacionId", "EmpresaTransaccionId", "SucursalTransaccionId" },
                 new[] { "OperacionTipoId", "ProductoId", "CodigoSwift" },
-                new[] { "CodigoSwift" });
+                new[] { "CodigoSwift" },
+                derivedColumnsHaveOptions: false);
         }
 
         private DataSet InitializeDS_ConcesionariosOperacion(int? tenantId, Repository repConcesionariosOperacion, Repository repCustomer)
@@ -95,22 +96,26 @@ namespace Peltafen.Compliance.SosModule
             return dataSet;
         }
 
-        private DataSet CreateOperacionDataSet(string name, Repository operacion, string[] columnsWithOptions, string[] riskLevelLookups, string[] countryLookups = null)
+        /// <summary>
+        /// derivedColumnsHaveOptions is false where the data set's pick-list piece lists only the
+        /// operation's own lookups (Banking, GetColumnOptions).
+        /// </summary>
+        private DataSet CreateOperacionDataSet(string name, Repository operacion, string[] columnsWithOptions, string[] riskLevelLookups, string[] countryLookups = null, bool derivedColumnsHaveOptions = true)
         {
             var dataSet = CreateSosDataSet(name, operacion, columnsWithOptions);
 
             foreach (var lookup in riskLevelLookups)
             {
-                AddSosColumn(dataSet, $"{name}.{lookup}.RiskLevel", DataType.Integer, true);
+                AddSosColumn(dataSet, $"{name}.{lookup}.RiskLevel", DataType.Integer, derivedColumnsHaveOptions);
             }
 
             foreach (var lookup in countryLookups ?? new string[0])
             {
-                AddSosColumn(dataSet, $"{name}.{lookup}.ParaisoFiscal", DataType.Boolean, true);
-                AddSosColumn(dataSet, $"{name}.{lookup}.PaisNoColaborativoGAFI", DataType.Boolean, true);
+                AddSosColumn(dataSet, $"{name}.{lookup}.ParaisoFiscal", DataType.Boolean, derivedColumnsHaveOptions);
+                AddSosColumn(dataSet, $"{name}.{lookup}.PaisNoColaborativoGAFI", DataType.Boolean, derivedColumnsHaveOptions);
             }
 
-            AddSosColumn(dataSet, "RiskAssessmentIgr", DataType.Integer, true);
+            AddSosColumn(dataSet, "RiskAssessmentIgr", DataType.Integer, derivedColumnsHaveOptions);
             AddSosColumn(dataSet, "RiskAssessmentPonderacionTotal", DataType.Decimal, false);
             AddAcumulatorColumn(dataSet, $"{name}.Acumulator");
             return dataSet;

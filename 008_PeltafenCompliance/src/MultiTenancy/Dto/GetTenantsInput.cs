@@ -1,4 +1,5 @@
 using System;
+using Abp.Runtime.Validation;
 using Peltafen.Compliance.Dto;
 
 namespace Peltafen.Compliance.MultiTenancy.Dto
@@ -6,7 +7,7 @@ namespace Peltafen.Compliance.MultiTenancy.Dto
     /// <summary>
     /// Filters of the tenant list; EditionId is applied only when EditionIdSpecified is set.
     /// </summary>
-    public class GetTenantsInput : PagedAndSortedInputDto
+    public class GetTenantsInput : PagedAndSortedInputDto, IShouldNormalize
     {
         public string Filter { get; set; }
 
@@ -23,5 +24,13 @@ namespace Peltafen.Compliance.MultiTenancy.Dto
         public bool EditionIdSpecified { get; set; }
 
         public bool OnlyTemplate { get; set; }
+
+        public void Normalize()
+        {
+            if (string.IsNullOrWhiteSpace(Sorting))
+            {
+                Sorting = "TenancyName";
+            }
+        }
     }
 }
