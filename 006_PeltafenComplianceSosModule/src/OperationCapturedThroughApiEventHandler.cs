@@ -74,9 +74,8 @@ namespace Peltafen.Compliance.SosModule
                         // thrown partway through, the changes already saved are still committed.
                         try
                         {
-                            // Repositories are matched by comparing the type name with
-                            // RepositoryName, so renaming one of these types silently stops its
-                            // events from being handled.
+                            // Repositories are matched by comparing RepositoryName with the
+                            // SosSystemRepositoryNames constants.
                             if (SosSystemRepositoryNames.AlycOperacionCaptureOnly
                                 .Equals(
                                     eventData.RepositoryName

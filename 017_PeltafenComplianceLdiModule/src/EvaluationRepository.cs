@@ -1,6 +1,7 @@
 using Abp.EntityFrameworkCore;
 using Abp.Localization;
 using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -264,6 +265,14 @@ namespace Peltafen.Compliance.LdiModule
             }
 
             return result.ToArray();
+        }
+
+        /// <summary>
+        /// Returns the source kinds of the matches of every tenant's evaluations.
+        /// </summary>
+        public async Task<int[]> GetRegisteredSourceKindsAsync()
+        {
+            return await Context.EvaluationMatches.Select(x => x.SourceKindId).Distinct().ToArrayAsync();
         }
 
         /// <summary>

@@ -128,6 +128,7 @@ namespace Peltafen.Compliance.Tests
             var treated = await Post("SosAlert/RegisterAlertTreatment", new { id = alert, qualification = 3, opinion = "Operaciones inusuales por su monto." });
             Assert.NotNull((string)treated["treatedOnUtc"]);
             Assert.Equal("Operaciones inusuales por su monto.", (string)(await Get($"SosAlert/GetForView?Id={alert}"))["opinion"]);
+            Assert.Equal("Operaciones inusuales por su monto.", (string)(await Get($"SosAlert/GetForView?Id={alert}"))["originInformation"]["opinion"]);
 
             Assert.True((bool)(await UploadAsync(alert, null, "Comprobante", "Original"))["success"]);
             var attachment = (await Get($"SosAlert/GetAlertAttachments?alertId={alert}")).Single();

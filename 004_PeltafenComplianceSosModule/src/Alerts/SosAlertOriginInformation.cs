@@ -7,6 +7,21 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// </summary>
     public class SosAlertOriginInformation
     {
+        public SosAlertOriginInformation()
+        {
+        }
+
+        public SosAlertOriginInformation(string opinion, SosAlertStartWorkflowOriginOperationDto[] originOperations, string alertSectionData)
+        {
+            Opinion = opinion;
+            OriginOperations = originOperations;
+            AlertSectionData = alertSectionData;
+        }
+
+        public string Opinion { get; set; }
+        public SosAlertStartWorkflowOriginOperationDto[] OriginOperations { get; set; }
+        public string AlertSectionData { get; set; }
+
         private RuleResultCollection _rules;
         public RuleResultCollection Rules
         {

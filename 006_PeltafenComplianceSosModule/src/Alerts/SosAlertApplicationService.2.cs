@@ -90,7 +90,8 @@ namespace Peltafen.Compliance.SosModule.Alerts
             }
             model.AlertClobData = alertClobData;
 
-            model.Alert.OriginInformation = await GetAlertOriginInformationAsync(alert.Id, tenantId, cntx);
+            model.Alert.OriginInformation = await GetAlertOriginInformationAsync(cntx, tenantId, alert.Id);
+            model.Alert.OriginInformation.Rules = (await GetAlertOriginInformationAsync(alert.Id, tenantId, cntx)).Rules;
             // If the alert has no stored snapshot, a new empty SosAlertSnapshot is used as the
             // fallback.
             model.Alert.Snapshot = alertClobData.SerializedSnapshot.DeserializeFromJson(new SosAlertSnapshot());

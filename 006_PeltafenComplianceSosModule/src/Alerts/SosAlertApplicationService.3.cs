@@ -64,6 +64,51 @@ namespace Peltafen.Compliance.SosModule.Alerts
         }
 
         /// <summary>
+        /// Opinion and payload come from the same clob row in two queries. When the row or a field
+        /// is missing, a readable Spanish placeholder is returned instead of null.
+        /// </summary>
+        private async Task<SosAlertOriginInformation> GetAlertOriginInformationAsync(ComplianceDbContext cntx, int? tenantId, long alertId)
+        {
+            var opinion = await cntx
+                .SosAlertClobData
+                .AsNoTracking()
+                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
+                .Select(x => x.Opinion)
+                .FirstOrDefaultAsync();
+
+            var originOperations = await cntx
+                .SosAlertOriginOperation
+                .AsNoTracking()
+                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
+                .Select(x => new SosAlertStartWorkflowOriginOperationDto
+                {
+                    OperationId = x.OperationId,
+                    OperationKind = Enum.Parse<SosAlertOriginOperationKind>(x.OperationKind),
+                    OperationNumber = x.OperationNumber,
+                    OperationDate = x.OperationDate,
+                    OperationAmount = x.OperationAmount,
+                    OperationCurrency = x.OperationCurrency,
+                    OperationDescription = x.OperationDescription,
+                    ApplicationNumber = x.ApplicationNumber,
+                    CountryAccountOrigin = x.CountryAccountOrigin,
+                    CountryAccountDestination = x.CountryAccountDestination
+                })
+                .ToArrayAsync();
+
+            var alertSectionData = await cntx
+                .SosAlertClobData
+                .AsNoTracking()
+                .Where(x => x.TenantId == tenantId && x.AlertId == alertId)
+                .Select(x => x.Payload)
+                .FirstOrDefaultAsync();
+
+            return new SosAlertOriginInformation(
+                opinion ?? "El alerta no tiene opiniones.",
+                originOperations,
+                alertSectionData ?? "No existe la sección de datos del alerta.");
+        }
+
+        /// <summary>
         /// Returns the requested alerts that can still start a workflow: not treated, not
         /// force-closed and without a workflow. Ids that fail these conditions are silently left
         /// out.

@@ -91,7 +91,8 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
             // The origin lookup is scoped by tenant and alert, and it reuses the same context as
             // the queries above.
-            dto.OriginInformation = await GetAlertOriginInformationAsync(alert.Id, tenantId, dbctx);
+            dto.OriginInformation = await GetAlertOriginInformationAsync(dbctx, tenantId, alert.Id);
+            dto.OriginInformation.Rules = (await GetAlertOriginInformationAsync(alert.Id, tenantId, dbctx)).Rules;
             // The null-conditional short-circuits the whole chain, so a missing clob row leaves
             // Snapshot null without calling DeserializeFromJson. A fresh SosAlertSnapshot is
             // passed as the target type.

@@ -105,7 +105,7 @@ public class SosAlycOperacionCaptureOnlyDataServices: DataServices, ITransientDe
                             // an empty string and is still looked up.
                             if (_spbe)
                             {
-                                dpi = api.GetPerson(tenantId.Value, idFisco, tipoIdFisco, findNotDeleted: true);
+                                dpi = api.GetPerson(tenantId.Value, idFisco, tipoIdFisco, withNavigationProperties: true);
                                 // A soft-deleted person is reported the same way as a missing one.
                                 if (dpi == null || dpi.IsDeleted)
                                 {
@@ -115,7 +115,7 @@ public class SosAlycOperacionCaptureOnlyDataServices: DataServices, ITransientDe
                             else
                             {
                                 dpiEmpresaTrans = model.GetValueOrDefault<int>("PersonEmpresaId");
-                                dpi = api.GetPerson(tenantId.Value, idFisco, tipoIdFisco, dpiEmpresaTrans, findNotDeleted: true);
+                                dpi = api.GetPerson(tenantId.Value, idFisco, tipoIdFisco, dpiEmpresaTrans, withNavigationProperties: true);
                                 if (dpi == null || dpi.IsDeleted)
                                 {
                                     throw new ValidationException(this.L("Operacion.Val.Person.NotFound.1", idFisco, tipoIdFisco, dpiEmpresaTrans));
@@ -182,7 +182,7 @@ public class SosAlycOperacionCaptureOnlyDataServices: DataServices, ITransientDe
                                 {
                                     var st = new UpdateStatement(new DatabaseObject("Sos", "Cuenta"));
                                     st.Columns.Add(new SetColumn("LastActivity", DataType.DateTime, ahora));
-                                    st.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id"), ComparisonOperator.Equal, idCta, caseSensitive: true)));
+                                    st.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id"), ComparisonOperator.Equal, idCta, match: true)));
 
                                     using (var cmdUpd = api.UpdateCmdBuilder.BuildCommand(st))
                                     {

@@ -125,7 +125,7 @@ namespace Peltafen.Compliance.SosModule.Banking
 
                             if (this._spbe)
                             {
-                                person = sqlServerApi.GetPerson(tenantId.Value, personIdentification, personIdentificationTypeId, findNotDeleted: true);
+                                person = sqlServerApi.GetPerson(tenantId.Value, personIdentification, personIdentificationTypeId, useInBuffer: true);
                                 // A soft-deleted person is treated the same as a missing one.
                                 if (person == null || person.IsDeleted)
                                 {
@@ -135,7 +135,7 @@ namespace Peltafen.Compliance.SosModule.Banking
                             else
                             {
                                 empresaId = model.GetValueOrDefault<int>("PersonEmpresaId");
-                                person = sqlServerApi.GetPerson(tenantId.Value, personIdentification, personIdentificationTypeId, empresaId, findNotDeleted: true);
+                                person = sqlServerApi.GetPerson(tenantId.Value, personIdentification, personIdentificationTypeId, empresaId, useInBuffer: true);
                                 if (person == null || person.IsDeleted)
                                 {
                                     throw new ValidationException(this.L("Operacion.Val.Person.NotFound.1", personIdentification, personIdentificationTypeId, empresaId));

@@ -99,7 +99,7 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
                 // is stored as already past stage 1 (1). When it is requested, 0 leaves it
                 // pending.
                 sql.Columns.Add(new SetColumn("BusinessRules1", DataType.BooleanAsInt, (businessRules1 ? 0 : 1)));
-                sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, op.Id, caseSensitive: true)));
+                sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, op.Id, wrapString: true)));
                 ExecuteStatement(dbapi, sql, $"Set Op: {op.Id} BusinessRules0 flag");
 
                 // 3) Update  operations control record...
@@ -109,7 +109,7 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
                 // control record stays open for the stage 1 evaluator.
                 if (!businessRules1)
                     sql.Columns.Add(new SetColumn("BusinessRules1", DataType.BooleanAsInt, 1));
-                sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, brpc.Id, caseSensitive: true)));
+                sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, brpc.Id, wrapString: true)));
                 ExecuteStatement(dbapi, sql, $"Set process control flags");
 
                 // 4) Cuenta is present...
@@ -129,7 +129,7 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
                         sql.Columns.Add(new SetColumn("BusinessRulesIdentfier", DataType.String, brpc.BusinessRulesIdentifier));
                         sql.Columns.Add(new SetColumn("BusinessRules0", DataType.BooleanAsInt, 1));
                         sql.Columns.Add(new SetColumn("BusinessRules1", DataType.BooleanAsInt, (businessRules1 ? 0 : 1)));
-                        sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, nOP.Id, caseSensitive: true)));
+                        sql.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn("Id", DataType.String), ComparisonOperator.EQ, nOP.Id, wrapString: true)));
                         ExecuteStatement(dbapi, sql, $"Set Op: {nOP.Id} BusinessRules0 flag");
                     }
                 }

@@ -8,11 +8,12 @@ namespace Peltafen.Compliance.Data
         int CountSegmentedData(int? tenantId, Segment segment);
         /// <summary>
         /// When true, the count is not narrowed by tenant. The same flag exists on
-        /// GetSegmentedData.
+        /// GetSegmentedData. writable asks for a writable connection; the segment is read the same
+        /// way either way, and the tenant predicate stays.
         /// </summary>
-        int CountSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate);
+        int CountSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate = false, bool writable = false);
 
         IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment);
-        IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate);
+        IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate = false, bool writable = false);
     }
 }

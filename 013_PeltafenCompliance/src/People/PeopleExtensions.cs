@@ -72,7 +72,7 @@ namespace Peltafen.Compliance.People
         /// <param name="empresaId">Id de la empresa; NULL: Persona es cliente y proveedor.</param>
         /// <param name="findNotDeleted">True: Solo devuelve la entidad de persona que no esté marcada como eliminada.</param>
         /// <returns>Instancia de la persona con datos de persona.</returns>
-        public static Person GetPerson(this SqlServerApi dbapi, int tenantId, string identification, long identificationTypeId, int? empresaId = null, bool findNotDeleted = true)
+        public static Person GetPerson(this SqlServerApi dbapi, int tenantId, string identification, long identificationTypeId, int? empresaId = null, bool findNotDeleted = true, bool withNavigationProperties = false, bool useInBuffer = false)
         {
             if (dbapi == null) throw new ArgumentNullException(nameof(dbapi));
             // This rejects null, empty and whitespace-only values before any connection is

@@ -290,7 +290,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {
@@ -307,7 +307,7 @@ namespace Peltafen.Compliance.People
             {
                 try
                 {
-                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true))
+                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, writable: true))
                     {
                         var ruleResultRecord = new RuleResultRecord(Convert.ToString(result["Id"]));
 
@@ -338,7 +338,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                return SegmentService.GetSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {
@@ -356,7 +356,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                return SegmentService.CountSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {

@@ -26,7 +26,7 @@ namespace Peltafen.Compliance.People
         {
             var method = GetType().FullName + "." + nameof(ExecuteRule_PeopleCustomerAsync);
 
-            var repo = await GetRepositoryAsync(tenantId, "People.Customer.Output");
+            var repo = await GetRepositoryAsync(tenantId, "People.Customer.Output", writable: true);
             var dataSet = InitializeDS_PeopleCustomer(tenantId.Value, repo);
             var ruleResult = new RuleResult()
             {
@@ -45,7 +45,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                ruleResult.Count = SegmentService.CountSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {
@@ -65,7 +65,7 @@ namespace Peltafen.Compliance.People
             {
                 try
                 {
-                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true))
+                    foreach (var result in SegmentService.GetSegmentedData(tenantId, segment, writable: true))
                     {
                         // Id becomes the record key instead of a column, which keeps the record
                         // columns in step with the labels.
@@ -102,7 +102,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                return SegmentService.GetSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {
@@ -120,7 +120,7 @@ namespace Peltafen.Compliance.People
 
             try
             {
-                return SegmentService.CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: true);
+                return SegmentService.CountSegmentedData(tenantId, segment, writable: true);
             }
             catch (Exception e)
             {

@@ -272,8 +272,8 @@ namespace Peltafen.Compliance.People
             var src = $"{GetType().FullName}.ExecuteRule_PeopleCustomerDomicilioAsync";
 
             // 01. Pehaps load any repository you need for other queries
-            var repo_People_Customer_Output = await GetRepositoryAsync(tenantId, "People.Customer.Output");
-            var repo_People_Domicilio = await GetRepositoryAsync(tenantId, "People.Domicilio");
+            var repo_People_Customer_Output = await GetRepositoryAsync(tenantId, "People.Customer.Output", enabledFieldRequired: true);
+            var repo_People_Domicilio = await GetRepositoryAsync(tenantId, "People.Domicilio", enabledFieldRequired: true);
 
             // 02. Pehaps create dataSet
             var dataSet = InitializeDS_PeopleCustomerDomicilio(repo_People_Customer_Output, repo_People_Domicilio);

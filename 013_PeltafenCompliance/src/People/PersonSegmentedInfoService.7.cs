@@ -128,7 +128,8 @@ namespace Peltafen.Compliance.People
                           column: new PredicateColumn(columnName: "Id"
                             , type: DataType.Long, databaseObject: customer),
                           comparison: ComparisonOperator.Equals,
-                          value: null);
+                          value: null,
+                          parameterize: true);
                     }
                     else
                     {
@@ -137,7 +138,8 @@ namespace Peltafen.Compliance.People
                           column: new PredicateColumn(columnName: "Id"
                             , type: DataType.Long, databaseObject: customer),
                           comparison: ComparisonOperator.IsNotNull,
-                          value: null);
+                          value: null,
+                          parameterize: true);
                     }
                 }
                 else if (rulePredicate.ColumnName == "IsSupplier")
@@ -151,7 +153,8 @@ namespace Peltafen.Compliance.People
                           column: new PredicateColumn(columnName: "Id"
                             , type: DataType.Long, databaseObject: supplier),
                           comparison: ComparisonOperator.Equals,
-                          value: null);
+                          value: null,
+                          parameterize: true);
                     }
                     else
                     {
@@ -160,7 +163,8 @@ namespace Peltafen.Compliance.People
                           column: new PredicateColumn(columnName: "Id"
                             , type: DataType.Long, databaseObject: supplier),
                           comparison: ComparisonOperator.IsNotNull,
-                          value: null);
+                          value: null,
+                          parameterize: true);
                     }
                 }
                 else
@@ -190,7 +194,8 @@ namespace Peltafen.Compliance.People
                             databaseObject: person,
                             parameterName: $"Person_{col.ColumnName}"),
                             comparison: Utils.ToComparisonOperator(rulePredicate.Comparison),
-                            value: value);
+                            value: value,
+                            parameterize: true);
                     }
                 }
 
@@ -256,7 +261,8 @@ namespace Peltafen.Compliance.People
                                                                    databaseObject: person,
                                                                    parameterName: "Person_Id"),
                                        comparison: ComparisonOperator.Equals,
-                                       value: personId)
+                                       value: personId,
+                                       parameterize: true)
                        )
                     );
             }
@@ -274,7 +280,8 @@ namespace Peltafen.Compliance.People
                                                                    databaseObject: person,
                                                                    parameterName: "Person_TenantId"),
                                        comparison: ComparisonOperator.Equals,
-                                       value: tenantId)
+                                       value: tenantId,
+                                       parameterize: true)
                        )
                     );
             }

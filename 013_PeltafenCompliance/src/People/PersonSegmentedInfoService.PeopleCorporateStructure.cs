@@ -204,7 +204,7 @@ namespace Peltafen.Compliance.People
             // Dynamic form controls are added as extra columns taken from Customer's
             // "SerializedDynFormData", after the fixed columns, so they appear at the end of the
             // column list.
-            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, fromDbObj_Customer, segment , "SerializedDynFormData");
+            DynamicFormHelpers.AddControlsAsColumns(dynFormConfig, fromDbObj_Customer, segment , "SerializedDynFormData", FieldsAsInformacionAdicional: false);
 
             //define relationship between db tables
             segment.Statement.Relations.Add(new Relation(RelationType.Inner, fromDbObj_Person, new Predicate[] { new ColumnPredicate(new Column(null, "Id", fromDbObj_Person), ComparisonOperator.Equals, new Column(null, "PersonId", fromDbObj_Customer)) }));
@@ -228,10 +228,10 @@ namespace Peltafen.Compliance.People
             segment.Statement.Relations.Add(new Relation(RelationType.Inner, fromDbObj_PerfilInversor, new Predicate[] { new ColumnPredicate(new Column(null, "Id", fromDbObj_PerfilInversor), ComparisonOperator.Equals, new Column(null, "PerfilInversorId", fromDbObj_Customer)) }));
 
             //filter on Customer Id, if entityId is NULL the query returns nothing (no records)
-            segment.Statement.WhereConditions.Add(new SearchCondition(new Predicate[] { new ValuePredicate(new PredicateColumn("Id", DataType.Unknown, fromDbObj_Customer, "Customer_Id"), ComparisonOperator.Equals, entityId) }));
+            segment.Statement.WhereConditions.Add(new SearchCondition(new Predicate[] { new ValuePredicate(new PredicateColumn("Id", DataType.Unknown, fromDbObj_Customer, "Customer_Id"), ComparisonOperator.Equals, entityId, allowNull:true) }));
 
             //add tenant filter
-            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, fromDbObj_Customer, "Customer_TenantId"), ComparisonOperator.Equals, tenantId) }));
+            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, fromDbObj_Customer, "Customer_TenantId"), ComparisonOperator.Equals, tenantId, allowNull:true) }));
 
             // The tenant condition is combined with And, so a row must match both the customer Id
             // and the tenant; passing a null tenantId is allowed as a value in the comparison.

@@ -190,7 +190,7 @@ namespace Peltafen.Compliance.People
                 .FirstOrDefault();
         }
 
-        private async Task<Data.Repository> GetRepositoryAsync(int? tenantId, string name, bool throwException = true)
+        private async Task<Data.Repository> GetRepositoryAsync(int? tenantId, string name, bool throwException = true, bool enabledFieldRequired = false, bool writable = false)
         {
             // Discovery runs once per tenant for the life of this instance. Later lookups for that
             // tenant reuse the cached array.

@@ -329,7 +329,7 @@ namespace Peltafen.Compliance.People
             var statement = new Data.Query.InsertStatement(new DatabaseObject(name: nameof(Supplier), schema: nameof(People)));
             // Each optional column is written only if the model carries it, so absent fields fall
             // back to the table's defaults.
-            statement.Columns.Add(new SetColumn(nameof(Supplier.PersonId), DataType.BigInt, value: personId));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.PersonId), DataType.BigInt, model: personId));
 
             if (personType == PersonType.Person)
             {
@@ -343,101 +343,101 @@ namespace Peltafen.Compliance.People
 
                     if (parts.Length > 1)
                     {
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: string.Join(' ', parts, 0, parts.Length - 1).Ellipse(150)));
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: parts[^1].Ellipse(150)));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: string.Join(' ', parts, 0, parts.Length - 1).Ellipse(150)));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: parts[^1].Ellipse(150)));
                     }
-                    else statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: name.Ellipse(150)));
+                    else statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: name.Ellipse(150)));
                 }
                 else
                 {
                     if (model.HasColumn(nameof(Supplier.ApellidoMaterno)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, value: model[nameof(Supplier.ApellidoMaterno)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, model: model[nameof(Supplier.ApellidoMaterno)]));
 
                     if (model.HasColumn(nameof(Supplier.ApellidoPaterno)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: model[nameof(Supplier.ApellidoPaterno)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: model[nameof(Supplier.ApellidoPaterno)]));
 
                     if (model.HasColumn(nameof(Supplier.PrimerNombre)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: model[nameof(Supplier.PrimerNombre)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: model[nameof(Supplier.PrimerNombre)]));
 
                     if (model.HasColumn(nameof(Supplier.SegundoNombre)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, value: model[nameof(Supplier.SegundoNombre)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, model: model[nameof(Supplier.SegundoNombre)]));
                 }
             }
             else
             {
                 // Names of any other person type are stored as nulls, so split-name columns never
                 // hold stale values.
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, value: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, model: null));
             }
 
             if (model.HasColumn(nameof(Supplier.FechaConstitucionSociedad)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaConstitucionSociedad), DataType.DateTime, value: model[nameof(Supplier.FechaConstitucionSociedad)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaConstitucionSociedad), DataType.DateTime, model: model[nameof(Supplier.FechaConstitucionSociedad)]));
 
             if (model.HasColumn(nameof(Supplier.FechaInscripcion)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaInscripcion), DataType.DateTime, value: model[nameof(Supplier.FechaInscripcion)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaInscripcion), DataType.DateTime, model: model[nameof(Supplier.FechaInscripcion)]));
 
             if (model.HasColumn(nameof(Supplier.NumeroInscripcion)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.NumeroInscripcion), DataType.NVarChar, value: model[nameof(Supplier.NumeroInscripcion)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.NumeroInscripcion), DataType.NVarChar, model: model[nameof(Supplier.NumeroInscripcion)]));
 
             if (model.HasColumn(nameof(Supplier.FormaJuridicaId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FormaJuridicaId), DataType.BigInt, value: model[nameof(Supplier.FormaJuridicaId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FormaJuridicaId), DataType.BigInt, model: model[nameof(Supplier.FormaJuridicaId)]));
 
             if (model.HasColumn(nameof(Supplier.ActividadId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ActividadId), DataType.BigInt, value: model[nameof(Supplier.ActividadId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ActividadId), DataType.BigInt, model: model[nameof(Supplier.ActividadId)]));
 
             if (model.HasColumn(nameof(Supplier.CondicionFiscalId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.CondicionFiscalId), DataType.BigInt, value: model[nameof(Supplier.CondicionFiscalId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.CondicionFiscalId), DataType.BigInt, model: model[nameof(Supplier.CondicionFiscalId)]));
 
             if (model.HasColumn(nameof(Supplier.FechaIngreso)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaIngreso), DataType.DateTime, value: model[nameof(Supplier.FechaIngreso)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaIngreso), DataType.DateTime, model: model[nameof(Supplier.FechaIngreso)]));
 
             if (model.HasColumn(nameof(Supplier.NombreContactoPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.NombreContactoPagos), DataType.NVarChar, value: model[nameof(Supplier.NombreContactoPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.NombreContactoPagos), DataType.NVarChar, model: model[nameof(Supplier.NombreContactoPagos)]));
 
             if (model.HasColumn(nameof(Supplier.TelefonoPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.TelefonoPagos), DataType.NVarChar, value: model[nameof(Supplier.TelefonoPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.TelefonoPagos), DataType.NVarChar, model: model[nameof(Supplier.TelefonoPagos)]));
 
             if (model.HasColumn(nameof(Supplier.MailPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.MailPagos), DataType.NVarChar, value: model[nameof(Supplier.MailPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.MailPagos), DataType.NVarChar, model: model[nameof(Supplier.MailPagos)]));
 
             if (model.HasColumn(nameof(Supplier.EsPep)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EsPep), DataType.Bit, value: model[nameof(Supplier.EsPep)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EsPep), DataType.Bit, model: model[nameof(Supplier.EsPep)]));
 
             if (model.HasColumn(nameof(Supplier.PepRelation)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepRelation), DataType.NVarChar, value: model[nameof(Supplier.PepRelation)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepRelation), DataType.NVarChar, model: model[nameof(Supplier.PepRelation)]));
 
             if (model.HasColumn(nameof(Supplier.PepTitularName)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepTitularName), DataType.NVarChar, value: model[nameof(Supplier.PepTitularName)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepTitularName), DataType.NVarChar, model: model[nameof(Supplier.PepTitularName)]));
 
             if (model.HasColumn(nameof(Supplier.PepPolitcalPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepPolitcalPosition), DataType.NVarChar, value: model[nameof(Supplier.PepPolitcalPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepPolitcalPosition), DataType.NVarChar, model: model[nameof(Supplier.PepPolitcalPosition)]));
 
             if (model.HasColumn(nameof(Supplier.PepOrganization)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepOrganization), DataType.NVarChar, value: model[nameof(Supplier.PepOrganization)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepOrganization), DataType.NVarChar, model: model[nameof(Supplier.PepOrganization)]));
 
             if (model.HasColumn(nameof(Supplier.PepStartPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepStartPosition), DataType.DateTime, value: model[nameof(Supplier.PepStartPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepStartPosition), DataType.DateTime, model: model[nameof(Supplier.PepStartPosition)]));
 
             if (model.HasColumn(nameof(Supplier.PepEndPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepEndPosition), DataType.DateTime, value: model[nameof(Supplier.PepEndPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepEndPosition), DataType.DateTime, model: model[nameof(Supplier.PepEndPosition)]));
 
             if (model.HasColumn(nameof(Supplier.EsSujetoObligado)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EsSujetoObligado), DataType.Bit, value: model[nameof(Supplier.EsSujetoObligado)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EsSujetoObligado), DataType.Bit, model: model[nameof(Supplier.EsSujetoObligado)]));
 
             if (model.HasColumn(nameof(Supplier.TipoSujetoObligadoId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.TipoSujetoObligadoId), DataType.BigInt, value: model[nameof(Supplier.TipoSujetoObligadoId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.TipoSujetoObligadoId), DataType.BigInt, model: model[nameof(Supplier.TipoSujetoObligadoId)]));
 
             // For an insert there is no stored form data, so null is merged with the model's
             // values.
-            statement.Columns.Add(new SetColumn(nameof(Supplier.SerializedDynFormData), DataType.NText, value: DynamicFormHelpers.MergeDynamicFormData(_dynFormConfig, null, model).Serialize()));
-            statement.Columns.Add(new SetColumn(nameof(Supplier.TenantId), DataType.Int, value: tenantId.Value));
-            statement.Columns.Add(new SetColumn(nameof(Supplier.IsDeleted), DataType.Bit, value: false));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.SerializedDynFormData), DataType.NText, model: DynamicFormHelpers.MergeDynamicFormData(_dynFormConfig, null, model).Serialize()));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.TenantId), DataType.Int, model: tenantId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.IsDeleted), DataType.Bit, model: false));
             statement.Columns.Add(new SetColumn(nameof(Supplier.CreationTime), DataType.DateTime, timestamp));
             // userId and tenantId must not be null here, because .Value throws on null.
-            statement.Columns.Add(new SetColumn(nameof(Supplier.CreatorUserId), DataType.BigInt, value: userId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.CreatorUserId), DataType.BigInt, model: userId.Value));
 
             return statement;
         }
@@ -462,96 +462,96 @@ namespace Peltafen.Compliance.People
 
                     if (parts.Length > 1)
                     {
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: string.Join(' ', parts, 0, parts.Length - 1).Ellipse(150)));
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: parts[^1].Ellipse(150)));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: string.Join(' ', parts, 0, parts.Length - 1).Ellipse(150)));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: parts[^1].Ellipse(150)));
                     }
-                    else statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: name.Ellipse(150)));
+                    else statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: name.Ellipse(150)));
                 }
                 else
                 {
                     if (model.HasColumn(nameof(Supplier.ApellidoMaterno)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, value: model[nameof(Supplier.ApellidoMaterno)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, model: model[nameof(Supplier.ApellidoMaterno)]));
 
                     if (model.HasColumn(nameof(Supplier.ApellidoPaterno)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: model[nameof(Supplier.ApellidoPaterno)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: model[nameof(Supplier.ApellidoPaterno)]));
 
                     if (model.HasColumn(nameof(Supplier.PrimerNombre)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: model[nameof(Supplier.PrimerNombre)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: model[nameof(Supplier.PrimerNombre)]));
 
                     if (model.HasColumn(nameof(Supplier.SegundoNombre)))
-                        statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, value: model[nameof(Supplier.SegundoNombre)]));
+                        statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, model: model[nameof(Supplier.SegundoNombre)]));
                 }
             }
             else
             {
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, value: null));
-                statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, value: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoMaterno), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ApellidoPaterno), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PrimerNombre), DataType.NVarChar, model: null));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.SegundoNombre), DataType.NVarChar, model: null));
             }
 
             if (model.HasColumn(nameof(Supplier.FechaConstitucionSociedad)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaConstitucionSociedad), DataType.DateTime, value: model[nameof(Supplier.FechaConstitucionSociedad)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaConstitucionSociedad), DataType.DateTime, model: model[nameof(Supplier.FechaConstitucionSociedad)]));
 
             if (model.HasColumn(nameof(Supplier.FechaInscripcion)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaInscripcion), DataType.DateTime, value: model[nameof(Supplier.FechaInscripcion)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaInscripcion), DataType.DateTime, model: model[nameof(Supplier.FechaInscripcion)]));
 
             if (model.HasColumn(nameof(Supplier.NumeroInscripcion)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.NumeroInscripcion), DataType.NVarChar, value: model[nameof(Supplier.NumeroInscripcion)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.NumeroInscripcion), DataType.NVarChar, model: model[nameof(Supplier.NumeroInscripcion)]));
 
             if (model.HasColumn(nameof(Supplier.FormaJuridicaId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FormaJuridicaId), DataType.BigInt, value: model[nameof(Supplier.FormaJuridicaId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FormaJuridicaId), DataType.BigInt, model: model[nameof(Supplier.FormaJuridicaId)]));
 
             if (model.HasColumn(nameof(Supplier.ActividadId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.ActividadId), DataType.BigInt, value: model[nameof(Supplier.ActividadId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.ActividadId), DataType.BigInt, model: model[nameof(Supplier.ActividadId)]));
 
             if (model.HasColumn(nameof(Supplier.CondicionFiscalId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.CondicionFiscalId), DataType.BigInt, value: model[nameof(Supplier.CondicionFiscalId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.CondicionFiscalId), DataType.BigInt, model: model[nameof(Supplier.CondicionFiscalId)]));
 
             if (model.HasColumn(nameof(Supplier.FechaIngreso)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaIngreso), DataType.DateTime, value: model[nameof(Supplier.FechaIngreso)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.FechaIngreso), DataType.DateTime, model: model[nameof(Supplier.FechaIngreso)]));
 
             if (model.HasColumn(nameof(Supplier.NombreContactoPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.NombreContactoPagos), DataType.NVarChar, value: model[nameof(Supplier.NombreContactoPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.NombreContactoPagos), DataType.NVarChar, model: model[nameof(Supplier.NombreContactoPagos)]));
 
             if (model.HasColumn(nameof(Supplier.TelefonoPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.TelefonoPagos), DataType.NVarChar, value: model[nameof(Supplier.TelefonoPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.TelefonoPagos), DataType.NVarChar, model: model[nameof(Supplier.TelefonoPagos)]));
 
             if (model.HasColumn(nameof(Supplier.MailPagos)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.MailPagos), DataType.NVarChar, value: model[nameof(Supplier.MailPagos)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.MailPagos), DataType.NVarChar, model: model[nameof(Supplier.MailPagos)]));
 
             if (model.HasColumn(nameof(Supplier.EsPep)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EsPep), DataType.Bit, value: model[nameof(Supplier.EsPep)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EsPep), DataType.Bit, model: model[nameof(Supplier.EsPep)]));
 
             if (model.HasColumn(nameof(Supplier.PepRelation)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepRelation), DataType.NVarChar, value: model[nameof(Supplier.PepRelation)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepRelation), DataType.NVarChar, model: model[nameof(Supplier.PepRelation)]));
 
             if (model.HasColumn(nameof(Supplier.PepTitularName)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepTitularName), DataType.NVarChar, value: model[nameof(Supplier.PepTitularName)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepTitularName), DataType.NVarChar, model: model[nameof(Supplier.PepTitularName)]));
 
             if (model.HasColumn(nameof(Supplier.PepPolitcalPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepPolitcalPosition), DataType.NVarChar, value: model[nameof(Supplier.PepPolitcalPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepPolitcalPosition), DataType.NVarChar, model: model[nameof(Supplier.PepPolitcalPosition)]));
 
             if (model.HasColumn(nameof(Supplier.PepOrganization)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepOrganization), DataType.NVarChar, value: model[nameof(Supplier.PepOrganization)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepOrganization), DataType.NVarChar, model: model[nameof(Supplier.PepOrganization)]));
 
             if (model.HasColumn(nameof(Supplier.PepStartPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepStartPosition), DataType.DateTime, value: model[nameof(Supplier.PepStartPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepStartPosition), DataType.DateTime, model: model[nameof(Supplier.PepStartPosition)]));
 
             if (model.HasColumn(nameof(Supplier.PepEndPosition)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.PepEndPosition), DataType.DateTime, value: model[nameof(Supplier.PepEndPosition)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.PepEndPosition), DataType.DateTime, model: model[nameof(Supplier.PepEndPosition)]));
 
             if (model.HasColumn(nameof(Supplier.EsSujetoObligado)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EsSujetoObligado), DataType.Bit, value: model[nameof(Supplier.EsSujetoObligado)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EsSujetoObligado), DataType.Bit, model: model[nameof(Supplier.EsSujetoObligado)]));
 
             if (model.HasColumn(nameof(Supplier.TipoSujetoObligadoId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.TipoSujetoObligadoId), DataType.BigInt, value: model[nameof(Supplier.TipoSujetoObligadoId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.TipoSujetoObligadoId), DataType.BigInt, model: model[nameof(Supplier.TipoSujetoObligadoId)]));
 
             // The stored JSON read earlier is merged with the model, so form fields not sent in
             // this call are passed to the merge together with the new values.
-            statement.Columns.Add(new SetColumn(nameof(Supplier.SerializedDynFormData), DataType.NText, value: DynamicFormHelpers.MergeDynamicFormData(_dynFormConfig, serializedDynFormData, model).Serialize()));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.SerializedDynFormData), DataType.NText, model: DynamicFormHelpers.MergeDynamicFormData(_dynFormConfig, serializedDynFormData, model).Serialize()));
             statement.Columns.Add(new SetColumn(nameof(Supplier.LastModificationTime), DataType.DateTime, timestamp));
-            statement.Columns.Add(new SetColumn(nameof(Supplier.LastModifierUserId), DataType.BigInt, value: userId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Supplier.LastModifierUserId), DataType.BigInt, model: userId.Value));
             // The update is limited to the single supplier row found by PersonId.
             statement.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn(nameof(Supplier.Id), DataType.BigInt), ComparisonOperator.Equal, supplierId)));
 
@@ -566,32 +566,32 @@ namespace Peltafen.Compliance.People
         {
             var statement = new Data.Query.InsertStatement(new DatabaseObject(name: nameof(Person), schema: nameof(People)));
             statement.Columns.Add(new AutonumericColumn());
-            statement.Columns.Add(new SetColumn(nameof(Person.Identification), DataType.NVarChar, value: idn));
-            statement.Columns.Add(new SetColumn(nameof(Person.IdentificationTypeId), DataType.BigInt, value: idt));
+            statement.Columns.Add(new SetColumn(nameof(Person.Identification), DataType.NVarChar, model: idn));
+            statement.Columns.Add(new SetColumn(nameof(Person.IdentificationTypeId), DataType.BigInt, model: idt));
 
             // EmpresaId is written only when people are not shared between empresas. This keeps
             // inserts consistent with how GetPerson matched.
             if (!spbe)
             {
-                statement.Columns.Add(new SetColumn(nameof(Person.EmpresaId), DataType.Int, value: emp));
+                statement.Columns.Add(new SetColumn(nameof(Person.EmpresaId), DataType.Int, model: emp));
             }
 
-            statement.Columns.Add(new SetColumn(nameof(Person.Name), DataType.NVarChar, value: model[nameof(Supplier.Name)]));
-            statement.Columns.Add(new SetColumn(nameof(Person.PersonType), DataType.TinyInt, value: model[nameof(Supplier.PersonType)]));
+            statement.Columns.Add(new SetColumn(nameof(Person.Name), DataType.NVarChar, model: model[nameof(Supplier.Name)]));
+            statement.Columns.Add(new SetColumn(nameof(Person.PersonType), DataType.TinyInt, model: model[nameof(Supplier.PersonType)]));
 
             if (model.HasColumn(nameof(Person.IdTributaria)))
-                statement.Columns.Add(new SetColumn(nameof(Person.IdTributaria), DataType.NVarChar, value: model[nameof(Person.IdTributaria)]));
+                statement.Columns.Add(new SetColumn(nameof(Person.IdTributaria), DataType.NVarChar, model: model[nameof(Person.IdTributaria)]));
 
             if (model.HasColumn(nameof(Supplier.EmpresaTransId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EmpresaTransId), DataType.Int, value: model[nameof(Supplier.EmpresaTransId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EmpresaTransId), DataType.Int, model: model[nameof(Supplier.EmpresaTransId)]));
 
             if (model.HasColumn(nameof(Supplier.SucursalTransId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.SucursalTransId), DataType.Int, value: model[nameof(Supplier.SucursalTransId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.SucursalTransId), DataType.Int, model: model[nameof(Supplier.SucursalTransId)]));
 
-            statement.Columns.Add(new SetColumn(nameof(Person.TenantId), DataType.Int, value: tenantId.Value));
-            statement.Columns.Add(new SetColumn(nameof(Person.IsDeleted), DataType.Bit, value: false));
+            statement.Columns.Add(new SetColumn(nameof(Person.TenantId), DataType.Int, model: tenantId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Person.IsDeleted), DataType.Bit, model: false));
             statement.Columns.Add(new SetColumn(nameof(Person.CreationTime), DataType.DateTime, timestamp));
-            statement.Columns.Add(new SetColumn(nameof(Person.CreatorUserId), DataType.BigInt, value: userId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Person.CreatorUserId), DataType.BigInt, model: userId.Value));
 
             return statement;
         }
@@ -604,20 +604,20 @@ namespace Peltafen.Compliance.People
         {
             var statement = new Data.Query.UpdateStatement(new DatabaseObject(name: nameof(Person), schema: nameof(People)));
 
-            statement.Columns.Add(new SetColumn(nameof(Person.Name), DataType.NVarChar, value: model[nameof(Supplier.Name)]));
-            statement.Columns.Add(new SetColumn(nameof(Person.PersonType), DataType.TinyInt, value: model[nameof(Supplier.PersonType)]));
+            statement.Columns.Add(new SetColumn(nameof(Person.Name), DataType.NVarChar, model: model[nameof(Supplier.Name)]));
+            statement.Columns.Add(new SetColumn(nameof(Person.PersonType), DataType.TinyInt, model: model[nameof(Supplier.PersonType)]));
 
             if (model.HasColumn(nameof(Person.IdTributaria)))
-                statement.Columns.Add(new SetColumn(nameof(Person.IdTributaria), DataType.NVarChar, value: model[nameof(Person.IdTributaria)]));
+                statement.Columns.Add(new SetColumn(nameof(Person.IdTributaria), DataType.NVarChar, model: model[nameof(Person.IdTributaria)]));
 
             if (model.HasColumn(nameof(Supplier.EmpresaTransId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.EmpresaTransId), DataType.Int, value: model[nameof(Supplier.EmpresaTransId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.EmpresaTransId), DataType.Int, model: model[nameof(Supplier.EmpresaTransId)]));
 
             if (model.HasColumn(nameof(Supplier.SucursalTransId)))
-                statement.Columns.Add(new SetColumn(nameof(Supplier.SucursalTransId), DataType.Int, value: model[nameof(Supplier.SucursalTransId)]));
+                statement.Columns.Add(new SetColumn(nameof(Supplier.SucursalTransId), DataType.Int, model: model[nameof(Supplier.SucursalTransId)]));
 
             statement.Columns.Add(new SetColumn(nameof(Person.LastModificationTime), DataType.DateTime, timestamp));
-            statement.Columns.Add(new SetColumn(nameof(Person.LastModifierUserId), DataType.BigInt, value: userId.Value));
+            statement.Columns.Add(new SetColumn(nameof(Person.LastModifierUserId), DataType.BigInt, model: userId.Value));
             statement.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn(nameof(Person.Id), DataType.BigInt), ComparisonOperator.Equal, personId)));
 
             return statement;

@@ -25,6 +25,8 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
         public string Opinion { get; set; }
 
+        public string Payload { get; set; }
+
         public string ForcedClosureReason { get; set; }
     }
 }

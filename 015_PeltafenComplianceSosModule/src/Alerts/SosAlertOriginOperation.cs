@@ -40,6 +40,15 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
         public string IsUnusualReason { get; set; }
 
+        public string OperationNumber { get; set; }
+        public DateTime? OperationDate { get; set; }
+        public decimal? OperationAmount { get; set; }
+        public string OperationCurrency { get; set; }
+        public string OperationDescription { get; set; }
+        public string ApplicationNumber { get; set; }
+        public string CountryAccountOrigin { get; set; }
+        public string CountryAccountDestination { get; set; }
+
         public SosAlert Alert { get; set; }
     }
 }

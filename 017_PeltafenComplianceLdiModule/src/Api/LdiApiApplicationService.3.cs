@@ -33,7 +33,6 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// single SQL transaction. A usage record is always written, whatever the outcome.
         /// </summary>
         [HttpPost("v1/Evaluate")]
-        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.Evaluate")]
         public async Task<ObjectResult> EvaluateV1Async([FromBody] EvaluationRequest request)
         {
             var tenantId = this.GetCurrentTenantIdOrCrash();

@@ -44,8 +44,8 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// and its hits are written in one SQL transaction. Every outcome, success or failure,
         /// records a usage row with timings and a status code.
         /// </summary>
+        [ApiKeyAuthorized((long) Features.Ldi.WsServices)]
         [HttpPost("v2/Evaluate")]
-        [Abp.Authorization.AbpAuthorize("Ldi.Tenant.Api.Evaluate")]
         public async Task<ObjectResult> EvaluateV2Async([FromBody] EvaluationRequest request)
         {
             var tenantId = GetCurrentTenantIdOrCrash();

@@ -104,8 +104,8 @@ namespace Peltafen.Compliance.LdiModule.Dashboard
         /// </summary>
         public async Task<HostSourceKindDto[]> GetRegisteredSourceKinds()
         {
-            // The source kinds found among the current tenant's evaluation matches.
-            int[] registered = await _evaluationMatchRepo.GetRegisteredSourceKindsAsync(GetCurrentTenantIdOrCrash());
+            // This lookup takes no tenant id, so the list is the same for every tenant.
+            int[] registered = await _evaluationRepo.GetRegisteredSourceKindsAsync();
 
             // Source kinds whose ids are not in the registered set are left out; an empty set
             // gives an empty array.

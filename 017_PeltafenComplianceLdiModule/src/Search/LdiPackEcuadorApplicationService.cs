@@ -26,15 +26,15 @@ namespace Peltafen.Compliance.LdiModule.Search
         private const string UserAgentPrefix = nameof(LdiPackEcuadorApplicationService) + " ";
 
         /// <summary>
-        /// Both values are read fresh from application-level settings on every call (falling back to
-        /// the settings' defaults), so a settings change applies to the next lookup without a restart.
+        /// Both values are read fresh from application-level settings on every call, so a settings
+        /// change applies to the next lookup without a restart.
         /// </summary>
         private async Task<Peltafen.Compliance.SettingsModels.ExternalServiceEndpoint> GetPackEcuadorSettings()
         {
             return new Peltafen.Compliance.SettingsModels.ExternalServiceEndpoint 
             {
-                BaseUri = await SettingManager.GetSettingValueForApplicationAsync("Ldi.Packs.Ecuador.BaseUri"), 
-                ApiKey = await SettingManager.GetSettingValueForApplicationAsync("Ldi.Packs.Ecuador.ApiKey")
+                BaseUri = await SettingManager.GetSettingValueForApplicationAsync("Ldi.Packs.Ecuador.BaseUri", false), 
+                ApiKey = await SettingManager.GetSettingValueForApplicationAsync("Ldi.Packs.Ecuador.ApiKey", false)
             };
         }
 

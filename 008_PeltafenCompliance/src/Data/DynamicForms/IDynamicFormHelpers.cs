@@ -23,7 +23,8 @@ namespace Peltafen.Compliance.Data.DynamicForms
             DatabaseObject databaseObject, 
             Segment segment, 
             string dynamicFormDataColumnName = "SerializedDynFormData",
-            bool useControlLabelAsColumnAlias = false
+            bool useControlLabelAsColumnAlias = false,
+            bool FieldsAsInformacionAdicional = false
             );
 
         /// <summary>

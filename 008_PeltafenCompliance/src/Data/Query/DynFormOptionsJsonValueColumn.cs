@@ -31,6 +31,15 @@ namespace Peltafen.Compliance.Data.Query
         }
 
         /// <summary>
+        /// The same column under the dynamic form helpers' names: isEncoded is the risk-level flag.
+        /// </summary>
+        public DynFormOptionsJsonValueColumn(string jsonColumnName, string jsonPath, List<DynFormOption> options, string columnAlias,
+            DatabaseObject databaseObject, DataType dataType, bool inherited, bool isEncoded)
+            : this(columnAlias, jsonColumnName, jsonPath, options, databaseObject, dataType, operateOnRiskLevel: isEncoded)
+        {
+        }
+
+        /// <summary>
         /// Set when comparisons apply to the option's risk level rather than to the raw value.
         /// </summary>
         public bool OperateOnRiskLevel { get; set; }

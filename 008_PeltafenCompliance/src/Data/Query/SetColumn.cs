@@ -23,6 +23,14 @@ namespace Peltafen.Compliance.Data.Query
         }
 
         /// <summary>
+        /// The same column with its value named model, as the data services write it.
+        /// </summary>
+        public SetColumn(string columnName, DataType type, object model)
+            : this(columnName, type, model, null)
+        {
+        }
+
+        /// <summary>
         /// Type is set after the base constructor, which leaves it at its default; a null value is
         /// allowed.
         /// </summary>

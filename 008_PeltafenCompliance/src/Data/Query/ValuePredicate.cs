@@ -15,15 +15,17 @@ namespace Peltafen.Compliance.Data.Query
         {
         }
 
-        public ValuePredicate(PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false)
+        public ValuePredicate(PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false, bool wrapString = false, bool match = false, bool allowNull = false, bool parameterize = false)
             : this(RelationalOperator.None, column, comparison, value, caseSensitive, useParenthesis)
         {
         }
 
         /// <summary>
-        /// Column is required, and comparisons are case-sensitive by default.
+        /// Column is required, and comparisons are case-sensitive by default. parameterize (and
+        /// allowNull above) name what the command builder always does: the value goes as a
+        /// parameter, null as DBNull.
         /// </summary>
-        public ValuePredicate(RelationalOperator relation, PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false)
+        public ValuePredicate(RelationalOperator relation, PredicateColumn column, ComparisonOperator comparison, object value, bool caseSensitive = true, bool useParenthesis = false, bool parameterize = false)
             : base(relation, useParenthesis)
         {
             if (column == null)

@@ -65,7 +65,8 @@ namespace Peltafen.Compliance.Data.DynamicForms
                                      DatabaseObject       databaseObject,
                                      Segment              segment,
                                      string               dynamicFormDataColumnName = "SerializedDynFormData",
-                                     bool                 useControlLabelAsColumnAlias = false
+                                     bool                 useControlLabelAsColumnAlias = false,
+                                     bool                 FieldsAsInformacionAdicional = false
                                     )
     {
       if (databaseObject == null) throw new ArgumentNullException(nameof(databaseObject));
@@ -351,34 +352,37 @@ namespace Peltafen.Compliance.Data.DynamicForms
             // "Country.RiskLevel.Info" and "Country.RiskLevel". FindControl and GetOptions strip
             // the ".RiskLevel" suffix to find the control again, so these alias suffixes must stay
             // in step with them.
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
-                                                                            path: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
+                                                                            jsonPath: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.Description" : $"{control.Name}.Description",
+                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.Description" : $"{control.Name}.Description",
                                                                             databaseObject: databaseObject,
-                                                                            type: DataType.String,
-                                                                            operateOnRiskLevel: false
+                                                                            dataType: DataType.String,
+                                                                            inherited: false,
+                                                                            isEncoded: false
                                                                            )
                                          );
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
-                                                                            path: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
+                                                                            jsonPath: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.RiskLevel.Info" : $"{control.Name}.RiskLevel.Info",
+                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}.RiskLevel.Info" : $"{control.Name}.RiskLevel.Info",
                                                                             databaseObject: databaseObject,
-                                                                            type: DataType.String,
-                                                                            operateOnRiskLevel: false
+                                                                            dataType: DataType.String,
+                                                                            inherited: false,
+                                                                            isEncoded: false
                                                                            )
                                          );
-            // Only this risk-level column is integer-typed and built with operateOnRiskLevel true. When
+            // Only this risk-level column is integer-typed and built with isEncoded true. When
             // labels are used as aliases it gets the bare localized label with no suffix, unlike
             // the two columns above.
-            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(columnName: dynamicFormDataColumnName,
-                                                                            path: $"$.controls.{control.Name}",
+            segment.Statement.Columns.Add(new DynFormOptionsJsonValueColumn(jsonColumnName: dynamicFormDataColumnName,
+                                                                            jsonPath: $"$.controls.{control.Name}",
                                                                             options: control.Options,
-                                                                            name: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}" : $"{control.Name}.RiskLevel",
+                                                                            columnAlias: useControlLabelAsColumnAlias ? $"{L("DynForm.Lbl.Ctl.Options.RiskLevelOf", control.Label)}" : $"{control.Name}.RiskLevel",
                                                                             databaseObject: databaseObject,
-                                                                            type: DataType.Integer,
-                                                                            operateOnRiskLevel: true
+                                                                            dataType: DataType.Integer,
+                                                                            inherited: false,
+                                                                            isEncoded: true
                                                                            )
                                          );
             break;

@@ -100,7 +100,7 @@ namespace Peltafen.Compliance.Data.Segments
 
         public int CountSegmentedData(int? tenantId, Segment segment) => CountSegmentedData(tenantId, segment, doNotAddTenantPredicate: false);
 
-        public int CountSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate)
+        public int CountSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate = false, bool writable = false)
         {
             ThrowHelper.EnsureTenantId(tenantId);
             if (segment == null)
@@ -209,7 +209,7 @@ namespace Peltafen.Compliance.Data.Segments
         /// </summary>
         public IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment) => GetSegmentedData(tenantId, segment, doNotAddTenantPredicate: false);
 
-        public IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate)
+        public IEnumerable<IDataModel> GetSegmentedData(int? tenantId, Segment segment, bool doNotAddTenantPredicate = false, bool writable = false)
         {
             ThrowHelper.EnsureTenantId(tenantId);
             if (segment == null)
