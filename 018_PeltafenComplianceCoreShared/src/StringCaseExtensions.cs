@@ -1,3 +1,5 @@
+using Abp.Extensions;
+
 namespace Peltafen.Compliance
 {
     public static class StringCaseExtensions
@@ -8,11 +10,7 @@ namespace Peltafen.Compliance
         /// </summary>
         public static string ToLowerCamelCase(this string value)
         {
-            if (string.IsNullOrEmpty(value) || char.IsLower(value[0]))
-            {
-                return value;
-            }
-            return char.ToLowerInvariant(value[0]) + value.Substring(1);
+            return value.ToCamelCase();
         }
     }
 }
