@@ -88,7 +88,12 @@ public class Evaluation : Entity<long>
 
 	public Evaluation NextEvaluation { get; set; }
 
-	public ICollection<EvaluationMatch> Matches { get; set; }
+	public ICollection<EvaluationMatch> Matches { get; set; } = new List<EvaluationMatch>();
 
-	public ICollection<EvaluationBulletin> Bulletins { get; set; }
+	public List<EvaluationBulletin> Bulletins { get; set; } = new List<EvaluationBulletin>();
+
+	/// <summary>
+	/// The labels given to the evaluation as a whole (the tags of its matches and bulletins).
+	/// </summary>
+	public ICollection<EvaluationLabel> Labels { get; set; } = new List<EvaluationLabel>();
 }

@@ -43,4 +43,10 @@ public class EvaluationBulletin : Entity<long>
 	public Evaluation Evaluation { get; set; }
 
 	public HostBulletinsCountry Country { get; set; }
+
+	/// <summary>
+	/// Whether the reviewer asked to keep the bulletin with the evaluation; not a column.
+	/// </summary>
+	[NotMapped]
+	public bool Register { get; set; }
 }

@@ -62,4 +62,11 @@ public class EvaluationMatch : Entity<long>
 	public HostSource Source { get; set; }
 
 	public HostSourceKind SourceKind { get; set; }
+
+	/// <summary>
+	/// The search hit the match was made from; not a column: SerializedResponseDocument keeps its
+	/// JSON copy.
+	/// </summary>
+	[NotMapped]
+	public SearchEngines.Hit Hit { get; set; }
 }

@@ -4,7 +4,8 @@ using Abp.Reflection.Extensions;
 namespace Peltafen.Compliance.LdiModule;
 
 [DependsOn(
-	typeof(ComplianceCoreSharedModule)
+	typeof(ComplianceCoreSharedModule),
+	typeof(LdiApplicationSharedModule)
 )]
 public class LdiCoreModule : AbpModule
 {

@@ -40,6 +40,7 @@ namespace Peltafen.Compliance.SosModule
             // Sibling of Management rather than its child, so granting Management does not cover
             // it.
             sos!.CreateChildPermission("Sos.Tenant.ParametrizationManager", L("Sos.Tenant.ParametrizationManager"), multiTenancySides: MultiTenancySides.Tenant);
+            sos!.CreateChildPermission(SosPermissions.TenantAlertsStartAlertAutomatically, L(SosPermissions.TenantAlertsStartAlertAutomatically), multiTenancySides: MultiTenancySides.Tenant);
         }
     }
 }

@@ -43,7 +43,43 @@ namespace Peltafen.Compliance.SosModule
                     .ForMember(x => x.Columns, opt => opt.MapFrom((s, d) => s.SerializedColumns.DeserializeFromJson(Array.Empty<SosAcumulatorColumn>())));
 
 
-            configuration.CreateMap<SosAlert, SosAlertDto>();
+            configuration.CreateMap<SosAlert, SosAlertDto>()
+                    .ForMember(x => x.CriteriaCode, opt => opt.MapFrom(s => s.DueCriteria.Code));
+
+            // The alert criteria (SosAlertApplicationService.8): the tenant's alert list, the alerts
+            // the criteria call for and the parties their workflows are started for.
+            configuration.CreateMap<SosAlertWorkflowParty, SosAlertWorkflowPartyDto>();
+            configuration.CreateMap<SosAlertWorkflowPartyDto, SosAlertWorkflowParty>()
+                    .ForMember(x => x.Customer, opt => opt.Ignore());
+            configuration.CreateMap<SosAlert, SosAlertForDetailDto>()
+                    .ForMember(x => x.CriteriaCode, opt => opt.MapFrom(s => s.DueCriteria.Code))
+                    .ForMember(x => x.ExplicitConfigurationId, opt => opt.MapFrom(s => s.AlertConfigurationId))
+                    .ForMember(x => x.CreationTime, opt => opt.MapFrom(s => s.CreatedOnUtc))
+                    .ForMember(x => x.CreatorUserId, opt => opt.MapFrom(s => s.CreatedByUserId))
+                    .ForMember(x => x.WorkflowId, opt => opt.MapFrom(s => s.WorkflowInstanceId))
+                    .ForMember(x => x.CreatedByUser, opt => opt.Ignore());
+            configuration.CreateMap<SosAlertCriteria, SosIntendedAlertDto>()
+                    .ForMember(x => x.CriteriaId, opt => opt.MapFrom(s => s.Id))
+                    .ForMember(x => x.CriteriaCode, opt => opt.MapFrom(s => s.Code));
+            configuration.CreateMap<SosIntendedAlertDto, SosAlertDto>();
+            configuration.CreateMap<SosIntendedAlertDto, SosAlertStartWorkflowDto>()
+                    .ConstructUsing((s, ctx) => new SosAlertStartWorkflowDto(ctx.Mapper.Map<SosAlertDto>(s), true, null))
+                    .ForAllMembers(opt => opt.Ignore());
+            // An alert rebuilt from its DTO (to route its workflow) keeps its own columns and its
+            // workflow party (an empty one when it has none); related objects stay unloaded.
+            configuration.CreateMap<SosAlertDto, SosAlert>()
+                    .ForMember(x => x.WorkflowParty, opt => opt.MapFrom((s, d) => s.WorkflowParty ?? new SosAlertWorkflowPartyDto()))
+                    .ForMember(x => x.AlertConfiguration, opt => opt.Ignore())
+                    .ForMember(x => x.Person, opt => opt.Ignore())
+                    .ForMember(x => x.CreatedByUser, opt => opt.Ignore())
+                    .ForMember(x => x.OficialCuentaUser, opt => opt.Ignore())
+                    .ForMember(x => x.TreatedByUser, opt => opt.Ignore())
+                    .ForMember(x => x.SystemLogs, opt => opt.Ignore())
+                    .ForMember(x => x.DueCriteria, opt => opt.Ignore());
+            configuration.CreateMap<User, SosAlertAddWorkflowPartyDto>()
+                    .ForMember(x => x.UserId, opt => opt.MapFrom(s => s.Id))
+                    .ForMember(x => x.Code, opt => opt.Ignore())
+                    .ForMember(x => x.Customer, opt => opt.Ignore());
             configuration.CreateMap<SosAlertAttachment, SosAlertAttachmentDto>();
 
             // The read DTO and the edit input of a configuration each need their own map with

@@ -13,6 +13,12 @@ namespace Peltafen.Compliance.SosModule
 	using Peltafen.Compliance.Data;
 	using DataSet = Peltafen.Compliance.Data.InfoServices.DataSet;
 	using Rule = Peltafen.Compliance.Data.Rules.Rule;
+	using Peltafen.Compliance.SosModule.Segmentation;
+	using DatabaseObject = Peltafen.Compliance.SosModule.Segmentation.DatabaseObject;
+	using DataSetColumn = Peltafen.Compliance.SosModule.Segmentation.DataSetColumn;
+	using OpCode = Peltafen.Compliance.SosModule.Segmentation.ConditionOperator;
+	using SearchCondition = Peltafen.Compliance.SosModule.Segmentation.SearchCondition;
+	using Segment = Peltafen.Compliance.SosModule.Segmentation.Segment;
 
 	/// <summary>
 	/// This class harnesses member info in an in memory segment build from a data set and rule filters.

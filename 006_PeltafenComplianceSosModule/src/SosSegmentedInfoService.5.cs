@@ -14,6 +14,12 @@ using Peltafen.Compliance.EntityFrameworkCore;
 using System.Threading.Tasks;
 using Hangfire;
 using Peltafen.Compliance.Data.Rules;
+using Peltafen.Compliance.SosModule.Segmentation;
+using DataSet = Peltafen.Compliance.SosModule.Segmentation.DataSet;
+using DatabaseObject = Peltafen.Compliance.SosModule.Segmentation.DatabaseObject;
+using SearchCondition = Peltafen.Compliance.SosModule.Segmentation.SearchCondition;
+using Segment = Peltafen.Compliance.SosModule.Segmentation.Segment;
+using ValueType = Peltafen.Compliance.SosModule.Segmentation.ValueType;
 
 namespace Peltafen.Compliance.SosModule
 {

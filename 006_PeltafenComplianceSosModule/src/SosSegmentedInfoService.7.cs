@@ -8,6 +8,10 @@ using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.EntityFrameworkCore;
+using Peltafen.Compliance.SosModule.Segmentation;
+using DatabaseObject = Peltafen.Compliance.SosModule.Segmentation.DatabaseObject;
+using SearchCondition = Peltafen.Compliance.SosModule.Segmentation.SearchCondition;
+using Segment = Peltafen.Compliance.SosModule.Segmentation.Segment;
 namespace Peltafen.Compliance.SosModule
 {
     public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITransientDependency

@@ -15,6 +15,14 @@ namespace Peltafen.Compliance.LdiModule
         public const string ClientOwnSourceName = "CLIENT_OWN_SOURCE";
 
         /// <summary>
+        /// The source the advanced search preselects: every available source.
+        /// </summary>
+        public static class DefaultSource
+        {
+            public const string Caption = "All";
+        }
+
+        /// <summary>
         /// Key under which batch export configurations are stored.
         /// </summary>
         public const string BatchExportConfigurationType = "Ldi.Batch.ExportConfigurationType";

@@ -58,7 +58,9 @@ namespace Peltafen.Compliance.LdiModule
                 new SettingDefinition("Ldi.MI.UserName", null, L("Ldi.MI.UserName"), isEncrypted:false),
                 new SettingDefinition("Ldi.MI.Password", null, L("Ldi.MI.Password"), isEncrypted:true),
                 new SettingDefinition("Ldi.Tenant.ApiSearchRetention", "90", L("Ldi.Tenant.ApiSearchRetention"), scopes: SettingScopes.Tenant, isEncrypted: false),
-                new SettingDefinition("Ldi.Tenant.OnLineSearchesRetention", "90", L("Ldi.Tenant.OnLineSearchesRetention"), scopes: SettingScopes.Tenant, isEncrypted: false)
+                new SettingDefinition("Ldi.Tenant.OnLineSearchesRetention", "90", L("Ldi.Tenant.OnLineSearchesRetention"), scopes: SettingScopes.Tenant, isEncrypted: false),
+                // The name synonyms of the advanced search: one group a line, names separated by commas.
+                new SettingDefinition("Ldi.Tenant.NameSynonyms", "", L("Ldi.Tenant.NameSynonyms"), scopes: SettingScopes.Application | SettingScopes.Tenant, isEncrypted: false)
             };
         }
     }

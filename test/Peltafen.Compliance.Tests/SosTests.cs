@@ -169,7 +169,7 @@ namespace Peltafen.Compliance.Tests
             var instance = (string)(await Get($"SosAlert/GetAlert?Id={alert}"))["workflowInstanceId"];
             Assert.Equal(1L, await ScalarAsync("select count(*) from \"Workflows\".\"Job\" where \"InstanceId\" = @p", instance));
             Assert.False((bool)(await Post("SosAlert/StartWorkflowOfAlert", new { id = alert }))["succeeded"]);
-            Assert.Empty(await Post("SosAlert/GetAlertsWithMissingWorkflowFromUserIntended", new { intendedAlerts = new[] { alert } }));
+            Assert.Equal(instance, (string)(await Post("SosAlert/GetAlertsWithMissingWorkflowFromUserIntended", new { intendedAlerts = new[] { alert } })).Single()["workflowId"]);
 
             await Post("SosAlert/ForceAlertsClosure", new { alertIds = new[] { alert }, forceClosureReason = "Duplicada" });
             Assert.True((bool)(await Get($"SosAlert/GetAlert?Id={alert}"))["forcedClosure"]);

@@ -32,6 +32,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
         Task<PagedResultDto<SosAlertDto>> GetAlertsByPersonForList(SosAlertByPersonListInput input);
 
+        Task<SosAlertListOutput> GetAlertsForList(SosAlertListInput input);
 
         Task<SosAlertListOutput> GetAllAlerts(SosAlertListInput input);
 

@@ -11,7 +11,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// Alert detail with related objects and history logs; the plain ids duplicate the keys of
     /// those objects.
     /// </summary>
-    public class SosAlertDto : EntityDto<long>
+    public partial class SosAlertDto : EntityDto<long>
     {
         public long AlertNo { get; set; }
         public string ForcedClosureReason { get; set; }

@@ -8,7 +8,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// <summary>
     /// Alert search; both dates are required and are always normalized to whole days.
     /// </summary>
-    public class SosAlertListInput : PagedAndSortedInputDto, IShouldNormalize
+    public partial class SosAlertListInput : PagedAndSortedInputDto, IShouldNormalize
     {
         public SosAlertListInput()
         {
@@ -23,7 +23,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
         public string Identification { get; set; }
         public bool IsInCase { get; set; }
         public SosAlertTreatmentStateFilter TreatmentState { get; set; }
-        public SosAlertQualification Qualification { get; set; }
+        public SosAlertQualification? Qualification { get; set; }
         public long[] AlertConfigurationIds { get; set; }
 
         public void Normalize()

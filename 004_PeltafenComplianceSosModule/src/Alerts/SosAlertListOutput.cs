@@ -6,7 +6,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// <summary>
     /// Paged alerts plus the configurations used for the filter options.
     /// </summary>
-    public class SosAlertListOutput
+    public partial class SosAlertListOutput
     {
         public PagedResultDto<SosAlertListView> Alerts { get; set; }
         public SosAlertConfigurationDto[] AlertConfigurations { get; set; }

@@ -4,7 +4,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// Result of starting an alert workflow; Succeeded and Message report the outcome next to the
     /// alert.
     /// </summary>
-    public class SosAlertStartWorkflowDto
+    public partial class SosAlertStartWorkflowDto
     {
         public SosAlertStartWorkflowDto(SosAlertDto alert, bool succeeded, string message)
         {

@@ -7,7 +7,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// <summary>
     /// List of alert ids for an action on several alerts.
     /// </summary>
-    public class SosIntendedAlertsListInput : IShouldNormalize
+    public partial class SosIntendedAlertsListInput : IShouldNormalize
     {
         public SosIntendedAlertsListInput()
         {

@@ -47,6 +47,152 @@ namespace Peltafen.Compliance.SosModule.Alerts
     public partial class SosAlertApplicationService : SosApplicationServiceBase, ISosAlertApplicationService, ITransientDependency
     {
         [HttpPost]
+        public async Task<SosAlertListOutput> GetAlertsForList(SosAlertListInput input)
+        {
+            var tenantId = GetCurrentTenantOrCrash();
+            // A null list means the user is not restricted. Otherwise an alert is kept only if the
+            // workflow responsible, or the treating user when there is no workflow, is in the
+            // list.
+            var customerIds = await GetCustomerIdsForUserIfApplicableAsync();
+
+            var dbContext = UnitOfWorkManager.Current.GetDbContext<ComplianceDbContext>();
+            // Only root alerts are listed (OriginalSosAlertId is null); follow-up alerts show up
+            // only through their root. Customer is a left join, so alerts for non-customers stay
+            // in the list, but person is an inner join, so an alert whose person row is missing is
+            // dropped. CurrentOrOriginalWorkflowId uses the alert's own workflow, or else the
+            // workflow of its most recently treated follow-up that has one. Every filter below
+            // treats a null input field as "no restriction".
+            var query =
+                from alert in dbContext.SosAlert.AsNoTracking().Where(x => x.TenantId == tenantId && x.OriginalSosAlertId == null)
+                join customer in dbContext.Customers.AsNoTracking().Where(x => x.TenantId == tenantId) on alert.PersonId equals customer.PersonId into customers
+                from customer in customers.DefaultIfEmpty()
+                join person in dbContext.People.AsNoTracking().Where(x => x.TenantId == tenantId) on alert.PersonId equals person.Id
+                let CurrentOrOriginalWorkflowId = alert.WorkflowInstanceId ?? dbContext.SosAlert.Where(x => x.TenantId == tenantId && x.OriginalSosAlertId == alert.Id && x.WorkflowInstanceId != null).OrderByDescending(x => x.TreatedOnUtc).Select(x => x.WorkflowInstanceId).FirstOrDefault()
+                let ioWorkflow = dbContext.IOWorkflow.FirstOrDefault(x => x.TenantId == tenantId && x.Id == CurrentOrOriginalWorkflowId)
+                let initialWorkflowState = dbContext.IOWorkflow.Where(x => x.TenantId == tenantId && x.Id == (alert.OriginalSosAlertId != null ? alert.WorkflowInstanceId : null) || x.ParentId != null && x.ParentId == alert.WorkflowInstanceId)
+                    .OrderBy(x => x.CreatedOnUtc).FirstOrDefault()
+                let currentWorkflowState = dbContext.IOWorkflow.Where(x => x.TenantId == tenantId && x.Id == CurrentOrOriginalWorkflowId || x.ParentId != null && x.ParentId == CurrentOrOriginalWorkflowId)
+                    .OrderByDescending(x => x.CreatedOnUtc).FirstOrDefault()
+                let clob = dbContext.SosAlertClobData.FirstOrDefault(x => x.AlertId == alert.Id)
+                where
+                    (string.IsNullOrWhiteSpace(input.AlertData) || clob.Payload.Contains(input.AlertData)) &&
+                    (input.MinAlertNo == null || alert.AlertNo >= input.MinAlertNo) &&
+                    (input.MaxAlertNo == null || alert.AlertNo <= input.MaxAlertNo) &&
+                    (input.ExplicitConfigurationId == null || alert.AlertConfigurationId == input.ExplicitConfigurationId) &&
+                    (input.CaseNumber == null || alert.CaseNumber == input.CaseNumber) &&
+                    (input.Level == null || alert.Level == input.Level) &&
+                    (input.Qualification == null || alert.Qualification == input.Qualification) &&
+                    (input.IsForzable == null || alert.IsForzable == input.IsForzable) &&
+                    (input.WorkflowStatusId == null || ioWorkflow.WorkflowStatusId == input.WorkflowStatusId) &&
+                    (input.WorkflowResponsibleId == null || ioWorkflow.ResponsibleId == input.WorkflowResponsibleId) &&
+                    (input.TypeOfPersonId == null || customer.PersonType == input.TypeOfPersonId) &&
+                    (input.DocumentNumber == null || customer.Identification == input.DocumentNumber) &&
+                    (input.Name == null || person.Name == input.Name) &&
+                    (input.LastName == null || customer.ApellidoPaterno == input.LastName) &&
+                    (input.Level != null || input.MinLevel == null || alert.Level >= input.MinLevel) &&
+                    (input.Level != null || input.MaxLevel == null || alert.Level <= input.MaxLevel) &&
+                    (input.Qualification != null || input.MinQualification == null || alert.Qualification >= input.MinQualification) &&
+                    (input.Qualification != null || input.MaxQualification == null || alert.Qualification <= input.MaxQualification) &&
+                    (input.WorkflowStatusId != null || input.MinWorkflowState == null || initialWorkflowState.WorkflowStatusId == input.MinWorkflowState) &&
+                    (input.WorkflowStatusId != null || input.MaxWorkflowState == null || currentWorkflowState.WorkflowStatusId <= input.MaxWorkflowState) &&
+                    (input.WorkflowResponsibleId != null || input.MinWorkflowResponsibleId == null || currentWorkflowState.ResponsibleId == input.MinWorkflowResponsibleId) &&
+                    (input.WorkflowResponsibleId != null || input.MaxWorkflowResponsibleId == null || (int)currentWorkflowState.ResponsibleId <= input.MaxWorkflowResponsibleId) &&
+                    (input.IsCompleted == null
+                        || input.IsCompleted == true && alert.TreatedOnUtc != null
+                        || input.IsCompleted == false && alert.WorkflowContinued == false && alert.TreatedOnUtc == null) &&
+                    (input.MinCreationTime == null || alert.CreatedOnUtc >= input.MinCreationTime) &&
+                    (input.MaxCreationTime == null || alert.CreatedOnUtc <= input.MaxCreationTime) &&
+                    (input.MinTreatedOn == null || alert.TreatedOnUtc >= input.MinTreatedOn) &&
+                    (input.MaxTreatedOn == null || alert.TreatedOnUtc <= input.MaxTreatedOn) &&
+                    (customerIds == null || (customerIds != null && alert.Id == alert.OriginalSosAlertId ? customerIds.Contains(alert.TreatedByUserId!.Value) : customerIds.Contains(alert.WorkflowInstanceId != null ? ioWorkflow.ResponsibleId ?? 0 : alert.TreatedByUserId!.Value)))
+                select new
+                {
+                    alert.Id,
+                    alert.AlertNo,
+                    OriginalSosAlertId = alert.OriginalSosAlertId != null ? alert.OriginalSosAlertId : alert.Id,
+                    alert.TenantId,
+                    AlertData = clob.Payload,
+                    alert.PersonId,
+                    alert.Level,
+                    alert.Qualification,
+                    clob.Opinion,
+                    ExplicitConfigurationId = alert.AlertConfigurationId,
+                    alert.ValidationState,
+                    alert.ValidationDate,
+                    alert.ValidationReportId,
+                    CreationTime = alert.CreatedOnUtc,
+                    alert.CreatedOnUtc,
+                    CreatorUserId = alert.CreatedByUserId,
+                    CreatedByUser = new { Name = dbContext.Users.Where(x => x.Id == alert.CreatedByUserId).Select(x =>  x.Name + ' ' + x.Surname).FirstOrDefault() },
+                    alert.ForzajeState,
+                    alert.ForcedClosure,
+                    WorkflowId = alert.WorkflowInstanceId,
+                    alert.WorkflowContinued,
+                    alert.WorkflowContinuedStarted,
+                    alert.TreatedByUserId,
+                    alert.TreatedOnUtc,
+                    alert.ChangedInformationJson,
+                    CaseNumber = (long?)dbContext.SosCase.FirstOrDefault(x => x.CaseNo == alert.CaseNumber).CaseNo,
+                    IsForzable = (dbContext.ControlList.Where(x => x.PersonId == alert.PersonId).Select(x => (bool?)x.Active).OrderByDescending(x => x == true ? 1 : 0).FirstOrDefault()) ?? false
+                };
+
+            // FlaggedAlerts narrows the page only when it has at least one id. An empty array
+            // keeps every row, so the array must not be null. Sorting is a dynamic string, so it
+            // must name members of the projected anonymous type above.
+            var data = query
+                .WhereIf(input.FlaggedAlerts.Length > 0, x => input.FlaggedAlerts.Contains(x.Id))
+                .OrderBy(input.Sorting).AsSplitQuery()
+                .PageBy(input);
+
+            // The projection is an anonymous type, so rows come back as dynamic and each field is
+            // copied by name. A property renamed in the projection fails only at run time, here.
+            SosAlertListDto[] dtos = (await data.ToArrayAsync<dynamic>()).Select(e =>
+            {
+                SosAlertListDto dto = new SosAlertListDto();
+                // Only the creator's display name is projected. The email is filled with fixed
+                // text rather than loaded.
+                dto.CreatedByUser = new UserDto
+                    ()
+                {
+                    Name = e.CreatedByUser!.Name,
+                    EmailAddress = "N/N"
+                };
+                dto.CaseNumber = e.CaseNumber;
+                dto.IsForzable = e.IsForzable;
+                dto.OriginalSosAlertId = e.OriginalSosAlertId;
+                dto.AlertNo = e.AlertNo;
+                dto.ChangedInformationJson = e.ChangedInformationJson;
+                dto.CreationTime = e.CreationTime;
+                dto.CreatorUserId = e.CreatorUserId;
+                dto.WorkflowId = e.WorkflowId;
+                dto.WorkflowContinued = e.WorkflowContinued;
+                dto.WorkflowContinuedStarted = e.WorkflowContinuedStarted;
+                dto.ExplicitConfigurationId = e.ExplicitConfigurationId;
+                dto.ForzajeState = e.ForzajeState;
+                dto.ForcedClosure = e.ForcedClosure;
+                dto.TreatedByUserId = e.TreatedByUserId;
+                dto.TreatedOnUtc = e.TreatedOnUtc;
+                dto.Level = e.Level;
+                dto.Qualification = e.Qualification;
+                dto.Opinion = e.Opinion;
+                dto.PersonId = e.PersonId;
+                dto.TenantId = e.TenantId;
+                dto.Id = e.Id;
+                dto.AlertData = e.AlertData;
+                dto.ValidationState = e.ValidationState;
+                dto.ValidationDate = e.ValidationDate;
+                dto.ValidationReportId = e.ValidationReportId;
+                return dto;
+            }).ToArray();
+
+            // The total is counted from the filtered query without paging, so it is the full match
+            // count that the paged grid needs.
+            var totalCount = await query.CountAsync();
+
+            return new SosAlertListOutput(totalCount, dtos);
+        }
+
+        [HttpPost]
         public async Task<SosAlertConfigurationDto[]> GetAlertsForSelect()
         {
             var tenantId = GetCurrentTenantOrCrash();
@@ -110,25 +256,54 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
         /// <summary>
         /// Returns the requested alerts that can still start a workflow: not treated, not
-        /// force-closed and without a workflow. Ids that fail these conditions are silently left
+        /// force-closed and not already continued. Ids that fail these conditions are silently left
         /// out.
         /// </summary>
         [HttpPost]
         public async Task<SosAlertStartWorkflowDto[]> GetAlertsWithMissingWorkflowFromUserIntended(SosIntendedAlertsListInput input)
         {
+            var userId = GetCurrentUserIdOrCrash();
             var tenantId = GetCurrentTenantOrCrash();
+            var cntx = UnitOfWorkManager.Current.GetDbContext<ComplianceDbContext>();
 
-            // An alert can start a workflow while it has none, is not treated and not force-closed.
-            var alerts = await _sosAlertRepository
+            // Ids of the tenant's non-closing statuses, used to keep only workflows that are still
+            // open.
+            var openStates = await cntx.IOWorkflowStatus.AsNoTracking()
+                .Where(x => x.TenantId == tenantId && x.IsClosure == false)
+                .Select(x => x.Id).ToArrayAsync().ConfigureAwait(false);
+
+            // For a follow-up alert, workflows on both the alert and its original are gathered.
+            // Each one is labelled "Incidencia" when it belongs to the alert itself and "Alerta"
+            // when it belongs to the original.
+            SosAlertStartWorkflowDto[] dtos = await _sosAlertRepository
                 .GetAllIncluding(x => x.AlertConfiguration, x => x.Person, x => x.CreatedByUser, x => x.TreatedByUser)
                 .AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.TreatedOnUtc == null && x.ForcedClosure == false && input.IntendedAlerts.Contains(x.Id) && x.WorkflowInstanceId == null)
+                .Where(x => x.TenantId == tenantId && x.TreatedOnUtc == null && x.ForcedClosure == false && input.IntendedAlerts.Contains(x.Id) && x.WorkflowContinued == false)
                 .OrderBy(x => x.AlertNo)
-                .ToArrayAsync();
-
-            SosAlertStartWorkflowDto[] dtos = alerts
-                .Select(x => new SosAlertStartWorkflowDto(ObjectMapper.Map<SosAlertDto>(x), true, null))
-                .ToArray();
+                .Select(x => new SosAlertStartWorkflowDto
+                {
+                    CurrentSosRelevantStates = cntx.IOWorkflow.Select(worfklow => new { worfklow.TenantId, worfklow.Id, worfklow.AggregateId })
+                        .Where(workflow => x.OriginalSosAlertId != null || workflow.TenantId == tenantId && workflow.AggregateId == x.Id)
+                        .Where(workflow => x.OriginalSosAlertId == null || workflow.TenantId == tenantId && (workflow.AggregateId == x.Id || workflow.AggregateId == x.OriginalSosAlertId))
+                        .GroupJoin(cntx.IOWorkflowStatus, workflow => workflow.Id, workflowState => workflowState.WorkflowId, (workflow, workflowStates) => new { Workflow = workflow, WorkflowStates = workflowStates })
+                        .Where(workflowAndWorkflowState => openStates.Contains(workflowAndWorkflowState.Workflow.Id))
+                        .Select(workflowAndWorkflowState => new { Id = workflowAndWorkflowState.Workflow.Id, AggregatedName = workflowAndWorkflowState.Workflow.AggregateId == x.Id ? "Incidencia" : "Alerta" })
+                        .ToList(),
+                    ExplicitConfigurationId = x.AlertConfigurationId,
+                    ExplicitConfigurationName = x.AlertConfiguration == null ? null : x.AlertConfiguration.Name,
+                    AlertData = cntx.SosAlertClobData.Where(clob => clob.AlertId == x.Id).Select(clob => clob.Payload).FirstOrDefault(),
+                    CreationTime = x.CreatedOnUtc,
+                    CreatorUserId = x.CreatedByUserId,
+                    Id = x.Id,
+                    Level = x.Level,
+                    OriginalSosAlertId = x.OriginalSosAlertId,
+                    AlertNo = x.AlertNo,
+                    TenantId = x.TenantId,
+                    TreatedByUserId = x.TreatedByUserId,
+                    TreatedOnUtc = x.TreatedOnUtc,
+                    WorkflowId = x.WorkflowInstanceId,
+                    WorkflowContinued = x.WorkflowContinued
+                }).ToArrayAsync();
 
             return dtos;
         }

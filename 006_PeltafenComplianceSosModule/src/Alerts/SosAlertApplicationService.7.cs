@@ -44,7 +44,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 .WhereIf(input.TreatmentState == SosAlertTreatmentStateFilter.Treated, x => x.TreatedOnUtc != null && !x.ForcedClosure)
                 .WhereIf(input.TreatmentState == SosAlertTreatmentStateFilter.InProgress,
                     x => (x.WorkflowInstanceId == null && x.CaseNumber == null) || (x.WorkflowInstanceId == null && x.CaseNumber > 0 && query.Any(soscase => soscase.OriginalAlertId == x.Id)))
-                .WhereIf(input.Qualification != SosAlertQualification.Undefined, x => (int)x.Qualification == (int)input.Qualification)
+                .WhereIf(input.Qualification != null && input.Qualification != SosAlertQualification.Undefined, x => (int)x.Qualification == (int)input.Qualification)
                 .WhereIf(input.AlertConfigurationIds.Length != 0, x => input.AlertConfigurationIds.Contains(x.AlertConfigurationId));
             // The count runs before paging so the total reflects every filtered row, not only the
             // current page.

@@ -1,6 +1,7 @@
 using Abp.Authorization;
 using Abp.Collections.Extensions;
 using Abp.Domain.Repositories;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.Linq.Extensions;
 using Abp.MultiTenancy;
 using Abp.Organizations;
@@ -26,7 +27,7 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
 
         IQueryable<SosAlert> query = SosAlertRepository.GetAll()
             .Scope(tenantId)
-            .WhereIf(input.AlertStatus.HasValue, x => x.Status == input.AlertStatus)
+            .WhereIf(input.AlertStatus.HasValue, x => x.Qualification == input.AlertStatus)
             .Include(x => x.DueCriteria)
             .Include(x => x.WorkflowParty)
                 .ThenInclude(x => x.Customer);
@@ -34,7 +35,7 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
         query =
             !string.IsNullOrWhiteSpace(input.Sorting)
                 ? query.OrderBy(input.Sorting)
-                : query.OrderByDescending(x => x.CreationTime);
+                : query.OrderByDescending(x => x.CreatedOnUtc);
 
         var alerts = await query
             .PageBy(input)
@@ -44,7 +45,7 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
         // round trip after the page is loaded.
         int totalCount = query.Count();
 
-        var dtos = ObjectMapper.Map<List<SosAlertForDetailDto>>(alerts);
+        var dtos = ObjectMapper.Map<SosAlertForDetailDto[]>(alerts);
 
         return new SosAlertListOutput
         {
@@ -83,9 +84,9 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
             SosAlert existingAlert = await ExistingAlertAsync(AbpSession.GetTenantId(), criteria.Id);
 
             var startWorkflowDto = ObjectMapper.Map<SosAlertStartWorkflowDto>(alert);
-            // Alert.Id stays null when no alert exists yet for this tenant and criteria; otherwise
+            // Alert.Id stays 0 when no alert exists yet for this tenant and criteria; otherwise
             // it carries the existing alert's id.
-            startWorkflowDto.Alert.Id = existingAlert is not null ? existingAlert.Id : null;
+            startWorkflowDto.Alert.Id = existingAlert is not null ? existingAlert.Id : default;
 
             var customerId = await SystemVariableExpressionEvaluator.EvaluateCustomerAsync(criteria.AlertingCustomerExpression);
 
@@ -114,18 +115,18 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
                 x.TenantId == tenantId &&
                 x.Id == alert.WorkflowParty.CustomerId);
 
-        // Loads every user-organization-unit link for the tenant into memory before filtering,
-        // because the TryParse match cannot be translated to SQL.
+        // Loads every user-organization-unit link for the tenant (with its unit) into memory
+        // before filtering; the customer's account officer (a user id) is matched among them.
         var relevantUserOrgUnit = (await UserOrganizationUnitRepository
-            .GetAllListAsync(x => x.TenantId == tenantId))
-            .FirstOrDefault(x => long.TryParse(alertingCustomer.Code, out long parsedCode) && x.UserId == parsedCode);
+            .GetAllIncluding(x => x.OrganizationUnit).Where(x => x.TenantId == tenantId).ToListAsync())
+            .FirstOrDefault(x => alertingCustomer?.OficialCuentaUserId is long parsedCode && x.UserId == parsedCode);
 
         if (relevantUserOrgUnit is null)
             return default;
 
         var relevantOrganizationUnit = await OrganizationUnitExRepository
             .GetAll()
-            .FirstOrDefaultAsync(x => x.Code.StartsWith(relevantUserOrgUnit.OrganizationUnit.Code));
+            .FirstOrDefaultAsync(x => x.OrganizationUnit.Code.StartsWith(relevantUserOrgUnit.OrganizationUnit.Code));
 
         if (relevantOrganizationUnit?.DepartmentCode is not null)
         {
@@ -143,7 +144,7 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
         return (null, responsible.Id);
     }
 
-    [AbpAuthorize(Peltafen.Compliance.SosModule.Authorization.SosPermissions.TenantAlertsStartAlertAutomatically)]
+    [AbpAuthorize(SosPermissions.TenantAlertsStartAlertAutomatically)]
     public async Task<SosAlertStartWorkflowDto[]> StartIntentedAlertsAsync(SosIntendedAlertsListInput input)
     {
         var allIntendedAlertTasks = await GetIntendedAlertsForTenantAsync(input);
@@ -246,5 +247,83 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
         sosAlertStartWorkflow.WorkflowPartyAlertAdd.Code = $"{sosAlertStartWorkflow.Alert.CriteriaCode}/{DateTime.Now.Ticks}";
 
         await StartAlertWorkflowAsync(tenantId, sosAlertStartWorkflow);
+    }
+
+    private IRepository<SosAlert, long> SosAlertRepository => _sosAlertRepository;
+
+    private IRepository<Customer, long> CustomerRepository => _customerRepository;
+
+    private IRepository<Abp.Authorization.Users.UserOrganizationUnit, long> UserOrganizationUnitRepository => _userOrganizationUnitsRepository;
+
+    public IRepository<OrganizationUnit, long> OrganizationUnitRepository { get; set; }
+
+    public IRepository<Peltafen.Compliance.OrganizationUnitEx.OrganizationUnitDetails, long> OrganizationUnitExRepository { get; set; }
+
+    public IRepository<SosAlertCriteria, long> SosCriteriaRepository { get; set; }
+
+    public SqlExpressionEvaluator SqlExpressionEvaluator { get; set; }
+
+    public SystemVariableExpressionEvaluator SystemVariableExpressionEvaluator { get; set; }
+
+    /// <summary>
+    /// The duty of the tenant's user that alerts go to when no department is found.
+    /// </summary>
+    private const string ResponsibleUserDuty = "Zëvendës drejtori";
+
+    /// <summary>
+    /// The tenant's latest alert raised by the criteria; null when there is none.
+    /// </summary>
+    private Task<SosAlert> ExistingAlertAsync(int tenantId, long criteriaId)
+    {
+        return _sosAlertRepository.GetAll()
+            .Where(x => x.TenantId == tenantId && x.DueCriteriaId == criteriaId)
+            .OrderByDescending(x => x.Id)
+            .FirstOrDefaultAsync();
+    }
+
+    /// <summary>
+    /// The tenant's user holding the duty (position) ResponsibleUserDuty in an organization unit.
+    /// </summary>
+    private async Task<User> GetResponsibleUserForTenantAsync(int tenantId)
+    {
+        var context = UnitOfWorkManager.Current.GetDbContext<Peltafen.Compliance.EntityFrameworkCore.ComplianceDbContext>();
+        long? userId = await (
+            from unitPosition in context.OrganizationUnitUserPositions
+            join position in context.UserPositions on unitPosition.PositionId equals position.Id
+            join user in context.Users on unitPosition.UserId equals user.Id
+            where position.TenantId == tenantId && user.TenantId == tenantId && position.Name.ToLower() == ResponsibleUserDuty.ToLower()
+            orderby unitPosition.Id
+            select (long?)user.Id).FirstOrDefaultAsync();
+
+        User responsible = userId is long id ? await _userManager.GetUserByIdAsync(id) : null;
+        if (responsible is null)
+            throw new SosException(L("SosAlert.Msg.ResponsibleUserNotFound", ResponsibleUserDuty));
+
+        return responsible;
+    }
+
+    /// <summary>
+    /// Starts the workflow of the alert (StartWorkflowOfAlert) and records the party it was started
+    /// for on the alert; the start's outcome is written back to the DTO.
+    /// </summary>
+    private async Task StartAlertWorkflowAsync(int tenantId, SosAlertStartWorkflowDto sosAlertStartWorkflow)
+    {
+        SosAlert alert = await _sosAlertRepository.FirstOrDefaultAsync(x => x.Id == sosAlertStartWorkflow.Alert.Id && x.TenantId == tenantId);
+        if (alert is null)
+            throw new SosException(L("SosAlert.Msg.NotFound"));
+
+        SosAlertStartWorkflowDto started = await StartWorkflowOfAlert(new Abp.Application.Services.Dto.EntityDto<long>(alert.Id));
+        sosAlertStartWorkflow.Succeeded = started.Succeeded;
+        sosAlertStartWorkflow.Message = started.Message;
+        if (!started.Succeeded)
+            throw new SosException(started.Message);
+
+        alert.WorkflowParty = new SosAlertWorkflowParty
+        {
+            TenantId = tenantId,
+            Code = sosAlertStartWorkflow.WorkflowPartyAlertAdd.Code,
+            UserId = sosAlertStartWorkflow.WorkflowPartyAlertAdd.UserId,
+        };
+        await CurrentUnitOfWork.SaveChangesAsync();
     }
 }

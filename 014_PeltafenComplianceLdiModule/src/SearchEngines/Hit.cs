@@ -44,5 +44,40 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
         public string Observaciones { get; set; }
 
         public string IdGrupo { get; set; }
+
+        // Descriptive fields of some sources' documents (bulletins, notices, images, snippets).
+        public string Recordatorio { get; set; }
+
+        public string Cedula { get; set; }
+
+        public string Recurso { get; set; }
+
+        public string Image { get; set; }
+
+        public string Image1 { get; set; }
+
+        public string Image2 { get; set; }
+
+        public string Image3 { get; set; }
+
+        public string Boletin { get; set; }
+
+        public string Boletin2 { get; set; }
+
+        public string Titulo { get; set; }
+
+        public string Notificacion { get; set; }
+
+        public string Firmantes { get; set; }
+
+        public string Acto { get; set; }
+
+        public string TituloSeccion { get; set; }
+
+        public string ExternalSource { get; set; }
+
+        public string SnippetFull { get; set; }
+
+        public string SnippetPartial { get; set; }
     }
 }

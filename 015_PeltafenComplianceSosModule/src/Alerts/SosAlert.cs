@@ -17,7 +17,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
     /// </summary>
     [Table("Alert", Schema = "Sos")]
     [Index(nameof(AlertNo), nameof(TenantId), IsUnique = true, Name = "UK_SosAlert")]
-    public class SosAlert : Entity<long>
+    public partial class SosAlert : Entity<long>
     {
         public SosAlert()
         {

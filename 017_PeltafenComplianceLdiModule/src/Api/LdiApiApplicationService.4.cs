@@ -11,11 +11,14 @@ using Peltafen.Compliance.Diagnostics;
 using Peltafen.Compliance.LdiModule.Configuration;
 using Peltafen.Compliance.LdiModule.Settings;
 using Peltafen.Compliance.MultiTenancy;
+using ResultType = Peltafen.Compliance.LdiModule.MatchResult;
 
 namespace Peltafen.Compliance.LdiModule.Api
 {
     public partial class LdiApiApplicationService : LdiApplicationServiceBase, ILdiApiApplicationService
     {
+        [Peltafen.Compliance.Authorization.ApiKeyAuthorized((long) Features.Ldi.WsServices)]
+        [HttpPost("Evaluate")]
         public async Task<ObjectResult> Evaluate(EvaluationRequest request)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -42,7 +45,7 @@ namespace Peltafen.Compliance.LdiModule.Api
             var searchConfigurationDto = await _searchConfigurationService.ResolveConfiguration(
                           user: null,
                           entityTypes: request.EntityType,
-                          theSearchConfiguration: request.Configuration,
+                          theSearchConfiguration: request.ConfigurationName,
                           subscriptionLevels: request.SubscriptionLevel,
                           searchMode: SearchMode.Ldi).ConfigureAwait(false);
             
@@ -52,7 +55,7 @@ namespace Peltafen.Compliance.LdiModule.Api
             }
             
             // Elastic is enabled look at config else if no config listed use default configs
-            var sources = !string.IsNullOrEmpty(request.ConfigName) ? (await _service.GetSearchConfigurationByName(request.ConfigName))?.FirstOrDefault()?.Sources : (await _service.GetDefaultSearchConfigurationSource())?.Sources ;
+            var sources = !string.IsNullOrEmpty(request.ConfigurationName) ? (await _service.GetSearchConfigurationByName(request.ConfigurationName))?.FirstOrDefault()?.Sources : (await _service.GetDefaultSearchConfigurationSource())?.Sources ;
             
             if (sources == null || !sources.Any()) return ErrorResult(Errors.Error.API_LDI_SERVICE_CONFIG_NOT_FOUND);
             
@@ -66,7 +69,7 @@ namespace Peltafen.Compliance.LdiModule.Api
 
             // Completed only at the end of the success path; if an exception escapes first, the
             // scope is disposed without completing and nothing is committed.
-            using var uow          = UnitOfWorkManager.Current.BeginOrUseTransactionScope();
+            using var uow          = UnitOfWorkManager.Begin();
             var       dbc          = HostDatabaseContext;
             var       detaSource   = new SqlServerApi(dbc);
 
@@ -169,7 +172,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                 Error = new
                 {
                     Code = error.SubCode,
-                    Message = error.Description
+                    Message = error.Message
                 }
             });
         }

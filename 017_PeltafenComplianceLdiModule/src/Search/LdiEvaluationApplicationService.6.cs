@@ -165,15 +165,129 @@ namespace Peltafen.Compliance.LdiModule.Search
         [HttpPost]
         public async Task UpdateRegisteredEvaluation(OnLineEvaluationInput input)
         {
-            // A registered evaluation is updated by registering its revision: the input names the
-            // evaluation (EvaluationId), which must be the latest of its chain, and the new one
-            // takes its place with the given matches, labels, bulletins and opinion.
-            if (input == null || input.EvaluationId <= 0)
+            var userId = AbpSession.GetUserId();
+            var tenantId = GetCurrentTenantIdOrCrash();
+            using var tenancy = CurrentUnitOfWork.SetTenantId(tenantId);
+            using var uow = UnitOfWorkManager.Begin();
+            try
             {
-                throw new UserFriendlyException($"{L("Ldi.ArgumentNullOrEmpty")}: EvaluationId");
+                using var _ = LdiContextCounter.TrackContext(LdiContext);
+                using var __ = EntityFrameworkCore.ComplianceEntityFrameworkCoreModule.EnsureAutoSaveChanges(LdiContext);
+                // The evaluation the input describes (input.Evaluation holds the verdict)
+                var inputEvaluation = ToRegisteredEvaluation(input, tenantId, userId);
+                // Valida os dados da entidade principal
+                var matches = inputEvaluation.Matches
+                    .Where(x => "NOT" != x.Hit?.Fuente?.Kind?.Code).ToList();
+                // Validate input
+                if (null == matches || !matches.Any())
+                {
+                    throw new UserFriendlyException($"{L("Ldi.ArgumentNullOrEmpty")}: matches");
+                }
+                var bulletins = inputEvaluation.Bulletins
+                    .Where(x => x.Register).ToList();
+                // Having no bulletins to register is allowed and only logged as a warning.
+                if (null == bulletins || !bulletins.Any())
+                {
+                    Logger.Warn($"{GetType().Name}: obviously we're here without bulletins!");
+                }
+                // Insert or Update the Evaluation
+                emPreferredTimeZoneId.Value = await _timeZoneService.CalculatePreferredTimezoneIdAsync(
+                    await SettingManager.GetSettingValueAsync(Abp.Timing.TimingSettingNames.TimeZone), Abp.Timing.Clock.Provider, tenantId, userId);
+                var evaluation = ToRegisteredEvaluation(input, tenantId, userId, withItems: false);
+                // For an existing id the stored evaluation is removed with its matches, labels and
+                // bulletins, and the same instance is then written back with the new ones.
+                // FirstAsync throws if that id does not exist.
+                if (0L < input.EvaluationId)
+                {
+                    evaluation = await LdiContext.Evaluations.Include(x => x.Matches).Include(x => x.Bulletins).Include(x => x.Labels)
+                        .Where(x => x.Id == input.EvaluationId).FirstAsync();
+                    LdiContext.Evaluations.Remove(evaluation);
+                }
+                // Insert or Update the Source(s)
+                foreach (var m in matches)
+                {
+                    // Matches without a hit are skipped here and are not added to the evaluation.
+                    if (null == m.Hit) continue;
+                    if (null != m.Source)
+                    {
+                        // When the match already carries a Source, these descriptive fields are
+                        // cleared before serialization. As a result Details keeps only the
+                        // remaining fields, because nulls are omitted.
+                        m.Hit.Fuente = null;
+                        m.Hit.Recordatorio = null;
+                        m.Hit.Cedula = null;
+                        m.Hit.Recurso = null;
+                        m.Hit.Image = null;
+                        m.Hit.Image1 = null;
+                        m.Hit.Image2 = null;
+                        m.Hit.Image3 = null;
+                        m.Hit.Boletin = null;
+                        m.Hit.Boletin2 = null;
+                        m.Hit.Titulo = null;
+                        m.Hit.Notificacion = null;
+                        m.Hit.Firmantes = null;
+                        m.Hit.Acto = null;
+                        m.Hit.TituloSeccion = null;
+                        m.Hit.ExternalSource = null;
+                        m.Hit.SnippetFull = null;
+                        m.Hit.SnippetPartial = null;
+                    }
+                    // The stored document is a JSON copy of the hit that leaves out null values.
+                    // Numbers may also be read back from strings.
+                    m.SerializedResponseDocument = JsonSerializer.Serialize(m.Hit, new JsonSerializerOptions
+                    {
+                        IgnoreNullValues = true,
+                        NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
+                    });
+                    evaluation.Matches.Add(m);
+                }
+                // Set the labels
+                var insertedLabels = new List<string>();
+                // A label is accepted only if it is non-empty, 30 characters or shorter, and not
+                // already added. Duplicates are caught because the lazy filter runs during the
+                // foreach, after each earlier label was added to insertedLabels. For example,
+                // ["a","a","b"] gives ["a","b"].
+                var labels = InputLabels(input).Where(x =>
+                        x.IsPresent() && x.Length <= 30 && !insertedLabels.Contains(x));
+                foreach (var label in labels)
+                {
+                    insertedLabels.Add(label);
+                    evaluation.Labels.Add(new EvaluationLabel
+                    {
+                        Label = label, TenantId = tenantId, CreatedBy = userId
+                    });
+                }
+                // Set the bulletins
+                evaluation.Bulletins.AddRange(bulletins);
+                // Prepare do empuxo
+                LdiContext.Evaluations.Update(evaluation);
+                // The save and the unit-of-work completion must both succeed, or else nothing is
+                // committed by this unit of work.
+                await LdiContext.SaveChangesAsync();
+                await uow.CompleteAsync();
             }
-
-            await RegisterEvaluationAsync(input);
+            catch (Exception exc)
+            {
+                Logger.Error("UpdateRegisteredEvaluation failed!", exc);
+                if (exc.InnerException is SqlException sqlexc)
+                {
+                    Logger.Error($"sqlexc.ErrorCode:{sqlexc.ErrorCode}");
+                    Logger.Error($"sqlexc.LineNumber:{sqlexc.LineNumber}");
+                    Logger.Error($"sqlexc.Number:{sqlexc.Number}");
+                    Logger.Error($"sqlexc.Procedure:{sqlexc.Procedure}");
+                    Logger.Error($"sqlexc.Source:{sqlexc.Source}");
+                    Logger.Error($"sqlexc.State:{sqlexc.State}");
+                    // SQL Server error 1205 marks this transaction as a deadlock victim, so the
+                    // user is asked to retry later. Every other error passes its raw message on to
+                    // the user.
+                    if (1205 == sqlexc.Number)
+                    {
+                        throw new UserFriendlyException(L("Ldi.DeadlockRetryAfterFewMinutes"));
+                    }
+                }
+                // Unexpected error
+                throw new UserFriendlyException(exc.Message);
+            }
         }
 
         public async Task<InformacionFiscalOutput> GetInformacionFiscal(string idTributaria)

@@ -383,14 +383,12 @@ namespace Peltafen.Compliance.LdiModule.Search {
             // side.
             int tenantId = this.AbpSession.GetTenantId();
 
-            var availableSources = this.GetAvailableSources(tenantId);
-
             return new AdvancedSearchViewModel {
-                Configurations = await this.GetSearchConfigurationsAsync(tenantId, availableSources),
-                BulletinsCountries = this.ObjectMapper.Map<List<HostBulletinsCountryDto>>(await this._hostBulletinsCountryRepo.GetAllListAsync()),
-                BulletinsCountryRegions = this.ObjectMapper.Map<List<HostBulletinsCountryRegionDto>>(await this._hostBulletinsCountryRegionRepo.GetAllListAsync()),
-                BulletinsTerms = this.ObjectMapper.Map<List<HostBulletinsTermDto>>(await this._hostBulletinsTermRepo.GetAllListAsync()),
-                Sources = this.ObjectMapper.Map<List<HostSourceDto>>(availableSources)
+                OnLineSearchUsageCount = await this.GetServiceUsageCountAsync(LdiServiceKind.ElasticSearch0),
+                NameSynonyms = await this.GetNameSynonymsAsync(),
+                Modes = this.GetModes(),
+                Sources = this.ObjectMapper.Map<List<HostSourceDto>>(this.GetAvailableSources(tenantId)),
+                DefaultSource = Consts.DefaultSource.Caption
             };
         }
 

@@ -73,6 +73,7 @@ namespace Peltafen.Compliance.LdiModule
         EvaluateV2 = EvaluationFromApi,
         OnLine = OnLineEvaluation,
         OnLine_Search_Sources = OnLineEvaluation,
+        ElasticSearch0 = OnLineEvaluation,
         OnLineSearchSourcesForRelatedItems = SearchRelatedItems,
         InformacionFiscal = SearchInformacionFiscal,
         PackColombiaMuisca = SearchPackColombiaMuisca,

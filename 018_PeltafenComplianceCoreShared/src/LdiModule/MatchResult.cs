@@ -39,6 +39,7 @@ namespace Peltafen.Compliance.LdiModule
         ManualNegative = Negative,
         MarkedNegative = Negative,
         ProfilesOnly = Posible,
+        PotentialMatch = Posible,
         SystemPositive = Positive
     }
 }

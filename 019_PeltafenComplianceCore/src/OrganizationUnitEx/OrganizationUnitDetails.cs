@@ -38,5 +38,14 @@ namespace Peltafen.Compliance.OrganizationUnitEx
         public int? EmpresaId { get; set; }
 
         public int? SucursalId { get; set; }
+
+        /// <summary>
+        /// The code of the unit that is this unit's department (the Sos alerts started for its
+        /// users go to that department).
+        /// </summary>
+        [MaxLength(128)]
+        public string DepartmentCode { get; set; }
+
+        public Abp.Organizations.OrganizationUnit OrganizationUnit { get; set; }
     }
 }

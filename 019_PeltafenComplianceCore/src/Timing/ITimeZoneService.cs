@@ -9,5 +9,11 @@ namespace Peltafen.Compliance.Timing
     public interface ITimeZoneService
     {
         Task<string> GetDefaultTimezoneAsync(SettingScopes settingScopes, int? tenantId);
+
+        /// <summary>
+        /// The user's time zone id when the clock keeps several time zones (UTC), else the given
+        /// default.
+        /// </summary>
+        Task<string> CalculatePreferredTimezoneIdAsync(string defaultTimezoneId, Abp.Timing.IClockProvider clock, int? tenantId, long? userId);
     }
 }

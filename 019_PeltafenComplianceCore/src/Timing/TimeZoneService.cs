@@ -27,5 +27,21 @@ namespace Peltafen.Compliance.Timing
 
             return await _settingManager.GetSettingValueForApplicationAsync(TimingSettingNames.TimeZone);
         }
+
+        public async Task<string> CalculatePreferredTimezoneIdAsync(string defaultTimezoneId, IClockProvider clock, int? tenantId, long? userId)
+        {
+            // A clock without time zones (local time) leaves dates as they are: the default applies.
+            if (clock == null || !clock.SupportsMultipleTimezone)
+            {
+                return defaultTimezoneId;
+            }
+
+            // The user's setting falls back to the tenant's and the application's.
+            var timezoneId = userId.HasValue
+                ? await _settingManager.GetSettingValueForUserAsync(TimingSettingNames.TimeZone, tenantId, userId.Value)
+                : await GetDefaultTimezoneAsync(SettingScopes.Tenant, tenantId);
+
+            return string.IsNullOrWhiteSpace(timezoneId) ? defaultTimezoneId : timezoneId;
+        }
     }
 }

@@ -18,6 +18,8 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
         public virtual DbSet<EvaluationClobData> EvaluationClobData { get; set; }
 
+        public virtual DbSet<EvaluationLabel> EvaluationLabels { get; set; }
+
         public virtual DbSet<SearchConfiguration> SearchConfigurations { get; set; }
 
         public virtual DbSet<HostSource> HostSources { get; set; }
@@ -51,6 +53,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.HasOne(x => x.CreatedBy).WithMany().OnDelete(DeleteBehavior.Restrict);
                 b.HasOne(x => x.EvaluatedBy).WithMany().OnDelete(DeleteBehavior.Restrict);
                 b.HasOne(x => x.NextEvaluation).WithMany().OnDelete(DeleteBehavior.Restrict);
+                b.HasMany(x => x.Labels).WithOne().HasForeignKey("EvaluationId").IsRequired();
             });
 
             modelBuilder.Entity<EvaluationMatch>(b =>

@@ -147,6 +147,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 
             RestrictDeletes(modelBuilder, "Sos");
             OnModelCreatingSosListViews(modelBuilder);
+            OnModelCreatingSosAlertList(modelBuilder);
         }
 
         /// <summary>

@@ -33,5 +33,16 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         {
             IocManager.RegisterAssemblyByConvention(typeof(ComplianceEntityFrameworkCoreModule).GetAssembly());
         }
+
+        /// <summary>
+        /// Makes the context detect the changes of the entities it tracks when it saves, until the
+        /// returned scope is disposed (the context's own setting comes back then).
+        /// </summary>
+        public static IDisposable EnsureAutoSaveChanges(DbContext context)
+        {
+            var detectChanges = context.ChangeTracker.AutoDetectChangesEnabled;
+            context.ChangeTracker.AutoDetectChangesEnabled = true;
+            return new Abp.DisposeAction(() => context.ChangeTracker.AutoDetectChangesEnabled = detectChanges);
+        }
     }
 }

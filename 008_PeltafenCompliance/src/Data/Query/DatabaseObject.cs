@@ -12,6 +12,19 @@ namespace Peltafen.Compliance.Data.Query
         /// </summary>
         private string _alias;
 
+        /// <summary>
+        /// What a segment condition's operand stands for (the Sos segment model derives its
+        /// operands from this class).
+        /// </summary>
+        public enum DbObjType { Column, Info, Constant, Parameter, Function, Condition }
+
+        /// <summary>
+        /// For derived operands that carry no schema (a constant, a parameter, a condition).
+        /// </summary>
+        protected DatabaseObject()
+        {
+        }
+
         public DatabaseObject(Repository repository)
         {
             if (repository == null) throw new ArgumentNullException(nameof(repository));

@@ -10,5 +10,7 @@ namespace Peltafen.Compliance.Users.Dto
         public string Name { get; set; }
 
         public string Surname { get; set; }
+
+        public string EmailAddress { get; set; }
     }
 }

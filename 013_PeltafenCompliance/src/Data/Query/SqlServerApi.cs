@@ -35,6 +35,16 @@ namespace Peltafen.Compliance.Data.Query
             _transaction = null;
         }
 
+        /// <summary>
+        /// Works on the connection of the given EF context when that is a SQL Server connection;
+        /// otherwise (another provider) on an unopened SqlConnection with no connection string, which
+        /// fails when it is opened.
+        /// </summary>
+        public SqlServerApi(Microsoft.EntityFrameworkCore.DbContext context)
+            : this(Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.GetDbConnection(context.Database) as SqlConnection ?? new SqlConnection())
+        {
+        }
+
         #endregion
 
         #region Public properties

@@ -14,6 +14,8 @@ namespace Abp.Authorization.Users
 
         public virtual bool IsDeleted { get; set; }
 
+        public virtual Abp.Organizations.OrganizationUnit OrganizationUnit { get; set; }
+
         public UserOrganizationUnit()
         {
         }
