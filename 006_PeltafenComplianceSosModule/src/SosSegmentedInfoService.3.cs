@@ -8,6 +8,7 @@ using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.UI;
 using Peltafen.Compliance.Data;
+using Peltafen.Compliance.Data.Builders;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
@@ -31,12 +32,15 @@ namespace Peltafen.Compliance.SosModule
         #region Concesionarios Operación
 
         /// <summary>
-        /// Builds the dealer-operation segment: the operation with its lookups, narrowed by the
-        /// rule's conditions (GetBaseInfoForSegmentedInsightFinding).
+        /// Builds the segment from the data set, adds the dealer-operation layer, then lets the
+        /// rule's conditions narrow it. Unlike the account-holder variant, the optional flag of
+        /// ApplyConditionsAsync keeps its default here.
         /// </summary>
         private async Task<Segment> BuildForRule_ConcesionariosOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await GetBaseInfoForSegmentedInsightFinding(tenantId, personId, dataSet, rule);
+            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
+                .WithSegmentLayers(InitializeLayer_SosConcesionariosOperacion()), tenantId, personId, rule)
+                .BuildAsync();
         }
 
         /// <summary>
@@ -130,7 +134,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_ConcesionariosOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await GetSegmentedData(tenantId, dataSetColumn);
+            return Array.Empty<NameValue>();
         }
 
         #endregion Concesionarios Operación
@@ -138,12 +142,14 @@ namespace Peltafen.Compliance.SosModule
         #region Cuenta Person
 
         /// <summary>
-        /// Builds the account-holder segment: the person's accounts narrowed by the rule's
-        /// conditions (GetSegmentForRuleAsync).
+        /// This variant passes false as the extra argument of ApplyConditionsAsync, unlike the
+        /// other data sets, so conditions are applied differently for account holders.
         /// </summary>
         private async Task<Segment> BuildForRule_CuentaPersonAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await GetSegmentForRuleAsync(tenantId, rule, dataSet, personId);
+            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
+                .WithSegmentLayers(InitializeLayer_SosCuentaPerson()), tenantId, personId, rule, false)
+                .BuildAsync();
         }
 
         /// <summary>
@@ -211,7 +217,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CuentaPersonAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await GetDataSource(tenantId, dataSetColumn);
+            return Array.Empty<NameValue>();
         }
 
         #endregion Cuenta Person
@@ -219,11 +225,13 @@ namespace Peltafen.Compliance.SosModule
         #region Customer
 
         /// <summary>
-        /// Builds the customer segment (GetSosCustomerSegmentAsync).
+        /// Builds the customer segment with the default condition handling.
         /// </summary>
         private async Task<Segment> BuildForRule_CustomerAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await GetSosCustomerSegmentAsync(dataSet, rule, tenantId, personId);
+            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
+                .WithSegmentLayers(InitializeLayer_SosCustomer()), tenantId, personId, rule)
+                .BuildAsync();
         }
 
         /// <summary>
@@ -392,7 +400,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CustomerAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await DataSetListSource(dataSetColumn, tenantId);
+            return Array.Empty<NameValue>();
         }
 
         #endregion Customer
@@ -400,11 +408,13 @@ namespace Peltafen.Compliance.SosModule
         #region Cva Operación
 
         /// <summary>
-        /// Builds the exchange-operation segment (BuildSegmentAsync).
+        /// Builds the exchange-operation segment with the default condition handling.
         /// </summary>
         private async Task<Segment> BuildForRule_CvaOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await BuildSegmentAsync(tenantId, personId, dataSet, rule);
+            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
+                .WithSegmentLayers(InitializeLayer_SosCvaOperacion()), tenantId, personId, rule)
+                .BuildAsync();
         }
 
         /// <summary>
@@ -562,7 +572,7 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColValueOptions_CvaOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await GetList(dataSetColumn, tenantId);
+            return Array.Empty<NameValue>();
         }
 
         #endregion Cva Operación
@@ -570,11 +580,13 @@ namespace Peltafen.Compliance.SosModule
         #region Psp Operación
 
         /// <summary>
-        /// Builds the segment for this operation data set (BuildSosPspOperacionSegment).
+        /// Builds the segment for this operation data set with the default condition handling.
         /// </summary>
         private async Task<Segment> BuildForRule_PspOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await BuildSosPspOperacionSegment(dataSet, rule, tenantId, personId);
+            return await ApplyConditionsAsync(SegmentBuilder.New(dataSet, tenantId)
+                .WithSegmentLayers(InitializeLayer_SosPspOperacion()), tenantId, personId, rule)
+                .BuildAsync();
         }
 
         #endregion Psp Operación

@@ -6,6 +6,8 @@ using Abp;
 using Abp.Dependency;
 using Abp.Extensions;
 using Abp.Localization;
+using Peltafen.Compliance.Sos.Core.SosOperacions.SgrOperacions;
+using Peltafen.Compliance.Sos.Core.SosOperacions.PspOperacions;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
@@ -110,20 +112,62 @@ namespace Peltafen.Compliance.SosModule
         #region Operation DataSetColumn build methods
 
         /// <summary>
-        /// Returns choice lists for building a rule column (the accumulator steps, GetInfo).
+        /// Returns choice lists for building a rule column. An unknown column name throws instead
+        /// of returning an empty list.
         /// </summary>
         private async Task<NameValue[]> GetDSColBuildStepOptions_PspOperacionAsync(int? tenantId,
             DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
+            switch (dataSetColumn.Name)
+            {
+                case EntityPspInfo.cliId:
+                    var cliRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+
+                    // Name and value are both the row Id as text, and Distinct removes repeated
+                    // pairs.
+                    return await cliRepo.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+
+                case EntityPspInfo.operacionNro:
+                    var entityRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+
+                    return await entityRepo.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+            }
+
+            // Reached only when no case matched, because every case returns.
+            throw new SosComplianceException("NotImplemented - '" + dataSetColumn.Name + "'");
         }
 
         /// <summary>
-        /// The pick list of a Psp column (Source).
+        /// Mirrors the build-step options for Psp columns; any other column name throws.
         /// </summary>
         private async Task<NameValue[]> GetDSColValueOptions_PspOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await Source(tenantId.Value, dataSetColumn);
+            switch (dataSetColumn.Name)
+            {
+                case EntityPspInfo.cliId:
+                    var cliRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+
+                    return await cliRepo.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+
+                case EntityPspInfo.operacionNro:
+                    var entityRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+
+                    return await entityRepo.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+            }
+
+            throw new SosComplianceException("NotImplemented - '" + dataSetColumn.Name + "'");
         }
 
         #endregion
@@ -371,15 +415,57 @@ namespace Peltafen.Compliance.SosModule
         private async Task<NameValue[]> GetDSColBuildStepOptions_SgrOperacionAsync(int? tenantId,
             DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
+            switch (dataSetColumn.Name)
+            {
+                case EntitySgrOperacionCatalogTypeIdInfo.colId:
+                    var entityRepo1 = await GetRepositoryAsync(tenantId, EntitySgrOperacionCatalogTypeIdInfo.tableName, true);
+
+                    // Name is the row Id and value is CodId, both as text, so the list shows codes
+                    // while keeping the Id as the key.
+                    return await entityRepo1.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.CodId.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+
+                case EntitySgrProductoCatalogTypeInfo.colId:
+                    var entityRepo2 = await GetRepositoryAsync(tenantId, EntitySgrProductoCatalogTypeInfo.tableName, true);
+
+                    return await entityRepo2.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.CodId.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+            }
+
+            // Column names other than the two catalog ids are rejected here.
+            throw new SosComplianceException("NotImplemented - '" + dataSetColumn.Name + "'");
         }
 
         /// <summary>
-        /// The pick list of an Sgr column (GetColumnNameValuesAsync).
+        /// Mirrors the build-step options for Sgr: the same two catalog columns give the same
+        /// Id/CodId pairs.
         /// </summary>
         private async Task<NameValue[]> GetDSColValueOptions_SgrOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await GetColumnNameValuesAsync(tenantId, dataSetColumn);
+            switch (dataSetColumn.Name)
+            {
+                case EntitySgrOperacionCatalogTypeIdInfo.colId:
+                    var entityRepo1 = await GetRepositoryAsync(tenantId, EntitySgrOperacionCatalogTypeIdInfo.tableName, true);
+
+                    return await entityRepo1.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.CodId.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+
+                case EntitySgrProductoCatalogTypeInfo.colId:
+                    var entityRepo2 = await GetRepositoryAsync(tenantId, EntitySgrProductoCatalogTypeInfo.tableName, true);
+
+                    return await entityRepo2.CreateAppQuery()
+                            .Select(e => new NameValue(e.Id.ToString(), e.CodId.ToString()))
+                            .Distinct()
+                            .ToArrayAsync();
+            }
+
+            throw new SosComplianceException("NotImplemented - '" + dataSetColumn.Name + "'");
         }
 
         #endregion

@@ -181,13 +181,13 @@ namespace Peltafen.Compliance.SosModule
                     // PSP
                     if (dataSet.Name == "Sos.Psp.Operacion")
                     {
-                        return await GetDSColBuildStepOptions_PspOperacionAsync(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // SGR
                     if (dataSet.Name == "Sos.Sgr.Operacion")
                     {
-                        return await GetDSColBuildStepOptions_SgrOperacionAsync(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
                     }
                 }
             }
@@ -227,37 +227,37 @@ namespace Peltafen.Compliance.SosModule
                     // Concesionarios
                     if (dataSet.Name == "Sos.Concesionarios.Operacion")
                     {
-                        return await GetDSColValueOptions_ConcesionariosOperationAsync(tenantId, dataSetColumn);
+                        return await GetSegmentedData(tenantId, dataSetColumn);
                     }
 
                     // Cuenta
                     if (dataSet.Name == "Sos.CuentaPerson")
                     {
-                        return await GetDSColValueOptions_CuentaPersonAsync(tenantId, dataSetColumn);
+                        return await GetDataSource(tenantId, dataSetColumn);
                     }
 
                     // Customer
                     if (dataSet.Name == "Sos.Customer")
                     {
-                        return await GetDSColValueOptions_CustomerAsync(tenantId, dataSetColumn);
+                        return await DataSetListSource(dataSetColumn, tenantId);
                     }
 
                     // CVA
                     if (dataSet.Name == "Sos.Cva.Operacion")
                     {
-                        return await GetDSColValueOptions_CvaOperationAsync(tenantId, dataSetColumn);
+                        return await GetList(dataSetColumn, tenantId);
                     }
 
                     // PSP
                     if (dataSet.Name == "Sos.Psp.Operacion")
                     {
-                        return await GetDSColValueOptions_PspOperationAsync(tenantId, dataSetColumn);
+                        return await Source(tenantId.Value, dataSetColumn);
                     }
 
                     // SGR
                     if (dataSet.Name == "Sos.Sgr.Operacion")
                     {
-                        return await GetDSColValueOptions_SgrOperationAsync(tenantId, dataSetColumn);
+                        return await GetColumnNameValuesAsync(tenantId, dataSetColumn);
                     }
                 }
             }
