@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -66,6 +67,22 @@ namespace Peltafen.Compliance.Tests
         public async Task<JObject> GetAsync(string url, string token = null)
         {
             return await SendAsync(new HttpRequestMessage(HttpMethod.Get, url), token);
+        }
+
+        /// <summary>
+        /// Runs one statement with @p, @p1, ... bound to the values, and returns its first value.
+        /// </summary>
+        public async Task<long> ScalarAsync(string sql, params object[] values)
+        {
+            await using var connection = new NpgsqlConnection(Services.GetRequiredService<IConfiguration>()["ConnectionStrings:Default"]);
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand(sql, connection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue(i == 0 ? "p" : "p" + i, values[i]);
+            }
+
+            return Convert.ToInt64(await command.ExecuteScalarAsync());
         }
 
         public async Task<string> LogInAsync(string userName, string password, string tenancyName)

@@ -2,11 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -14,65 +12,20 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The Elasticsearch stand-in (stubs/ExternalServices) on a free loopback port, with one
-    /// sanctions list of two persons.
-    /// </summary>
-    public sealed class LdiApiStandIn : IAsyncLifetime
-    {
-        private const string Records = @"{
-  ""elasticsearch"": {
-    ""users"": { ""ldi"": ""ldi-secret"" },
-    ""indices"": {
-      ""ldi"": [
-        { ""_id"": ""1001"", ""fuente"": ""A_SAN"", ""source"": ""A_SAN"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""fechanovedad"": ""01/02/2026"" },
-        { ""_id"": ""2002"", ""fuente"": ""A_SAN"", ""source"": ""A_SAN"", ""nombre"": ""MARIA ELENA GOMEZ"", ""number"": ""30999888"", ""iddocumento"": ""30999888"", ""fechanovedad"": ""15/03/2026"" }
-      ],
-      ""ldi_default"": []
-    }
-  }
-}";
-
-        private WebApplication _app;
-        private string _dataFile;
-
-        public string Address { get; private set; }
-
-        public async Task InitializeAsync()
-        {
-            _dataFile = Path.Combine(Path.GetTempPath(), "ldiapi-records-" + Guid.NewGuid().ToString("N") + ".json");
-            await File.WriteAllTextAsync(_dataFile, Records);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Address = "http://127.0.0.1:" + port;
-            _app = ExternalServices.Program.Build(_dataFile, Address);
-            await _app.StartAsync();
-        }
-
-        public async Task DisposeAsync()
-        {
-            await _app.StopAsync();
-            await _app.DisposeAsync();
-            File.Delete(_dataFile);
-        }
-    }
-
-    /// <summary>
     /// The Ldi API's Evaluate (POST /api/ldi/Evaluate): persons searched in a configuration's
     /// sources and stored as evaluations, and the errors it answers in its body.
     /// </summary>
     [Collection("Host")]
-    public class LdiApiEvaluateTests : IClassFixture<LdiApiStandIn>
+    public class LdiApiEvaluateTests : IClassFixture<LdiStandIn>
     {
         private const string Api = "/api/services/app/";
         private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         private static bool _ready;
 
         private readonly ComplianceHostFixture _host;
-        private readonly LdiApiStandIn _standIn;
+        private readonly LdiStandIn _standIn;
 
-        public LdiApiEvaluateTests(ComplianceHostFixture host, LdiApiStandIn standIn)
+        public LdiApiEvaluateTests(ComplianceHostFixture host, LdiStandIn standIn)
         {
             _host = host;
             _standIn = standIn;

@@ -29,7 +29,8 @@ namespace Peltafen.Compliance.Tests
     ""indices"": {
       ""ldi"": [
         { ""_id"": ""1001"", ""fuente"": ""T_OFAC"", ""source"": ""T_OFAC"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""observaciones"": ""SDN"", ""fechanovedad"": ""01/02/2026"" },
-        { ""_id"": ""2002"", ""fuente"": ""T_ONU"", ""source"": ""T_ONU"", ""nombre"": ""MARIA ELENA GOMEZ"", ""number"": ""30999888"", ""iddocumento"": ""30999888"", ""fechanovedad"": ""15/03/2026"" }
+        { ""_id"": ""2002"", ""fuente"": ""T_ONU"", ""source"": ""T_ONU"", ""nombre"": ""MARIA ELENA GOMEZ"", ""number"": ""30999888"", ""iddocumento"": ""30999888"", ""fechanovedad"": ""15/03/2026"" },
+        { ""_id"": ""3003"", ""fuente"": ""A_SAN"", ""source"": ""A_SAN"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""fechanovedad"": ""01/02/2026"" }
       ]
     }
   },

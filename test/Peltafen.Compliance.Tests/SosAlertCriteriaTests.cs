@@ -97,9 +97,9 @@ namespace Peltafen.Compliance.Tests
             Assert.Contains("Zëvendës drejtori", await Error(url, body));
 
             var position = (long)(await _host.PostAsync("/api/services/app/OrganizationUnit/CreateOrUpdateUserPosition", new { name = "Zëvendës drejtori" }, _token))["result"]["id"];
-            await ScalarAsync("insert into \"OrganizationUnitUserPosition\"(\"OrganizationUnitId\",\"UserId\",\"PositionId\") values (@p, @p1, @p2) returning 1", _unitId, _adminId, position);
+            await _host.ScalarAsync("insert into \"OrganizationUnitUserPosition\"(\"OrganizationUnitId\",\"UserId\",\"PositionId\") values (@p, @p1, @p2) returning 1", _unitId, _adminId, position);
             await Post(url, body);
-            Assert.Equal(_adminId, await ScalarAsync("select p.\"UserId\" from \"Sos\".\"Alert\" a join \"Sos\".\"AlertWorkflowParty\" p on p.\"Id\" = a.\"WorkflowPartyId\" where a.\"Id\" = @p and a.\"WorkflowInstanceId\" is not null and p.\"Code\" like 'CR/%'", alert));
+            Assert.Equal(_adminId, await _host.ScalarAsync("select p.\"UserId\" from \"Sos\".\"Alert\" a join \"Sos\".\"AlertWorkflowParty\" p on p.\"Id\" = a.\"WorkflowPartyId\" where a.\"Id\" = @p and a.\"WorkflowInstanceId\" is not null and p.\"Code\" like 'CR/%'", alert));
             Assert.Contains("already has a workflow", await Error(url, body));
         }
 
@@ -116,10 +116,10 @@ namespace Peltafen.Compliance.Tests
         }
 
         private Task<long> CategoryAsync() =>
-            ScalarAsync("insert into \"Sos\".\"AlertCriteriaCategory\"(\"TenantId\",\"Name\") values (@p, @p1) returning \"Id\"", _tenantId, "Cat " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            _host.ScalarAsync("insert into \"Sos\".\"AlertCriteriaCategory\"(\"TenantId\",\"Name\") values (@p, @p1) returning \"Id\"", _tenantId, "Cat " + Guid.NewGuid().ToString("N").Substring(0, 6));
 
         private Task<long> InsertCriteriaAsync(long category, long? subcategory, string expression, string customerExpression, bool deprecated = false) =>
-            ScalarAsync("insert into \"Sos\".\"AlertCriteria\"(\"TenantId\",\"Code\",\"IsDeprecated\",\"CategoryCriteriaId\",\"SubcategoryCriteriaId\",\"CriteriaExpression\",\"AlertingCustomerExpression\") " +
+            _host.ScalarAsync("insert into \"Sos\".\"AlertCriteria\"(\"TenantId\",\"Code\",\"IsDeprecated\",\"CategoryCriteriaId\",\"SubcategoryCriteriaId\",\"CriteriaExpression\",\"AlertingCustomerExpression\") " +
                 "values (@p, @p1, @p2, @p3, @p4, @p5, @p6) returning \"Id\"", _tenantId, "CR-" + Guid.NewGuid().ToString("N").Substring(0, 8), deprecated, category, (object)subcategory ?? DBNull.Value, expression, customerExpression);
 
         private async Task<string> CodeAsync(long criteria)
@@ -134,11 +134,11 @@ namespace Peltafen.Compliance.Tests
         private async Task<long> InsertAlertAsync(long criteria, string qualification, bool withParty = false)
         {
             object party = withParty
-                ? await ScalarAsync("insert into \"Sos\".\"AlertWorkflowParty\"(\"TenantId\",\"Code\",\"CustomerId\") values (@p, 'seed', @p1) returning \"Id\"", _tenantId, _customerId)
+                ? await _host.ScalarAsync("insert into \"Sos\".\"AlertWorkflowParty\"(\"TenantId\",\"Code\",\"CustomerId\") values (@p, 'seed', @p1) returning \"Id\"", _tenantId, _customerId)
                 : DBNull.Value;
-            var id = await ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\",\"DueCriteriaId\",\"WorkflowPartyId\") " +
+            var id = await _host.ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\",\"DueCriteriaId\",\"WorkflowPartyId\") " +
                 "values ((select coalesce(max(\"AlertNo\"), 1000) + 1 from \"Sos\".\"Alert\"), @p, @p1, @p2, now(), false, false, false, false, @p3, @p4, @p5) returning \"Id\"", _tenantId, _configId, _personId, qualification, criteria, party);
-            await ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\") values (@p, @p1) returning \"AlertId\"", id, _tenantId);
+            await _host.ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\") values (@p, @p1) returning \"AlertId\"", id, _tenantId);
             return id;
         }
 
@@ -161,19 +161,6 @@ namespace Peltafen.Compliance.Tests
             var answer = await _host.PostAsync(Api + method, body, _token);
             Assert.False((bool)answer["success"]);
             return (string)answer["error"]["message"];
-        }
-
-        private async Task<long> ScalarAsync(string sql, params object[] values)
-        {
-            await using var connection = new NpgsqlConnection(_host.Services.GetRequiredService<IConfiguration>()["ConnectionStrings:Default"]);
-            await connection.OpenAsync();
-            await using var command = new NpgsqlCommand(sql, connection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.AddWithValue(i == 0 ? "p" : "p" + i, values[i]);
-            }
-
-            return Convert.ToInt64(await command.ExecuteScalarAsync());
         }
 
         /// <summary>
@@ -202,9 +189,9 @@ namespace Peltafen.Compliance.Tests
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", hostAdmin);
                 Assert.True((await _host.CreateClient().SendAsync(request)).IsSuccessStatusCode);
 
-                var idType = await ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Criterios', @p, false) returning \"Id\"", _tenantId);
-                _personId = await ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '40111222', @p1, 'Criterios Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
-                _customerId = await ScalarAsync("insert into \"People\".\"Customer\"(\"TenantId\",\"PersonId\",\"Identification\",\"EsPep\",\"RetentionAgent\",\"IsDeleted\",\"CreationTime\") values (@p, @p1, '40111222', false, false, false, now()) returning \"Id\"", _tenantId, _personId);
+                var idType = await _host.ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Criterios', @p, false) returning \"Id\"", _tenantId);
+                _personId = await _host.ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '40111222', @p1, 'Criterios Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
+                _customerId = await _host.ScalarAsync("insert into \"People\".\"Customer\"(\"TenantId\",\"PersonId\",\"Identification\",\"EsPep\",\"RetentionAgent\",\"IsDeleted\",\"CreationTime\") values (@p, @p1, '40111222', false, false, false, now()) returning \"Id\"", _tenantId, _personId);
 
                 var api = "/api/services/app/";
                 _unitId = (long)(await _host.PostAsync(api + "OrganizationUnit/CreateOrganizationUnit", new { displayName = "Criterios " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["result"]["id"];

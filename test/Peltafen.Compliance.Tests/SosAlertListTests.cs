@@ -78,9 +78,9 @@ namespace Peltafen.Compliance.Tests
             var mark = Guid.NewGuid().ToString("N");
             var pending = await InsertAlertAsync(mark);
             var treated = await InsertAlertAsync(mark);
-            await ScalarAsync("update \"Sos\".\"Alert\" set \"TreatedOnUtc\" = now() where \"Id\" = @p returning 1", treated);
+            await _host.ScalarAsync("update \"Sos\".\"Alert\" set \"TreatedOnUtc\" = now() where \"Id\" = @p returning 1", treated);
             var continued = await InsertAlertAsync(mark);
-            await ScalarAsync("update \"Sos\".\"Alert\" set \"WorkflowContinued\" = true where \"Id\" = @p returning 1", continued);
+            await _host.ScalarAsync("update \"Sos\".\"Alert\" set \"WorkflowContinued\" = true where \"Id\" = @p returning 1", continued);
 
             Assert.Equal(new[] { treated }, Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, isCompleted = true })));
             Assert.Equal(new[] { pending }, Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, isCompleted = false })));
@@ -91,9 +91,9 @@ namespace Peltafen.Compliance.Tests
 
         private async Task<long> InsertAlertAsync(string alertData, long? originalId = null)
         {
-            var id = await ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\",\"OriginalSosAlertId\") " +
+            var id = await _host.ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\",\"OriginalSosAlertId\") " +
                 "values ((select coalesce(max(\"AlertNo\"), 1000) + 1 from \"Sos\".\"Alert\"), @p, @p1, @p2, now(), false, false, false, false, 'Undefined', @p3) returning \"Id\"", _tenantId, _configId, _personId, (object)originalId ?? DBNull.Value);
-            await ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\",\"Payload\") values (@p, @p1, @p2) returning \"AlertId\"", id, _tenantId, alertData);
+            await _host.ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\",\"Payload\") values (@p, @p1, @p2) returning \"AlertId\"", id, _tenantId, alertData);
             return id;
         }
 
@@ -102,19 +102,6 @@ namespace Peltafen.Compliance.Tests
             var answer = await _host.PostAsync(Api + service, body, token ?? _token);
             Assert.True((bool)answer["success"], answer.ToString());
             return answer["result"];
-        }
-
-        private async Task<long> ScalarAsync(string sql, params object[] values)
-        {
-            await using var connection = new NpgsqlConnection(_host.Services.GetRequiredService<IConfiguration>()["ConnectionStrings:Default"]);
-            await connection.OpenAsync();
-            await using var command = new NpgsqlCommand(sql, connection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.AddWithValue(i == 0 ? "p" : "p" + i, values[i]);
-            }
-
-            return Convert.ToInt64(await command.ExecuteScalarAsync());
         }
 
         /// <summary>
@@ -141,8 +128,8 @@ namespace Peltafen.Compliance.Tests
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", hostAdmin);
                 Assert.True((await _host.CreateClient().SendAsync(request)).IsSuccessStatusCode);
 
-                var idType = await ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Lista', @p, false) returning \"Id\"", _tenantId);
-                _personId = await ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '30111222', @p1, 'Lista Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
+                var idType = await _host.ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Lista', @p, false) returning \"Id\"", _tenantId);
+                _personId = await _host.ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '30111222', @p1, 'Lista Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
 
                 var unit = (long)(await Post("OrganizationUnit/CreateOrganizationUnit", new { displayName = "Lista " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["id"];
                 var workflow = (string)(await Post("Workflow/CreateOrUpdateWorkflow", new { name = "Lista " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["id"];

@@ -114,7 +114,7 @@ namespace Peltafen.Compliance.Tests
             await Post($"Sos{business}/DeleteOperacion", new { operationIds = new[] { deleted }, reason = "Cargada por error" });
             list = await Post($"Sos{business}/GetOperacionesForList", new { from = DateTime.Today.AddDays(-5), to = DateTime.Today, notExpandedOnly = true, maxResultCount = 100 });
             Assert.DoesNotContain(list["operations"]["items"], x => (string)x["id"] == deleted);
-            Assert.Equal(1L, await ScalarAsync($"select count(*) from \"Sos\".\"{business}OperacionDeletion\" where \"Id\" = @p", deleted));
+            Assert.Equal(1L, await _host.ScalarAsync($"select count(*) from \"Sos\".\"{business}OperacionDeletion\" where \"Id\" = @p", deleted));
         }
 
         [Fact]
@@ -137,7 +137,7 @@ namespace Peltafen.Compliance.Tests
             attachment = (await Get($"SosAlert/GetAlertAttachments?alertId={alert}")).Single();
             Assert.Equal("Comprobante corregido", (string)attachment["description"]);
             Assert.NotEqual(first, (Guid)attachment["binaryObjectId"]);
-            Assert.Equal(0L, await ScalarAsync("select count(*) from \"AppBinaryObjects\" where \"Id\" = @p", first));
+            Assert.Equal(0L, await _host.ScalarAsync("select count(*) from \"AppBinaryObjects\" where \"Id\" = @p", first));
 
             var report = await Get($"SosAlert/GetAlertReport?id={alert}");
             var pdf = _host.Services.GetRequiredService<ITempFileCacheManager>().GetFile((string)report["fileToken"]);
@@ -167,7 +167,7 @@ namespace Peltafen.Compliance.Tests
             var started = await Post("SosAlert/StartWorkflowOfAlert", new { id = alert });
             Assert.True((bool)started["succeeded"]);
             var instance = (string)(await Get($"SosAlert/GetAlert?Id={alert}"))["workflowInstanceId"];
-            Assert.Equal(1L, await ScalarAsync("select count(*) from \"Workflows\".\"Job\" where \"InstanceId\" = @p", instance));
+            Assert.Equal(1L, await _host.ScalarAsync("select count(*) from \"Workflows\".\"Job\" where \"InstanceId\" = @p", instance));
             Assert.False((bool)(await Post("SosAlert/StartWorkflowOfAlert", new { id = alert }))["succeeded"]);
             Assert.Equal(instance, (string)(await Post("SosAlert/GetAlertsWithMissingWorkflowFromUserIntended", new { intendedAlerts = new[] { alert } })).Single()["workflowId"]);
 
@@ -233,9 +233,9 @@ namespace Peltafen.Compliance.Tests
 
         private async Task<long> InsertAlertAsync(long configId)
         {
-            var id = await ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"EmpresaPersonaId\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\") " +
+            var id = await _host.ScalarAsync("insert into \"Sos\".\"Alert\"(\"AlertNo\",\"TenantId\",\"AlertConfigurationId\",\"PersonId\",\"CreatedOnUtc\",\"EmpresaPersonaId\",\"ForcedClosure\",\"Noncompliance\",\"NoncomplianceAlert\",\"DisableQualificationChange\",\"Qualification\") " +
                 "values ((select coalesce(max(\"AlertNo\"), 1000) + 1 from \"Sos\".\"Alert\"), @p, @p1, @p2, now(), @p3, false, false, false, false, 'Undefined') returning \"Id\"", _tenantId, configId, _juanaId, _empresaId);
-            await ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\") values (@p, @p1) returning \"AlertId\"", id, _tenantId);
+            await _host.ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\") values (@p, @p1) returning \"AlertId\"", id, _tenantId);
             return id;
         }
 
@@ -250,7 +250,7 @@ namespace Peltafen.Compliance.Tests
                 "Psp" => ("", ""),
                 _ => (",\"Coeficiente\"", ",1")
             };
-            await ScalarAsync($"insert into \"Sos\".\"{business}Operacion\"(\"Id\",\"TenantId\",\"EsManual\",\"Expansion\",\"OperacionNro\",\"OperacionTipoId\",\"FechaOperacion\",\"FechaInformacion\",\"PersonId\",\"MonedaOperacionId\",\"MontoMonedaOperacion\",\"MontoMonedaLocal\",\"EmpresaTransaccionId\",\"SkipBusinessRules0\",\"BusinessRules0\",\"BusinessRules1\",\"CreationTime\",\"ProductoId\"{extra.Item1}) " +
+            await _host.ScalarAsync($"insert into \"Sos\".\"{business}Operacion\"(\"Id\",\"TenantId\",\"EsManual\",\"Expansion\",\"OperacionNro\",\"OperacionTipoId\",\"FechaOperacion\",\"FechaInformacion\",\"PersonId\",\"MonedaOperacionId\",\"MontoMonedaOperacion\",\"MontoMonedaLocal\",\"EmpresaTransaccionId\",\"SkipBusinessRules0\",\"BusinessRules0\",\"BusinessRules1\",\"CreationTime\",\"ProductoId\"{extra.Item1}) " +
                 $"values (@p, @p1, false, 0, @p, @p2, now() - interval '1 day', now(), @p3, @p4, @p6, @p6, @p7, false, false, false, now(), @p5{extra.Item2}) returning 1", id, _tenantId, _depositoId, _juanaId, _monedaId, _productoId, amount, _empresaId, _cuentaId);
             return id;
         }
@@ -303,22 +303,6 @@ namespace Peltafen.Compliance.Tests
         }
 
         /// <summary>
-        /// Runs one statement with @p, @p1, ... bound to the values, and returns its first value.
-        /// </summary>
-        private async Task<long> ScalarAsync(string sql, params object[] values)
-        {
-            await using var connection = new NpgsqlConnection(_host.Services.GetRequiredService<IConfiguration>()["ConnectionStrings:Default"]);
-            await connection.OpenAsync();
-            await using var command = new NpgsqlCommand(sql, connection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.AddWithValue(i == 0 ? "p" : "p" + i, values[i]);
-            }
-
-            return Convert.ToInt64(await command.ExecuteScalarAsync());
-        }
-
-        /// <summary>
         /// Once: the host admin turns the Sos features on for the tenant; a company, two persons,
         /// the descriptive values the operations and accounts name, a country and a currency.
         /// </summary>
@@ -358,7 +342,7 @@ namespace Peltafen.Compliance.Tests
                     await uow.CompleteAsync();
                 }
 
-                var country = await ScalarAsync("insert into \"Geo\".\"Country\"(\"Name\",\"IsDeleted\") values (@p, false) returning \"Id\"", "Argentina Sos");
+                var country = await _host.ScalarAsync("insert into \"Geo\".\"Country\"(\"Name\",\"IsDeleted\") values (@p, false) returning \"Id\"", "Argentina Sos");
                 _token = tenant;
                 _monedaId = (long)(await Post("SosParametrization/CreateOrUpdateMoneda", new { name = "Peso argentino", symbol = "ARS", countryId = country, isDeleted = false }))["id"];
                 await Post("SosUniversal/CreateOrUpdateCuenta", new { numeroCuenta = "OPS-1", tipoCuentaId = _tipoCuentaId, empresaId = _empresaId });
