@@ -169,12 +169,55 @@ namespace Peltafen.Compliance.SosModule
         }
 
         /// <summary>
-        /// Builds the rule query over AlycOperacion; the segment is built once, by
-        /// GetSosSegmentedInfoForSosOperacion.
+        /// Builds the rule query over AlycOperacion. Columns and entity conditions come from the
+        /// shared helper, while person and period filters are added here.
         /// </summary>
         private async Task<Segment> BuildForRule_AlycOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await GetSosSegmentedInfoForSosOperacion(tenantId, personId, dataSet, rule);
+            var d = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "AlycOperacion");
+            var domain = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "AlycOperacionSpo");
+            var cDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName);
+            var drDomain = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "AlycOperacion.OperacionTipo.RiskLevel");
+            var pDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.Producto.ClassName);
+            var prDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.Producto.ClassName + ".RiskLevel");
+            var pcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".Product");
+            var ofDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.OrigenFondos.ClassName);
+            var ofrDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.OrigenFondos.ClassName + ".RiskLevel");
+            var ofcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".OriginFunds");
+            var mpDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.ModalidadPago.ClassName);
+            var mprDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.ModalidadPago.ClassName + ".RiskLevel");
+            var mpcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".PaymentMethod");
+            // The helper creates the statement and returns the entity conditions as raw SQL text.
+            // Both out values must be used together, because the text refers to tables the
+            // statement joins.
+            this.BuildForRuleAddColumns(dataSet, tenantId, d, domain, cDomain, drDomain, pDomain, prDomain, pcDomain, ofDomain, ofrDomain, ofcDomain, mpDomain, mprDomain, mpcDomain, rule, out SelectStatement statement, out string whereEntityConditions);
+            // The raw condition names the AlycOperacion table directly and expects a @PersonId
+            // parameter. The parameter is supplied by the SearchCondition built from personId at
+            // the end.
+            var conditions = $"{whereEntityConditions} AND [Sos].[AlycOperacion].PersonId = @PersonId";
+            // get the dates related to the Fr and To Period Codes
+            var (To, Fr) = PeriodHelper.GetPeriodoToFr(rule.RuleRiskPeriod.PeriodoCode);
+            // we have to add dates conditions
+            if (To != null && Fr != null)
+            {
+                // The period filter targets the operation table d, not the Spo object, because
+                // FechaOperacion is read from the operation itself. Without a resolvable period
+                // code there is no date limit at all.
+                statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[]
+                {
+                    new ValuePredicate(new PredicateColumn("FechaOperacion", DataType.DateTime, d, "Operacion_FechaOperacion_Fr"), ComparisonOperator.GreaterThanEqual, Fr),
+                    new ValuePredicate(RelationalOperator.And, new PredicateColumn("FechaOperacion", DataType.DateTime, d, "Operacion_FechaOperacion_To"), ComparisonOperator.LessThanEqual, To)
+                }));
+            }
+            var seg = new Segment
+            {
+                Name = "GetSegmentedData_AlycOperacion",
+                Statement = statement
+            };
+            // finally, include the remaining conditions
+            seg.Statement.WhereConditions.Add(new SearchCondition(personId, conditions));
+
+            return seg;
         }
 
         /// <summary>
@@ -208,7 +251,7 @@ namespace Peltafen.Compliance.SosModule
                 DataSetDisplayName = rule.DataSetDisplayName
             };
             // build the segment
-            var seg = await BuildForRule_AlycOperacionAsync(ds, tenantId, personId, rule);
+            var seg = await GetSosSegmentedInfoForSosOperacion(tenantId, personId, ds, rule);
             // we have to exclude certain columns to display
             foreach (var column in seg.Statement.Columns.Where(x => !"Id".Equals(x.ColumnName)))
             {
@@ -307,12 +350,50 @@ namespace Peltafen.Compliance.SosModule
         #region BankingOperacion
 
         /// <summary>
-        /// Builds the rule query over BankingOperacion; the segment is built once, by
-        /// GenerateSegmentAsync.
+        /// This mirrors the Alyc builder over the BankingOperacion tables. Any change to filters or
+        /// order there likely needs the same change here.
         /// </summary>
         private async Task<Segment> BuildForRule_BankingOperacionAsync(DataSet dataSet, int? tenantId, long personId, Rule rule)
         {
-            return await GenerateSegmentAsync(dataSet, rule, tenantId, personId);
+            var d = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "BankingOperacion");
+            var domain = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "BankingOperacionSpo");
+            var cDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName);
+            var drDomain = new DatabaseObject(Peltafen.Compliance.SosModule.DataModels.Database.Sos, "BankingOperacion.OperacionTipo.RiskLevel");
+            var pDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.Producto.ClassName);
+            var prDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.Producto.ClassName + ".RiskLevel");
+            var pcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".Product");
+            var ofDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.OrigenFondos.ClassName);
+            var ofrDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.OrigenFondos.ClassName + ".RiskLevel");
+            var ofcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".OriginFunds");
+            var mpDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.ModalidadPago.ClassName);
+            var mprDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.Commons, Peltafen.Compliance.Data.DataModels.Common.ModalidadPago.ClassName + ".RiskLevel");
+            var mpcDomain = new DatabaseObject(Peltafen.Compliance.Data.DataModels.Database.People, Peltafen.Compliance.Data.DataModels.People.Customer.ClassName + ".PaymentMethod");
+            this.BuildForRuleAddColumns(dataSet, tenantId, d, domain, cDomain, drDomain, pDomain, prDomain, pcDomain, ofDomain, ofrDomain, ofcDomain, mpDomain, mprDomain, mpcDomain, rule, out SelectStatement statement, out string whereEntityConditions);
+            // The raw condition must name the BankingOperacion table, matching d, or the person
+            // filter would refer to a table not in the query.
+            var conditions = $"{whereEntityConditions} AND [Sos].[BankingOperacion].PersonId = @PersonId";
+            // get the dates related to the Fr and To Period Codes
+            var (To, Fr) = PeriodHelper.GetPeriodoToFr(rule.RuleRiskPeriod.PeriodoCode);
+            // we have to add dates conditions
+            if (To != null && Fr != null)
+            {
+                // As in the Alyc rule, the period is inclusive and applied to the operation table.
+                // It is skipped when either bound is missing.
+                statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And, new Predicate[]
+                {
+                    new ValuePredicate(new PredicateColumn("FechaOperacion", DataType.DateTime, d, "Operacion_FechaOperacion_Fr"), ComparisonOperator.GreaterThanEqual, Fr),
+                    new ValuePredicate(RelationalOperator.And, new PredicateColumn("FechaOperacion", DataType.DateTime, d, "Operacion_FechaOperacion_To"), ComparisonOperator.LessThanEqual, To)
+                }));
+            }
+            var seg = new Segment
+            {
+                Name = "GetSegmentedData_BankingOperacion",
+                Statement = statement
+            };
+            // finally, include the remaining conditions
+            seg.Statement.WhereConditions.Add(new SearchCondition(personId, conditions));
+
+            return seg;
         }
 
         private async Task<RuleResult> ExecuteRule_BankingOperationAsync(int? tenantId, long personId, Rule rule)
@@ -340,7 +421,7 @@ namespace Peltafen.Compliance.SosModule
                 DataSetDisplayName = rule.DataSetDisplayName
             };
             // build the segment
-            var seg = await BuildForRule_BankingOperacionAsync(ds, tenantId, personId, rule);
+            var seg = await GenerateSegmentAsync(ds, rule, tenantId, personId);
             // we have to exclude certain columns to display
             foreach (var column in seg.Statement.Columns.Where(x => !"Id".Equals(x.ColumnName)))
             {

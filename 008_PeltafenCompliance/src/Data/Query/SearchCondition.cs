@@ -40,5 +40,17 @@ namespace Peltafen.Compliance.Data.Query
                 _predicates = new List<Predicate>(predicates);
             }
         }
+
+        /// <summary>
+        /// A condition given as SQL text that names the person as @PersonId; it is ANDed with the
+        /// conditions before it.
+        /// </summary>
+        public SearchCondition(long personId, string sql)
+            : base(RelationalOperator.And, true)
+        {
+            var predicate = new SqlTextPredicate(RelationalOperator.None, sql, false);
+            predicate.Parameters["@PersonId"] = (DataType.BigInt, personId);
+            _predicates.Add(predicate);
+        }
     }
 }

@@ -50,5 +50,10 @@ namespace Peltafen.Compliance.Data.Query
         /// Gets the order columns.
         /// </summary>
         public List<OrderColumn> OrderColumns => _orderColumns;
+
+        /// <summary>
+        /// Gets the parameters that SQL text given to the statement names (by name, with its @).
+        /// </summary>
+        public Dictionary<string, (DataType Type, object Value)> Parameters { get; } = new Dictionary<string, (DataType Type, object Value)>();
     }
 }

@@ -142,6 +142,10 @@ namespace Peltafen.Compliance.Data.Query
             {
                 this.BuildPredicate(statement, command, builder, (ValuePredicate)predicate);
             }
+            else if (predicate is SqlTextPredicate)
+            {
+                this.BuildPredicate(command, builder, (SqlTextPredicate)predicate);
+            }
             else
             {
                 throw new InvalidOperationException($"Predicate type: {predicate.GetType().Name} no supported.");
@@ -504,6 +508,22 @@ namespace Peltafen.Compliance.Data.Query
             }
 
             command.Parameters.Add(CreateSqlParameter(parameterName, predicate.DataType, predicate.Value));
+        }
+
+        /// <summary>
+        /// Writes the SQL text as given and adds the parameters it names to the command.
+        /// </summary>
+        private void BuildPredicate(DbCommand command, StringBuilder builder, SqlTextPredicate predicate)
+        {
+            if (predicate.Relation != RelationalOperator.None)
+            {
+                builder.Append(predicate.Relation == RelationalOperator.And ? " AND " : " OR ");
+            }
+            builder.Append(predicate.UseParenthesis ? $"({predicate.Sql})" : predicate.Sql);
+            foreach (var parameter in predicate.Parameters)
+            {
+                command.Parameters.Add(CreateSqlParameter(parameter.Key, parameter.Value.Type, parameter.Value.Value));
+            }
         }
 
         /// <summary>

@@ -82,6 +82,10 @@ namespace Peltafen.Compliance.Data.Query
             builder.Append(" WITH (NOLOCK)");
             AddRelations(statement, command, builder);
             AddWhereConditions(statement, command, builder);
+            foreach (var parameter in statement.Parameters)
+            {
+                command.Parameters.Add(CreateSqlParameter(parameter.Key, parameter.Value.Type, parameter.Value.Value));
+            }
             if (_appendTenantId)
             {
                 // The counter suffix keeps this name apart from the parameters added for the
