@@ -7,11 +7,13 @@ using Abp.Dependency;
 using Abp.Extensions;
 using Abp.Localization;
 using Peltafen.Compliance.Sos.Core.SosOperacions.SgrOperacions;
+using Peltafen.Compliance.Sos.Core.SosPerson.IndividualOutput;
 using Peltafen.Compliance.Sos.Core.SosOperacions.PspOperacions;
 using Peltafen.Compliance.Data.InfoServices;
 using Peltafen.Compliance.Data;
 using Peltafen.Compliance.Data.Query;
 using Peltafen.Compliance.Data.Rules;
+using Peltafen.Compliance.Data.Tenancy;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.IO;
@@ -197,7 +199,7 @@ namespace Peltafen.Compliance.SosModule
                 DataSetDisplayName = rule.DataSetDisplayName,
             };
 
-            var segOperation = await BuildForRule_SgrOperacionAsync(dataSet, tenantId, personId, rule);
+            var segOperation = await GetDataSetSegment(dataSet, rule, tenantId, personId);
 
             var selectedColumns =
                 from x in segOperation.Statement.Columns
@@ -246,13 +248,115 @@ namespace Peltafen.Compliance.SosModule
         }
 
         /// <summary>
-        /// Builds the segment for one rule over Sgr operations of a single person; the segment is
-        /// built once, by GetDataSetSegment.
+        /// Builds the segment for one rule over Sgr operations of a single person. It is limited to
+        /// the tenant, to rows whose entity id equals personId, and to the person's output row,
+        /// then extended with the rule's predicate tree and elapsed-time filters.
         /// </summary>
         private async Task<Segment> BuildForRule_SgrOperacionAsync(DataSet dataSet, int? tenantId,
             long personId, Rule rule)
         {
-            return await GetDataSetSegment(dataSet, rule, tenantId, personId);
+            var individualRepo = await GetRepositoryAsync(tenantId, EntityIndividualOutputInfo.tableName, true);
+
+            var segment = new Segment
+            {
+                Name = this.GetType().FullName + "-BuildRule-SgrOperacion",
+                Statement = new SelectStatement(GetMainEntityInSegment(dataSet, rule.MainEntityUnitName).DbTable)
+            };
+
+            // Set AuthorizationScheme
+            AuthorizationScheme.Set(segment.Statement, tenantId, a => { a.Column("TenantId").IsEqualTo(tenantId); });
+
+            #region Select list
+
+            // "Id" must stay first in the list; the rule execution reads it as the record key and
+            // removes it from the labelled columns.
+            segment.Statement.Columns.Add(new Column("Id"));
+            segment.Statement.Columns.Add(new Column("OperacionNro"));
+            segment.Statement.Columns.Add(new Column("Sgr.OperacionTipo.Id", "OperacionTipoId"));
+            segment.Statement.Columns.Add(new Column("Sgr.OperacionTipo.OperacionTipoId", "OperacionTipoCodId"));
+            segment.Statement.Columns.Add(new Column("Sgr.OperacionTipo.OperacionTipoCodId.Description", "OperacionTipoCodIdDescription"));
+            segment.Statement.Columns.Add(new Column("FechaOperacion"));
+            segment.Statement.Columns.Add(new Column("Sgr.TipoPago.Id", "TipoPagoId"));
+            segment.Statement.Columns.Add(new Column("Sgr.TipoPago.TipoPagoId", "TipoPagoCodId"));
+            segment.Statement.Columns.Add(new Column("Sgr.TipoPago.TipoPagoCodId.Description", "TipoPagoCodIdDescription"));
+            segment.Statement.Columns.Add(new Column("MonedaOpId"));
+            segment.Statement.Columns.Add(new Column("MontoMonedaOperacion"));
+            segment.Statement.Columns.Add(new Column("MontoLocal"));
+            segment.Statement.Columns.Add(new Column("TipoCambio"));
+            segment.Statement.Columns.Add(new Column("NroRecibo"));
+            segment.Statement.Columns.Add(new Column("Coeficiente"));
+            segment.Statement.Columns.Add(new Column("FechaReporte"));
+            segment.Statement.Columns.Add(new Column("NroReporte"));
+            segment.Statement.Columns.Add(new Column("FechaRegistroReporte"));
+            segment.Statement.Columns.Add(new Column("FechaActualizacion"));
+
+            #endregion
+            #region Joins
+
+            // Relations
+            segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable)
+                .Add(new ColumnPredicate(new Column(EntitySgrInfo.colId, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column("SgrOperacionId"))));
+
+            // These left joins form a chain: each one refers to a table joined earlier, so their
+            // order matters. This join uses the Sgr table from the previous relation, and the next
+            // one uses the catalog type table joined here.
+            segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrOperacionCatalogTypeIdInfo.tableName].DataSetTable.DbTable)
+                .Add(new ColumnPredicate(new Column(EntitySgrOperacionCatalogTypeIdInfo.colId, dataSet.OperationDataLinks[EntitySgrOperacionCatalogTypeIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrInfo.colOperacionTipoId, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable))));
+
+            segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrOperacionCatalogCodIdInfo.tableName].DataSetTable.DbTable)
+                .Add(new ColumnPredicate(new Column(EntitySgrOperacionCatalogCodIdInfo.colId, dataSet.OperationDataLinks[EntitySgrOperacionCatalogCodIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrOperacionCatalogCodIdInfo.colOperacionTipoId, dataSet.OperationDataLinks[EntitySgrOperacionCatalogTypeIdInfo.tableName].DataSetTable.DbTable))));
+
+            segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable)
+                .Add(new ColumnPredicate(new Column(EntitySgrTipoPagoTypeIdInfo.colId, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrInfo.colTipoPagoId, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable))));
+
+            segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrTipoPagoCodIdInfo.tableName].DataSetTable.DbTable)
+                .Add(new ColumnPredicate(new Column(EntitySgrTipoPagoCodIdInfo.colId, dataSet.OperationDataLinks[EntitySgrTipoPagoCodIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrOperacionCatalogCodIdInfo.colOperacionTipoId, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable))));
+
+            #endregion
+            #region Filters
+
+            // Only main entity
+            segment.Statement.WhereConditions.Add(new SearchCondition(new ValuePredicate(new Column(EntitySgrInfo.colEntidadId, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, personId)));
+
+            // Person ownership predicate
+            segment.Statement.WhereConditions.Add(new SearchCondition(new ValuePredicate(new PredicateColumn(EntityIndividualOutputInfo.colId, DataType.RowIdentifier, individualRepo.DbTable, "EntityPersonRepo_Id"), ComparisonOperator.Equals, personId)));
+
+            #endregion
+            #region Rule Predicate Groups
+
+            // Priority is given to possible predicate groupings by rule
+            var swgroups = new Stack<RulePredicateGroup>();
+            // SingleOrDefault throws if more than one group starts at the root predicate index.
+            // With no such group, the stack stays empty and predicates are added ungrouped.
+            var wgroup = rule.Groups.SingleOrDefault(x => x.Start == rule.RootPredicate.Index);
+            if (wgroup != null)
+            {
+                swgroups.Push(wgroup);
+            }
+
+            // The empty condition is attached to the statement first and then filled by
+            // AddPredicate, so the rule predicates end up ANDed with the person and tenant filters
+            // above.
+            var wsearchCondition = new SearchCondition();
+            segment.Statement.WhereConditions.Add(wsearchCondition);
+
+            #endregion
+
+            AddPredicate(segment, wsearchCondition, rule.RootPredicate, dataSet, rule,
+                null, swgroups, 0);
+
+            // Elapsed-time filters are added after the rule predicates and act on the fully built
+            // statement.
+            ApplyTimeElapsedFilters(segment, rule, false);
+
+            #region Order by
+
+            // Ascending by operation date, so records are listed oldest first.
+            segment.Statement.OrderColumns.Add(new OrderColumn("FechaOperacion"));
+
+            #endregion
+
+            return segment;
         }
 
         #region Operation Risk Assessment GetSegmentedData methods

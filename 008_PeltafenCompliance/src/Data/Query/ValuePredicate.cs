@@ -21,6 +21,14 @@ namespace Peltafen.Compliance.Data.Query
         }
 
         /// <summary>
+        /// A plain column compared to a value; its parameter is named after the column.
+        /// </summary>
+        public ValuePredicate(Column column, ComparisonOperator comparison, object value)
+            : this(RelationalOperator.None, column == null ? null : column as PredicateColumn ?? new PredicateColumn(column.ColumnName, column.Type, column.DatabaseObject), comparison, value)
+        {
+        }
+
+        /// <summary>
         /// Column is required, and comparisons are case-sensitive by default. parameterize (and
         /// allowNull above) name what the command builder always does: the value goes as a
         /// parameter, null as DBNull.
