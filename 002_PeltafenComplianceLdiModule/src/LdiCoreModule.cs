@@ -4,8 +4,7 @@ using Abp.Reflection.Extensions;
 namespace Peltafen.Compliance.LdiModule;
 
 [DependsOn(
-	typeof(ComplianceCoreSharedModule),
-	typeof(LdiApplicationSharedModule)
+	typeof(ComplianceCoreSharedModule)
 )]
 public class LdiCoreModule : AbpModule
 {

@@ -219,7 +219,7 @@ namespace Peltafen.Compliance.SosModule
             if (config.Semestral)
                 AddSpan("S", 6, m => $"S{(m - 1) / 6 + 1}");
             if (config.Anual)
-                Add("A", "A", new DateTime(day.Year, 1, 1), new DateTime(day.Year, 12, 31, 23, 59, 59));
+                Add("A", $"A:{day.Year}", new DateTime(day.Year, 1, 1), new DateTime(day.Year, 12, 31, 23, 59, 59));
 
             void AddSpan(string kind, int months, Func<int, string> label)
             {

@@ -16,7 +16,7 @@ namespace Peltafen.Compliance.GddModule
 
         public override void SetPermissions(IPermissionDefinitionContext context)
         {
-            var gdd = context.GetPermissionOrNull("Gdd") ?? context.CreatePermission("Gdd", L("Gdd"));
+            var gdd = context.CreatePermission("Gdd", L("Gdd"));
             gdd.CreateChildPermission("Gdd.Administration", L("Gdd.Administration"));
         }
     }

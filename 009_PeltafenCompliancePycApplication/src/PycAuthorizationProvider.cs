@@ -20,8 +20,7 @@ namespace Peltafen.Compliance.Pyc.Application
         {
             // The root depends on the module's feature, so a tenant without it is granted none of
             // the children.
-            var pyc = context.GetPermissionOrNull("PycModule") ??
-                      context.CreatePermission("PycModule", L("PycModule"), multiTenancySides: MultiTenancySides.Tenant, featureDependency: new SimpleFeatureDependency("App.PycModule"));
+            var pyc = context.CreatePermission("PycModule", L("PycModule"), multiTenancySides: MultiTenancySides.Tenant, featureDependency: new SimpleFeatureDependency("App.PycModule"));
             pyc.CreateChildPermission("PycModule.Administrator", L("PycModuleAdministrator"), multiTenancySides: MultiTenancySides.Tenant);
             pyc.CreateChildPermission("PycModule.Reader", L("PycModuleReader"), multiTenancySides: MultiTenancySides.Tenant);
         }

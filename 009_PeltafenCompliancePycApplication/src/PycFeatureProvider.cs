@@ -16,10 +16,7 @@ namespace Peltafen.Compliance.Pyc.Application
 
         public override void SetFeatures(IFeatureDefinitionContext context)
         {
-            if (context.GetOrNull("App.PycModule") == null)
-            {
-                context.Create("App.PycModule", "false", L("PycModule"), inputType: new CheckboxInputType());
-            }
+            context.Create("App.PycModule", "false", L("PycModule"), inputType: new CheckboxInputType());
         }
     }
 }

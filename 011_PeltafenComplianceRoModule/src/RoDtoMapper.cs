@@ -1,13 +1,7 @@
-using Abp.Organizations;
 using AutoMapper;
-using Peltafen.Compliance.Authorization.Users;
-using Peltafen.Compliance.Authorization.Users.Dto;
-using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.Organizations.Dto;
 using Peltafen.Compliance.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Parametrization;
 using Peltafen.Compliance.RoModule.Universal;
-using Peltafen.Compliance.Workflows;
 
 namespace Peltafen.Compliance.RoModule;
 
@@ -38,11 +32,5 @@ internal static class RoDtoMapper
         configuration.CreateMap<RoRiskMapEvaluation, RoRiskMapEvaluationDto>();
         configuration.CreateMap<RoRiskMapEvaluationSystemLog, RoRiskMapEvaluationSystemLogDto>();
         configuration.CreateMap<RoRiskMapNodeTypification, RoRiskMapNodeTypificationDto>();
-        // The shared entities that the Ro DTOs carry (users, units, descriptives, workflows), as
-        // LdiDtoMapper maps its users, so the module maps them without the main application.
-        configuration.CreateMap<User, UserListDto>();
-        configuration.CreateMap<OrganizationUnit, OrganizationUnitDto>();
-        configuration.CreateMap<Descriptive, DescriptiveDto>();
-        configuration.CreateMap<WorkflowDefinition, WorkflowDefinitionDto>();
     }
 }

@@ -1,5 +1,6 @@
 using Abp.Application.Features;
 using Abp.Localization;
+using Abp.Runtime.Validation;
 using Abp.UI.Inputs;
 
 namespace Peltafen.Compliance
@@ -7,7 +8,7 @@ namespace Peltafen.Compliance
     /// <summary>
     /// The main application's features: "People", the people module whose descriptive tables the
     /// descriptive providers offer per enabled feature (on unless the host turns it off for a
-    /// tenant), and "App.TFTModule", the documents module.
+    /// tenant), "App.TFTModule", the documents module, and "App.MaxUserCount", the tenant's user limit.
     /// </summary>
     public class ComplianceFeatureProvider : FeatureProvider
     {
@@ -20,6 +21,9 @@ namespace Peltafen.Compliance
             {
                 context.Create("App.TFTModule", "false", new LocalizableString("TFTModule", "Compliance"), inputType: new CheckboxInputType());
             }
+
+            // The most users a tenant may have (UserPolicy): 0, the default, is no limit.
+            context.Create("App.MaxUserCount", "0", new LocalizableString("MaxUserCount", "Compliance"), inputType: new SingleLineStringInputType(new NumericValueValidator(0, int.MaxValue)));
         }
     }
 }

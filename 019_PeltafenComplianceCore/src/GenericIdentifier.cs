@@ -4,9 +4,9 @@ namespace Peltafen.Compliance
 {
     /// <summary>
     /// An identifier made of a kind (who or what produced it) and an id within that kind, written
-    /// as "kind:id"; two identifiers with the same kind and id are the same.
+    /// as "kind:id".
     /// </summary>
-    public class GenericIdentifier : IEquatable<GenericIdentifier>
+    public class GenericIdentifier
     {
         public GenericIdentifier(string kind, string id)
         {
@@ -20,21 +20,6 @@ namespace Peltafen.Compliance
         public string Kind { get; }
 
         public string Id { get; }
-
-        public bool Equals(GenericIdentifier other)
-        {
-            return other != null && Kind == other.Kind && Id == other.Id;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as GenericIdentifier);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(Kind, Id);
-        }
 
         public override string ToString()
         {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,7 +81,7 @@ namespace Peltafen.Compliance.Tests
             var host = await HostAdminAsync();
             var features = await Call(host, HttpMethod.Get, $"Tenant/GetTenantFeaturesForEdit?Id={_tenantId}");
             Assert.Contains(features["features"], x => (string)x["name"] == "People");
-            await Call(host, HttpMethod.Put, "Tenant/UpdateTenantFeatures", new { id = _tenantId, featureValues = new[] { new { name = "RiesgoOperativo", value = "true" } } });
+            await _host.EnableFeaturesAsync(_tenantId, host, "RiesgoOperativo");
             try
             {
                 Assert.Contains(await Call(tenant, HttpMethod.Get, "Commons/GetDescriptiveTables"), x => (string)x["name"] == "RiesgoOperativo");
@@ -334,32 +333,10 @@ namespace Peltafen.Compliance.Tests
             return await _host.LogInAsync("admin", TenantPassword, _tenancyName);
         }
 
-        private async Task<JToken> Call(string token, HttpMethod method, string service, object body = null)
-        {
-            var answer = await SendAsync(token, method, service, body);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Call(string token, HttpMethod method, string service, object body = null) =>
+            ComplianceHostFixture.Success(await _host.SendAsync(method, Api + service, body, token));
 
-        private async Task<string> Error(string token, string service, object body, HttpMethod method = null)
-        {
-            var answer = await SendAsync(token, method ?? HttpMethod.Post, service, body);
-            Assert.False((bool)answer["success"], answer.ToString());
-            var error = answer["error"];
-            return error["validationErrors"]?.Type == JTokenType.Array ? (string)error["details"] : (string)error["message"];
-        }
-
-        private async Task<JObject> SendAsync(string token, HttpMethod method, string service, object body)
-        {
-            var request = new HttpRequestMessage(method, Api + service);
-            if (body != null)
-            {
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            }
-
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
+        private async Task<string> Error(string token, string service, object body, HttpMethod method = null) =>
+            ComplianceHostFixture.FailureText(await _host.SendAsync(method ?? HttpMethod.Post, Api + service, body, token));
     }
 }

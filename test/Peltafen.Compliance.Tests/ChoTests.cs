@@ -1,14 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,7 +13,7 @@ namespace Peltafen.Compliance.Tests
     /// The CheckOne and RiesgoOnLine stand-ins (stubs/ExternalServices) on a free loopback port,
     /// answering from the records written here.
     /// </summary>
-    public sealed class ChoStandIn : IAsyncLifetime
+    public sealed class ChoStandIn : ExternalStandIn
     {
         private const string Records = @"{
   ""checkone"": {
@@ -42,29 +37,8 @@ namespace Peltafen.Compliance.Tests
   }
 }";
 
-        private WebApplication _app;
-        private string _dataFile;
-
-        public string Address { get; private set; }
-
-        public async Task InitializeAsync()
+        public ChoStandIn() : base("cho", Records)
         {
-            _dataFile = Path.Combine(Path.GetTempPath(), "cho-records-" + Guid.NewGuid().ToString("N") + ".json");
-            await File.WriteAllTextAsync(_dataFile, Records);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Address = "http://127.0.0.1:" + port;
-            _app = ExternalServices.Program.Build(_dataFile, Address);
-            await _app.StartAsync();
-        }
-
-        public async Task DisposeAsync()
-        {
-            await _app.StopAsync();
-            await _app.DisposeAsync();
-            File.Delete(_dataFile);
         }
     }
 
@@ -103,7 +77,7 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("AV CORRIENTES 1234", (string)(await Call(tenant, $"Cho/GetDomiciliosList?id={known}", method: HttpMethod.Get))[0]["domicilio"]);
 
             var file = await Call(tenant, $"ChoReport/DownloadCheckOneReport?Id={known}", method: HttpMethod.Get);
-            Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file, tenant), 0, 4));
+            Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await _host.DownloadTempFileAsync(file, tenant), 0, 4));
             Assert.Contains((await Call(tenant, "ChoReport/GetCheckOneHistory", new { maxResultCount = 50 }))["items"], x => (long)x["id"] == known);
 
             // The service answers the unknown identification with its error: the look-up keeps no
@@ -225,18 +199,8 @@ namespace Peltafen.Compliance.Tests
                 riesgoOnlineEndpointSettings = new { baseUri = _standIn.Address + "/gw/rol", userName = "rol", password = "rol-secret" },
                 panelStyleSetting = new { choPanelStyleSetting = "default" }
             });
-            await Call(host, "Tenant/UpdateTenantFeatures", new
-            {
-                id = 1,
-                featureValues = new[]
-                {
-                    new { name = "Cho", value = "true" },
-                    new { name = "Cho.PlanSelected", value = "oro" },
-                    new { name = "Cho.NSEEnabled", value = "false" },
-                    new { name = "Cho.MaximumMonthQueriesCount", value = max.ToString() },
-                    new { name = "Cho.SuscriptionOverflowMethodSelected", value = stop ? "Cho.StopSuscriptionOverflow" : "Cho.AlertSuscriptionOverflow" }
-                }
-            }, HttpMethod.Put);
+            await _host.SetFeaturesAsync(1, host, ("Cho", "true"), ("Cho.PlanSelected", "oro"), ("Cho.NSEEnabled", "false"), ("Cho.MaximumMonthQueriesCount", max.ToString()),
+                ("Cho.SuscriptionOverflowMethodSelected", stop ? "Cho.StopSuscriptionOverflow" : "Cho.AlertSuscriptionOverflow"));
             return await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
         }
 
@@ -257,42 +221,10 @@ namespace Peltafen.Compliance.Tests
             return last;
         }
 
-        private async Task<JToken> Call(string token, string service, object body = null, HttpMethod method = null)
-        {
-            var answer = await SendAsync(token, service, body, method ?? HttpMethod.Post);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Call(string token, string service, object body = null, HttpMethod method = null) =>
+            ComplianceHostFixture.Success(await _host.SendAsync(method ?? HttpMethod.Post, Api + service, body, token));
 
-        private async Task<string> Error(string token, string service, HttpMethod method, object body = null)
-        {
-            var answer = await SendAsync(token, service, body, method);
-            Assert.False((bool)answer["success"]);
-            return (string)answer["error"]["message"];
-        }
-
-        private async Task<JObject> SendAsync(string token, string service, object body, HttpMethod method)
-        {
-            var request = new HttpRequestMessage(method, Api + service);
-            if (body != null)
-            {
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            }
-
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-
-        private async Task<byte[]> DownloadAsync(JToken file, string token)
-        {
-            var url = "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
-                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"];
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            return await response.Content.ReadAsByteArrayAsync();
-        }
+        private async Task<string> Error(string token, string service, HttpMethod method, object body = null) =>
+            (string)ComplianceHostFixture.Failure(await _host.SendAsync(method, Api + service, body, token))["message"];
     }
 }

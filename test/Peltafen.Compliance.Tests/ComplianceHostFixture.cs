@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -55,18 +56,75 @@ namespace Peltafen.Compliance.Tests
             }));
         }
 
-        public async Task<JObject> PostAsync(string url, object body, string token = null)
+        /// <summary>Posts the body as JSON (a null one as JSON's null).</summary>
+        public Task<JObject> PostAsync(string url, object body, string token = null) => SendAsync(HttpMethod.Post, url, body ?? JValue.CreateNull(), token);
+
+        public Task<JObject> GetAsync(string url, string token = null) => SendAsync(HttpMethod.Get, url, null, token);
+
+        /// <summary>
+        /// Sends the request (the body, when there is one, as JSON), with the token as bearer when
+        /// given, and returns the answer.
+        /// </summary>
+        public async Task<JObject> SendAsync(HttpMethod method, string url, object body, string token = null)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            var request = new HttpRequestMessage(method, url);
+            if (body != null)
             {
-                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
-            };
-            return await SendAsync(request, token);
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            }
+
+            if (token != null)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            }
+
+            var response = await CreateClient().SendAsync(request);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
-        public async Task<JObject> GetAsync(string url, string token = null)
+        /// <summary>The answer's result; fails unless the answer is a success.</summary>
+        public static JToken Success(JObject answer)
         {
-            return await SendAsync(new HttpRequestMessage(HttpMethod.Get, url), token);
+            Assert.True((bool)answer["success"], answer.ToString());
+            return answer["result"];
+        }
+
+        /// <summary>The answer's error; fails if the answer is a success.</summary>
+        public static JToken Failure(JObject answer)
+        {
+            Assert.False((bool)answer["success"], answer.ToString());
+            return answer["error"];
+        }
+
+        /// <summary>The answer's error details when it is a validation error, else its message; fails if the answer is a success.</summary>
+        public static string FailureText(JObject answer)
+        {
+            var error = Failure(answer);
+            return error["validationErrors"]?.Type == JTokenType.Array ? (string)error["details"] : (string)error["message"];
+        }
+
+        /// <summary>The session (tenantId, userId) of the token's user.</summary>
+        public async Task<JToken> SessionAsync(string token) => (await GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"];
+
+        public async Task<int> TenantIdAsync(string token) => (int)(await SessionAsync(token))["tenantId"];
+
+        /// <summary>As the host admin (hostToken): sets the tenant's features to the values given; fails unless that succeeds.</summary>
+        public async Task SetFeaturesAsync(int tenantId, string hostToken, params (string name, string value)[] features) =>
+            Success(await SendAsync(HttpMethod.Put, "/api/services/app/Tenant/UpdateTenantFeatures", new { id = tenantId, featureValues = features.Select(x => new { x.name, x.value }) }, hostToken));
+
+        /// <summary>As the host admin (hostToken): turns the named features on for the tenant.</summary>
+        public Task EnableFeaturesAsync(int tenantId, string hostToken, params string[] names) =>
+            SetFeaturesAsync(tenantId, hostToken, names.Select(x => (x, "true")).ToArray());
+
+        /// <summary>Downloads a file the host keeps as a temporary file (a FileDto); fails unless it is served.</summary>
+        public async Task<byte[]> DownloadTempFileAsync(JToken file, string token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
+                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"]);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            var response = await CreateClient().SendAsync(request);
+            Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
+            return await response.Content.ReadAsByteArrayAsync();
         }
 
         /// <summary>
@@ -89,17 +147,6 @@ namespace Peltafen.Compliance.Tests
         {
             var answer = await PostAsync("/api/TokenAuth/Authenticate", new { userNameOrEmailAddress = userName, password, tenancyName });
             return (string)answer["result"]["accessToken"];
-        }
-
-        private async Task<JObject> SendAsync(HttpRequestMessage request, string token)
-        {
-            if (token != null)
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            }
-
-            var response = await CreateClient().SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
         public Task InitializeAsync()

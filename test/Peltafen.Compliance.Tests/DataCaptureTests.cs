@@ -254,34 +254,17 @@ namespace Peltafen.Compliance.Tests
             return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
         }
 
-        private async Task<JToken> Post(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, await TenantAdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string service, object body) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, await TenantAdminAsync()));
 
         private async Task<JToken> Get(string service)
         {
-            var answer = await _host.GetAsync(Api + service, await TenantAdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"] is JObject items && items["items"] != null && items.Count == 1 ? items["items"] : answer["result"];
+            var result = ComplianceHostFixture.Success(await _host.GetAsync(Api + service, await TenantAdminAsync()));
+            return result is JObject items && items["items"] != null && items.Count == 1 ? items["items"] : result;
         }
 
-        private async Task<string> GetError(string service)
-        {
-            var answer = await _host.GetAsync(Api + service, await TenantAdminAsync());
-            Assert.False((bool)answer["success"], answer.ToString());
-            return (string)answer["error"]["message"];
-        }
+        private async Task<string> GetError(string service) => (string)ComplianceHostFixture.Failure(await _host.GetAsync(Api + service, await TenantAdminAsync()))["message"];
 
-        private async Task<string> Error(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, await TenantAdminAsync());
-            Assert.False((bool)answer["success"], answer.ToString());
-            var error = answer["error"];
-            return error["validationErrors"]?.Type == JTokenType.Array ? (string)error["details"] : (string)error["message"];
-        }
+        private async Task<string> Error(string service, object body) => ComplianceHostFixture.FailureText(await _host.PostAsync(Api + service, body, await TenantAdminAsync()));
 
         private async Task<string> TenantAdminAsync() =>
             _token ??= await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");

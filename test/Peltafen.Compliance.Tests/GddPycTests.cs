@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Abp.Authorization.Users;
@@ -314,49 +313,20 @@ namespace Peltafen.Compliance.Tests
 
         private async Task<JToken> Post(string service, object body, string token = null, string path = null)
         {
-            var answer = await _host.PostAsync(Api + service, body, token ?? await AdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return path == null ? answer["result"] : answer["result"][path];
+            var result = ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, token ?? await AdminAsync()));
+            return path == null ? result : result[path];
         }
 
         private async Task<JToken> Get(string service, string path = null, string token = null)
         {
-            var answer = await _host.GetAsync(Api + service, token ?? await AdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return path == null ? answer["result"] : answer["result"][path];
+            var result = ComplianceHostFixture.Success(await _host.GetAsync(Api + service, token ?? await AdminAsync()));
+            return path == null ? result : result[path];
         }
 
-        private async Task Delete(string service)
-        {
-            var answer = await SendAsync(HttpMethod.Delete, service, null, await AdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-        }
+        private async Task Delete(string service) => ComplianceHostFixture.Success(await _host.SendAsync(HttpMethod.Delete, Api + service, null, await AdminAsync()));
 
-        private async Task<string> Error(string service, object body, HttpMethod method = null, string token = null)
-        {
-            var answer = await SendAsync(method ?? HttpMethod.Post, service, body, token ?? await AdminAsync());
-            Assert.False((bool)answer["success"]);
-            var error = answer["error"];
-            return error["validationErrors"]?.Type == JTokenType.Array ? (string)error["details"] : (string)error["message"];
-        }
-
-        private async Task<JObject> SendAsync(HttpMethod method, string service, object body, string token)
-        {
-            if (method == HttpMethod.Post)
-            {
-                return await _host.PostAsync(Api + service, body, token);
-            }
-
-            if (method == HttpMethod.Get)
-            {
-                return await _host.GetAsync(Api + service, token);
-            }
-
-            var request = new HttpRequestMessage(method, Api + service);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _host.CreateClient().SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
+        private async Task<string> Error(string service, object body, HttpMethod method = null, string token = null) =>
+            ComplianceHostFixture.FailureText(await _host.SendAsync(method ?? HttpMethod.Post, Api + service, body, token ?? await AdminAsync()));
 
         private async Task<string> ReaderAsync()
         {
@@ -377,7 +347,7 @@ namespace Peltafen.Compliance.Tests
                 if (_adminToken == null)
                 {
                     var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                    var tenantId = (int)(await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"]["tenantId"];
+                    var tenantId = await _host.TenantIdAsync(token);
                     var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
                     using (var uow = uowManager.Begin())
                     {

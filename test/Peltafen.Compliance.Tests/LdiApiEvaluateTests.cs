@@ -105,12 +105,7 @@ namespace Peltafen.Compliance.Tests
                     sourcesSearchSettings = new { baseUri = _standIn.Address, indexName = "ldi", userName = "ldi", password = "ldi-secret" }
                 }, hostToken))["success"]);
 
-                var session = (await Send("GET", "/AbpUserConfiguration/GetAll", null, tenantToken)).answer;
-                Assert.True((bool)(await Call("PUT", "Tenant/UpdateTenantFeatures", new
-                {
-                    id = (int)session["result"]["session"]["tenantId"],
-                    featureValues = new[] { new { name = "Ldi.SaaSApi", value = "true" }, new { name = "Ldi.SaaSApi.Compliance", value = "true" } }
-                }, hostToken))["success"]);
+                await _host.EnableFeaturesAsync(await _host.TenantIdAsync(tenantToken), hostToken, "Ldi.SaaSApi", "Ldi.SaaSApi.Compliance");
 
                 var configuration = await Call("POST", "LdiConfiguration/CreateOrUpdateSearchConfiguration", new { name = "ApiEvaluate", factorSimilitud = 80, factorSimilitudInverso = 10, sources = new[] { source } }, tenantToken);
                 Assert.True((bool)configuration["success"], configuration.ToString());

@@ -126,8 +126,7 @@ namespace Peltafen.Compliance.Tests
             var source = (JObject)Result(await _host.PostAsync(Api + "LdiHostConfiguration/CreateOrUpdateHostSource", new { name = sourceName, kindId = (int)kind["id"], caption = sourceName, isEnabled = true }, hostToken));
             source["kind"] = kind;
             var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-            var session = await _host.GetAsync("/AbpUserConfiguration/GetAll", token);
-            return (token, (int)session["result"]["session"]["tenantId"], source);
+            return (token, await _host.TenantIdAsync(token), source);
         }
 
         private static object Hit(JObject source, string name, string document)

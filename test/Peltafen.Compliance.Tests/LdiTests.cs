@@ -2,13 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Abp.Configuration;
 using Abp.Domain.Uow;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -21,7 +19,7 @@ namespace Peltafen.Compliance.Tests
     /// The stand-in servers of the Ldi module (stubs/ExternalServices: Elasticsearch and the Ldi
     /// gateways) on a free loopback port, answering from the records written here.
     /// </summary>
-    public sealed class LdiStandIn : IAsyncLifetime
+    public sealed class LdiStandIn : ExternalStandIn
     {
         private const string Records = @"{
   ""elasticsearch"": {
@@ -41,29 +39,8 @@ namespace Peltafen.Compliance.Tests
   }
 }";
 
-        private WebApplication _app;
-        private string _dataFile;
-
-        public string Address { get; private set; }
-
-        public async Task InitializeAsync()
+        public LdiStandIn() : base("ldi", Records)
         {
-            _dataFile = Path.Combine(Path.GetTempPath(), "ldi-records-" + Guid.NewGuid().ToString("N") + ".json");
-            await File.WriteAllTextAsync(_dataFile, Records);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Address = "http://127.0.0.1:" + port;
-            _app = ExternalServices.Program.Build(_dataFile, Address);
-            await _app.StartAsync();
-        }
-
-        public async Task DisposeAsync()
-        {
-            await _app.StopAsync();
-            await _app.DisposeAsync();
-            File.Delete(_dataFile);
         }
     }
 
@@ -147,7 +124,7 @@ namespace Peltafen.Compliance.Tests
             Assert.True(evaluationId > 0);
 
             var file = (await Call("LdiEvaluation/GetCertificate", new { evaluationId, comments = "Checked", includeOpinion = true, includeNegativeResults = true, includeSearchedSources = true }, token))["result"];
-            var pdf = await DownloadAsync(file, token);
+            var pdf = await _host.DownloadTempFileAsync(file, token);
             Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
 
             // An unknown evaluation has no certificate.
@@ -197,13 +174,7 @@ namespace Peltafen.Compliance.Tests
             Assert.Contains((await SendRaw("POST", "/api/ldi/v1/SourcesSearch", body, token)).status, new[] { 401, 403 });
 
             var hostToken = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
-            var session = JObject.Parse(Encoding.UTF8.GetString(await Send("GET", "/AbpUserConfiguration/GetAll", null, token)));
-            var features = JObject.Parse(Encoding.UTF8.GetString((await SendRaw("PUT", Api + "Tenant/UpdateTenantFeatures", new
-            {
-                id = (int)session["result"]["session"]["tenantId"],
-                featureValues = new[] { new { name = "Ldi.SaaSApi", value = "true" }, new { name = "Ldi.SaaSApi.Externals", value = "true" } }
-            }, hostToken)).body));
-            Assert.True((bool)features["success"]);
+            await _host.EnableFeaturesAsync(await _host.TenantIdAsync(token), hostToken, "Ldi.SaaSApi", "Ldi.SaaSApi.Externals");
 
             var found = await SendRaw("POST", "/api/ldi/v1/SourcesSearch", body, token);
             Assert.Equal(200, found.status);
@@ -314,12 +285,6 @@ namespace Peltafen.Compliance.Tests
         {
             Assert.True((bool)answer["success"], (string)answer.SelectToken("error.message"));
             return answer["result"];
-        }
-
-        private Task<byte[]> DownloadAsync(JToken file, string token)
-        {
-            return Send("GET", "/File/DownloadTempFile?fileName=" + Uri.EscapeDataString((string)file["fileName"])
-                + "&fileType=" + Uri.EscapeDataString((string)file["fileType"]) + "&fileToken=" + (string)file["fileToken"], null, token);
         }
     }
 }

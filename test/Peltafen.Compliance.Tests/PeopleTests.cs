@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Abp;
 using Abp.Notifications;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -91,7 +90,7 @@ namespace Peltafen.Compliance.Tests
 
             var file = await Get($"People/GetCustomerDocumentFileDto?id={(long)documents["items"][0]["id"]}");
             Assert.Equal("copia.txt", (string)file["fileName"]);
-            Assert.Equal(content, await DownloadAsync(file));
+            Assert.Equal(content, await _host.DownloadTempFileAsync(file, _token));
 
             var empty = await UploadAsync("/People/UploadCustomerDocument", customer, null);
             Assert.False((bool)empty["success"]);
@@ -110,7 +109,7 @@ namespace Peltafen.Compliance.Tests
 
             var file = await Get($"People/GetCustomerKycDocument?customerKycId={kyc}");
             Assert.Equal("KYC-juan-lopez-1-2027-12-31.pdf", (string)file["fileName"]);
-            Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(await _host.DownloadTempFileAsync(file, _token), 0, 4));
             Assert.Equal("The KYC document was not found.", (string)(await _host.GetAsync(Api + "People/GetCustomerKycDocument?customerKycId=999999", _token))["error"]["message"]);
         }
 
@@ -168,7 +167,7 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(1, (int)form["supplier"]["dueDilligenceProcessResult"]);
             var processes = await Post("People/GetSupplierDueDilligenceProcessForList", new { supplierId = supplier, sorting = "Id", maxResultCount = 10 });
             var file = await Get($"People/GetSupplierDueDilligenceDocument?supplierDueDilligenceProcessId={(long)processes["items"].Single()["id"]}");
-            Assert.Equal("%PDF", Encoding.ASCII.GetString(await DownloadAsync(file), 0, 4));
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(await _host.DownloadTempFileAsync(file, _token), 0, 4));
         }
 
         [Fact]
@@ -215,7 +214,7 @@ namespace Peltafen.Compliance.Tests
         {
             await SetUpAsync();
             var id = Unique();
-            var session = (await SendAsync(new HttpRequestMessage(HttpMethod.Get, "/AbpUserConfiguration/GetAll")))["result"]["session"];
+            var session = await _host.SessionAsync(_token);
             var admin = new UserIdentifier((int)session["tenantId"], (long)session["userId"]);
             await _host.Services.GetRequiredService<INotificationSubscriptionManager>().SubscribeAsync(admin, "App.CustomerCreditChanged");
             var person = (long)(await Put("People/UpdatePerson", new { personType = 2, identification = "20" + id, identificationTypeId = _cuit, name = "Andes " + id }))["id"];
@@ -250,7 +249,7 @@ namespace Peltafen.Compliance.Tests
             var edited = await Put("People/UpdateSupplier", new { id = (long)supplier["id"], personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person, representanteLegal = "Ana Paz Lopez", contabilidadEnLinea = true });
             Assert.Equal(((long)supplier["id"], "Ana Paz Lopez", true), ((long)edited["id"], (string)edited["representanteLegal"], (bool)edited["contabilidadEnLinea"]));
 
-            var again = await SendAsync(new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplier") { Content = Json(new { personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person }) });
+            var again = await _host.SendAsync(HttpMethod.Put, Api + "People/UpdateSupplier", new { personType = 2, identification = "21" + id, identificationTypeId = _cuit, mainPersonId = person }, _token);
             Assert.Equal("A person with this identification already exists.", (string)again["error"]["message"]);
         }
 
@@ -269,25 +268,10 @@ namespace Peltafen.Compliance.Tests
             return await Post("People/CreateOrUpdateCustomer", new { personType = 1, identification, identificationTypeId = _dni, primerNombre, apellidoPaterno });
         }
 
-        private async Task<long> PutSupplierAsync(string id)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Put, Api + "People/UpdateSupplierExternal")
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }), Encoding.UTF8, "application/json")
-            };
-            var answer = await SendAsync(request);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return (long)answer["result"]["id"];
-        }
+        private async Task<long> PutSupplierAsync(string id) =>
+            (long)(await Put("People/UpdateSupplierExternal", new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }))["id"];
 
-        private async Task<JToken> Put(string service, object body)
-        {
-            var answer = await SendAsync(new HttpRequestMessage(HttpMethod.Put, Api + service) { Content = Json(body) });
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
-
-        private static StringContent Json(object body) => new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+        private async Task<JToken> Put(string service, object body) => ComplianceHostFixture.Success(await _host.SendAsync(HttpMethod.Put, Api + service, body, _token));
 
         private async Task<JObject> UploadAsync(string url, long customerId, byte[] content)
         {
@@ -303,44 +287,16 @@ namespace Peltafen.Compliance.Tests
                 form.Add(new ByteArrayContent(content), "file", "copia.txt");
             }
 
-            return await SendAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = form });
-        }
-
-        private async Task<byte[]> DownloadAsync(JToken file)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"/File/DownloadTempFile?fileName={file["fileName"]}&fileType={file["fileType"]}&fileToken={file["fileToken"]}");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
-            var response = await _host.CreateClient().SendAsync(request);
-            Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
-            return await response.Content.ReadAsByteArrayAsync();
-        }
-
-        private async Task<JObject> SendAsync(HttpRequestMessage request)
-        {
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = form };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
             return JObject.Parse(await (await _host.CreateClient().SendAsync(request)).Content.ReadAsStringAsync());
         }
 
-        private async Task<JToken> Post(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string service, object body) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, _token));
 
-        private async Task<JToken> Get(string service)
-        {
-            var answer = await _host.GetAsync(Api + service, _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Get(string service) => ComplianceHostFixture.Success(await _host.GetAsync(Api + service, _token));
 
-        private async Task<string> Error(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, _token);
-            Assert.False((bool)answer["success"]);
-            return (string)answer["error"]["message"];
-        }
+        private async Task<string> Error(string service, object body) => (string)ComplianceHostFixture.Failure(await _host.PostAsync(Api + service, body, _token))["message"];
 
         private static string Unique() => DateTime.UtcNow.Ticks.ToString().Substring(8) + Interlocked.Increment(ref _counter);
 

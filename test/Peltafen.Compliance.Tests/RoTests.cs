@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Abp.Configuration;
 using Abp.Domain.Uow;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -273,40 +269,19 @@ namespace Peltafen.Compliance.Tests
 
         private static string[] Names(JToken nodes) => nodes.Select(x => (string)x["name"]).ToArray();
 
-        private async Task<JToken> Post(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, await TenantAdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string service, object body) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, await TenantAdminAsync()));
 
-        private async Task<JToken> Get(string service)
-        {
-            var answer = await _host.GetAsync(Api + service, await TenantAdminAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Get(string service) => ComplianceHostFixture.Success(await _host.GetAsync(Api + service, await TenantAdminAsync()));
 
-        private async Task<string> Error(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, await TenantAdminAsync());
-            Assert.False((bool)answer["success"]);
-            var error = answer["error"];
-            return error["validationErrors"]?.Type == JTokenType.Array ? (string)error["details"] : (string)error["message"];
-        }
+        private async Task<string> Error(string service, object body) => ComplianceHostFixture.FailureText(await _host.PostAsync(Api + service, body, await TenantAdminAsync()));
 
         private async Task ChangeTenantSettingAsync(string name, string value)
         {
-            var tenantId = await TenantIdAsync(await TenantAdminAsync());
+            var tenantId = await _host.TenantIdAsync(await TenantAdminAsync());
             var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
             using var uow = uowManager.Begin();
             await _host.Services.GetRequiredService<ISettingManager>().ChangeSettingForTenantAsync(tenantId, name, value);
             await uow.CompleteAsync();
-        }
-
-        private async Task<int> TenantIdAsync(string token)
-        {
-            return (int)(await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"]["tenantId"];
         }
 
         /// <summary>
@@ -322,17 +297,7 @@ namespace Peltafen.Compliance.Tests
                 if (_token == null)
                 {
                     var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                    var request = new HttpRequestMessage(HttpMethod.Put, Api + "Tenant/UpdateTenantFeatures")
-                    {
-                        Content = new StringContent(JsonConvert.SerializeObject(new
-                        {
-                            id = await TenantIdAsync(token),
-                            featureValues = new[] { new { name = "RiesgoOperativo", value = "true" } }
-                        }), Encoding.UTF8, "application/json")
-                    };
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, null));
-                    var features = JObject.Parse(await (await _host.CreateClient().SendAsync(request)).Content.ReadAsStringAsync());
-                    Assert.True((bool)features["success"], features.ToString());
+                    await _host.EnableFeaturesAsync(await _host.TenantIdAsync(token), await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, null), "RiesgoOperativo");
 
                     var unit = await _host.PostAsync(Api + "OrganizationUnit/CreateOrganizationUnit", new { displayName = UnitName }, token);
                     _ouId = (long)unit["result"]["id"];

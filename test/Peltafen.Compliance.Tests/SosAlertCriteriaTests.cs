@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Xunit;
@@ -142,26 +139,11 @@ namespace Peltafen.Compliance.Tests
             return id;
         }
 
-        private async Task<JToken> Get(string method)
-        {
-            var answer = await _host.GetAsync(Api + method, _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Get(string method) => ComplianceHostFixture.Success(await _host.GetAsync(Api + method, _token));
 
-        private async Task<JToken> Post(string method, object body, string token = null)
-        {
-            var answer = await _host.PostAsync(Api + method, body, token ?? _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string method, object body, string token = null) => ComplianceHostFixture.Success(await _host.PostAsync(Api + method, body, token ?? _token));
 
-        private async Task<string> Error(string method, object body)
-        {
-            var answer = await _host.PostAsync(Api + method, body, _token);
-            Assert.False((bool)answer["success"]);
-            return (string)answer["error"]["message"];
-        }
+        private async Task<string> Error(string method, object body) => (string)ComplianceHostFixture.Failure(await _host.PostAsync(Api + method, body, _token))["message"];
 
         /// <summary>
         /// Once: Sos on for the tenant, a person who is a customer, and an alert configuration with
@@ -177,37 +159,10 @@ namespace Peltafen.Compliance.Tests
                     return;
                 }
 
-                var hostAdmin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
-                var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                var session = (await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"];
-                _tenantId = (int)session["tenantId"];
-                _adminId = (long)session["userId"];
-                var request = new HttpRequestMessage(HttpMethod.Put, "/api/services/app/Tenant/UpdateTenantFeatures")
-                {
-                    Content = new StringContent(JsonConvert.SerializeObject(new { id = _tenantId, featureValues = new[] { new { name = "Sos", value = "true" } } }), Encoding.UTF8, "application/json")
-                };
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", hostAdmin);
-                Assert.True((await _host.CreateClient().SendAsync(request)).IsSuccessStatusCode);
-
-                var idType = await _host.ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Criterios', @p, false) returning \"Id\"", _tenantId);
-                _personId = await _host.ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '40111222', @p1, 'Criterios Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
+                var setup = await SosTestSetup.RunAsync(_host, "Criterios", "40111222");
+                (_tenantId, _adminId, _personId, _unitId, _configId) = (setup.TenantId, setup.AdminId, setup.PersonId, setup.UnitId, setup.ConfigId);
                 _customerId = await _host.ScalarAsync("insert into \"People\".\"Customer\"(\"TenantId\",\"PersonId\",\"Identification\",\"EsPep\",\"RetentionAgent\",\"IsDeleted\",\"CreationTime\") values (@p, @p1, '40111222', false, false, false, now()) returning \"Id\"", _tenantId, _personId);
-
-                var api = "/api/services/app/";
-                _unitId = (long)(await _host.PostAsync(api + "OrganizationUnit/CreateOrganizationUnit", new { displayName = "Criterios " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["result"]["id"];
-                var workflow = (string)(await _host.PostAsync(api + "Workflow/CreateOrUpdateWorkflow", new { name = "Criterios " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["result"]["id"];
-                await _host.PostAsync(api + "Workflow/AddOrganizationUnit", new { workflowId = workflow, organizationUnitId = _unitId }, token);
-                await _host.PostAsync(api + "Workflow/CreateOrUpdateStep", new { workflowId = workflow, name = "Analisis", ouTratamientoId = _unitId, daysToExpiration = 5, canBePosponed = true, assignOption = 0, jobPriority = 0 }, token);
-                await _host.PostAsync(api + "Workflow/ApproveWorkflow", new { workflowId = workflow }, token);
-                var name = "Criterios " + Guid.NewGuid().ToString("N").Substring(0, 6);
-                await _host.PostAsync(api + "SosParametrization/CreateOrUpdateAlertConfig", new
-                {
-                    name, workflowId = workflow, workflowMappingMode = 0, personSkipOption = 0, groupPersonInCases = false, daysToExpiration = 10, riskLevel = 3,
-                    serializedRuleSet = "{}", isEnabled = true, ruleSet = new { ruleMatching = 0, rules = new object[0] },
-                    auditoriaIncumplimiento = new { isActive = true, actionTime = 0, actionDays = 5, generateAlert = false }
-                }, token);
-                _configId = (long)(await _host.PostAsync(api + "SosParametrization/GetAlertConfigForList", new { maxResultCount = 100, filter = name }, token))["result"]["items"].Single(x => (string)x["name"] == name)["id"];
-                _token = token;
+                _token = setup.Token;
             }
             finally
             {

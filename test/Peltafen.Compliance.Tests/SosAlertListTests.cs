@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Xunit;
@@ -97,12 +94,7 @@ namespace Peltafen.Compliance.Tests
             return id;
         }
 
-        private async Task<JToken> Post(string service, object body, string token = null)
-        {
-            var answer = await _host.PostAsync(Api + service, body, token ?? _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string service, object body, string token = null) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, token ?? _token));
 
         /// <summary>
         /// Once: Sos on for the tenant, a person, and an alert configuration with an approved
@@ -118,33 +110,9 @@ namespace Peltafen.Compliance.Tests
                     return;
                 }
 
-                var hostAdmin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
-                var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                _tenantId = (int)(await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"]["tenantId"];
-                var request = new HttpRequestMessage(HttpMethod.Put, Api + "Tenant/UpdateTenantFeatures")
-                {
-                    Content = new StringContent(JsonConvert.SerializeObject(new { id = _tenantId, featureValues = new[] { new { name = "Sos", value = "true" } } }), Encoding.UTF8, "application/json")
-                };
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", hostAdmin);
-                Assert.True((await _host.CreateClient().SendAsync(request)).IsSuccessStatusCode);
-
-                var idType = await _host.ScalarAsync("insert into \"People\".\"IdentificationType\"(\"Name\",\"TenantId\",\"IsDeleted\") values ('DNI Lista', @p, false) returning \"Id\"", _tenantId);
-                _personId = await _host.ScalarAsync("insert into \"People\".\"Person\"(\"TenantId\",\"Identification\",\"IdentificationTypeId\",\"Name\",\"PersonType\",\"IsDeleted\",\"CreationTime\") values (@p, '30111222', @p1, 'Lista Sos', 0, false, now()) returning \"Id\"", _tenantId, idType);
-
-                var unit = (long)(await Post("OrganizationUnit/CreateOrganizationUnit", new { displayName = "Lista " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["id"];
-                var workflow = (string)(await Post("Workflow/CreateOrUpdateWorkflow", new { name = "Lista " + Guid.NewGuid().ToString("N").Substring(0, 6) }, token))["id"];
-                await Post("Workflow/AddOrganizationUnit", new { workflowId = workflow, organizationUnitId = unit }, token);
-                await Post("Workflow/CreateOrUpdateStep", new { workflowId = workflow, name = "Analisis", ouTratamientoId = unit, daysToExpiration = 5, canBePosponed = true, assignOption = 0, jobPriority = 0 }, token);
-                await Post("Workflow/ApproveWorkflow", new { workflowId = workflow }, token);
-                var name = "Lista " + Guid.NewGuid().ToString("N").Substring(0, 6);
-                await Post("SosParametrization/CreateOrUpdateAlertConfig", new
-                {
-                    name, workflowId = workflow, workflowMappingMode = 0, personSkipOption = 0, groupPersonInCases = false, daysToExpiration = 10, riskLevel = 3,
-                    serializedRuleSet = "{}", isEnabled = true, ruleSet = new { ruleMatching = 0, rules = new object[0] },
-                    auditoriaIncumplimiento = new { isActive = true, actionTime = 0, actionDays = 5, generateAlert = false }
-                }, token);
-                _configId = (long)(await Post("SosParametrization/GetAlertConfigForList", new { maxResultCount = 100, filter = name }, token))["items"].Single(x => (string)x["name"] == name)["id"];
-                _token = token;
+                var setup = await SosTestSetup.RunAsync(_host, "Lista", "30111222");
+                (_tenantId, _personId, _configId) = (setup.TenantId, setup.PersonId, setup.ConfigId);
+                _token = setup.Token;
             }
             finally
             {

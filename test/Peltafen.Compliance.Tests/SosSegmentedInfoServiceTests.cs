@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Peltafen.Compliance.Commons;
 using Xunit;
@@ -34,9 +32,8 @@ namespace Peltafen.Compliance.Tests
         {
             var hostAdmin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
             var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-            var tenantId = (int)(await _host.GetAsync("/AbpUserConfiguration/GetAll", token))["result"]["session"]["tenantId"];
-            var features = new[] { "Sos", "Sos.Businesses", "Sos.Businesses.Alyc", "Sos.Businesses.Banking", "Sos.Businesses.Concesionarios", "Sos.Businesses.Cva", "Sos.Businesses.Psp", "Sos.Businesses.Sgr" };
-            await SendAsync(HttpMethod.Put, "/api/services/app/Tenant/UpdateTenantFeatures", new { id = tenantId, featureValues = features.Select(x => new { name = x, value = "true" }) }, hostAdmin);
+            var tenantId = await _host.TenantIdAsync(token);
+            await _host.EnableFeaturesAsync(tenantId, hostAdmin, SosTestSetup.Features);
 
             var description = "Transferencia " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
@@ -62,18 +59,6 @@ namespace Peltafen.Compliance.Tests
 
             var tiposOperacion = await _host.GetAsync(Api + "GetDataSetColumnValueOptions?serviceName=SosSegmentedInfoService&dataSetName=Sos.Alyc.Operacion&dataSetColumnName=OperacionTipoId", token);
             Assert.Contains(description, tiposOperacion["result"].Select(x => (string)x["name"]));
-        }
-
-        private async Task SendAsync(HttpMethod method, string url, object body, string token)
-        {
-            var client = _host.CreateClient();
-            var request = new HttpRequestMessage(method, url)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json")
-            };
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            var response = await client.SendAsync(request);
-            response.EnsureSuccessStatusCode();
         }
     }
 }

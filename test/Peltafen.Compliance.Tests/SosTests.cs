@@ -11,7 +11,6 @@ using Abp.Domain.Uow;
 using Abp.Events.Bus;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Peltafen.Compliance.Commons;
@@ -181,7 +180,7 @@ namespace Peltafen.Compliance.Tests
             await SetUpAsync();
             var workflow = await CreateWorkflowAsync();
             var alert = await InsertAlertAsync(await CreateAlertConfigAsync("Oficial " + Guid.NewGuid().ToString("N").Substring(0, 6), workflow));
-            var adminId = (long)(await _host.GetAsync("/AbpUserConfiguration/GetAll", _token))["result"]["session"]["userId"];
+            var adminId = (long)(await _host.SessionAsync(_token))["userId"];
 
             var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
             using (var uow = uowManager.Begin())
@@ -203,7 +202,7 @@ namespace Peltafen.Compliance.Tests
         public async Task Sos_settings_are_read_and_changed()
         {
             await SetUpAsync();
-            await Send(HttpMethod.Put, "SosSettings/UpdateSettings", new { parametrizationSettings = new { automationNotificationUserId = "", monedaLocalId = _monedaId.ToString(), removeOpsIfTooManyErrorsDetected = true } });
+            ComplianceHostFixture.Success(await _host.SendAsync(HttpMethod.Put, Api + "SosSettings/UpdateSettings", new { parametrizationSettings = new { automationNotificationUserId = "", monedaLocalId = _monedaId.ToString(), removeOpsIfTooManyErrorsDetected = true } }, _token));
             var settings = (await Get("SosSettings/GetSettings"))["parametrizationSettings"];
             Assert.Equal(_monedaId.ToString(), (string)settings["monedaLocalId"]);
             Assert.True((bool)settings["removeOpsIfTooManyErrorsDetected"]);
@@ -272,34 +271,14 @@ namespace Peltafen.Compliance.Tests
 
         private static long[] Ids(JToken page) => page["items"].Select(x => (long)x["id"]).ToArray();
 
-        private async Task<JToken> Post(string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string service, object body) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, _token));
 
-        private async Task<JToken> Get(string service)
-        {
-            var answer = await _host.GetAsync(Api + service, _token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Get(string service) => ComplianceHostFixture.Success(await _host.GetAsync(Api + service, _token));
 
         private async Task<string> Error(string service, object body)
         {
-            var answer = await _host.PostAsync(Api + service, body, _token);
-            Assert.False((bool)answer["success"]);
-            return (string)answer["error"]["message"] + (string)answer["error"]["details"];
-        }
-
-        private async Task<JToken> Send(HttpMethod method, string service, object body, string token = null)
-        {
-            var request = new HttpRequestMessage(method, Api + service) { Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token ?? _token);
-            var answer = JObject.Parse(await (await _host.CreateClient().SendAsync(request)).Content.ReadAsStringAsync());
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
+            var error = ComplianceHostFixture.Failure(await _host.PostAsync(Api + service, body, _token));
+            return (string)error["message"] + (string)error["details"];
         }
 
         /// <summary>
@@ -318,9 +297,8 @@ namespace Peltafen.Compliance.Tests
 
                 var hostAdmin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
                 var tenant = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                _tenantId = (int)(await _host.GetAsync("/AbpUserConfiguration/GetAll", tenant))["result"]["session"]["tenantId"];
-                var features = new[] { "Sos", "Sos.Businesses", "Sos.Businesses.Alyc", "Sos.Businesses.Banking", "Sos.Businesses.Concesionarios", "Sos.Businesses.Cva", "Sos.Businesses.Psp", "Sos.Businesses.Sgr" };
-                await Send(HttpMethod.Put, "Tenant/UpdateTenantFeatures", new { id = _tenantId, featureValues = features.Select(x => new { name = x, value = "true" }) }, hostAdmin);
+                _tenantId = await _host.TenantIdAsync(tenant);
+                await _host.EnableFeaturesAsync(_tenantId, hostAdmin, SosTestSetup.Features);
 
                 var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
                 using (var uow = uowManager.Begin())

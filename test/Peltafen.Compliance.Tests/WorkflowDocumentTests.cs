@@ -191,26 +191,11 @@ namespace Peltafen.Compliance.Tests
             return _host.Services.GetRequiredService<ITempFileCacheManager>().GetFile((string)fileDto["fileToken"]);
         }
 
-        private async Task<JToken> Post(string token, string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Post(string token, string service, object body) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, token));
 
-        private async Task<JToken> Get(string token, string service)
-        {
-            var answer = await _host.GetAsync(Api + service, token);
-            Assert.True((bool)answer["success"], answer.ToString());
-            return answer["result"];
-        }
+        private async Task<JToken> Get(string token, string service) => ComplianceHostFixture.Success(await _host.GetAsync(Api + service, token));
 
-        private async Task<string> Error(string token, string service, object body)
-        {
-            var answer = await _host.PostAsync(Api + service, body, token);
-            Assert.False((bool)answer["success"]);
-            return (string)answer["error"]["message"];
-        }
+        private async Task<string> Error(string token, string service, object body) => (string)ComplianceHostFixture.Failure(await _host.PostAsync(Api + service, body, token))["message"];
 
         /// <summary>
         /// Once: the tenant gets the documents feature (as the host admin sets it), two units and
@@ -227,7 +212,7 @@ namespace Peltafen.Compliance.Tests
                 }
 
                 var admin = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
-                var session = (await _host.GetAsync("/AbpUserConfiguration/GetAll", admin))["result"]["session"];
+                var session = await _host.SessionAsync(admin);
                 _tenantId = (int)session["tenantId"];
                 _adminId = (long)session["userId"];
 

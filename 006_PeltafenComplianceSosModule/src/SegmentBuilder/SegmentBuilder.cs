@@ -40,24 +40,17 @@ namespace Peltafen.Compliance.Data.Builders
 
         public Rule Rule { get; private set; }
 
-        /// <summary>
-        /// False where the data set reaches the person through a link of its own (the accounts of
-        /// Sos.CuentaPerson) rather than through the PersonId of its main table.
-        /// </summary>
-        public bool FilterByPersonId { get; private set; } = true;
-
         public SegmentBuilder WithSegmentLayers(params SegmentLayer[] layers)
         {
             _layers.AddRange(layers);
             return this;
         }
 
-        public SegmentBuilder WithConditions(int? tenantId, long personId, Rule rule, bool filterByPersonId)
+        public SegmentBuilder WithConditions(int? tenantId, long personId, Rule rule)
         {
             TenantId = tenantId;
             PersonId = personId;
             Rule = rule ?? throw new ArgumentNullException(nameof(rule));
-            FilterByPersonId = filterByPersonId;
             return this;
         }
 

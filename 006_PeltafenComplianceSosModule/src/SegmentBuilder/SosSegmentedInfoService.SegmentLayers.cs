@@ -12,12 +12,12 @@ namespace Peltafen.Compliance.SosModule
     {
         /// <summary>
         /// Hands the rule's conditions (tenant, person, rule) to the builder's layers.
-        /// filterByPersonId is false for data sets that reach the person through a link of their
-        /// own (Sos.CuentaPerson).
+        /// filterByPersonId is false for Sos.CuentaPerson, whose layer reaches the person through
+        /// the account link, so no layer needs it.
         /// </summary>
         private static SegmentBuilder ApplyConditionsAsync(SegmentBuilder builder, int? tenantId, long personId, Rule rule, bool filterByPersonId = true)
         {
-            return builder.WithConditions(tenantId, personId, rule, filterByPersonId);
+            return builder.WithConditions(tenantId, personId, rule);
         }
 
         private SegmentLayer InitializeLayer_SosConcesionariosOperacion()

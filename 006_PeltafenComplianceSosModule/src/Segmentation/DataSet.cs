@@ -98,8 +98,6 @@ namespace Peltafen.Compliance.SosModule.Segmentation
         /// </summary>
         public Dictionary<string, object> Value { get; } = new Dictionary<string, object>();
 
-        public Dictionary<string, ValueType> CellTypes { get; } = new Dictionary<string, ValueType>();
-
         public object this[string name] => Value[name];
 
         /// <summary>
@@ -135,7 +133,6 @@ namespace Peltafen.Compliance.SosModule.Segmentation
         public void SetCellValue(string name, ValueType valueType, object value)
         {
             Value[name] = value;
-            CellTypes[name] = valueType;
         }
     }
 

@@ -32,12 +32,9 @@ namespace Peltafen.Compliance.SosModule.Segmentation
         public Segment(InfoServicesDataSet dataSet, Rule rule)
         {
             DataSet = dataSet;
-            Rule = rule;
         }
 
         public InfoServicesDataSet DataSet { get; }
-
-        public Rule Rule { get; }
 
         public SegmentColumnCollection Columns { get; } = new SegmentColumnCollection();
 

@@ -55,7 +55,6 @@ namespace Peltafen.Compliance.People
         private readonly IRepository<SupplierDocument, long> _supplierDocumentRepository;
         private readonly IRepository<MatrixConfiguration, long> _matrixConfigurationRepository;
         private readonly IRepository<UserRequestHistory,long> _userRequestHistoryRepository;
-        private readonly IRepository<DynamicFormConfig, long> _dynamicFormConfigRepository;
         private readonly IFormDataEncoderServices _formDataEncoderServices;
         private readonly ICMSender _cmSender;
 
@@ -78,7 +77,6 @@ namespace Peltafen.Compliance.People
             IRepository<SupplierDocument, long> supplierDocumentRepository,
             IRepository<MatrixConfiguration, long> matrixConfigurationRepository,
             IRepository<UserRequestHistory, long> userRequestHistoryRepository,
-            IRepository<DynamicFormConfig, long> dynamicFormConfigRepository,
             IFormDataEncoderServices formDataEncoderServices,
             ICMSender cmSender
             )
@@ -104,7 +102,6 @@ namespace Peltafen.Compliance.People
             _supplierDocumentRepository = supplierDocumentRepository;
             _matrixConfigurationRepository = matrixConfigurationRepository;
             _userRequestHistoryRepository = userRequestHistoryRepository;
-            _dynamicFormConfigRepository = dynamicFormConfigRepository;
             _formDataEncoderServices = formDataEncoderServices;
             _cmSender = cmSender;
         }
@@ -135,14 +132,8 @@ namespace Peltafen.Compliance.People
         private long GetModuleSettingId([System.Runtime.CompilerServices.CallerMemberName] string caller = null)
         {
             var entityName = caller == nameof(UpdateSupplier) ? "People.Supplier" : "People.Customer";
-            var form = _dynamicFormConfigRepository.GetAll()
-                .Where(x => x.EntityName == entityName)
-                .OrderByDescending(x => x.Version)
-                .FirstOrDefault();
-            if (form == null)
-                throw new UserFriendlyException(L("EntityNotFound"));
-
-            return form.Id;
+            return _dynamicFormHelpers.GetConfiguration(GetCurrentTenantIdOrCrash(), entityName)?.Id
+                ?? throw new UserFriendlyException(L("EntityNotFound"));
         }
 
         #region Customers

@@ -1,3 +1,4 @@
+using System;
 using Abp.Application.Services.Dto;
 using Peltafen.Compliance.LdiModule.Alerts;
 using Peltafen.Compliance.LdiModule.Configuration;
@@ -14,6 +15,8 @@ namespace Peltafen.Compliance.LdiModule.Batch
 
         public string SegmentName { get; set; }
 
+        public long SearchConfigurationId { get; set; }
+
         public SearchConfigurationDto SearchConfiguration { get; set; }
 
         public bool SearchName { get; set; }
@@ -27,5 +30,11 @@ namespace Peltafen.Compliance.LdiModule.Batch
         public string SerializedSourceKindAlertConfiguration { get; set; }
 
         public SourceKindAlertConfig SourceKindAlertConfiguration { get; set; }
+
+        public bool IsDeleted { get; set; }
+
+        public DateTime CreationTime { get; set; }
+
+        public long? CreatorUserId { get; set; }
     }
 }

@@ -7,5 +7,12 @@ namespace Peltafen.Compliance.LdiModule.Configuration
     /// </summary>
     public class ClientSourceListOutput : EntityDto
     {
+        public string Name { get; set; }
+
+        public string Caption { get; set; }
+
+        public bool IsEnabled { get; set; }
+
+        public string Description { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace Peltafen.Compliance.LdiModule.Configuration
     {
         public string Name { get; set; }
 
+        public bool IsDefault { get; set; }
+
         public int FactorSimilitud { get; set; }
 
         public int FactorSimilitudInverso { get; set; }

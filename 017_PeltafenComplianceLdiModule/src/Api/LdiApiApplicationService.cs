@@ -373,7 +373,7 @@ namespace Peltafen.Compliance.LdiModule.Api
         /// Excludes the CLIENT_OWN_SOURCE entry and disabled sources. No tracking is used because
         /// the list is only read.
         /// </summary>
-        private static List<HostSource> GetHostSources(ComplianceDbContext cntx, int tenantId)
+        internal static List<HostSource> GetHostSources(ComplianceDbContext cntx, int tenantId)
         {
             return cntx.HostSources.AsNoTracking().Include(x => x.Kind).Where(x => x.IsEnabled && x.Name != "CLIENT_OWN_SOURCE" && (x.TenantId == 0 || x.TenantId == tenantId)).ToList();
         }

@@ -32,7 +32,6 @@ namespace Peltafen.Compliance.LdiModule.Api
     public class LdiApiEvaluationService : DomainService
     {
         private readonly IRepository<SearchConfiguration, long> _searchConfigurationRepo;
-        private readonly IRepository<HostSource> _hostSourceRepo;
         private readonly IRepository<Evaluation, long> _evaluationRepo;
         private readonly IRepository<EvaluationMatch, long> _evaluationMatchRepo;
         private readonly IFeatureChecker _featureChecker;
@@ -41,7 +40,6 @@ namespace Peltafen.Compliance.LdiModule.Api
 
         public LdiApiEvaluationService(
             IRepository<SearchConfiguration, long> searchConfigurationRepo,
-            IRepository<HostSource> hostSourceRepo,
             IRepository<Evaluation, long> evaluationRepo,
             IRepository<EvaluationMatch, long> evaluationMatchRepo,
             IFeatureChecker featureChecker,
@@ -49,7 +47,6 @@ namespace Peltafen.Compliance.LdiModule.Api
             IHttpContextAccessor httpContextAccessor)
         {
             _searchConfigurationRepo = searchConfigurationRepo;
-            _hostSourceRepo = hostSourceRepo;
             _evaluationRepo = evaluationRepo;
             _evaluationMatchRepo = evaluationMatchRepo;
             _featureChecker = featureChecker;
@@ -292,9 +289,9 @@ namespace Peltafen.Compliance.LdiModule.Api
         {
             var configured = ObjectMapper.Map<SearchConfigurationDto>(entity).Sources ?? Array.Empty<HostSourceDto>();
             var ids = configured.Select(x => x.Id).ToList();
-            var available = await _hostSourceRepo.GetAll().AsNoTracking().Include(x => x.Kind)
-                .Where(x => ids.Contains(x.Id) && x.IsEnabled && x.Name != "CLIENT_OWN_SOURCE" && (x.TenantId == 0 || x.TenantId == tenantId))
-                .ToListAsync();
+            var available = LdiApiApplicationService.GetHostSources(UnitOfWorkManager.Current.GetDbContext<ComplianceDbContext>(), tenantId)
+                .Where(x => ids.Contains(x.Id))
+                .ToList();
             var sources = new List<ApiSearchConfigurationSource>();
             foreach (var hostSource in available)
             {
@@ -306,18 +303,12 @@ namespace Peltafen.Compliance.LdiModule.Api
                 sources.Add(new ApiSearchConfigurationSource { PayloadVm = JsonSerializer.Serialize(ObjectMapper.Map<HostSourceDto>(hostSource)) });
             }
 
-            return new ApiSearchConfiguration { Id = entity.Id, Name = entity.Name, IsDefault = entity.IsDefault, Sources = sources };
+            return new ApiSearchConfiguration { Sources = sources };
         }
     }
 
     public class ApiSearchConfiguration
     {
-        public long Id { get; set; }
-
-        public string Name { get; set; }
-
-        public bool IsDefault { get; set; }
-
         public List<ApiSearchConfigurationSource> Sources { get; set; }
     }
 

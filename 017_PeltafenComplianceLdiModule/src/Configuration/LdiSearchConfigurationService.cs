@@ -32,12 +32,6 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         /// the action CancelEvaluationOnLimit) is reached.
         /// </summary>
         public bool CanEvaluate { get; set; }
-
-        public string EntityTypes { get; set; }
-
-        public string SubscriptionLevels { get; set; }
-
-        public SearchMode SearchMode { get; set; }
     }
 
     /// <summary>
@@ -74,12 +68,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
             SearchMode searchMode)
         {
             var tenantId = user?.TenantId ?? AbpSession.GetTenantId();
-            var resolved = new ResolvedSearchConfigurationDto
-            {
-                EntityTypes = entityTypes,
-                SubscriptionLevels = subscriptionLevels,
-                SearchMode = searchMode
-            };
+            var resolved = new ResolvedSearchConfigurationDto();
 
             var entity = await _searchConfigurationRepo.GetAll()
                 .AsNoTracking()

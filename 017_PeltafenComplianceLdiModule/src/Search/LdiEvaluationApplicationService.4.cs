@@ -63,8 +63,8 @@ namespace Peltafen.Compliance.LdiModule.Search
 
 			try
 			{
-				// The endpoint is fixed here and takes no user name or password. The
-				// GetMoreInformation endpoint, by contrast, reads its endpoint from settings.
+				// The endpoint is read from the application setting and takes no user name or
+				// password.
 				var searchEngineSettings = new ExternalServiceEndpoint() {
 					BaseUri = await SettingManager.GetSettingValueForApplicationAsync(LdiSettingsNames.PackEcuadorPROJUDSearch.Endpoint),
 				};

@@ -94,7 +94,7 @@ namespace Peltafen.Compliance.Documents
             }
 
             definition.Id = await _documentDefinitionRepository.InsertAndGetIdAsync(definition);
-            SetUrls(definition, lang);
+            await SetUrlsAsync(definition, lang);
             return definition;
         }
 
@@ -158,13 +158,13 @@ namespace Peltafen.Compliance.Documents
 
             documentDefinition.LastEditorUserId = userId;
             await _documentDefinitionRepository.UpdateAsync(documentDefinition);
-            SetUrls(documentDefinition, lang);
+            await SetUrlsAsync(documentDefinition, lang);
             return documentDefinition;
         }
 
         public async Task<DocumentDefinition> ReadDocument(DocumentDefinition documentDefinition, string lang)
         {
-            SetUrls(documentDefinition, lang);
+            await SetUrlsAsync(documentDefinition, lang);
 
             // A reader's published copy of a document without a test counts as read once opened;
             // with a test, SaveAssessment decides.
@@ -330,7 +330,7 @@ namespace Peltafen.Compliance.Documents
             }
 
             next.DocumentType = await _documentTypeRepository.FirstOrDefaultAsync(x => x.Id == next.TypeId);
-            SetUrls(next, lang);
+            await SetUrlsAsync(next, lang);
             return next;
         }
 
@@ -374,16 +374,21 @@ namespace Peltafen.Compliance.Documents
         }
 
         /// <summary>
-        /// The addresses the client opens the file at in the document editor: the editor reads the
+        /// The addresses the client opens the file at in the document editor (the application
+        /// setting "ZohoEditor.ZohoEditorBaseUrl", else the relative EditorPath): the editor reads the
         /// file (the binary object DocumentId) and, when editing, posts it back to
         /// DocumentAppService.SaveDocument with the definition's id.
         /// </summary>
-        private static void SetUrls(DocumentDefinition definition, string lang)
+        private async Task SetUrlsAsync(DocumentDefinition definition, string lang)
         {
+            var editorBaseUrl = await SettingManager.GetSettingValueForApplicationAsync(EditorBaseUrlSetting);
+            var editor = string.IsNullOrWhiteSpace(editorBaseUrl) ? EditorPath : editorBaseUrl.Trim();
             var query = $"id={definition.Id}&file={definition.DocumentId}&lang={Uri.EscapeDataString(lang ?? "es")}";
-            definition.UrlOpen = $"{EditorPath}?mode=view&{query}";
-            definition.UrlEdit = $"{EditorPath}?mode=edit&{query}&callback={Uri.EscapeDataString(SaveCallbackPath)}";
+            definition.UrlOpen = $"{editor}?mode=view&{query}";
+            definition.UrlEdit = $"{editor}?mode=edit&{query}&callback={Uri.EscapeDataString(SaveCallbackPath)}";
         }
+
+        private const string EditorBaseUrlSetting = "ZohoEditor.ZohoEditorBaseUrl";
 
         private const string EditorPath = "/documents/editor";
 

@@ -16,10 +16,7 @@ namespace Peltafen.Compliance.Errors
         public DataAccessException(DbCommand command, string sql, Exception innerException)
             : base(BuildMessage(command, sql, innerException), null, innerException)
         {
-            CommandText = command?.CommandText ?? sql;
         }
-
-        public string CommandText { get; }
 
         private static string BuildMessage(DbCommand command, string sql, Exception innerException)
         {

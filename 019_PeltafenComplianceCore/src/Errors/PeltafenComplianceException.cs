@@ -8,10 +8,6 @@ namespace Peltafen.Compliance.Errors
     /// </summary>
     public class PeltafenComplianceException : Exception
     {
-        public PeltafenComplianceException()
-        {
-        }
-
         public PeltafenComplianceException(string message)
             : base(message)
         {

@@ -21,7 +21,7 @@ namespace Peltafen.Compliance.Url
             _configuration = configuration;
         }
 
-        public string ServerRootAddressFormat => EnsureEndsWithSlash(_configuration["App:ServerRootAddress"] ?? "http://127.0.0.1:5000/");
+        public string ServerRootAddressFormat => EnsureEndsWithSlash(_configuration["App:ServerRootAddress"]);
 
         public string ClientRootAddressFormat => EnsureEndsWithSlash(_configuration["App:ClientRootAddress"] ?? ServerRootAddressFormat);
 

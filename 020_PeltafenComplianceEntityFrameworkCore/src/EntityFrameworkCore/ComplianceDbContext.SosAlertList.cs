@@ -26,9 +26,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.Property(x => x.IsForzable).HasDefaultValue(false);
                 b.Property(x => x.WorkflowContinued).HasDefaultValue(false);
                 b.Property(x => x.WorkflowContinuedStarted).HasDefaultValue(false);
-                b.HasIndex(x => new { x.TenantId, x.OriginalSosAlertId });
             });
-            modelBuilder.Entity<ControlList>().HasIndex(x => new { x.TenantId, x.PersonId });
 
             string instances = Table(modelBuilder, typeof(WorkflowInstance));
             string jobs = Table(modelBuilder, typeof(Job));

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.People;
+using Peltafen.Compliance.RiskMatrix.Operational;
 using Peltafen.Compliance.Workflows;
 using Peltafen.Compliance.Workflows.Processes;
 
@@ -66,9 +67,10 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         }
 
         /// <summary>
-        /// One inbox row per job, with its instance, users, unit and person. State is "Active" for
-        /// an open job and "Closed" for a completed one; RegardTo is the job's assigned user, else
-        /// the user who took it.
+        /// One inbox row per job, with its instance, users, unit, person and the person's current
+        /// risk assessment (the latest one without a successor). State is "Active" for an open job
+        /// and "Closed" for a completed one; RegardTo is the job's assigned user, else the user who
+        /// took it.
         /// </summary>
         private static void MapInboxView(ModelBuilder modelBuilder)
         {
@@ -99,7 +101,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 "TRIM(COALESCE(ku.\"Name\", '') || ' ' || COALESCE(ku.\"Surname\", '')) AS \"TakenByUserName\", " +
                 "j.\"InstanceId\", i.\"EventId\", i.\"EventName\", i.\"EventType\", i.\"EventExpirationDate\", i.\"PersonId\", " +
                 "p.\"Name\" AS \"PersonName\", p.\"Identification\" AS \"PersonIdentification\", it.\"Name\" AS \"PersonIdentificationType\", " +
-                "CAST(NULL AS integer) AS \"PersonRiskAssessmentIgr\", CAST(NULL AS numeric) AS \"PersonRiskAssessmentPonderacionTotal\", " +
+                "ra.\"Igr\" AS \"PersonRiskAssessmentIgr\", ra.\"PonderacionTotal\" AS \"PersonRiskAssessmentPonderacionTotal\", " +
                 "COALESCE(j.\"AssignedUserId\", j.\"TakenByUserId\") AS \"RegardTo\", i.\"CreatedByUserId\" AS \"CreatedBy\", " +
                 "FALSE AS \"IsUrgent\", CAST(NULL AS integer) AS \"EventTypeId\", CAST(NULL AS integer) AS \"EventTypeNumeration\", " +
                 $"(SELECT r.\"Id\" FROM {ous} r WHERE r.\"TenantId\" = ou.\"TenantId\" AND r.\"Code\" = split_part(ou.\"Code\", '.', 1) LIMIT 1) AS \"AssignedOURootId\" " +
@@ -110,7 +112,9 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 $"LEFT JOIN {users} tu ON tu.\"Id\" = j.\"TreatedByUserId\" " +
                 $"LEFT JOIN {users} ku ON ku.\"Id\" = j.\"TakenByUserId\" " +
                 $"LEFT JOIN {WorkflowsTable(modelBuilder, typeof(Person))} p ON p.\"Id\" = i.\"PersonId\" " +
-                $"LEFT JOIN {WorkflowsTable(modelBuilder, typeof(IdentificationType))} it ON it.\"Id\" = p.\"IdentificationTypeId\"");
+                $"LEFT JOIN {WorkflowsTable(modelBuilder, typeof(IdentificationType))} it ON it.\"Id\" = p.\"IdentificationTypeId\" " +
+                $"LEFT JOIN LATERAL (SELECT a.\"Igr\", a.\"PonderacionTotal\" FROM {WorkflowsTable(modelBuilder, typeof(RiskAssessment))} a " +
+                "WHERE a.\"PersonId\" = i.\"PersonId\" AND a.\"NextAssessmentId\" IS NULL ORDER BY a.\"Id\" DESC LIMIT 1) ra ON TRUE");
         }
 
         /// <summary>

@@ -9,19 +9,17 @@ namespace Peltafen.Compliance.Authorization.Users
 {
     /// <summary>
     /// The user count limit is the tenant's value of the feature "App.MaxUserCount" (0 or less:
-    /// no limit). Where no feature provider defines it, there is no limit to check.
+    /// no limit).
     /// </summary>
     public class UserPolicy : DomainService, IUserPolicy
     {
         public const string MaxUserCountFeature = "App.MaxUserCount";
 
-        private readonly IFeatureManager _featureManager;
         private readonly IFeatureChecker _featureChecker;
         private readonly IRepository<User, long> _userRepository;
 
-        public UserPolicy(IFeatureManager featureManager, IFeatureChecker featureChecker, IRepository<User, long> userRepository)
+        public UserPolicy(IFeatureChecker featureChecker, IRepository<User, long> userRepository)
         {
-            _featureManager = featureManager;
             _featureChecker = featureChecker;
             _userRepository = userRepository;
             LocalizationSourceName = ComplianceConsts.LocalizationSourceName;
@@ -29,11 +27,6 @@ namespace Peltafen.Compliance.Authorization.Users
 
         public async Task CheckMaxUserCountAsync(int tenantId)
         {
-            if (_featureManager.GetOrNull(MaxUserCountFeature) == null)
-            {
-                return;
-            }
-
             var maxUserCount = (await _featureChecker.GetValueAsync(tenantId, MaxUserCountFeature)).To<int>();
 
             if (maxUserCount <= 0)

@@ -53,13 +53,4 @@ namespace Peltafen.Compliance.EntityFrameworkCore.Repositories
             return command;
         }
     }
-
-    public abstract class ComplianceRepositoryBase<TEntity> : ComplianceRepositoryBase<TEntity, int>
-        where TEntity : class, IEntity<int>
-    {
-        protected ComplianceRepositoryBase(IDbContextProvider<ComplianceDbContext> dbContextProvider)
-            : base(dbContextProvider)
-        {
-        }
-    }
 }
