@@ -45,5 +45,20 @@ namespace Peltafen.Compliance.Tests
             Assert.False((bool)answer["success"]);
             Assert.Equal(reason, (string)answer["error"]["details"]);
         }
+
+        [Fact]
+        public async Task A_tenant_no_log_in_can_name_and_links_to_missing_units_or_users_are_refused()
+        {
+            var host = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, null);
+            var answer = await _host.PostAsync("/api/services/app/Tenant/CreateTenant", new { tenancyName = "", name = "Nadie", adminEmailAddress = "nadie@acme.test", adminPassword = "Nadie-123", isActive = true }, host);
+            Assert.Contains("tenancy name", ComplianceHostFixture.FailureText(answer));
+
+            var tenant = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
+            var userId = (long)(await _host.SessionAsync(tenant))["userId"];
+            answer = await _host.PostAsync("/api/services/app/OrganizationUnit/AddRolesToOrganizationUnit", new { organizationUnitId = 999999, roleIds = new[] { 2 } }, tenant);
+            Assert.Contains("OrganizationUnit with id = 999999", ComplianceHostFixture.FailureText(answer));
+            answer = await _host.PostAsync("/api/services/app/OrganizationUnit/AddUsersToOrganizationUnit", new { organizationUnitId = 999999, userIds = new[] { userId }, positions = new[] { 1 } }, tenant);
+            Assert.Contains("OrganizationUnit with id = 999999", ComplianceHostFixture.FailureText(answer));
+        }
     }
 }

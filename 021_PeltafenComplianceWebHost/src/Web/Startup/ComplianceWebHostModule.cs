@@ -1,5 +1,7 @@
 using Abp.AspNetCore.Configuration;
 using Abp.Configuration;
+using Abp.Dependency;
+using Abp.Domain.Uow;
 using Abp.Hangfire;
 using Abp.Hangfire.Configuration;
 using Abp.Modules;
@@ -67,6 +69,11 @@ namespace Peltafen.Compliance.Web.Startup
         public override void Initialize()
         {
             IocManager.RegisterAssemblyByConvention(typeof(ComplianceWebHostModule).GetAssembly());
+
+            // Before any module's PostInitialize adds its workers, whose first pass reads the database;
+            // the kernel registers its filter executer only at its own PostInitialize.
+            IocManager.RegisterIfNot<IUnitOfWorkFilterExecuter, NullUnitOfWorkFilterExecuter>();
+            SeedHelper.SeedHostDb(IocManager, _appConfiguration["Seed:HostAdminPassword"], _appConfiguration["Seed:TenantAdminPassword"]);
         }
 
         public override void PostInitialize()
@@ -78,8 +85,6 @@ namespace Peltafen.Compliance.Web.Startup
             {
                 settingDefinitions.GetSettingDefinition(setting.Key).DefaultValue = setting.Value;
             }
-
-            SeedHelper.SeedHostDb(IocManager, _appConfiguration["Seed:HostAdminPassword"], _appConfiguration["Seed:TenantAdminPassword"]);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Abp.ZeroCore package (not served here): the tenant manager: tenants and their feature values.
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Abp.Application.Features;
 using Abp.Authorization.Users;
@@ -41,9 +42,10 @@ namespace Abp.MultiTenancy
 
         public virtual IQueryable<TTenant> Tenants => TenantRepository.GetAll();
 
-        /// <summary>Adds the tenant and saves, so it has its id; the tenancy name must be free.</summary>
+        /// <summary>Adds the tenant and saves, so it has its id; the tenancy name must be free and one a log-in can name.</summary>
         public virtual async Task CreateAsync(TTenant tenant)
         {
+            ValidateTenancyName(tenant.TenancyName);
             if (await TenantRepository.FirstOrDefaultAsync(t => t.TenancyName == tenant.TenancyName) != null)
             {
                 throw new UserFriendlyException("Tenancy name " + tenant.TenancyName + " is already taken.");
@@ -56,11 +58,21 @@ namespace Abp.MultiTenancy
         /// <summary>Saves the tenant in the current unit of work, or in one of its own when there is none.</summary>
         public virtual async Task UpdateAsync(TTenant tenant)
         {
+            ValidateTenancyName(tenant.TenancyName);
             await UnitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
                 await TenantRepository.UpdateAsync(tenant);
                 await UnitOfWorkManager.Current.SaveChangesAsync();
             });
+        }
+
+        /// <summary>A tenancy name is a letter followed by at least one letter, digit, '-' or '_'.</summary>
+        protected virtual void ValidateTenancyName(string tenancyName)
+        {
+            if (tenancyName == null || !Regex.IsMatch(tenancyName, "^[a-zA-Z][a-zA-Z0-9_-]+$"))
+            {
+                throw new UserFriendlyException("The tenancy name \"" + tenancyName + "\" is not valid: it starts with a letter and holds only letters, digits, '-' and '_' (two characters at least).");
+            }
         }
 
         public virtual async Task DeleteAsync(TTenant tenant)

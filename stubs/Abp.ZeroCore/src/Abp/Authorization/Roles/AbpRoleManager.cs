@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Authorization.Users;
+using Abp.Domain.Entities;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.Linq;
@@ -172,8 +173,15 @@ namespace Abp.Authorization.Roles
             return await AsyncQueryableExecuter.ToListAsync(query);
         }
 
+        /// <summary>Links the role to the unit; both must exist (the role under the current tenant).</summary>
         public virtual async Task AddToOrganizationUnitAsync(int roleId, long organizationUnitId, int? tenantId)
         {
+            if (await FindByIdAsync(roleId.ToString()) == null)
+            {
+                throw new EntityNotFoundException(typeof(TRole), roleId);
+            }
+
+            await OrganizationUnitRepository.GetAsync(organizationUnitId);
             if (await OrganizationUnitRoleRepository.FirstOrDefaultAsync(r => r.RoleId == roleId && r.OrganizationUnitId == organizationUnitId) != null)
             {
                 return;

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Abp.Application.Features;
 using Abp.Authorization.Roles;
 using Abp.Dependency;
+using Abp.Domain.Entities;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.Linq;
@@ -279,14 +280,16 @@ namespace Abp.Authorization.Users
             return await AsyncQueryableExecuter.ToListAsync(query);
         }
 
+        /// <summary>Adds the user to the unit unless it is there already; both must exist (the user under the current tenant).</summary>
         public virtual async Task AddToOrganizationUnitAsync(long userId, long ouId)
         {
+            var user = await FindByIdAsync(userId.ToString()) ?? throw new EntityNotFoundException(typeof(TUser), userId);
+            await OrganizationUnitRepository.GetAsync(ouId);
             if (await UserOrganizationUnitRepository.FirstOrDefaultAsync(uou => uou.UserId == userId && uou.OrganizationUnitId == ouId) != null)
             {
                 return;
             }
 
-            var user = await GetUserByIdAsync(userId);
             await UserOrganizationUnitRepository.InsertAsync(new UserOrganizationUnit(user.TenantId, userId, ouId));
             await UnitOfWorkManager.Current.SaveChangesAsync();
         }
