@@ -1,11 +1,16 @@
 using System;
+using System.Linq;
 using Abp.Application.Features;
 using Abp.Authorization.Users;
 using Abp.AutoMapper;
+using Abp.Dependency;
+using Abp.Domain.Repositories;
 using Abp.Authorization.Roles;
 
 using Abp.Organizations;
 using AutoMapper;
+using Microsoft.EntityFrameworkCore;
+using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Authorization.Roles;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.SosModule.Alerts;
@@ -118,6 +123,18 @@ namespace Peltafen.Compliance.SosModule
                    .ForMember(x => x.TipoRelacionFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoRelacionFilter.DeserializeFromJson(Array.Empty<long>())))
             .ForMember(x => x.TipoFirmanteFilter, opt => opt.MapFrom((s, d) => s?.SerializedTipoFirmanteFilter.DeserializeFromJson(Array.Empty<long>())));
 
+            // The edit screens (GetAperturacionOperacionCuentaPersonForEdit, GetCaptureConfigForEdit):
+            // the setting with the pick lists of its screen, read for the setting's tenant; the
+            // capture screen's are those of GetSosCaptureConfigurationAsync.
+            configuration.CreateMap<SosAperturacionOperacionCuentaPersonConfig, SosAperturacionOperacionCuentaPersonConfigEditDto>()
+                   .ForMember(x => x.Item, opt => opt.MapFrom(s => s))
+                   .ForMember(x => x.Empresas, opt => opt.MapFrom((s, d) => With((IRepository<Empresa> r) => r.GetAll().AsNoTracking().Where(x => x.TenantId == s.TenantId && !x.IsDeleted).OrderBy(x => x.Name).ToArray())))
+                   .ForMember(x => x.TiposRelaciones, opt => opt.MapFrom((s, d) => Descriptives(s.TenantId, "Sos.TipoRelacionCuentaPerson")))
+                   .ForMember(x => x.TiposFirmantes, opt => opt.MapFrom((s, d) => Descriptives(s.TenantId, "Sos.TipoFirmanteCuentaPerson")));
+
+            configuration.CreateMap<SosCaptureConfiguration, SosCaptureConfigurationEditDto>()
+                   .ConvertUsing((s, d) => s == null ? null : With((ISosParametrizationApplicationService service) => service.GetSosCaptureConfigurationAsync(new SosCaptureConfigurationInputDto { Id = s.Id }).GetAwaiter().GetResult()));
+
 
             configuration.CreateMap<Alyc.SosAlycBoleto, SosAlycBoletoDto>();
             configuration.CreateMap<Alyc.SosAlycOperacion, SosAlycOperacionDto>();
@@ -153,6 +170,24 @@ namespace Peltafen.Compliance.SosModule
             configuration.CreateMap<SosUmbral, SosUmbralDto>();
             configuration.CreateMap<SosUmbral, SosUmbralEditInput>();
             configuration.CreateMap<Cva.SosCvaOperacion, SosCvaOperacionDto>();
+        }
+
+        /// <summary>
+        /// The tenant's undeleted descriptive values of the partition, by description.
+        /// </summary>
+        private static Descriptive[] Descriptives(int tenantId, string partitionKey) =>
+            With((IRepository<Descriptive, long> r) => r.GetAll().AsNoTracking()
+                .Where(x => x.PartitionKey == partitionKey && x.TenantId == tenantId && !x.IsDeleted)
+                .OrderBy(x => x.Description)
+                .ToArray());
+
+        /// <summary>
+        /// Runs the function on the service, resolved for it and released after.
+        /// </summary>
+        private static TResult With<TService, TResult>(Func<TService, TResult> function)
+        {
+            using var service = IocManager.Instance.ResolveAsDisposable<TService>();
+            return function(service.Object);
         }
     }
 }

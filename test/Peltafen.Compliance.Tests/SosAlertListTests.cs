@@ -84,6 +84,17 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(3, (int)(await Post("SosAlert/GetAlertsForList", new { alertData = mark }))["totalCount"]);
         }
 
+        [Fact]
+        public async Task The_alert_list_finds_an_alert_by_its_persons_document_number_and_type()
+        {
+            await SetUpAsync();
+            var mark = Guid.NewGuid().ToString("N");
+            var alert = await InsertAlertAsync(mark);
+
+            Assert.Equal(new[] { alert }, Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, documentNumber = "30111222", typeOfPersonId = 0 })));
+            Assert.Empty(Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, typeOfPersonId = 1 })));
+        }
+
         private static long[] Ids(JToken list) => list["items"].Select(x => (long)x["id"]).ToArray();
 
         private async Task<long> InsertAlertAsync(string alertData, long? originalId = null)

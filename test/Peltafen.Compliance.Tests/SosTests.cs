@@ -72,6 +72,35 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task The_account_opening_and_capture_edit_screens_come_with_their_setting_and_pick_lists()
+        {
+            await SetUpAsync();
+            var name = "Apertura " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var opening = (long)(await Post("SosParametrization/CreateOrUpdateAperturacionOperacionCuentaPerson", new { name, empresaId = _empresaId, tipoRelacionFilter = new[] { _titularId } }))["id"];
+            var edit = await Get($"SosParametrization/GetAperturacionOperacionCuentaPersonForEdit?Id={opening}");
+            Assert.Equal(new[] { _titularId }, edit["item"]["tipoRelacionFilter"].Select(x => (long)x));
+            Assert.Contains(_empresaId, edit["empresas"].Select(x => (int)x["id"]));
+            Assert.Contains(_titularId, edit["tiposRelaciones"].Select(x => (long)x["id"]));
+
+            name = "Captura " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await Post("SosParametrization/CreateOrUpdateCaptureConfig", new { name, business = 1, serializedImportConfigurations = "[]", importConfigurations = new[] { new { entityKind = 15, importConfigurationId = 1 } }, schedule = new { isActive = false } });
+            var capture = (long)(await Post("SosParametrization/GetCaptureConfigForList", new { maxResultCount = 100, filter = name }))["items"].Single()["id"];
+            edit = await Get($"SosParametrization/GetCaptureConfigForEdit?Id={capture}");
+            Assert.Equal(name, (string)edit["item"]["name"]);
+            Assert.Contains("1", edit["businesses"].Select(x => (string)x["value"]));
+        }
+
+        [Fact]
+        public async Task An_accumulator_saved_with_the_lists_Banking_code_is_offered_by_the_Banking_rule_builder()
+        {
+            await SetUpAsync();
+            var name = "Depositos " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await Post("SosParametrization/CreateOrUpdateAcumulador", new { name, business = "1", diario = true, riskLevel = 2, serializedOpTypes = "[]", opTypes = new[] { new { opTypeId = _depositoId, operation = 0 } } });
+            var options = await Get("RuleSetBuilder/GetDataSetColumnBuildStepOptions?serviceName=SosSegmentedInfoService&dataSetName=Sos.Banking.Operacion&dataSetColumnName=Sos.Banking.Operacion.Acumulator&step=0");
+            Assert.Contains(name, options.Select(x => (string)x["name"]));
+        }
+
+        [Fact]
         public async Task Accounts_and_their_persons_are_created_listed_and_an_account_without_number_is_refused()
         {
             await SetUpAsync();

@@ -85,8 +85,8 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     (input.IsForzable == null || alert.IsForzable == input.IsForzable) &&
                     (input.WorkflowStatusId == null || ioWorkflow.WorkflowStatusId == input.WorkflowStatusId) &&
                     (input.WorkflowResponsibleId == null || ioWorkflow.ResponsibleId == input.WorkflowResponsibleId) &&
-                    (input.TypeOfPersonId == null || customer.PersonType == input.TypeOfPersonId) &&
-                    (input.DocumentNumber == null || customer.Identification == input.DocumentNumber) &&
+                    (input.TypeOfPersonId == null || person.PersonType == input.TypeOfPersonId) &&
+                    (input.DocumentNumber == null || person.Identification == input.DocumentNumber) &&
                     (input.Name == null || person.Name == input.Name) &&
                     (input.LastName == null || customer.ApellidoPaterno == input.LastName) &&
                     (input.Level != null || input.MinLevel == null || alert.Level >= input.MinLevel) &&

@@ -96,6 +96,9 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
                 throw new SosException($"Eshte nje konfigurim i pasakte i Kritereve (#{criteria.Code}). Kjo shkakton probleme gjate startimit te Alertit.");
 
             startWorkflowDto.WorkflowPartyAlertAdd = new(customerId);
+            // The alert's party names the same customer, which the department/person branch of
+            // StartIntentedAlertsAsync reads (alert.WorkflowParty.CustomerId).
+            startWorkflowDto.Alert.WorkflowParty = new() { CustomerId = customerId };
             // Appends the criteria id and current ticks to the party code, so repeated runs of the
             // same criteria get distinct codes.
             startWorkflowDto.WorkflowPartyAlertAdd.Code += $"/{criteria.Id}/{DateTime.Now.Ticks}";

@@ -1,16 +1,17 @@
 namespace Peltafen.Compliance.SosModule
 {
     /// <summary>
-    /// The business lines whose operations the Sos module captures; stored by name.
+    /// The business lines whose operations the Sos module captures; stored by name, numbered as
+    /// the business pick lists' codes ("0" to "6").
     /// </summary>
     public enum SosBusinesses
     {
-        Alyc = 0,
-        Assurance = 1,
-        Banking = 2,
-        Concesionarios = 3,
-        Cva = 4,
-        Psp = 5,
-        Sgr = 6
+        Assurance = 0,
+        Banking = 1,
+        Concesionarios = 2,
+        Alyc = 3,
+        Psp = 4,
+        Sgr = 5,
+        Cva = 6
     }
 }
