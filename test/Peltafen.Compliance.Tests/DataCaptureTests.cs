@@ -115,6 +115,35 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task The_capture_api_takes_a_valid_customer_past_its_checks_and_refuses_an_empty_identification()
+        {
+            var dni = (long)(await Post("People/CreateOrUpdateIdentificationType", new { name = Unique("DNI") }))["id"];
+            var name = Unique("Clientes API");
+            await Post("DataCapture/CreateOrUpdateApiImportConfiguration", new
+            {
+                name,
+                repositoryName = "People.Customer",
+                importConfiguration = new { columnMappings = new object[] {
+                    new { columnName = "IdentificationTypeId", optionsMappings = new[] { new { value = dni.ToString(), inputValues = new[] { "DNI" } } } },
+                    new { columnName = "PersonType", constantValue = "1" } } }
+            });
+
+            // The upsert runs only against SQL Server (README): past every check, it fails on
+            // PostgreSQL's connection string.
+            var (status, error) = await Import(new { configurationName = name, item = new { identification = "20999888", identificationTypeId = "DNI", name = "Juan Perez", personType = "1" } });
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal("Keyword not supported: 'host'.", (string)error["details"][0]["message"]);
+
+            (status, error) = await Import(new { configurationName = name, item = new { identification = "", identificationTypeId = "DNI", name = "Juan Perez", personType = "1" } });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(new[] { "Identification is required." }, error["details"].Select(x => (string)x["message"]));
+
+            var id = (long)(await Post("DataCapture/GetApiImportConfigurationForList", new { maxResultCount = 100, filter = name }))["items"].Single()["id"];
+            var sample = JObject.Parse(Encoding.UTF8.GetString(await _host.DownloadTempFileAsync(await Get($"DataCapture/GetApiImportConfigurationJsonFileDto?id={id}"), await TenantAdminAsync())));
+            Assert.Equal("yyyy-MM-dd", (string)sample["item"]["fechaNacimiento"]);
+        }
+
+        [Fact]
         public async Task A_dynamic_form_is_saved_loaded_changed_and_deleted()
         {
             var entity = "Tests.Form" + Guid.NewGuid().ToString("N").Substring(0, 6);

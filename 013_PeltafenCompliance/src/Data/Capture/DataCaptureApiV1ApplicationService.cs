@@ -55,6 +55,10 @@ namespace Peltafen.Compliance.Data.Capture
                 switch(dataType)
                 {
                     case DataType.SignedInteger64Bit:
+                    case DataType.Number:
+                    case DataType.Long:
+                    case DataType.Id:
+                    case DataType.BigInt:
                         {
                             if (long.TryParse(value, out long result))
                             {
@@ -80,6 +84,7 @@ namespace Peltafen.Compliance.Data.Capture
                         // every other non-empty text gives false, never null.
                         return "1".Equals(value) || "T".Equals(value, StringComparison.OrdinalIgnoreCase) || "V".Equals(value, StringComparison.OrdinalIgnoreCase) || "TRUE".Equals(value, StringComparison.OrdinalIgnoreCase);
                     case DataType.Date:
+                    case DataType.DateTime:
                         {
                             // Dates must be exactly yyyy-MM-dd; other forms give null rather than
                             // an error.
@@ -87,6 +92,7 @@ namespace Peltafen.Compliance.Data.Capture
                             else return null;
                         }
                     case DataType.Decimal:
+                    case DataType.Money:
                         {
                             if (decimal.TryParse(value, out decimal result))
                             {
@@ -121,6 +127,13 @@ namespace Peltafen.Compliance.Data.Capture
                             }
                         }
                     case DataType.Integer32Bit:
+                    case DataType.MultipleCategoresSelector:
+                    case DataType.Int:
+                    case DataType.Integer:
+                    case DataType.INT:
+                    case DataType.Int32:
+                    // The Sos providers name their int ids (EmpresaId, CuentaEmpresaId) Byte.
+                    case DataType.Byte:
                         {
                             if (int.TryParse(value, out int result))
                             {
@@ -139,6 +152,7 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                     case DataType.LongString:
                     case DataType.String:
+                    case DataType.FullText:
                         return value;
                     case DataType.SignedInteger16Bit:
                         {
@@ -161,11 +175,17 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                     case DataType.Text:
                     case DataType.UnicodeString:
-                        // Length is checked only for Text and UnicodeString, and only when
-                        // CharacterLength is set; String and LongString are not limited.
+                    case DataType.MultilineText:
+                    case DataType.NVarChar:
+                    case DataType.NVARCHAR:
+                    case DataType.Guid:
+                        // Length is checked only for Text, UnicodeString and their other names
+                        // above, and only when CharacterLength is set; String and LongString are
+                        // not limited.
                         if (col.CharacterLength != null && col.CharacterLength < value.Length) throw new ValidationException(L("CaptureApi.Val.ValidationException.CharacterDataTooLong", col.Name, col.CharacterLength));
                         return value;
                     case DataType.UnsignedInteger8Bit:
+                    case DataType.Options:
                         {
                             if (byte.TryParse(value, out byte result))
                             {
@@ -422,6 +442,10 @@ namespace Peltafen.Compliance.Data.Capture
             switch (dataType)
             {
                 case DataType.SignedInteger64Bit:
+                case DataType.Number:
+                case DataType.Long:
+                case DataType.Id:
+                case DataType.BigInt:
                     {
                         if (element.TryGetInt64(out long result))
                         {
@@ -446,6 +470,7 @@ namespace Peltafen.Compliance.Data.Capture
                     if (element.ValueKind == JsonValueKind.True) return true;
                     else return false;
                 case DataType.Date:
+                case DataType.DateTime:
                     {
                         // Uses the JSON date reading, so ISO 8601 strings are accepted, unlike the
                         // fixed yyyy-MM-dd used for configured values.
@@ -453,6 +478,7 @@ namespace Peltafen.Compliance.Data.Capture
                         else return null;
                     }
                 case DataType.Decimal:
+                case DataType.Money:
                     {
                         if (element.TryGetDecimal(out decimal result))
                         {
@@ -487,6 +513,13 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                     }
                 case DataType.Integer32Bit:
+                case DataType.MultipleCategoresSelector:
+                case DataType.Int:
+                case DataType.Integer:
+                case DataType.INT:
+                case DataType.Int32:
+                // The Sos providers name their int ids (EmpresaId, CuentaEmpresaId) Byte.
+                case DataType.Byte:
                     {
                         if (element.TryGetInt32(out int result))
                         {
@@ -505,6 +538,7 @@ namespace Peltafen.Compliance.Data.Capture
                     }
                 case DataType.LongString:
                 case DataType.String:
+                case DataType.FullText:
                     {
                         if (element.ValueKind == JsonValueKind.String)
                         {
@@ -540,6 +574,10 @@ namespace Peltafen.Compliance.Data.Capture
                     }
                 case DataType.Text:
                 case DataType.UnicodeString:
+                case DataType.MultilineText:
+                case DataType.NVarChar:
+                case DataType.NVARCHAR:
+                case DataType.Guid:
                     {
                         if (element.ValueKind == JsonValueKind.String)
                         {
@@ -560,6 +598,7 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                     }
                 case DataType.UnsignedInteger8Bit:
+                case DataType.Options:
                     {
                         if (element.TryGetByte(out byte result))
                         {

@@ -91,16 +91,27 @@ namespace Peltafen.Compliance.Data.Capture
                         case DataType.SbyteOrShort:
                         case DataType.ShortOrIntOrLong:
                         case DataType.Long:
+                        case DataType.Number:
+                        case DataType.Id:
+                        case DataType.BigInt:
+                        case DataType.MultipleCategoresSelector:
+                        case DataType.Int:
+                        case DataType.Integer:
+                        case DataType.INT:
+                        case DataType.Int32:
                             jsonBuilder.Append(" 0");
                             break;
                         case DataType.Boolean:
                             jsonBuilder.Append(" false");
                             break;
                         case DataType.DateTime:
+                        case DataType.Date:
                             jsonBuilder.Append(" \"yyyy-MM-dd\"");
                             break;
                         case DataType.Double:
                         case DataType.Single:
+                        case DataType.Decimal:
+                        case DataType.Money:
                             jsonBuilder.Append(" 0.0");
                             break;
                         default:

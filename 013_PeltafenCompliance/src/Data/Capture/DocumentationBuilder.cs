@@ -140,11 +140,22 @@ namespace Peltafen.Compliance.Data.Capture
         {
             switch (dataType)
             {
+                case DataType.Number:
+                case DataType.Id:
+                case DataType.BigInt:
                 case DataType.Long: return "long";
                 case DataType.Boolean: return "boolean";
+                case DataType.DateTime:
                 case DataType.Date: return "date";
+                case DataType.Money:
                 case DataType.Decimal: return "decimal";
                 case DataType.Double: return "double";
+                case DataType.MultipleCategoresSelector:
+                case DataType.Int:
+                case DataType.INT:
+                case DataType.Int32:
+                // The Sos providers name their int ids (EmpresaId, CuentaEmpresaId) Byte.
+                case DataType.Byte:
                 case DataType.Integer: return "int";
                 case DataType.Short: return "short";
                 case DataType.Bit: return "byte";

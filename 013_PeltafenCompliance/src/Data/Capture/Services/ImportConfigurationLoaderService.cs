@@ -177,6 +177,10 @@ namespace Peltafen.Compliance.Data.Capture.Services
                 switch (col.DataType)
                 {
                     case DataType.Numeric:
+                    case DataType.Number:
+                    case DataType.Long:
+                    case DataType.Id:
+                    case DataType.BigInt:
                     {
                         return long.TryParse(value, out var _);
                     }
@@ -189,6 +193,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                         return bool.TryParse(value, out var _);
                     }
                     case DataType.Date:
+                    case DataType.DateTime:
                     {
                         return DateTime.TryParse(value, out var _);
                     }
@@ -201,6 +206,11 @@ namespace Peltafen.Compliance.Data.Capture.Services
                         return double.TryParse(value, out var _);
                     }
                     case DataType.Integer:
+                    case DataType.MultipleCategoresSelector:
+                    case DataType.Int:
+                    case DataType.INT:
+                    case DataType.Int32:
+                    case DataType.Byte:
                     {
                         return int.TryParse(value, out var _);
                     }
@@ -209,6 +219,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                         return short.TryParse(value, out var _);
                     }
                     case DataType.TinyInt:
+                    case DataType.Options:
                     {
                         return byte.TryParse(value, out var _);
                     }

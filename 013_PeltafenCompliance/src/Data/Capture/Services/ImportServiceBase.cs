@@ -122,6 +122,9 @@ namespace Peltafen.Compliance.Data.Capture.Services
                 switch (col.DataType)
                 {
                     case DataType.BigInt:
+                    case DataType.Number:
+                    case DataType.Long:
+                    case DataType.Id:
                         if (Int64.TryParse(chunck, out var esb))
                         {
                             // A configured bound outside Int64 makes Convert throw
@@ -149,6 +152,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                     case DataType.Binary: return null;
                     // Only 1, T, V and TRUE give true. Case is ignored for the letters. Any other
                     // non-empty value gives false and never throws.
+                    case DataType.Boolean:
                     case DataType.Bool: return "1".Equals(chunck) || "T".Equals(chunck, StringComparison.OrdinalIgnoreCase) || "V".Equals(chunck, StringComparison.OrdinalIgnoreCase) || "TRUE".Equals(chunck, StringComparison.OrdinalIgnoreCase);
                     case DataType.Date:
                     case DataType.DateTime:
@@ -177,6 +181,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                             else { return null; }
                         }
                     case DataType.Decimal:
+                    case DataType.Money:
                         {
                             // The decimal separator comes from the mapping's sample format:
                             // "123.45" gives ".", and "1234,5" gives ",". Any format without a "."
@@ -230,6 +235,12 @@ namespace Peltafen.Compliance.Data.Capture.Services
                             }
                         }
                     case DataType.Int:
+                    case DataType.MultipleCategoresSelector:
+                    case DataType.Integer:
+                    case DataType.INT:
+                    case DataType.Int32:
+                    // The Sos providers name their int ids (EmpresaId, CuentaEmpresaId) Byte.
+                    case DataType.Byte:
                         if (Int32.TryParse(chunck, out var esi))
                         {
                             var minValue = col.Validation?.MinValue != null ? Convert.ToInt32(col.Validation.MinValue.Value) : Int32.MinValue;
@@ -281,6 +292,11 @@ namespace Peltafen.Compliance.Data.Capture.Services
                         }
                     case DataType.Text:
                     case DataType.VarChar:
+                    case DataType.MultilineText:
+                    case DataType.NVARCHAR:
+                    case DataType.Guid:
+                    case DataType.String:
+                    case DataType.FullText:
                         {
                             if (String.IsNullOrWhiteSpace(chunck)) { return null; }
 
@@ -289,6 +305,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                             return chunck;
                         }
                     case DataType.TinyInt:
+                    case DataType.Options:
                         if (Byte.TryParse(chunck, out var esy))
                         {
                             var minValue = col.Validation?.MinValue != null ? Convert.ToByte(col.Validation.MinValue.Value) : Byte.MinValue;
