@@ -196,9 +196,12 @@ namespace Peltafen.Compliance.Tests
             var copy = await Call(tenant, HttpMethod.Post, $"GridConfig/Duplicate?id={id}");
             Assert.Equal("Mine 2", (string)copy["gridConfigName"]);
             Assert.False((bool)copy["shared"]);
-            Assert.Contains((await Call(tenant, HttpMethod.Get, "GridConfig/GetUserConfigs?GridID=people&Sorting=GridConfigName&MaxResultCount=10"))["items"], x => (long)x["id"] == id);
-
             var other = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "Default");
+            await Call(other, HttpMethod.Post, "GridConfig/Create", new { gridID = "people", gridConfigName = "Theirs", shared = true });
+            var list = await Call(tenant, HttpMethod.Get, "GridConfig/GetUserConfigs?GridID=people&Sorting=GridConfigName&MaxResultCount=10");
+            Assert.Contains(list["items"], x => (long)x["id"] == id);
+            Assert.Equal(list["items"].Count(), (int)list["totalCount"]);
+
             Assert.Equal("The grid setting was not found.", await Error(other, $"GridConfig/Read?id={id}", null, HttpMethod.Get));
             Assert.Equal("The grid setting was not found.", await Error(other, $"GridConfig/Delete?id={id}", null, HttpMethod.Delete));
 

@@ -50,10 +50,11 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(new[] { "Acme SA", "Ana Paz" }, list["items"].Select(x => (string)x["name"]));
             Assert.Equal("CUIT", (string)list["items"][0]["identificationTypeName"]);
 
-            await Post("People/CreateOrUpdateCustomer", new { id = acme, personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Acme Sociedad Anonima", phone1 = "011-4444" });
+            var industria = (long)(await Post("Commons/CreateOrUpdateDescriptive", new { partitionKey = "People.Actividad", description = "Industria" }))["id"];
+            await Post("People/CreateOrUpdateCustomer", new { id = acme, personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Acme Sociedad Anonima", phone1 = "011-4444", actividadId = industria });
             var edited = await Get($"People/GetCustomerForEdit?id={acme}");
             Assert.Equal("Acme Sociedad Anonima", (string)edited["item"]["person"]["name"]);
-            Assert.Equal("011-4444", (string)edited["item"]["phone1"]);
+            Assert.Equal(("011-4444", industria), ((string)edited["item"]["phone1"], (long)edited["item"]["actividadId"]));
 
             await Post("People/DeleteCustomer", new { id = acme });
             Assert.Single((await Post("People/GetCustomersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"]);
@@ -182,6 +183,7 @@ namespace Peltafen.Compliance.Tests
 
             var activities = await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 });
             var second = (long)activities["items"].Single(x => (long)x["actividadId"] == servicios)["id"];
+            Assert.Equal(second, (long)(await Get($"People/GetPersonActividadForEdit?id={second}"))["item"]["id"]);
             await Post("People/SetPersonActividadAsPrincipal", new { id = second });
             activities = await Post("People/GetPersonActividadForList", new { personId = person, sorting = "Id", maxResultCount = 10 });
             Assert.Equal(new[] { servicios }, activities["items"].Where(x => (bool)x["principal"]).Select(x => (long)x["actividadId"]));

@@ -90,6 +90,20 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task A_unit_deleted_from_one_workflow_keeps_its_steps_in_another()
+        {
+            await SetUpAsync();
+            var (workflow, _, _) = await CreateWorkflowAsync("Sanctions check");
+            var (other, first, _) = await CreateWorkflowAsync("Sanctions review");
+            var link = (await Get(_admin, $"Workflow/GetWorkflowForEdit?id={workflow}"))["organizationUnits"].Single(x => (long)x["organizationUnitId"] == _compliance);
+            await Post(_admin, "Workflow/DeleteOrganizationUnit", new { id = (string)link["id"] });
+
+            Assert.Single((await Get(_admin, $"Workflow/GetWorkflowForEdit?id={workflow}"))["steps"]);
+            var kept = await Get(_admin, $"Workflow/GetWorkflowForEdit?id={other}");
+            Assert.Equal((first, 2), ((string)kept["initialStepId"], kept["steps"].Count()));
+        }
+
+        [Fact]
         public async Task A_document_is_validated_published_read_and_exported()
         {
             await SetUpAsync();

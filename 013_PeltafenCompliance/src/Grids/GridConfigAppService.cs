@@ -94,17 +94,18 @@ namespace Peltafen.Compliance.Grids
 
             var query = _gridConfigRepository.GetAll().Include(x => x.CreatedBy);
             var userIdentifier = AbpSession.ToUserIdentifier();
-            var totalCount = await query.CountAsync();
             // A null filter becomes empty, and Contains("") matches every row, so no text filter
             // is applied.
             var filter = input.FilterText ?? "";
             // Rows are limited to the caller's tenant, and to settings the caller created or that
             // are shared. The filter text is matched against the creator's name, the creator's
-            // surname and the setting name. Sorting is a dynamic LINQ string, then PageBy applies
-            // the input's skip and take.
-            var userGridConfigs = await query
+            // surname and the setting name. The total counts these rows; sorting is a dynamic LINQ
+            // string, then PageBy applies the input's skip and take.
+            var filteredQuery = query
                 .Where(x => x.CreatedBy.TenantId == userIdentifier.TenantId && (x.CreatedById == userIdentifier.UserId || x.Shared == true) 
-                        && (x.CreatedBy.Name.Contains(filter) || x.CreatedBy.Surname.Contains(filter) || x.GridConfigName.Contains(filter)) )
+                        && (x.CreatedBy.Name.Contains(filter) || x.CreatedBy.Surname.Contains(filter) || x.GridConfigName.Contains(filter)) );
+            var totalCount = await filteredQuery.CountAsync();
+            var userGridConfigs = await filteredQuery
                 .OrderBy(input.Sorting)
                 .PageBy(input).ToListAsync();
             // A default setting is created only on first load, and only when the loaded page holds

@@ -476,7 +476,7 @@ namespace Peltafen.Compliance.Workflows
         private async Task DeleteOrganizationUnitImplAsync(WorkflowDefinitionOU ounit)
         {
             var steps = await _stepRepository.GetAll()
-                .Where(x => x.OUTratamientoId == ounit.OrganizationUnitId)
+                .Where(x => x.WorkflowId == ounit.WorkflowId && x.OUTratamientoId == ounit.OrganizationUnitId)
                 .ToListAsync();
 
             foreach (var step in steps)

@@ -27,13 +27,29 @@ namespace Peltafen.Compliance.People.Customers
 
         public string LugarNacimiento { get; set; }
 
+        public long? NacionalidadId { get; set; }
+
         public PaisDto Nacionalidad { get; set; }
+
+        public long? SexoId { get; set; }
 
         public DescriptiveDto Sexo { get; set; }
 
         public bool EsPep { get; set; }
 
+        public long? PepPaisId { get; set; }
+
+        public string PepCargo { get; set; }
+
+        public string PepOrganismo { get; set; }
+
+        public long? EstadoCivilId { get; set; }
+
+        public long? OcupacionId { get; set; }
+
         public DescriptiveDto Ocupacion { get; set; }
+
+        public long? CondicionLaboralId { get; set; }
 
         public DescriptiveDto CondicionLaboral { get; set; }
 
@@ -42,6 +58,8 @@ namespace Peltafen.Compliance.People.Customers
         public DateTime? FechaInscripcion { get; set; }
 
         public string NumeroInscripcion { get; set; }
+
+        public long? FormaJuridicaId { get; set; }
 
         public string Email1 { get; set; }
 
@@ -53,15 +71,27 @@ namespace Peltafen.Compliance.People.Customers
 
         public bool? EsSujetoObligado { get; set; }
 
+        public long? TipoSujetoObligadoId { get; set; }
+
         public DescriptiveDto TipoSujetoObligado { get; set; }
 
+        public long? ActividadId { get; set; }
+
         public DescriptiveDto Actividad { get; set; }
+
+        public long? CondicionFiscalId { get; set; }
 
         public DescriptiveDto CondicionFiscal { get; set; }
 
         public DateTime? FechaIngreso { get; set; }
 
+        public long? OficialCuentaUserId { get; set; }
+
         public UserListDto OficialCuentaUser { get; set; }
+
+        public long? CanalOperacionId { get; set; }
+
+        public long? PerfilInversorId { get; set; }
 
         public decimal? PerfilTransaccional { get; set; }
 

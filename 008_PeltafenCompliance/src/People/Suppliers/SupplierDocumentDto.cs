@@ -17,6 +17,11 @@ namespace Peltafen.Compliance.People.Suppliers
 
         public DateTime? VigenciaHasta { get; set; }
 
+        /// <summary>
+        /// Null when the document has no uploaded file.
+        /// </summary>
+        public Guid? BinaryObjectId { get; set; }
+
         public DescriptiveDto DocumentType { get; set; }
     }
 }
