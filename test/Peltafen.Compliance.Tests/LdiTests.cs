@@ -29,12 +29,14 @@ namespace Peltafen.Compliance.Tests
         { ""_id"": ""1001"", ""fuente"": ""T_OFAC"", ""source"": ""T_OFAC"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""observaciones"": ""SDN"", ""fechanovedad"": ""01/02/2026"" },
         { ""_id"": ""2002"", ""fuente"": ""T_ONU"", ""source"": ""T_ONU"", ""nombre"": ""MARIA ELENA GOMEZ"", ""number"": ""30999888"", ""iddocumento"": ""30999888"", ""fechanovedad"": ""15/03/2026"" },
         { ""_id"": ""3003"", ""fuente"": ""A_SAN"", ""source"": ""A_SAN"", ""nombre"": ""JUAN CARLOS PEREZ"", ""number"": ""20111222"", ""iddocumento"": ""20111222"", ""fechanovedad"": ""01/02/2026"" }
-      ]
+      ],
+      ""igj_autoridades"": [ { ""numero_correlativo"": ""77"", ""numero_documento"": ""20111222"", ""tipo_documento"": ""1"" } ],
+      ""igj_entidades"": [ { ""numero_correlativo"": ""77"", ""nombre"": ""ACME SA"" }, { ""numero_correlativo"": ""88"", ""nombre"": ""OTHER SA"" } ]
     }
   },
   ""ldi"": {
     ""informacion-fiscal"": [ { ""nro"": ""20201112223"", ""personaReturn"": { ""datosGenerales"": { ""apellido"": ""PEREZ"", ""nombre"": ""JUAN CARLOS"" } } } ],
-    ""bulletins"": [ { ""id"": ""bo-1"", ""pais"": ""Argentina"", ""anio"": 2024, ""content"": ""Se cita a JUAN CARLOS PEREZ en la causa 1234."" } ],
+    ""bulletins"": [ { ""id"": ""bo-1"", ""attr_filepath"": ""/home/BOLETINES/2024/ar/"", ""attr_filename"": ""bo-1.pdf"", ""pais"": ""Argentina"", ""anio"": 2024, ""content"": ""Se cita a JUAN CARLOS PEREZ en la causa 1234."" } ],
     ""packs/rues"": [ { ""identificacion"": ""900123456"", ""denominacion"": ""ACME COLOMBIA SAS"" } ]
   }
 }";
@@ -67,11 +69,13 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
-        public async Task Host_sources_are_created_listed_toggled_deleted_and_a_nameless_one_is_refused()
+        public async Task Host_sources_are_created_listed_toggled_deleted_and_a_nameless_one_or_deleting_their_kind_is_refused()
         {
             var token = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
             var kind = (int)(await Call("LdiHostConfiguration/CreateOrUpdateHostSourceKind", new { code = "TMP", legend = "Temporary" }, token))["result"]["id"];
             var source = (int)(await Call("LdiHostConfiguration/CreateOrUpdateHostSource", new { name = "T_TMP", kindId = kind, caption = "Temporary list", isEnabled = true }, token))["result"]["id"];
+            var inUse = await Call("LdiHostConfiguration/DeleteHostSourceKind", new { id = kind }, token);
+            Assert.Equal("The source kind is in use and cannot be deleted.", (string)inUse["error"]["message"]);
 
             Assert.Contains(await Call("LdiHostConfiguration/GetSources", new { maxResultCount = 100 }, token).ContinueWith(t => t.Result["result"]["items"]), x => (int)x["id"] == source);
             Assert.False((bool)(await Call("LdiHostConfiguration/ToggleSourceEnabled", new { id = source }, token))["result"]["isEnabled"]);
@@ -82,6 +86,7 @@ namespace Peltafen.Compliance.Tests
             await Call("LdiHostConfiguration/DeleteHostSource", new { id = source }, token);
             var gone = await Get("LdiHostConfiguration/GetSourceForEdit?id=" + source, token);
             Assert.False((bool)gone["success"]);
+            Assert.True((bool)(await Call("LdiHostConfiguration/DeleteHostSourceKind", new { id = kind }, token))["success"]);
         }
 
         [Fact]
@@ -133,13 +138,14 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
-        public async Task Bulletins_tax_information_and_a_pack_answer_from_the_gateways()
+        public async Task Bulletins_tax_information_a_pack_and_the_corporate_mesh_answer_from_the_stand_ins()
         {
             var token = await SetUpAsync();
 
             var bulletins = Result(await Call("LdiEvaluation/SearchBulletins", new { query = new { name = "Juan Carlos Perez", country = "Argentina" }, rows = 10 }, token));
             Assert.Equal("bo-1", (string)bulletins["bulletins"].Single()["id"]);
             Assert.Contains("<em>", (string)bulletins["bulletins"][0]["highlighting"]);
+            Assert.Equal("http://bulletins.example:81/2024/ar/bo-1.pdf", (string)bulletins["bulletins"][0]["url"]);
 
             var fiscal = (await Get("LdiEvaluation/GetInformacionFiscal?idTributaria=20201112223", token))["result"];
             Assert.Equal("PEREZ", (string)fiscal["informacionFiscal"]["personaReturn"]["datosGenerales"]["apellido"]);
@@ -148,6 +154,9 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("ACME COLOMBIA SAS", (string)rues["packColombiaRUES"].Single()["denominacion"]);
             var none = (await Get("LdiEvaluation/GetPackColombiaRUES?identificacion=1", token))["result"];
             Assert.Empty(none["packColombiaRUES"]);
+
+            var companies = Result(await Get("LdiEvaluation/GetCorporateMeshSociedades?numeroDocumento=20111222&tipoDocumento=1", token));
+            Assert.Equal("ACME SA", (string)companies.Single()["nombre"]);
         }
 
         [Fact]

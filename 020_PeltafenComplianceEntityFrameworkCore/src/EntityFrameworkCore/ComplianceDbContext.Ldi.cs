@@ -56,6 +56,9 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 b.HasMany(x => x.Labels).WithOne().HasForeignKey("EvaluationId").IsRequired();
             });
 
+            // A kind still used by a source is refused (DeleteHostSourceKind answers DeleteConstrained).
+            modelBuilder.Entity<HostSource>().HasOne(x => x.Kind).WithMany().OnDelete(DeleteBehavior.Restrict);
+
             modelBuilder.Entity<EvaluationMatch>(b =>
             {
                 b.HasOne(x => x.Source).WithMany().OnDelete(DeleteBehavior.Restrict);

@@ -125,8 +125,8 @@ namespace ExternalServices
         /// The bulletins index: a Solr select whose q the Ldi module writes as
         /// +"name" OR "document"~n +"term" AND pais:"x" AND provincia:"y" AND anio:"2020".
         /// Quoted phrases without a field are looked for in the bulletin's "content"; fielded ones
-        /// must equal the bulletin's field. Each bulletin found comes back with the first phrase
-        /// found highlighted.
+        /// must equal the bulletin's field. Each bulletin found comes back, attr_* fields as lists,
+        /// with the first phrase found highlighted.
         /// </summary>
         private static IResult SearchBulletins(HttpRequest request, RecordStore records)
         {
@@ -167,6 +167,13 @@ namespace ExternalServices
             {
                 var copy = (JsonObject)doc.DeepClone();
                 copy.Remove("content");
+                // The attr_* fields (a file's metadata, as Solr's extracting handler stores it) are
+                // multi-valued: a select answers them as lists, whichever way the record holds them.
+                foreach (var attr in copy.Where(p => p.Key.StartsWith("attr_", StringComparison.Ordinal) && p.Value is not JsonArray).Select(p => p.Key).ToList())
+                {
+                    copy[attr] = new JsonArray(copy[attr]?.DeepClone());
+                }
+
                 docs.Add(copy);
                 var id = doc["id"]?.ToString();
                 if (id != null && phrase != null)
