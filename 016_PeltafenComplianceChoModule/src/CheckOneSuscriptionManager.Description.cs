@@ -37,6 +37,7 @@ namespace Peltafen.Compliance.ChoModule
             _checkOneRepository = checkOneRepository;
             _choBatchControlConfigRepository = choBatchControlConfigRepository;
             _choBatchControlRecordRepository = choBatchControlRecordRepository;
+            LocalizationSourceName = "Cho";
         }
 
         public async Task<CheckOneSuscriptionAlertDto> GetAlertBatchEvaluationSuscription(int tenantId, long? controlId = null)

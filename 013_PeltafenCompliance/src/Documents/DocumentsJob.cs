@@ -61,6 +61,7 @@ namespace Peltafen.Compliance.Documents
             _appNotifier = appNotifier;
             _abpSession = abpSession;
             _userManager = userManager;
+            LocalizationSourceName = "Compliance";
             // Sets the first tick to the next scheduled hour instead of a fixed interval after
             // startup.
             SetTimerPeriod(ScheduledHour);
