@@ -37,7 +37,8 @@ namespace Peltafen.Compliance.Tests
   ""ldi"": {
     ""informacion-fiscal"": [ { ""nro"": ""20201112223"", ""personaReturn"": { ""datosGenerales"": { ""apellido"": ""PEREZ"", ""nombre"": ""JUAN CARLOS"" } } } ],
     ""bulletins"": [ { ""id"": ""bo-1"", ""attr_filepath"": ""/home/BOLETINES/2024/ar/"", ""attr_filename"": ""bo-1.pdf"", ""pais"": ""Argentina"", ""anio"": 2024, ""content"": ""Se cita a JUAN CARLOS PEREZ en la causa 1234."" } ],
-    ""packs/rues"": [ { ""identificacion"": ""900123456"", ""denominacion"": ""ACME COLOMBIA SAS"" } ]
+    ""packs/rues"": [ { ""identificacion"": ""900123456"", ""denominacion"": ""ACME COLOMBIA SAS"" } ],
+    ""packs/rucom"": [ { ""identificacion"": ""79123456"", ""rol"": ""comercializador"", ""nro_Codigo"": ""RUCOM-1"", ""estado"": ""CERTIFICADO"" } ]
   }
 }";
 
@@ -154,6 +155,10 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("ACME COLOMBIA SAS", (string)rues["packColombiaRUES"].Single()["denominacion"]);
             var none = (await Get("LdiEvaluation/GetPackColombiaRUES?identificacion=1", token))["result"];
             Assert.Empty(none["packColombiaRUES"]);
+            // A RUCOM entry without an error code is an answer, not a failure.
+            var rucom = (await Get("LdiEvaluation/GetPackColombiaRUCOM?identificacion=79123456", token))["result"];
+            Assert.Equal("RUCOM-1", (string)rucom["packColombiaRUCOM"]["nro_Codigo"]);
+            Assert.Equal(JTokenType.Null, rucom["message"].Type);
 
             var companies = Result(await Get("LdiEvaluation/GetCorporateMeshSociedades?numeroDocumento=20111222&tipoDocumento=1", token));
             Assert.Equal("ACME SA", (string)companies.Single()["nombre"]);
@@ -234,6 +239,8 @@ namespace Peltafen.Compliance.Tests
                 {
                     await _host.Services.GetRequiredService<ISettingManager>()
                         .ChangeSettingForApplicationAsync("Ldi.PC3.Endpoint", _standIn.Address + "/gw/ldi/packs/rues");
+                    await _host.Services.GetRequiredService<ISettingManager>()
+                        .ChangeSettingForApplicationAsync("Ldi.PC8.Endpoint", _standIn.Address + "/gw/ldi/packs/rucom");
                     await uow.CompleteAsync();
                 }
 

@@ -635,9 +635,9 @@ namespace Peltafen.Compliance.LdiModule.Search
 
                 };
 
-                // Any non-null payload gets the error-code message built from its Codigo. Message
-                // is set only in the null case otherwise.
-                if (papersModified.PackColombiaRUCOM != null)
+                // A payload with a Codigo (the gateway's error code) gets the error-code message; no
+                // payload gets the unexpected-error message.
+                if (papersModified.PackColombiaRUCOM?.Codigo != null)
                 {
 
                     papersModified.Message = new string[] { L("Ldi.RequestFailedCod_1") + papersModified.PackColombiaRUCOM.Codigo + L("Ldi.RequestFailedCod_2") };
