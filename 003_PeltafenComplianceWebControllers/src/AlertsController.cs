@@ -96,9 +96,10 @@ namespace Peltafen.Compliance.Web.Controllers
             }
             catch (Exception ex)
             {
-                // Any exception becomes an error JSON carrying its message, still sent with status
-                // 200.
-                return Json(new AjaxResponse(new ErrorInfo(ex.Message)));
+                // Any exception is passed on so the unit of work is rolled back and the framework
+                // builds the error response and status code.
+                Logger.Error(ex.Message, ex);
+                throw;
             }
         }
     }
