@@ -204,7 +204,7 @@ namespace Peltafen.Compliance.SosModule
         // Column values are taken positionally from the Id parts. Values that are blank, fail to
         // parse, or use a type without a conversion here go in as null, and an equality against
         // null matches no row.
-        parameters.Add(new SqlParameter(paramName, ConvertToSqlDbType(columns[i].DataType)) { Value = ConvertToDataType(columns[i].DataType, accumulatorValues[i]) });
+        parameters.Add(new SqlParameter(paramName, ConvertToSqlDbType(columns[i].DataType)) { Value = ConvertToDataType(columns[i].DataType, accumulatorValues[i]) ?? DBNull.Value });
       }
 
       if (!acum.AcumulatorConfiguration.SkipPersonId)
