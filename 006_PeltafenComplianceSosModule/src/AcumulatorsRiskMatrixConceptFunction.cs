@@ -43,10 +43,11 @@ namespace Peltafen.Compliance.SosModule
         private readonly SosAcumulatorRepository _acumulatorRepository;
 
         private NameValue[] _acumulatorConfigurations;
+        private int? _optionsTenantId;
 
         /// <summary>
-        /// Per-instance caches of option lists. Period and Column are keyed by the configuration id
-        /// text, and ColumnValue by "id.column".
+        /// Per-instance caches of option lists, all for the tenant _optionsTenantId. Period and
+        /// Column are keyed by the configuration id text, and ColumnValue by "id.column".
         /// </summary>
         private readonly Dictionary<string, NameValue[]> _acumulatorPeriods;
         private readonly Dictionary<string, NameValue[]> _acumulatorColumns;
@@ -206,10 +207,20 @@ namespace Peltafen.Compliance.SosModule
 
         public NameValue[] GetParameterOptions(int? tenantId, ComplianceDbContext cntx, string parameterName, NameValue[] parameters)
         {
+            // The option lists are cached for one tenant; a call for another tenant drops them.
+            if (_optionsTenantId != tenantId)
+            {
+                _acumulatorConfigurations = null;
+                _acumulatorPeriods.Clear();
+                _acumulatorColumns.Clear();
+                _acumulatorColumnValues.Clear();
+                _optionsTenantId = tenantId;
+            }
+
             if (AcumulatorConfigIdParam.Equals(parameterName))  //Field 'AcumulatorConfigId'  -->  List of acumulators
             {
-                // Filled on the first request and reused on later calls for as long as this
-                // instance lives.
+                // Filled on the first request and reused on later calls for the same tenant for
+                // as long as this instance lives.
                 if (_acumulatorConfigurations == null)
                     _acumulatorConfigurations = cntx.SosAcumulatorConfiguration
                                                     .AsNoTracking()
