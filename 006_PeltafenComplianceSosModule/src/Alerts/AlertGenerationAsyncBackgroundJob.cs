@@ -161,7 +161,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
         /// <summary>
         /// Order matters. Arguments are parsed first so the tenant and execution are known for
         /// status updates. The IsRunning guard then runs before the configuration is marked as
-        /// running, and the finally block always clears the flag.
+        /// running, and the finally block clears the flag once this run has set it.
         /// </summary>
         public override async Task ExecuteAsync(JobArgs args)
         {
@@ -171,6 +171,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
             }
 
             Stopwatch sw = Stopwatch.StartNew();
+            bool markedAsRunning = false;
             try
             {
                 ProcessArguments(args);
@@ -185,6 +186,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 }
 
                 await MarkAsRunningAsync();
+                markedAsRunning = true;
 
                 await ExecuteProcessAsync();
 
@@ -284,6 +286,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 }
 
                 string message = LS("Globals", "Msg.BackgroundJobFailedWithArgumentException");
+                if (_userIdentifier != null)
                 await DispatchNotificationAsync(
                     _tenant,
                     new WorkerNotificationData
@@ -320,10 +323,12 @@ namespace Peltafen.Compliance.SosModule.Alerts
             }
             finally
             {
-                // This runs even when this run was rejected because another was already running,
-                // so the IsRunning flag set by that other run is cleared too. If the configuration
-                // is missing, this throws out of the finally block.
-                await MarkAsFinishedAsync();
+                // The flag is cleared only when this run set it, so a rejected run leaves the
+                // IsRunning flag of the active run untouched.
+                if (markedAsRunning)
+                {
+                    await MarkAsFinishedAsync();
+                }
                 sw.Stop();
                 TaskLogger(
                     $"Process completed: {sw.Elapsed.Days}.{sw.Elapsed.Hours}:{sw.Elapsed.Minutes}:{sw.Elapsed.Seconds}.{sw.Elapsed.Milliseconds}",
