@@ -165,7 +165,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 insStmt.Columns.Add(new("TenantId", DataType.Scale18, _tenantId));
                 // The column is left out when there is no snapshot text, so the row takes the
                 // database default.
-                if (clobData.SerializedSnapshot.IsPresent())
+                if (clobData?.SerializedSnapshot.IsPresent() == true)
                 {
                     insStmt.Columns.Add(new("SerializedSnapshot", DataType.Text, clobData.SerializedSnapshot));
                 }
@@ -982,15 +982,13 @@ namespace Peltafen.Compliance.SosModule.Alerts
             }
             else
             {
-                // After: the cutoff is the last second of the day ActionDays ahead. With today as
-                // day 10 and ActionDays 2, that is 23:59:59 of day 12.
-                var from = Clock.Now.Date.AddDays(alert.AuditoriaIncumplimiento.ActionDays);
+                // After: the cutoff is the last second of the day ActionDays back. With today as
+                // day 10 and ActionDays 2, that is 23:59:59 of day 8.
+                var from = Clock.Now.Date.AddDays(alert.AuditoriaIncumplimiento.ActionDays * -1);
                 from = from.AddDays(1).AddSeconds(-1);
 
-                // The same ActionDays is added to both sides, so the test reduces to expiry >=
-                // 23:59:59 of today. For the same numbers, an expiry of day 10 at 23:59:59 or
-                // later qualifies.
-                return ((alertData.ExpirationDate.AddDays(alert.AuditoriaIncumplimiento.ActionDays)) >= from);
+                // For the same numbers, an alert expiring on day 8 or earlier qualifies.
+                return (alertData.ExpirationDate <= from);
             }
         }
 
