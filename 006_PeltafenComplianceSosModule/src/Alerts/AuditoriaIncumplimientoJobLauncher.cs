@@ -140,7 +140,7 @@ public class AuditoriaIncumplimientoJobLauncher : AgentJobLauncherBase, ITransie
                         }
                     }
                 };
-                EnqueueJobAsync<AuditoriaIncumplimientoAsyncBackgroundJob, JobArgs>(jobArgs).Wait();
+                EnqueueJobAsync<AuditoriaIncumplimientoAsyncBackgroundJob, JobArgs>(jobArgs).GetAwaiter().GetResult();
             }
             catch (PeltafenComplianceException ex)
             {
