@@ -333,6 +333,9 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
                 await CurrentUnitOfWork.SaveChangesAsync();
 
+                alertdto.WorkflowInstanceId = alert.WorkflowInstanceId;
+                if (alert.WorkflowInstanceId is null) { return new(alertdto, false, L("SosAlert.SystemLog.AlertWorkflowNotStarted")); }
+
                 return new(alertdto, true, L("SosAlert.Msg.WorkflowStarted"));
             }
             catch (ValidationException valex)
