@@ -136,14 +136,15 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
             OrganizationUnit department = await OrganizationUnitRepository
                 .FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Code == relevantOrganizationUnit.DepartmentCode);
 
-            return (department.Id, null);
+            if (department is not null)
+                return (department.Id, null);
         }
 
         // No department found, we assign the alert to person i.e. the responsible/administrator
         User responsible = await GetResponsibleUserForTenantAsync(tenantId);
 
         // Falls back to the tenant's responsible user when the matched unit has no department code
-        // or no unit is found.
+        // or no unit or department is found.
         return (null, responsible.Id);
     }
 
