@@ -270,8 +270,7 @@ namespace Peltafen.Compliance.SosModule.Alyc
                 query = query
                     .WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId!=null && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
             else
             {
@@ -290,8 +289,7 @@ namespace Peltafen.Compliance.SosModule.Alyc
                 query = query
                     .WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId != null && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
 
             // The count is taken from the filtered query before paging, so it is the total across
