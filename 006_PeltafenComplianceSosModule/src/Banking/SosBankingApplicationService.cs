@@ -242,8 +242,7 @@ namespace Peltafen.Compliance.SosModule.Banking
 						.WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
 						.WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
 						.WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId.Value))
-						.WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-						.WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+						.WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
 			}
 			else
 			{
@@ -255,8 +254,7 @@ namespace Peltafen.Compliance.SosModule.Banking
 						.WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
 						.WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
 						.WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId.Value))
-						.WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-						.WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+						.WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
 			}
 
 			// The count is taken before paging, so it is the total number of matches for the
