@@ -347,6 +347,7 @@ namespace Peltafen.Compliance.SosModule.Banking
                         newOperation.PersonId = affectedCuentaPerson.PersonId;
                         newOperation.CuentaId = op.CuentaId;
                         newOperation.ProductoId = op.ProductoId;
+                        newOperation.OficialCuentaUserId = op.OficialCuentaUserId;
                         newOperation.MonedaOperacionId = op.MonedaOperacionId;
                         newOperation.MontoMonedaOperacion = op.MontoMonedaOperacion;
                         newOperation.MontoMonedaLocal = op.MontoMonedaLocal;
@@ -382,8 +383,7 @@ namespace Peltafen.Compliance.SosModule.Banking
                         aStatement.Columns.Add(new SetColumn(nameof(SosBankingOperacion.FechaInformacion), DataType.DateTime, newOperation.FechaInformacion));
                         aStatement.Columns.Add(new SetColumn(nameof(SosBankingOperacion.PersonId), DataType.BigInt, newOperation.PersonId));
                         // Nullable columns are added only when they have a value, so the column's
-                        // database default or NULL applies otherwise. OficialCuentaUserId is never
-                        // set on the copy, so this branch is never taken.
+                        // database default or NULL applies otherwise.
                         if (newOperation.CuentaId != null) aStatement.Columns.Add(new SetColumn(nameof(SosBankingOperacion.CuentaId), DataType.BigInt, newOperation.CuentaId));
                         if (newOperation.ProductoId != null) aStatement.Columns.Add(new SetColumn(nameof(SosBankingOperacion.ProductoId), DataType.BigInt, newOperation.ProductoId));
                         if (newOperation.OficialCuentaUserId != null) aStatement.Columns.Add(new SetColumn(nameof(SosBankingOperacion.OficialCuentaUserId), DataType.BigInt, newOperation.OficialCuentaUserId));
