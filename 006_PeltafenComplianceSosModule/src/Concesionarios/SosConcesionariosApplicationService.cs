@@ -223,7 +223,6 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
                     .WhereIf(input.OperacionTipoIds.Length > 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length > 0, x => x.ProductoId != null && input.ProductoIds.Contains(x.ProductoId.Value))
                     .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0)
                     ;
             }
             else
@@ -237,7 +236,6 @@ namespace Peltafen.Compliance.SosModule.Concesionarios
                     .WhereIf(input.OperacionTipoIds.Length > 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length > 0, x => x.ProductoId != null && input.ProductoIds.Contains(x.ProductoId.Value))
                     .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0)
                     ;
             }
 
