@@ -388,6 +388,9 @@ namespace Peltafen.Compliance.SosModule.Cva
                             // so the column keeps its database default.
                             if (op1.CuentaId.HasValue) insOpStmt.Columns.Add(new SetColumn("CuentaId", DataType.Int64, op1.CuentaId));
                             if (op1.ProductoId.HasValue) insOpStmt.Columns.Add(new SetColumn("ProductoId", DataType.Int64, op1.ProductoId));
+                            if (op1.OrigenFondosId.HasValue) insOpStmt.Columns.Add(new SetColumn("OrigenFondosId", DataType.Int64, op1.OrigenFondosId));
+                            insOpStmt.Columns.Add(new SetColumn("ModalidadPagoId", DataType.Int64, op1.ModalidadPagoId));
+                            if (op1.CanalOperacionId.HasValue) insOpStmt.Columns.Add(new SetColumn("CanalOperacionId", DataType.Int64, op1.CanalOperacionId));
                             insOpStmt.Columns.Add(new SetColumn("MonedaOperacionId", DataType.Int64, op1.MonedaOperacionId));
                             insOpStmt.Columns.Add(new SetColumn("MontoMonedaOperacion", DataType.Decimal, op1.MontoMonedaOperacion));
                             insOpStmt.Columns.Add(new SetColumn("MontoMonedaLocal", DataType.Decimal, op1.MontoMonedaLocal));
