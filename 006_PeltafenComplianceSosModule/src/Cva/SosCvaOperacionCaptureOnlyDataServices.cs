@@ -288,7 +288,7 @@ namespace Peltafen.Compliance.SosModule.Cva
                                 stmt1.Columns.Add(new SetColumn("EmpresaPersonaId", DataType.Int, person.EmpresaTransId));
 
                             if (person.SucursalTransId > 0)
-                                stmt1.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int, person.SucursalTrans));
+                                stmt1.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int, person.SucursalTransId));
 
                             // The operation's company is always copied. Its branch is copied only
                             // when the model supplies one, matching the insert above.
