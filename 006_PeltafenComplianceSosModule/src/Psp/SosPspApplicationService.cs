@@ -233,8 +233,7 @@ namespace Peltafen.Compliance.SosModule.Psp
                     .WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
                     .WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
             else
             {
@@ -245,8 +244,7 @@ namespace Peltafen.Compliance.SosModule.Psp
                     .WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
                     .WhereIf(input.OperacionTipoIds.Length != 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf(input.ProductoIds.Length != 0, x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
 
             // The total is counted before paging so the result reports all matching rows, not just
