@@ -220,7 +220,7 @@ namespace Peltafen.Compliance.SosModule.Psp
                                 MonedaOperacionId = rd.GetInt64(18),
                                 MontoMonedaOperacion = rd.GetDecimal(19),
                                 MontoMonedaLocal = rd.GetDecimal(20),
-                                Coeficiente = rd.GetDouble(21),
+                                Coeficiente = rd.IsDBNull(21) ? null : rd.GetDouble(21),
                                 EmpresaTransaccionId = rd.GetInt32(22),
                                 SucursalTransaccionId = rd.IsDBNull(23) ? null : rd.GetInt32(23),
                                 TarjetaNro = rd.IsDBNull(24) ? null : rd.GetString(24),
