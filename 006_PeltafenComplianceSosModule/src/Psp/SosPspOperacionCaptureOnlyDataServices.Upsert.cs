@@ -345,7 +345,7 @@ namespace Peltafen.Compliance.SosModule.Psp
                             if ((int)(person.EmpresaTransId ?? 0) > 0)
                                 insPspOperacionStmt.Columns.Add(new SetColumn("EmpresaPersonaId", DataType.Int, person.EmpresaTransId));
                             if ((int)(person.SucursalTransId ?? 0) > 0)
-                                insPspOperacionStmt.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int, person.SucursalTrans));
+                                insPspOperacionStmt.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int, person.SucursalTransId));
 
                             insPspOperacionStmt.Columns.Add(new SetColumn("EmpresaOperacionId", DataType.Int, model["EmpresaTransaccionId"]));
 
