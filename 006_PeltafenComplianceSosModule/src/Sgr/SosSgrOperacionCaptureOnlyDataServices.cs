@@ -266,7 +266,7 @@ namespace Peltafen.Compliance.SosModule.Sgr
                             }
                             if (person.SucursalTransId > 0)
                             {
-                                ins2.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int32, person.SucursalTrans));
+                                ins2.Columns.Add(new SetColumn("SucursalPersonaId", DataType.Int32, person.SucursalTransId));
                             }
                             // The operation's empresa and sucursal come from the same model values
                             // used for EmpresaTransaccionId and SucursalTransaccionId above.
