@@ -124,7 +124,7 @@ namespace Peltafen.Compliance.SosModule
                 });
             }
 
-            var enabledBanking = await FeatureChecker.IsEnabledAsync(tenantId.Value, "Sos.Businesses.Alyc");
+            var enabledBanking = await FeatureChecker.IsEnabledAsync(tenantId.Value, "Sos.Businesses.Banking");
             if (enabledBanking)
             {
                 var bankingByThisYear = await dbcntx.SosBankingOperacion.CountAsync(x =>
