@@ -174,6 +174,18 @@ namespace Peltafen.Compliance.SosModule
                 if (item is null)
                     throw new UserFriendlyException(L("SosAperturacionOperacionCuentaPersonConfig.Msg.NotFound"));
 
+                var duplicated = await _sosAperturacionOperacionCuentaPersonConfigRepository
+                    .FirstOrDefaultAsync(x => x.Id != item.Id && !x.IsDeleted && x.Name == item.Name && x.TenantId == tenantId);
+
+                if (duplicated is not null)
+                    throw new UserFriendlyException(L("SosAperturacionOperacionCuentaPersonConfig.Msg.Duplicated"));
+
+                duplicated = await _sosAperturacionOperacionCuentaPersonConfigRepository
+                    .FirstOrDefaultAsync(x => x.Id != item.Id && !x.IsDeleted && x.EmpresaId == item.EmpresaId && x.TenantId == tenantId);
+
+                if (duplicated is not null)
+                    throw new UserFriendlyException(L("SosAperturacionOperacionCuentaPersonConfig.Msg.Duplicated.Empresa"));
+
                 // Restoring clears the whole deletion trail together, so a restored row looks like
                 // one that was never deleted.
                 item.IsDeleted = false;
@@ -292,16 +304,15 @@ namespace Peltafen.Compliance.SosModule
             if (item is null)
                 throw new UserFriendlyException(L("SosCaptureConfiguration.Msg.NotFound"));
 
-            // The job is unscheduled before the delete is attempted, so if the delete fails on a
-            // constraint, the configuration remains but its schedule is already gone.
-            CaptureJobLauncher.UnscheduleJob(tenantId, item);
-
+            // The job is unscheduled only after the delete is saved, so if the delete fails on a
+            // constraint, the configuration keeps its schedule.
             try
             {
                 // A hard delete, so capture configurations cannot be restored the way the
                 // operation settings above can.
                 await _sosCaptureConfigurationRepository.HardDeleteAsync(item);
                 await CurrentUnitOfWork.SaveChangesAsync();
+                CaptureJobLauncher.UnscheduleJob(tenantId, item);
             }
             catch (DbUpdateException ex)
             {
