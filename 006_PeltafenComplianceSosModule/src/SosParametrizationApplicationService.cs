@@ -158,7 +158,7 @@ namespace Peltafen.Compliance.SosModule {
                     item.MantenerMensual = input.MantenerMensual;
                     item.MantenerBimestral = input.MantenerBimestral;
                     item.MantenerTrimestral = input.MantenerTrimestral;
-                    item.MantenerCuatrimestral = input.MantenerBimestral;
+                    item.MantenerCuatrimestral = input.MantenerCuatrimestral;
                     item.MantenerSemestral = input.MantenerSemestral;
                     item.MantenerAnual = input.MantenerAnual;
                     item.RiskLevel = input.RiskLevel;
@@ -184,7 +184,7 @@ namespace Peltafen.Compliance.SosModule {
                         MantenerMensual = input.MantenerMensual,
                         MantenerBimestral = input.MantenerBimestral,
                         MantenerTrimestral = input.MantenerTrimestral,
-                        MantenerCuatrimestral = input.MantenerBimestral,
+                        MantenerCuatrimestral = input.MantenerCuatrimestral,
                         MantenerSemestral = input.MantenerSemestral,
                         MantenerAnual = input.MantenerAnual,
                         SkipPersonId = input.SkipPersonId,
