@@ -76,12 +76,15 @@ namespace Peltafen.Compliance.SosModule
                 var predicateGroupsCount = rule.PrediateGroups.Count(x => x.Start == i);
                 if (predicateGroupsCount > 0)
                 {
+                    var enclosing = openedSearchConditions.Count > 0 ? openedSearchConditions.Peek() : searchConditions;
+                    var outerRelation = enclosing.Predicates.Count == 0 ? RelationalOperator.None : rulePredicate.Relation;
                     for (var j = 0; j < predicateGroupsCount; j++)
                     {
                         // Only the outermost new group takes the predicate's relation to link to
-                        // what came before. The inner groups opened at the same index have nothing
-                        // before them, so they use And.
-                        openedSearchConditions.Push(new SearchCondition(j == 0 ? rulePredicate.Relation : RelationalOperator.And));
+                        // what came before, and none when it opens its enclosing condition. The
+                        // inner groups opened at the same index have nothing before them, so they
+                        // use None.
+                        openedSearchConditions.Push(new SearchCondition(j == 0 ? outerRelation : RelationalOperator.None));
                     }
                 }
 
@@ -217,10 +220,10 @@ namespace Peltafen.Compliance.SosModule
                 if (openedSearchConditions.TryPeek(out var openedSearchcondition))
                 {
                     // The first predicate in a condition has nothing to its left, so its relation
-                    // is forced to And whatever the rule says.
+                    // is cleared whatever the rule says.
                     if (openedSearchcondition.Predicates.Count() == 0)
                     {
-                        predicate.Relation = RelationalOperator.And;
+                        predicate.Relation = RelationalOperator.None;
                     }
                     openedSearchcondition.Predicates.Add(predicate);
                 }
@@ -228,7 +231,7 @@ namespace Peltafen.Compliance.SosModule
                 {
                     if (searchConditions.Predicates.Count() == 0)
                     {
-                        predicate.Relation = RelationalOperator.And;
+                        predicate.Relation = RelationalOperator.None;
                     }
                     searchConditions.Predicates.Add(predicate);
                 }
@@ -268,14 +271,14 @@ namespace Peltafen.Compliance.SosModule
             // PersonId kind.
             if (!DoesRuleHasColumnOfInformationKind(dataSet, "PersonId", rule))
             {
-                // The first WHERE entry has nothing to its left, so And is used when the list is
-                // empty.
-                var relationalOperator = select.Statement.WhereConditions.Count == 0 ? RelationalOperator.And : RelationalOperator.Or;
+                // The first WHERE entry has nothing to its left, so None is used when the list is
+                // empty; otherwise the filter is joined with And.
+                var relationalOperator = select.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
                 select.Statement.WhereConditions.Add(new SearchCondition(relationalOperator,
                    new ValuePredicate(new PredicateColumn("PersonId", DataType.NUMERIC, accountView, "CuentaPerson_PersonId"), ComparisonOperator.EqualTo, personId)));
             }
 
-            var relationalOperator2 = select.Statement.WhereConditions.Count == 0 ? RelationalOperator.And : RelationalOperator.Or;
+            var relationalOperator2 = select.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
             // The tenant filter is always appended, even when tenantId is null.
             select.Statement.WhereConditions.Add(new SearchCondition(relationalOperator2,
                 new ValuePredicate(new PredicateColumn("TenantId", DataType.STRING, accountView, "CuentaPerson_TenantId"), ComparisonOperator.EqualTo, tenantId)));
