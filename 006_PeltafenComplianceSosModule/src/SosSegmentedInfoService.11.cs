@@ -81,9 +81,11 @@ namespace Peltafen.Compliance.SosModule
                 var groupsCount = rule.PrediateGroups.Count(g => g.Start == rule.Predicates.IndexOf(rulePredicate));
                 if (groupsCount > 0)
                 {
+                    var enclosing = stackOfGroups.Count > 0 ? stackOfGroups.Peek() : searchCondition;
+                    var outerRelation = enclosing.Predicates.Count == 0 ? RelationalOperator.None : rulePredicate.Relation;
                     for (int i = 0; i < groupsCount; i++)
                     {
-                        stackOfGroups.Push(new SearchCondition(i == 0 ? rulePredicate.Relation : RelationalOperator.And, new Predicate[] { }));
+                        stackOfGroups.Push(new SearchCondition(i == 0 ? outerRelation : RelationalOperator.None, new Predicate[] { }));
                     }
                 }
 
@@ -172,14 +174,14 @@ namespace Peltafen.Compliance.SosModule
                 if (stackOfGroups.TryPeek(out var c))
                 {
                     if (c.Predicates.Count == 0)
-                        predicate.Relation = RelationalOperator.And;
+                        predicate.Relation = RelationalOperator.None;
 
                     c.Predicates.Add(predicate);
                 }
                 else
                 {
                     if (searchCondition.Predicates.Count == 0)
-                        predicate.Relation = RelationalOperator.And;
+                        predicate.Relation = RelationalOperator.None;
 
                     searchCondition.Predicates.Add(predicate);
                 }
@@ -207,7 +209,7 @@ namespace Peltafen.Compliance.SosModule
             //> Always add a filter for PersonId, if the rule did not already contain it
             if (!DoesRuleHasColumnOfInformationKind(dataSet, "PersonId", rule))
             {
-                var relationalOperator = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.And : RelationalOperator.Or;
+                var relationalOperator = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
                 segment.Statement.WhereConditions.Add(new SearchCondition(relationalOperator, new Predicate[] {
                     new ValuePredicate(
                         new PredicateColumn("PersonId", DataType.Int64, dbCustomer, "Customer_PersonId"),
@@ -215,7 +217,7 @@ namespace Peltafen.Compliance.SosModule
             }
 
             //> Always add a filter for TenantId
-            var n = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.And : RelationalOperator.Or;
+            var n = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
             segment.Statement.WhereConditions.Add(new SearchCondition(n, new Predicate[] {
                 new ValuePredicate(
                     new PredicateColumn("TenantId", DataType.Int32, dbCustomer, "Customer_TenantId"),
