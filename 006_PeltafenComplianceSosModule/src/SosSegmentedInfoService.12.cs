@@ -3,6 +3,7 @@ namespace Peltafen.Compliance.SosModule
 	using System;
 	using System.Collections.Generic;
 	using System.Data;
+	using System.Linq;
 	using System.Threading.Tasks;
 	using Abp.Dependency;
 	using Microsoft.Data.SqlClient;
@@ -83,7 +84,7 @@ namespace Peltafen.Compliance.SosModule
 			// index 1, ascending, decides which row lands in the segment.
 			var row = result.Rows[0];
 
-			foreach (DataSetColumn column in result.Columns)
+			foreach (DataSetColumn column in result.Columns.Cast<DataSetColumn>().ToList())
 			{
 				if (!dataSet.Columns.Contains(column))
 				{
