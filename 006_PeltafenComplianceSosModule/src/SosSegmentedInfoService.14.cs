@@ -143,14 +143,14 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
             }
             else if (rulePredicate.ColumnName == "RiskAssessmentPonderacionTotal")
             {
-                // This score is resolved with the Bytes type, unlike the other risk columns, which
-                // use Bool.
-                var valueForRulePredicate = await GetValueForRulePredicateAsync(tenantId, personId, segment, DataType.Bytes, rulePredicate);
+                // This score is resolved with the Decimal type, unlike the other risk columns,
+                // which use Bool.
+                var valueForRulePredicate = await GetValueForRulePredicateAsync(tenantId, personId, segment, DataType.Decimal, rulePredicate);
 
                 if (valueForRulePredicate is Column valueForRuleColumn)
                     predicate = new ColumnPredicate(rulePredicate.Relation, new Column(null, "RiskAssessmentPonderacionTotal", customer), rulePredicate.Comparison.ToComparisonOperator(), valueForRuleColumn);
                 else
-                    predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.Bytes, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), valueForRulePredicate);
+                    predicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.Decimal, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), valueForRulePredicate);
             }
             else if (rulePredicate.ColumnName == "Sos.Psp.Operacion.ProductoId.RiskLevel")
             {
