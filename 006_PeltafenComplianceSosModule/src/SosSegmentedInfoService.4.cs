@@ -17,6 +17,8 @@ using Peltafen.Compliance.Data.Tenancy;
 using Peltafen.Compliance.Data.Segments;
 using Peltafen.Compliance.Errors;
 using Peltafen.Compliance.IO;
+using Peltafen.Compliance.EntityFrameworkCore;
+using Abp.EntityFrameworkCore.Uow;
 
 using Microsoft.EntityFrameworkCore;
 
@@ -123,21 +125,25 @@ namespace Peltafen.Compliance.SosModule
             switch (dataSetColumn.Name)
             {
                 case EntityPspInfo.cliId:
-                    var cliRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+                    var cliContext = await UnitOfWorkManager.Current.GetDbContextAsync<ComplianceDbContext>();
 
-                    // Name and value are both the row Id as text, and Distinct removes repeated
-                    // pairs.
-                    return await cliRepo.CreateAppQuery()
-                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                    // Name and value are both the operation's PersonId as text, and Distinct
+                    // removes repeated values.
+                    return await cliContext.SosPspOperacion.AsNoTracking()
+                            .Where(e => e.TenantId == tenantId)
+                            .Select(e => e.PersonId)
                             .Distinct()
+                            .Select(e => new NameValue(e.ToString(), e.ToString()))
                             .ToArrayAsync();
 
                 case EntityPspInfo.operacionNro:
-                    var entityRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+                    var entityContext = await UnitOfWorkManager.Current.GetDbContextAsync<ComplianceDbContext>();
 
-                    return await entityRepo.CreateAppQuery()
-                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                    return await entityContext.SosPspOperacion.AsNoTracking()
+                            .Where(e => e.TenantId == tenantId)
+                            .Select(e => e.OperacionNro)
                             .Distinct()
+                            .Select(e => new NameValue(e, e))
                             .ToArrayAsync();
             }
 
@@ -153,19 +159,23 @@ namespace Peltafen.Compliance.SosModule
             switch (dataSetColumn.Name)
             {
                 case EntityPspInfo.cliId:
-                    var cliRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+                    var cliContext = await UnitOfWorkManager.Current.GetDbContextAsync<ComplianceDbContext>();
 
-                    return await cliRepo.CreateAppQuery()
-                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                    return await cliContext.SosPspOperacion.AsNoTracking()
+                            .Where(e => e.TenantId == tenantId)
+                            .Select(e => e.PersonId)
                             .Distinct()
+                            .Select(e => new NameValue(e.ToString(), e.ToString()))
                             .ToArrayAsync();
 
                 case EntityPspInfo.operacionNro:
-                    var entityRepo = await GetRepositoryAsync(tenantId, EntityPspInfo.tableName, true);
+                    var entityContext = await UnitOfWorkManager.Current.GetDbContextAsync<ComplianceDbContext>();
 
-                    return await entityRepo.CreateAppQuery()
-                            .Select(e => new NameValue(e.Id.ToString(), e.Id.ToString()))
+                    return await entityContext.SosPspOperacion.AsNoTracking()
+                            .Where(e => e.TenantId == tenantId)
+                            .Select(e => e.OperacionNro)
                             .Distinct()
+                            .Select(e => new NameValue(e, e))
                             .ToArrayAsync();
             }
 
