@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using Abp.Application.Services.Dto;
 using Abp.AutoMapper;
 using Abp.Dependency;
@@ -149,7 +150,7 @@ namespace Peltafen.Compliance.SosModule
                         for (int i = 1; i < searchCondition.Value1.Count; i ++)
                         {
                             var h = searchConditionX;
-                            searchConditionX = new SearchCondition(ConditionOperator.Or, ConvertDatabaseObject(searchCondition.Value0[0]), ConvertDatabaseObject(searchCondition.Value1[i]));
+                            searchConditionX = new SearchCondition(ConditionOperator.Or, new SearchCondition(ConditionOperator.Equals, ConvertDatabaseObject(searchCondition.Value0[0]), ConvertDatabaseObject(searchCondition.Value1[i])));
                             searchConditionX.Value0.Add(h);
                         }
                         return searchConditionX;
@@ -222,9 +223,9 @@ namespace Peltafen.Compliance.SosModule
                         // offset 6, the month at 3 and the day at 0. Anything else throws from
                         // Substring or long.Parse.
                         sendDate1 = long.Parse(sendDate.Substring(6, 4) +  sendDate.Substring(3, 2) + sendDate.Substring(0, 2));
-                        // Subtracting from the yyyymMdd number does not respect month boundaries.
-                        // 20240305 - 10 gives 20240295.
-                        sendDate2 = sendDate1 - Convert.ToInt64(occ2);
+                        // The occurrence is subtracted as calendar days, so month boundaries are
+                        // respected. 20240305 minus 10 days gives 20240224.
+                        sendDate2 = long.Parse(DateTime.ParseExact(sendDate1.ToString(), "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(-Convert.ToInt64(occ2)).ToString("yyyyMMdd", CultureInfo.InvariantCulture));
                         searchConditionY.Operator = ConditionOperator.LessThanOrEqual;
                         searchConditionY.Value0.Add(new DatabaseObject(DatabaseObject.DbObjType.Constant, sendDate1));
                         searchConditionY.Value0.Add(new DatabaseObject(DatabaseObject.DbObjType.Constant, sendDate2));
