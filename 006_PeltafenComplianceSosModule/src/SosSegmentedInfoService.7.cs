@@ -88,7 +88,8 @@ namespace Peltafen.Compliance.SosModule
                 if (searchCondition.IsEvaluated)
                 {
                     searchCondition.IsEvaluated = false;
-                    searchCondition = ThreadStackCondition.Pop();
+                    if (ThreadStackCondition.Count > 0)
+                        searchCondition = ThreadStackCondition.Pop();
                 }
                 if (searchCondition.OperatorType != SearchCondition.Operator_Type.Leaf)
                 {
