@@ -94,9 +94,11 @@ namespace Peltafen.Compliance.SosModule
                 var groupsStart = rule.PrediateGroups.Count(p => p.Start == i);
                 if (groupsStart > 0)
                 {
+                    var enclosing = searchConditionStack.Count > 0 ? searchConditionStack.Peek() : searchCondition;
+                    var outerRelation = enclosing.Predicates.Count == 0 ? RelationalOperator.None : rulePredicate.Relation;
                     for (var j = 0; j < groupsStart; j++)
                     {
-                        searchConditionStack.Push(new SearchCondition(j == 0 ? rulePredicate.Relation : RelationalOperator.None));
+                        searchConditionStack.Push(new SearchCondition(j == 0 ? outerRelation : RelationalOperator.None));
                     }
                 }
 
