@@ -56,6 +56,10 @@ namespace Peltafen.Compliance.GddModule
             // Api under its own unchanged Nombre and EmpresaId is allowed.
             if (input.Id != null) // Update
             {
+                if (!await _apiRepository.GetAll().AnyAsync(x => x.Id == input.Id && x.TenantId == tenantId))
+                {
+                    throw new UserFriendlyException(L("ApiNotFoundErrorMessage"));
+                }
                 // Check duplicate by nombre y empresaId and excluir el id del Api que se está actualizando 
                 var existApi = await _apiRepository.FirstOrDefaultAsync(x => x.Nombre == input.Nombre && x.EmpresaId == input.EmpresaId && x.TenantId == tenantId && x.Id != input.Id);
                 if (existApi != null)
@@ -168,6 +172,10 @@ namespace Peltafen.Compliance.GddModule
             // tenant. On update, the row being updated is excluded.
             if (input.Id != null)
             {
+                if (!await _formularioRepository.GetAll().AnyAsync(x => x.Id == input.Id && x.TenantId == tenantId))
+                {
+                    throw new UserFriendlyException(L("FormularioDeleteErrorMessage"));
+                }
                 // Check duplicado formulario al actualizar no puede existir otro similar excluyendo el formulario actualizado 
                 var existFormulario = await _formularioRepository.FirstOrDefaultAsync(x => x.Nombre == input.Nombre && x.Modulo == input.Modulo && x.EmpresaId == input.EmpresaId && x.Id != input.Id && x.TenantId == tenantId);
                 if (existFormulario != null)
@@ -267,6 +275,10 @@ namespace Peltafen.Compliance.GddModule
             // workflow is excluded from the check.
             if (input.Id != null) // Update
             {
+                if (!await _workflowRepository.GetAll().AnyAsync(x => x.Id == input.Id && x.TenantId == tenantId))
+                {
+                    throw new UserFriendlyException(L("WorkflowNotFoundErrorMessage"));
+                }
                 // Check duplicate by proceso y empresaId and excluir el id del Workflow que se está actualizando 
                 var existWorkflow = await _workflowRepository.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Proceso == input.Proceso && x.EmpresaId == input.EmpresaId && x.Id != input.Id);
                 if (existWorkflow != null)
@@ -381,10 +393,19 @@ namespace Peltafen.Compliance.GddModule
 
             WorkflowPaso paso;
 
+            if (!await _workflowRepository.GetAll().AnyAsync(x => x.Id == input.WorkflowId && x.TenantId == tenantId))
+            {
+                throw new UserFriendlyException(L("WorkflowNotFoundErrorMessage"));
+            }
+
             // Steps have no duplicate check. Several steps may share a Paso name or a
             // PasoAnteriorId within one workflow.
             if (input.Id != null)
             {
+                if (!await _workflowPasoRepository.GetAll().AnyAsync(x => x.Id == input.Id && x.TenantId == tenantId))
+                {
+                    throw new UserFriendlyException(L("WorkflowPasoNotFoundErrorMessage"));
+                }
                 // As with the other updates, the step is mapped from the input rather than loaded,
                 // so every column is taken from the input.
                 paso = ObjectMapper.Map<WorkflowPaso>(input);
@@ -430,12 +451,21 @@ namespace Peltafen.Compliance.GddModule
         /// <summary>
         /// Deletes the step and every step chained after it, depth first, so a step is always
         /// removed after the steps that name it as PasoAnteriorId. The search is limited to the
-        /// same WorkflowId. A cycle in PasoAnteriorId links would recurse without end, because
-        /// nothing tracks visited steps. The queries run synchronously with ToList and the deletes
+        /// same WorkflowId. Visited steps are tracked, so a cycle in PasoAnteriorId links deletes
+        /// each step once. The queries run synchronously with ToList and the deletes
         /// only stage changes; the caller's SaveChangesAsync commits them together.
         /// </summary>
         private void DeleteWorkflowPasoRecursively(WorkflowPaso paso)
         {
+            DeleteWorkflowPasoRecursively(paso, new HashSet<int>());
+        }
+
+        private void DeleteWorkflowPasoRecursively(WorkflowPaso paso, HashSet<int> visitados)
+        {
+            if (!visitados.Add(paso.Id))
+            {
+                return;
+            }
             // Buscar y eliminar los pasos que dependen del paso actual
             var dependentPasos = _workflowPasoRepository.GetAll()
                 .Where(p => p.WorkflowId == paso.WorkflowId && p.PasoAnteriorId == paso.Id)
@@ -443,7 +473,7 @@ namespace Peltafen.Compliance.GddModule
 
             foreach (var dependentPaso in dependentPasos)
             {
-                DeleteWorkflowPasoRecursively(dependentPaso);
+                DeleteWorkflowPasoRecursively(dependentPaso, visitados);
             }
             // Eliminar el paso actual
             _workflowPasoRepository.HardDelete(paso);
