@@ -45,6 +45,8 @@ namespace Peltafen.Compliance.GddModule
       var tenantId = AbpSession.TenantId ?? 1;
       ValidateInputDto(input);
       #endregion
+      if (await _tipoDescriptionRepository.CountAsync(x => x.Id == input.TipoDescripcionId && x.TenantId == tenantId) == 0)
+        throw new UserFriendlyException(L("TipoDescripcionNotFoundErrorMessage"));
       ItemDescripcion itemDescripcion;
       if (input.Id.HasValue)
       {
@@ -233,6 +235,8 @@ namespace Peltafen.Compliance.GddModule
       var tenantId = AbpSession.TenantId ?? 1;
       ValidateInputDto(input);
       #endregion
+      if (await _repositorioRepository.CountAsync(x => x.Id == input.RepositorioId && x.TenantId == tenantId) == 0)
+        throw new UserFriendlyException(L("RepositorioNotFoundErrorMessage"));
       RepositorioColumna columna;
       if (input.Id.HasValue)
       {
