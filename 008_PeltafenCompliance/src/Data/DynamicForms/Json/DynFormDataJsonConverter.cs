@@ -163,9 +163,9 @@ namespace Peltafen.Compliance.Data.DynamicForms.Json
                                 break;
 
                             case ControlType.Numeric:
-                                // Null, or a number that does not fit in a decimal, leaves the
-                                // value null instead of throwing.
-                                if (reader.TokenType != JsonTokenType.Null &&
+                                // Null, a value that is not a number, or a number that does not
+                                // fit in a decimal, leaves the value null instead of throwing.
+                                if (reader.TokenType == JsonTokenType.Number &&
                                     reader.TryGetDecimal(out var dec))
                                 {
                                     control.NumericValue = dec;
