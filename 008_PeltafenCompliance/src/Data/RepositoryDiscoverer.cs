@@ -24,7 +24,7 @@ namespace Peltafen.Compliance.Data
         {
             // A blank name throws before any provider is resolved.
             if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Argument name is null or empty!");
-            if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Argument displayName is null or empty!");
+            if (string.IsNullOrWhiteSpace(displayName)) throw new ArgumentException("Argument displayName is null or empty!");
             // Resolves every registered provider; each is released in the finally block whatever
             // happens.
             IRepositoryProvider[] providers = IocManager.Instance.ResolveAll<IRepositoryProvider>();
