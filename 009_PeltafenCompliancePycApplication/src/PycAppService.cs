@@ -182,10 +182,12 @@ namespace Peltafen.Compliance.Pyc.Application
                 // a newer working version exists.
                 var chaptersPublished = g.Chapters.Where(x => x.PublishedDocumentDefinition != null);
 
-                // Records from all chapters of the group are flattened, filtered to finalized, and
-                // grouped per user.
+                // Records from all chapters of the group are flattened, filtered to finalized records
+                // of the currently published version, and grouped per user.
                 var usersWithChaptersCompleted = g.Chapters.SelectMany(x => x.UserPublishedChapterRelationship,
-                    (x, userChapter) => new { x, userChapter }).Where(result => result.userChapter.DocumentStatus == DocumentStatus.finalized)
+                    (x, userChapter) => new { x, userChapter }).Where(result => result.userChapter.DocumentStatus == DocumentStatus.finalized
+                        && result.x.PublishedDocumentDefinition != null
+                        && result.userChapter.DocumentDefinitionId == result.x.PublishedDocumentDefinition.Id)
                     .GroupBy(g => g.userChapter.UserId);
                 
                 // A user counts as having confirmed reading when their number of finalized records
@@ -275,9 +277,9 @@ namespace Peltafen.Compliance.Pyc.Application
 
                 foreach (var chap in g.Chapters)
                 {
-                    // Only the first record of the user for the chapter is used, without filtering
-                    // by document version.
-                    var userChapter = userChapters.FirstOrDefault(x => x.PycChapterId == chap.Id);
+                    // Only the user's record for the currently published version of the chapter
+                    // is used.
+                    var userChapter = userChapters.FirstOrDefault(x => x.PycChapterId == chap.Id && x.DocumentDefinitionId == chap.PublishedDocumentDefinition.Id);
 
                     // The status is chosen in this order: a finalized record wins; otherwise an
                     // effective date already in the past gives inProgress; otherwise the chapter
@@ -620,7 +622,7 @@ namespace Peltafen.Compliance.Pyc.Application
         {
             // The record must belong to the calling user. Otherwise the user gets the same
             // not-found message as for an id that does not exist.
-            var pycUserChapter = _pycUserChapterRepository.FirstOrDefault(x => x.Id == pycUserChapterId && x.UserId == AbpSession.UserId);
+            var pycUserChapter = _pycUserChapterRepository.GetAllIncluding(x => x.UserTests).FirstOrDefault(x => x.Id == pycUserChapterId && x.UserId == AbpSession.UserId);
 
             if (pycUserChapter == null)
             {
@@ -635,12 +637,12 @@ namespace Peltafen.Compliance.Pyc.Application
                 return;
             }
 
-            // Each entry in input is matched to its UserTest and to its answer definition by id.
-            // Entries whose ids match nothing are dropped without an error. The query is deferred,
-            // so it runs again on every enumeration: once in the insert loop and once in the Any
-            // check below.
+            // Each entry in input is matched to its UserTest of this record and to its answer
+            // definition by id. Entries whose ids match nothing are dropped without an error. The
+            // query is deferred, so it runs again on every enumeration: once in the insert loop and
+            // again in the checks below.
             var listSelectedAnswers = input.Join(
-                _userTestRepository.GetAll(),
+                pycUserChapter.UserTests,
                 answerSel => answerSel.UserTestId,
                 userTest => userTest.Id,
                 (answerSel, userTest) => new { answerSel, userTest }
@@ -666,8 +668,9 @@ namespace Peltafen.Compliance.Pyc.Application
                 pycUserChapter.CompleteTest = true;
             }
             
-            //if there's not a failed answers then finish
-            if (!listSelectedAnswers.Any(x => x.AnswerSelected.IsCorrect == false))
+            //if every test is answered and there's not a failed answers then finish
+            if (listSelectedAnswers.Select(x => x.UserTest.Id).Distinct().Count() == pycUserChapter.UserTests.Count()
+                && !listSelectedAnswers.Any(x => x.AnswerSelected.IsCorrect == false))
             {
                 pycUserChapter.DocumentStatus = DocumentStatus.finalized;
             }
