@@ -73,7 +73,7 @@ public class RoRiskNodeSelectorApplicationService : RoApplicationServiceBase, IR
             // load and the node is added as is.
             if (n.ParentId == "__root__")
             {
-                result.Add(n);
+                if (!result.Any(x=> x.Id == n.Id)) result.Add(n);
             }
             else
             {
