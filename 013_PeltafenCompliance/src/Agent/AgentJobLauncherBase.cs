@@ -9,6 +9,7 @@ using Abp.Domain.Uow;
 using Abp.Localization;
 using Abp.MultiTenancy;
 using Abp.Net.Mail;
+using Abp.Threading;
 using Abp.Notifications;
 using Abp.UI;
 using Peltafen.Compliance.Authorization.Users;
@@ -193,9 +194,9 @@ namespace Peltafen.Compliance.Agent
             var delay = TimeSpan.FromSeconds(5);
             var jobId = BackgroundJobManager.Enqueue<TJob, TArgs>(args, BackgroundJobPriority.Normal, delay);
 
-            // The returned Task is not awaited, so EnqueueJob returns before the enqueued status
-            // is stored, and a failure there is not seen by the caller.
-            StatusService.SetExecutionEnqueuedAsync(args.TenantId, args.ExecutionId, jobId);
+            // The enqueued status is stored before EnqueueJob returns, and a failure there reaches
+            // the caller.
+            AsyncHelper.RunSync(() => StatusService.SetExecutionEnqueuedAsync(args.TenantId, args.ExecutionId, jobId));
         }
 
         /// <summary>
