@@ -109,9 +109,11 @@ namespace Peltafen.Compliance.Commons
             // inserts made earlier in it, so duplicate source pairs are both inserted.
             await _unitOfWorkManager.Current.SaveChangesAsync();
 
+            await uow.CompleteAsync();
+
               _logger.Info("Tablas descriptivas copiadas.");
           }
-          finally { await uow.CompleteAsync(); }
+          finally { }
         }
       }
       finally { uow.Dispose(); }
@@ -211,9 +213,11 @@ namespace Peltafen.Compliance.Commons
 
             await _unitOfWorkManager.Current.SaveChangesAsync();
 
+            await uow.CompleteAsync();
+
               _logger.Info("Empresas y sucursales copiadas.");
           }
-          finally { await uow.CompleteAsync(); }
+          finally { }
         }
       }
       finally { uow.Dispose(); }
@@ -285,9 +289,11 @@ namespace Peltafen.Compliance.Commons
 
             await _unitOfWorkManager.Current.SaveChangesAsync();
 
+            await uow.CompleteAsync();
+
               _logger.Info("Países y provincias copiadas.");
           }
-          finally { await uow.CompleteAsync(); }
+          finally { }
         }
       }
       finally { uow.Dispose(); }
