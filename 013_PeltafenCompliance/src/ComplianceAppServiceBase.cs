@@ -62,15 +62,15 @@ namespace Peltafen.Compliance
             return AsyncHelper.RunSync(GetCurrentUserAsync);
         }
 
-        protected virtual Task<Tenant> GetCurrentTenantAsync()
+        protected virtual async Task<Tenant> GetCurrentTenantAsync()
         {
-            // The returned task may still be running when the using block ends and the filter is
-            // restored.
+            // The lookup is awaited inside the using block, so the filter is restored only after it
+            // completes.
             using (CurrentUnitOfWork.SetTenantId(null))
             {
                 // The tenant filter is cleared so the tenant row itself can be read; GetTenantId
                 // throws when the session has no tenant.
-                return TenantManager.GetByIdAsync(AbpSession.GetTenantId());
+                return await TenantManager.GetByIdAsync(AbpSession.GetTenantId());
             }
         }
 
