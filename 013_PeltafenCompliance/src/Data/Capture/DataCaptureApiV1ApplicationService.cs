@@ -94,7 +94,7 @@ namespace Peltafen.Compliance.Data.Capture
                     case DataType.Decimal:
                     case DataType.Money:
                         {
-                            if (decimal.TryParse(value, out decimal result))
+                            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result))
                             {
                                 var min = col.Validation.MinValue.HasValue ? col.Validation.MinValue.Value : decimal.MinValue;
                                 var max = col.Validation.MaxValue.HasValue ? col.Validation.MaxValue.Value : decimal.MaxValue;
@@ -111,7 +111,7 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                     case DataType.Double:
                         {
-                            if (double.TryParse(value, out double result))
+                            if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
                             {
                                 var min = col.Validation.MinValue.HasValue ? Convert.ToDouble(col.Validation.MinValue) : double.MinValue;
                                 var max = col.Validation.MaxValue.HasValue ? Convert.ToDouble(col.Validation.MaxValue) : double.MaxValue;
@@ -643,9 +643,8 @@ namespace Peltafen.Compliance.Data.Capture
                             {
                                 if(mapping.ConstantValue.IsPresent())
                                 {
-                                    // A constant in the mapping wins over whatever the item sends,
-                                    // but the property must still be present in the item to reach
-                                    // this branch.
+                                    // A constant in the mapping wins over whatever the item sends;
+                                    // it is also applied when the property is absent.
                                     record[col.ColumnName] = ConvertToDataType(col, col.DataType, mapping.ConstantValue);
                                 }
                                 else
@@ -734,9 +733,18 @@ namespace Peltafen.Compliance.Data.Capture
                             }
                         }
                     }
-                    else if (col.KeyPosition > 0 || col.Validation.Mandatory) 
+                    else
                     {
-                        validationException.Errors.Add(new ValidationException(L("CaptureApi.Val.ValidationException.MissingRequiredColumn", col.Name)));
+                        var absentMapping = cnfg.ColumnMappings.FirstOrDefault(x => x.ColumnName == col.ColumnName);
+                        var configured = absentMapping is null ? null : (absentMapping.ConstantValue.IsPresent() ? absentMapping.ConstantValue : absentMapping.DefaultValue);
+                        if (configured.IsPresent())
+                        {
+                            record[col.ColumnName] = ConvertToDataType(col, col.DataType, configured);
+                        }
+                        else if (col.KeyPosition > 0 || col.Validation.Mandatory)
+                        {
+                            validationException.Errors.Add(new ValidationException(L("CaptureApi.Val.ValidationException.MissingRequiredColumn", col.Name)));
+                        }
                     }
                 }
                 catch(ValidationException x)
