@@ -206,14 +206,15 @@ namespace Peltafen.Compliance.Data.Capture
                         }
                         else // Día del mes indicado a la hora indicada
                         {
-                            // The DateTime constructor throws when DayOfMonth does not exist in
-                            // the current month. For example, a DayOfMonth of 31 throws in April.
-                            next = new DateTime(DateTime.Today.Year, DateTime.Today.Month, input.DayOfMonth, time.Hours, time.Minutes, 0, DateTimeKind.Utc);
+                            // A DayOfMonth that does not exist in the current month is clamped to
+                            // its last day. For example, a DayOfMonth of 31 gives 30 in April.
+                            next = new DateTime(DateTime.Today.Year, DateTime.Today.Month, Math.Min(input.DayOfMonth, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month)), time.Hours, time.Minutes, 0, DateTimeKind.Utc);
                             if (next < Clock.Now)
                             {
-                                // AddMonths clamps to the last valid day. For example, 31 January
-                                // becomes 28 or 29 February, not 3 March.
-                                next = next.AddMonths(1);
+                                // The following month is clamped to its last valid day. For
+                                // example, 31 January becomes 28 or 29 February, not 3 March.
+                                var following = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1, time.Hours, time.Minutes, 0, DateTimeKind.Utc).AddMonths(1);
+                                next = following.AddDays(Math.Min(input.DayOfMonth, DateTime.DaysInMonth(following.Year, following.Month)) - 1);
                             }
                         }
                         return new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0);
@@ -482,6 +483,7 @@ namespace Peltafen.Compliance.Data.Capture
         /// </summary>
         /// <param name="input">Parámetros de entrada.</param>
         [HttpPost]
+        [AbpAuthorize("Data.Capture.Import")]
         public async Task DeleteImportConfiguration(EntityDto<long> input)
         {
             var tenantId = this.GetCurrentTenantIdOrCrash();
@@ -536,6 +538,7 @@ namespace Peltafen.Compliance.Data.Capture
         /// </summary>
         /// <param name="input">Parámetros de entrada.</param>
         [HttpPost]
+        [AbpAuthorize("Data.Capture.Import")]
         public async Task DeleteImportConfigurationApi(EntityDto<long> input)
         {
             var tenantId = this.GetCurrentTenantIdOrCrash();
