@@ -91,12 +91,13 @@ namespace Peltafen.Compliance.Data.Capture
                     // Reads the whole file into memory; the byte array is copied into the stream
                     // and then cleared.
                     var bytesInFile = File.ReadAllBytes(path);
-                    // An empty file ends the job with only a warning. No end state is recorded for
-                    // the execution here, yet the file is still moved or deleted in finally.
+                    // An empty file ends the job with only a warning. The execution is recorded as
+                    // cancelled here, and the file is still moved or deleted in finally.
                     if (bytesInFile == null || bytesInFile.Length == 0)
                     {
                         Logger.Info($"Operation cancelled due to no input data!");
                         TaskLogger($"Operation cancelled due to no input data!", Abp.Logging.LogSeverity.Warn);
+                        await StatusService.SetExecutionEndAsync(_tenantId, _executionId, TaskState.Cancelled);
 
                         await DispatchNotificationAsync(
                             _tenant,
@@ -264,8 +265,9 @@ namespace Peltafen.Compliance.Data.Capture
             catch (TooManyValidationErrorsException tmvex)
             {
                 TaskLogger("DataImportService failed with TooManyValidationErrorsException", tmvex, Abp.Logging.LogSeverity.Error);
-                // The errors gathered before the limit was hit become the report body. No end
-                // state is recorded on this path.
+                // The errors gathered before the limit was hit become the report body. The
+                // execution is recorded as failed on this path.
+                await StatusService.SetExecutionEndAsync(_tenantId, _executionId, TaskState.Error, tmvex.Message);
                 _inputFileExceptions = tmvex.Errors;
                 await GenerateErrorReportFileAndSendNotificationAsync(tmvex.Message);
             }
