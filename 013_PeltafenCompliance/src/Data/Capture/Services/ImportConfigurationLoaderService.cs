@@ -172,8 +172,8 @@ namespace Peltafen.Compliance.Data.Capture.Services
 
             static bool IsValueValidForColumn(string value, RepositoryColumn col)
             {
-                // Parsing uses the current culture. Only the default branch applies
-                // CharacterLength; String accepts any value of any length.
+                // Parsing uses the current culture. The String and default branches apply
+                // CharacterLength.
                 switch (col.DataType)
                 {
                     case DataType.Numeric:
@@ -186,7 +186,7 @@ namespace Peltafen.Compliance.Data.Capture.Services
                     }
                     case DataType.String:
                     {
-                        return true;
+                        return !(col.CharacterLength.HasValue && value.Length > col.CharacterLength);
                     }
                     case DataType.Boolean:
                     {
