@@ -174,6 +174,7 @@ namespace Peltafen.Compliance.Data
         private void ResetSqlServerApi()
         {
             if (_sqlServerApi != null) _sqlServerApi.Dispose();
+            _sqlServerApi = null;
             _connectionTenantId = null;
         }
     }
