@@ -176,9 +176,9 @@ public class DynamicFormConfigStoreService : DomainService, ITransientDependency
         }
         else
         {
-            // The comparison ignores case, so a change only in letter case is treated as no change
-            // and nothing is written.
-            if (!string.Equals(currConfig.SerializedConfiguration, json, StringComparison.OrdinalIgnoreCase))
+            // The comparison is case-sensitive, so a change only in letter case is still written;
+            // a deleted latest version is always followed by a new one.
+            if (currConfig.IsDeleted || !string.Equals(currConfig.SerializedConfiguration, json, StringComparison.Ordinal))
             {
                 // A version already in use is left untouched and a new version is added with the
                 // next number, e.g. version 3 in use leads to version 4.
