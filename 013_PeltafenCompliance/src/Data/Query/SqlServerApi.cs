@@ -153,6 +153,10 @@ namespace Peltafen.Compliance.Data.Query
                 if (openConnection)
                     OpenConnection();
 
+                command.Connection = _connection;
+                if (IsInTransaction)
+                    command.Transaction = _transaction;
+
                 // Execute the reader
                 using (var r = command.ExecuteReader())
                 {
@@ -176,10 +180,14 @@ namespace Peltafen.Compliance.Data.Query
                             else if (columns[i].Type == DataType.Boolean)
                             {
                                 int value;
-                                // Booleans are read through their text form so a bit, a numeric 1
-                                // or a string "1" all give true; anything else that does not parse
-                                // as an int, such as "True", gives false.
-                                if (int.TryParse(Convert.ToString(r.GetValue(i)), out value))
+                                // A bit is taken as is; other values are read through their text
+                                // form so a numeric 1 or a string "1" give true; anything else
+                                // that does not parse as an int, such as "True", gives false.
+                                if (r.GetValue(i) is bool b)
+                                {
+                                    m[n] = b;
+                                }
+                                else if (int.TryParse(Convert.ToString(r.GetValue(i)), out value))
                                 {
                                     m[n] = value == 1;
                                 }
