@@ -361,8 +361,8 @@ namespace Peltafen.Compliance.Data.Query
             else
             {
 
-                //Case
-                builder.Append("CASE JSON_VALUE(");
+                //Value
+                builder.Append("JSON_VALUE(");
                 this.BuildColumnWithOrWithoutAlias(builder, databaseObject,
                     predicate.Column.ColumnName, statement.UseAlias);
                 builder.Append($", '{EscapeStringLiteral(((DynFormJsonValueColumn)predicate.Column).Path)}')");
@@ -744,7 +744,7 @@ namespace Peltafen.Compliance.Data.Query
             return opString;
         }
         /// <summary>
-        /// Maps the application's data types to SqlDbType. Double maps to BigInt and Single to
+        /// Maps the application's data types to SqlDbType. Double maps to Float and Single to
         /// Float, so a value's precision follows these choices. Blob and any unlisted type map to
         /// NVarChar.
         /// </summary>
@@ -755,7 +755,7 @@ namespace Peltafen.Compliance.Data.Query
             switch (dataType)
             {
                 case DataType.Double:
-                    dbType = SqlDbType.BigInt;
+                    dbType = SqlDbType.Float;
                     break;
                 case DataType.Binary:
                     dbType = SqlDbType.VarBinary;
