@@ -294,7 +294,7 @@ namespace Peltafen.Compliance.Data.Query
                     // Modifiers are written in list order straight after SELECT.
                     if (modifier is ScopeModifier scopeModifier)
                     {
-                        builder.Append(scopeModifier.Scope == ScopeType.Distinct ? " ALL" : " DISTINCT");
+                        builder.Append(scopeModifier.Scope == ScopeType.Distinct ? " DISTINCT" : " ALL");
                     }
                     else if (modifier is TopModifier topModifier)
                     {
