@@ -29,6 +29,7 @@ namespace Peltafen.Compliance.Data
                 if (conn.State != ConnectionState.Open)
                     conn.Open();
 
+                command.Connection = conn;
                 command.Transaction = database.CurrentTransaction?.GetDbTransaction();
                 return command.ExecuteNonQuery();
             }
@@ -56,6 +57,7 @@ namespace Peltafen.Compliance.Data
                 if (conn.State != ConnectionState.Open)
                     conn.Open();
 
+                command.Connection = conn;
                 command.Transaction = database.CurrentTransaction?.GetDbTransaction();
                 command.ExecuteNonQuery();
                 // Returns the value of the first output parameter, cast straight to TPrimaryKey. A
