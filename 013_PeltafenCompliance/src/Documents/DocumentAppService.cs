@@ -399,11 +399,13 @@ namespace Peltafen.Compliance.Documents
 			[AbpAuthorize("TFTModule.Reader", "PycModule.Reader")]
 			public async Task SaveAssessment(List<AnswerSelectedInputDto> input, long documentId)
 			{
-				var document = _documentRepository.FirstOrDefault(x => x.Id == documentId);
+				var document = _documentRepository.GetAllIncluding(x => x.UserTests).FirstOrDefault(x => x.Id == documentId && x.UserId == AbpSession.UserId);
+
+				if (document == null) throw new UserFriendlyException(L("DocumentNotFoundErrorMessage"));
 
 				if (document.Status == DocumentStatus.Successfull && document.CompleteTest) { return; }
 
-				var listUserTests = _userTestRepository.GetAll();
+				var listUserTests = document.UserTests;
 				var listTestsAnswers = _testAnswersRepository.GetAll();
 
 				var listSelectedAnswers = 	from answerSel in input
@@ -426,7 +428,8 @@ namespace Peltafen.Compliance.Documents
 				}
 
 
-				var anyFalseResult = listSelectedAnswers.Any(x=> x.AnswerSelected.IsCorrect == false);
+				var anyFalseResult = listSelectedAnswers.Any(x=> x.AnswerSelected.IsCorrect == false)
+					|| document.UserTests.Any(ut => !listSelectedAnswers.Any(a => a.UserTest.Id == ut.Id));
 
 				if (!anyFalseResult) {
 					
