@@ -111,8 +111,8 @@ namespace Peltafen.Compliance.Documents
 
             foreach (var n in notifiers)
             {
-	            // A null FullName is replaced by the localized "InvalidUser" text.
-	            var reader = _userManager.GetUser(n.reader).FullName ?? L("InvalidUser");
+	            // A missing user or a null FullName is replaced by the localized "InvalidUser" text.
+	            var reader = _userManager.GetUserOrNull(n.reader)?.FullName ?? L("InvalidUser");
 
                 await _appNotifier.DocumentExpiredAsync(n.item, n.publishers, reader);
             }
