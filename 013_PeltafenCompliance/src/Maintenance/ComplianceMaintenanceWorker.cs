@@ -126,7 +126,12 @@ namespace Peltafen.Compliance.Maintenance
                                                 while (api.ExecuteCountStatement(selectCommand) > 0)
                                                 {
                                                     Logger.WriteCommand(deleteCommand, $"Deleting dbo.AppBinaryObjects");
-                                                    try { api.ExecuteNonQuery(deleteCommand); } catch { }
+                                                    try { api.ExecuteNonQuery(deleteCommand); }
+                                                    catch (Exception ex)
+                                                    {
+                                                        _logger.Error($"PurgeExpiredBinaryObjects - Delete failed for tenant: {tenants[idx].Id} - {tenants[idx].Name}.", ex);
+                                                        break;
+                                                    }
                                                 }
                                             }
                                         }
