@@ -510,8 +510,11 @@ namespace Peltafen.Compliance.MultiTenancy
 
                             if (documentMapping != null)
                             {
-                                await _binaryObjectManager.SaveAsync(documentMapping.NewBinaryObject);
-                                newDocumentDefinition.DocumentId = documentMapping.NewBinaryObject.Id;
+                                if (documentMapping.NewBinaryObject != null)
+                                {
+                                    await _binaryObjectManager.SaveAsync(documentMapping.NewBinaryObject);
+                                    newDocumentDefinition.DocumentId = documentMapping.NewBinaryObject.Id;
+                                }
 
                                 newDocumentDefinition = await _documentDefinitionRepository.InsertAsync(newDocumentDefinition);
                                 // The definition is saved here so that it has an id.
