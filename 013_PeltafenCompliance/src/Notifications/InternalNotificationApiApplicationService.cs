@@ -58,7 +58,7 @@ namespace Peltafen.Compliance.Notifications
                 }
 
                 using (var uow = UnitOfWorkManager.Begin())
-                using (UnitOfWorkManager.Current.SetTenantId(notification.TenantId))
+                using (UnitOfWorkManager.Current.SetTenantId(notification.TenantId > 0 ? notification.TenantId : null))
                 {
                     await _notificationPublisher.PublishAsync(notification.NotificationName,
                         data,
