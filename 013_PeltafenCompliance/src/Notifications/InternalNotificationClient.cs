@@ -77,8 +77,9 @@ namespace Peltafen.Compliance.Notifications
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
+                throw;
             }
             catch (StatusCodeException)
             {
