@@ -96,7 +96,11 @@ namespace Peltafen.Compliance.Organizations
         {
             var query = from user in UserManager.Users
                 join ouUser in _userOrganizationUnitRepository.GetAll() on user.Id equals ouUser.UserId
-                join userPosition in _userPositionRepository.GetAll() on input.PositionId equals userPosition.Id into userp
+                join ouUserPosition in _organizationUnitUserPositionRepository.GetAll()
+                    on new { UserId = (long?)ouUser.UserId, OrganizationUnitId = (long?)ouUser.OrganizationUnitId }
+                    equals new { UserId = (long?)ouUserPosition.UserId, OrganizationUnitId = (long?)ouUserPosition.OrganizationUnitId } into ouup
+                from ouUserPosition in ouup.DefaultIfEmpty()
+                join userPosition in _userPositionRepository.GetAll() on (long?)ouUserPosition.PositionId equals (long?)userPosition.Id into userp
                 from userPosition in userp.DefaultIfEmpty()
                 where ouUser.OrganizationUnitId == input.OrganizationUnitId
                 select new { ouUser, user, userPosition };
@@ -359,7 +363,7 @@ namespace Peltafen.Compliance.Organizations
             organizationUnitDetails.SucursalId = input.EmpresaId != null ? input.SucursalId : null ;
             organizationUnitDetails.LevelId = input.LevelId;
 
-            if (input.LevelId != null)
+            if (input.LevelId != null || oldLevelId != null)
             {
                 var inputLevel = await _organizationUnitLevelRepository.FirstOrDefaultAsync(x => x.Id == input.LevelId);
 
@@ -652,6 +656,7 @@ namespace Peltafen.Compliance.Organizations
             );
         }
 
+        [AbpAuthorize(AppPermissions.Pages_Administration_OrganizationUnits_ManageOrganizationTree)]
         public async Task DeleteLevel(EntityDto<long> input)
         {
             var level = await _organizationUnitLevelRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
@@ -681,6 +686,7 @@ namespace Peltafen.Compliance.Organizations
             }
         }
 
+        [AbpAuthorize(AppPermissions.Pages_Administration_OrganizationUnits_ManageOrganizationTree)]
         public async Task<LevelDto> CreateOrUpdateLevel(EditLevelInput input)
         {
             Level level;
