@@ -343,6 +343,7 @@ namespace Peltafen.Compliance.People
                     // *** Intenta eliminar de manera física, si genera un error de constraint
                     // *** entonces el registro es eliminado de forma lógica, en caso contrario a la excepción.
                     await _corporateStructureRepository.HardDeleteAsync(cs);
+                    await CurrentUnitOfWork.SaveChangesAsync();
                 }
                 catch (DbUpdateException ex)
                 {
@@ -383,6 +384,7 @@ namespace Peltafen.Compliance.People
                     // *** Intenta eliminar de manera física, si genera un error de constraint
                     // *** entonces el registro es eliminado de forma lógica, en caso contrario a la excepción.
                     await _corporateStructureRepository.HardDeleteAsync(child);
+                    await CurrentUnitOfWork.SaveChangesAsync();
                 }
                 catch (DbUpdateException ex)
                 {
@@ -407,7 +409,7 @@ namespace Peltafen.Compliance.People
         /// <param name="input">Datos de identificación.</param>
         /// <returns>Resultado de la operación.</returns>
         [HttpPost]
-        [AbpAllowAnonymous]
+        [AbpAuthorize("People.Permissions.CorporateStrucure.Edit", "People.Permissions.Suppliers.External")]
         public async Task<Structures.CorporateSructureEditorFindPersonResult> FindPersonByIdentification(FindPersonInput input)
         {
             // ***********************************
@@ -624,7 +626,7 @@ namespace Peltafen.Compliance.People
         /// <param name="relatedPersonId">Identificador de la persona cuya membresía se desea verificar.</param>
         /// <returns>Datos de membresía de ina persona.</returns>
         [HttpGet]
-        [AbpAllowAnonymous]
+        [AbpAuthorize("People.Permissions.CorporateStrucure.Edit", "People.Permissions.Suppliers.External")]
         public async Task<Structures.CorporateStructureMembershipDto> GetRelatedPersonMembership(long relatedPersonId)
         {
             // ***********************************
