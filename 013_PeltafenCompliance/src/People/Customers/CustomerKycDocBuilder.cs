@@ -127,7 +127,9 @@ namespace Peltafen.Compliance.People.Customers
 
                 // The comment is HTML. Each converted element gets the same font, size and tight
                 // margins as the rest of the report, replacing whatever the HTML defined.
-                foreach (var elt in HtmlConverter.ConvertToElements(model.Comments))
+                var converterProperties = new ConverterProperties().SetResourceRetriever(new NoResourceRetriever());
+
+                foreach (var elt in HtmlConverter.ConvertToElements(model.Comments, converterProperties))
                 {
                     elt.SetProperty(Property.FONT, _helvetica);
                     elt.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 10));
@@ -136,8 +138,20 @@ namespace Peltafen.Compliance.People.Customers
                     elt.SetProperty(Property.MARGIN_RIGHT, new UnitValue(UnitValue.POINT, 4));
                     elt.SetProperty(Property.MARGIN_BOTTOM, new UnitValue(UnitValue.POINT, 8));
 
-                    // Only block-level elements can be added to a Document, hence the cast.
-                    doc.Add((elt as IBlockElement)!);
+                    // Document.Add takes block elements, images and area breaks; other element
+                    // kinds are skipped.
+                    if (elt is IBlockElement blockElement)
+                    {
+                        doc.Add(blockElement);
+                    }
+                    else if (elt is Image image)
+                    {
+                        doc.Add(image);
+                    }
+                    else if (elt is AreaBreak areaBreak)
+                    {
+                        doc.Add(areaBreak);
+                    }
                 }
             }
 
