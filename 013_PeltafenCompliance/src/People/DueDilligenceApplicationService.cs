@@ -298,6 +298,14 @@ namespace Peltafen.Compliance.People
                 throw new UserFriendlyException(L("Supplier.Msg.NoFound"));
             }
 
+            if (!await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Edit"))
+            {
+                if (supplier.ExternalUserId != userId || input.TargetState != DueDilligenceProcessState.InformationCompleted)
+                {
+                    throw new AbpAuthorizationException("You are not allowed to forward this due dilligence process.");
+                }
+            }
+
             if (supplier.CurrentDueDilligenceProcessId is > 0)
             {
                 process = await _ddpRepository.FirstOrDefaultAsync(x => x.Id == supplier.CurrentDueDilligenceProcessId);
