@@ -41,6 +41,7 @@ namespace Peltafen.Compliance.People
         /// from every registered IPersonInformationService that has something to show.
         /// </summary>
         [HttpGet]
+        [AbpAuthorize("People.Permissions")]
         public async Task<PersonViewerDto> GetPersonViewer(long id)
         {
 
@@ -303,6 +304,7 @@ namespace Peltafen.Compliance.People
         /// deleted links or only live ones, never both.
         /// </summary>
         [HttpPost]
+        [AbpAuthorize("People.Permissions")]
         public async Task<PagedResultDto<PersonActividadDto>> GetPersonActividadForList(PersonActividadListInput input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -481,7 +483,8 @@ namespace Peltafen.Compliance.People
         }
 
         /// <summary>
-        /// Soft-deletes a supplier of the current tenant together with the person behind it.
+        /// Soft-deletes a supplier of the current tenant and, unless a customer still uses it, the
+        /// person behind it.
         /// </summary>
         [HttpPost]
         [AbpAuthorize("People.Permissions.Suppliers.Edit")]
@@ -497,15 +500,19 @@ namespace Peltafen.Compliance.People
             }
 
             var person = await _personRepository.FirstOrDefaultAsync(x => x.Id == supplier.PersonId);
-            await _personRepository.DeleteAsync(person);
+            if (person != null && !await _customerRepository.GetAll().AnyAsync(x => x.PersonId == supplier.PersonId))
+            {
+                await _personRepository.DeleteAsync(person);
+            }
             await _supplierRepository.DeleteAsync(supplier);
 
         }
 
 
         /// <summary>
-        /// Either of the two supplier permissions is enough to read a supplier. The person and
-        /// their identification type come loaded with it.
+        /// Either of the two supplier permissions is enough to read a supplier, but an external
+        /// user reads only the supplier linked to them. The person and their identification type
+        /// come loaded with it.
         /// </summary>
         [HttpGet]
         [AbpAuthorize("People.Permissions.Suppliers", "People.Permissions.Suppliers.External")]
@@ -519,7 +526,8 @@ namespace Peltafen.Compliance.People
                 .ThenInclude(x => x.IdentificationType)
                 .FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == tenantId);
 
-            if (supplier == null)
+            if (supplier == null || (supplier.ExternalUserId != AbpSession.UserId
+                && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers")))
             {
                 throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
             }
