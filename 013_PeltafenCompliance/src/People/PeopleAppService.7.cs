@@ -133,7 +133,8 @@ namespace Peltafen.Compliance.People
                     .Include(x => x.Person)
                     .FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == tenantId);
 
-                if (supplier == null)
+                if (supplier == null || (supplier.ExternalUserId != AbpSession.UserId
+                    && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Edit")))
                 {
                     throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
                 }
