@@ -96,7 +96,7 @@ namespace Peltafen.Compliance.People
                 ;
                 // The filtered count is queried only when some filter is present. Otherwise the
                 // unfiltered total already equals it, which saves a second count.
-                if (input.Name.IsPresent() || input.Identification.IsPresent() || input.RiskLevel != null || dueDilligence != null)
+                if (input.Name.IsPresent() || input.Identification.IsPresent() || input.RiskLevel != null || input.DueDilligenceProcessResult != null)
                     totalCount = await query.CountAsync();
 
                 var queryResult = new List<SupplierListView>();
@@ -171,7 +171,8 @@ namespace Peltafen.Compliance.People
             var tenantId = GetCurrentTenantIdOrCrash();
 
             var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == input.SupplierId);
-            if (supplier == null || supplier.TenantId != tenantId)
+            if (supplier == null || supplier.TenantId != tenantId || (supplier.ExternalUserId != AbpSession.UserId
+                && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.BankAccounts.Edit")))
             {
                 throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
             }
@@ -193,11 +194,11 @@ namespace Peltafen.Compliance.People
             }
 
             // A null Id means a new account, and any other Id edits an existing one. The account's
-            // tenant is checked, but its SupplierId is not compared with input.SupplierId.
+            // tenant is checked, and its SupplierId must match input.SupplierId.
             if (input.Id != null)
             {
                 var account = await _supplierBankAccountRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-                if (account == null || account.TenantId != tenantId)
+                if (account == null || account.TenantId != tenantId || account.SupplierId != input.SupplierId)
                 {
                     throw new UserFriendlyException(L("SupplierBankAccount.Msg.NotFound"));
                 }
@@ -258,6 +259,10 @@ namespace Peltafen.Compliance.People
             // The supplier is looked up after the account delete is queued, using the SupplierId
             // kept on the loaded account.
             var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == account.SupplierId);
+            if (supplier.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.BankAccounts.Edit"))
+            {
+                throw new UserFriendlyException(L("SupplierBankAccount.Msg.NotFound"));
+            }
             // Deleting an account also updates the supplier's modification time, as create and
             // edit do.
             supplier.SystemLastModificationTime = Clock.Now.Truncate();
@@ -291,7 +296,8 @@ namespace Peltafen.Compliance.People
                     .AsNoTracking()
                     .FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == tenantId);
 
-                if (account == null)
+                if (account == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.BankAccounts.Edit")
+                    && !await dbcntx.Suppliers.AnyAsync(x => x.Id == account.SupplierId && x.ExternalUserId == AbpSession.UserId)))
                 {
                     throw new UserFriendlyException(L("SupplierBankAccount.Msg.NotFound"));
                 }
