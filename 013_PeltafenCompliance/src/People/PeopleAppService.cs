@@ -252,8 +252,8 @@ namespace Peltafen.Compliance.People
         }
         
         /// <summary>
-        /// Removes the customer and its person record of the current tenant; an id from another
-        /// tenant gives the not-found message.
+        /// Removes the customer of the current tenant and, unless a supplier still uses it, its
+        /// person record; an id from another tenant gives the not-found message.
         /// </summary>
         [HttpPost]
         [AbpAuthorize("People.Permissions.Customers.Edit")]
@@ -270,7 +270,10 @@ namespace Peltafen.Compliance.People
             // The person is looked up only by id, after the tenant check on the customer has
             // passed.
             var p = await _personRepository.FirstOrDefaultAsync(x => x.Id == customer.PersonId);
-            await _personRepository.DeleteAsync(p);
+            if (p != null && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == customer.PersonId))
+            {
+                await _personRepository.DeleteAsync(p);
+            }
             await _customerRepository.DeleteAsync(customer);
         }
 
@@ -279,6 +282,7 @@ namespace Peltafen.Compliance.People
         /// tenant.
         /// </summary>
         [HttpGet]
+        [AbpAuthorize("People.Permissions")]
         public async Task<CustomerDto> GetCustomer(EntityDto<long> input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
