@@ -210,6 +210,8 @@ namespace Peltafen.Compliance.People
 
             try
             {
+                dbapi.OpenConnection();
+
                 using (var c = dbapi.CreateCommand(CommandType.Text, 0))
                 using (var d = dbapi.CreateCommand(CommandType.Text, 0))
                 {
