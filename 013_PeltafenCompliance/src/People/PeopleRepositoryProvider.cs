@@ -954,8 +954,8 @@ namespace Peltafen.Compliance.People
                 // "People.Supplier.CaptureOnly", which uses the same table and Alias.
                 repository = new Repository() { Name = "People.Supplier", DisplayName = L("App.PeopleModule.Repos.Supplier"), Categories = "", Schema = "People", TableOrViewName = "Supplier", Alias = "PeopleSupplier" };
 
-                // Both RiskAssessmentId and RiskAssessmentIgr are tagged "ComputedRiskLevel" here.
-                // Consumers that look a column up by that tag can find two matches in this
+                // Only RiskAssessmentIgr is tagged "ComputedRiskLevel" here.
+                // Consumers that look a column up by that tag find one match in this
                 // repository.
                 repository.Columns = new RepositoryColumnCollection
                 {
@@ -985,7 +985,7 @@ namespace Peltafen.Compliance.People
                     new RepositoryColumn() { Name = L("App.PeopleModule.Repos.Supplier.PepEndPosition"), ColumnName = "PepEndPosition", DataType = Peltafen.Compliance.Data.DataType.Date, IsNullable = true },
                     new RepositoryColumn() { Name = L("App.PeopleModule.Repos.Supplier.EsSujetoObligado"), ColumnName = "EsSujetoObligado", DataType = Data.DataType.Boolean, IsNullable = true, Validation = new ValidationProperties () },
                     new RepositoryColumn() { Name = L("App.PeopleModule.Repos.Supplier.TipoSujetoObligadoId"), ColumnName = "TipoSujetoObligadoId", DataType = Data.DataType.Number, HasOptions = true, IsNullable = true, Validation = new ValidationProperties () },
-                    new RepositoryColumn() { Name = "RiskAssessmentId", ColumnName = "RiskAssessmentId", DataType = Peltafen.Compliance.Data.DataType.MultipleCategoresSelector, IsInternal = true, IsNullable = true, InformationKind = "ComputedRiskLevel" },
+                    new RepositoryColumn() { Name = "RiskAssessmentId", ColumnName = "RiskAssessmentId", DataType = Peltafen.Compliance.Data.DataType.MultipleCategoresSelector, IsInternal = true, IsNullable = true },
                     new RepositoryColumn() { Name = L("App.PeopleModule.Repos.Supplier.RiskAssessmentIgr"), ColumnName = "RiskAssessmentIgr", DataType = Peltafen.Compliance.Data.DataType.MultipleCategoresSelector, IsInternal = true, IsNullable = true, InformationKind = "ComputedRiskLevel" },
                     new RepositoryColumn() { Name = L("App.PeopleModule.Repos.Supplier.RiskAssessmentPonderacionTotal"), ColumnName = "RiskAssessmentPonderacionTotal", DataType = Peltafen.Compliance.Data.DataType.Decimal, IsInternal = true, IsNullable = true, InformationKind = "ComputedPonderacion" },
                     new RepositoryColumn() { Name = "CreationTime", ColumnName = "CreationTime", DataType = Peltafen.Compliance.Data.DataType.Date, IsInternal = true, Validation = new ValidationProperties () { Mandatory = true } },
