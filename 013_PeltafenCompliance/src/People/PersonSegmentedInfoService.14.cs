@@ -69,6 +69,7 @@ namespace Peltafen.Compliance.People
             if ("DS.People.Supplier.FormaJuridicaId.RiskLevel".Equals(dataSetColumn.ColumnName) ||
                 "DS.People.Supplier.ActividadId.RiskLevel".Equals(dataSetColumn.ColumnName) ||
                 "DS.People.Supplier.CondicionLaboralId.RiskLevel".Equals(dataSetColumn.ColumnName) ||
+                "DS.People.Supplier.CondicionFiscalId.RiskLevel".Equals(dataSetColumn.ColumnName) ||
                 "DS.People.Supplier.TipoSujetoObligadoId.RiskLevel".Equals(dataSetColumn.ColumnName))
             {
                 return new NameValue[]
