@@ -179,8 +179,8 @@ namespace Peltafen.Compliance.People
             }
             // People.Person.Id = personId
             var logicRelationalOperator = segment.Statement.WhereConditions.Count == 0
-                ? RelationalOperator.And
-                : RelationalOperator.Or;
+                ? RelationalOperator.None
+                : RelationalOperator.And;
             segment.Statement.WhereConditions.Add(new SearchCondition(logicRelationalOperator,
                 new ValuePredicate(
                     new PredicateColumn("Id", DataType.Number, person, "Person_Id"),
@@ -189,8 +189,8 @@ namespace Peltafen.Compliance.People
                 ));
             // People.Customer.TenantId = tenantId
             logicRelationalOperator = segment.Statement.WhereConditions.Count == 0
-                ? RelationalOperator.And
-                : RelationalOperator.Or;
+                ? RelationalOperator.None
+                : RelationalOperator.And;
             segment.Statement.WhereConditions.Add(new SearchCondition(logicRelationalOperator,
                 new ValuePredicate(
                     new PredicateColumn("TenantId", DataType.Decimal, customer, "Person_TenantId"),
@@ -253,7 +253,7 @@ namespace Peltafen.Compliance.People
                                 // localized label. Values outside the four named states fall to
                                 // the DocumentState.4 label. Values that do not parse at all are
                                 // shown raw.
-                                if (Enum.TryParse(Convert.ToString(model["Estado"]), out DocumentState state))
+                                if (Enum.TryParse(Convert.ToString(model[column.Name]), out DocumentState state))
                                 {
                                     var str = state switch
                                     {
@@ -348,7 +348,7 @@ namespace Peltafen.Compliance.People
                     ComparisonOperator.Equals,
                     entityId)
                 ));
-            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.Or,
+            segment.Statement.WhereConditions.Add(new SearchCondition(RelationalOperator.And,
                 new ValuePredicate(
                     new PredicateColumn("TenantId", DataType.Decimal, customerDbo, "Customer_TenantId"),
                     ComparisonOperator.Equals,
