@@ -179,10 +179,10 @@ namespace Peltafen.Compliance.People
             // The person filter is added only when the rule does not already use a PersonId-kind
             // column. Otherwise the rule's own condition decides which people's addresses match.
             if (!DoesRuleHasColumnOfInformationKind(dataSet, "PersonId", rule))
-                segment.Statement.WhereConditions.Add(new SearchCondition((segment.Statement.WhereConditions.Count == 0) ? RelationalOperator.And : RelationalOperator.Or, new Predicate[] { new ValuePredicate(new PredicateColumn("PersonId", DataType.Key, domicilio, "Domicilio_PersonId"), ComparisonOperator.Equal, personId) }));
+                segment.Statement.WhereConditions.Add(new SearchCondition((segment.Statement.WhereConditions.Count == 0) ? RelationalOperator.None : RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("PersonId", DataType.Key, domicilio, "Domicilio_PersonId"), ComparisonOperator.Equal, personId) }));
 
             // The tenant filter is always added, whatever the rule contains.
-            segment.Statement.WhereConditions.Add(new SearchCondition((segment.Statement.WhereConditions.Count == 0) ? RelationalOperator.And : RelationalOperator.Or, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, domicilio, "Domicilio_TenantId"), ComparisonOperator.Equal, tenantId) }));
+            segment.Statement.WhereConditions.Add(new SearchCondition((segment.Statement.WhereConditions.Count == 0) ? RelationalOperator.None : RelationalOperator.And, new Predicate[] { new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, domicilio, "Domicilio_TenantId"), ComparisonOperator.Equal, tenantId) }));
 
             return segment;
         }
