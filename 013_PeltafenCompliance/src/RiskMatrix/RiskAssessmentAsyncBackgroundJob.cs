@@ -405,6 +405,8 @@ namespace Peltafen.Compliance.RiskMatrix
             catch (ArgumentException ex)
             {
                 TaskLogger(TaskName + " failed with ArgumentException", ex, LogSeverity.Error);
+                try { await RegisterProcessFailureAsync(record, "-> " + ex.Message); }
+                catch (Exception rex) { TaskLogger(TaskName + " failed to register history failure", rex, LogSeverity.Error); }
 
                 //Write to execution state table
                 try { await StatusService.SetExecutionEndAsync(_tenantId, _executionId, TaskState.Error, ex.Message); }
@@ -425,6 +427,8 @@ namespace Peltafen.Compliance.RiskMatrix
             catch (Exception ex)
             {
                 TaskLogger(TaskName + " failed", ex, LogSeverity.Error);
+                try { await RegisterProcessFailureAsync(record, "-> " + ex.Message); }
+                catch (Exception rex) { TaskLogger(TaskName + " failed to register history failure", rex, LogSeverity.Error); }
 
                 //Write to execution state table
                 try { await StatusService.SetExecutionEndAsync(_tenantId, _executionId, TaskState.Error, ex.Message); }
