@@ -138,7 +138,7 @@ namespace Peltafen.Compliance.RiskMatrix
 
                     // Enqueue the job
 
-                    EnqueueJobAsync<RiskAssessmentAsyncBackgroundJob, JobArgs>(args).Wait();
+                    EnqueueJobAsync<RiskAssessmentAsyncBackgroundJob, JobArgs>(args).GetAwaiter().GetResult();
                 }
                 catch (ValidationException ex)
                 {
@@ -234,7 +234,7 @@ namespace Peltafen.Compliance.RiskMatrix
 
                         // Enqueue the job
 
-                        EnqueueJobAsync<EntityRiskAssessmentAsyncBackgroundJob, JobArgs>(args).Wait();
+                        EnqueueJobAsync<EntityRiskAssessmentAsyncBackgroundJob, JobArgs>(args).GetAwaiter().GetResult();
                     }
                     catch (ValidationException ex)
                     {
