@@ -38,8 +38,8 @@ namespace Peltafen.Compliance.RiskMatrix
             await base.EnsureConnectionOpenAsync();
 
             // Counts each customer once by their latest assessment inside [f, t], both ends
-            // inclusive. The inner query is not filtered by tenant or matrix; the outer WHERE
-            // applies those filters afterwards.
+            // inclusive. The inner query is filtered by matrix but not by tenant; the outer WHERE
+            // applies both filters afterwards.
             string query = @"SELECT ra.Igr, COUNT(*) as NumRegistros
                                 FROM RM.RiskAssessment ra
                                 JOIN (
@@ -47,6 +47,7 @@ namespace Peltafen.Compliance.RiskMatrix
                                     FROM RM.RiskAssessment
                                     WHERE CustomerId IS NOT NULL 
                                     AND CreationTime BETWEEN @f AND @t
+                                    AND (@riskMatrixIds IS NULL OR MatrixId IN (SELECT CAST(Value AS BIGINT) FROM STRING_SPLIT(@riskMatrixIds,',')))
                                     GROUP BY CustomerId
                                 ) ra2 ON ra.CustomerId = ra2.CustomerId AND ra.CreationTime = ra2.MaxCreationTime
                                 WHERE ra.TenantId = @tid
@@ -101,11 +102,13 @@ namespace Peltafen.Compliance.RiskMatrix
             string query = @"SELECT ra.Igr, COUNT(*) as NumRegistros
                                 FROM RM.RiskAssessment ra
                                 JOIN (
-                                    SELECT CustomerId, MAX(CreationTime) AS MaxCreationTime
-                                    FROM RM.RiskAssessment
-                                    WHERE CustomerId IS NOT NULL 
-                                    AND CreationTime BETWEEN @f AND @t
-                                    GROUP BY CustomerId
+                                    SELECT r.CustomerId, MAX(r.CreationTime) AS MaxCreationTime
+                                    FROM RM.RiskAssessment r
+                                    JOIN People.Person pp ON pp.Id = r.PersonId AND pp.PersonType = @p
+                                    WHERE r.CustomerId IS NOT NULL 
+                                    AND r.CreationTime BETWEEN @f AND @t
+                                    AND (@riskMatrixIds IS NULL OR r.MatrixId IN (SELECT CAST(Value AS BIGINT) FROM STRING_SPLIT(@riskMatrixIds,',')))
+                                    GROUP BY r.CustomerId
                                 ) ra2 ON ra.CustomerId = ra2.CustomerId AND ra.CreationTime = ra2.MaxCreationTime
                                 JOIN People.Person p ON p.Id = ra.PersonId AND p.PersonType = @p
                                 WHERE ra.TenantId = @tid
