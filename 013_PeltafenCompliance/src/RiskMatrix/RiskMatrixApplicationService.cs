@@ -673,6 +673,7 @@ namespace Peltafen.Compliance.RiskMatrix
         /// Launches a specific job.
         /// </summary>
         [HttpPost]
+        [AbpAuthorize("RiskMatrixModule.Manage")]
         public async Task LaunchRiskAssessmentJob(EntityDto<long> input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -748,8 +749,12 @@ namespace Peltafen.Compliance.RiskMatrix
 
             Concept? config;
 
-            var matrix = await _matrixConfigurationRepository.GetAll().AsNoTracking()
-                .FirstOrDefaultAsync(x => x.Id == assessment.MatrixId);
+            MatrixConfiguration? matrix;
+            using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
+            {
+                matrix = await _matrixConfigurationRepository.GetAll().AsNoTracking()
+                    .FirstOrDefaultAsync(x => x.Id == assessment.MatrixId);
+            }
 
             var conceptConfigs = matrix.SerializedConcepts.DeserializeConceptCollection();
 
