@@ -124,6 +124,8 @@ namespace Peltafen.Compliance.Workflows
 
                 var projectionQuery = query.Select(x => new { x.SenderOU.Id, pid = x.ProcessInstanceDestination, o = x.ProcessInstanceDestination.ProcessInstance.EntityGroup + "/" + x.ProcessInstanceDestination.ProcessInstance.EntityGuid });
 
+                var currentOrgUnitId = currentOrgUnit?.Id;
+
                 var query1 = projectionQuery.Where(x => currentUserOus.Select(x => x.Id).Contains(x.Id))
                     .Where(x => x.pid.ProcessInstance.ProcessInstanceDestinations.FirstOrDefault(x => (x.SourceOUId == null ||
                                 (currentUserOus.Select(x => x.Id).Contains((long)x.SourceOUId))) && x.Status == "Accepted") == null)
@@ -134,8 +136,8 @@ namespace Peltafen.Compliance.Workflows
                         // the task must have been looked at by me
                         && (!y.ProcessInstanceDestinationUserOpeneds.Any(x => x.OpenedUserId != currentUser.Id) || y.ProcessInstanceDestinationUserOpeneds.Any(x => x.OpenedUserId == currentUser.Id))
                         && y.ProcessFlow.Condition == x.o
-                        && (y.ProcessFlow.SourceOUId == x.pid.SourceOUId || y.SourceOUId == currentOrgUnit.Id
-                        || complianceDbContext.ProcessFlows.Any(f => f.OverWriteByProcessFlowId == y.ProcessFlow.Id && (f.SourceOUId == x.pid.SourceOUId || f.SourceOUId == currentOrgUnit.Id)))
+                        && (y.ProcessFlow.SourceOUId == x.pid.SourceOUId || y.SourceOUId == currentOrgUnitId
+                        || complianceDbContext.ProcessFlows.Any(f => f.OverWriteByProcessFlowId == y.ProcessFlow.Id && (f.SourceOUId == x.pid.SourceOUId || f.SourceOUId == currentOrgUnitId)))
                     ) : true
                     ).Select(x => new InboxViewDto
                     {
