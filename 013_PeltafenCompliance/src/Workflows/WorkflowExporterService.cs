@@ -16,6 +16,7 @@ using iText.Layout;
 using iText.Layout.Borders;
 using iText.Layout.Element;
 using iText.Layout.Properties;
+using Peltafen.Compliance.Pdf;
 
 namespace Peltafen.Compliance.Workflows
 {
@@ -148,16 +149,27 @@ namespace Peltafen.Compliance.Workflows
                     // The comment is parsed as HTML, so markup in it changes the layout. Each
                     // resulting element then gets the document font and a 9 pt size so it matches
                     // the data cells.
-                    var commentElements = HtmlConverter.ConvertToElements(item.Comment);
+                    var commentElements = HtmlConverter.ConvertToElements(item.Comment, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
                     foreach (var element in commentElements)
                     {
                         element.SetProperty(Property.FONT, _font);
                         element.SetProperty(Property.FONT_SIZE, UnitValue.CreatePointValue(9));
                         element.SetProperty(Property.MARGIN_TOP, UnitValue.CreatePointValue(0));
                         element.SetProperty(Property.MARGIN_BOTTOM, UnitValue.CreatePointValue(10));
-                        // The cast gives null for any converted element that is not a block
-                        // element, and Document.Add rejects null.
-                        doc.Add(element as IBlockElement);
+                        // Document.Add takes block elements, images and area breaks; other
+                        // element kinds are skipped.
+                        if (element is IBlockElement blockElement)
+                        {
+                            doc.Add(blockElement);
+                        }
+                        else if (element is Image image)
+                        {
+                            doc.Add(image);
+                        }
+                        else if (element is AreaBreak areaBreak)
+                        {
+                            doc.Add(areaBreak);
+                        }
                     }
                 }
             }

@@ -13,5 +13,10 @@ namespace iText.Html2pdf
         {
             return new HtmlToElements().Convert(html ?? string.Empty);
         }
+
+        public static IList<IElement> ConvertToElements(string html, ConverterProperties converterProperties)
+        {
+            return ConvertToElements(html);
+        }
     }
 }

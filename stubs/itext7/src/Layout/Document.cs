@@ -60,6 +60,12 @@ namespace iText.Layout
             return this;
         }
 
+        public Document Add(Image image)
+        {
+            Place(image);
+            return this;
+        }
+
         public Document Add(AreaBreak areaBreak)
         {
             if (_page == null)
