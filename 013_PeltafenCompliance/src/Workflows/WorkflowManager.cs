@@ -607,7 +607,7 @@ namespace Peltafen.Compliance.Workflows
                 .Where(x => x.TenantId == tenantId && x.State == DefinitionState.Approved);
             if (filter.IsPresent())
             {
-                query.Where(x => filter.Contains(filter));
+                query = query.Where(x => x.Name.Contains(filter));
             }
             var list = await query.ToListAsync();
             var res = new WorkflowDefinitionInfo[list.Count];
@@ -634,7 +634,7 @@ namespace Peltafen.Compliance.Workflows
                 .Where(x => x.TenantId == tenantId);
             if (filter.IsPresent())
             {
-                query.Where(x => filter.Contains(filter));
+                query = query.Where(x => x.Name.Contains(filter));
             }
             var list = await query.ToListAsync();
             var res = new WorkflowDefinitionInfo[list.Count];
