@@ -174,6 +174,7 @@ namespace Peltafen.Compliance.ChoModule.Agent
 
             CheckOneServiceUsage loggerObject = null;
             CheckOneBatchControlRecord @record = null;
+            bool completed = false;
 
             var src = this.GetType().FullName + ".ExecuteAsync";
 
@@ -321,8 +322,8 @@ namespace Peltafen.Compliance.ChoModule.Agent
                                 {
                                     // The first error detail's message is parsed as JSON to pull
                                     // out the service's own error text. If that JSON has no error
-                                    // field, nothing is recorded for the person, although the
-                                    // person is still counted in errorsPoople.
+                                    // field, the exception message is recorded for the person
+                                    // instead.
                                     var personIdDetail = sce.Error?.Details.FirstOrDefault()?.Message;
                                     if (personIdDetail != null)
                                     {
@@ -330,6 +331,10 @@ namespace Peltafen.Compliance.ChoModule.Agent
                                         if (!string.IsNullOrWhiteSpace(apiError?.error))
                                         {
                                             await RegisterProcessFailureOnPersonAsync(record, personID, checkOneId, apiError.error);
+                                        }
+                                        else
+                                        {
+                                            await RegisterProcessFailureOnPersonAsync(record, personID, checkOneId, sce.Message);
                                         }
                                     }
                                     else
@@ -379,6 +384,7 @@ namespace Peltafen.Compliance.ChoModule.Agent
                 //Se graba la información de evaluación
                 //Si hubo error al generar el reporte, se cae todo.
                 await DbContext.SaveChangesAsync();
+                completed = true;
 
             }
             catch (ConfigurationException cex)
@@ -429,7 +435,8 @@ namespace Peltafen.Compliance.ChoModule.Agent
             }
 
             //No lanzo la notificación si hubo exception.
-            await notifier.SendNotificationAsync("Cho.BatchEvaluationTask.TaskCompleted", args.User, new LocalizableString("Cho.BatchEvaluationTask.TaskCompleted", "Cho"), severity: NotificationSeverity.Info); 
+            if (completed)
+                await notifier.SendNotificationAsync("Cho.BatchEvaluationTask.TaskCompleted", args.User, new LocalizableString("Cho.BatchEvaluationTask.TaskCompleted", "Cho"), severity: NotificationSeverity.Info); 
             
         }
 
