@@ -86,7 +86,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
 
 
     [HttpPost]
-    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig")]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig", RequireAllPermissions = true)]
     public async Task<CheckOneBatchControlConfigDto> CreateOrUpdateBatchControlConfig(CheckOneBatchControlConfigEditInput input)
     {
         // Each method resolves the tenant from the session first and adds it to every query, so
@@ -163,6 +163,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     }
 
     [HttpPost]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig", RequireAllPermissions = true)]
     public async Task DeleteBatchControlConfig(EntityDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -191,7 +192,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     }
 
     [HttpPost]
-    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig")]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig", RequireAllPermissions = true)]
     public async Task LaunchBatchControlProcess(EntityDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
@@ -270,6 +271,7 @@ public class ChoBatchEvaluationApplicationService : ChoAppServiceBase, IChoBatch
     }
 
     [HttpPost]
+    [AbpAuthorize("Cho", "Cho.Tenant.BatchConfig", RequireAllPermissions = true)]
     public async Task RecoverBatchControlConfig(EntityDto input)
     {
         int tenantId = GetCurrentTenantIdOrCrash();
