@@ -54,6 +54,17 @@ namespace Peltafen.Compliance.ChoModule
         }
 
         /// <summary>
+        /// Maps an abbreviation to its SQL expression without any trailing alias, for use in sort
+        /// clauses.
+        /// </summary>
+        private string GetSortExpressionFromAbrev(string abrev)
+        {
+            var expr = GetColumnNameFromAbrev(abrev);
+            int i = expr.LastIndexOf(" as ", StringComparison.OrdinalIgnoreCase);
+            return i >= 0 ? expr.Substring(0, i) : expr;
+        }
+
+        /// <summary>
         /// Builds a DataTable export that holds only the grid columns not marked hide. The
         /// DataTable columns are added in the same order as the select list, so each row's values
         /// line up with the headers by position. The hidden flag, the sort settings and the filter
@@ -70,8 +81,8 @@ namespace Peltafen.Compliance.ChoModule
             {
                 if (!x.hide)
                 {
-                    // These lookups fill in the column DTO itself. RealColName is used later as
-                    // the ORDER BY expression.
+                    // These lookups fill in the column DTO itself. RealColName holds the SQL
+                    // expression.
                     x.ColName = GetColumnHeaderNameFromAbrev(x.colId);
                     x.HeaderName = GetGroupColumnNameFromAbrev(x.colId);
                     x.RealColName = GetColumnNameFromAbrev(x.colId);
@@ -82,7 +93,7 @@ namespace Peltafen.Compliance.ChoModule
                 }
             }
             // A negative sortIndex means the column is not sorted. The query is lazy, so it is
-            // only evaluated below, after the loop above has set RealColName.
+            // only evaluated below.
             var order = columns.Where(t => t.sortIndex >= 0).OrderBy(t => t.sortIndex);
             // Removes the trailing comma left by the column loop.
             commandText = commandText.Substring(0, commandText.Length - 1);
@@ -113,7 +124,7 @@ namespace Peltafen.Compliance.ChoModule
                 {
                     // Sort columns are applied in ascending sortIndex order. For example, indexes
                     // 0 and 1 give "order by A asc,B desc".
-                    commandText += string.Format("{0} {1},", by.RealColName, SortDirection(by.sort));
+                    commandText += string.Format("{0} {1},", GetSortExpressionFromAbrev(by.colId), SortDirection(by.sort));
                 }
                 commandText = commandText.Substring(0, commandText.Length - 1);
             }
@@ -466,7 +477,7 @@ namespace Peltafen.Compliance.ChoModule
             switch (abrev)
             {
                 case "id":
-                    return "ChId";
+                    return "ch.[Id] as ChId";
                 case "ic":
                     return "Identificador";
                 case "n":
@@ -719,9 +730,9 @@ namespace Peltafen.Compliance.ChoModule
             {
                 foreach (var by in filter.SortModel)
                 {
-                    // Each sort entry's colId is mapped to its SQL name and wrapped in brackets.
-                    // For example, "n" with "desc" gives "[Nombre] desc".
-                    commandText += string.Format("[{0}] {1},", GetColumnNameFromAbrev(by.colId), SortDirection(by.sort));
+                    // Each sort entry's colId is mapped to its SQL expression without alias.
+                    // For example, "n" with "desc" gives "Nombre desc".
+                    commandText += string.Format("{0} {1},", GetSortExpressionFromAbrev(by.colId), SortDirection(by.sort));
                 }
             }
             else
