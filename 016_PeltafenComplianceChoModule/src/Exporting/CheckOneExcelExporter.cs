@@ -110,7 +110,7 @@ namespace Peltafen.Compliance.ChoModule.Exporting
                     // localized text.
                     foreach (var column in config)
                     {
-                        if (prevEntry == column.HeaderName)
+                        if (cellIndex > 0 && prevEntry == column.HeaderName)
                             numMatches++;
                         else if (cellIndex > 0)
                         {
