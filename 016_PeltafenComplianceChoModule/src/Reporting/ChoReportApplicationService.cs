@@ -334,6 +334,7 @@ namespace Peltafen.Compliance.ChoModule.Reporting
         #endregion
 
         [HttpPost]
+        [AbpAuthorize("Cho.Host.Rpt_Other_Countries")]
         public async Task<PagedResultDto<CheckOneDto>> GetCheckOneHistoryHost(CheckOneHistoryListInput input)
         {
 
@@ -367,6 +368,7 @@ namespace Peltafen.Compliance.ChoModule.Reporting
         /// Descargar histórico
         /// </summary>        
         [HttpGet]
+        [AbpAuthorize("Cho.Host.Rpt_Other_Countries")]
         public async Task<FileDto> DownloadCheckOneReportHost(EntityDto input)
         {
             var checkOne = await _checkOneRepo.FirstOrDefaultAsync(x => x.Id == input.Id);
@@ -380,6 +382,7 @@ namespace Peltafen.Compliance.ChoModule.Reporting
         }
 
         [HttpPost]
+        [AbpAuthorize("Cho.Host.Rpt_Other_Countries")]
         public async Task CheckOneHistoryHostComplete(int id, int tenantid)
         {
 
