@@ -126,7 +126,7 @@ namespace Peltafen.Compliance.ChoModule.SearchEngines
                     _entity.ActividadCant = apiR.bloques?.LDISASACT_MNT?.cantRes;
                     _entity.ActividadesNavigation = _objectMapper.Map<List<CheckOneActividades>>(apiR.bloques.LDISASACT_MNT.info);
                     // The first mapped activity, in provider order, becomes the headline activity.
-                    _entity.Actividad = _entity.ActividadesNavigation.FirstOrDefault().Descripcion;
+                    _entity.Actividad = _entity.ActividadesNavigation?.FirstOrDefault()?.Descripcion;
                 }
                 if (apiR.bloques?.LDISASIMP_MNT?.res > 0)
                 {
@@ -160,11 +160,11 @@ namespace Peltafen.Compliance.ChoModule.SearchEngines
                 if (apiR.bloques?.LDISASCLA_MNT?.res > 0)
                 {
                     // The cast drops the fraction, so 2.9 becomes 2.
-                    _entity.ClasePersona = (int)apiR.bloques?.LDISASCLA_MNT?.valorD;
+                    _entity.ClasePersona = (int?)apiR.bloques?.LDISASCLA_MNT?.valorD ?? _entity.ClasePersona;
                 }
                 if (apiR.bloques?.LDISASEDA_MNT?.res > 0)
                 {
-                    _entity.EdadPersona = (int)apiR.bloques?.LDISASEDA_MNT?.valorD;
+                    _entity.EdadPersona = (int?)apiR.bloques?.LDISASEDA_MNT?.valorD ?? _entity.EdadPersona;
                 }
                 if (apiR.bloques?.LDISASTIP_MNT?.res > 0)
                 {
