@@ -410,7 +410,7 @@ public class CheckOneReportBuilderAsyncBackgroundJob : AgentAsyncBackgroundJobBa
         }
 
         await _checkOneImpuestosRepo.BatchDeleteAsync(x => x.CheckOneId == entity.Id && x.TenantId == args.TenantId);
-        if (entity.Impuestos is not null)
+        if (entity.ImpuestosNavigation is not null)
         {
             foreach (var item in entity.ImpuestosNavigation)
             {
