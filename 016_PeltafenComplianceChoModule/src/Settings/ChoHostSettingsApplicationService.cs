@@ -9,7 +9,7 @@ namespace Peltafen.Compliance.ChoModule.Settings
     /// <summary>
     /// Host-side only; requires both the Cho.Host and Cho.Host.Settings permissions.
     /// </summary>
-    [AbpAuthorize("Cho.Host", "Cho.Host.Settings")]
+    [AbpAuthorize("Cho.Host", "Cho.Host.Settings", RequireAllPermissions = true)]
     [MultiTenancySide(MultiTenancySides.Host)]
     public class ChoHostSettingsApplicationService : ChoAppServiceBase, IChoHostSettingsApplicationService
     {
