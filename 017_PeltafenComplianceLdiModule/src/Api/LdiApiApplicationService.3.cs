@@ -314,7 +314,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                                         previousEvaluation = await context.Evaluations
                                             .AsNoTracking()
                                             .FirstOrDefaultAsync(entity =>
-                                                entity.Identification == request.Identification &&
+                                                entity.Identification == request.Identification.Trim() &&
                                                 entity.NextEvaluationId == null &&
                                                 entity.TenantId == tenantId);
 
