@@ -397,6 +397,10 @@ namespace Peltafen.Compliance.LdiModule.Api
                 // Any other failure is logged as an error and returned as a 500.
                 return InternalServerError(e, "api/ldi/v1/SourcesSearch");
             }
+            finally
+            {
+                unitOfWork.Dispose();
+            }
         }
 
         #endregion
