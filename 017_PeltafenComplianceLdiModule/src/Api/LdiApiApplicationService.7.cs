@@ -268,7 +268,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                             FactorSimilitud = request.FactorSimilitud,
                             FactorSimilitudInverso = request.FactorSimilitudInverso,
                             RequireNameAndDocument = requireNameAndDocument,
-                            Sources = sources.Where(x => request.Fuentes.Contains(x.Name)).ToArray(),
+                            Sources = sources.Where(x => request.Fuentes.Contains(x.Name, StringComparer.InvariantCultureIgnoreCase)).ToArray(),
                         };
 
                         var engine = new ElasticSearchService
