@@ -302,7 +302,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
                 evals.Add(ObjectMapper.Map<EvaluationDto>(eval));
                 for (var i = 0; i < 5; i++)
                 {
-                    if (!eval.PrevEvaluationId.HasValue) break;
+                    if (eval == null || !eval.PrevEvaluationId.HasValue) break;
                     eval = await GetEvaluationAsync(tenantId, eval.PrevEvaluationId.Value);
                     if (eval != null)
                     {
