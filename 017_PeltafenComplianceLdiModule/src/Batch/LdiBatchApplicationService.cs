@@ -85,7 +85,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
         #region Batch Control Configs
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config")]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task<BatchControlConfigDto> CreateOrUpdateBatchControlConfig(BatchControlConfigEditInput input)
         {
             int tenantId = this.GetCurrentTenantIdOrCrash();
@@ -331,9 +331,12 @@ namespace Peltafen.Compliance.LdiModule.Batch
                 DateTime nextTime;
                 // The offset is in minutes and is added to the local hour and minute to get UTC.
                 // For example 09:15 with an offset of 180 gives 12:15. A negative result, such as
-                // 00:30 with -60, gives a negative TimeSpan whose Hours and Minutes are negative,
-                // and the DateTime constructors below throw on those.
+                // 00:30 with -60, is wrapped by one day, so it gives 23:30.
                 TimeSpan time = new TimeSpan(input.Hour, input.Minute, 0).Add(new TimeSpan(0, input.TimeZoneOffset, 0));
+                if (time < TimeSpan.Zero)
+                {
+                    time = time.Add(TimeSpan.FromDays(1));
+                }
                 switch (input.ScheduleKind)
                 {
                     case ScheduleKind.Daily:
@@ -395,13 +398,15 @@ namespace Peltafen.Compliance.LdiModule.Batch
                         }
                         else
                         {
-                            // DayOfMonth must be a valid day of the current month. A value of 31
-                            // throws in a 30-day month, because only -1 means the last day.
-                            nextTime = new DateTime(DateTime.Today.Year, DateTime.Today.Month, input.DayOfMonth, time.Hours, time.Minutes, 0, DateTimeKind.Utc);
+                            // A DayOfMonth past the end of the current month, such as 31 in a
+                            // 30-day month, is limited to the last day of that month.
+                            nextTime = new DateTime(DateTime.Today.Year, DateTime.Today.Month, Math.Min(input.DayOfMonth, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month)), time.Hours, time.Minutes, 0, DateTimeKind.Utc);
                             if (nextTime < Clock.Now)
                             {
-                                // The execution of this month has been missed, it must execute next month.
-                                nextTime = nextTime.AddMonths(1);
+                                // The execution of this month has been missed, it must execute next month,
+                                // on DayOfMonth limited to the last day of that month.
+                                var following = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1, time.Hours, time.Minutes, 0, DateTimeKind.Utc).AddMonths(1);
+                                nextTime = following.AddDays(Math.Min(input.DayOfMonth, DateTime.DaysInMonth(following.Year, following.Month)) - 1);
                             }
                         }
                         return new(nextTime.Year, nextTime.Month, nextTime.Day, nextTime.Hour, nextTime.Minute, 0);
@@ -588,7 +593,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config")]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task LaunchBatchControlProcess(EntityDto input)
         {
             int tenantId = this.GetCurrentTenantIdOrCrash();
@@ -667,7 +672,7 @@ namespace Peltafen.Compliance.LdiModule.Batch
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config")]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task ScheduleBatchControlProcess(BatchControlConfigScheduleInput input)
         {
             int tenantId = this.GetCurrentTenantIdOrCrash();
