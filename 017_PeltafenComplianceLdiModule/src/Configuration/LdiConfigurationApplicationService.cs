@@ -151,10 +151,14 @@ namespace Peltafen.Compliance.LdiModule.Configuration
                     throw new UserFriendlyException(L("Ldi.SearchConfiguration.Duplicated"));
                 }
 
-                // The entity is rebuilt from the input rather than loaded, so every mapped field,
-                // including IsDefault, takes the caller's value on update.
+                // The entity is rebuilt from the input rather than loaded, so every mapped field
+                // except IsDefault takes the caller's value on update; IsDefault keeps its stored value.
                 searchConfiguration = ObjectMapper.Map<SearchConfiguration>(input);
                 searchConfiguration.TenantId = tenantId;
+                searchConfiguration.IsDefault = await _searchConfigurationRepo.GetAll()
+                                                                              .Where(x => x.Id == input.Id && x.TenantId == tenantId)
+                                                                              .Select(x => x.IsDefault)
+                                                                              .FirstAsync();
 
                 // An empty or missing source list is stored as null, not as an empty JSON array;
                 // readers treat null, blank and broken JSON all as "no sources".
@@ -184,6 +188,16 @@ namespace Peltafen.Compliance.LdiModule.Configuration
                 if (cantConfigs == 0)
                 {
                     input.IsDefault = true;
+                }
+                // A new default takes the flag from the old one, so the tenant keeps one default.
+                else if (input.IsDefault)
+                {
+                    var oldDefault = GetDefaultSearchConfigurationImpl(tenantId);
+                    if (oldDefault != null)
+                    {
+                        oldDefault.IsDefault = false;
+                        await _searchConfigurationRepo.UpdateAsync(oldDefault);
+                    }
                 }
 
                 searchConfiguration = ObjectMapper.Map<SearchConfiguration>(input);
