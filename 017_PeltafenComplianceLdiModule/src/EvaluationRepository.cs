@@ -191,14 +191,14 @@ namespace Peltafen.Compliance.LdiModule
             for (var i = 0; i < periods; i++)
             {
                 f = DateTime.SpecifyKind(f.AddMonths(1), DateTimeKind.Utc);
-                // Each bucket ends one second before the next month starts, so BETWEEN ranges
+                // Each bucket ends where the next month starts and excludes that instant, so ranges
                 // never overlap.
-                t = DateTime.SpecifyKind(f.AddMonths(1).AddSeconds(-1), DateTimeKind.Utc);
+                t = DateTime.SpecifyKind(f.AddMonths(1), DateTimeKind.Utc);
 
                 // The first bucket's start is named @f and the last bucket's end @t, so the outer
                 // WHERE reuses them as the whole range; every other bucket gets indexed names such
                 // as @f1 and @t0.
-                caseSql += $"WHEN CreatedOnUtc BETWEEN {(i > 0 ? "@f" + i.ToString() : "@f")} AND {(((i + 1) == periods) ? "@t" : ("@t" + i.ToString()))} THEN {i.ToString()}\n";
+                caseSql += $"WHEN CreatedOnUtc >= {(i > 0 ? "@f" + i.ToString() : "@f")} AND CreatedOnUtc < {(((i + 1) == periods) ? "@t" : ("@t" + i.ToString()))} THEN {i.ToString()}\n";
                 parameters.Add(new SqlParameter($"@f{(i > 0 ? i.ToString() : "")}", SqlDbType.DateTime) { Value = f });
                 parameters.Add(new SqlParameter($"@t{((i + 1) < periods ? i.ToString() : "")}", SqlDbType.DateTime) { Value = t });
 
@@ -219,7 +219,7 @@ namespace Peltafen.Compliance.LdiModule
                                 "                        FROM [Ldi].[Evaluation] with (nolock)\r\n" +
                                 "                        WHERE [NextEvaluationId] is null \r\n" +
                                 "                        AND [TenantId] = @tid\r\n" +
-                                $"                        AND [CreatedOnUtc] between @f and @t \r\n" +
+                                $"                        AND [CreatedOnUtc] >= @f and [CreatedOnUtc] < @t \r\n" +
                                 $"                        GROUP BY CASE {caseSql}END, EvaluationResult\r\n" +
                                 "                        ORDER BY Period, EvaluationResult";
 
@@ -241,8 +241,8 @@ namespace Peltafen.Compliance.LdiModule
                             Value = Convert.ToDouble(reader.GetInt32(1)),
                             Extra = new
                             {
-                                PeriodStart = f.ToUnixEpochForJavascript(),
-                                PeriodEnd = thisMonthStart.ToUnixEpochForJavascript(),
+                                PeriodStart = thisMonthStart.AddMonths(p + 1 - periods).ToUnixEpochForJavascript(),
+                                PeriodEnd = thisMonthStart.AddMonths(p + 2 - periods).ToUnixEpochForJavascript(),
                                 Result = Enum.GetName(typeof(EvaluationResultType), resultType),
                             }
                         };
