@@ -250,10 +250,10 @@ namespace Peltafen.Compliance.LdiModule.Evaluations
             // ShowTextAligned footer loop below could not write onto earlier pages once the total
             // page count is known.
             var document = new Document(pdfDoc, PageSize.A4, false);
-            // The margins are top 75, right 20, bottom 50 and left 20 points. The top leaves space
+            // The margins are top 100, right 20, bottom 50 and left 20 points. The top leaves space
             // for the logo drawn by the start-page handler, and the bottom leaves space for the
             // page-number footer.
-            document.SetMargins(75f, 20f, 50f, 20f);
+            document.SetMargins(100f, 20f, 50f, 20f);
 
             document.Add(Header1(L("Ldi.LdiEvaluationExporterService.Title")));
             document.Add(Header2(L("Ldi.LdiEvaluationExporterService.Title.SearchedData")));
@@ -267,7 +267,8 @@ namespace Peltafen.Compliance.LdiModule.Evaluations
             tableHead.AddCell(LabelCell(L("Ldi.LdiEvaluationExporterService.Lbl.SearchedSystemResult")));
             tableHead.AddCell(DataCell(L("Ldi.LdiEvaluationExporterService.Lbl.Matches.System" + input.SearchedSystemResult)));
             tableHead.AddCell(LabelCell(L("Ldi.LdiEvaluationExporterService.Lbl.SearchedEvaluationResult")));
-            tableHead.AddCell(DataCell(L("Ldi.LdiEvaluationExporterService.Lbl.Matches.Evaluation" + input.SearchedSystemResult)));
+            // The printed input carries no evaluation-result filter, so no value is shown for it.
+            tableHead.AddCell(DataCell("-"));
             tableHead.AddCell(LabelCell(L("Ldi.LdiEvaluationExporterService.Lbl.SearchedCreatedBy")));
             tableHead.AddCell(DataCell("-"));
             tableHead.AddCell(LabelCell(L("Ldi.LdiEvaluationExporterService.Lbl.SearchedEvaluatedBy")));
@@ -316,7 +317,7 @@ namespace Peltafen.Compliance.LdiModule.Evaluations
             pdfDoc.GetCatalog().Put(PdfName.Subject, new PdfString(L("Ldi")));
             pdfDoc.GetCatalog().Put(PdfName.CreationDate, new PdfDate(Clock.Now).GetPdfObject());
             var document = new Document(pdfDoc, PageSize.A4, false);
-            document.SetMargins(75f, 20f, 50f, 20f);
+            document.SetMargins(100f, 20f, 50f, 20f);
 
             document.Add(Header1(L("Ldi.LdiEvaluationExporterService.EvaluationHistory.Title")));
             document.Add(Header2(L("Ldi.LdiEvaluationExporterService.Title.EvaluationDetails")));
