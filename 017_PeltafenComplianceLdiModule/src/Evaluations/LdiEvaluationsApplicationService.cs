@@ -269,11 +269,11 @@ namespace Peltafen.Compliance.LdiModule.Evaluations
             {
                 result.Add(ObjectMapper.Map<EvaluationDto>(entity));
                 // Returns the requested evaluation plus at most five predecessors, six entries in
-                // all. A null predecessor leaves entity null, and the next pass then throws on
-                // entity.PrevEvaluationId.
+                // all. A null predecessor leaves entity null, and the next pass then stops the
+                // walk.
                 for (var i = 0; i < 5; i++)
                 {
-                    if (entity.PrevEvaluationId == null)
+                    if (entity?.PrevEvaluationId == null)
                     {
                         break;
                     }
