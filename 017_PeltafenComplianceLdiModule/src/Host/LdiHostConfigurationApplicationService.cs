@@ -258,11 +258,13 @@ namespace Peltafen.Compliance.LdiModule.Host
                 throw new UserFriendlyException(L("Ldi.HostSource.NotFound"));
             }
 
-            // Unlike the other edits, toggling is not pushed to tenant databases here.
+            // Like the other edits, toggling is pushed to tenant databases once saved.
             entity.IsEnabled = !entity.IsEnabled;
 
             await HostSourceRepository.UpdateAsync(entity);
             await CurrentUnitOfWork.SaveChangesAsync();
+
+            await _sourcesSyncronizationService.SyncronizeHostSourcesAcrossDatabasesAsync();
 
             return ObjectMapper.Map<HostSourceDto>(entity);
         }
