@@ -149,10 +149,9 @@ namespace Peltafen.Compliance.LdiModule
                         }
                     }
 
-                    // All() demands every match, of any kind, be an analyst-cleared hit in the
-                    // chosen kind; one match from another kind defeats it. With no matches All()
-                    // is true, but MatchCount 0 is already handled above.
-                    if (lastEvaluation.Matches.All(x => x.EvaluationResult == EvaluationResultType.Si && x.SourceKindId == sourceKindId))
+                    // Every match in the chosen kind must be analyst-cleared; matches from other
+                    // kinds are ignored, and the chosen kind must have at least one match.
+                    if (lastEvaluation.Matches.Any(x => x.SourceKindId == sourceKindId) && lastEvaluation.Matches.Where(x => x.SourceKindId == sourceKindId).All(x => x.EvaluationResult == EvaluationResultType.Si))
                     {
                         value = igrMapOptions.FirstOrDefault(x => x.Name == EvaluatedNegativeMapping);
 
