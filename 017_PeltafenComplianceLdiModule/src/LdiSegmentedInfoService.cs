@@ -266,9 +266,9 @@ namespace Peltafen.Compliance.LdiModule
             segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.SearchedDocument"), "SearchedDocument", statementFrom, DataType.String));
             segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.SearchedIdTributaria"), "SearchedIdTributaria", statementFrom, DataType.String));
             segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.IncludesOwnSources"), "IncludesOwnSources", statementFrom, DataType.String));
-            segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.IncludesOwnSources"), "MatchCount", statementFrom, DataType.String));
+            segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.MatchCount"), "MatchCount", statementFrom, DataType.String));
             segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.SystemResult"), "SystemResult", statementFrom, DataType.String));
-            segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.IncludesOwnSources"), "EvaluationResult", statementFrom, DataType.String));
+            segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.EvaluationResult"), "EvaluationResult", statementFrom, DataType.String));
             segment.Statement.Columns.Add(new Column(L("Ldi.Evaluation.EvaluatedOnUtc"), "EvaluatedOnUtc", statementFrom, DataType.String));
 
             var statementMatches = new DatabaseObject("Ldi", "EvaluationMatch");
@@ -465,7 +465,7 @@ namespace Peltafen.Compliance.LdiModule
                 RelationalOperator relation = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
                 segment.Statement.WhereConditions.Add(new SearchCondition(relation, new Predicate[]
                 {
-                    new ValuePredicate(new PredicateColumn("TenantId", DataType.Byte, statementFrom, "Evaluation_TenantId"), ComparisonOperator.EqualTo, tenantId)
+                    new ValuePredicate(new PredicateColumn("TenantId", DataType.Integer, statementFrom, "Evaluation_TenantId"), ComparisonOperator.EqualTo, tenantId)
                 }));
             }
 
