@@ -86,6 +86,7 @@ namespace Peltafen.Compliance.LdiModule
             {
                 using (_unitOfWorkManager.Current.SetTenantId(toTenantId))
                 {
+                    var completado = false;
                     try
                     {
                         _logger.Info("Copiando settings ...");
@@ -126,10 +127,12 @@ namespace Peltafen.Compliance.LdiModule
                         _logger.Info("Configuraciones de búsqueda copiadas.");
 
                         _logger.Info($"Finalizada la inicialización del suscriptor: {toTenantId} desde el suscriptor: {fromTenantId}.");
+                        completado = true;
                     }
                     finally
                     {
-                        await uow.CompleteAsync();
+                        if (completado)
+                            await uow.CompleteAsync();
                     }
                 }
             }
