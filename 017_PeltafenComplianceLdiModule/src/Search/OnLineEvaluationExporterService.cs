@@ -18,6 +18,7 @@ using iText.Layout.Borders;
 using iText.Layout.Element;
 using iText.Layout.Properties;
 using iText.Html2pdf;
+using Peltafen.Compliance.Pdf;
 
 namespace Peltafen.Compliance.LdiModule.Search {
 
@@ -191,10 +192,10 @@ internal class OnLineEvaluationExporterService {
         // loop below writes onto every earlier page, which needs them still open until
         // doc.Close().
         Document doc = new Document(pdf, PageSize.A4, false);
-        // The 75-point top margin keeps body text clear of the logo band, which the page handler
+        // The 100-point top margin keeps body text clear of the logo band, which the page handler
         // draws from 100 points below the top edge with a height of 75. The 50-point bottom margin
         // leaves room for the page counter.
-        doc.SetMargins(75, 20, 50, 20);
+        doc.SetMargins(100, 20, 50, 20);
 
         doc.Add(Header1(L("Ldi.OnLineEvaluationExporterService.Title")));
         doc.Add(Header2(L("Ldi.OnLineEvaluationExporterService.Title.SearchedData")));
@@ -269,13 +270,17 @@ internal class OnLineEvaluationExporterService {
 
                 if (row.Highlighting.IsPresent()) {
                     // Highlighting is treated as HTML. The font and 9-point size are forced on
-                    // every converted element so it matches the rest of the table, and elements
-                    // that are not block elements are added as null.
-                    var elements = HtmlConverter.ConvertToElements(row.Highlighting);
+                    // every converted element so it matches the rest of the table. Images are
+                    // added as images, and other elements that are not block elements are skipped.
+                    var elements = HtmlConverter.ConvertToElements(row.Highlighting, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
                     foreach (IElement element in elements) {
                         element.SetProperty(Property.FONT, _font);
                         element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 9));
-                        boletinCell.Add(element as IBlockElement);
+                        if (element is IBlockElement block) {
+                            boletinCell.Add(block);
+                        } else if (element is Image image) {
+                            boletinCell.Add(image);
+                        }
                     }
                 }
 
