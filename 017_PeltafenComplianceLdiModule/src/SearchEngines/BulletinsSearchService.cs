@@ -41,9 +41,10 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 		{
 			StringBuilder q = new StringBuilder(1024);
 			// The leading '+' marks the name/document group as required, while the filters after
-			// it are joined with AND. If neither name nor document is present, the '+' is left
-			// standing alone in front of the term or filters.
-			q.Append('+');
+			// it are joined with AND. If neither name nor document is present, no group is written.
+			bool hasName = query.Name.IsPresent(), hasDocument = query.Document.IsPresent();
+			if(hasName || hasDocument)
+				q.Append(hasName && hasDocument ? "+(" : "+");
 
 			if(query.Name.IsPresent())
 				q.Append(Phrase(query.Name));
@@ -59,8 +60,11 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			// The fuzziness suffix attaches to the quoted phrase just before it, so with both name
 			// and document set it follows the document phrase only. For example, name "ana lopez"
 			// with fuzziness 2 gives +"ana lopez"~2.
-			if(query.Fuzziness > 0)
+			if(query.Fuzziness > 0 && (hasName || hasDocument))
 				q.Append($"~{query.Fuzziness}");
+
+			if(hasName && hasDocument)
+				q.Append(')');
 				
 			if(query.Term.IsPresent())
 				q.Append(" +" + Phrase(query.Term));
@@ -74,7 +78,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			if(query.Year > 0)
 				q.Append($" AND anio:\"{query.Year}\"");
 
-			return q.ToString();
+			string result = q.ToString().TrimStart();
+			return result.StartsWith("AND ") ? result.Substring(4) : result;
 		}
 
 		private static string Phrase(string value)
@@ -122,7 +127,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			if(terms.Start > 0)
 				serviceUri += $"&start={terms.Start}"; 
 
-			_logger.Info("ServiceRequest -> " + serviceUri);
+			_logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/') + "/select");
 
 			// request:
 			var request = new HttpRequestMessage(HttpMethod.Get, new Uri(serviceUri));

@@ -123,7 +123,7 @@ namespace ExternalServices
 
         /// <summary>
         /// The bulletins index: a Solr select whose q the Ldi module writes as
-        /// +"name" OR "document"~n +"term" AND pais:"x" AND provincia:"y" AND anio:"2020".
+        /// +("name" OR "document"~n) +"term" AND pais:"x" AND provincia:"y" AND anio:"2020".
         /// Quoted phrases without a field are looked for in the bulletin's "content"; fielded ones
         /// must equal the bulletin's field. Each bulletin found comes back, attr_* fields as lists,
         /// with the first phrase found highlighted.
@@ -206,7 +206,7 @@ namespace ExternalServices
             public int Slop;
         }
 
-        /// <summary>Splits q into required clauses: +"a" OR "b"~2, +"t", AND field:"v".</summary>
+        /// <summary>Splits q into required clauses: +("a" OR "b"~2), +"t", AND field:"v".</summary>
         private static List<Clause> ParseQuery(string q)
         {
             var clauses = new List<Clause>();
@@ -215,7 +215,7 @@ namespace ExternalServices
             while (i < q.Length)
             {
                 var c = q[i];
-                if (char.IsWhiteSpace(c)) { i++; continue; }
+                if (char.IsWhiteSpace(c) || c == '(' || c == ')') { i++; continue; }
                 if (c == '+') { current = null; i++; continue; }
                 if (q.Substring(i).StartsWith("AND ", StringComparison.Ordinal)) { current = null; i += 4; continue; }
                 if (q.Substring(i).StartsWith("OR ", StringComparison.Ordinal)) { i += 3; continue; }
