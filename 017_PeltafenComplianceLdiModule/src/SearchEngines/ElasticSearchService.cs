@@ -625,12 +625,12 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 
         /// <summary>
         /// Name-only search. The name is split on space, comma and dot, and each piece becomes one
-        /// fuzzy and phonetic block. Consecutive separators yield empty pieces, and these still
-        /// count toward searchedwords in the score script.
+        /// fuzzy and phonetic block. Consecutive separators yield no empty pieces, so only real
+        /// words count toward searchedwords in the score script.
         /// </summary>
         private static object BuildSearchBodyByNombre(SourcesSearchTerms request)
         {
-            string[] sourceNames = request.Name.Split(new[] { ' ', ',', '.' });
+            string[] sourceNames = request.Name.Split(new[] { ' ', ',', '.' }, StringSplitOptions.RemoveEmptyEntries);
             object[] bloques = new object[sourceNames.Length];
             bool hasSources = request.Sources != null && request.Sources.Length > 0;
 
@@ -721,7 +721,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
         /// </summary>
         private static object BuildSearchBodyByNombreAndDocumento(SourcesSearchTerms request)
         {
-            string[] sourceNames = request.Name.Split(new[] { ' ', ',', '.' });
+            string[] sourceNames = request.Name.Split(new[] { ' ', ',', '.' }, StringSplitOptions.RemoveEmptyEntries);
             object[] bloques = new object[sourceNames.Length];
             bool hasSources = request.Sources != null && request.Sources.Length > 0;
             int wordsWeight = 101 * sourceNames.Length;
