@@ -64,7 +64,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                         JObject hit = jtoken_hit.ToObject<JObject>();
                         if (hit.TryGetValue("_source", out JToken jhit_source) && jhit_source.ToObject<JObject>().TryGetValue("fechanovedad", out JToken jfecha))
                         {
-                            result.FechaNovedad = TryParseDateTime((string)jfecha);
+                            result.FechaNovedad = jfecha.Type == JTokenType.Date ? (DateTime)jfecha : TryParseDateTime((string)jfecha);
                         }
                     }
                 }
