@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Peltafen.Compliance;
 using Peltafen.Compliance.LdiModule.Search;
@@ -48,8 +49,11 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 if (source.TryGetValue("fechanovedad", out var jtoken_fechanovedad))
                 {
                     // Needs exactly "dd/MM/yyyy"; any other form, including an empty string or a
-                    // JSON null, throws FormatException and aborts the whole list read.
-                    result.Data.FechaNovedad = DateTime.ParseExact(jtoken_fechanovedad.ToString(), "dd/MM/yyyy", null);
+                    // JSON null, leaves the field at its default.
+                    if (DateTime.TryParseExact(jtoken_fechanovedad.ToString(), "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime fechaNovedad))
+                    {
+                        result.Data.FechaNovedad = fechaNovedad;
+                    }
                 }
 
                 return result;
