@@ -97,8 +97,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 
                 if (jtContent != null && jtContent.Type == JTokenType.Array)
                 {
-                    // An empty "content" array makes [0] throw here.
-                    var text = jtContent.ToObject<string[]>()?[0];
+                    // An empty "content" array yields null here.
+                    var text = jtContent.ToObject<string[]>()?.FirstOrDefault();
                     if (!string.IsNullOrWhiteSpace(text))
                     {
                         return new StringBuilder(text).Replace('\n', ' ').Replace('\r', ' ').ToString();
