@@ -833,10 +833,10 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 
 		private static object BuildSearchBodyByNombre(SourcesSearchTerms request)
 		{
-			// Consecutive separators yield empty tokens, and each one still counts in
-			// tokens.Length and therefore in searchedwords. For example, "Perez, Juan" splits into
-			// "Perez", "", "Juan", giving 3.
-			string[] tokens = request.Name!.Split(new char[] { ' ', ',', '.', });
+			// Consecutive separators would yield empty tokens; these are dropped so they do not
+			// count in tokens.Length or in searchedwords. For example, "Perez, Juan" splits into
+			// "Perez", "Juan", giving 2.
+			string[] tokens = request.Name!.Split(new char[] { ' ', ',', '.', }, StringSplitOptions.RemoveEmptyEntries);
 			var queries = new object[tokens.Length];
 			var useFiltering = request.Sources != null && request.Sources.Length > 0;
 
@@ -904,7 +904,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 
 		private static object BuildSearchBodyByNombreAndDocumento(SourcesSearchTerms request)
 		{
-			string[] tokens = request.Name!.Split(new char[] { ' ', ',', '.', });
+			string[] tokens = request.Name!.Split(new char[] { ' ', ',', '.', }, StringSplitOptions.RemoveEmptyEntries);
 			var tokenQueries = new object[tokens.Length];
 			var useFiltering = request.Sources != null && request.Sources.Length > 0;
 
