@@ -12,7 +12,7 @@ namespace Peltafen.Compliance.LdiModule.Settings
     /// Only host-side callers with both the Ldi.Host and Ldi.Host.Settings permissions reach these
     /// methods; tenant-specific values are never read or written here.
     /// </summary>
-    [AbpAuthorize("Ldi.Host", "Ldi.Host.Settings")]
+    [AbpAuthorize("Ldi.Host", "Ldi.Host.Settings", RequireAllPermissions = true)]
     [MultiTenancySide(MultiTenancySides.Host)]
     public class LdiSettingsApplicationService : LdiApplicationServiceBase, ILdiSettingsApplicationService, ITransientDependency
     {
