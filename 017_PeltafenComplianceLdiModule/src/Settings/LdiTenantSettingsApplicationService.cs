@@ -11,7 +11,7 @@ namespace Peltafen.Compliance.LdiModule.Settings
     /// Callers need both the Ldi.Tenant.Ui and Ldi.Tenant.Ui.Config permissions and must run inside
     /// a tenant.
     /// </summary>
-    [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config")]
+    [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
     [MultiTenancySide(MultiTenancySides.Tenant)]
     public class LdiTenantSettingsApplicationService : LdiApplicationServiceBase, ILdiTenantSettingsApplicationService, ITransientDependency
     {
