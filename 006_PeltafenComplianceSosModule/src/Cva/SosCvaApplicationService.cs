@@ -240,8 +240,7 @@ namespace Peltafen.Compliance.SosModule.Cva
                     .WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
                     .WhereIf((input.OperacionTipoIds.Length > 0), x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf((input.ProductoIds.Length > 0), x => (x.ProductoId != null) && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
             else
             {
@@ -253,8 +252,7 @@ namespace Peltafen.Compliance.SosModule.Cva
                     .WhereIf(input.OperacionNro.IsPresent(), x => x.OperacionNro.Contains(input.OperacionNro))
                     .WhereIf((input.OperacionTipoIds.Length > 0), x => input.OperacionTipoIds.Contains(x.OperacionTipoId))
                     .WhereIf((input.ProductoIds.Length > 0), x => (x.ProductoId != null) && input.ProductoIds.Contains(x.ProductoId.Value))
-                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, x => x.Expansion > 0);
+                    .WhereIf(input.NotExpandedOnly, x => x.Expansion == 0);
             }
 
             // The total is counted on the filtered query before paging, so it reports every match

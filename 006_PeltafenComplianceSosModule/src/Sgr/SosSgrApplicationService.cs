@@ -242,7 +242,6 @@ namespace Peltafen.Compliance.SosModule.Sgr
                     .WhereIf(input.OperacionTipoIds.Length > 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId!))
                     .WhereIf(input.ProductoIds.Length > 0 , x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId!.Value))
                     .WhereIf(input.NotExpandedOnly, (x) => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, (x) => x.Expansion > 0)
                     ;
             }
             else
@@ -255,7 +254,6 @@ namespace Peltafen.Compliance.SosModule.Sgr
                     .WhereIf(input.OperacionTipoIds.Length > 0, x => input.OperacionTipoIds.Contains(x.OperacionTipoId!))
                     .WhereIf(input.ProductoIds.Length > 0 , x => x.ProductoId.HasValue && input.ProductoIds.Contains(x.ProductoId!.Value))
                     .WhereIf(input.NotExpandedOnly, (x) => x.Expansion == 0)
-                    .WhereIf(!input.NotExpandedOnly, (x) => x.Expansion > 0)
                     ;
             }
             
