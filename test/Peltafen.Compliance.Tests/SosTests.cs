@@ -95,9 +95,13 @@ namespace Peltafen.Compliance.Tests
         {
             await SetUpAsync();
             var name = "Depositos " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            await Post("SosParametrization/CreateOrUpdateAcumulador", new { name, business = "1", diario = true, riskLevel = 2, serializedOpTypes = "[]", opTypes = new[] { new { opTypeId = _depositoId, operation = 0 } } });
+            await Post("SosParametrization/CreateOrUpdateAcumulador", new { name, business = "1", diario = true, riskLevel = 2, mantenerBimestral = 3, mantenerCuatrimestral = 2, serializedOpTypes = "[]", opTypes = new[] { new { opTypeId = _depositoId, operation = 0 } } });
             var options = await Get("RuleSetBuilder/GetDataSetColumnBuildStepOptions?serviceName=SosSegmentedInfoService&dataSetName=Sos.Banking.Operacion&dataSetColumnName=Sos.Banking.Operacion.Acumulator&step=0");
             Assert.Contains(name, options.Select(x => (string)x["name"]));
+            var id = (long)(await Post("SosParametrization/GetAcumuladoresForList", new { maxResultCount = 100, filter = name }))["items"].Single()["id"];
+            Assert.Equal(2, (int)(await Get($"SosParametrization/GetAcumuladorForEdit?Id={id}"))["acumulador"]["mantenerCuatrimestral"]);
+            await Post("SosParametrization/CreateOrUpdateAcumulador", new { id, name, business = "1", diario = true, riskLevel = 2, mantenerBimestral = 3, mantenerCuatrimestral = 5, serializedOpTypes = "[]", opTypes = new[] { new { opTypeId = _depositoId, operation = 0 } } });
+            Assert.Equal(5, (int)(await Get($"SosParametrization/GetAcumuladorForEdit?Id={id}"))["acumulador"]["mantenerCuatrimestral"]);
         }
 
         [Fact]
@@ -137,6 +141,8 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(2, mine.Length);
             Assert.All(mine, x => Assert.Equal("Juana Perez", (string)x["personName"]));
             Assert.Equal(1000m, (decimal)(await Get($"Sos{business}/GetOperacion?operacionId={Uri.EscapeDataString(kept)}"))["montoMonedaLocal"]);
+            list = await Post($"Sos{business}/GetOperacionesForList", new { from = DateTime.Today.AddDays(-5), to = DateTime.Today, notExpandedOnly = false, maxResultCount = 100 });
+            Assert.Contains(list["operations"]["items"], x => (string)x["id"] == kept);
 
             Assert.Contains("Reason", await Error($"Sos{business}/DeleteOperacion", new { operationIds = new[] { deleted } }));
             await Post($"Sos{business}/DeleteOperacion", new { operationIds = new[] { deleted }, reason = "Cargada por error" });
