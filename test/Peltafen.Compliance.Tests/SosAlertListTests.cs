@@ -56,8 +56,10 @@ namespace Peltafen.Compliance.Tests
             var alert = await InsertAlertAsync(mark);
             Assert.Empty((await Post("SosAlert/GetAlertsWithMissingWorkflowFromUserIntended", new { intendedAlerts = new[] { alert } })).Single()["currentSosRelevantStates"]);
 
-            Assert.True((bool)(await Post("SosAlert/StartWorkflowOfAlert", new { id = alert }))["succeeded"]);
+            var started = await Post("SosAlert/StartWorkflowOfAlert", new { id = alert });
+            Assert.True((bool)started["succeeded"]);
             var workflow = (string)(await _host.GetAsync($"{Api}SosAlert/GetAlert?Id={alert}", _token))["result"]["workflowInstanceId"];
+            Assert.Equal(workflow, (string)started["alert"]["workflowInstanceId"]);
             var intended = (await Post("SosAlert/GetAlertsWithMissingWorkflowFromUserIntended", new { intendedAlerts = new[] { alert } })).Single();
             Assert.Equal(workflow, (string)intended["workflowId"]);
             Assert.Equal(workflow, (string)intended["currentSosRelevantStates"].Single()["id"]);
