@@ -335,9 +335,12 @@ namespace Peltafen.Compliance.Data.Capture.Services
                             SetLastImportedPosition(TenantId, ExecutionId, fullFileName, lineNumber);
                         }
                     } while (lineContent != null);
-                    // Reached after a full read or a caller cancel; clears the marker so the next
-                    // run starts from FromRow.
-                    RemoveLastImportedPosition(TenantId, ExecutionId, fullFileName);
+                    // Reached after a full read or a caller cancel; only a read that was not
+                    // cancelled clears the marker so the next run starts from FromRow.
+                    if (!cancellationToken.IsCancellationRequested)
+                    {
+                        RemoveLastImportedPosition(TenantId, ExecutionId, fullFileName);
+                    }
                     Logger.Info($"TenantId = {TenantId}, UserId = {UserId}, Total imported rows = {total}.");
                 }
             }
