@@ -133,6 +133,9 @@ namespace Peltafen.Compliance.Tests
             var (status, error) = await Import(new { configurationName = name, item = new { identification = "20999888", identificationTypeId = "DNI", name = "Juan Perez", personType = "1" } });
             Assert.Equal(HttpStatusCode.InternalServerError, status);
             Assert.Equal("Keyword not supported: 'host'.", (string)error["details"][0]["message"]);
+            // The configured constant stands in for a person type the item leaves out.
+            (status, _) = await Import(new { configurationName = name, item = new { identification = "20999888", identificationTypeId = "DNI", name = "Juan Perez" } });
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
 
             (status, error) = await Import(new { configurationName = name, item = new { identification = "", identificationTypeId = "DNI", name = "Juan Perez", personType = "1" } });
             Assert.Equal(HttpStatusCode.BadRequest, status);
@@ -162,6 +165,10 @@ namespace Peltafen.Compliance.Tests
             loaded = await Get($"DynamicForm/LoadDynamicFormConfiguration?entityName={entity}");
             Assert.Equal(1, (int)loaded["version"]);
             Assert.Equal("Alias", (string)loaded["configuration"]["tabs"][0]["groups"][0]["controls"].Single()["label"]);
+            // A change in letter case only is saved too.
+            changed.tabs[0].groups[0].controls[0] = new { type = 0, name = "Nickname", label = "ALIAS" };
+            await Post("DynamicForm/SaveDynamicFormConfig", new { entityName = entity, version = 1, isInUse = false, serializedConfiguration = "-", configuration = changed });
+            Assert.Equal("ALIAS", (string)(await Get($"DynamicForm/LoadDynamicFormConfiguration?entityName={entity}"))["configuration"]["tabs"][0]["groups"][0]["controls"].Single()["label"]);
 
             await Post("DynamicForm/DeleteDynamicFormConfig", new { entityName = entity });
             Assert.Equal(JTokenType.Null, (await Get($"DynamicForm/LoadDynamicFormConfiguration?entityName={entity}")).Type);
