@@ -291,7 +291,7 @@ namespace Peltafen.Compliance.LdiModule.Api
                             // evaluation becomes its successor further down.
                             previousEvaluation = await context.Evaluations
                                 .AsNoTracking()
-                                .FirstOrDefaultAsync(entity => entity.Identification == request.Identification &&
+                                .FirstOrDefaultAsync(entity => entity.Identification == request.Identification.Trim() &&
                                                                entity.NextEvaluationId == null &&
                                                                entity.TenantId == tenantId);
                             if (previousEvaluation != null)
