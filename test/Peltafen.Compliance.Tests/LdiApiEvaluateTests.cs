@@ -58,6 +58,10 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("JUAN CARLOS PEREZ", (string)result["entities"][0]["partialEntityRelated"].Single()["nombre"]);
             Assert.Empty(result["entities"][1]["partialEntityRelated"]);
             Assert.Equal(2, result["evaluationIds"].Select(x => (long)x).Where(x => x > 0).Distinct().Count());
+
+            // Not normalized, "Perez, Juan" is still two words: the comma and the space make no empty third one.
+            var reversed = await Evaluate(new { ldiTenant = "Default", configurationName = "ApiEvaluate", applyNormalizerEngine = false, entities = new[] { new { identification = "C-4", nombre = "Perez, Juan" } } }, token);
+            Assert.Equal("JUAN CARLOS PEREZ", (string)reversed["result"]["entities"][0]["partialEntityRelated"].Single()["nombre"]);
         }
 
         [Fact]

@@ -178,6 +178,11 @@ namespace Peltafen.Compliance.Tests
             var schedule = (await Get("LdiBatch/GetBatchControlConfigForSchedule?id=" + id, token))["result"];
             Assert.True((bool)schedule["isActive"]);
             Assert.Equal(3, (int)schedule["hour"]);
+
+            // 00:30 an hour east of UTC is 23:30 UTC.
+            Assert.True((bool)(await Call("LdiBatch/ScheduleBatchControlProcess", new { batchControlConfigId = id, isActive = true, hour = 0, minute = 30, timeZoneOffset = -60 }, token))["success"]);
+            schedule = Result(await Get("LdiBatch/GetBatchControlConfigForSchedule?id=" + id, token));
+            Assert.Equal(new TimeSpan(23, 30, 0), ((DateTime)schedule["nextExecution"]).TimeOfDay);
         }
 
         [Fact]
