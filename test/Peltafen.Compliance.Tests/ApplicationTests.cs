@@ -157,6 +157,8 @@ namespace Peltafen.Compliance.Tests
             await Call(tenant, HttpMethod.Post, "OrganizationUnit/AddUsersToOrganizationUnit", new { userIds = new[] { adminId }, positions = new[] { position }, organizationUnitId = child });
             var members = await Call(tenant, HttpMethod.Get, $"OrganizationUnit/GetOrganizationUnitUsers?OrganizationUnitId={child}&PositionId={position}&MaxResultCount=10");
             Assert.Equal("Oficial", (string)members["items"].Single()["position"]["name"]);
+            // Without a position in the request the member still shows the one held in the unit.
+            Assert.Equal("Oficial", (string)(await Call(tenant, HttpMethod.Get, $"OrganizationUnit/GetOrganizationUnitUsers?OrganizationUnitId={child}&MaxResultCount=10"))["items"].Single()["position"]["name"]);
 
             // A unit of the company level must be a root of the tree.
             Assert.Equal("A unit of the company level must be a root of the tree.",
