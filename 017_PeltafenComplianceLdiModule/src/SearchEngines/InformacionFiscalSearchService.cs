@@ -66,7 +66,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 // Escaping keeps characters such as '&' or '/' in the id from breaking the query
                 // string.
                 url = url + "?nro=" + System.Uri.EscapeDataString(idTributaria);
-                _logger.Info("ServiceRequest -> " + url);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(url));
                 request.Headers.Add(UserAgentHeader, _userAgent); // para que el api_gateway entienda que la petición es hecha por el sistema

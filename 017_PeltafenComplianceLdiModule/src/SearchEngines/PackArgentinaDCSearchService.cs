@@ -104,7 +104,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 uri += "?tipo_documento=" + Uri.EscapeDataString(tipo_documento);
                 uri += "&identificacion=" + Uri.EscapeDataString(identificacion);
                 uri += "&sexo=" + Uri.EscapeDataString(sexo);
-                _logger.Info($"ServiceRequest -> {uri}");
+                _logger.Info($"ServiceRequest -> {_settings.BaseUri?.Trim().TrimEnd('/')}");
                 var req = new HttpRequestMessage(HttpMethod.Get, new Uri(uri));
                 req.Headers.Add(UserAgentHeader, _userAgent);
                 req.Headers.Add("x-api-key", "YOUR_API_KEY");

@@ -88,7 +88,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 // Escaping keeps a '/' or '?' inside the ID from changing the path. "12/3" becomes
                 // "12%2F3".
                 uri += Uri.EscapeDataString(identificacion);
-                _logger.Info($"ServiceRequest -> {uri}");
+                _logger.Info($"ServiceRequest -> {_settings.BaseUri?.Trim()}");
                 var req = new HttpRequestMessage(HttpMethod.Get, new Uri(uri));
                 req.Headers.Add(UserAgentHeader, _userAgent);
                 req.Headers.Add("x-api-key", "YOUR_API_KEY");

@@ -94,7 +94,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 string uri = _settings.BaseUri?.Trim().TrimEnd('/');
                 uri += "?identificacion=" + Uri.EscapeDataString(identificacion);
                 uri += "&tipo_identificacion=" + Uri.EscapeDataString(tipo_identificacion);
-                _logger.Info($"ServiceRequest -> {uri}");
+                _logger.Info($"ServiceRequest -> {_settings.BaseUri?.Trim().TrimEnd('/')}");
                 var req = new HttpRequestMessage(HttpMethod.Get, new Uri(uri));
                 req.Headers.Add(UserAgentHeader, _userAgent);
                 req.Headers.Add("x-api-key", "YOUR_API_KEY");

@@ -87,7 +87,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 // Escaping keeps characters such as '&' or spaces in the ID from breaking the
                 // query.
                 uri += "?identificacion=" + Uri.EscapeDataString(identificacion);
-                _logger.Info($"ServiceRequest -> {uri}");
+                _logger.Info($"ServiceRequest -> {_settings.BaseUri?.Trim().TrimEnd('/')}");
                 var req = new HttpRequestMessage(HttpMethod.Get, new Uri(uri));
                 req.Headers.Add(UserAgentHeader, _userAgent);
                 req.Headers.Add("x-api-key", "YOUR_API_KEY");

@@ -69,7 +69,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
         // which is reported as 500.
         var url = _settings.BaseUri?.Trim().TrimEnd('/');
         url += $"?identificacion={Uri.EscapeDataString(identificacion)}";
-        _logger.Info("ServiceRequest -> " + url);
+        _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(url));
 
         request.Headers.Add(UserAgentHeader, _userAgent);

@@ -71,7 +71,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
         url += $"?identificacion={Uri.EscapeDataString(identificacion)}";
         url += $"&tipo_persona={Uri.EscapeDataString(tipo_persona)}";
         url += $"&tipo_identificacion={Uri.EscapeDataString(tipo_identificacion)}";
-        _logger.Info("ServiceRequest -> " + url);
+        _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(url));
 
         request.Headers.Add(UserAgentHeader, _userAgent);

@@ -112,7 +112,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 requestUri += $"&fecha_expedicion={Uri.EscapeDataString(fecha_expedicion)}";
                 requestUri += $"&tipo_identificacion={Uri.EscapeDataString(tipo_identificacion)}";
 
-                _logger.Info("ServiceRequest -> " + requestUri);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 var request = new HttpRequestMessage(HttpMethod.Get, new Uri(requestUri));
                 request.Headers.Add(UserAgentHeader, _userAgent);

@@ -97,7 +97,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 requestUri += $"?identificacion={Uri.EscapeDataString(identificacion)}";
                 requestUri += $"&rol={Uri.EscapeDataString(rol)}";
 
-                _logger.Info("ServiceRequest -> " + requestUri);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 var request = new HttpRequestMessage(HttpMethod.Get, new Uri(requestUri));
                 request.Headers.Add(UserAgentHeader, _userAgent);

@@ -98,7 +98,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 requestUri += $"?identificacion={Uri.EscapeDataString(identificacion)}";
                 requestUri += $"&denominacion={Uri.EscapeDataString(denominacion)}";
 
-                _logger.Info("ServiceRequest -> " + requestUri);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 var request = new HttpRequestMessage(HttpMethod.Get, new Uri(requestUri));
                 request.Headers.Add(UserAgentHeader, _userAgent);

@@ -70,7 +70,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 var uriString = _settings.BaseUri?.Trim().TrimEnd('/');
                 uriString = uriString + "?identificacion=" + Uri.EscapeDataString(identificacion);
 
-                _logger.Info("ServiceRequest -> " + uriString);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 // A null or blank BaseUri makes the Uri constructor throw here, which the general
                 // catch turns into a 500.

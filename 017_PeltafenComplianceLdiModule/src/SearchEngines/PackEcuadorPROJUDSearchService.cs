@@ -70,7 +70,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
                 // query. Trimming the trailing slash first keeps the path free of "/?".
                 uriString = uriString + "?identificacion=" + Uri.EscapeDataString(identificacion);
 
-                _logger.Info("ServiceRequest -> " + uriString);
+                _logger.Info("ServiceRequest -> " + _settings.BaseUri?.Trim().TrimEnd('/'));
 
                 // An empty or malformed BaseUri throws in the Uri constructor and ends up as a
                 // 500.

@@ -74,7 +74,7 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines.Packs
 
             var stw = Stopwatch.StartNew();
             var uri = _settings.BaseUri.Trim().TrimEnd('/') + "/" + path + "?identificacion=" + Uri.EscapeDataString(identificacion.Trim());
-            _logger.Info("ServiceRequest -> " + uri);
+            _logger.Info("ServiceRequest -> " + _settings.BaseUri.Trim().TrimEnd('/') + "/" + path);
 
             var request = new HttpRequestMessage(HttpMethod.Get, new Uri(uri));
             request.Headers.Add(UserAgentHeader, _userAgent);
