@@ -38,6 +38,7 @@ namespace Peltafen.Compliance.LdiModule
         private const string EvaluatedPositiveMapping = "EvaluatedPositive";
         private NameValue[] _sourceKindParameterOptions;
         private NameValue[] _batchControlConfigParameterOptions;
+        private int? _batchControlConfigTenantId;
 
         public LdiEvaluationStatusRiskMatrixConceptFunction()
         {
@@ -221,8 +222,8 @@ namespace Peltafen.Compliance.LdiModule
 
         /// <summary>
         /// Results are cached per instance after the first call, so changes in source kinds or
-        /// batch controls are not seen by an instance already loaded; the batch list is also cached
-        /// for the first tenantId passed.
+        /// batch controls are not seen by an instance already loaded; the batch list is cached for
+        /// one tenantId at a time and read again when a call comes for another tenant.
         /// </summary>
         public NameValue[] GetParameterOptions(int? tenantId, ComplianceDbContext cntx, string parameterName, NameValue[] parameters)
         {
@@ -240,10 +241,11 @@ namespace Peltafen.Compliance.LdiModule
             }
             else if (BatchControlParam.Equals(parameterName))
             {
-                if (_batchControlConfigParameterOptions == null)
+                if (_batchControlConfigParameterOptions == null || _batchControlConfigTenantId != tenantId)
                 {
                     var controlConfigs = cntx.BatchControlConfigs.AsNoTracking().Where(x => x.TenantId == tenantId && !x.IsDeleted).OrderBy(x => x.Name).ToArray();
                     _batchControlConfigParameterOptions = controlConfigs.Select(x => new NameValue(x.Name, Convert.ToString(x.Id))).ToArray();
+                    _batchControlConfigTenantId = tenantId;
                 }
                 return _batchControlConfigParameterOptions;
             }
