@@ -48,6 +48,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task<ClientSourceEditInput> CreateOrUpdateClientSource(ClientSourceEditInput input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -125,6 +126,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task<SearchConfigurationDto> CreateOrUpdateSearchConfiguration(SearchConfigurationEditInput input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -238,6 +240,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task DeleteClientSource(EntityDto input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -266,6 +269,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task DeleteSearchConfiguration(EntityDto input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -509,6 +513,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task SetSearchConfigurationAsDefault(EntityDto input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -535,6 +540,7 @@ namespace Peltafen.Compliance.LdiModule.Configuration
         }
 
         [HttpPost]
+        [AbpAuthorize("Ldi.Tenant.Ui", "Ldi.Tenant.Ui.Config", RequireAllPermissions = true)]
         public async Task<ClientSourceEditInput> ToggleClientSourceEnabled(EntityDto input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();

@@ -30,7 +30,7 @@ namespace Peltafen.Compliance.LdiModule.Host
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources")]
+        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources", RequireAllPermissions = true)]
         public async Task<HostSourceDto> CreateOrUpdateHostSource(HostSourceEditInput input)
         {
             ValidateEditInput(input);
@@ -90,7 +90,7 @@ namespace Peltafen.Compliance.LdiModule.Host
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources")]
+        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources", RequireAllPermissions = true)]
         public async Task<HostSourceKindDto> CreateOrUpdateHostSourceKind(HostSourceKindEditInput input)
         {
             ValidateEditInput(input);
@@ -134,7 +134,7 @@ namespace Peltafen.Compliance.LdiModule.Host
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources")]
+        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources", RequireAllPermissions = true)]
         public async Task DeleteHostSource(EntityDto input)
         {
             var entity = await HostSourceRepository.FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == 0);
@@ -170,7 +170,7 @@ namespace Peltafen.Compliance.LdiModule.Host
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources")]
+        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources", RequireAllPermissions = true)]
         public async Task DeleteHostSourceKind(EntityDto input)
         {
             var entity = await HostSourceKindRepository.FirstOrDefaultAsync(input.Id);
@@ -248,7 +248,7 @@ namespace Peltafen.Compliance.LdiModule.Host
         }
 
         [HttpPost]
-        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources")]
+        [AbpAuthorize("Ldi.Host", "Ldi.Host.Sources", RequireAllPermissions = true)]
         public async Task<HostSourceDto> ToggleSourceEnabled(EntityDto input)
         {
             var entity = await HostSourceRepository.FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == 0);
