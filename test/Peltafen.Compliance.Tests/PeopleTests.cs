@@ -123,6 +123,10 @@ namespace Peltafen.Compliance.Tests
             await Post("People/CreateOrUpdateSupplierBankAccount", new { supplierId = supplier, name = "Cuenta corriente", cbu = "0110599520000001234567", moneda = "ARS", isPrefered = true });
             Assert.Equal("Cuenta corriente", (string)(await Post("People/GetSupplierBankAccountsForList", new { supplierId = supplier, sorting = "Name", maxResultCount = 10 }))["items"].Single()["name"]);
             Assert.Equal("Proveedora " + id, (string)(await Post("People/GetSuppliersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"].Single()["name"]);
+            // A customer on the supplier's person is deleted; the supplier keeps its person.
+            await Post("People/DeleteCustomer", new { id = (long)(await Post("People/CreateOrUpdateCustomer", new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }))["id"] });
+            await Put("People/UpdateSupplierExternal", new { id = supplier, personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora SA " + id });
+            Assert.Equal("Proveedora SA " + id, (string)(await Post("People/GetSuppliersForUIList", new { identification = id, sorting = "Name", maxResultCount = 10 }))["items"].Single()["name"]);
 
             var company = (long)(await Post("People/CreateOrUpdateCustomer", new { personType = 2, identification = "30" + id, identificationTypeId = _cuit, name = "Holding " + id }))["person"]["id"];
             var member = (long)(await CreatePersonCustomerAsync(id, "Ana", "Socia"))["person"]["id"];
@@ -169,6 +173,10 @@ namespace Peltafen.Compliance.Tests
             var processes = await Post("People/GetSupplierDueDilligenceProcessForList", new { supplierId = supplier, sorting = "Id", maxResultCount = 10 });
             var file = await Get($"People/GetSupplierDueDilligenceDocument?supplierDueDilligenceProcessId={(long)processes["items"].Single()["id"]}");
             Assert.Equal("%PDF", Encoding.ASCII.GetString(await _host.DownloadTempFileAsync(file, _token), 0, 4));
+
+            // Result 0 lists the suppliers with no result; the total counts those, not the approved one.
+            var unassessed = await Post("People/GetSuppliersForUIList", new { dueDilligenceProcessResult = 0, sorting = "Name", maxResultCount = 1000 });
+            Assert.Equal((int)unassessed["totalCount"], unassessed["items"].Count());
         }
 
         [Fact]
