@@ -143,6 +143,9 @@ namespace Peltafen.Compliance.Tests
 
             var host = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, null);
             var item = (await Call(host, "ChoReport/GetCheckOneHistoryHost", new { maxResultCount = 50, filter = "30999888" }))["items"].First();
+            // The host's list and completion are refused to a tenant user.
+            Assert.Contains("Cho.Host.Rpt_Other_Countries", await Error(tenant, "ChoReport/GetCheckOneHistoryHost", HttpMethod.Post, new { maxResultCount = 50 }));
+            Assert.Contains("Cho.Host.Rpt_Other_Countries", await Error(tenant, $"ChoReport/CheckOneHistoryHostComplete?id={(long)item["id"]}&tenantid={(int)item["tenantId"]}", HttpMethod.Post));
             await Call(host, $"ChoReport/CheckOneHistoryHostComplete?id={(long)item["id"]}&tenantid={(int)item["tenantId"]}");
             Assert.DoesNotContain(await Call(tenant, "ChoReport/GetCheckOneOtrosPaises"), x => (string)x["documento"] == "30999888");
         }

@@ -59,6 +59,8 @@ namespace Peltafen.Compliance.Tests
             var inbox = await Post(_ana, "Workflow/GetInboxForUser", new { organizationUnitId = _compliance, maxResultCount = 10 });
             var job = inbox["items"].Single(x => (string)x["instanceId"] == instance);
             Assert.Equal("Active", (string)job["state"]);
+            // The admin is in no unit: the process inbox answers with an empty list.
+            Assert.Empty((await Get(_admin, $"Workflow/GetAllProcessInstanceInboxTasks?organizationUnitId={_compliance}&status=Pending&maxResultCount=10"))["items"]);
             await Post(_ana, "Workflow/TryTakeJob", new { id = (string)job["jobId"] });
             Assert.Equal("The job is already taken by Ana Alvarez.", await Error(_bruno, "Workflow/TryTakeJob", new { id = (string)job["jobId"] }));
 
