@@ -124,14 +124,14 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
 			}
 			else if (rulePredicate.ColumnName == "RiskAssessmentPonderacionTotal")
 			{
-				object ruleValue = await GetValueForRulePredicateAsync(tenantId, personId, segment, DataType.N, rulePredicate);
+				object ruleValue = await GetValueForRulePredicateAsync(tenantId, personId, segment, DataType.Decimal, rulePredicate);
 				if (ruleValue is Column valueAsCol)
 				{
 					addingPredicate = new ColumnPredicate(rulePredicate.Relation, new Column(null, "RiskAssessmentPonderacionTotal", customer, DataType.Q), rulePredicate.Comparison.ToComparisonOperator(), valueAsCol);
 				}
 				else
 				{
-					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.N, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
+					addingPredicate = new ValuePredicate(rulePredicate.Relation, new PredicateColumn("RiskAssessmentPonderacionTotal", DataType.Decimal, customer, "Customer_RiskAssessmentPonderacionTotal"), rulePredicate.Comparison.ToComparisonOperator(), ruleValue);
 				}
 			}
 			else if (rulePredicate.ColumnName == "Sos.Concesionarios.Operacion.ProductoId.RiskLevel")
