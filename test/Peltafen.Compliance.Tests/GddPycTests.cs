@@ -244,6 +244,14 @@ namespace Peltafen.Compliance.Tests
             var found = await Post("Pyc/FindPycChapters", new { pycGroupId = group });
             Assert.Equal(1, (int)found["items"].Single(x => (long)x["id"] == chapter)["usersWhoConfirmedReading"]);
             Assert.Contains(await Post("Pyc/FindUsers", new { filter = "reader", permissionRequired = 1 }, path: "items"), x => (long)x["userId"] == _readerId);
+
+            // A newly published version is unread: the finalized record of the old one no longer counts.
+            var second = (long)(await Post("Pyc/NewChapterVersion", new { pycChapterId = chapter, documentDefinitionId = definition, newEffectiveDate = DateTime.Now.AddDays(5) }))["actualDocumentDefinition"]["id"];
+            await Post($"Document/SendDocumentToValidate?documentDefinitionId={second}", null);
+            await Post($"Document/ValidateDocument?documentDefinitionId={second}", null);
+            await Post($"Pyc/PublishGroup?pycGroupId={group}", null);
+            Assert.Equal("Not started", (string)(await Get("Pyc/GetPycGroupsForRead", "items", reader)).Single(x => (long)x["id"] == group)["chapters"][0]["statusNameTranslated"]);
+            Assert.Equal(0, (int)(await Get("Pyc/GetPycGroupsForAdmin", "items")).Single(x => (long)x["id"] == group)["usersWhoConfirmedReading"]);
         }
 
         [Fact]
