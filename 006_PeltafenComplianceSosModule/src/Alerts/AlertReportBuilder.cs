@@ -364,7 +364,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 // The opinion is stored as HTML and each converted block gets the same font, size
                 // and margins as the rest of the report, so the HTML's own styling does not change
                 // how it looks.
-                foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(model.AlertClobData.Opinion))
+                foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(model.AlertClobData.Opinion, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
                 {
                     // The numeric keys are iText Property ids set directly on each element; each
                     // item's values override whatever the HTML gave for them.
@@ -374,9 +374,20 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     item2.SetProperty(44, UnitValue.CreatePointValue(4f));
                     item2.SetProperty(45, UnitValue.CreatePointValue(4f));
                     item2.SetProperty(43, UnitValue.CreatePointValue(8f));
-                    // Only block elements can be added to the document; an element that is not a
-                    // block becomes null after the cast.
-                    doc.Add(item2 as iText.Layout.Element.IBlockElement);
+                    // The document takes block elements, images and area breaks; other element
+                    // kinds are skipped.
+                    if (item2 is iText.Layout.Element.IBlockElement blockElement)
+                    {
+                        doc.Add(blockElement);
+                    }
+                    else if (item2 is Image image)
+                    {
+                        doc.Add(image);
+                    }
+                    else if (item2 is AreaBreak areaBreak)
+                    {
+                        doc.Add(areaBreak);
+                    }
                 }
             }
             else
@@ -390,7 +401,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
             if (model.Alert.ForcedClosure && model.AlertClobData.ForcedClosureReason.IsPresent())
             {
                 doc.Add(CreateHeading1(L("SosAlert.ForcedClosure.Caption")));
-                foreach (iText.Layout.Element.IElement item3 in HtmlConverter.ConvertToElements(model.AlertClobData.ForcedClosureReason))
+                foreach (iText.Layout.Element.IElement item3 in HtmlConverter.ConvertToElements(model.AlertClobData.ForcedClosureReason, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
                 {
                     item3.SetProperty(20, _helvetica);
                     item3.SetProperty(24, UnitValue.CreatePointValue(10f));
@@ -398,7 +409,18 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     item3.SetProperty(44, UnitValue.CreatePointValue(4f));
                     item3.SetProperty(45, UnitValue.CreatePointValue(4f));
                     item3.SetProperty(43, UnitValue.CreatePointValue(4f));
-                    doc.Add(item3 as iText.Layout.Element.IBlockElement);
+                    if (item3 is iText.Layout.Element.IBlockElement blockElement)
+                    {
+                        doc.Add(blockElement);
+                    }
+                    else if (item3 is Image image)
+                    {
+                        doc.Add(image);
+                    }
+                    else if (item3 is AreaBreak areaBreak)
+                    {
+                        doc.Add(areaBreak);
+                    }
                 }
             }
         }
@@ -556,13 +578,20 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (item.LogData.IsPresent())
                 {
                     cell = new Cell().SetPaddings(4f, 4f, 4f, 4f).SetBorder(Border.NO_BORDER).SetBorderBottom(new SolidBorder(_lightGray, 1f));
-                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.LogData))
+                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.LogData, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
                     {
                         item2.SetProperty(20, _helvetica);
                         item2.SetProperty(24, UnitValue.CreatePointValue(8f));
                         item2.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item2.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        cell.Add(item2 as iText.Layout.Element.IBlockElement);
+                        if (item2 is iText.Layout.Element.IBlockElement blockElement)
+                        {
+                            cell.Add(blockElement);
+                        }
+                        else if (item2 is Image image)
+                        {
+                            cell.Add(image);
+                        }
                     }
 
                     table.AddCell(cell);
@@ -601,13 +630,20 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (item.Notes.IsPresent())
                 {
                     Cell cell = new Cell().SetPaddings(4f, 4f, 4f, 4f).SetBorder(Border.NO_BORDER);
-                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.Notes))
+                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.Notes, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
                     {
                         item2.SetProperty(20, _helvetica);
                         item2.SetProperty(24, UnitValue.CreatePointValue(8f));
                         item2.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item2.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        cell.Add(item2 as iText.Layout.Element.IBlockElement);
+                        if (item2 is iText.Layout.Element.IBlockElement blockElement)
+                        {
+                            cell.Add(blockElement);
+                        }
+                        else if (item2 is Image image)
+                        {
+                            cell.Add(image);
+                        }
                     }
 
                     table.AddCell(cell);
@@ -1042,13 +1078,20 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (job.Comment.IsPresent())
                 {
                     cell2.Add(CreateCaptionParagraph(L("AlertReportBuilder.Lbl.WorkflowFile.Comment").ToUpper()));
-                    foreach (iText.Layout.Element.IElement item in HtmlConverter.ConvertToElements(job.Comment))
+                    foreach (iText.Layout.Element.IElement item in HtmlConverter.ConvertToElements(job.Comment, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
                     {
                         item.SetProperty(20, _helvetica);
                         item.SetProperty(24, UnitValue.CreatePointValue(10f));
                         item.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        cell2.Add(item as iText.Layout.Element.IBlockElement);
+                        if (item is iText.Layout.Element.IBlockElement blockElement)
+                        {
+                            cell2.Add(blockElement);
+                        }
+                        else if (item is Image image)
+                        {
+                            cell2.Add(image);
+                        }
                     }
                 }
 

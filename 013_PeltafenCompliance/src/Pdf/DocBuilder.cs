@@ -244,7 +244,7 @@ public abstract class DocBuilder
 
     protected void HtmlToBlockElements(string text, Action<IBlockElement> action)
     {
-        IList<IElement> list = HtmlConverter.ConvertToElements(text);
+        IList<IElement> list = HtmlConverter.ConvertToElements(text, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
         foreach (IElement item in list)
         {
             IPropertyContainer propertyContainer = item;
@@ -260,9 +260,12 @@ public abstract class DocBuilder
             propertyContainer.SetProperty(44, new UnitValue(1, 4f));
             propertyContainer.SetProperty(45, new UnitValue(1, 4f));
             propertyContainer.SetProperty(43, new UnitValue(1, 8f));
-            // Elements that are not block elements reach the callback as null, so the callback
-            // must handle null.
-            action(item as IBlockElement);
+            // Only block elements reach the callback; other element kinds (an image, an area
+            // break) are skipped.
+            if (item is IBlockElement blockElement)
+            {
+                action(blockElement);
+            }
         }
     }
 

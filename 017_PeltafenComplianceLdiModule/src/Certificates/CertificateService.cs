@@ -23,6 +23,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Peltafen.Compliance.LdiModule.SearchEngines;
+using Peltafen.Compliance.Pdf;
 
 namespace Peltafen.Compliance.LdiModule.Certificates
 {
@@ -109,14 +110,22 @@ namespace Peltafen.Compliance.LdiModule.Certificates
                         if (buildModel.EvaluationClobData.Opinion.IsPresent()) {
                             // Opinion text is HTML; each converted element gets the document font,
                             // 9 point size and fixed vertical margins so it matches the rest of
-                            // the certificate. The cast yields null for elements that are not
-                            // block elements.
-                            foreach (var element in HtmlConverter.ConvertToElements(buildModel.EvaluationClobData.Opinion)) {
+                            // the certificate. Block elements, images and area breaks are added;
+                            // other element kinds are skipped.
+                            foreach (var element in HtmlConverter.ConvertToElements(buildModel.EvaluationClobData.Opinion, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()))) {
                                 element.SetProperty(Property.FONT, this._font);
                                 element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 9));
                                 element.SetProperty(Property.MARGIN_TOP, new UnitValue(UnitValue.POINT, 0));
                                 element.SetProperty(Property.MARGIN_BOTTOM, new UnitValue(UnitValue.POINT, 10));
-                                doc.Add(element as IBlockElement);
+                                if (element is IBlockElement blockElement) {
+                                    doc.Add(blockElement);
+                                }
+                                else if (element is Image image) {
+                                    doc.Add(image);
+                                }
+                                else if (element is AreaBreak areaBreak) {
+                                    doc.Add(areaBreak);
+                                }
                             }
                         }
                         else {
@@ -130,12 +139,20 @@ namespace Peltafen.Compliance.LdiModule.Certificates
                     if (buildModel.Input.Comments.IsPresent()) {
                         doc.Add(Header1(this.L("Ldi.Certificate.Comments")));
                         // Comments use the same HTML conversion as the opinion but at 10 point.
-                        foreach (var element in HtmlConverter.ConvertToElements(buildModel.Input.Comments)) {
+                        foreach (var element in HtmlConverter.ConvertToElements(buildModel.Input.Comments, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()))) {
                             element.SetProperty(Property.FONT, this._font);
                             element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 10));
                             element.SetProperty(Property.MARGIN_TOP, new UnitValue(UnitValue.POINT, 0));
                             element.SetProperty(Property.MARGIN_BOTTOM, new UnitValue(UnitValue.POINT, 10));
-                            doc.Add(element as IBlockElement);
+                            if (element is IBlockElement blockElement) {
+                                doc.Add(blockElement);
+                            }
+                            else if (element is Image image) {
+                                doc.Add(image);
+                            }
+                            else if (element is AreaBreak areaBreak) {
+                                doc.Add(areaBreak);
+                            }
                         }
                         can_print_result = false;
                     }
