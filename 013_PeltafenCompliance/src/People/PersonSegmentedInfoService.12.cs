@@ -32,7 +32,7 @@ namespace Peltafen.Compliance.People
                    x.IsDeleted == false
                ).OrderBy(x => x.Description).Select(x => new NameValue(x.Description, System.Convert.ToString(x.Id))).ToArrayAsync();
             }
-            else if ("People.CustomerDocument.DocumentTypeId.RiskLevel".Equals(dataSetColumn.ColumnName))
+            else if ("People.Customer.Document.DocumentTypeId.RiskLevel".Equals(dataSetColumn.ColumnName))
             {
                 // Risk levels are a fixed range from 0 to 5 and are not read from the database;
                 // the same list is returned for the risk-level columns in the numeric method.
