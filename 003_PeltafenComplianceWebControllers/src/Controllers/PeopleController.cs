@@ -105,7 +105,8 @@ namespace Peltafen.Compliance.Web.Controllers
         {
             var tenantId = AbpSession.GetTenantId();
             var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == input.SupplierId && x.TenantId == tenantId);
-            if (supplier == null)
+            if (supplier == null || (supplier.ExternalUserId != AbpSession.UserId
+                && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit")))
             {
                 throw new UserFriendlyException(LPeople("Supplier.Msg.NotFound"));
             }

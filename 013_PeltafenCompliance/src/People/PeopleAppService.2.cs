@@ -23,6 +23,7 @@ namespace Peltafen.Compliance.People
         IPeopleAppService
     {
         [HttpGet]
+        [AbpAuthorize("People.Permissions")]
         public async Task<CustomerEditDto> GetCustomerForEdit(EntityDto<long> input)
         {
             CustomerDto customerDto = null;
@@ -208,6 +209,7 @@ namespace Peltafen.Compliance.People
         /// Returns a mapped null when the person has no customer in the current tenant; no
         /// exception is thrown, unlike GetCustomerForEdit.
         /// </summary>
+        [AbpAuthorize("People.Permissions")]
         public async Task<CustomerDto> GetCustomerForPerson(long personId)
         {
             int tenantId = GetCurrentTenantIdOrCrash();

@@ -51,6 +51,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpPost]
+        [AbpAuthorize("People.Permissions")]
         public async Task<FullPagedResultDto<CustomerListViewDto>> GetCustomersForUIList(CustomerListInput input) 
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -239,6 +240,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpGet]
+        [AbpAuthorize("People.Permissions")]
         public async Task<FileDto> GetCustomerDocumentFileDto(EntityDto<long> input) 
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -261,6 +263,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpGet]
+        [AbpAuthorize("People.Permissions")]
         public async Task<CustomerDocumentEditDto> GetCustomerDocumentForEdit(EntityDto<long> input)
         {
             CustomerDocumentEditInput dto = null;
@@ -296,6 +299,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpPost]
+        [AbpAuthorize("People.Permissions")]
         public async Task<PagedResultDto<CustomerDocumentDto>> GetCustomerDocumentsForList(CustomerDocumentListInput input) 
         {
             var tenantId = GetCurrentTenantIdOrCrash();

@@ -53,6 +53,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpPost]
+        [AbpAuthorize("People.Permissions")]
         public  async Task<PagedResultDto<CustomerDocumentDto>> GetCustomerDocumentsForListFromPersonId(long personId, CustomerDocumentListInput input)
         {
             var tenantId = GetCurrentTenantIdOrCrash();
@@ -96,7 +97,8 @@ namespace Peltafen.Compliance.People
             var person = await _personRepository.GetAll()
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == input.PersonId);
-            if (person == null || person.TenantId != tenantId)
+            if (person == null || person.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == person.Id && x.ExternalUserId == AbpSession.UserId)))
             {
                 throw new UserFriendlyException(L("Person.Msg.NotFound"));
             }
@@ -107,7 +109,7 @@ namespace Peltafen.Compliance.People
             {
                 domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
 
-                if (domicilio == null || domicilio.TenantId != tenantId)
+                if (domicilio == null || domicilio.TenantId != tenantId || domicilio.PersonId != person.Id)
                 {
                     throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                 }
@@ -216,7 +218,8 @@ namespace Peltafen.Compliance.People
             var tenantId = GetCurrentTenantIdOrCrash();
 
             var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-            if (domicilio == null || domicilio.TenantId != tenantId)
+            if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
             {
                 throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
             }
@@ -258,7 +261,8 @@ namespace Peltafen.Compliance.People
                     .Include(x => x.Pais)
                     .Include(x => x.Provincia)
                     .FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == tenantId);
-                if (domicilio == null)
+                if (domicilio == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
                 {
                     throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                 }
@@ -297,7 +301,8 @@ namespace Peltafen.Compliance.People
             using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
             {
                 var person = await _personRepository.FirstOrDefaultAsync(x => x.Id == input.PersonId && x.TenantId == tenantId);
-                if (person == null)
+                if (person == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == person.Id && x.ExternalUserId == AbpSession.UserId)))
                 {
                     throw new UserFriendlyException(L("Person.Msg.NotFound"));
                 }
@@ -331,7 +336,8 @@ namespace Peltafen.Compliance.People
                 try
                 {
                     var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-                    if (domicilio == null || domicilio.TenantId != tenantId)
+                    if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                        && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
                     {
                         throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                     }
@@ -374,7 +380,8 @@ namespace Peltafen.Compliance.People
             using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
             {
                 var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-                if (domicilio == null || domicilio.TenantId != tenantId)
+                if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
                 {
                     throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                 }

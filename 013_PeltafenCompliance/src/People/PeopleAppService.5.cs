@@ -43,7 +43,8 @@ namespace Peltafen.Compliance.People
 
             Domicilio domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
 
-            if (domicilio == null || domicilio.TenantId != tenantId)
+            if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
             {
                 throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
             }
@@ -260,6 +261,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpPost]
+        [AbpAuthorize(new string[] { "People.Permissions" })]
         public async Task<PersonDto2> FindPersonByIdentification(FindPersonInput input)
         {
             int tenantId = GetCurrentTenantIdOrCrash();
@@ -295,6 +297,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpPost]
+        [AbpAuthorize(new string[] { "People.Permissions" })]
         public async Task<FullPagedResultDto<ExternalPersonListViewDto>> GetExternalPersonForUIList(PersonListInput input)
         {
             int tenantId = GetCurrentTenantIdOrCrash();
@@ -343,6 +346,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpGet]
+        [AbpAuthorize(new string[] { "People.Permissions" })]
         public async Task<PersonDto2> GetPerson2(long id)
         {
             int tenantId = GetCurrentTenantIdOrCrash();
@@ -365,6 +369,7 @@ namespace Peltafen.Compliance.People
         }
 
         [HttpGet]
+        [AbpAuthorize(new string[] { "People.Permissions" })]
         public async Task<PersonEditDto> GetPersonForEdit(EntityDto<long> input)
         {
             PersonEditInput dto = null;

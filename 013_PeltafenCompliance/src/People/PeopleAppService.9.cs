@@ -48,7 +48,8 @@ namespace Peltafen.Compliance.People
 			using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
 			{
 				var supplier = await dbcntx.Suppliers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == input.SupplierId && x.TenantId == tenantId);
-				if (supplier == null)
+				if (supplier == null || (supplier.ExternalUserId != AbpSession.UserId
+					&& !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.BankAccounts.Edit")))
 				{
 					throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
 				}
@@ -98,6 +99,10 @@ namespace Peltafen.Compliance.People
 				// The soft-delete filter is still off here, so a deleted supplier is found and
 				// stamped too.
 				var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == account.SupplierId);
+				if (supplier.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.BankAccounts.Edit"))
+				{
+					throw new UserFriendlyException(L("SupplierDocument.Msg.NotFound"));
+				}
 				// Every change to a supplier's accounts or documents stamps the supplier, so its
 				// last-modified time tracks changes to its child records as well.
 				supplier.SystemLastModificationTime = Clock.Now.Truncate();
@@ -117,7 +122,8 @@ namespace Peltafen.Compliance.People
 			// The supplier is checked against the caller's tenant before any document is touched,
 			// both for new and existing documents.
 			var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == input.SupplierId);
-			if (supplier == null || supplier.TenantId != tenantId)
+			if (supplier == null || supplier.TenantId != tenantId || (supplier.ExternalUserId != AbpSession.UserId
+				&& !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit")))
 			{
 				throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
 			}
@@ -126,7 +132,7 @@ namespace Peltafen.Compliance.People
 			if (input.Id.HasValue)
 			{
 				var document = await _supplierDocumentRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-				if (document == null || document.TenantId != tenantId)
+				if (document == null || document.TenantId != tenantId || document.SupplierId != supplier.Id)
 				{
 					throw new UserFriendlyException(L("SupplierDocument.Msg.NotFound"));
 				}
@@ -177,6 +183,10 @@ namespace Peltafen.Compliance.People
 			// removing it, which is what lets RecoverSupplierDocument bring it back.
 			await _supplierDocumentRepository.DeleteAsync(document);
 			var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == document.SupplierId);
+			if (supplier.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit"))
+			{
+				throw new UserFriendlyException(L("SupplierDocument.Msg.NotFound"));
+			}
 			supplier.SystemLastModificationTime = Clock.Now.Truncate();
 			await _supplierRepository.UpdateAsync(supplier);
 			await CurrentUnitOfWork.SaveChangesAsync();
@@ -194,7 +204,8 @@ namespace Peltafen.Compliance.People
 
 			// A document with no stored file is treated as not found, so callers get one message
 			// for both cases.
-			if (document == null || document.BinaryObject == null)
+			if (document == null || document.BinaryObject == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit")
+				&& !await _supplierRepository.GetAll().AnyAsync(x => x.Id == document.SupplierId && x.ExternalUserId == AbpSession.UserId)))
 			{
 				throw new UserFriendlyException(L("SupplierDocument.Msg.NotFound"));
 			}
@@ -224,7 +235,8 @@ namespace Peltafen.Compliance.People
 						await
 								dbcntx.SupplierDocuments.AsNoTracking().FirstOrDefaultAsync(
 										x => x.Id == input.Id && x.TenantId == tenantId);
-				if (supplierDocument == null)
+				if (supplierDocument == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit")
+					&& !await dbcntx.Suppliers.AnyAsync(x => x.Id == supplierDocument.SupplierId && x.ExternalUserId == AbpSession.UserId)))
 				{
 					throw new UserFriendlyException(L("supplierDocument.Msg.NotFound"));
 				}
@@ -253,7 +265,8 @@ namespace Peltafen.Compliance.People
 			using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
 			{
 				var supplier = await dbcntx.Suppliers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == input.SupplierId && x.TenantId == tenantId);
-				if (supplier == null)
+				if (supplier == null || (supplier.ExternalUserId != AbpSession.UserId
+					&& !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit")))
 				{
 					throw new UserFriendlyException(L("Supplier.Msg.NotFound"));
 				}
@@ -296,6 +309,10 @@ namespace Peltafen.Compliance.People
 				await _supplierDocumentRepository.UpdateAsync(document);
 
 				var supplier = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == document.SupplierId);
+				if (supplier.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Documents.Edit"))
+				{
+					throw new UserFriendlyException(L("SupplierDocument.Msg.NotFound"));
+				}
 				supplier.SystemLastModificationTime = Clock.Now.Truncate();
 				await _supplierRepository.UpdateAsync(supplier);
 

@@ -35,10 +35,12 @@ public partial class PeopleAppService
         if (input.Id is not null)
         {
             // The tenant check keeps a caller from editing another tenant's supplier by passing
-            // its id.
+            // its id, and an external user edits only the supplier linked to them.
             supplier = await _supplierRepository.FirstOrDefaultAsync(x =>
                                x.Id == input.Id && x.TenantId == tenantId) ??
                            throw new UserFriendlyException(L($"{nameof(Supplier)}.Msg.NotFound"));
+            if (supplier.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Edit"))
+                throw new UserFriendlyException(L($"{nameof(Supplier)}.Msg.NotFound"));
             var person = _personRepository.FirstOrDefault(x => x.Id == supplier.PersonId);
             person.PersonType = input.PersonType;
             if (person.PersonType == PersonType.PhysicalPerson)
