@@ -7,9 +7,15 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Abp;
+using Abp.Authorization.Users;
+using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
 using Abp.Notifications;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Peltafen.Compliance.Authorization.Users;
+using Peltafen.Compliance.People.Suppliers;
 using Xunit;
 
 namespace Peltafen.Compliance.Tests
@@ -147,6 +153,21 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task An_external_supplier_user_edits_its_own_supplier_but_no_other_supplier_nor_the_customers()
+        {
+            await SetUpAsync();
+            var id = Unique();
+            var own = await PutSupplierAsync(id);
+            var other = await PutSupplierAsync(Unique());
+            var external = await ExternalUserAsync("proveedor" + id, own);
+
+            ComplianceHostFixture.Success(await _host.SendAsync(HttpMethod.Put, Api + "People/UpdateSupplierExternal", new { id = own, personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora SRL " + id }, external));
+            Assert.Equal("The supplier was not found.", (string)ComplianceHostFixture.Failure(await _host.SendAsync(HttpMethod.Put, Api + "People/UpdateSupplierExternal", new { id = other, personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Otra" }, external))["message"]);
+            Assert.Equal("The supplier was not found.", (string)ComplianceHostFixture.Failure(await _host.PostAsync(Api + "People/GetSupplierBankAccountsForList", new { supplierId = other, sorting = "Name", maxResultCount = 10 }, external))["message"]);
+            Assert.Contains("People.Permissions", (string)ComplianceHostFixture.Failure(await _host.PostAsync(Api + "People/GetCustomersForUIList", new { sorting = "Name", maxResultCount = 10 }, external))["message"]);
+        }
+
+        [Fact]
         public async Task Due_diligence_asks_for_information_by_mail_and_ends_with_its_pdf()
         {
             await SetUpAsync();
@@ -280,6 +301,32 @@ namespace Peltafen.Compliance.Tests
 
         private async Task<long> PutSupplierAsync(string id) =>
             (long)(await Put("People/UpdateSupplierExternal", new { personType = 2, identification = "33" + id, identificationTypeId = _cuit, name = "Proveedora " + id }))["id"];
+
+        /// <summary>
+        /// A user of the tenant who holds only the external supplier permission and is the
+        /// supplier's external user, as a due diligence makes one; returns its token.
+        /// </summary>
+        private async Task<string> ExternalUserAsync(string userName, long supplierId)
+        {
+            var tenantId = await _host.TenantIdAsync(_token);
+            var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
+            using (var uow = uowManager.Begin())
+            {
+                using (uowManager.Current.SetTenantId(tenantId))
+                {
+                    var user = new User { TenantId = tenantId, UserName = userName, Name = "Pablo", Surname = "Proveedor", EmailAddress = userName + "@proveedora.example", IsEmailConfirmed = true, IsActive = true, IsExternalUser = true };
+                    user.Password = new PasswordHasher<User>().HashPassword(user, ComplianceHostFixture.AdminPassword);
+                    user.SetNormalizedNames();
+                    var userId = await _host.Services.GetRequiredService<IRepository<User, long>>().InsertAndGetIdAsync(user);
+                    await _host.Services.GetRequiredService<IRepository<UserPermissionSetting, long>>().InsertAsync(new UserPermissionSetting { TenantId = tenantId, UserId = userId, Name = "People.Permissions.Suppliers.External", IsGranted = true });
+                    (await _host.Services.GetRequiredService<IRepository<Supplier, long>>().GetAsync(supplierId)).ExternalUserId = userId;
+                }
+
+                await uow.CompleteAsync();
+            }
+
+            return await _host.LogInAsync(userName, ComplianceHostFixture.AdminPassword, "Default");
+        }
 
         private async Task<JToken> Put(string service, object body) => ComplianceHostFixture.Success(await _host.SendAsync(HttpMethod.Put, Api + service, body, _token));
 
