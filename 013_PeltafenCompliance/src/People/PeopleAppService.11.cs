@@ -26,6 +26,7 @@ namespace Peltafen.Compliance.People
     {
         #region Person Methods
 
+        [AbpAuthorize("People.Permissions")]
         public async Task<PersonEditInput> UpdatePerson(PersonEditInput input)
         {
             var ft = GetCurrentTenantIdOrCrash();
@@ -248,6 +249,7 @@ namespace Peltafen.Compliance.People
 
         #region Customer Methods
 
+        [AbpAuthorize("People.Permissions")]
         public async Task<CustomerDto> UpdateCustomer(CustomerDto input)
         {
             var ft = GetCurrentTenantIdOrCrash();
