@@ -51,7 +51,7 @@ namespace Peltafen.Compliance.SosModule
             configuration.CreateMap<SosAlert, SosAlertDto>()
                     .ForMember(x => x.CriteriaCode, opt => opt.MapFrom(s => s.DueCriteria.Code));
 
-            // The alert criteria (SosAlertApplicationService.8): the tenant's alert list, the alerts
+            // The alert criteria (SosAlertApplicationService.TenantIntendedAlerts): the tenant's alert list, the alerts
             // the criteria call for and the parties their workflows are started for.
             configuration.CreateMap<SosAlertWorkflowParty, SosAlertWorkflowPartyDto>();
             configuration.CreateMap<SosAlertWorkflowPartyDto, SosAlertWorkflowParty>()

@@ -11,7 +11,7 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The Sos alert criteria jobs (SosAlertApplicationService.8) over HTTP, as the Default
+    /// The Sos alert criteria jobs (SosAlertApplicationService.TenantIntendedAlerts) over HTTP, as the Default
     /// tenant's admin with Sos on: the tenant's alert list, the alerts the criteria call for, their
     /// automatic start and the start of an alert's workflow for the responsible user. Criteria,
     /// alerts and the customer are rows inserted in the database, as nothing in the program writes

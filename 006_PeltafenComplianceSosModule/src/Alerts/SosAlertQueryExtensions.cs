@@ -6,7 +6,7 @@ using Peltafen.Compliance.People.Customers;
 namespace Peltafen.Compliance.SosModule.Alerts
 {
     /// <summary>
-    /// Tenant-scoped reads of SosAlertApplicationService.8.
+    /// Tenant-scoped reads of SosAlertApplicationService.TenantIntendedAlerts.
     /// </summary>
     internal static class SosAlertQueryExtensions
     {

@@ -1,4 +1,4 @@
-// The schema and class names that SosSegmentedInfoService.2's rule builders
+// The schema and class names that SosSegmentedInfoService.AlycAndBankingOperacion's rule builders
 // (BuildForRule_AlycOperacionAsync / BuildForRule_BankingOperacionAsync) name the objects of
 // their select by.
 namespace Peltafen.Compliance.SosModule.DataModels

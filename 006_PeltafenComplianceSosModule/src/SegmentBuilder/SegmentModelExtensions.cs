@@ -1,5 +1,5 @@
 // The members of the Data.Query / Data.Rules / InfoServices model that the Sgr rule segment of
-// SosSegmentedInfoService.4 (BuildForRule_SgrOperacionAsync) names and the model does not hold.
+// SosSegmentedInfoService.PspAndSgrOperacion (BuildForRule_SgrOperacionAsync) names and the model does not hold.
 using System;
 using System.Linq;
 using Peltafen.Compliance.Data.Query;

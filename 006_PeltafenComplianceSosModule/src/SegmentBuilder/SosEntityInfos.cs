@@ -1,5 +1,5 @@
 // The repositories and columns that the Psp/Sgr pick lists and the Sgr rule segment of
-// SosSegmentedInfoService.4 name through constants (repository names of SosRepositoryProvider /
+// SosSegmentedInfoService.PspAndSgrOperacion name through constants (repository names of SosRepositoryProvider /
 // CommonsRepositoryProvider).
 namespace Peltafen.Compliance.Sos.Core.SosOperacions.PspOperacions
 {

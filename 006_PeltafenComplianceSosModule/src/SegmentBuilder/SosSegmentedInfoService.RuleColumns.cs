@@ -11,7 +11,7 @@ namespace Peltafen.Compliance.SosModule
     public partial class SosSegmentedInfoService
     {
         /// <summary>
-        /// Builds the rule select of SosSegmentedInfoService.2's operation builders: the operation
+        /// Builds the rule select of SosSegmentedInfoService.AlycAndBankingOperacion's operation builders: the operation
         /// table d of the tenant with its Id (the record key) and its data set columns, the customer (cDomain, on
         /// PersonId) and the looked-up operation type, product, fund origin and payment method with
         /// their risk levels (each on the operation's id column, when the data set has it). The

@@ -10,7 +10,7 @@ using Peltafen.Compliance.Data.Segments;
 namespace Peltafen.Compliance.SosModule
 {
     /// <summary>
-    /// The pieces of SosSegmentedInfoService.4's Sgr rule segment (BuildForRule_SgrOperacionAsync):
+    /// The pieces of SosSegmentedInfoService.PspAndSgrOperacion's Sgr rule segment (BuildForRule_SgrOperacionAsync):
     /// its main table, the rule's predicate tree and the rule's elapsed-time filter.
     /// </summary>
     public partial class SosSegmentedInfoService

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: a data set with its infos, its columns, its rows and the values a stored procedure returns for it.
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: a data set with its infos, its columns, its rows and the values a stored procedure returns for it.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: an operand of a segment condition (a column, a data set info, a constant, a stored procedure parameter, a function's result).
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: an operand of a segment condition (a column, a data set info, a constant, a stored procedure parameter, a function's result).
 using Peltafen.Compliance.Data;
 
 namespace Peltafen.Compliance.SosModule.Segmentation

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: a segment condition, a node of the condition tree.
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: a segment condition, a node of the condition tree.
 using System.Collections.Generic;
 
 namespace Peltafen.Compliance.SosModule.Segmentation

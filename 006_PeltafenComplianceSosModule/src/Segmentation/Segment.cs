@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: an in-memory segment (its columns, its condition, its rows).
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: an in-memory segment (its columns, its condition, its rows).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: the database side (informations, data set columns, the data set's stored procedure, the segment's rows).
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: the database side (informations, data set columns, the data set's stored procedure, the segment's rows).
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: a rule's condition and tuples, and its parsing into a segment condition.
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: a rule's condition and tuples, and its parsing into a segment condition.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: the service members those pieces read.
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: the service members those pieces read.
 using System.Collections.Generic;
 using System.Transactions;
 using Microsoft.EntityFrameworkCore;

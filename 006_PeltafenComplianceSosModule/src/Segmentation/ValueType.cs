@@ -1,4 +1,4 @@
-// The segment model of SosSegmentedInfoService's .5/.7/.12 pieces: the value types of segment cells and their conversions.
+// The segment model of SosSegmentedInfoService.TransferSegment, .TestSegment and .StoredProcSegment: the value types of segment cells and their conversions.
 using System;
 using System.Globalization;
 using Peltafen.Compliance.Data;

@@ -15,7 +15,7 @@ namespace Peltafen.Compliance.LdiModule.Api
 
         public string ConfigurationName { get; set; }
 
-        // The members below are read by Evaluate (LdiApiApplicationService.4).
+        // The members below are read by Evaluate (LdiApiApplicationService.EvaluateEndpoint).
 
         /// <summary>
         /// Tenancy name of the tenant the evaluation is made for.

@@ -2,7 +2,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
 {
     /// <summary>
     /// The criteria an alert was raised by and the party its workflow was started for
-    /// (SosAlertApplicationService.8: GetListForTenantAsync, GetIntendedAlertsForTenantAsync).
+    /// (SosAlertApplicationService.TenantIntendedAlerts: GetListForTenantAsync, GetIntendedAlertsForTenantAsync).
     /// </summary>
     public partial class SosAlert
     {

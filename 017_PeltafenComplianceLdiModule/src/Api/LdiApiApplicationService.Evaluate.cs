@@ -13,7 +13,7 @@ using Abp.EntityFrameworkCore.Uow;
 namespace Peltafen.Compliance.LdiModule.Api
 {
     /// <summary>
-    /// What Evaluate (piece 4) works with: the services it calls, the session's wishes, the
+    /// What Evaluate (LdiApiApplicationService.EvaluateEndpoint.cs) works with: the services it calls, the session's wishes, the
     /// unit of work's database context and its answer.
     /// </summary>
     public partial class LdiApiApplicationService

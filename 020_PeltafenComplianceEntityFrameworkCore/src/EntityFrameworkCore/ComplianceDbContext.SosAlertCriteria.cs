@@ -5,7 +5,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
 {
     /// <summary>
     /// The Sos alert criteria, their categories and the alerts' workflow parties
-    /// (SosAlertApplicationService.8); keys and relations follow the conventions.
+    /// (SosAlertApplicationService.TenantIntendedAlerts); keys and relations follow the conventions.
     /// </summary>
     public partial class ComplianceDbContext
     {

@@ -1,6 +1,0 @@
-namespace Peltafen.Compliance.People
-{
-    public partial class PeopleAppService : ComplianceAppServiceBase, IPeopleAppService
-    {
-    }
-}
