@@ -18,7 +18,7 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The main application's base jobs (013) over HTTP: tenants as the host admin, then as the
+    /// The main application's base jobs (Peltafen.Compliance.Application) over HTTP: tenants as the host admin, then as the
     /// admin of a tenant created here the descriptives, companies, countries with provinces,
     /// organization units, data settings and grid settings; the host's look-ups and settings, the
     /// maintenance job and the internal notification API.

@@ -11,7 +11,7 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// 013's data capture (plain-text and API import configurations, the capture API), dynamic
+    /// Peltafen.Compliance.Application's data capture (plain-text and API import configurations, the capture API), dynamic
     /// forms, risk matrices with their batch configs and the risk dashboard, over HTTP as the
     /// Default tenant's admin.
     /// </summary>
