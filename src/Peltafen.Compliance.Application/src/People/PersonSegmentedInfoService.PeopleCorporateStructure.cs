@@ -36,7 +36,7 @@ namespace Peltafen.Compliance.People
 
             var repository = await GetRepositoryAsync(tenantId, "People.CorporateStructure", true);
             var ds = InitializeDS_PeopleCorporateStructure(repository);
-            var seg = await BuildForRule_PeopleCorporateSructureAsync(ds, tenantId, personId, rule);
+            var seg = await BuildForRule_PeopleCorporateStructureAsync(ds, tenantId, personId, rule);
             // Every column except "Id" becomes a visible result column; "Id" is left out here
             // because it is stored separately as each record's key.
             var columns = seg.Statement.Columns.Where(x => !"Id".Equals(x.ColumnName)).ToList();

@@ -308,7 +308,7 @@ namespace Peltafen.Compliance.People
             return LocalizationManager.GetString("Globals", name);
         }
 
-        private async Task<Data.Segments.Segment> BuildForRule_PeopleCorporateSructureAsync(Data.InfoServices.DataSet dataSet, int? tenantId, long personId, Data.Rules.Rule rule)
+        private async Task<Data.Segments.Segment> BuildForRule_PeopleCorporateStructureAsync(Data.InfoServices.DataSet dataSet, int? tenantId, long personId, Data.Rules.Rule rule)
         {
             var corporateStructure = new Data.Query.DatabaseObject("People", "CorporateStructure");
             var personaJuridica = new Data.Query.DatabaseObject("People", "Person", "PJ");

@@ -182,7 +182,7 @@ namespace Peltafen.Compliance.ChoModule.Reporting
                 MimeTypeNames.ApplicationPdf);
 
             _tempFileCacheManager.SetFile(report.FileToken, checkOne.Pdf);
-            return await Task.FromResult(report);
+            return report;
         }
 
         #endregion
@@ -378,7 +378,7 @@ namespace Peltafen.Compliance.ChoModule.Reporting
             }
             var report = new FileDto($"CheckOne {checkOne.Id}.pdf", MimeTypeNames.ApplicationPdf);
             _tempFileCacheManager.SetFile(report.FileToken, checkOne.Pdf);
-            return await Task.FromResult(report);
+            return report;
         }
 
         [HttpPost]

@@ -109,7 +109,7 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
         return result.ToArray();
     }
 
-    private async Task<(long? organizationUnitId, long? userId)> GetRelevantRelevantDepartmentorPersonAsync(
+    private async Task<(long? organizationUnitId, long? userId)> GetRelevantDepartmentOrPersonAsync(
     int tenantId,
     SosAlert alert)
     {
@@ -211,14 +211,12 @@ public partial class SosAlertApplicationService : SosApplicationServiceBase, ISo
             }
         }
 
-        return await Task.FromResult(result.ToArray());
+        return result.ToArray();
     }
 
     private async Task<(long? organizationUnitId, long? userId)> ResolveDepartmentOrPersonAsync(int tenantId, SosAlertDto sosAlert)
     {
-        (long? organizationUnitId, long? userId) = await GetRelevantRelevantDepartmentorPersonAsync(tenantId, ObjectMapper.Map<SosAlert>(sosAlert));
-
-        return (organizationUnitId, userId);
+        return await GetRelevantDepartmentOrPersonAsync(tenantId, ObjectMapper.Map<SosAlert>(sosAlert));
     }
 
     private Task<Customer> ResolveProposedCustomer(int tenantId, SosAlertStartWorkflowDto sosAlert)

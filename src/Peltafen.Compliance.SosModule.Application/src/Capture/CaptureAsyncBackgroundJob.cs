@@ -405,7 +405,7 @@ namespace Peltafen.Compliance.SosModule.Capture
                             {
                                 // A null person type maps to 0, which matches neither FisicaPerson
                                 // nor JuridicaPerson, so no launch is queued.
-                                element.PersonType = reader.IsDBNull(13) ? (PersonType)0 : (PersonType)reader.GetByte(13);
+                                element.PersonType = reader.IsDBNull(13) ? PersonType.Unknown : (PersonType)reader.GetByte(13);
                                 element.CustomerId = reader.IsDBNull(14) ? null : reader.GetInt64(14);
                             }
 
