@@ -23,7 +23,7 @@ namespace Peltafen.Compliance.SosModule
         /// <paramref name="step">Número del paso en el wizard</paramref>
         /// <paramref name="selectedValues">Valores opcionalmente seleccionados previamente por el usuario</paramref>
         /// </summary>
-        public async Task<NameValue[]> GetCatalogAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
+        public async Task<NameValue[]> GetAlycBankingConcesionariosAccumulatorStepsAsync(int? tenantId, DataSetColumn dataSetColumn, int step, params string[] selectedValues)
         {
             // Each column name selects one business line; a column name matching none of the
             // three, or a step with no branch, falls through to the empty array at the end.

@@ -16,7 +16,7 @@ namespace Peltafen.Compliance.SosModule
         /// columns, unknown steps, and step 1 with a bad selection all get an empty array instead
         /// of an error.
         /// </summary>
-        public async Task<NameValue[]> GetInfo(int? tenantId, Data.InfoServices.DataSetColumn dataSetColumn, int step, string[] selectedValues)
+        public async Task<NameValue[]> GetCvaPspSgrAccumulatorStepsAsync(int? tenantId, Data.InfoServices.DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
             {
                 // Column names are compared with an ordinal, case-sensitive Equals, so a name that

@@ -304,12 +304,12 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColBuildStepOptions_AlycOperacionAsync(int? tenantId, DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return await this.GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
+            return await this.GetAlycBankingConcesionariosAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
         }
 
         private async Task<NameValue[]> GetDSColValueOptions_AlycOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await this.GetCombobox(tenantId.Value, dataSetColumn);
+            return await this.GetAlycOperacionValueOptionsAsync(tenantId.Value, dataSetColumn);
         }
 
         /// <summary>
@@ -468,12 +468,12 @@ namespace Peltafen.Compliance.SosModule
 
         private async Task<NameValue[]> GetDSColBuildStepOptions_BankingOperacionAsync(int? tenantId, DataSetColumn dataSetColumn, int step, string[] selectedValues)
         {
-            return await this.GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
+            return await this.GetAlycBankingConcesionariosAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
         }
 
         private async Task<NameValue[]> GetDSColValueOptions_BankingOperationAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
-            return await this.GetColumnOptions(dataSetColumn, tenantId);
+            return await this.GetBankingOperacionValueOptionsAsync(dataSetColumn, tenantId);
         }
 
         #endregion

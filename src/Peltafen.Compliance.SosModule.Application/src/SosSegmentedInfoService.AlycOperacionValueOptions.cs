@@ -26,7 +26,7 @@ namespace Peltafen.Compliance.SosModule
         /// an error. Every option carries the display text as Name and the stored key as a string
         /// Value.
         /// </summary>
-        public async Task<NameValue[]> GetCombobox(int tenantId, Data.InfoServices.DataSetColumn dataSetColumn)
+        public async Task<NameValue[]> GetAlycOperacionValueOptionsAsync(int tenantId, Data.InfoServices.DataSetColumn dataSetColumn)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

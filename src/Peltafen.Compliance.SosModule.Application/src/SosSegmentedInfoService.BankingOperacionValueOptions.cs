@@ -33,7 +33,7 @@ namespace Peltafen.Compliance.SosModule
         /// the given tenant that are not soft-deleted, sorted by display text, with the Id as a
         /// string value; a null tenantId matches only rows whose TenantId is null.
         /// </summary>
-        public async Task<NameValue[]> GetColumnOptions(DataSetColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> GetBankingOperacionValueOptionsAsync(DataSetColumn dataSetColumn, int? tenantId)
         {
             // Operation types and products share one repository and are told apart only by
             // PartitionKey, so the key strings must match the stored values exactly.

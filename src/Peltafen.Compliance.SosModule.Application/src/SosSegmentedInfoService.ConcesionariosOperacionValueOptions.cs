@@ -29,7 +29,7 @@ namespace Peltafen.Compliance.SosModule
         /// Unrecognised column names yield an empty array rather than an error, so callers must
         /// treat empty as "no list" and not as a failure.
         /// </summary>
-        public virtual async Task<NameValue[]> GetSegmentedData(int? tenantId, DataSetColumn dataSetColumn)
+        public virtual async Task<NameValue[]> GetConcesionariosOperacionValueOptionsAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
 
             // Column names are compared with case-sensitive ordinal equality, so a name differing

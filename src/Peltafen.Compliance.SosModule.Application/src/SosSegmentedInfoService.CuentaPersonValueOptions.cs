@@ -17,7 +17,7 @@ namespace Peltafen.Compliance.SosModule
         /// Returns the option list for one segmentation column; unmatched column names get an empty
         /// array, never null. Name matching is exact and case-sensitive.
         /// </summary>
-        public async Task<NameValue[]> GetDataSource(int? tenantId, DataSetColumn dataSetColumn)
+        public async Task<NameValue[]> GetCuentaPersonValueOptionsAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             if ("TipoCuentaId".Equals(dataSetColumn.ColumnName))
             {

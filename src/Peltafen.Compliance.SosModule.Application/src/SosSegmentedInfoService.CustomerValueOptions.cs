@@ -24,7 +24,7 @@ namespace Peltafen.Compliance.SosModule
         /// case-sensitive comparison. Each value is the string form of the stored key, so a
         /// selection can be matched back to its row.
         /// </summary>
-        public async Task<NameValue[]> DataSetListSource(Data.InfoServices.DataSetColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> GetCustomerValueOptionsAsync(Data.InfoServices.DataSetColumn dataSetColumn, int? tenantId)
         {
             #region Geographics
             if ("NacionalidadId".Equals(dataSetColumn.ColumnName))

@@ -35,7 +35,7 @@ namespace Peltafen.Compliance.SosModule
         /// the comparison is equality, a null tenantId matches only rows whose TenantId is also
         /// null. Rows are read with AsNoTracking since they are only projected for display.
         /// </summary>
-        public async Task<NameValue[]> GetList(DataSetColumn dataSetColumn, int? tenantId)
+        public async Task<NameValue[]> GetCvaOperacionValueOptionsAsync(DataSetColumn dataSetColumn, int? tenantId)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

@@ -15,7 +15,7 @@ namespace Peltafen.Compliance.SosModule
         /// name; each choice pairs a display text with the row id as a string. An unmatched column
         /// gets an empty array, never null, so callers need not null-check.
         /// </summary>
-        public async Task<NameValue[]> Source(int tenantId, Data.InfoServices.DataSetColumn dataSetColumn)
+        public async Task<NameValue[]> GetPspOperacionValueOptionsAsync(int tenantId, Data.InfoServices.DataSetColumn dataSetColumn)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

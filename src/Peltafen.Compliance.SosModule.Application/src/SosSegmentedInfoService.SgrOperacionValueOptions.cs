@@ -19,7 +19,7 @@ namespace Peltafen.Compliance.SosModule
         /// case-sensitively, and the first match wins. An unmatched name gets an empty array rather
         /// than null.
         /// </summary>
-        public async Task<NameValue[]> GetColumnNameValuesAsync(int? tenantId, DataSetColumn dataSetColumn)
+        public async Task<NameValue[]> GetSgrOperacionValueOptionsAsync(int? tenantId, DataSetColumn dataSetColumn)
         {
             if ("OperacionTipoId".Equals(dataSetColumn.ColumnName))
             {

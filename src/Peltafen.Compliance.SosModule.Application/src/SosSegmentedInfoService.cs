@@ -163,7 +163,7 @@ namespace Peltafen.Compliance.SosModule
                     // Concesionarios
                     if (dataSet.Name == "Sos.Concesionarios.Operacion")
                     {
-                        return await GetCatalogAsync(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetAlycBankingConcesionariosAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // Customer
@@ -175,19 +175,19 @@ namespace Peltafen.Compliance.SosModule
                     // CVA
                     if (dataSet.Name == "Sos.Cva.Operacion")
                     {
-                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetCvaPspSgrAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // PSP
                     if (dataSet.Name == "Sos.Psp.Operacion")
                     {
-                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetCvaPspSgrAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
                     }
 
                     // SGR
                     if (dataSet.Name == "Sos.Sgr.Operacion")
                     {
-                        return await GetInfo(tenantId, dataSetColumn, step, selectedValues);
+                        return await GetCvaPspSgrAccumulatorStepsAsync(tenantId, dataSetColumn, step, selectedValues);
                     }
                 }
             }
@@ -227,37 +227,37 @@ namespace Peltafen.Compliance.SosModule
                     // Concesionarios
                     if (dataSet.Name == "Sos.Concesionarios.Operacion")
                     {
-                        return await GetSegmentedData(tenantId, dataSetColumn);
+                        return await GetConcesionariosOperacionValueOptionsAsync(tenantId, dataSetColumn);
                     }
 
                     // Cuenta
                     if (dataSet.Name == "Sos.CuentaPerson")
                     {
-                        return await GetDataSource(tenantId, dataSetColumn);
+                        return await GetCuentaPersonValueOptionsAsync(tenantId, dataSetColumn);
                     }
 
                     // Customer
                     if (dataSet.Name == "Sos.Customer")
                     {
-                        return await DataSetListSource(dataSetColumn, tenantId);
+                        return await GetCustomerValueOptionsAsync(dataSetColumn, tenantId);
                     }
 
                     // CVA
                     if (dataSet.Name == "Sos.Cva.Operacion")
                     {
-                        return await GetList(dataSetColumn, tenantId);
+                        return await GetCvaOperacionValueOptionsAsync(dataSetColumn, tenantId);
                     }
 
                     // PSP
                     if (dataSet.Name == "Sos.Psp.Operacion")
                     {
-                        return await Source(tenantId.Value, dataSetColumn);
+                        return await GetPspOperacionValueOptionsAsync(tenantId.Value, dataSetColumn);
                     }
 
                     // SGR
                     if (dataSet.Name == "Sos.Sgr.Operacion")
                     {
-                        return await GetColumnNameValuesAsync(tenantId, dataSetColumn);
+                        return await GetSgrOperacionValueOptionsAsync(tenantId, dataSetColumn);
                     }
                 }
             }

@@ -11,7 +11,7 @@ namespace Peltafen.Compliance.People;
 
 public partial class PersonSegmentedInfoService : SegmentedInfoServiceBase, ITransientDependency
 {
-    public async Task<NameValue[]> Fill(int? tenantId, DataSetColumn dataSetColumn)
+    public async Task<NameValue[]> GetPeopleDomicilioColumnValueOptionsAsync(int? tenantId, DataSetColumn dataSetColumn)
     {
         // Column names match exactly and case-sensitively. A name that matches no branch falls
         // through to the empty result.

@@ -257,7 +257,7 @@ namespace Peltafen.Compliance.People
                     return piso.Select(x => new NameValue { Name = Convert.ToString(x), Value = Convert.ToString(x) }).ToArray();
 
                 default:
-                    return await Fill(tenantId, dataSetColumn);
+                    return await GetPeopleDomicilioColumnValueOptionsAsync(tenantId, dataSetColumn);
             }
         }
 
