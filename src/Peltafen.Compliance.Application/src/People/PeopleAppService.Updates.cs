@@ -117,7 +117,7 @@ namespace Peltafen.Compliance.People
             if (input.Id.HasValue)
             {
                 fpe = await _supplierRepository.FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == ft);
-                if (fpe == null)
+                if (fpe == null || (fpe.ExternalUserId != AbpSession.UserId && !await PermissionChecker.IsGrantedAsync("People.Permissions.Suppliers.Edit")))
                     throw new UserFriendlyException(L("Person.Msg.NotFound"));
 
                 // A linked main person overrides type, business name and tax id. This runs before
