@@ -86,34 +86,30 @@ namespace Peltafen.Compliance.Commons
       {
         using (_unitOfWorkManager.Current.SetTenantId(toTenantId))
         {
-          try
+          // A source description is skipped when the target already has one with the same
+          // Description and PartitionKey; the existing row keeps its own RiskLevel.
+          foreach (var src in list)
           {
-            // A source description is skipped when the target already has one with the same
-            // Description and PartitionKey; the existing row keeps its own RiskLevel.
-            foreach (var src in list)
+            var dst = await _descriptiveRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Description == src.Description && x.PartitionKey == src.PartitionKey);
+            if (dst == null)
             {
-              var dst = await _descriptiveRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Description == src.Description && x.PartitionKey == src.PartitionKey);
-              if (dst == null)
+              await _descriptiveRepository.InsertAsync(new Descriptive
               {
-                await _descriptiveRepository.InsertAsync(new Descriptive
-                {
-                  TenantId = toTenantId,
-                  Description = src.Description,
-                  RiskLevel = src.RiskLevel,
-                  PartitionKey = src.PartitionKey
-                });
-              }
+                TenantId = toTenantId,
+                Description = src.Description,
+                RiskLevel = src.RiskLevel,
+                PartitionKey = src.PartitionKey
+              });
             }
-
-            // Saving once after the loop means the existence checks inside the loop do not see
-            // inserts made earlier in it, so duplicate source pairs are both inserted.
-            await _unitOfWorkManager.Current.SaveChangesAsync();
-
-            await uow.CompleteAsync();
-
-              _logger.Info("Tablas descriptivas copiadas.");
           }
-          finally { }
+
+          // Saving once after the loop means the existence checks inside the loop do not see
+          // inserts made earlier in it, so duplicate source pairs are both inserted.
+          await _unitOfWorkManager.Current.SaveChangesAsync();
+
+          await uow.CompleteAsync();
+
+            _logger.Info("Tablas descriptivas copiadas.");
         }
       }
       finally { uow.Dispose(); }
@@ -149,75 +145,71 @@ namespace Peltafen.Compliance.Commons
       {
         using (_unitOfWorkManager.Current.SetTenantId(toTenantId))
         {
-          try
+          if (list.Any())
           {
-            if (list.Any())
+            foreach (var empresa in list)
             {
-              foreach (var empresa in list)
+              var dst = await _empresaRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == empresa.Name);
+              if (dst == null)
               {
-                var dst = await _empresaRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == empresa.Name);
-                if (dst == null)
+                // InsertAndGetIdAsync is needed because each branch stores the new company's Id
+                // in EmpresaId.
+                var empresaId = await _empresaRepository.InsertAndGetIdAsync(new Empresa
                 {
-                  // InsertAndGetIdAsync is needed because each branch stores the new company's Id
-                  // in EmpresaId.
-                  var empresaId = await _empresaRepository.InsertAndGetIdAsync(new Empresa
-                  {
-                    TenantId = toTenantId,
-                    Name = empresa.Name,
-                    Code = empresa.Code,
-                    Identification = empresa.Identification
-                  });
+                  TenantId = toTenantId,
+                  Name = empresa.Name,
+                  Code = empresa.Code,
+                  Identification = empresa.Identification
+                });
 
-                  // The include loads deleted branches too; only the ones not deleted are copied.
-                  foreach (var sucursal in empresa.Sucursales)
+                // The include loads deleted branches too; only the ones not deleted are copied.
+                foreach (var sucursal in empresa.Sucursales)
+                {
+                  if (!sucursal.IsDeleted)
                   {
-                    if (!sucursal.IsDeleted)
+                    await _sucursalRepository.InsertAsync(new Sucursal
                     {
-                      await _sucursalRepository.InsertAsync(new Sucursal
-                      {
-                        TenantId = toTenantId,
-                        EmpresaId = empresaId,
-                        Name = sucursal.Name,
-                        Headquarter = sucursal.Headquarter,
-                        CountryId = sucursal.CountryId,
-                        StateId = sucursal.StateId,
-                        CityId = sucursal.CityId,
-                        Street = sucursal.Street,
-                        StreetNo = sucursal.StreetNo,
-                        ZipCode = sucursal.ZipCode
-                      });
-                    }
+                      TenantId = toTenantId,
+                      EmpresaId = empresaId,
+                      Name = sucursal.Name,
+                      Headquarter = sucursal.Headquarter,
+                      CountryId = sucursal.CountryId,
+                      StateId = sucursal.StateId,
+                      CityId = sucursal.CityId,
+                      Street = sucursal.Street,
+                      StreetNo = sucursal.StreetNo,
+                      ZipCode = sucursal.ZipCode
+                    });
                   }
                 }
               }
             }
-            else
+          }
+          else
+          {
+            var tenant = await _tenantManager.GetByIdAsync(toTenantId);
+            if (tenant != null && tenant.RazonSocial.IsPresent())
             {
-              var tenant = await _tenantManager.GetByIdAsync(toTenantId);
-              if (tenant != null && tenant.RazonSocial.IsPresent())
+              // Truncated to 128 characters before the lookup, so the existence check and the
+              // insert use the same name.
+              var name = tenant.RazonSocial.Ellipse(128);
+              var dst = await _empresaRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == name);
+              if (dst == null)
               {
-                // Truncated to 128 characters before the lookup, so the existence check and the
-                // insert use the same name.
-                var name = tenant.RazonSocial.Ellipse(128);
-                var dst = await _empresaRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == name);
-                if (dst == null)
+                await _empresaRepository.InsertAsync(new Empresa
                 {
-                  await _empresaRepository.InsertAsync(new Empresa
-                  {
-                    TenantId = toTenantId,
-                    Name = name
-                  });
-                }
+                  TenantId = toTenantId,
+                  Name = name
+                });
               }
             }
-
-            await _unitOfWorkManager.Current.SaveChangesAsync();
-
-            await uow.CompleteAsync();
-
-              _logger.Info("Empresas y sucursales copiadas.");
           }
-          finally { }
+
+          await _unitOfWorkManager.Current.SaveChangesAsync();
+
+          await uow.CompleteAsync();
+
+            _logger.Info("Empresas y sucursales copiadas.");
         }
       }
       finally { uow.Dispose(); }
@@ -252,48 +244,44 @@ namespace Peltafen.Compliance.Commons
       {
         using (_unitOfWorkManager.Current.SetTenantId(toTenantId))
         {
-          try
+          if (list.Any())
           {
-            if (list.Any())
+            foreach (var pais in list)
             {
-              foreach (var pais in list)
+              var dst = await _paisRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == pais.Name);
+              if (dst == null)
               {
-                var dst = await _paisRepository.FirstOrDefaultAsync(x => x.TenantId == toTenantId && x.Name == pais.Name);
-                if (dst == null)
+                // The generated Id links each copied province to its country in the target.
+                var paisId = await _paisRepository.InsertAndGetIdAsync(new Pais
                 {
-                  // The generated Id links each copied province to its country in the target.
-                  var paisId = await _paisRepository.InsertAndGetIdAsync(new Pais
-                  {
-                    TenantId = toTenantId,
-                    Name = pais.Name,
-                    Swift = pais.Swift,
-                    RiskLevel = pais.RiskLevel
-                  });
+                  TenantId = toTenantId,
+                  Name = pais.Name,
+                  Swift = pais.Swift,
+                  RiskLevel = pais.RiskLevel
+                });
 
-                  foreach (var provincia in pais.Provincias)
+                foreach (var provincia in pais.Provincias)
+                {
+                  if (!provincia.IsDeleted)
                   {
-                    if (!provincia.IsDeleted)
+                    await _provinciaRepository.InsertAsync(new Provincia
                     {
-                      await _provinciaRepository.InsertAsync(new Provincia
-                      {
-                        TenantId = toTenantId,
-                        PaisId = paisId,
-                        Name = provincia.Name,
-                        RiskLevel = provincia.RiskLevel
-                      });
-                    }
+                      TenantId = toTenantId,
+                      PaisId = paisId,
+                      Name = provincia.Name,
+                      RiskLevel = provincia.RiskLevel
+                    });
                   }
                 }
               }
             }
-
-            await _unitOfWorkManager.Current.SaveChangesAsync();
-
-            await uow.CompleteAsync();
-
-              _logger.Info("Países y provincias copiadas.");
           }
-          finally { }
+
+          await _unitOfWorkManager.Current.SaveChangesAsync();
+
+          await uow.CompleteAsync();
+
+            _logger.Info("Países y provincias copiadas.");
         }
       }
       finally { uow.Dispose(); }

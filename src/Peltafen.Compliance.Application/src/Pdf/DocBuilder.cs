@@ -244,7 +244,7 @@ public abstract class DocBuilder
 
     protected void HtmlToBlockElements(string text, Action<IBlockElement> action)
     {
-        IList<IElement> list = HtmlConverter.ConvertToElements(text, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
+        IList<IElement> list = PdfHtml.ConvertToElements(text);
         foreach (IElement item in list)
         {
             IPropertyContainer propertyContainer = item;

@@ -84,6 +84,16 @@ namespace Peltafen.Compliance.People
             }
         }
 
+        /// <summary>
+        /// An external supplier user reaches only the addresses of its own supplier's person; the
+        /// address edit permission reaches every person's.
+        /// </summary>
+        private async Task<bool> CanEditDomiciliosOfAsync(long personId)
+        {
+            return await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
+                || await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == personId && x.ExternalUserId == AbpSession.UserId);
+        }
+
         [HttpPost]
         [AbpAuthorize("People.Permissions.Domicilios.Edit", "People.Permissions.Suppliers.External")]
         public async Task<DomicilioDto> CreateOrUpdateDomicilio(DomicilioEditInput input)
@@ -97,8 +107,7 @@ namespace Peltafen.Compliance.People
             var person = await _personRepository.GetAll()
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == input.PersonId);
-            if (person == null || person.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == person.Id && x.ExternalUserId == AbpSession.UserId)))
+            if (person == null || person.TenantId != tenantId || !await CanEditDomiciliosOfAsync(person.Id))
             {
                 throw new UserFriendlyException(L("Person.Msg.NotFound"));
             }
@@ -218,8 +227,7 @@ namespace Peltafen.Compliance.People
             var tenantId = GetCurrentTenantIdOrCrash();
 
             var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-            if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
+            if (domicilio == null || domicilio.TenantId != tenantId || !await CanEditDomiciliosOfAsync(domicilio.PersonId))
             {
                 throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
             }
@@ -261,8 +269,7 @@ namespace Peltafen.Compliance.People
                     .Include(x => x.Pais)
                     .Include(x => x.Provincia)
                     .FirstOrDefaultAsync(x => x.Id == input.Id && x.TenantId == tenantId);
-                if (domicilio == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
+                if (domicilio == null || !await CanEditDomiciliosOfAsync(domicilio.PersonId))
                 {
                     throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                 }
@@ -301,8 +308,7 @@ namespace Peltafen.Compliance.People
             using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
             {
                 var person = await _personRepository.FirstOrDefaultAsync(x => x.Id == input.PersonId && x.TenantId == tenantId);
-                if (person == null || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == person.Id && x.ExternalUserId == AbpSession.UserId)))
+                if (person == null || !await CanEditDomiciliosOfAsync(person.Id))
                 {
                     throw new UserFriendlyException(L("Person.Msg.NotFound"));
                 }
@@ -336,8 +342,7 @@ namespace Peltafen.Compliance.People
                 try
                 {
                     var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-                    if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                        && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
+                    if (domicilio == null || domicilio.TenantId != tenantId || !await CanEditDomiciliosOfAsync(domicilio.PersonId))
                     {
                         throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                     }
@@ -380,8 +385,7 @@ namespace Peltafen.Compliance.People
             using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
             {
                 var domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
-                if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                    && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
+                if (domicilio == null || domicilio.TenantId != tenantId || !await CanEditDomiciliosOfAsync(domicilio.PersonId))
                 {
                     throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
                 }

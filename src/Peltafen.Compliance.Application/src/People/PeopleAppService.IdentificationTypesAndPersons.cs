@@ -43,8 +43,7 @@ namespace Peltafen.Compliance.People
 
             Domicilio domicilio = await _domicilioRepository.FirstOrDefaultAsync(x => x.Id == input.Id);
 
-            if (domicilio == null || domicilio.TenantId != tenantId || (!await PermissionChecker.IsGrantedAsync("People.Permissions.Domicilios.Edit")
-                && !await _supplierRepository.GetAll().AnyAsync(x => x.PersonId == domicilio.PersonId && x.ExternalUserId == AbpSession.UserId)))
+            if (domicilio == null || domicilio.TenantId != tenantId || !await CanEditDomiciliosOfAsync(domicilio.PersonId))
             {
                 throw new UserFriendlyException(L("Domicilio.Msg.NotFound"));
             }

@@ -149,7 +149,7 @@ namespace Peltafen.Compliance.Workflows
                     // The comment is parsed as HTML, so markup in it changes the layout. Each
                     // resulting element then gets the document font and a 9 pt size so it matches
                     // the data cells.
-                    var commentElements = HtmlConverter.ConvertToElements(item.Comment, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
+                    var commentElements = PdfHtml.ConvertToElements(item.Comment);
                     foreach (var element in commentElements)
                     {
                         element.SetProperty(Property.FONT, _font);
@@ -158,18 +158,7 @@ namespace Peltafen.Compliance.Workflows
                         element.SetProperty(Property.MARGIN_BOTTOM, UnitValue.CreatePointValue(10));
                         // Document.Add takes block elements, images and area breaks; other
                         // element kinds are skipped.
-                        if (element is IBlockElement blockElement)
-                        {
-                            doc.Add(blockElement);
-                        }
-                        else if (element is Image image)
-                        {
-                            doc.Add(image);
-                        }
-                        else if (element is AreaBreak areaBreak)
-                        {
-                            doc.Add(areaBreak);
-                        }
+                        PdfHtml.AddTo(doc, element);
                     }
                 }
             }

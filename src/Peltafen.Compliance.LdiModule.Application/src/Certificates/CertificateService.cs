@@ -112,20 +112,12 @@ namespace Peltafen.Compliance.LdiModule.Certificates
                             // 9 point size and fixed vertical margins so it matches the rest of
                             // the certificate. Block elements, images and area breaks are added;
                             // other element kinds are skipped.
-                            foreach (var element in HtmlConverter.ConvertToElements(buildModel.EvaluationClobData.Opinion, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()))) {
+                            foreach (var element in PdfHtml.ConvertToElements(buildModel.EvaluationClobData.Opinion)) {
                                 element.SetProperty(Property.FONT, this._font);
                                 element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 9));
                                 element.SetProperty(Property.MARGIN_TOP, new UnitValue(UnitValue.POINT, 0));
                                 element.SetProperty(Property.MARGIN_BOTTOM, new UnitValue(UnitValue.POINT, 10));
-                                if (element is IBlockElement blockElement) {
-                                    doc.Add(blockElement);
-                                }
-                                else if (element is Image image) {
-                                    doc.Add(image);
-                                }
-                                else if (element is AreaBreak areaBreak) {
-                                    doc.Add(areaBreak);
-                                }
+                                PdfHtml.AddTo(doc, element);
                             }
                         }
                         else {
@@ -139,20 +131,12 @@ namespace Peltafen.Compliance.LdiModule.Certificates
                     if (buildModel.Input.Comments.IsPresent()) {
                         doc.Add(Header1(this.L("Ldi.Certificate.Comments")));
                         // Comments use the same HTML conversion as the opinion but at 10 point.
-                        foreach (var element in HtmlConverter.ConvertToElements(buildModel.Input.Comments, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()))) {
+                        foreach (var element in PdfHtml.ConvertToElements(buildModel.Input.Comments)) {
                             element.SetProperty(Property.FONT, this._font);
                             element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 10));
                             element.SetProperty(Property.MARGIN_TOP, new UnitValue(UnitValue.POINT, 0));
                             element.SetProperty(Property.MARGIN_BOTTOM, new UnitValue(UnitValue.POINT, 10));
-                            if (element is IBlockElement blockElement) {
-                                doc.Add(blockElement);
-                            }
-                            else if (element is Image image) {
-                                doc.Add(image);
-                            }
-                            else if (element is AreaBreak areaBreak) {
-                                doc.Add(areaBreak);
-                            }
+                            PdfHtml.AddTo(doc, element);
                         }
                         can_print_result = false;
                     }

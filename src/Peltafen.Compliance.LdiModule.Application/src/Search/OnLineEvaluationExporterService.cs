@@ -272,15 +272,11 @@ internal class OnLineEvaluationExporterService {
                     // Highlighting is treated as HTML. The font and 9-point size are forced on
                     // every converted element so it matches the rest of the table. Images are
                     // added as images, and other elements that are not block elements are skipped.
-                    var elements = HtmlConverter.ConvertToElements(row.Highlighting, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever()));
+                    var elements = PdfHtml.ConvertToElements(row.Highlighting);
                     foreach (IElement element in elements) {
                         element.SetProperty(Property.FONT, _font);
                         element.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 9));
-                        if (element is IBlockElement block) {
-                            boletinCell.Add(block);
-                        } else if (element is Image image) {
-                            boletinCell.Add(image);
-                        }
+                        PdfHtml.AddTo(boletinCell, element);
                     }
                 }
 

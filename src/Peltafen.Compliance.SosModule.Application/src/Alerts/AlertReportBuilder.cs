@@ -364,7 +364,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 // The opinion is stored as HTML and each converted block gets the same font, size
                 // and margins as the rest of the report, so the HTML's own styling does not change
                 // how it looks.
-                foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(model.AlertClobData.Opinion, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
+                foreach (iText.Layout.Element.IElement item2 in PdfHtml.ConvertToElements(model.AlertClobData.Opinion))
                 {
                     // The numeric keys are iText Property ids set directly on each element; each
                     // item's values override whatever the HTML gave for them.
@@ -376,18 +376,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     item2.SetProperty(43, UnitValue.CreatePointValue(8f));
                     // The document takes block elements, images and area breaks; other element
                     // kinds are skipped.
-                    if (item2 is iText.Layout.Element.IBlockElement blockElement)
-                    {
-                        doc.Add(blockElement);
-                    }
-                    else if (item2 is Image image)
-                    {
-                        doc.Add(image);
-                    }
-                    else if (item2 is AreaBreak areaBreak)
-                    {
-                        doc.Add(areaBreak);
-                    }
+                    PdfHtml.AddTo(doc, item2);
                 }
             }
             else
@@ -401,7 +390,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
             if (model.Alert.ForcedClosure && model.AlertClobData.ForcedClosureReason.IsPresent())
             {
                 doc.Add(CreateHeading1(L("SosAlert.ForcedClosure.Caption")));
-                foreach (iText.Layout.Element.IElement item3 in HtmlConverter.ConvertToElements(model.AlertClobData.ForcedClosureReason, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
+                foreach (iText.Layout.Element.IElement item3 in PdfHtml.ConvertToElements(model.AlertClobData.ForcedClosureReason))
                 {
                     item3.SetProperty(20, _helvetica);
                     item3.SetProperty(24, UnitValue.CreatePointValue(10f));
@@ -409,18 +398,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     item3.SetProperty(44, UnitValue.CreatePointValue(4f));
                     item3.SetProperty(45, UnitValue.CreatePointValue(4f));
                     item3.SetProperty(43, UnitValue.CreatePointValue(4f));
-                    if (item3 is iText.Layout.Element.IBlockElement blockElement)
-                    {
-                        doc.Add(blockElement);
-                    }
-                    else if (item3 is Image image)
-                    {
-                        doc.Add(image);
-                    }
-                    else if (item3 is AreaBreak areaBreak)
-                    {
-                        doc.Add(areaBreak);
-                    }
+                    PdfHtml.AddTo(doc, item3);
                 }
             }
         }
@@ -578,20 +556,13 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (item.LogData.IsPresent())
                 {
                     cell = new Cell().SetPaddings(4f, 4f, 4f, 4f).SetBorder(Border.NO_BORDER).SetBorderBottom(new SolidBorder(_lightGray, 1f));
-                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.LogData, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
+                    foreach (iText.Layout.Element.IElement item2 in PdfHtml.ConvertToElements(item.LogData))
                     {
                         item2.SetProperty(20, _helvetica);
                         item2.SetProperty(24, UnitValue.CreatePointValue(8f));
                         item2.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item2.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        if (item2 is iText.Layout.Element.IBlockElement blockElement)
-                        {
-                            cell.Add(blockElement);
-                        }
-                        else if (item2 is Image image)
-                        {
-                            cell.Add(image);
-                        }
+                        PdfHtml.AddTo(cell, item2);
                     }
 
                     table.AddCell(cell);
@@ -630,20 +601,13 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (item.Notes.IsPresent())
                 {
                     Cell cell = new Cell().SetPaddings(4f, 4f, 4f, 4f).SetBorder(Border.NO_BORDER);
-                    foreach (iText.Layout.Element.IElement item2 in HtmlConverter.ConvertToElements(item.Notes, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
+                    foreach (iText.Layout.Element.IElement item2 in PdfHtml.ConvertToElements(item.Notes))
                     {
                         item2.SetProperty(20, _helvetica);
                         item2.SetProperty(24, UnitValue.CreatePointValue(8f));
                         item2.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item2.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        if (item2 is iText.Layout.Element.IBlockElement blockElement)
-                        {
-                            cell.Add(blockElement);
-                        }
-                        else if (item2 is Image image)
-                        {
-                            cell.Add(image);
-                        }
+                        PdfHtml.AddTo(cell, item2);
                     }
 
                     table.AddCell(cell);
@@ -1078,20 +1042,13 @@ namespace Peltafen.Compliance.SosModule.Alerts
                 if (job.Comment.IsPresent())
                 {
                     cell2.Add(CreateCaptionParagraph(L("AlertReportBuilder.Lbl.WorkflowFile.Comment").ToUpper()));
-                    foreach (iText.Layout.Element.IElement item in HtmlConverter.ConvertToElements(job.Comment, new ConverterProperties().SetResourceRetriever(new NoResourceRetriever())))
+                    foreach (iText.Layout.Element.IElement item in PdfHtml.ConvertToElements(job.Comment))
                     {
                         item.SetProperty(20, _helvetica);
                         item.SetProperty(24, UnitValue.CreatePointValue(10f));
                         item.SetProperty(46, UnitValue.CreatePointValue(0f));
                         item.SetProperty(43, UnitValue.CreatePointValue(4f));
-                        if (item is iText.Layout.Element.IBlockElement blockElement)
-                        {
-                            cell2.Add(blockElement);
-                        }
-                        else if (item is Image image)
-                        {
-                            cell2.Add(image);
-                        }
+                        PdfHtml.AddTo(cell2, item);
                     }
                 }
 

@@ -6,7 +6,6 @@ namespace Peltafen.Compliance.Sos.Core.SosOperacions.PspOperacions
     /// <summary>Sos.PspOperacion (SosModule.Core's SosPspOperacion).</summary>
     public static class EntityPspInfo
     {
-        public const string tableName = "SosPspOperacion";
         public const string cliId = "PersonId";
         public const string operacionNro = "OperacionNro";
     }

@@ -127,9 +127,7 @@ namespace Peltafen.Compliance.People.Customers
 
                 // The comment is HTML. Each converted element gets the same font, size and tight
                 // margins as the rest of the report, replacing whatever the HTML defined.
-                var converterProperties = new ConverterProperties().SetResourceRetriever(new NoResourceRetriever());
-
-                foreach (var elt in HtmlConverter.ConvertToElements(model.Comments, converterProperties))
+                foreach (var elt in PdfHtml.ConvertToElements(model.Comments))
                 {
                     elt.SetProperty(Property.FONT, _helvetica);
                     elt.SetProperty(Property.FONT_SIZE, new UnitValue(UnitValue.POINT, 10));
@@ -140,18 +138,7 @@ namespace Peltafen.Compliance.People.Customers
 
                     // Document.Add takes block elements, images and area breaks; other element
                     // kinds are skipped.
-                    if (elt is IBlockElement blockElement)
-                    {
-                        doc.Add(blockElement);
-                    }
-                    else if (elt is Image image)
-                    {
-                        doc.Add(image);
-                    }
-                    else if (elt is AreaBreak areaBreak)
-                    {
-                        doc.Add(areaBreak);
-                    }
+                    PdfHtml.AddTo(doc, elt);
                 }
             }
 
