@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,8 +26,8 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The workflow and document jobs over HTTP, as the Default tenant's admin and two users: Ana
-    /// in the Compliance unit and Bruno in the Legal unit.
+    /// The workflow and document jobs, and grid settings shared between users, over HTTP, as the
+    /// Default tenant's admin and two users: Ana in the Compliance unit and Bruno in the Legal unit.
     /// </summary>
     [Collection("Host")]
     public class WorkflowDocumentTests
@@ -76,6 +78,28 @@ namespace Peltafen.Compliance.Tests
 
             var pdf = File(await Get(_admin, $"Workflow/GetWorkflowFileAsPdf?id={instance}"));
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+        }
+
+        [Fact]
+        public async Task A_units_closed_jobs_show_to_its_members_only_and_the_overdue_count_follows_the_overdue_list()
+        {
+            await SetUpAsync();
+            var (workflow, first, second) = await CreateWorkflowAsync("Closing review");
+            var choice = (string)(await Post(_admin, "Workflow/AddChoice", new { stepId = first, name = "Escalate", targets = new[] { new { targetStepId = second } } }))["id"];
+            await Post(_admin, "Workflow/ApproveWorkflow", new { workflowId = workflow });
+            var instance = await StartAsync(workflow, _anaId);
+            var job = (string)(await Post(_ana, "Workflow/GetInboxForUser", new { organizationUnitId = _compliance, maxResultCount = 10 }))["items"].Single(x => (string)x["instanceId"] == instance)["jobId"];
+            await Post(_ana, "Workflow/TryTakeJob", new { id = job });
+            await Post(_ana, "Workflow/Forward", new { jobId = job, comment = "Done", choiceId = choice });
+
+            Assert.Contains(job, (await Post(_ana, "Workflow/GetClosedJobs", new { organizationUnitId = _compliance, daysWindow = 1 })).Select(x => (string)x["jobId"]));
+            Assert.Empty(await Post(_bruno, "Workflow/GetClosedJobs", new { organizationUnitId = _compliance, daysWindow = 1 }));
+
+            // An overdue job of high priority is urgent, not overdue.
+            var urgent = await StartAsync(workflow, _anaId);
+            await _host.ScalarAsync("update \"Workflows\".\"Job\" set \"ExpirationDate\" = now() - interval '1 day', \"Priority\" = 1 where \"InstanceId\" = @p returning 1", urgent);
+            var overdues = await Post(_ana, "Workflow/GetInboxForUser", new { organizationUnitId = _compliance, showType = 1, maxResultCount = 100 });
+            Assert.Equal((int)overdues["totalCount"], (int)(await Get(_ana, "Workflow/GetInbox"))["summaryOverduesCount"]);
         }
 
         [Fact]
@@ -130,6 +154,38 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("AML Manual", sheet.GetRow(1).GetCell(0).StringCellValue);
             Assert.Equal(1, sheet.GetRow(1).GetCell(10).NumericCellValue);
             Assert.Equal(1, sheet.GetRow(1).GetCell(11).NumericCellValue);
+        }
+
+        [Fact]
+        public async Task The_editor_saves_a_documents_file_and_a_user_of_another_tenant_cannot()
+        {
+            await SetUpAsync();
+            var document = await CreatePublishableDocumentAsync("Onboarding guide", DateTime.Today.AddDays(10));
+            Assert.Equal("El documento ha sido guardado con éxito!", await SaveDocumentAsync(_admin, document));
+            const string file = "select hashtext(\"DocumentId\"::text) from \"Documents\".\"DocumentDefinition\" where \"Id\" = @p";
+            var saved = await _host.ScalarAsync(file, document);
+
+            var host = await _host.LogInAsync("admin", ComplianceHostFixture.AdminPassword, "");
+            var name = "docs" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            ComplianceHostFixture.Success(await _host.PostAsync(Api + "Tenant/CreateTenant", new { tenancyName = name, name, adminName = "Eva", adminSurname = "Diaz", adminEmailAddress = name + "@example.com", adminPassword = Password, isActive = true }, host));
+            var other = await _host.LogInAsync("admin", Password, name);
+            await _host.EnableFeaturesAsync(await _host.TenantIdAsync(other), host, "App.TFTModule");
+
+            Assert.Equal("Ocurrio un error al intentar guardar el Documento. Por favor intentelo nuevamente!", await SaveDocumentAsync(other, document));
+            Assert.Equal(saved, await _host.ScalarAsync(file, document));
+        }
+
+        [Fact]
+        public async Task On_first_load_a_user_whose_own_grid_setting_sorts_after_a_shared_one_gets_no_default_setting()
+        {
+            await SetUpAsync();
+            var grid = "people" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await Post(_bruno, "GridConfig/Create", new { gridID = grid, gridConfigName = "Aaa shared", shared = true });
+            await Post(_ana, "GridConfig/Create", new { gridID = grid, gridConfigName = "Zzz mine", shared = false });
+            var all = (int)(await Get(_ana, $"GridConfig/GetUserConfigs?GridID={grid}&Sorting=GridConfigName&MaxResultCount=1000"))["totalCount"];
+
+            var firstPage = await Get(_ana, $"GridConfig/GetUserConfigs?GridID={grid}&Sorting=GridConfigName&MaxResultCount=1&firstLoad=true");
+            Assert.Equal(all, (int)firstPage["totalCount"]);
         }
 
         [Fact]
@@ -200,6 +256,17 @@ namespace Peltafen.Compliance.Tests
             await Post(_admin, $"Document/CreateOrUpdateDocumentTestDefinition?documentId={document}", new[] { new { question = "Who reads it?", answers = new[] { new { answer = "Everyone", isCorrect = true }, new { answer = "Nobody", isCorrect = false } } } });
             await Post(_admin, "Document/CreateOrUpdateDistribution", new { documentId = document, ouId = new[] { _legal }, levelId = new long[0] });
             return document;
+        }
+
+        /// <summary>
+        /// Posts a file for the document as the document editor does, and returns the answer's text.
+        /// </summary>
+        private async Task<string> SaveDocumentAsync(string token, long document)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(document.ToString()), "id" }, { new StringContent("guide.docx"), "filename" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "content", "guide.docx" } };
+            var request = new HttpRequestMessage(HttpMethod.Post, Api + "Document/SaveDocument") { Content = form };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return await (await _host.CreateClient().SendAsync(request)).Content.ReadAsStringAsync();
         }
 
         private byte[] File(JToken fileDto)

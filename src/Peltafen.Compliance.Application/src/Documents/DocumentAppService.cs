@@ -259,7 +259,7 @@ namespace Peltafen.Compliance.Documents
 			}
 
 
-			[AbpAllowAnonymous]
+			[AbpAuthorize("TFTModule.Administrator", "TFTModule.DocumentEditor", "PycModule.Administrator")]
 			[DontWrapResult]
 			[HttpPost]
 			public async Task<string> SaveDocument([FromForm] IFormCollection content, [FromForm]string filename,[FromForm]string id)
@@ -275,12 +275,7 @@ namespace Peltafen.Compliance.Documents
 			        fileData = binaryReader.ReadBytes((int)file.Length);
 			    }
 			    
-			    DocumentDefinition document;
-			    using (_unitOfWorkManager.Current.DisableFilter(AbpDataFilters.MayHaveTenant))
-			    using (_unitOfWorkManager.Current.SetTenantId(null))
-			    {
-			        document = await _documentDefinitionRepository.FirstOrDefaultAsync(x => x.Id == idRequest);
-			    }
+			    DocumentDefinition document = await _documentDefinitionRepository.FirstOrDefaultAsync(x => x.Id == idRequest);
 
 			    using (var uow = _unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
 			    using (_unitOfWorkManager.Current.SetTenantId(document?.TenantId))

@@ -108,9 +108,9 @@ namespace Peltafen.Compliance.Grids
             var userGridConfigs = await filteredQuery
                 .OrderBy(input.Sorting)
                 .PageBy(input).ToListAsync();
-            // A default setting is created only on first load, and only when the loaded page holds
-            // none of the user's own settings.
-            if (input.firstLoad && userGridConfigs.Where(t => t.CreatedById == userIdentifier.UserId).Count() == 0)
+            // A default setting is created only on first load, and only when none of the listed
+            // settings, on any page, is the user's own.
+            if (input.firstLoad && !await filteredQuery.AnyAsync(t => t.CreatedById == userIdentifier.UserId))
             {
                 GridConfigCreateDto gridConfigCreateDto = new GridConfigCreateDto();
                 gridConfigCreateDto.GridID = input.GridID;

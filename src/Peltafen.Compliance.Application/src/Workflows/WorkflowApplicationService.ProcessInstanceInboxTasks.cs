@@ -187,9 +187,9 @@ namespace Peltafen.Compliance.Workflows
                         });
 
                 if (userRoles.Contains("System Administrator"))
-                    allTasks = (await query2.ToListAsync()).Concat(await query.ToListAsync()).ToList();
+                    allTasks = await query2.ToListAsync();
                 else
-                    allTasks = (await query1.ToListAsync()).Concat(await query.ToListAsync()).ToList();
+                    allTasks = await query1.ToListAsync();
 
                 var fltTasks = allTasks.GroupBy(x => x.ProcessInstanceId)
                     .Select(grp => grp.OrderByDescending(x => x.ProcessInstanceDestinationId).FirstOrDefault())

@@ -139,6 +139,12 @@ namespace Peltafen.Compliance.Workflows
             if (ou == null || ou.TenantId != tenantId)
                 throw new UserFriendlyException(L("Workflows.OrganizationUnit.NotFound"));
 
+            // Only the unit's members and its leader see its closed jobs.
+            var userId = AbpSession.UserId.Value;
+            if (!await cntx.UserOrganizationUnits.AnyAsync(x => x.OrganizationUnitId == ou.Id && x.UserId == userId && x.IsDeleted == false)
+                && !await cntx.OrganizationUnitDetails.AsNoTracking().AnyAsync(x => x.OrganizationUnitId == ou.Id && x.Leader_UserId == userId))
+                return new InboxViewDto[0];
+
             var treatedUntil = DateTime.Today.AddDays(input.DaysWindow * -1);
 
             return await cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()
@@ -194,8 +200,8 @@ namespace Peltafen.Compliance.Workflows
             {
                 SummaryOverduesCount = await cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()
                     .CountAsync(x => x.RegardTo == userId
-                        && ((x.State == "Active" && x.ScheduleEndDateUtc < DateTime.UtcNow) || x.State == "Closed"
-                     && x.IsUrgent == false && x.Priority != Priority.VeryHigh.Value && x.Priority != Priority.High.Value)),
+                        && ((x.State == "Active" && x.ScheduleEndDateUtc < DateTime.UtcNow) || x.State == "Closed")
+                     && x.IsUrgent == false && x.Priority != Priority.VeryHigh.Value && x.Priority != Priority.High.Value),
                 SummaryUrgentsCount = await cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()
                     .CountAsync(x => x.RegardTo == userId && (x.IsUrgent || x.Priority == Priority.VeryHigh.Value || x.Priority == Priority.High.Value) && x.State == "Active"),
                 SummaryAllsCount = await cntx.Set<InboxViewDto>().TagWith("Hint: OPTION (RECOMPILE)").AsNoTracking()

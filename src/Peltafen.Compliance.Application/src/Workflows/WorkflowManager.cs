@@ -583,8 +583,9 @@ namespace Peltafen.Compliance.Workflows
             // Este debiera estar tomado por el mismo usuario, pero por precaución restablecemos la toma en caso contrario.
             fromJob.TakenAtUtc = null;
             fromJob.TakenByUserId = null;
-            // Unlike back and forward, no treatment date or user is set here, so ForceClosureAsync
-            // would still select this closed job because its TreatedOnUtc stays empty.
+            // As back and forward do, so ForceClosureAsync leaves this closed job as it is.
+            fromJob.TreatedOnUtc = currentDate;
+            fromJob.TreatedByUserId = _session.UserId;
             fromJob.State = JobState.Closed;
             dbc.Jobs.Update(fromJob);
         }

@@ -628,6 +628,8 @@ namespace Peltafen.Compliance.Workflows
             });
             fromJob.PosponedTo = input.PosponeTo;
             fromJob.Comment = input.Comment;
+            fromJob.TreatedOnUtc = timestamp;
+            fromJob.TreatedByUserId = userId;
             fromJob.TakenAtUtc = null;
             fromJob.TakenByUserId = null;
             fromJob.State = JobState.Completed;
