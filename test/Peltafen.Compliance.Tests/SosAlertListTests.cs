@@ -11,8 +11,9 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The Sos alert list (SosAlert/GetAlertsForList) and the alerts that can start their workflow
-    /// (GetAlertsWithMissingWorkflowFromUserIntended), as the Default tenant's admin with Sos on.
+    /// The Sos alert lists (SosAlert/GetAlertsForList, GetAllAlerts), the alerts that can start their
+    /// workflow (GetAlertsWithMissingWorkflowFromUserIntended) and their closure by force, as the
+    /// Default tenant's admin with Sos on.
     /// Alerts are rows inserted in the database, as only the SQL Server alert generation writes them.
     /// </summary>
     [Collection("Host")]
@@ -97,6 +98,47 @@ namespace Peltafen.Compliance.Tests
             Assert.Empty(Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, typeOfPersonId = 1 })));
         }
 
+        [Fact]
+        public async Task The_workflow_state_and_responsible_minimums_keep_the_alerts_above_them()
+        {
+            await SetUpAsync();
+            var mark = Guid.NewGuid().ToString("N");
+            var alert = await InsertAlertAsync(mark);
+            await Post("SosAlert/StartWorkflowOfAlert", new { id = alert });
+            var admin = (long)(await _host.SessionAsync(_token))["userId"];
+            await _host.ScalarAsync("update \"Workflows\".\"Job\" set \"State\" = 'InProgress', \"AssignedUserId\" = @p1 where \"InstanceId\" = (select \"WorkflowInstanceId\" from \"Sos\".\"Alert\" where \"Id\" = @p) returning 1", alert, admin);
+
+            Assert.Equal(new[] { alert }, Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, minWorkflowState = 1 })));
+            Assert.Empty(Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, minWorkflowState = 3 })));
+            Assert.Equal(new[] { alert }, Ids(await Post("SosAlert/GetAlertsForList", new { alertData = mark, minWorkflowResponsibleId = admin - 1 })));
+        }
+
+        [Fact]
+        public async Task A_postponed_job_keeps_its_comment_when_the_alert_is_closed_by_force()
+        {
+            await SetUpAsync();
+            var alert = await InsertAlertAsync(Guid.NewGuid().ToString("N"));
+            var workflow = (string)(await Post("SosAlert/StartWorkflowOfAlert", new { id = alert }))["alert"]["workflowInstanceId"];
+            var job = (string)(await Get($"Workflow/GetWorkflowFile?id={workflow}"))["jobs"].Single()["id"];
+            await Post("Workflow/Pospone", new { jobId = job, posponeTo = DateTime.Today.AddDays(3), comment = "Call back on Monday" });
+
+            await Post("SosAlert/ForceAlertsClosure", new { alertIds = new[] { alert }, forceClosureReason = "Closed by compliance" });
+            var jobs = (await Get($"Workflow/GetWorkflowFile?id={workflow}"))["jobs"];
+            Assert.Equal("Call back on Monday", (string)jobs.Single(x => (string)x["id"] == job)["comment"]);
+            Assert.Equal("Closed by compliance", (string)jobs.Single(x => (string)x["id"] != job)["comment"]);
+        }
+
+        [Fact]
+        public async Task All_alerts_between_two_dates_given_in_reverse_order_take_both_whole_days()
+        {
+            await SetUpAsync();
+            var alert = await InsertAlertAsync(Guid.NewGuid().ToString("N"));
+            await _host.ScalarAsync("update \"Sos\".\"Alert\" set \"CreatedOnUtc\" = '2026-03-10 12:00' where \"Id\" = @p returning 1", alert);
+
+            var list = await Get("SosAlert/GetAllAlerts?From=2026-03-10&To=2026-03-09&MaxResultCount=100");
+            Assert.Contains(alert, list["alerts"]["items"].Select(x => (long)x["id"]));
+        }
+
         private static long[] Ids(JToken list) => list["items"].Select(x => (long)x["id"]).ToArray();
 
         private async Task<long> InsertAlertAsync(string alertData, long? originalId = null)
@@ -106,6 +148,8 @@ namespace Peltafen.Compliance.Tests
             await _host.ScalarAsync("insert into \"Sos\".\"AlertClobData\"(\"AlertId\",\"TenantId\",\"Payload\") values (@p, @p1, @p2) returning \"AlertId\"", id, _tenantId, alertData);
             return id;
         }
+
+        private async Task<JToken> Get(string service) => ComplianceHostFixture.Success(await _host.GetAsync(Api + service, _token));
 
         private async Task<JToken> Post(string service, object body, string token = null) => ComplianceHostFixture.Success(await _host.PostAsync(Api + service, body, token ?? _token));
 

@@ -320,7 +320,7 @@ namespace Peltafen.Compliance.SosModule
                 .Add(new ColumnPredicate(new Column(EntitySgrTipoPagoTypeIdInfo.colId, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrInfo.colTipoPagoId, dataSet.OperationDataLinks[EntitySgrInfo.tableName].DataSetTable.DbTable))));
 
             segment.Statement.Relations.Add(new Relation(RelationType.Left, dataSet.OperationDataLinks[EntitySgrTipoPagoCodIdInfo.tableName].DataSetTable.DbTable)
-                .Add(new ColumnPredicate(new Column(EntitySgrTipoPagoCodIdInfo.colId, dataSet.OperationDataLinks[EntitySgrTipoPagoCodIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrOperacionCatalogCodIdInfo.colOperacionTipoId, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable))));
+                .Add(new ColumnPredicate(new Column(EntitySgrTipoPagoCodIdInfo.colId, dataSet.OperationDataLinks[EntitySgrTipoPagoCodIdInfo.tableName].DataSetTable.DbTable), ComparisonOperator.Equals, new Column(EntitySgrTipoPagoCodIdInfo.colTipoPagoId, dataSet.OperationDataLinks[EntitySgrTipoPagoTypeIdInfo.tableName].DataSetTable.DbTable))));
 
             #endregion
             #region Filters

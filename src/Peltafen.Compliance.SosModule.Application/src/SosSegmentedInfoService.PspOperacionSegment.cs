@@ -317,7 +317,7 @@ public partial class SosSegmentedInfoService : SosSegmentedInfoServiceBase, ITra
         // The tenant filter is always appended last, so every result is limited to the given
         // tenant whatever the rule contains.
         var rsOperation = segment.Statement.WhereConditions.Count == 0 ? RelationalOperator.None : RelationalOperator.And;
-        segment.Statement.WhereConditions.Add(new SearchCondition(rsOperation, new ValuePredicate(new PredicateColumn("TenantId", DataType.Bool, psp, "Operacion_TenantId"), ComparisonOperator.Equals, tenantId)));
+        segment.Statement.WhereConditions.Add(new SearchCondition(rsOperation, new ValuePredicate(new PredicateColumn("TenantId", DataType.Int32, psp, "Operacion_TenantId"), ComparisonOperator.Equals, tenantId)));
         return segment;
     }
 

@@ -32,15 +32,16 @@ namespace Peltafen.Compliance.SosModule.Alerts
             if (string.IsNullOrWhiteSpace(Sorting))
                 Sorting = nameof(SosAlertListView.CreatedOnUtc);
 
-            From = From.Date;
-            // The upper date becomes 23:59:59 of its day before the swap check below runs.
-            To = To.Date.AddDays(1).AddSeconds(-1);
+            // Dates given in reverse order are swapped first, so both days stay whole after the
+            // upper date becomes 23:59:59 of its day.
             if (From > To)
             {
                 var tmp = To;
                 To = From;
                 From = tmp;
             }
+            From = From.Date;
+            To = To.Date.AddDays(1).AddSeconds(-1);
 
             // Null from the client becomes an empty filter, meaning no configuration restriction.
             AlertConfigurationIds ??= Array.Empty<long>();

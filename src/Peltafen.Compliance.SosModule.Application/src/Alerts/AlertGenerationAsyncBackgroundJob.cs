@@ -83,10 +83,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
                         TaskLogger(cmd, "Counting customers...");
 
                         Stopwatch sw = Stopwatch.StartNew();
-                        // ExecuteNonQuery is used on a SELECT COUNT query here; what it returns
-                        // depends on SqlServerApi, which is not shown, so this count is taken as
-                        // the progress total as it stands.
-                        int cnt = api.ExecuteNonQuery(cmd);
+                        int cnt = api.ExecuteCountStatement(cmd);
                         sw.Stop();
                         TaskLogger($"[PERF] - {TaskName} - CountItemsToProcess - Took: {sw.ElapsedMilliseconds} ms.");
                         return cnt;

@@ -1,6 +1,7 @@
 using Abp;
 using Abp.Dependency;
 using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore.Uow;
 using Abp.Localization;
 using Abp.Timing;
 using Castle.Core.Logging;
@@ -401,7 +402,10 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     alert.OficialCuentaUserId = oficialCuentaId;
                 }
 
-                // activeAlert stays null in this method, so a workflow request is always built.
+                // With grouping in cases on, an alert that joins a person's untreated alert takes
+                // that alert's case and builds no workflow request of its own.
+                (sosCase, activeAlert) = CreateCaseIfNecessary(IocManager.Instance.Resolve<IUnitOfWorkManager>().Current.GetDbContext<ComplianceDbContext>(), config, alert);
+
                 if (activeAlert == null)
                 {
                     startWorkflow = new StartWorkflow

@@ -93,9 +93,9 @@ namespace Peltafen.Compliance.SosModule.Alerts
                     (input.Level != null || input.MaxLevel == null || alert.Level <= input.MaxLevel) &&
                     (input.Qualification != null || input.MinQualification == null || alert.Qualification >= input.MinQualification) &&
                     (input.Qualification != null || input.MaxQualification == null || alert.Qualification <= input.MaxQualification) &&
-                    (input.WorkflowStatusId != null || input.MinWorkflowState == null || initialWorkflowState.WorkflowStatusId == input.MinWorkflowState) &&
+                    (input.WorkflowStatusId != null || input.MinWorkflowState == null || initialWorkflowState.WorkflowStatusId >= input.MinWorkflowState) &&
                     (input.WorkflowStatusId != null || input.MaxWorkflowState == null || currentWorkflowState.WorkflowStatusId <= input.MaxWorkflowState) &&
-                    (input.WorkflowResponsibleId != null || input.MinWorkflowResponsibleId == null || currentWorkflowState.ResponsibleId == input.MinWorkflowResponsibleId) &&
+                    (input.WorkflowResponsibleId != null || input.MinWorkflowResponsibleId == null || currentWorkflowState.ResponsibleId >= input.MinWorkflowResponsibleId) &&
                     (input.WorkflowResponsibleId != null || input.MaxWorkflowResponsibleId == null || (int)currentWorkflowState.ResponsibleId <= input.MaxWorkflowResponsibleId) &&
                     (input.IsCompleted == null
                         || input.IsCompleted == true && alert.TreatedOnUtc != null

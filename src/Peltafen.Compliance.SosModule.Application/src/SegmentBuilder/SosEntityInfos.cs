@@ -61,6 +61,7 @@ namespace Peltafen.Compliance.Sos.Core.SosOperacions.SgrOperacions
     {
         public const string tableName = "Commons.Descriptive.TipoPagoCodId";
         public const string colId = "Id";
+        public const string colTipoPagoId = "TipoPagoCodId";
     }
 }
 

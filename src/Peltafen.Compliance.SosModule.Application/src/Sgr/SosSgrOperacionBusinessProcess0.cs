@@ -142,9 +142,9 @@ namespace Peltafen.Compliance.SosModule.Sgr
                 // Las cuentas y los possible datos de la operación (autorizaciones, ...) ya fueron cargadas en el proceso de aperturación
                 if (op.CuentaId > 0)
                 {
-                    // Copies are created only after the original's flags are written, so a failure
-                    // while expanding leaves the original marked as processed and it is not
-                    // retried by the BusinessRules0 check above.
+                    // Copies are created after the original's flags are written; the callers run
+                    // this method in one transaction and roll it back on failure, so a failure
+                    // while expanding also undoes those flags and the operation is retried.
                     var expansionList = ProcessAperturation(dbapi, brpc.BusinessRulesIdentifier, businessRules1, op);
 
                     // Each copy already had BusinessRules0 = 0 inserted; it is processed here
