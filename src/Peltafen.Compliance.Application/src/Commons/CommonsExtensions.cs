@@ -115,8 +115,10 @@ namespace Peltafen.Compliance.Commons
             ThrowHelper.EnsureTenantId(tenantId);
 
             // Read without tracking so the returned object is detached and the context never saves
-            // it on its own; persistence goes only through CreateOrUpdateNumerator.
-            var num = cntx.Numerators.AsNoTracking().FirstOrDefault(x => x.Id == numeratorId);
+            // it on its own; persistence goes only through CreateOrUpdateNumerator. The update lock,
+            // held to the end of the caller's transaction (on the key even while no row exists),
+            // makes a second caller of the same counter wait until the first has saved its number.
+            var num = cntx.Numerators.FromSqlInterpolated($"SELECT * FROM [Commons].[Numerator] WITH (UPDLOCK, HOLDLOCK) WHERE [Id] = {numeratorId}").AsNoTracking().FirstOrDefault();
             // A missing row starts at 0, so after the increment below the first number handed out
             // is 1, which is what triggers the insert path.
             if (num == null)
@@ -159,7 +161,8 @@ namespace Peltafen.Compliance.Commons
             // The -1 passed here is forwarded to SqlServerApi.CreateCommand unchanged.
             using (var dbCommand = dbapi.CreateCommand(CommandType.Text, -1))
             {
-                dbCommand.CommandText = "SELECT [Id], [TenantId], [LastValue] FROM [Commons].[Numerator] WHERE [Id] = @p_Id_0";
+                // Locked as in the EF overload, within the caller's transaction.
+                dbCommand.CommandText = "SELECT [Id], [TenantId], [LastValue] FROM [Commons].[Numerator] WITH (UPDLOCK, HOLDLOCK) WHERE [Id] = @p_Id_0";
                 dbCommand.Parameters.Add(new SqlParameter
                 {
                     ParameterName = "@p_Id_0",
