@@ -175,6 +175,24 @@ namespace Peltafen.Compliance.Tests
         }
 
         [Fact]
+        public async Task Supplier_capture_offers_the_options_of_the_supplier_forms_controls()
+        {
+            var control = "Rubro" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var form = new { tabs = new[] { new { name = "t1", label = "Extra", groups = new[] { new { name = "g1", legend = "Data", controls = new object[] {
+                new { type = 5, name = control, label = "Rubro", options = new[] { new { value = "MIN", text = "Mineria", riskLevel = 4 } } } } } } } } };
+            await Post("DynamicForm/SaveDynamicFormConfig", new { entityName = "People.Supplier", version = 1, isInUse = false, serializedConfiguration = "-", configuration = form });
+            try
+            {
+                var options = await Get("DataCapture/GetRepositoryColumnsOptions?repositoryName=People.Supplier.CaptureOnly");
+                Assert.Equal(new[] { "Mineria" }, options.Single(x => (string)x["columnName"] == control)["options"].Select(x => (string)x["text"]));
+            }
+            finally
+            {
+                await Post("DynamicForm/DeleteDynamicFormConfig", new { entityName = "People.Supplier" });
+            }
+        }
+
+        [Fact]
         public async Task Risk_matrices_are_created_listed_edited_deleted_and_recovered()
         {
             var name = Unique("Customers matrix");

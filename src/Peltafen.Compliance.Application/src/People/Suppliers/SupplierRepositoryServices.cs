@@ -186,9 +186,9 @@ namespace Peltafen.Compliance.People.Suppliers
             result.Add(tipoSujetoObligadoColumnOptions);
 
 
-            // Custom form fields are added under the "People.Customer" form key, not a supplier
-            // key, so supplier capture offers whatever controls the customer form defines.
-            DynamicFormHelpers.AddControlsOptions(tenantId.Value, "People.Customer", result);
+            // Custom form fields come from the "People.Supplier" form, whose controls the supplier
+            // repository adds as columns.
+            DynamicFormHelpers.AddControlsOptions(tenantId.Value, "People.Supplier", result);
 
             return result;
         }
