@@ -119,6 +119,8 @@ namespace Peltafen.Compliance.Tests
             var registered = await Call("LdiEvaluation/RegisterEvaluation", new
             {
                 searchedName = "Juan Perez",
+                searchedDocument = "20111222",
+                searchedIdTributaria = "20201112223",
                 systemResult = found["systemResult"],
                 evaluation = 2,
                 opinion = "Same person as the listed one.",
@@ -128,6 +130,8 @@ namespace Peltafen.Compliance.Tests
             }, token);
             var evaluationId = (long)registered["result"]["evaluationId"];
             Assert.True(evaluationId > 0);
+            var stored = Result(await Get($"LdiEvaluation/GetSearchSettings?evaluationId={evaluationId}", token));
+            Assert.Equal(("20111222", "20201112223"), ((string)stored["searchedDocument"], (string)stored["searchedIdTributaria"]));
 
             var file = (await Call("LdiEvaluation/GetCertificate", new { evaluationId, comments = "Checked", includeOpinion = true, includeNegativeResults = true, includeSearchedSources = true }, token))["result"];
             var pdf = await _host.DownloadTempFileAsync(file, token);

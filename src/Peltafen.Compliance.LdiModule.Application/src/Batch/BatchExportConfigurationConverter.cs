@@ -70,14 +70,13 @@ namespace Peltafen.Compliance.LdiModule.Batch
                 JToken columns;
                 if (item.TryGetValue("Columns", out columns))
                 {
-                    // These locals are declared outside the loop, so a column without ColumnName
-                    // or OutputFormat reuses the previous column's values.
-                    string columnName = string.Empty;
-                    string columnHeader = string.Empty;
-                    string outputFormat = string.Empty;
-
                     foreach (var column in columns.AsEnumerable())
                     {
+                        // Declared per column, so a column without ColumnName or OutputFormat
+                        // leaves them empty.
+                        string columnName = string.Empty;
+                        string columnHeader = string.Empty;
+                        string outputFormat = string.Empty;
                         var columnItem = column.ToObject<JObject>();
 
                         if (columnItem.TryGetValue("ColumnName", out value))

@@ -565,7 +565,7 @@ namespace Peltafen.Compliance.LdiModule.Certificates
             data.AddCell(this.LabelCell(this.L("Ldi.Certificate.DocumentoBuscado")));
             data.AddCell(this.DataCell(buildModel.Evaluation.SearchedDocument ?? "-"));
             data.AddCell(this.LabelCell(this.L("Ldi.Certificate.IdTributariaBuscada")));
-            data.AddCell(this.DataCell(buildModel.Evaluation.SearchedDocument ?? "-"));
+            data.AddCell(this.DataCell(buildModel.Evaluation.SearchedIdTributaria ?? "-"));
             data.AddCell(this.LabelCell(this.L("Ldi.Certificate.FactorSimilitudBuscado")));
             data.AddCell(this.DataCell(factorSimilitud));
             data.AddCell(this.LabelCell(this.L("Ldi.Certificate.EvaluationId")));

@@ -73,7 +73,7 @@ namespace Peltafen.Compliance.LdiModule.Search
                 ServiceKind = LdiServiceKind.OnLine,
                 Identification = prevEvaluation?.Identification ?? $"OnLine{Guid.NewGuid():B}",
                 SearchedName = input.SearchedName.IsPresent() ? input.SearchedName.Trim() : null,
-                SearchedDocument = input.SearchedIdTributaria.IsPresent() ? input.SearchedIdTributaria.Trim() : null,
+                SearchedDocument = input.SearchedDocument.IsPresent() ? input.SearchedDocument.Trim() : null,
                 SearchedIdTributaria = input.SearchedIdTributaria.IsPresent() ? input.SearchedIdTributaria.Trim() : null,
                 IncludesOwnSources = input.IncludesOwnSources,
                 MatchCount = ( input.Matches?.Length ?? 0 ) == 0 ? 0 : input.Matches.Count( x => !"NOT".Equals( x.Hit?.Fuente?.Kind?.Code ) ),

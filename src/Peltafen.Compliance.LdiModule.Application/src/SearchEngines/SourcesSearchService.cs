@@ -849,8 +849,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			{
 				return new
 				{
-					size = request.FactorSimilitud,
-					min_score = 1000,
+					min_score = request.FactorSimilitud,
+					size = 1000,
 					query = new
 					{
 						function_score = new
@@ -880,8 +880,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			{
 				return new
 				{
-					size = request.FactorSimilitud,
-					min_score = 1000,
+					min_score = request.FactorSimilitud,
+					size = 1000,
 					query = new
 					{
 						function_score = new
@@ -972,8 +972,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			{
 				return new
 				{
-					size = request.FactorSimilitud,
-					min_score = 1000,
+					min_score = request.FactorSimilitud,
+					size = 1000,
 					query = new
 					{
 						function_score = new
@@ -1003,8 +1003,8 @@ namespace Peltafen.Compliance.LdiModule.SearchEngines
 			{
 				return new
 				{
-					size = request.FactorSimilitud,
-					min_score = 1000,
+					min_score = request.FactorSimilitud,
+					size = 1000,
 					query = new
 					{
 						function_score = new
