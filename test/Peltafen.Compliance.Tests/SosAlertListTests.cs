@@ -47,6 +47,8 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(mark + " dos", (string)list["items"][0]["alertData"]);
             list = await Post("SosAlert/GetAlertsForList", new { alertData = mark, sorting = "AlertNo DESC", maxResultCount = 1, skipCount = 1 });
             Assert.Equal(first, (long)list["items"].Single()["id"]);
+            list = await Post("SosAlert/GetAlertsForList", new { alertData = mark, flaggedAlerts = new[] { first } });
+            Assert.Equal((1, first), ((int)list["totalCount"], (long)list["items"].Single()["id"]));
         }
 
         [Fact]

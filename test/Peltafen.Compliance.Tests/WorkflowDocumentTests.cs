@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -127,6 +128,36 @@ namespace Peltafen.Compliance.Tests
             Assert.Single((await Get(_admin, $"Workflow/GetWorkflowForEdit?id={workflow}"))["steps"]);
             var kept = await Get(_admin, $"Workflow/GetWorkflowForEdit?id={other}");
             Assert.Equal((first, 2), ((string)kept["initialStepId"], kept["steps"].Count()));
+
+            // A choice whose only target step is deleted goes with it.
+            var (third, analysis, legal) = await CreateWorkflowAsync("Sanctions appeal");
+            await Post(_admin, "Workflow/AddChoice", new { stepId = analysis, name = "Escalate", targets = new[] { new { targetStepId = legal } } });
+            await Post(_admin, "Workflow/DeleteStep", new { id = legal });
+            Assert.Empty((await Get(_admin, $"Workflow/GetWorkflowForEdit?id={third}"))["steps"].Single()["choices"]);
+        }
+
+        [Fact]
+        public async Task A_start_in_another_unit_leaves_the_next_start_in_the_steps_own_unit()
+        {
+            await SetUpAsync();
+            var (workflow, _, _) = await CreateWorkflowAsync("Unit override");
+            await Post(_admin, "Workflow/ApproveWorkflow", new { workflowId = workflow });
+            var service = _host.Services.GetRequiredService<WorkflowService>();
+            var uowManager = _host.Services.GetRequiredService<IUnitOfWorkManager>();
+            var units = new List<long?>();
+            foreach (var unit in new long?[] { _legal, null })
+            {
+                using var uow = uowManager.Begin();
+                using (_host.Services.GetRequiredService<IAbpSession>().Use(_tenantId, _adminId))
+                using (uowManager.Current.SetTenantId(_tenantId))
+                {
+                    var id = service.StartWorkflow(new StartWorkflow { WorkflowId = workflow, EventId = "A-2", EventName = "Alert 2", EventType = "SosAlert", EventSource = "Sos", OUTreatmentId = unit });
+                    await uow.CompleteAsync();
+                    units.Add(await _host.ScalarAsync("select \"AssignedOUId\" from \"Workflows\".\"Job\" where \"InstanceId\" = @p", id));
+                }
+            }
+
+            Assert.Equal(new long?[] { _legal, _compliance }, units);
         }
 
         [Fact]

@@ -80,8 +80,8 @@ namespace Peltafen.Compliance.SosModule
 
             #endregion loadNewRow
 
-            // Second walk over the same tree, reading the leaf the other way round; the stack is
-            // reused from the first pass.
+            // Second walk over the same tree, reaching the same leaf; the stack is reused from the
+            // first pass.
             searchCondition = rule.Condition.Condition;
             while (searchCondition != null)
             {
@@ -104,7 +104,7 @@ namespace Peltafen.Compliance.SosModule
                 }
                 else
                 {
-                    //leftDO is value, rightDO is a column;
+                    //leftDO is a column, rightDO is value, as in the first pass;
                     searchCondition.IsEvaluated = true;
                     left_leftDO = searchCondition.LeftDatabaseObject;
 
@@ -112,15 +112,15 @@ namespace Peltafen.Compliance.SosModule
 
                     // A column still empty after the first pass takes the leaf's value; otherwise
                     // the row value is written back into the leaf.
-                    if (string.IsNullOrEmpty(newRowForTest[right_leftDO.ColumnName].ToString()))
+                    if (string.IsNullOrEmpty(newRowForTest[left_leftDO.ColumnName].ToString()))
                     {
-                        newRowForTest.Value[right_leftDO.ColumnName] = SearchQueryCompileUtility.AddQuestionMarksForSQLReadyStringValue(left_leftDO.Value);
+                        newRowForTest.Value[left_leftDO.ColumnName] = SearchQueryCompileUtility.AddQuestionMarksForSQLReadyStringValue(right_leftDO.Value);
                     }
                     else
                     {
                         // Changes the rule's condition object in place, so the caller's rule
                         // carries the row value after this call.
-                        left_leftDO.Value = newRowForTest[right_leftDO.ColumnName].ToString();
+                        right_leftDO.Value = newRowForTest[left_leftDO.ColumnName].ToString();
                     }
 
                     searchCondition = null;

@@ -526,6 +526,7 @@ namespace Peltafen.Compliance.Workflows
             {
                 await DeleteChoiceImplAsync(choice);
             }
+            await CurrentUnitOfWork.SaveChangesAsync();
 
             List<ChoiceTarget> cts = await _choiceTargetRepository.GetAll()
                 .Where(x => x.TargetStepId == step.Id)
@@ -534,6 +535,7 @@ namespace Peltafen.Compliance.Workflows
             foreach (ChoiceTarget choiceTarget in cts)
             {
                 await DeleteChoiceTargetImplAsync(choiceTarget);
+                await CurrentUnitOfWork.SaveChangesAsync();
 
                 if (await _choiceTargetRepository.CountAsync(x => x.ChoiceId == choiceTarget.ChoiceId) == 0)
                 {

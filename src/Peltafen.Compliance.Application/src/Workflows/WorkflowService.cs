@@ -793,7 +793,8 @@ namespace Peltafen.Compliance.Workflows
             var tenantId = cntx.AbpSession.TenantId!.Value;
             var userId = cntx.AbpSession.UserId;
 
-            var def = GetDefinitionById(tenantId, startInfo.WorkflowId);
+            // A copy of the cached definition, so a unit override below stays with this start.
+            var def = GetDefinitionById(tenantId, startInfo.WorkflowId)!.SerializeToJson().DeserializeFromJson<WorkflowDefinitionInfo>()!;
             // Throws before anything is added if the definition is not fit to start.
             EnsureDefinitionIsValidForStart(def!);
             var initialStep = def.Steps.FirstOrDefault(x => x.Id == def.InitialStepId!)!;

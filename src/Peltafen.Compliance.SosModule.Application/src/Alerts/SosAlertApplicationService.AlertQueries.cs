@@ -187,7 +187,7 @@ namespace Peltafen.Compliance.SosModule.Alerts
 
             // The total is counted from the filtered query without paging, so it is the full match
             // count that the paged grid needs.
-            var totalCount = await query.CountAsync();
+            var totalCount = await query.WhereIf(input.FlaggedAlerts.Length > 0, x => input.FlaggedAlerts.Contains(x.Id)).CountAsync();
 
             return new SosAlertListOutput(totalCount, dtos);
         }
